@@ -1,0 +1,45 @@
+using System.Text.Json.Serialization;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Edits;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Formatting;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Io;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Reading;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Restructuring;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Richness;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Visuals;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Workbook;
+using BridaVan.Operations.Run.Engine.Tools.Store.Operations.Excel.Writing;
+
+namespace BridaVan.Operations.Run.Engine.Tools.Store;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
+[JsonSerializable(typeof(WorkbookArgs))]
+[JsonSerializable(typeof(DescribeSheetArgs))]
+[JsonSerializable(typeof(ReadRangeArgs))]
+[JsonSerializable(typeof(FindCellsArgs))]
+[JsonSerializable(typeof(WriteRangeArgs))]
+[JsonSerializable(typeof(ClearRangeArgs))]
+[JsonSerializable(typeof(CopyRangeArgs))]
+[JsonSerializable(typeof(CreateWorkbookArgs))]
+[JsonSerializable(typeof(CreateSheetArgs))]
+[JsonSerializable(typeof(SheetArgs))]
+[JsonSerializable(typeof(RenameSheetArgs))]
+[JsonSerializable(typeof(CopySheetArgs))]
+[JsonSerializable(typeof(ShiftArgs))]
+[JsonSerializable(typeof(ReplaceCellsArgs))]
+[JsonSerializable(typeof(SortRangeArgs))]
+[JsonSerializable(typeof(TransformRangeArgs))]
+[JsonSerializable(typeof(ImportCsvArgs))]
+[JsonSerializable(typeof(ExportCsvArgs))]
+[JsonSerializable(typeof(FormatRangeArgs))]
+[JsonSerializable(typeof(MergeCellsArgs))]
+[JsonSerializable(typeof(SheetLayoutArgs))]
+[JsonSerializable(typeof(ConditionalFormatArgs))]
+[JsonSerializable(typeof(DataValidationArgs))]
+[JsonSerializable(typeof(TableArgs))]
+[JsonSerializable(typeof(SetNameArgs))]
+[JsonSerializable(typeof(DeleteNameArgs))]
+[JsonSerializable(typeof(CellArgs))]
+[JsonSerializable(typeof(SetNoteArgs))]
+[JsonSerializable(typeof(InsertImageArgs))]
+[JsonSerializable(typeof(DeleteImageArgs))]
+internal sealed partial class ExcelJsonContext : JsonSerializerContext;

@@ -1,0 +1,22 @@
+using BridaVan.Devices.Declarations;
+using BridaVan.Devices.Declarations.Drivers;
+using System.Text.Json.Nodes;
+
+namespace BridaVan.Devices.Drivers.AgentOS;
+
+/// <summary>
+/// Counterpart of keyboard_press: the same key and modifiers should be sent here to end a held key.
+/// </summary>
+public sealed record KeyboardReleaseCapability(AgentOSClient Client, AgentOSSession Session)
+    : Capability("keyboard_release")
+{
+    public override JsonNode InputSchema => SchemaUtil.KeyboardSchema();
+
+    public override async Task<CapabilityResult> InvokeAsync(JsonNode args)
+    {
+        // Must parse exactly like the press action, or a release may not match its press.
+        var (key, modifiers) = SchemaUtil.ReadKey(args);
+        await Client.KeyboardReleaseAsync(Session, key, modifiers);
+        return new CapabilityResult();
+    }
+}

@@ -1,0 +1,13 @@
+namespace BridaVan.Operations.Run.Engine;
+
+/// <summary>
+/// How a click extends the selection.
+/// </summary>
+public enum SelectionModifier {
+	/// <summary>Replace the selection with the clicked row alone.</summary>
+	None,
+	/// <summary>Add or remove the clicked row (ctrl).</summary>
+	Toggle,
+	/// <summary>Extend the selection to the clicked row (shift).</summary>
+	Range
+}

@@ -1,0 +1,12 @@
+namespace BridaVan.Devices.Declarations.Provisioning;
+
+/// <summary>The form factor of a provisioned instance.</summary>
+public enum FormFactor
+{
+    /// <summary>
+    /// The kind of machine an instance runs as.
+    /// </summary>
+    Simulator,
+    Emulator,
+    Desktop
+}

@@ -1,0 +1,3 @@
+using BridaVan.Operations.Run.Engine.Results;
+
+namespace BridaVan.Operations.Run.Models;

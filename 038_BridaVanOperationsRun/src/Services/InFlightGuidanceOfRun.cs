@@ -1,0 +1,14 @@
+using BridaVan.Operations.Run.Engine.Configuration;
+
+namespace BridaVan.Operations.Run.Services;
+
+/// <summary>Reads a run's <see cref="InFlightGuidanceConfig"/> from its project.</summary>
+internal static class InFlightGuidanceOfRun
+{
+    /// <summary>The feature's name.</summary>
+    public const string Feature = "In-Flight Guidance";
+
+    /// <summary>Resolves the run's In-Flight Guidance config from its project.</summary>
+    public static Task<InFlightGuidanceConfig> ConfigAsync(System.IServiceProvider services, Engine.Run run) =>
+        RunProjectConfig.GetAsync<InFlightGuidanceConfig>(services, run.ProjectRoot);
+}

@@ -1,0 +1,1 @@
+namespace BridaVan.UI.Components.Pages;

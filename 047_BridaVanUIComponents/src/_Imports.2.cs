@@ -1,0 +1,10 @@
+using global::System;
+using global::System.Collections.Generic;
+using global::System.Linq;
+using global::System.Threading.Tasks;
+using global::Microsoft.AspNetCore.Components;
+using global::Microsoft.AspNetCore.Components.Authorization;
+using global::Microsoft.AspNetCore.Components.Forms;
+using global::Microsoft.AspNetCore.Components.Routing;
+using global::Microsoft.AspNetCore.Components.Web;
+using global::BridaVan.UI;
