@@ -25,6 +25,5 @@ internal static partial class ToolNaming
     }
 
     [GeneratedRegex(@"[^a-zA-Z0-9_-]")]
-    [GeneratedCode("System.Text.RegularExpressions.Generator", "10.0.14.32716")]
     private static partial Regex InvalidNameChars();
 }
