@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BridaVan.Extending.Triggers;
 using BridaVan.Persistence;
 using BridaVan.Shared.IO;
 using BridaVan.Shared.Storage;

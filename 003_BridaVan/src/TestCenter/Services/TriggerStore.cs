@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using BridaVan.Extending.Triggers;
 using BridaVan.Persistence;
 using BridaVan.Shared.IO;
 using BridaVan.Shared.Storage;

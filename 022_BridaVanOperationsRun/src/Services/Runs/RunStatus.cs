@@ -8,6 +8,9 @@ public enum RunStatus
     /// <summary>It has been asked for but not claimed yet.</summary>
     Pending,
 
+    /// <summary>It waits in the queue for its device or a free slot.</summary>
+    Queued,
+
     /// <summary>Its surface is being connected.</summary>
     Starting,
 
@@ -25,4 +28,7 @@ public enum RunStatus
 
     /// <summary>It was stopped, or taken off a device's queue.</summary>
     Canceled,
+
+    /// <summary>It gave up waiting in the queue, and never ran.</summary>
+    Skipped,
 }

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using BridaVan.Operations.Run.Engine.Runs;
-using BridaVan.Run.Session.Services.Runs;
 using BridaVan.Shared;
 using BridaVan.TestCenter.Services;
 

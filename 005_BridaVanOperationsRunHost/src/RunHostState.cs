@@ -1,0 +1,14 @@
+namespace BridaVan.Operations.Run.Host;
+
+/// <summary>What this process knows of the run service.</summary>
+public enum RunHostState
+{
+    /// <summary>No run service answers on the pipe.</summary>
+    NotRunning,
+
+    /// <summary>The run service of this version answers.</summary>
+    Running,
+
+    /// <summary>A run service of another version answers.</summary>
+    OtherVersion,
+}
