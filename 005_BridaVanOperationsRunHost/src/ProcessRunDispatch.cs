@@ -187,7 +187,7 @@ public sealed class ProcessRunDispatch(RunnerCommand runner) : IRunDispatch
     static void Fail(Run run, string reason)
     {
         run.Failure = reason;
-        run.Complete(success: false, $"Run failed: {reason}", systemFailure: true);
+        run.Complete(success: false, $"Run failed: {reason}", isError: true);
     }
 
     /// <summary>Keeps the last non-blank line one stream says and, for the stream that carries rows, hands each row on as it

@@ -90,7 +90,7 @@ public sealed class RemoteRunQueue : IRunQueue, IRunHostEvents, IDisposable
         options ??= QueueOptions.Default;
         // Only sequential runs with no group are accepted, since the service's queue knows nothing
         // of this process's groups.
-        if (options.Strategy != QueueStrategy.Sequential || options.Group is not null)
+        if (options.Strategy != QueueStrategy.Queue || options.Group is not null)
         {
             throw new ArgumentException(
                 "The run host's queue takes runs of no group. Queue a run of a group on the queue of this process.",
@@ -466,7 +466,7 @@ public sealed class RemoteRunQueue : IRunQueue, IRunHostEvents, IDisposable
         run.Changed += () =>
         {
             // A run that goes straight from queued to ended still raises Started before Completed.
-            if (!startedFired && run.Status is Operations.Run.Services.Runs.RunStatus.Running or Operations.Run.Services.Runs.RunStatus.Ended)
+            if (!startedFired && run.Status is Operations.Run.Services.Runs.RunStatus.Running or Operations.Run.Services.Runs.RunStatus.Completed)
             {
                 startedFired = true;
                 RunStarted?.Invoke(run);

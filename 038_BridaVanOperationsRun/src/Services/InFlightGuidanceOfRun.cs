@@ -9,6 +9,6 @@ internal static class InFlightGuidanceOfRun
     public const string Feature = "In-Flight Guidance";
 
     /// <summary>Resolves the run's In-Flight Guidance config from its project.</summary>
-    public static Task<InFlightGuidanceConfig> ConfigAsync(System.IServiceProvider services, Engine.Run run) =>
+    public static Task<InFlightGuidanceConfig> ConfigAsync(System.IServiceProvider services, Runs.Run run) =>
         RunProjectConfig.GetAsync<InFlightGuidanceConfig>(services, run.ProjectRoot);
 }

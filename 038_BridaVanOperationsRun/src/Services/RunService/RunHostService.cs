@@ -415,7 +415,7 @@ public sealed partial class RunHostService : IRunHostEvents, IDisposable
 
     // Busy is not retried here; the user saves again and the edit is applied to the file as it is
     // now.
-    if (answer == TriggerSave.Busy) throw new IOException("The triggers changed in another BridaVan process, so they were not saved. Save again.");
+    if (answer == TriggerSave.ChangedSinceRead) throw new IOException("The triggers changed in another BridaVan process, so they were not saved. Save again.");
   }
 
   /// <summary>Asks the run service to do something - when the connection is already gone, there is no one to do it.</summary>

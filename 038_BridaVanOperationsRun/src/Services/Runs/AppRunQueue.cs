@@ -34,7 +34,7 @@ public static class AppRunQueue
   private static void Record(Run run, RunEvents runEvents)
   {
     // WHY: A run that never ran left nothing to put back; one that ended, failed or was cancelled still carries the log, answer, timings and step records the next screen renders.
-    if (run.Status is RunStatus.Ended or RunStatus.Failed or RunStatus.Cancelled && run.GetMessages().Count > 0)
+    if (run.Status is RunStatus.Completed or RunStatus.Failed or RunStatus.Canceled && run.GetMessages().Count > 0)
       Engine.RunRecords.Write(run);
     Publish(run, runEvents);
   }
@@ -42,7 +42,7 @@ public static class AppRunQueue
   private static void Publish(Run run, RunEvents runEvents)
   {
     // WHY: The history picks a finished run up when a bell is rung - the same call the scheduler makes at its own run. A run that never started left nothing to show.
-    if (run.Status is not (RunStatus.Ended or RunStatus.Failed)) return;
+    if (run.Status is not (RunStatus.Completed or RunStatus.Failed)) return;
     // A run with no Success value is reported as failed.
     try { runEvents.Publish(new RunCompletedEvent(run.Target, run.Success ?? false, run.ProjectRoot, run.AgentWorkspace, DateTimeOffset.Now)); } catch (Exception ex) when (Boundary.Tolerates(ex)) { } // WHY: A listener that cannot read its project must not cost the run its record.
   }

@@ -90,10 +90,10 @@ public sealed class AppRunSources(
             : $"Check its credentials under Settings → Account → BridaVan Model, then start the run once more.");
 
     /// <inheritdoc />
-    public Task NoteModelAsync(Engine.Run run, ResolvedModel model) => CaptureProvenanceAsync(run, model, Workspace().WorkspaceId);
+    public Task NoteModelAsync(Run run, ResolvedModel model) => CaptureProvenanceAsync(run, model, Workspace().WorkspaceId);
 
     /// <inheritdoc />
-    public async Task NoteReviewerAsync(Engine.Run run, IVlmProvider? reviewer)
+    public async Task NoteReviewerAsync(Run run, IVlmProvider? reviewer)
     {
         // Without a reviewer the run's guidance provenance is left as it was rather than cleared.
         if (reviewer is not null)
@@ -103,7 +103,7 @@ public sealed class AppRunSources(
     }
 
     /// <inheritdoc />
-    public async Task<RunSecrets> ReadAsync(Engine.Run run, CancellationToken cancellationToken = default)
+    public async Task<RunSecrets> ReadAsync(Run run, CancellationToken cancellationToken = default)
     {
         var (values, secrets, authenticators) = await ResolveSecretsAsync();
 
@@ -169,7 +169,7 @@ public sealed class AppRunSources(
     /// Records which model this run was done by, its provider, which license, which tool versions, and the
     /// catalogue rate at that moment.
     /// </summary>
-    private async Task CaptureProvenanceAsync(Engine.Run run, ResolvedModel model, string workspaceId)
+    private async Task CaptureProvenanceAsync(Run run, ResolvedModel model, string workspaceId)
     {
         try
         {

@@ -41,9 +41,9 @@ public sealed class RunDispatch : IRunDispatch {
     /// <remarks>
     /// A cancellation ends the run as canceled; any other tolerated failure completes it as failed, with the reason logged.
     /// </remarks>
-    public async Task DispatchAsync(Engine.Runs.Run run) {
+    public async Task DispatchAsync(Run run) {
         // A run already interrupted is not re-driven.
-        if (run.Status == RunStatus.Interrupted) return;
+        if (run.Status == RunStatus.Canceled) return;
         try {
             // The checks run inside the try, so an unexpected failure while checking ends the run
             // the same way a failure while driving it does.
@@ -61,19 +61,19 @@ public sealed class RunDispatch : IRunDispatch {
             // One run ending badly must not topple the app: record why it failed.
             run.Log.Error("Run failed: " + ex.Message);
             run.Failure = ex.Message;
-            run.Complete(passed: false, "Run failed: " + ex.Message, failed: true);
+            run.Complete(success: false, "Run failed: " + ex.Message, isError: true);
         }
     }
 
     /// <summary>Why this run can't be driven in this app instance — or <c>null</c>.</summary>
-    private string? RejectReason(Engine.Runs.Run run) {
+    private string? RejectReason(Run run) {
         if (_projects.Current == null) return "No project is open in BridaVan Desktop.";
         if (run.Plan is { } planStem && !PlanStillRunnable(run, planStem, out var problem)) return problem;
         if (!MayAuthenticate()) return "BridaVan Desktop isn't signed in, and no valid license is present.";
         return null;
     }
 
-    private async Task DriveAsync(Engine.Runs.Run run) {
+    private async Task DriveAsync(Run run) {
         var reporting = _services.GetService(typeof(ExecutionReportService)) as ExecutionReportService;
         // The project's own custom tools.
         var request = run.Request with {
@@ -122,7 +122,7 @@ public sealed class RunDispatch : IRunDispatch {
     }
 
     /// <summary>Whether this run's plan, as it is on disk now, still selects any tests.</summary>
-    private static bool PlanStillRunnable(Engine.Runs.Run run, string planStem, out string problem) {
+    private static bool PlanStillRunnable(Run run, string planStem, out string problem) {
         var plans = Path.Combine(run.ProjectRoot, "plans");
         try {
             // The plan is reloaded from disk, so edits made since the run was queued count. A plan
@@ -140,7 +140,7 @@ public sealed class RunDispatch : IRunDispatch {
         return true;
     }
 
-    public Task CancelAsync(Engine.Runs.Run run) {
+    public Task CancelAsync(Run run) {
         _runs.Cancel(run);
         return Task.CompletedTask;
     }

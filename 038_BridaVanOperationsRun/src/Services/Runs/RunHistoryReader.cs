@@ -22,7 +22,7 @@ public sealed class RunHistoryReader(
 
     private IReadOnlyList<string> _treeFiles = [];
 
-    public List<RunSummary> ReadAll(IEnumerable<Engine.Run> liveRuns, IReadOnlySet<string> expandedRuns)
+    public List<RunSummary> ReadAll(IEnumerable<Run> liveRuns, IReadOnlySet<string> expandedRuns)
     {
         List<RunSummary> all = [];
         // The tree files are refreshed on every call, even when no workspaces root exists, so each
@@ -65,7 +65,7 @@ public sealed class RunHistoryReader(
     }
 
     /// <summary>Whether the platform wrote this run's folder.</summary>
-    public static bool HasRunFolder(Engine.Run run) => !string.IsNullOrEmpty(run.AgentWorkspace) && Directory.Exists(run.AgentWorkspace);
+    public static bool HasRunFolder(Run run) => !string.IsNullOrEmpty(run.AgentWorkspace) && Directory.Exists(run.AgentWorkspace);
 
     /// <summary>Whether two folders on disk are the same place, comparing their full paths case-insensitively.</summary>
     public static bool SameFolder(string a, string b) =>

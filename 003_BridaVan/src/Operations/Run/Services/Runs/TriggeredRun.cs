@@ -32,13 +32,13 @@ public sealed record TriggeredRuns(IReadOnlyList<TriggeredRun> Runs, string? Pro
     }
 
     /// <summary>
-    ///     The run source recorded for a trigger's runs; triggers of other kinds count as Api.
+    ///     The run source recorded for a trigger's runs; triggers of other kinds count as Scheduled.
     /// </summary>
     public static RunSource SourceOf(Trigger trigger) => trigger switch
     {
-        EmailTrigger => RunSource.TriggerEmail,
-        FileWatchTrigger => RunSource.TriggerFileWatch,
-        _ => RunSource.Api,
+        EmailTrigger => RunSource.Email,
+        FileWatchTrigger => RunSource.FileWatch,
+        _ => RunSource.Scheduled,
     };
 
     private static TriggeredRuns TestRun(Trigger trigger, string projectRoot, RunOrigin origin)
