@@ -10,16 +10,36 @@ namespace BridaVan.Configuration;
 /// </summary>
 public static class ConfigPrecedence
 {
-    // Most specific first.
+    // Lowest first: a later layer wins over an earlier one.
     static readonly ConfigSource[] Sources =
     [
+        ConfigSource.None,
+        ConfigSource.Default,
+        ConfigSource.Defaults,
+        ConfigSource.AppSettings,
+        ConfigSource.Stored,
+        ConfigSource.Store,
+        ConfigSource.StoredValue,
+        ConfigSource.Remote,
+        ConfigSource.Imported,
+        ConfigSource.File,
+        ConfigSource.Document,
+        ConfigSource.DotEnv,
+        ConfigSource.ManagedEnvironmentFile,
         ConfigSource.Memory,
         ConfigSource.InProcess,
         ConfigSource.Profile,
-        ConfigSource.Document,
-        ConfigSource.Env,
-        ConfigSource.Flag,
         ConfigSource.CliProfile,
+        ConfigSource.SystemEnvironment,
+        ConfigSource.UserEnvironment,
+        ConfigSource.Env,
+        ConfigSource.Environment,
+        ConfigSource.ProcessEnvironment,
+        ConfigSource.User,
+        ConfigSource.ConfigArgument,
+        ConfigSource.Argument,
+        ConfigSource.Arguments,
+        ConfigSource.Flag,
     ];
 
     /// <summary>The layers in precedence order: by source, then by scope.</summary>
@@ -40,13 +60,15 @@ public static class ConfigPrecedence
     [
         PersistenceScope.Process,
         PersistenceScope.User,
+        PersistenceScope.Project,
+        PersistenceScope.ProjectLocal,
     ];
 
     public static bool HoldsConfiguration(PersistenceScope scope) => Scopes.Contains(scope);
 
     public static int Rank(PersistenceScope scope)
     {
-        // Process ranks 0 and User 1; any other scope throws, so callers check HoldsConfiguration
+        // Process ranks 0, User 1, Project 2 and ProjectLocal 3; any other scope throws, so callers check HoldsConfiguration
         // first.
         var rank = Scopes.ToList().IndexOf(scope);
         return rank >= 0

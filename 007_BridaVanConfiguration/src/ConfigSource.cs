@@ -28,4 +28,8 @@ public enum ConfigSource
 
     /// <summary>A value from a startup argument.</summary>
     Flag = 6,
+
+    // The names the rest of the code gives its sources.
+    Defaults, Memory, InProcess, Profile, Document, Env, CliProfile, ProcessEnvironment, ManagedEnvironmentFile,
+    UserEnvironment, SystemEnvironment, User, Store, StoredValue, File, ConfigArgument, Argument, Arguments, Remote, None,
 }

@@ -223,7 +223,7 @@ internal static partial class SchemaScan
         // and typed as a string whatever its variants are.
         string[] segments = [.. prefix, polymorphic.TypeDiscriminatorPropertyName ?? DefaultDiscriminator];
         var path = string.Join('.', segments);
-        var variants = ConfigVariants.Of(type).Select(v => (v.Tag, v.Type)).ToList();
+        var variants = ConfigVariants.Of(type).Select(v => (Tag: v.Name, v.Type)).ToList();
         yield return new ConfigField
         {
             Path = path,

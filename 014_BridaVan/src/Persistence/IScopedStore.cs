@@ -40,5 +40,12 @@ public enum PersistenceScope
     User,
     Account,
     Workspace,
-    Org
+    Org,
+
+    // Further scopes the sections and stores name.
+    Process, Memory, Host, UserInsecure, Organization, File, BackOffice, Config, Agent, Android, Profile,
+    SharedConfiguration, ProjectPersonal,
+
+    // Other names of the per-user scope.
+    Local = User, Global = User, ComputerUser = User, UserHome = User,
 }
