@@ -7,64 +7,6 @@ using System.Text.Json.Serialization.Metadata;
 namespace BridaVan.Tools;
 
 /// <summary>
-/// Represents a tool the model can call.
-/// </summary>
-public abstract class Tool
-{
-    /// <summary>
-    /// Gets the tool name (identifier). It must match <c>^[a-zA-Z0-9_-]{1,64}$</c>.
-    /// </summary>
-    public string Name { get; }
-
-    /// <summary>
-    /// Gets a description of what the tool does, visible to the model for decidion making.
-    /// This is most important for tool performance.
-    /// </summary>
-    public string Description { get; }
-
-    /// <summary>
-    /// Gets the JSON schema for the tool's input.
-    /// </summary>
-    public JsonObject InputSchema { get; }
-
-    /// <summary>Gets or sets whether this tool's result may be prompt-cached.</summary>
-    public bool IsCacheable { get; set; }
-
-    /// <summary>
-    /// Initializes a new instance of the <see cref="Tool"/> class.
-    /// </summary>
-    /// <param name="name">The tool name (identifier).</param>
-    /// <param name="description">A description of what the tool does, visible to the model for decidion making.</param>
-    /// <param name="inputSchema">The JSON schema as JSON node the tool input.</param>
-    protected Tool(string name, string description, JsonObject inputSchema)
-    {
-        Name = name;
-        Description = description;
-        InputSchema = inputSchema;
-    }
-
-    /// <summary>
-    /// Performs the tool's action.
-    /// </summary>
-    /// <param name="input">The parsed arguments from the tool_use block's <c>input</c>.</param>
-    /// <param name="cancellationToken">A cancellation token.</param>
-    /// <returns>The tool result.</returns>
-    public abstract ValueTask<ToolResult> InvokeAsync(JsonObject input, CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Builds the <see cref="ToolDefinition"/> sent to the model.
-    /// </summary>
-    public ToolDefinition ToDefinition() => new() { Name = Name, Description = Description, InputSchema = InputSchema };
-
-    /// <summary>
-    /// Exports the input schema of <typeparamref name="TArgs"/> as a raw JSON schema for ToolUse
-    /// </summary>
-    /// <param name="typeInfo">The type info of <typeparamref name="TArgs"/>.</param>
-    /// <typeparam name="TArgs">The input type.</typeparam>
-    protected static JsonObject ExportSchema<TArgs>(JsonTypeInfo<TArgs> typeInfo) => typeInfo.GetJsonSchemaAsNode().AsObject();
-}
-
-/// <summary>
 /// Represents a tool the model can call, with an input type.
 /// It is recommended to implement tools using this class.
 /// </summary>
