@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using BridaVan.Errors;
 
 namespace BridaVan.Models;
 
@@ -36,7 +35,7 @@ internal static class ProviderHttp
     /// connections recycle so DNS changes are still picked up.
     /// </summary>
     internal static HttpClient SharedHttpClient { get; } = App.Http.AppHttp.Client()
-        .WithHandler(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5) }, dispose: true)
+        .WithHandler(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5) }, disposeHandler: true)
         .WithTimeout(Timeout.InfiniteTimeSpan)
         .Build();
 
@@ -132,12 +131,12 @@ internal static class ProviderHttp
         }
         catch (JsonException ex)
         {
-            throw new ApiException("The model list is not JSON.", providerName: providerName, responseBody: responseBody, innerException: ex);
+            throw new ApiException("The model list is not JSON.", provider: providerName, responseBody: responseBody, innerException: ex);
         }
 
         // A body of the JSON literal null parses to a null root and is rejected here as well.
         if (root?["data"] is not JsonArray data)
-            throw new ApiException("The answer is not a model list (no \"data\" array).", providerName: providerName, responseBody: responseBody);
+            throw new ApiException("The answer is not a model list (no \"data\" array).", provider: providerName, responseBody: responseBody);
 
         // Entries that are null, lack an id, or have a non-string id are skipped. Page order and
         // duplicates are kept.

@@ -355,7 +355,7 @@ internal sealed class GoogleGenerateContentClient
             throw new ApiException(
                 "Gemini response contains no candidates.",
                 provider: ProviderName,
-                rawBody: responseBody
+                responseBody: responseBody
             );
         }
 

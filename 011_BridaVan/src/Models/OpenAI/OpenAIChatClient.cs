@@ -503,7 +503,7 @@ internal sealed class OpenAIChatClient
         return new Usage(
             InputTokens: Math.Max(0, promptTokens - cached),
             OutputTokens: usage["completion_tokens"]?.GetValue<long>() ?? 0,
-            CacheWriteInputTokens: 0,
+            CacheCreationInputTokens: 0,
             CacheReadInputTokens: cached);
     }
 
