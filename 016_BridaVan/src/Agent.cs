@@ -124,11 +124,11 @@ public sealed class Agent : IAsyncDisposable
         // These defaults apply only when no strategy is configured. This one instance is shared by
         // every act on this agent.
         _truncationStrategy = options.TruncationStrategy ?? new SummarizingTruncationStrategy(
-            keepLast: 10,
-            charBudget: 100_000,
-            triggerChars: 200_000,
-            retainBudgetRatio: 0.56,
-            model: null,
+            nMessagesToKeep: 10,
+            maxMessages: 100_000,
+            maxInputTokens: 200_000,
+            truncationThreshold: 0.56,
+            summarizationProvider: null,
             logger: options.LoggerFactory?.CreateLogger<SummarizingTruncationStrategy>());
         _actDefaults = core.ActDefaults;
         _loggerFactory = options.LoggerFactory;
@@ -515,7 +515,7 @@ public sealed class Agent : IAsyncDisposable
     {
         // Only Completed runs are recorded. A trajectory from a stopped or failed run would replay
         // a path that never reached the goal.
-        if (result.StopReason is not ActStopReason.Completed)
+        if (result.StopReason is not ActStopReason.Done)
         {
             _loggerFactory?.CreateLogger<CacheManager>().LogInformation(
                 "The act stopped as {StopReason}; its trajectory is not recorded", result.StopReason);

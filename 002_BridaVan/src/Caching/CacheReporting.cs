@@ -46,4 +46,8 @@ public static class CacheReporting
             logger.LogDebug(ex, "Failed to forward a cache event to the reporter");
         }
     }
+
+    /// <summary>Logs the event; the callers without a reporter use this form.</summary>
+    public static void Report(ILogger logger, string message, LogLevel level = LogLevel.Information, string? detail = null) =>
+        Report(null, logger, message, level, detail);
 }

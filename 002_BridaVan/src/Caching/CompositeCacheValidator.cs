@@ -27,7 +27,7 @@ public sealed class CompositeCacheValidator : ICacheValidator
     /// Checks if cache should be invalidated based on all registered validators.
     /// Returns true if any validator says cache should be invalidated.
     /// </summary>
-    public (bool shouldInvalidate, string? reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
+    public (bool ShouldInvalidate, string Reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
     {
         var reasons = new List<string>();
         

@@ -14,7 +14,7 @@ public sealed class StepFailureCountValidator : ICacheValidator
 
     public string Name => "StepFailureCount";
 
-    public (bool shouldInvalidate, string? reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
+    public (bool ShouldInvalidate, string Reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
     {
         // Without a step index this validator never invalidates, so whole-file checks skip it.
         if (stepIndex == null)
@@ -52,7 +52,7 @@ public sealed class TotalFailureRateValidator : ICacheValidator
 
     public string Name => "TotalFailureRate";
 
-    public (bool shouldInvalidate, string? reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
+    public (bool ShouldInvalidate, string Reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
     {
         var totalAttempts = cacheFile.Metadata.ExecutionAttempts;
 
@@ -97,7 +97,7 @@ public sealed class StaleCacheValidator : ICacheValidator
 
     public string Name => "StaleCache";
 
-    public (bool shouldInvalidate, string? reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
+    public (bool ShouldInvalidate, string Reason) ShouldInvalidate(CacheFile cacheFile, int? stepIndex = null)
     {
         var lastExecutedAt = cacheFile.Metadata.LastExecutedAt;
         

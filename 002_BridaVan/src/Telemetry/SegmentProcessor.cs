@@ -156,7 +156,7 @@ public sealed class SegmentProcessor : ITelemetryProcessor, IAsyncDisposable
                 ["library"] = new JsonObject
                 {
                     ["name"] = "bridavan-dotnet-sdk",
-                    ["version"] = SdkVersion.Version,
+                    ["version"] = App.AppVersion.Version,
                 },
             },
             ["timestamp"] = UtcNowIso8601(),

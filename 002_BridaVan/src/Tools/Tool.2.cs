@@ -37,6 +37,9 @@ public abstract class Tool(string name, string description, JsonObject? inputSch
     /// </summary>
     public bool IsCacheable { get; init; } = false;
 
+    /// <summary>How long one call may run before it fails as timed out; null for no limit.</summary>
+    public TimeSpan? CallTimeout { get; init; }
+
     public static Tool Create<TArgs>(
         string name,
         string description,

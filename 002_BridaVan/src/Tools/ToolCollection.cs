@@ -112,7 +112,10 @@ public sealed class ToolCollection
         {
             // The model sees placeholders; swap them for the real values before the tool runs.
             var input = SecretVault.Substitute(toolUse.Input);
-            var result = await tool.InvokeAsync(input, cancellationToken).ConfigureAwait(false);
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            if (tool.CallTimeout is { } callTimeout)
+                timeout.CancelAfter(callTimeout);
+            var result = await tool.InvokeAsync(input, timeout.Token).ConfigureAwait(false);
             // Redact the values out of whatever the tool returned so they never reach the model.
             return new ToolResultBlock { ToolUseId = toolUse.Id, Content = SecretVault.RedactContent(result.Content), IsError = result.IsError };
         }
@@ -121,6 +124,16 @@ public sealed class ToolCollection
             // Automation failures propagate and end the whole batch, and results already produced
             // for earlier tool uses are discarded.
             throw;
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && tool.CallTimeout is { } callTimeout)
+        {
+            // The tool's own time limit ran out: the model hears of it like any other failure.
+            return new ToolResultBlock
+            {
+                ToolUseId = toolUse.Id,
+                Content = [new TextBlock { Text = $"Tool timed out after {callTimeout.TotalSeconds:0.#} s." }],
+                IsError = true
+            };
         }
         catch (OperationCanceledException)
         {

@@ -25,6 +25,19 @@ public interface IVlmProvider
         CancellationToken cancellationToken = default);
 
     /// <summary>
+    ///     The same call, telling <paramref name="onRetry"/> of each retry the provider's retry
+    ///     pipeline makes (attempt, reason, delay).
+    /// </summary>
+    async Task<Message> CreateMessageAsync(
+        CreateMessageRequest request,
+        System.Action<int, string, System.TimeSpan> onRetry,
+        CancellationToken cancellationToken = default)
+    {
+        using var observation = Retry.RetryReports.Observe(onRetry);
+        return await CreateMessageAsync(request, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
     ///     USD token pricing for <see cref="ModelId"/>, or <c>null</c> if unknown.
     /// </summary>
     ModelPricing? Pricing => null;

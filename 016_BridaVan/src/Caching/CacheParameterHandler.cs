@@ -60,7 +60,7 @@ public static partial class CacheParameterHandler {
 
         // No identification requested, or nothing to parameterize in: the trajectory passes
         // through verbatim.
-        if (strategy != ParameterIdentificationStrategy.Model ||
+        if (strategy != ParameterIdentificationStrategy.Llm ||
             trajectory.Count == 0 ||
             provider is null) {
             // Placeholders that are already present are reported with generic descriptions. This
@@ -155,7 +155,7 @@ public static partial class CacheParameterHandler {
                         """
                 },
                 MaxTokens = ParameterIdentificationMaxTokens,
-                Temperature = provider.ModelId.AcceptsSamplingParams() ? 0f : null
+                Temperature = ThinkingDefaults.AcceptsSamplingParams(provider.ModelId) ? 0f : null
             }, cancellationToken).ConfigureAwait(false);
 
             // Only text blocks are joined, with no separator. A null content list is treated as

@@ -12,6 +12,20 @@ public sealed class VerifyCacheExecution : Tool
 {
     readonly CacheExecutor _executor;
 
+    public VerifyCacheExecution(CacheExecutor executor) : base(
+        "verify_cache_execution",
+        "Reports whether the cached trajectory just executed achieved the task, with the notes that justify the judgment.",
+        new JsonObject
+        {
+            ["type"] = "object",
+            ["properties"] = new JsonObject
+            {
+                ["success"] = new JsonObject { ["type"] = "boolean", ["description"] = "Whether the cached execution achieved its result." },
+                ["verification_notes"] = new JsonObject { ["type"] = "string", ["description"] = "What was checked and why the judgment holds." },
+            },
+            ["required"] = new JsonArray("success", "verification_notes"),
+        }) => _executor = executor;
+
     /// <inheritdoc/>
     public override async ValueTask<ToolResult> InvokeAsync(JsonObject input, CancellationToken cancellationToken = default)
     {
@@ -29,6 +43,21 @@ public sealed class VerifyCacheExecution : Tool
 /// </summary>
 public sealed class InspectCacheMetadata : Tool
 {
+    public InspectCacheMetadata() : base(
+        "inspect_cache_metadata",
+        "Returns the metadata of a cached trajectory file: versions, timestamps, execution statistics and recorded failures.",
+        new JsonObject
+        {
+            ["type"] = "object",
+            ["properties"] = new JsonObject
+            {
+                ["trajectory_file"] = new JsonObject { ["type"] = "string", ["description"] = "Path of the trajectory file." },
+            },
+            ["required"] = new JsonArray("trajectory_file"),
+        })
+    {
+    }
+
     /// <inheritdoc/>
     public override async ValueTask<ToolResult> InvokeAsync(JsonObject input, CancellationToken cancellationToken = default)
     {
@@ -118,6 +147,24 @@ public sealed class InspectCacheMetadata : Tool
 public sealed class SwitchSpeakerTool : Tool
 {
     readonly IReadOnlyList<string> _speakerNames;
+
+    public SwitchSpeakerTool(IReadOnlyList<string> speakerNames) : base(
+        "switch_speaker",
+        "Hands the conversation to another speaker, for example CacheExecutor to replay a cached trajectory.",
+        new JsonObject
+        {
+            ["type"] = "object",
+            ["properties"] = new JsonObject
+            {
+                ["speaker_name"] = new JsonObject { ["type"] = "string", ["enum"] = new JsonArray([.. speakerNames.Select(name => (JsonNode?)name)]) },
+                ["speaker_context"] = new JsonObject
+                {
+                    ["type"] = "object",
+                    ["description"] = "What the speaker needs, e.g. {\"trajectory_file\": \"<path>\", \"parameter_values\": {...}, \"start_from_step_index\": 0}.",
+                },
+            },
+            ["required"] = new JsonArray("speaker_name"),
+        }) => _speakerNames = speakerNames;
 
     /// <inheritdoc/>
     public override ValueTask<ToolResult> InvokeAsync(JsonObject input, CancellationToken cancellationToken = default)

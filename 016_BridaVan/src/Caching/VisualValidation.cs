@@ -24,7 +24,7 @@ static class VisualValidation
     public static string ComputeVisualHash(ImageData image, VisualValidationMethod method) =>
         method switch
         {
-            VisualValidationMethod.Phash => PerceptualHash.ComputePhash(image, hashSize: 8, highfreqFactor: 4),
+            VisualValidationMethod.Phash => PerceptualHash.ComputePhash(image, hashSize: 8, highFreqFactor: 4),
             VisualValidationMethod.Ahash => PerceptualHash.ComputeAhash(image, hashSize: 8),
             VisualValidationMethod.None => "",
             _ => throw new ArgumentException($"Unsupported visual verification method: {method}", nameof(method))

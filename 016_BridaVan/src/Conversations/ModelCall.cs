@@ -25,7 +25,7 @@ internal static class ModelCall
         AgentHookSet hooks,
         CancellationToken cancellationToken)
     {
-        var modelId = provider.Model;
+        var modelId = provider.ModelId;
         hooks.Raise(sink => sink.OnModelRequest(modelId));
 
         var start = Stopwatch.GetTimestamp();
