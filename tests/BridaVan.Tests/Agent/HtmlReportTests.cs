@@ -1,0 +1,33 @@
+using BridaVan.Reporting;
+using BridaVan.Statistics;
+using Xunit;
+
+namespace BridaVan.Tests.Agent;
+
+public class HtmlReportTests
+{
+    [Fact]
+    public async Task A_report_has_the_header_with_token_usage_the_messages_and_the_footer()
+    {
+        var dir = Directory.CreateTempSubdirectory("bridavan-report-").FullName;
+        try
+        {
+            var reporter = new SimpleHtmlReporter(dir);
+            reporter.AddMessage(Role.User, "act: \"open <settings>\"");
+            reporter.AddUsageSummary(new UsageSummary { InputTokens = 1234, OutputTokens = 56, TotalCost = 0.01, Currency = "USD" });
+
+            await reporter.GenerateAsync();
+
+            var html = File.ReadAllText(Assert.Single(Directory.GetFiles(dir, "report_*.html")));
+            Assert.StartsWith("<!DOCTYPE html>", html);
+            Assert.Contains("Input Tokens", html);
+            Assert.Contains("1,234", html);
+            Assert.Contains("open &lt;settings&gt;", html);
+            Assert.EndsWith("</html>\n", html);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+}
