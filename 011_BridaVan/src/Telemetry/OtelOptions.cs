@@ -1,4 +1,5 @@
 using BridaVan.App;
+using BridaVan.Internal;
 
 namespace BridaVan.Telemetry;
 
@@ -56,4 +57,20 @@ public sealed class OtelOptions
     /// Defaults to the same version string as the SDK's ActivitySource.
     /// </summary>
     public string ServiceVersion { get; set; } = AppVersion.Version;
+
+    /// <summary>
+    /// Creates <see cref="OtelOptions"/> from the BRIDAVAN__OTEL_* environment variables
+    /// (BRIDAVAN__OTEL_ENABLED, _USER, _SECRET, _ENDPOINT, _SERVICE_NAME, _SERVICE_VERSION) and
+    /// BRIDAVAN_WORKSPACE_ID; unset ones keep the property defaults.
+    /// </summary>
+    public static OtelOptions FromEnvironment() => new()
+    {
+        Enabled = EnvReader.Resolve(null, "BRIDAVAN__OTEL_ENABLED", false),
+        User = EnvReader.Get("BRIDAVAN__OTEL_USER"),
+        Secret = EnvReader.Get("BRIDAVAN__OTEL_SECRET"),
+        Endpoint = EnvReader.Get("BRIDAVAN__OTEL_ENDPOINT"),
+        ServiceName = EnvReader.Get("BRIDAVAN__OTEL_SERVICE_NAME") ?? "bridavan-dotnet-sdk",
+        ServiceVersion = EnvReader.Get("BRIDAVAN__OTEL_SERVICE_VERSION") ?? AppVersion.Version,
+        WorkspaceId = EnvReader.Get("BRIDAVAN_WORKSPACE_ID"),
+    };
 }

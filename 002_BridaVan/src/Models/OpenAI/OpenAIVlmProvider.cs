@@ -41,7 +41,7 @@ public class OpenAIVlmProvider : IVlmProvider, IVlmModelCatalog
         ModelId = options.ResolveModelId();
         CoordinateSpace = options.CoordinateSpace ?? AutoDetectCoordinateSpace(ModelId);
         ImageScaler = options.ImageScaler ?? new PatchOptimizedImageScaler(options.ResolveMaxImageEdge());
-        Pricing = ModelPricing.ForModel(ModelId);
+        Pricing = options.Pricing ?? ModelPricing.ForModel(ModelId);
         var authentication = options.AuthenticationProvider;
         _modelsEndpoint = new Lazy<Uri>(options.ResolveModelsEndpoint, LazyThreadSafetyMode.PublicationOnly);
         CanListModels = options.HasModelList;
