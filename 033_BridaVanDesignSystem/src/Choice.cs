@@ -8,4 +8,5 @@ namespace BridaVan.DesignSystem;
 /// <param name="Label">The visible label.</param>
 /// <param name="Tone">An optional semantic signal-tone variant.</param>
 /// <param name="Hint">An optional short qualifier rendered beside the label.</param>
-public sealed record Choice<TValue>(TValue Value, string Label, StatusTone? Tone = null, string? Hint = null);
+public sealed record Choice<TValue>(TValue Value, string Label, StatusTone? Tone = null, string? Hint = null,
+    string? Description = null);

@@ -13,4 +13,5 @@ public sealed record SectionLink(
     string? Icon = null,
     string? Blurb = null,
     bool External = false,
-    bool Attention = false);
+    bool Attention = false,
+    bool Beta = false);

@@ -8,11 +8,6 @@ using Microsoft.AspNetCore.Components.Routing;
 namespace BridaVan.DesignSystem.Components;
 
 /// <summary>
-/// One primary-nav destination for <see cref="AppRail"/>.
-/// </summary>
-public sealed record RailItem(string Url, string Label, string Icon, bool StartsGroup = false, string? Tour = null);
-
-/// <summary>
 /// The app's main window rail — the collapsed-by-default navigation column for an
 /// ASC-style desktop shell (CLI5 §18.5 re-aimed at the desktop window).
 /// </summary>

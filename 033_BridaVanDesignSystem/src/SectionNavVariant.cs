@@ -1,0 +1,9 @@
+namespace BridaVan.DesignSystem;
+
+/// <summary>How a <see cref="Components.SectionNav"/> lays out its links.</summary>
+public enum SectionNavVariant
+{
+    Sidebar,
+    Inline,
+    List,
+}
