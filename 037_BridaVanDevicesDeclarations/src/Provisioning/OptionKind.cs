@@ -10,5 +10,13 @@ public enum OptionKind
     MultiSelect,
     Number,
     Toggle,
-    FreeText
+    FreeText,
+    /// <summary>One value picked from the listed choices.</summary>
+    Choice,
+    /// <summary>Free text.</summary>
+    Text,
+    /// <summary>One value of a fixed list.</summary>
+    Enum,
+    /// <summary>On or off.</summary>
+    Boolean
 }

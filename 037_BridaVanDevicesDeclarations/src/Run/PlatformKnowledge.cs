@@ -14,7 +14,7 @@ namespace BridaVan.Devices.Declarations.Run
     /// The texts live as embedded markdown resources under <c>Knowledge/</c>, addressed by key.
     /// </para>
     /// </summary>
-    public static class PlatformKnowledge
+    public static partial class PlatformKnowledge
     {
         /// <summary>Everything that works on any desktop.</summary>
         public const string Desktop = "desktop";

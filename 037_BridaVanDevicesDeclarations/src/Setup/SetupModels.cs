@@ -15,7 +15,27 @@ public enum PrerequisiteKind
     /// A permission is granted by the user instead of installed, so Command and Installable usually
     /// matter less here.
     /// </summary>
-    Permission
+    Permission,
+    /// <summary>An installed OS/system component.</summary>
+    Platform,
+    /// <summary>A persistent configuration object.</summary>
+    Configuration,
+    /// <summary>A file that must exist on this machine.</summary>
+    File,
+    /// <summary>A device that must be reachable.</summary>
+    Device,
+    /// <summary>Something the device cannot work without.</summary>
+    Required,
+    /// <summary>A property of the host environment (OS, hardware).</summary>
+    Environment,
+    /// <summary>A step only the user can take by hand.</summary>
+    Manual,
+    /// <summary>A check that is run rather than installed.</summary>
+    Check,
+    /// <summary>An environment variable.</summary>
+    Variable,
+    /// <summary>A component built from source rather than installed.</summary>
+    BuiltFromSource
 }
 
 /// <summary>

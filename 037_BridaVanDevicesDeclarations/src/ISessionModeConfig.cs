@@ -1,0 +1,4 @@
+namespace BridaVan.Devices.Declarations;
+
+/// <summary>What the session does once signed in (<see cref="UserSessionConfig.Mode"/>).</summary>
+public interface ISessionModeConfig;
