@@ -121,7 +121,7 @@ public sealed class AndroidSdkSetup : SetupBase
                 arguments: ["-accel-check"],
                 stdin: null,
                 timeout: AccelCheckTimeout,
-                commitTarget: null,
+                environment: null,
                 cancellationToken: cancellationToken);
 
             // The emulator's own check overrides the host verdict, so an unusable host verdict can
