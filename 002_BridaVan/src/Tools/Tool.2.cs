@@ -37,6 +37,9 @@ public abstract class Tool(string name, string description, JsonObject? inputSch
     /// </summary>
     public bool IsCacheable { get; init; } = false;
 
+    /// <summary>How long one call may take; null for no limit of its own.</summary>
+    public TimeSpan? CallTimeout { get; init; }
+
     public static Tool Create<TArgs>(
         string name,
         string description,
