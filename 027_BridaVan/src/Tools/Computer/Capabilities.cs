@@ -198,7 +198,7 @@ namespace BridaVan.Tools.Computer
             }.ToJsonString();
             // The result looks like [Computer 'id']:
             // {"platform":…,"label":…,"version":…,"architecture":…}.
-            return new ToolResult($"[Computer '{targetId}']: {json}");
+            return ToolResult.FromText($"[Computer '{targetId}']: {json}");
         }
     }
 
@@ -252,7 +252,7 @@ namespace BridaVan.Tools.Computer
                     })));
             // The array is wrapped in a "data" object, so even an empty list gives {"data":[]}.
             var payload = new System.Text.Json.Nodes.JsonObject { ["data"] = windowsJson }.ToJsonString();
-            return new ToolResult($"[Computer '{targetId}']: {payload}");
+            return ToolResult.FromText($"[Computer '{targetId}']: {payload}");
         }
     }
 
@@ -272,7 +272,7 @@ namespace BridaVan.Tools.Computer
             // Selecting through screen rather than Client clears the cached resolution, so
             // coordinates scale against the window's size, not the previous display's.
             await screen.SetDisplayAsync(displayId, cancellationToken).ConfigureAwait(false);
-            return new ToolResult(
+            return ToolResult.FromText(
                 $"Window added as virtual display {displayId} and selected. " +
                 $"Screenshots now capture only this window.");
         }
