@@ -1,5 +1,5 @@
 using BridaVan.Devices.Declarations;
-using BridaVan.Devices.Declarations.DeviceRef;
+using static BridaVan.Devices.Declarations.DeviceRef;
 using BridaVan.Devices.Declarations.Provisioning;
 using BridaVan.Devices.Declarations.Specs;
 

@@ -12,12 +12,12 @@ public static class IosSimulatorInstanceOperations
     public static InstanceOperation Create { get; } = new(
         Id: "create",
         Label: "Create simulator",
-        Description: "Create the simulator from its device type and runtime.",
+        Blurb: "Create the simulator from its device type and runtime.",
         Icon: "plus",
-        Destructive: false,
-        Allowed: [InstanceState.Missing],
-        Target: InstanceState.Creating,
-        DoneFrom: [InstanceState.Off],
+        IsDestructive: false,
+        From: [InstanceState.Missing],
+        Transition: InstanceState.Creating,
+        To: [InstanceState.Off],
         Phases: [IosSimulatorPhases.Create]);
 
     /// <summary>
@@ -26,12 +26,12 @@ public static class IosSimulatorInstanceOperations
     public static InstanceOperation Start { get; } = new(
         Id: "start",
         Label: "Boot simulator",
-        Description: "Boot the simulator.",
+        Blurb: "Boot the simulator.",
         Icon: "play",
-        Destructive: false,
-        Allowed: [InstanceState.Off],
-        Target: InstanceState.Starting,
-        DoneFrom: [InstanceState.Running],
+        IsDestructive: false,
+        From: [InstanceState.Off],
+        Transition: InstanceState.Starting,
+        To: [InstanceState.Running],
         Phases: [IosSimulatorPhases.Boot]);
 
     /// <summary>
@@ -40,12 +40,12 @@ public static class IosSimulatorInstanceOperations
     public static InstanceOperation Stop { get; } = new(
         Id: "stop",
         Label: "Shut down simulator",
-        Description: "Shut the simulator down. Its data stays.",
+        Blurb: "Shut the simulator down. Its data stays.",
         Icon: "square",
-        Destructive: false,
-        Allowed: [InstanceState.Running],
-        Target: InstanceState.Stopping,
-        DoneFrom: [InstanceState.Off],
+        IsDestructive: false,
+        From: [InstanceState.Running],
+        Transition: InstanceState.Stopping,
+        To: [InstanceState.Off],
         Phases: [IosSimulatorPhases.Shutdown]);
 
     /// <summary>
@@ -55,12 +55,12 @@ public static class IosSimulatorInstanceOperations
     public static InstanceOperation Delete { get; } = new(
         Id: "delete",
         Label: "Delete simulator",
-        Description: "Delete the simulator and everything stored on it.",
+        Blurb: "Delete the simulator and everything stored on it.",
         Icon: "trash-2",
-        Destructive: true,
-        Allowed: [InstanceState.Off, InstanceState.Failed],
-        Target: InstanceState.Deleting,
-        DoneFrom: [InstanceState.Missing],
+        IsDestructive: true,
+        From: [InstanceState.Off, InstanceState.Failed],
+        Transition: InstanceState.Deleting,
+        To: [InstanceState.Missing],
         Phases: [IosSimulatorPhases.Delete]);
 
     /// <summary>

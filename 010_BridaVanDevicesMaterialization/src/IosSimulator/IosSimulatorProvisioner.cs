@@ -1,6 +1,6 @@
 using System.Text.Json;
 using BridaVan.Devices.Declarations;
-using BridaVan.Devices.Declarations.DeviceRef;
+using static BridaVan.Devices.Declarations.DeviceRef;
 using BridaVan.Devices.Declarations.Provisioning;
 using BridaVan.Devices.Declarations.Setup;
 using BridaVan.Devices.Declarations.Specs;

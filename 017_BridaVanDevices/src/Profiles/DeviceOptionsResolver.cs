@@ -1,7 +1,8 @@
 using BridaVan.Devices.Declarations.Drafts;
 using BridaVan.Devices.Declarations.Drivers;
 using BridaVan.Devices.Declarations.Provisioning;
-using BridaVan.Devices.Materialization;
+using AndroidEmulator = BridaVan.Devices.Materialization.AndroidEmulator;
+using IosSimulator = BridaVan.Devices.Materialization.IosSimulator;
 
 namespace BridaVan.Devices.Profiles;
 
