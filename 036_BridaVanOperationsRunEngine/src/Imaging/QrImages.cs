@@ -17,10 +17,7 @@ namespace BridaVan.Operations.Run.Engine.Imaging;
 /// </summary>
 internal static class ImageDecoding
 {
-    public static DecoderOptions PngAndJpeg { get; } = new()
-    {
-        Configuration = new Configuration(new PngConfigurationModule(), new JpegConfigurationModule()),
-    };
+    public static SixLabors.ImageSharp.Configuration PngAndJpeg { get; } = new(new PngConfigurationModule(), new JpegConfigurationModule());
 }
 
 /// <summary>
@@ -40,12 +37,13 @@ public static class QrImages
     public static string? Decode(byte[] imageBytes)
     {
         using var stream = new MemoryStream(imageBytes);
-        ImageInfo info;
+        IImageInfo? info;
         try
         {
             // Identify reads only the header, so the size limit is checked before any pixel memory
             // is allocated.
-            info = Image.Identify(ImageDecoding.PngAndJpeg, stream);
+            // ImageSharp 2.1 answers null instead of throwing for an unknown format.
+            info = Image.Identify(ImageDecoding.PngAndJpeg, stream) ?? throw new UnknownImageFormatException("unknown format");
         }
         catch (UnknownImageFormatException ex)
         {

@@ -1,23 +1,6 @@
 namespace BridaVan.Operations.Run.Engine.Totp;
 
 /// <summary>
-/// The projects' authenticator codes, for an agent tool that lends one out.
-/// </summary>
-public interface IAuthenticatorCodes
-{
-    /// <summary>
-    /// The current code of the authenticator by that name — or <c>null</c> when
-    /// there is no such one, so a misspelled name never becomes a code.
-    /// </summary>
-    AuthenticatorCode? Current(string name);
-
-    /// <summary>
-    /// The names of the authenticators, sorted.
-    /// </summary>
-    IReadOnlyList<string> Names { get; }
-}
-
-/// <summary>
 /// A snapshot of the authenticator setup keys.
 /// </summary>
 public sealed class AuthenticatorCodes : IAuthenticatorCodes
