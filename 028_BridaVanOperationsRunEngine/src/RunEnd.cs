@@ -21,5 +21,20 @@ public enum RunEnd {
 	/// <summary>A run pass failed mid-run.</summary>
 	RunFailed,
 	/// <summary>The Hub rejected the stored credentials (revoked or expired); sign in again.</summary>
-	CredentialsRejected
+	CredentialsRejected,
+	Stopped,
+	Succeeded,
+	Stuck,
+	Failed,
+	Faulted,
+	Aborted,
+	Incomplete,
+	Unstarted,
+	Misconfigured,
+	MissingCredential,
+	NotLoggedIn,
+	NotConnected,
+	ExtensionProblem,
+	PlanProblem,
+	ModelProblem
 }

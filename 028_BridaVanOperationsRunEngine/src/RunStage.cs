@@ -11,5 +11,11 @@ public enum RunStage {
 	/// <summary>The tools/target stage — including a loop of them.</summary>
 	Tools,
 	/// <summary>The device-release stage — the TEARDOWN node's boundary.</summary>
-	DeviceRelease
+	DeviceRelease,
+	/// <summary>Connecting to a device.</summary>
+	Connecting,
+	/// <summary>Giving a device back.</summary>
+	Disconnect,
+	/// <summary>Attaching a tool source.</summary>
+	Attach
 }

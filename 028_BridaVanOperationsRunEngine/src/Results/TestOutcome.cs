@@ -34,4 +34,7 @@ public enum TestOutcome
 
     /// <summary>Execution ended ambiguously; needs human review.</summary>
     Unclear,
+
+    /// <summary>The report's "error" reading: a test that broke before a verdict (the wire word of Broken).</summary>
+    Error = Broken,
 }
