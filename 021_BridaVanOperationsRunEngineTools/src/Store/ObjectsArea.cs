@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
 using ClosedXML.Excel.Drawings;
-using BridaVan.Localization;
 using BridaVan.Resources;
 using BridaVan.Tools;
 

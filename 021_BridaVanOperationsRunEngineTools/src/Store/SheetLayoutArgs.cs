@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text.Json.Nodes;
 using ClosedXML.Excel;
-using BridaVan.Localization;
 using BridaVan.Tools;
 
 #pragma warning disable CA1819 // The tool arguments module binds read-only collections only.

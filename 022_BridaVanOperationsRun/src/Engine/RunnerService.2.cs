@@ -3,7 +3,7 @@ using AfRun = BridaVan.Operations.Run.Services.Runs.Run;
 
 namespace BridaVan.Operations.Run.Engine;
 
-public sealed class RunnerService
+public sealed partial class RunnerService
 {
     private sealed class PlannedTestsSink : IRunHooks
     {

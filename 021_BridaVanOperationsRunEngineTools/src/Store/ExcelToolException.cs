@@ -1,0 +1,7 @@
+namespace BridaVan.Operations.Run.Engine.Tools.Store;
+
+/// <summary>
+/// A mistake in an Excel action's request (a sheet, range, name or parameter that does not fit the workbook).
+/// The message is written for the agent, telling it what to send instead.
+/// </summary>
+internal sealed class ExcelToolException(string message) : Exception(message);
