@@ -84,7 +84,7 @@ public sealed class SqlDatabaseTool : Tool, IConfigurableTool, IConfigTestable, 
     /// whether the statements will. Placeholders are bound as NULL and the result is discarded, so nothing
     /// is read or changed.
     /// </remarks>
-    public async ValueTask<(bool Ok, string Message)> TestConfigAsync(
+    public async ValueTask<(bool Success, string Message)> TestConfigAsync(
         IReadOnlyDictionary<string, string> config, CancellationToken cancellationToken = default)
     {
         var cfg = StoreToolConfigBinder.Bind<SqlConfig>(config);
