@@ -35,13 +35,13 @@ public static class Program
         // token instead of being killed.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); }; // Ctrl+C ends the runner cleanly
         var command = new RunHostCommandLine(
-            execute: (interval, idleEnd, cancellationToken) =>
+            host: (interval, idleEnd, cancellationToken) =>
                 RunHostCommand.ExecuteAsync(interval, idleEnd, cancellationToken),
-            runner: cancellationToken =>
+            worker: cancellationToken =>
                 RunWorker.ExecuteAsync(Console.In, setupFactory, readConfiguration, cancellationToken),
             login: cancellationToken =>
                 LoginCommand.ExecuteAsync(
-                    new LoginArgs(Url: null, NoBrowser: false, new GlobalArgs { Mode = CliMode.Headless }),
+                    new LoginArgs(Workspace: null, UseDeviceCode: false, new GlobalArgs { Mode = CliMode.Ci }),
                     cancellationToken));
         return await command.InvokeAsync(args, Console.Out, Console.Error, cts.Token).ConfigureAwait(false);
     }
@@ -82,7 +82,7 @@ internal static class RunWorker
         ProjectRoot = order.ProjectRoot,
         Output = order.Output,
         Device = order.DeviceId,
-        Global = new GlobalArgs { Mode = CliMode.Headless },
+        Global = new GlobalArgs { Mode = CliMode.Ci },
         Source = order.Origin,
         SourceDetail = order.OriginDetail,
         Label = order.Label,

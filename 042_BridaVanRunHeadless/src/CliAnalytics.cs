@@ -234,7 +234,7 @@ internal sealed class CliAnalytics : IAsyncDisposable
         }
 
         console.Ask(AnalyticsConsentText.AsPlainText());
-        console.Ask("Share usage data with BridaVan? [yes/no]: ", leadingBlankLine: false);
+        console.Ask("Share usage data with BridaVan? [yes/no]: ", newLine: false);
 
         // End of input (null) counts as a refusal, as does any answer other than yes or y.
         var answer = (await input.ReadLineAsync(cancellationToken).ConfigureAwait(false))?.Trim();

@@ -406,7 +406,7 @@ internal sealed class ConfigVerbs(CliConfig config, CliConsole console, TextWrit
 
         if (IsCredentialsFile(key))
         {
-            console.Ask($"Path of the credentials file ({key}): ", newline: false);
+            console.Ask($"Path of the credentials file ({key}): ", newLine: false);
             var path = (await io.Input.ReadLineAsync(cancellationToken).ConfigureAwait(false))?.Trim();
 
             // Enter at the path is giving up, not an empty credentials file: the error then
@@ -452,7 +452,7 @@ internal sealed class ConfigVerbs(CliConfig config, CliConsole console, TextWrit
     /// </summary>
     private async Task<int?> ConsentAsync(bool yes, CancellationToken cancellationToken)
     {
-        console.Ask(AnalyticsConsentText.AsPlainText(), newline: true);
+        console.Ask(AnalyticsConsentText.AsPlainText(), newLine: true);
 
         // The text is still shown under --yes, so a log records what was agreed to.
         if (yes)
@@ -468,7 +468,7 @@ internal sealed class ConfigVerbs(CliConfig config, CliConsole console, TextWrit
             return 2;
         }
 
-        console.Ask("Share usage data with BridaVan? [yes/no]: ", newline: false);
+        console.Ask("Share usage data with BridaVan? [yes/no]: ", newLine: false);
         var answer = (await io.Input.ReadLineAsync(cancellationToken).ConfigureAwait(false))?.Trim();
 
         // Only a "yes" is taken as consent; any other reply declines and exits 0.

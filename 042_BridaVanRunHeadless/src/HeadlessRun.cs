@@ -52,7 +52,7 @@ internal static class HeadlessRun
         // configuration so it follows the configured output mode.
         var askConsole = options.Global.Console(Console.Out, Console.Error);
         // The first run asks, before the run's stage line.
-        if (options.Global.Mode == OutputMode.Order)
+        if (options.Global.Mode == CliMode.Interactive)
             await CliAnalytics.AskOnFirstRunAsync(analytics.OpenConsent(), options.Global.Mode,
                 askConsole, Console.In, cancellationToken).ConfigureAwait(false);
         // Analytics is bound to the output mode only after consent was asked, so the first run's

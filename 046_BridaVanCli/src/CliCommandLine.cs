@@ -117,7 +117,7 @@ internal sealed partial class CliCommandLine
     public CliMode? InvokedMode { get; private set; }
 
     // The mode without --ci or --interactive: decided by the CI variable and the redirected streams.
-    public CliMode DefaultMode => CliModes.Resolve(ci: false, interactive: false, _environment.Variable("CI"),
+    public CliMode DefaultMode => CliModes.Resolve(forceCi: false, forceInteractive: false, _environment.Variable("CI"),
                                                    _environment.InputRedirected, _environment.OutputRedirected);
 
     /// <summary>

@@ -58,8 +58,8 @@ public static class Program
     {
       CliCommandLine commandLine = new(
         run: (options, cancellationToken) => HeadlessRun.RunAsync(options, setupFactory, readConfiguration, analytics, cancellationToken),
-        accounts: new AccountHandlers(LoginCommand.ExecuteAsync, LogoutCommand.ExecuteAsync, StatusCommand.ExecuteAsync),
-        configurations: new ConfigHandlers(ConfigCommand.ExecuteAsync, ConfigureCommand.ExecuteAsync),
+        account: new AccountHandlers(LoginCommand.ExecuteAsync, LogoutCommand.ExecuteAsync, StatusCommand.ExecuteAsync),
+        config: new ConfigHandlers(ConfigCommand.ExecuteAsync, ConfigureCommand.ExecuteAsync),
         mcp: McpCommand.ExecuteAsync);
       // Elapsed time covers only the command invocation, not the analytics setup above.
       long started = Stopwatch.GetTimestamp();
