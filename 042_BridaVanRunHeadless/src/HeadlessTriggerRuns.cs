@@ -12,6 +12,8 @@ using BridaVan.TestCenter.Services;
 
 namespace BridaVan.Run.Headless;
 
+using Run = BridaVan.Operations.Run.Services.Runs.Run;
+
 /// <summary>
 /// Runs the firings a trigger store delivers, while the command listens: the runs are queued under the queue strategy
 /// and the command's parallel limit, each firing counting against <c>--count</c> while it runs. A firing the command

@@ -4,6 +4,8 @@ using BridaVan.Operations.Run.Services.Runs;
 
 namespace BridaVan.Run.Headless;
 
+using Run = BridaVan.Operations.Run.Services.Runs.Run;
+
 /// <summary>
 /// The steps of the command, per run: preparing the set-up of a run from its settings, and driving a run to its end.
 /// </summary>

@@ -1,12 +1,12 @@
 using BridaVan.Operations.Run.Engine.Runs;
-using BridaVan.Operations.Run.Host;
+using BridaVan.Run.Headless;
 using BridaVan.Operations.Run.Services.Runs;
 using BridaVan.Persistence;
 using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
 
-namespace BridaVan.Run.Headless;
+namespace BridaVan.Operations.Run.Host;
 
 /// <summary>
 /// The runs and the triggers of a process that runs none itself (<c>bridavan mcp</c>): every run goes to this user's

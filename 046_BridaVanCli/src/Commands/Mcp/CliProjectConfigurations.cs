@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using BridaVan.Configuration;
 using BridaVan.Persistence;
 using BridaVan.Projects.Ports;
+using BridaVan.Run.Headless;
 
 namespace BridaVan.Cli.Commands.Mcp;
 
