@@ -255,7 +255,7 @@ internal static class HeadlessDeviceResolver {
         CliConsole console, TextReader? input, CancellationToken cancellationToken) {
         // Outside agent mode, or with no input to read from, the run never blocks on a prompt. It
         // stops with exit code 3 and lists the choices.
-        if (options.Global.Mode != RunMode.Agent || input is null) {
+        if (options.Global.Mode != CliMode.Interactive || input is null) {
             console.Error($"{candidates.Count} devices fit this run: {Ids(candidates)}. Pick one with --device.");
             return (null, 3);
         }

@@ -5,6 +5,7 @@ using BridaVan.Devices.Declarations;
 using BridaVan.Models;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Shared;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace BridaVan.Run.Headless;
 

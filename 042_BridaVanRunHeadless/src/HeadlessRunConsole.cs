@@ -83,7 +83,7 @@ internal static class HeadlessRunConsole
         {
             // A failed phase without a reason prints nothing here; the verdict line still reports
             // the failure.
-            if (status == PhaseStatus.Failed && reason is not null)
+            if (status == PhaseStatus.Fail && reason is not null)
                 console.Error(RunLogBuffer.PhaseFailure(PhaseWire.Of(kind), reason));
         }
 
@@ -149,6 +149,6 @@ internal static class HeadlessRunConsole
             return Task.FromResult("--model-provider");
         if (options.ModelId is not null)
             return Task.FromResult("--model-id");
-        return HeadlessRunInfo.ModelSourceAsync(options.Configuration, options.ProjectRoot, reachable: !onInference);
+        return HeadlessRunInfo.ModelSourceAsync(options.Configuration, options.ProjectRoot, ownModel: !onInference);
     }
 }

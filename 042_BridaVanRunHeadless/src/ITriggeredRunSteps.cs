@@ -24,7 +24,7 @@ internal sealed class RunCommandSteps(RunSetupFactory setupFactory, CliConsole c
     /// <summary>
     /// Only the console is passed on; the set-up factory is used only when driving a run.
     /// </summary>
-    public Task<(HeadlessRunJob? Job, int BadSetup)> PrepareAsync(RunArgs options, CancellationToken cancellationToken) => RunCommand.PrepareAsync(options, console, cancellationToken: cancellationToken);
+    public Task<(HeadlessRunJob? Job, int BadSetup)> PrepareAsync(RunArgs options, CancellationToken cancellationToken) => RunCommand.PrepareAsync(options, console, null, cancellationToken);
 
     public Task<int> DriveAsync(HeadlessRunJob job, Run run, CancellationToken cancellationToken) => RunCommand.DriveAsync(job, run, setupFactory, console, cancellationToken);
 }
