@@ -4,6 +4,8 @@ using BridaVan.Operations.Run.Services.Runs;
 
 namespace BridaVan.Run.Headless;
 
+using Run = BridaVan.Operations.Run.Services.Runs.Run;
+
 /// <summary>
 /// The steps of the command, per run: preparing the set-up of a run from its settings, and driving a run to its end.
 /// </summary>
@@ -22,7 +24,7 @@ internal sealed class RunCommandSteps(RunSetupFactory setupFactory, CliConsole c
     /// <summary>
     /// Only the console is passed on; the set-up factory is used only when driving a run.
     /// </summary>
-    public Task<(HeadlessRunJob? Job, int BadSetup)> PrepareAsync(RunArgs options, CancellationToken cancellationToken) => RunCommand.PrepareAsync(options, console, cancellationToken: cancellationToken);
+    public Task<(HeadlessRunJob? Job, int BadSetup)> PrepareAsync(RunArgs options, CancellationToken cancellationToken) => RunCommand.PrepareAsync(options, console, null, cancellationToken);
 
     public Task<int> DriveAsync(HeadlessRunJob job, Run run, CancellationToken cancellationToken) => RunCommand.DriveAsync(job, run, setupFactory, console, cancellationToken);
 }
