@@ -37,7 +37,7 @@ public abstract class Tool(string name, string description, JsonObject? inputSch
     /// </summary>
     public bool IsCacheable { get; init; } = false;
 
-    /// <summary>How long one call may run before it fails as timed out; null for no limit.</summary>
+    /// <summary>How long one call may take; null for no limit of its own.</summary>
     public TimeSpan? CallTimeout { get; init; }
 
     public static Tool Create<TArgs>(
