@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using BridaVan.Messages;
 using BridaVan.Models;
 using BridaVan.Models.Anthropic;
+using BridaVan.Models.BridaVan;
 using BridaVan.Models.OpenAI;
 using BridaVan.Tools;
 using Xunit;
@@ -86,6 +87,23 @@ public class ProviderLoopbackTests
         Assert.Equal("tool_result", (string?)server.Body["messages"]![2]!["content"]![0]!["type"]);
         Assert.Equal("click", Assert.IsType<ToolUseBlock>(Assert.Single(answer.Content)).Name);
         Assert.Equal(new Usage(9, 3), answer.Usage);
+    }
+
+    [Fact]
+    public async Task The_bridavan_gateway_routes_claude_through_the_workspace_anthropic_proxy_with_the_token()
+    {
+        using var server = new LoopbackServer("""{"role":"assistant","content":[{"type":"text","text":"hi"}],"stop_reason":"end_turn"}""");
+        var provider = new BridaVanVlmProvider(new BridaVanProviderOptions
+        {
+            InferenceEndpoint = server.Url, WorkspaceId = "ws1", Token = "tok", ModelId = "claude-sonnet-5-5",
+        });
+
+        var answer = await provider.CreateMessageAsync(Request);
+
+        Assert.Equal("/api/v1/workspaces/ws1/proxy/anthropic/v1/messages", server.Path);
+        Assert.Equal("Basic dG9r", server.Headers["Authorization"]);
+        Assert.Equal("claude-sonnet-5-5", (string?)server.Body!["model"]);
+        Assert.Equal("hi", Assert.IsType<TextBlock>(Assert.Single(answer.Content)).Text);
     }
 
     [Fact]
