@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using BridaVan.Agent.Surface;
+using BridaVan.Surface;
 
 namespace BridaVan.Devices.Declarations.Setup;
 
