@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using BridaVan.Messages;
 using BridaVan.Models;
 using BridaVan.Models.Anthropic;
 using BridaVan.Models.BridaVan;
+using BridaVan.Models.Google;
 using BridaVan.Models.OpenAI;
 using BridaVan.Tools;
 using Xunit;
@@ -107,6 +109,35 @@ public class ProviderLoopbackTests
     }
 
     [Fact]
+    public async Task A_service_account_trades_a_signed_jwt_for_a_bearer_token_and_keeps_it()
+    {
+        using var server = new LoopbackServer("""{"access_token":"ya29.t","expires_in":3600}""");
+        using var key = RSA.Create(2048);
+        var credentials = new JsonObject
+        {
+            ["type"] = "service_account",
+            ["client_email"] = "sa@p.iam.example",
+            ["private_key"] = key.ExportPkcs8PrivateKeyPem(),
+            ["token_uri"] = server.Url + "token",
+        };
+        var authentication = GoogleCloudAuthentication.FromCredentialsJson(credentials.ToJsonString());
+
+        var first = await authentication.GetHeadersAsync();
+        var second = await authentication.GetHeadersAsync();
+
+        Assert.Equal("Bearer ya29.t", first["Authorization"]);
+        Assert.Equal(first, second);
+        var form = System.Web.HttpUtility.ParseQueryString(server.RawBody);
+        Assert.Equal("urn:ietf:params:oauth:grant-type:jwt-bearer", form["grant_type"]);
+        var parts = form["assertion"]!.Split('.');
+        static byte[] FromBase64Url(string text) => Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight((text.Length + 3) / 4 * 4, '='));
+        Assert.True(key.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromBase64Url(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        var claims = JsonNode.Parse(FromBase64Url(parts[1]))!;
+        Assert.Equal("sa@p.iam.example", (string?)claims["iss"]);
+        Assert.Equal(server.Url + "token", (string?)claims["aud"]);
+    }
+
+    [Fact]
     public async Task A_refused_key_becomes_an_authentication_error()
     {
         using var server = new LoopbackServer("""{"error":{"message":"bad key"}}""", HttpStatusCode.Unauthorized);
@@ -136,7 +167,8 @@ public class ProviderLoopbackTests
                 Path = context.Request.Url!.AbsolutePath;
                 Headers = context.Request.Headers;
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                    Body = JsonNode.Parse(await reader.ReadToEndAsync())!.AsObject();
+                    RawBody = await reader.ReadToEndAsync();
+                Body = RawBody.StartsWith('{') ? JsonNode.Parse(RawBody)!.AsObject() : null;
                 context.Response.StatusCode = (int)status;
                 context.Response.ContentType = "application/json";
                 var bytes = Encoding.UTF8.GetBytes(responseBody);
@@ -152,6 +184,8 @@ public class ProviderLoopbackTests
         public System.Collections.Specialized.NameValueCollection Headers { get; private set; } = new();
 
         public JsonObject? Body { get; private set; }
+
+        public string RawBody { get; private set; } = "";
 
         public void Dispose() => _listener.Close();
     }
