@@ -1,4 +1,4 @@
-using BridaVan.Agent.Messages;
+using BridaVan.Messages;
 using BridaVan.Operations.Run.Engine.Results;
 using BridaVan.Operations.Run.Services;
 
