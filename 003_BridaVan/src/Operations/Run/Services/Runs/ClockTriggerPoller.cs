@@ -31,7 +31,7 @@ public sealed class ClockTriggerPoller : ITriggerPoller
 		var now = DateTimeOffset.Now;
 		// The due list is fixed before the loop, so the commits made below don't change which
 		// triggers this tick considers.
-		var due = firer.Selection.Of(binder).Where(c => c.IsDue(now)).ToList();
+		var due = firer.Selection.Of<ClockTrigger>(binder).Where(c => c.IsDue(now)).ToList();
 		foreach (var clock in due)
 		{
 			// The unstamped original is what the claim compares against; the stamped copy is what
@@ -41,7 +41,7 @@ public sealed class ClockTriggerPoller : ITriggerPoller
 			if (!await firer.CommitAsync(clock, stamped))
 				continue;
 			firer.Log($"[Triggers] Firing clock {stamped.Kind} {stamped.TargetPath}.");
-			await firer.FireAsync(stamped, projectRoot);
+			await firer.FireAsync(stamped, projectRoot, null);
 		}
 	}
 }

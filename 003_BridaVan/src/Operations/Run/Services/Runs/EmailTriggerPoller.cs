@@ -46,7 +46,7 @@ public sealed partial class EmailTriggerPoller : ITriggerPoller
 	{
 		// Disabled triggers are never polled; with none enabled, secrets and integration settings
 		// are never read.
-		var triggers = firer.Selection.Of(binder).Where(e => e.Enabled).ToList();
+		var triggers = firer.Selection.Of<EmailTrigger>(binder).Where(e => e.Enabled).ToList();
 		if (triggers.Count == 0)
 			return;
 		(IEmailIntegrations mailboxes, IReadOnlyList<string> notices) bundle;
