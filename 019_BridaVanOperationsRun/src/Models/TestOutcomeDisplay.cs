@@ -59,9 +59,9 @@ public static class TestOutcomeDisplay
     /// </summary>
     public static string SidebarClass(TestOutcome? outcome) => outcome switch
     {
-        TestOutcome.Pass => "bridavan-st--pass",
+        TestOutcome.Passed => "bridavan-st--pass",
         TestOutcome.Warning => "bridavan-st--warning",
-        TestOutcome.Fail => "bridavan-st--fail",
+        TestOutcome.Failed => "bridavan-st--fail",
         TestOutcome.Broken => "bridavan-st--broken",
         TestOutcome.Blocked or TestOutcome.Skipped or TestOutcome.Stopped => "bridavan-st--skipped",
         _ => "text-zinc-500",
@@ -77,16 +77,16 @@ public static class TestOutcomeDisplay
         // missing or its status is unknown.
         return FromConvoWire(act.Source?.Status)
             ?? TestOutcomes.Resolve(null, act.Source is not null,
-                act.Predicted, isLive, act.Failed ? TestOutcome.Fail : null);
+                act.Predicted, isLive, act.Failed ? TestOutcome.Failed : null);
     }
 
     private static readonly Dictionary<TestOutcome, string> ConvoWireOf = new()
     {
         [TestOutcome.Pending] = "pending",
         [TestOutcome.Running] = "running",
-        [TestOutcome.Pass] = "pass",
+        [TestOutcome.Passed] = "pass",
         [TestOutcome.Warning] = "warning",
-        [TestOutcome.Fail] = "fail",
+        [TestOutcome.Failed] = "fail",
         [TestOutcome.Broken] = "broken",
         [TestOutcome.Blocked] = "blocked",
         [TestOutcome.Skipped] = "skipped",
@@ -104,9 +104,9 @@ public static class TestOutcomeDisplay
     {
         [TestOutcome.Pending] = "Pending",
         [TestOutcome.Running] = "Running",
-        [TestOutcome.Pass] = "Pass",
+        [TestOutcome.Passed] = "Pass",
         [TestOutcome.Warning] = "Warning",
-        [TestOutcome.Fail] = "Fail",
+        [TestOutcome.Failed] = "Fail",
         [TestOutcome.Broken] = "Broken",
         [TestOutcome.Blocked] = "Blocked",
         [TestOutcome.Skipped] = "Skipped",
@@ -121,9 +121,9 @@ public static class TestOutcomeDisplay
     {
         [TestOutcome.Pending] = "pending",
         [TestOutcome.Running] = "running",
-        [TestOutcome.Pass] = "passed",
+        [TestOutcome.Passed] = "passed",
         [TestOutcome.Warning] = "warning",
-        [TestOutcome.Fail] = "failed",
+        [TestOutcome.Failed] = "failed",
         [TestOutcome.Broken] = "broken",
         [TestOutcome.Blocked] = "blocked",
         [TestOutcome.Skipped] = "skipped",

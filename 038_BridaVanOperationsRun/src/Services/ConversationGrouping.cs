@@ -150,7 +150,7 @@ public static class ConversationGrouping
         switch (m.Content)
         {
             case NoticeContent n:
-                block.Items.Add(new SystemNoticeItem(n.Text, n.Stage ? SystemNoticeKind.Stage : SystemNoticeKind.Setup));
+                block.Items.Add(new SystemNoticeItem(n.Text, n.Stage ? SystemNoticeKind.Stage : SystemNoticeKind.Info));
                 break;
             case ToolListContent t:
                 block.Items.Add(new ToolListItem(t.Target, t.Tools));
@@ -196,8 +196,8 @@ public static class ConversationGrouping
         return new(
             ChipOk(failed, resultMsg),
             metadata.Icon,
-            metadata.GlobalIcon,
-            metadata.Label,
+            metadata.Target,
+            metadata.Verb,
             ToolMetadata.Target(tu.Name, tu.Input), // the model's target phrase, verbatim
             result,
             outputText,
