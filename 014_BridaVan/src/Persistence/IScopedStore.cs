@@ -38,6 +38,12 @@ public enum PersistenceScope
     App,
     Machine,
     User,
+
+    // Other names of the per-user scope, as the sections name it; declared right after it so that it still prints as User.
+    Local = User,
+    Global = User,
+    ComputerUser = User,
+    UserHome = User,
     Account,
     Workspace,
     Org,
@@ -45,7 +51,4 @@ public enum PersistenceScope
     // Further scopes the sections and stores name.
     Process, Memory, Host, UserInsecure, Organization, File, BackOffice, Config, Agent, Android, Profile,
     SharedConfiguration, ProjectPersonal,
-
-    // Other names of the per-user scope.
-    Local = User, Global = User, ComputerUser = User, UserHome = User,
 }

@@ -20,7 +20,7 @@ public static class ProviderSpecs
                                       ?? throw new ModelProviderMissingException(name);
         // The grid and image tuning are taken before the switch because every spec kind carries
         // them.
-        ImageTuning tuning = provider.Tuning;
+        TuningConfig tuning = provider.Tuning;
         string? grid = GridId(tuning.Image.CoordinateSystem);
         string providerId;
         ModelProvider providerKind;
@@ -33,13 +33,13 @@ public static class ProviderSpecs
                 return null;
             case VertexProvider vertex:
                 return new ModelSpec(
-                    Provider: "vertex",
-                    Model: selection.ModelId,
-                    Endpoint: null,
+                    ProviderId: "vertex",
+                    ModelId: selection.ModelId,
+                    EndpointUrl: null,
                     ApiKey: null,
-                    Grid: grid,
-                    MaxEdge: tuning.Image.MaxEdge,
-                    Native: tuning.Image.NativeScreenshot)
+                    CoordinateSystem: grid,
+                    MaxImageEdge: tuning.Image.MaxEdge,
+                    NativeScreenshot: tuning.Image.NativeScreenshot)
                 {
                     // Vertex authenticates with its project, location and credentials, not an endpoint and key.
                     Vertex = new VertexSpec(vertex.Project, vertex.Location, vertex.Credentials),
@@ -69,13 +69,13 @@ public static class ProviderSpecs
         // The endpoint and key come from whichever stored provider matched; either may be null
         // when the provider stores none.
         return new ModelSpec(
-            Provider: providerId,
-            Model: selection.ModelId,
+            ProviderId: providerId,
+            ModelId: selection.ModelId,
             ApiKey: apiKey,
-            Endpoint: endpoint,
-            Grid: grid,
-            MaxEdge: tuning.Image.MaxEdge,
-            Native: tuning.Image.NativeScreenshot)
+            EndpointUrl: endpoint,
+            CoordinateSystem: grid,
+            MaxImageEdge: tuning.Image.MaxEdge,
+            NativeScreenshot: tuning.Image.NativeScreenshot)
         {
             Label = RunModelRules.ByomLabel(providerKind),
         };

@@ -181,19 +181,19 @@ public static class ModelLegacyKeys
     {
         var tuning = new TuningConfig();
 
-        tuning.Image = new ImageConfig
+        tuning = tuning with { Image = new ImageConfig
         {
             MaxEdge = Positive(await local(MaxImageEdge).ConfigureAwait(false)),
             NativeScreenshot = (await local(NativeScreenshot).ConfigureAwait(false))
                 ?.Equals(Yes, StringComparison.OrdinalIgnoreCase) ?? false,
             CoordinateSystem = GridOf(await local(CoordinateSystem).ConfigureAwait(false))
-        };
+        } };
 
-        tuning.Context = new ContextConfig
+        tuning = tuning with { Context = new ContextConfig
         {
             MaxInputTokens = Positive(await local(MaxInputTokens).ConfigureAwait(false)),
             TruncationThreshold = Fraction(await local(TruncationThreshold).ConfigureAwait(false))
-        };
+        } };
 
         return tuning;
     }

@@ -14,4 +14,14 @@ public enum ModelEntitlement
 
     /// <summary>A hub account of an employee.</summary>
     BridaVanHubEmployee = 3,
+
+    /// <summary>Full access where no entitlement service decides; allows no own model.</summary>
+    Full = 4,
+
+    /// <summary>An air-gapped installation.</summary>
+    AirGap = 5,
+
+    // Other names of the entitlements above, as the callers use them.
+    InferenceApi = None, Local = License, Hub = BridaVanHub, Organization = BridaVanHub, Workspace = BridaVanHub,
+    SignedIn = BridaVanHub, Customer = BridaVanHub, Staff = BridaVanHubEmployee, BridaVanOrganization = BridaVanHubEmployee,
 }

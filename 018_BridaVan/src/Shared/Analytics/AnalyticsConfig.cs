@@ -31,7 +31,7 @@ public sealed record AnalyticsConfig : IConfigPart<BridaVanConfig>
     /// <inheritdoc />
     public IBridaVanConfig AfterChangeFrom(IBridaVanConfig previous, DateTimeOffset now) => Consent switch
     {
-        ConsentDecision.Unspecified => this with { AnsweredAt = null, ConsentTextVersion = null },
+        ConsentDecision.Undecided => this with { AnsweredAt = null, ConsentTextVersion = null },
         var _ when previous is AnalyticsConfig { AnsweredAt: not null } p => Consent != p.Consent
             || (Consent != ConsentDecision.Denied && p.ConsentTextVersion != 2)
             ? this with { AnsweredAt = now, ConsentTextVersion = 2 }

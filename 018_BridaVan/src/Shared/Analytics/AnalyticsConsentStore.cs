@@ -119,7 +119,7 @@ public sealed class AnalyticsConsentStore
     /// wording version are present; any gap reads as not stored.
     /// </summary>
     private static AnalyticsConsent? ConsentOf(AnalyticsConfig? config)
-        => config is { Consent: not ConsentDecision.Unknown }
+        => config is { Consent: not ConsentDecision.Undecided }
            && config.AnsweredAt is { } answeredAt
            && config.ConsentTextVersion is { } version
             ? new AnalyticsConsent(config.Consent == ConsentDecision.Granted, answeredAt, version)

@@ -23,7 +23,7 @@ public sealed class WorkspaceMembershipsClient(HttpClient http, TokenProvider to
     /// e.g. <c>["workspace"]</c>. A non-success status is thrown as an
     /// <see cref="HttpRequestException"/> carrying the response body.
     /// </summary>
-    public async Task<WorkspaceMembershipsListResponse> ListAsync(
+    public async Task<WorkspaceMembershipCollectionWithCountDto> ListAsync(
         IEnumerable<string>? userIds = null,
         IEnumerable<Guid>? workspaceIds = null,
         IEnumerable<string>? expand = null,
@@ -53,7 +53,7 @@ public sealed class WorkspaceMembershipsClient(HttpClient http, TokenProvider to
                 $"BridaVan API returned {(int)response.StatusCode} {response.ReasonPhrase}: {body}");
         }
 
-        return await response.Content.ReadFromJsonAsync<WorkspaceMembershipsListResponse>(cancellationToken);
+        return await response.Content.ReadFromJsonAsync<WorkspaceMembershipCollectionWithCountDto>(cancellationToken);
     }
 
     /// <summary>

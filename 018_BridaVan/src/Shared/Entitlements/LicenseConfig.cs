@@ -8,7 +8,7 @@ namespace BridaVan.Shared.Entitlements;
 /// The BridaVan license: the local key.
 /// </summary>
 [ConfigKey("license")]
-[Scopes(PersistenceScope.Machine, PersistenceScope.ComputerUser, Default = PersistenceScope.Machine)]
+[Scopes(PersistenceScope.Machine, PersistenceScope.ComputerUser, Default = PersistenceScope.ComputerUser)]
 public sealed record LicenseConfig : IConfigPart<BridaVanConfig>
 {
     /// <summary>The local license key.</summary>

@@ -87,6 +87,21 @@ public static class AtomicFile
         }
     }
 
+    /// <summary>
+    /// Removes a folder by first moving it to a hidden sibling temp name, then deleting that quietly, so the folder
+    /// leaves its place in one step.
+    /// </summary>
+    public static void DeleteDirectory(string folder)
+    {
+        // Trimming the separator matters: with "a/b/" the file name would be empty and the temp
+        // would land inside the folder instead of beside it.
+        var temp = TempPathFor(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)));
+        // Once this move succeeds the folder is gone from its place even if the deletion
+        // afterwards fails partway.
+        Directory.Move(folder, temp);
+        DeleteFolderQuietly(temp);
+    }
+
     /// <summary>Removes a folder without anyone else in the run caring whether it was still there.</summary>
     private static void DeleteFolderQuietly(string folder)
     {

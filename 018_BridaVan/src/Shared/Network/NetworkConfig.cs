@@ -119,12 +119,9 @@ public abstract record ProxyServerConfig : ProxyConfig
 			CredentialsAuth => ProxyAuthMode.Credentials,
 			_ => ProxyAuthMode.Auto,
 		};
-		withAuth.AuthMode = mode;
 		// Username and password are cleared whenever the auth is not credentials, so stale values
 		// are never passed on.
-		withAuth.Username = (Auth as CredentialsAuth)?.Username;
-		withAuth.Password = (Auth as CredentialsAuth)?.Password;
-		return withAuth;
+		return withAuth with { AuthMode = mode, Username = (Auth as CredentialsAuth)?.Username, Password = (Auth as CredentialsAuth)?.Password };
 	}
 }
 

@@ -37,8 +37,8 @@ public sealed class OnboardingJourney
                 storage,
                 JourneyKey,
                 JourneyVersion,
-                Write: r => JsonSerializer.Serialize(r, Json),
-                Read: (json, version) => version == JourneyVersion ? ParseRecord(json) : null
+                r => JsonSerializer.Serialize(r, Json),
+                (json, version) => version == JourneyVersion ? ParseRecord(json) : null
             );
 
         _profile = storage is null
@@ -47,8 +47,8 @@ public sealed class OnboardingJourney
                 storage,
                 ProfileKey,
                 ProfileVersion,
-                Write: p => JsonSerializer.Serialize(p, Json),
-                Read: (json, version) => version == ProfileVersion
+                p => JsonSerializer.Serialize(p, Json),
+                (json, version) => version == ProfileVersion
                     ? JsonSerializer.Deserialize<OnboardingProfile>(json, Json)
                     : null
             );

@@ -58,9 +58,9 @@ public sealed class SecureSecretStore(ISecureStorage storage, IProjectScope scop
     private VersionedStore<Dictionary<string, StoredSecret>> StoreFor(string key) => new(
         storage,
         key,
-        dataVersion: 1,
-        save: s => JsonSerializer.Serialize(s),
-        load: (json, version) => version switch
+        1,
+        s => JsonSerializer.Serialize(s),
+        (json, version) => version switch
         {
             1 => JsonSerializer.Deserialize<Dictionary<string, StoredSecret>>(json)
                 is { } items
@@ -76,9 +76,9 @@ public sealed class SecureSecretStore(ISecureStorage storage, IProjectScope scop
     private VersionedStore<Dictionary<string, StoredAuthenticator>> AuthenticatorStore => new(
         storage,
         AuthenticatorKey,
-        dataVersion: 1,
-        save: a => JsonSerializer.Serialize(a),
-        load: (json, version) => version switch
+        1,
+        a => JsonSerializer.Serialize(a),
+        (json, version) => version switch
         {
             1 => JsonSerializer.Deserialize<Dictionary<string, StoredAuthenticator>>(json)
                 is { } items

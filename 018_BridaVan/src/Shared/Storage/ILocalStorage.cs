@@ -8,6 +8,13 @@ public interface IKeyValueStore
 }
 
 /// <summary>
+/// The plain store of values kept for this OS user (one file per value on disk); no secrets.
+/// </summary>
+public interface ILocalStorage : IKeyValueStore
+{
+}
+
+/// <summary>
 /// Combines secure storage with plain key-value access and adds a stricter read.
 /// </summary>
 public interface IStrictSecureStorage : ISecureStorage, IKeyValueStore

@@ -1,4 +1,3 @@
-using BridaVan.Persistence.Models;
 
 namespace BridaVan.AppData.Models;
 

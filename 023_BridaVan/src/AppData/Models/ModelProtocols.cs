@@ -19,9 +19,9 @@ public static class ModelProtocols
         {
             ModelBridgeTarget.Azure =>
                 Trimmed(endpoint).EndsWith("/anthropic", StringComparison.OrdinalIgnoreCase)
-                    ? ModelProvider.Anthropic : ModelProvider.OpenAi,
-            ModelBridgeTarget.Vertex => isClaude ? ModelProvider.Anthropic : ModelProvider.OpenAi,
-            _ => isClaude && !IsOpenAiStyle(endpoint) ? ModelProvider.Anthropic : ModelProvider.OpenAi
+                    ? ModelProvider.Anthropic : ModelProvider.OpenAI,
+            ModelBridgeTarget.Vertex => isClaude ? ModelProvider.Anthropic : ModelProvider.OpenAI,
+            _ => isClaude && !IsOpenAiStyle(endpoint) ? ModelProvider.Anthropic : ModelProvider.OpenAI
         };
     }
 

@@ -1,4 +1,3 @@
-using BridaVan.Persistence.Models;
 using System;
 
 namespace BridaVan.AppData.Models;
