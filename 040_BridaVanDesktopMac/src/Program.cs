@@ -210,11 +210,11 @@ public static class Program
         // declines closing the listed programs.
         builder.Services.AddSingleton<IUpdateService>(sp => new UpdateService(
             configuration,
-            onClosing: () => Environment.Exit(0),
-            preferences: sp.GetService<BridaVan.Configuration.IConfigService>(),
-            updateFileUrl: null,
-            assetPrefix: null,
-            closeConfirmation: programs =>
+            requestExit: () => Environment.Exit(0),
+            config: sp.GetService<BridaVan.Configuration.IConfigService>(),
+            stateFilePath: null,
+            installPath: null,
+            confirmClose: programs =>
                 MacDialog.Confirm(
                     "BridaVan Desktop update",
                     InstallationProcesses.CloseQuestion(programs),

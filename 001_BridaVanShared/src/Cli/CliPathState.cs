@@ -17,4 +17,20 @@ public enum CliPathState
     OnPath = 5,
     Stale = 6,
     Conflict = 7,
+
+    /// <summary>The command's link points at this copy.</summary>
+    Installed = 8,
+
+    /// <summary>No command is in place yet.</summary>
+    Absent = 9,
+
+    // The names the installation and its surfaces give these states.
+    Backed = Installed,
+    ProfileMissing = Absent,
+    NoTarget = NotBundled,
+    OffPath = NotOnPath,
+    Temporary = TemporaryLocation,
+    RunsFromDmg = TemporaryLocation,
+    Foreign = Conflict,
+    Shadowed = OnPath,
 }

@@ -81,4 +81,12 @@ public enum UpdateState
 
     /// <summary>Last operation failed; see <see cref="IUpdateService.Error"/>.</summary>
     Failed,
+    // The names the update service and its surfaces give these states.
+    Available = UpdateAvailable,
+    Ready = ReadyToInstall,
+    UpdateReady = ReadyToInstall,
+    Unsupported = Disabled,
+    NotAvailable = UpToDate,
+    Launching = Installing,
+    Applying = Installing,
 }
