@@ -253,7 +253,7 @@ public sealed class ModelProviderConfig
             return new BridaVanProvider();
         }
         var endpoint = Blank(apply.EndpointUrl);
-        var protocol = apply.Provider == ModelProvider.Anthropic ? ModelProtocol.Anthropic : ModelProtocol.OpenAi;
+        var protocol = apply.Provider == ModelProvider.Anthropic ? ModelProtocol.Anthropic : ModelProtocol.OpenAiCompatible;
         // For Vertex, AirGap and Azure the tab decides the variant, and the provider only picks
         // the protocol; any other tab falls to OtherOf.
         return apply.Tab switch
@@ -400,7 +400,7 @@ public sealed class ModelProviderConfig
             UseNativeScreenshot: tuning.Image.NativeScreenshot,
             MaxInputTokens: tuning.Context.MaxInputTokens,
             TruncationThreshold: tuning.Context.TruncationThreshold,
-            BridgeTarget: definition is null ? ModelBridgeTarget.MessagesApi : definition.Tab,
+            BridgeTarget: definition is null ? ModelBridgeTarget.Other : definition.Tab,
             Vertex: definition is VertexProvider vertex
                 ? new VertexTarget(vertex.Project, vertex.Location)
                 : null);
