@@ -13,7 +13,7 @@ namespace BridaVan.Shared
     /// <para>Each run then chooses which of them answers; see <see cref="RunModelConfig" />. Providers are kept at the organization or at the machine, the machine by default.</para>
     /// </summary>
     [ConfigKey("providers")]
-    [Scopes(PersistenceScope.Organization, PersistenceScope.Machine, Default = PersistenceScope.Machine)]
+    [Scopes(PersistenceScope.Organization, PersistenceScope.Machine, PersistenceScope.User, Default = PersistenceScope.Machine)]
     public sealed partial record ProvidersConfig : IConfigPart<BridaVanConfig>, IValidatableObject
     {
         /// <summary>The providers the operator has defined, by name.</summary>

@@ -12,8 +12,8 @@ namespace BridaVan.Shared
 
     /// <summary>Which model the automations' runs use. Empty fields fall back to the global model.</summary>
     [ConfigKey("model")]
-    [Scopes(PersistenceScope.Organization, PersistenceScope.Machine, PersistenceScope.File, Default = PersistenceScope.Machine)]
-    public sealed record RunModelConfig : IBridaVanConfig, IValidatableObject
+    [Scopes(PersistenceScope.Organization, PersistenceScope.Machine, PersistenceScope.File, PersistenceScope.User, Default = PersistenceScope.Machine)]
+    public sealed record RunModelConfig : IConfigPart<RunsConfig>, IValidatableObject
     {
         /// <summary>The provider, by its name in <see cref="ProvidersConfig.Definitions" />; empty takes the global model's.</summary>
         [Description("The provider, by its name in providers; empty takes the global model's.")]

@@ -10,7 +10,7 @@ namespace BridaVan.Shared;
 /// <summary>
 ///     The <c>globalModel</c> part of the config: the provider and model used when a request names none.
 /// </summary>
-[ConfigKey(Key), Scopes(PersistenceScope.Config, PersistenceScope.Agent, PersistenceScope.Android, Default = PersistenceScope.Agent)]
+[ConfigKey(Key), Scopes(PersistenceScope.Config, PersistenceScope.User, PersistenceScope.Android, Default = PersistenceScope.User)]
 public sealed record GlobalModelConfig : IConfigPart<BridaVanConfig>
 {
     /// <summary>The config file's key for this part.</summary>

@@ -9,7 +9,7 @@ namespace BridaVan.Shared.Analytics;
 /// Telemetry consent.
 /// </summary>
 [ConfigKey("analytics")]
-[Scopes(PersistenceScope.Global, PersistenceScope.Machine, Default = PersistenceScope.Machine)]
+[Scopes(PersistenceScope.Global, PersistenceScope.Machine, Default = PersistenceScope.Global)]
 public sealed record AnalyticsConfig : IConfigPart<BridaVanConfig>
 {
     /// <summary>Whether BridaVan may receive usage data from this machine: undecided, granted or denied.</summary>
