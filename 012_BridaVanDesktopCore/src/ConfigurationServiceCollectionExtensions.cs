@@ -179,6 +179,9 @@ public static class ConfigurationServiceCollectionExtensions
             }
         }
 
+        // In the one-library build the concept assembly holds the parts itself, and no prefixed reference leads to it.
+        closure.TryAdd(concept ?? "", typeof(IBridaVanConfig).Assembly);
+
         // Ordered by name, so the catalog is the same however the closure happens to have been walked.
         List<System.Reflection.Assembly> parts = [];
         // Only direct references to the concept assembly count. If Host references BridaVan.A,
@@ -186,7 +189,7 @@ public static class ConfigurationServiceCollectionExtensions
         // [BridaVan.B].
         parts.AddRange(
             closure.Values
-                .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == concept))
+                .Where(a => a.GetName().Name == concept || a.GetReferencedAssemblies().Any(r => r.Name == concept))
                 .OrderBy(a => a.GetName().Name, StringComparer.Ordinal));
         return parts;
     }
