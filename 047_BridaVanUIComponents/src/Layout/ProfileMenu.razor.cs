@@ -1,8 +1,3 @@
-using BridaVan.DesignSystem.Foundations;
-using BridaVan.DesignSystem.Icons;
-using BridaVan.UI.AppState;
-using BridaVan.UI.Components.Font;
-using BridaVan.UI.Components.HubDashboard;
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide;
 using Microsoft.AspNetCore.Components;

@@ -1,7 +1,6 @@
 #nullable enable
 using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
-using BridaVan.DesignSystem.Display;
 using BridaVan.Operations.Run.Components.Onboarding;
 using BridaVan.Shared;
 using BridaVan.TestCenter.Components;

@@ -1,0 +1,62 @@
+using BridaVan.UI.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+
+namespace BridaVan.UI.Components.Layout;
+
+/// <summary>
+/// The desktop window's frame around every app page: the rail (with the profile menu at its foot)
+/// and the top bar around the page content, the portal host and the toast provider. It owns the
+/// <see cref="ShellSidebarState"/> and cascades it to the rail, the top bar and the settings.
+/// </summary>
+public class AppShell : ComponentBase, IDisposable
+{
+    private readonly ShellSidebarState _shell = new();
+
+    [Parameter] public RenderFragment? ChildContent { get; set; }
+
+    protected override void OnInitialized() => _shell.Changed += OnShellChanged;
+
+    // The rail and panel classes on the frame follow the state.
+    private void OnShellChanged() => _ = InvokeAsync(StateHasChanged);
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenComponent<CascadingValue<ShellSidebarState>>(0);
+        builder.AddComponentParameter(1, "Value", _shell);
+        builder.AddComponentParameter(2, "IsFixed", true);
+        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(frame =>
+        {
+            frame.OpenElement(4, "div");
+            frame.AddAttribute(5, "class", "bridavan-page-frame"
+                + (_shell.RailExpanded ? " is-rail-expanded" : "")
+                + (_shell.NarrowPaneOpen ? " is-pane-open" : "")
+                + " is-pane-" + _shell.PaneSide.ToString().ToLowerInvariant());
+            frame.OpenComponent<AgentSidebar>(6);
+            frame.AddComponentParameter(7, "Footer", (RenderFragment)(footer =>
+            {
+                footer.OpenComponent<ProfileMenu>(8);
+                footer.CloseComponent();
+            }));
+            frame.CloseComponent();
+            frame.OpenElement(9, "div");
+            frame.AddAttribute(10, "class", "flex-1 min-w-0 flex flex-col");
+            frame.OpenComponent<AgentTopbar>(11);
+            frame.CloseComponent();
+            frame.OpenElement(12, "main");
+            frame.AddAttribute(13, "class", "flex-1 min-h-0 flex overflow-auto");
+            frame.AddContent(14, ChildContent);
+            frame.CloseElement();
+            frame.CloseElement();
+            frame.CloseElement();
+        }));
+        builder.CloseComponent();
+        // Siblings of the frame, so overlays and toasts stay out of its scroll areas.
+        builder.OpenComponent<BbPortalHost>(15);
+        builder.CloseComponent();
+        builder.OpenComponent<BbToastProvider>(16);
+        builder.CloseComponent();
+    }
+
+    public void Dispose() => _shell.Changed -= OnShellChanged;
+}
