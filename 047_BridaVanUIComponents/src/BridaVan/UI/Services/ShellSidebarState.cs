@@ -1,5 +1,3 @@
-using BridaVan.DesignSystem;
-
 namespace BridaVan.UI.Services;
 
 /// <summary>
