@@ -169,6 +169,7 @@ public class BbSwitch : BbElement
 }
 
 /// <summary>Radio buttons over TValue: the item whose Value equals the group's is checked.</summary>
+[CascadingTypeParameter(nameof(TValue))]
 public class BbRadioGroup<TValue> : BbValueElement<TValue>
 {
     private readonly string _name = "bb-radio-" + Guid.NewGuid().ToString("N")[..8];
@@ -217,6 +218,7 @@ public abstract class BbSelectBase : BbOpenRoot
     [Parameter] public string? Placeholder { get; set; }
     public abstract string? DisplayText { get; }
 }
+[CascadingTypeParameter(nameof(TValue))]
 public class BbSelect<TValue> : BbSelectBase
 {
     private readonly Dictionary<object, string?> _texts = [];
