@@ -1,3 +1,5 @@
+using BridaVan.Internal;
+
 namespace BridaVan.Tools.BridaVanController;
 
 /// <summary>
@@ -22,19 +24,19 @@ public sealed class BridaVanControllerOptions
     internal string ResolveServerAddress()
     {
         // The address is host:port with no scheme.
-        return DeviceEnvironment.Resolve(ServerAddress, "BRIDAVAN_CONTROLLER_CLIENT_SERVER_ADDRESS", "localhost:23000");
+        return EnvReader.Resolve(ServerAddress, "BRIDAVAN_CONTROLLER_CLIENT_SERVER_ADDRESS", "localhost:23000");
     }
 
     internal bool ResolveServerAutostart()
     {
         // Autostart defaults to on when neither the property nor the environment variable is set.
-        return DeviceEnvironment.Resolve(ServerAutostart, "BRIDAVAN_CONTROLLER_CLIENT_SERVER_AUTOSTART", defaultValue: true);
+        return EnvReader.Resolve(ServerAutostart, "BRIDAVAN_CONTROLLER_CLIENT_SERVER_AUTOSTART", defaultValue: true);
     }
 
     internal bool ResolveCleanVirtualDisplays()
     {
         // Virtual display cleanup defaults to off.
-        return DeviceEnvironment.Resolve(
+        return EnvReader.Resolve(
             CleanVirtualDisplays,
             "BRIDAVAN_CONTROLLER_CLIENT_CLEAN_VIRTUAL_DISPLAYS",
             defaultValue: false
@@ -44,11 +46,11 @@ public sealed class BridaVanControllerOptions
     internal string? ResolveControllerPath()
     {
         // There is no built-in default, so this can return null when neither source is set.
-        return DeviceEnvironment.ResolveOptional(ControllerPath, "BRIDAVAN_CONTROLLER_PATH");
+        return EnvReader.ResolveOptional(ControllerPath, "BRIDAVAN_CONTROLLER_PATH");
     }
 
     internal string ResolveControllerArgs()
     {
-        return DeviceEnvironment.Resolve(ControllerArgs, "BRIDAVAN_CONTROLLER_ARGS", "--showOverlay false");
+        return EnvReader.Resolve(ControllerArgs, "BRIDAVAN_CONTROLLER_ARGS", "--showOverlay false");
     }
 }

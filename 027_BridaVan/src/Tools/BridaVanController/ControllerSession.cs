@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json.Nodes;
-using BridaVan.Agent.Tools;
 using BridaVan.Configuration;
 using BridaVan.Imaging;
 using BridaVan.Interop.Controller.V1;
@@ -10,6 +9,8 @@ using Grpc.Core;
 using Microsoft.Extensions.Logging;
 
 namespace BridaVan.Tools.BridaVanController;
+using MouseButton = BridaVan.Tools.Computer.MouseButton;
+using WindowInfo = BridaVan.Tools.Computer.WindowInfo;
 
 /// <summary>
 /// An established BridaVan controller session against exactly one target computer.

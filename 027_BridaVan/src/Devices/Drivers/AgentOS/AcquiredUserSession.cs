@@ -1,5 +1,3 @@
-using BridaVan.Agent.Messages;
-
 namespace BridaVan.Devices.Drivers.AgentOS;
 
 /// <summary>

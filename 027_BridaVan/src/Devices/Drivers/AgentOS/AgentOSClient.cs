@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using BridaVan.Devices.Agent;
 using BridaVan.Devices.Declarations.Drivers;
 using BridaVan.Devices.Declarations.Specs;
 using BridaVan.Tools.BridaVanController;
@@ -257,17 +256,17 @@ public class AgentOSClient : Client
         throw NoDevice();
     }
 
-    internal virtual Task ClickAsync(MouseButton button = MouseButton.Left, int count = 1, CancellationToken cancellationToken = default)
+    internal virtual Task ClickAsync(BridaVan.Tools.Computer.MouseButton button = BridaVan.Tools.Computer.MouseButton.Left, int count = 1, CancellationToken cancellationToken = default)
     {
         throw NoDevice();
     }
 
-    internal virtual Task MouseDownAsync(MouseButton button = MouseButton.Left, CancellationToken cancellationToken = default)
+    internal virtual Task MouseDownAsync(BridaVan.Tools.Computer.MouseButton button = BridaVan.Tools.Computer.MouseButton.Left, CancellationToken cancellationToken = default)
     {
         throw NoDevice();
     }
 
-    internal virtual Task MouseUpAsync(MouseButton button = MouseButton.Left, CancellationToken cancellationToken = default)
+    internal virtual Task MouseUpAsync(BridaVan.Tools.Computer.MouseButton button = BridaVan.Tools.Computer.MouseButton.Left, CancellationToken cancellationToken = default)
     {
         throw NoDevice();
     }

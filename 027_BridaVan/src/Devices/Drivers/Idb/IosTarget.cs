@@ -1,3 +1,4 @@
+using BridaVan.Tools.Drivers.Base;
 using System.Runtime.CompilerServices;
 using BridaVan.Imaging;
 using BridaVan.Models;

@@ -1,3 +1,4 @@
+using BridaVan.Tools.Drivers.Base;
 using BridaVan.Imaging;
 using BridaVan.Models;
 using BridaVan.Surface;
