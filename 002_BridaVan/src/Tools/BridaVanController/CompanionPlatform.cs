@@ -10,4 +10,7 @@ public enum CompanionPlatform
     /// </summary>
     Ios,
     Android,
+
+    /// <summary>No companion platform reported (the capability sets then add no settling scroll).</summary>
+    None,
 }

@@ -129,7 +129,7 @@ public static class ControllerSignature
         }
 
         using var process = Process.Start(info)
-            ?? throw new AgentOsException("codesign could not be started to verify the AgentOS download.");
+            ?? throw new AgentOSException("codesign could not be started to verify the AgentOS download.");
 
         try
         {

@@ -165,6 +165,6 @@ internal static class ScreenTargets
     /// 'offline' rather than merely unavailable: it is not recoverable.
     /// </summary>
     public static TargetState StateOf(bool destroyed, bool connected) =>
-        destroyed ? TargetState.Offline :
-            connected ? TargetState.Available : TargetState.Unavailable;
+        destroyed ? TargetState.Removed :
+            connected ? TargetState.Ready : TargetState.Lost;
 }

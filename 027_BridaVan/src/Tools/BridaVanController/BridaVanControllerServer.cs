@@ -53,7 +53,7 @@ public sealed class BridaVanControllerServer(BridaVanControllerOptions options, 
         {
             try
             {
-                await stub.GetDisplayInformationAsync(new Request_DisplayInformation { Display = 1 },
+                await stub.GetDisplayInformationAsync(new Request_Void(),
                     deadline: DateTime.UtcNow.AddSeconds(1), cancellationToken: cancellationToken).ConfigureAwait(false);
                 return;
             }

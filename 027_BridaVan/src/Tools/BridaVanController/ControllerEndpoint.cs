@@ -182,7 +182,7 @@ public class ControllerEndpoint
                 // Always asks for display 1 regardless of the Display property; any successful
                 // reply counts as the server being up.
                 await stub.GetDisplayInformationAsync(
-                    new Request_DisplayInformation { Display = 1 },
+                    new Request_Void(),
                     cancellationToken: rpcCts.Token).ConfigureAwait(false);
 
                 return true;
