@@ -176,7 +176,7 @@ public class ControllerEndpoint
 
                 // A fresh channel per attempt avoids reusing a channel that may have failed while
                 // the server was still starting.
-                using var channel = GrpcChannel.ForAddress(Address);
+                using var channel = GrpcChannel.ForAddress(Uri.UriSchemeHttp + "://" + Address);
                 var stub = new ControllerAPI.ControllerAPIClient(channel);
 
                 // Always asks for display 1 regardless of the Display property; any successful
