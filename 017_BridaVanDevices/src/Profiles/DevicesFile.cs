@@ -49,9 +49,9 @@ public sealed class DevicesFile
     /// </remarks>
     public static SpecCatalog DefaultCatalog()
     {
+        // In this build both are the declarations' own assembly, which the catalog scans itself.
         return new SpecCatalog()
-            .Scan(typeof(AgentOSDriverSpec).Assembly)
-            .Scan(typeof(IdpProvisionSpec).Assembly);
+            .Scan(new[] { typeof(AgentOSDriverSpec).Assembly, typeof(IdpProvisionSpec).Assembly }.Distinct().Where(a => a != typeof(SpecCatalog).Assembly).SelectMany(a => a.GetTypes()));
     }
 
     /// <summary>
