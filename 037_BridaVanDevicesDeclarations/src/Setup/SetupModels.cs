@@ -16,26 +16,22 @@ public enum PrerequisiteKind
     /// matter less here.
     /// </summary>
     Permission,
-    /// <summary>An installed OS/system component.</summary>
+    /// <summary>An installed OS/system component: unmet, the host cannot have the device at all.</summary>
     Platform,
     /// <summary>A persistent configuration object.</summary>
     Configuration,
-    /// <summary>A file that must exist on this machine.</summary>
-    File,
-    /// <summary>A device that must be reachable.</summary>
-    Device,
-    /// <summary>Something the device cannot work without.</summary>
-    Required,
-    /// <summary>A property of the host environment (OS, hardware).</summary>
-    Environment,
-    /// <summary>A step only the user can take by hand.</summary>
-    Manual,
-    /// <summary>A check that is run rather than installed.</summary>
+    /// <summary>A check that is run rather than installed; not a step for the user.</summary>
     Check,
-    /// <summary>An environment variable.</summary>
-    Variable,
-    /// <summary>A component built from source rather than installed.</summary>
-    BuiltFromSource
+    /// <summary>A component built from source rather than installed; not a step for the user.</summary>
+    BuiltFromSource,
+
+    // The setups name kinds in their own words; each word below is the kind above that it means.
+    Device = Platform,
+    Variable = Platform,
+    Environment = Tooling,
+    Required = Tooling,
+    File = Tooling,
+    Manual = Tooling,
 }
 
 /// <summary>

@@ -38,7 +38,7 @@ public sealed class BrowserSetup : SetupBase
         : base(
             IdOf(engine),
             DisplayName(engine) + " browser",
-            description: "The " + DisplayName(engine) + " build Playwright runs a web test in, " +
+            purpose: "The " + DisplayName(engine) + " build Playwright runs a web test in, " +
                          "when a device names this engine.")
     {
         _engine = engine;
@@ -50,9 +50,9 @@ public sealed class BrowserSetup : SetupBase
         // what to run.
         Install = new SetupOperation(
             "install",
-            title: $"Download the {engine} browser",
-            description: $"Downloads the {engine} build Playwright drives into its own cache on this computer.",
-            iconName: "download");
+            Label: $"Download the {engine} browser",
+            Blurb: $"Downloads the {engine} build Playwright drives into its own cache on this computer.",
+            Icon: "download", IsDestructive: false, RequiresConsent: false);
     }
 
     /// <summary>Which browser build this setup downloads.</summary>
@@ -103,8 +103,8 @@ public sealed class BrowserSetup : SetupBase
                 installed,
                 PrerequisiteKind.Environment,
                 "The browser build Playwright drives. A first connect downloads it too, and then waits for it.",
-                command: null,
-                userAction: true),
+                Command: null,
+                Installable: true),
         ];
     }
 

@@ -33,7 +33,7 @@ public sealed class XcodeSetup : SetupBase
         : base(
             Id,
             "Xcode",
-            description: "Apple's Xcode with its simulator runtimes, which an iOS simulator runs on.")
+            purpose: "Apple's Xcode with its simulator runtimes, which an iOS simulator runs on.")
     {
         _run = runner ?? new RealProcessRunner();
         _resolveXcrun = resolveXcrun ?? Xcrun.Resolve;
@@ -51,10 +51,10 @@ public sealed class XcodeSetup : SetupBase
             return [
                 new Prerequisite(
                     "macOS",
-                    satisfied: false,
-                    kind: PrerequisiteKind.Variable,
-                    remedy: "iOS simulators require macOS (Xcode's simctl).",
-                    command: null),
+                    IsFulfilled: false,
+                    Kind: PrerequisiteKind.Variable,
+                    Detail: "iOS simulators require macOS (Xcode's simctl).",
+                    Command: null),
                 ..Steps(hasXcodeApp: false, hasSimctl: false),
             ];
         }
@@ -76,21 +76,21 @@ public sealed class XcodeSetup : SetupBase
     [
         new(
             "Install Xcode from the App Store",
-            satisfied: hasXcodeApp,
-            kind: PrerequisiteKind.Environment,
-            remedy: "iOS simulators need the FULL Xcode install — the Command Line Tools alone are " +
+            IsFulfilled: hasXcodeApp,
+            Kind: PrerequisiteKind.Environment,
+            Detail: "iOS simulators need the FULL Xcode install — the Command Line Tools alone are " +
                     "not enough (idb_companion needs Xcode's simulator runtimes). Download Xcode " +
                     "from the App Store:",
-            command: null,
-            link: "https://apps.apple.com/app/xcode/id497799835",
-            linkLabel: "App Store",
-            userAction: false),
+            Command: null,
+            Url: "https://apps.apple.com/app/xcode/id497799835",
+            LinkLabel: "App Store",
+            Installable: false),
         new(
             "Select Xcode and accept its license",
-            satisfied: hasSimctl,
-            kind: PrerequisiteKind.Environment,
-            remedy: "Point the developer tooling at the full Xcode install and accept the license once:",
-            command: "sudo xcode-select -s /Applications/Xcode.app/Contents/Developer && " +
+            IsFulfilled: hasSimctl,
+            Kind: PrerequisiteKind.Environment,
+            Detail: "Point the developer tooling at the full Xcode install and accept the license once:",
+            Command: "sudo xcode-select -s /Applications/Xcode.app/Contents/Developer && " +
                      "sudo xcodebuild -license accept"),
     ];
 
