@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using BridaVan.Agent.Surface;
 
 namespace BridaVan.Devices.Declarations.Setup;
 
