@@ -127,7 +127,7 @@ internal sealed class ScreenTarget<TDevice, TScreen>(
     /// <summary>
     /// The refusal a reach on an unreachable target surfaces as.
     /// </summary>
-    public Func<string> Unreachable { get; init; } = DefaultUnreachable;
+    public Func<string> Unreachable { get; set; } = DefaultUnreachable;
 
     /// <summary>
     /// Selects the screen to work with, without connecting to anything: a screen that

@@ -115,6 +115,13 @@ internal sealed class WebScreenshotCapability : WebCapability
 /// </summary>
 internal sealed class WebMouseMoveCapability : WebCapability
 {
+    public WebMouseMoveCapability()
+        : base("mouse_move", "Move the mouse to the given position on the page.", Computer.Schema.Object(
+            ("x", Computer.Schema.Integer("The x coordinate to move the mouse to.")),
+            ("y", Computer.Schema.Integer("The y coordinate to move the mouse to."))))
+    {
+    }
+
     protected override async ValueTask<ToolResult> InvokeAsync(
         WebScreen screen, JsonObject input, CancellationToken cancellationToken)
     {
@@ -128,6 +135,13 @@ internal sealed class WebMouseMoveCapability : WebCapability
 
 internal sealed class WebMouseClickCapability : WebCapability
 {
+    public WebMouseClickCapability()
+        : base("mouse_click", "Click a mouse button at the current position on the page.", Computer.Schema.Require(Computer.Schema.Object(
+            ("mouse_button", Computer.Schema.MouseButton("The mouse button to click.")),
+            ("number_of_clicks", Computer.Schema.Integer("How many times to click. Defaults to 1"))), "mouse_button"))
+    {
+    }
+
     protected override async ValueTask<ToolResult> InvokeAsync(
         WebScreen screen, JsonObject input, CancellationToken cancellationToken)
     {
@@ -145,6 +159,13 @@ internal sealed class WebMouseClickCapability : WebCapability
 
 internal sealed class WebMouseScrollCapability : WebCapability
 {
+    public WebMouseScrollCapability()
+        : base("mouse_scroll", "Scroll the page with the mouse wheel at the current position.", Computer.Schema.Object(
+            ("dx", Computer.Schema.Integer("Horizontal scroll amount; positive scrolls right.")),
+            ("dy", Computer.Schema.Integer("Vertical scroll amount; positive scrolls down."))))
+    {
+    }
+
     protected override async ValueTask<ToolResult> InvokeAsync(
         WebScreen screen, JsonObject input, CancellationToken cancellationToken)
     {
@@ -198,6 +219,13 @@ internal sealed class WebMouseReleaseCapability : WebCapability
 
 internal sealed class WebTypeCapability : WebCapability
 {
+    public WebTypeCapability()
+        : base("type", "Type the given text into the focused element of the page.", Computer.Schema.Require(Computer.Schema.Object(
+            ("text", new JsonObject { ["type"] = "string", ["description"] = "The text to type." }),
+            ("typing_speed", Computer.Schema.Integer("Delay between keystrokes in milliseconds. Defaults to 50"))), "text"))
+    {
+    }
+
     private const int DefaultTypingSpeed = 50;
 
     protected override async ValueTask<ToolResult> InvokeAsync(
@@ -301,6 +329,12 @@ internal sealed class WebKeyboardReleaseCapability : WebCapability
 /// </summary>
 internal sealed class WebGotoCapability : WebCapability
 {
+    public WebGotoCapability()
+        : base("playwright_goto_tool", "Navigate the browser to the given URL.", Computer.Schema.Object(
+            ("url", new JsonObject { ["type"] = "string", ["description"] = "The URL to open." })))
+    {
+    }
+
     protected override async ValueTask<ToolResult> InvokeAsync(
         WebScreen screen, JsonObject input, CancellationToken cancellationToken)
     {
@@ -463,6 +497,16 @@ internal sealed class WebSetFileChooserFilesCapability : WebCapability
 {
     public const string ToolName = "set_file_chooser_files";
 
+    public WebSetFileChooserFilesCapability()
+        : base(ToolName, "Answer the open file chooser with the files to upload; an empty list dismisses it.", Computer.Schema.Object(
+            ("file_paths", new JsonObject
+            {
+                ["type"] = "array", ["items"] = new JsonObject { ["type"] = "string" },
+                ["description"] = "Full paths of the files to upload.",
+            })))
+    {
+    }
+
     protected override async ValueTask<ToolResult> InvokeAsync(
         WebScreen screen, JsonObject input, CancellationToken cancellationToken)
     {
@@ -504,6 +548,13 @@ internal sealed class WebSetFileChooserFilesCapability : WebCapability
 internal sealed class WebAnswerDialogCapability : WebCapability
 {
     public const string ToolName = "answer_dialog";
+
+    public WebAnswerDialogCapability()
+        : base(ToolName, "Answer the open browser dialog (alert, confirm, prompt or leave-page).", Computer.Schema.Require(Computer.Schema.Object(
+            ("accept", new JsonObject { ["type"] = "boolean", ["description"] = "true for OK, false for Cancel." }),
+            ("prompt_text", new JsonObject { ["type"] = "string", ["description"] = "The text to answer a prompt dialog with." })), "accept"))
+    {
+    }
 
     protected override async ValueTask<ToolResult> InvokeAsync(
         WebScreen screen, JsonObject input, CancellationToken cancellationToken)

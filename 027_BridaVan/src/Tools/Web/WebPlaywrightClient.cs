@@ -10,6 +10,8 @@ using Microsoft.Playwright;
 
 namespace BridaVan.Tools.Web;
 
+using MouseButton = BridaVan.Tools.Computer.MouseButton;
+
 /// <summary>
 /// Playwright-backed device layer driving a local browser window: a Playwright session, a live
 /// screenshot and keyboard/mouse input in the browser viewport, plus navigation, downloads, file

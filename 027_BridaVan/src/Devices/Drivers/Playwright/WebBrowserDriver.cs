@@ -114,7 +114,7 @@ public sealed class WebBrowserDriver : Driver
         var client = new WebPlaywrightClient(
             MapBrowser(_spec.Browser),
             _spec.Headless,
-            downloadDirectory: EffectiveDownloadDirectory,
+            downloadDir: EffectiveDownloadDirectory,
             windowSize: _spec.WindowSize
         );
         try

@@ -3,6 +3,7 @@ using BridaVan.Devices.Declarations.Drivers;
 using BridaVan.Devices.Declarations.Setup;
 using BridaVan.Devices.Setup.Browser;
 using BridaVan.Tools.Web;
+using Specs = BridaVan.Devices.Declarations.Specs;
 
 namespace BridaVan.Devices.Drivers.Playwright;
 

@@ -159,20 +159,20 @@ public sealed class WebTarget : ITarget, IScreenTarget<WebScreen>
 
     /// <inheritdoc cref="WebPlaywrightClient.ClickAsync" />
     public Task ClickAsync(
-        MouseButton button = MouseButton.Left,
+        BridaVan.Tools.Computer.MouseButton button = BridaVan.Tools.Computer.MouseButton.Left,
         int count = 1,
         CancellationToken cancellationToken = default
     ) => _screen.Device().ClickAsync(button, count, cancellationToken);
 
     /// <inheritdoc cref="WebPlaywrightClient.MouseDownAsync" />
     public Task MouseDownAsync(
-        MouseButton button = MouseButton.Left,
+        BridaVan.Tools.Computer.MouseButton button = BridaVan.Tools.Computer.MouseButton.Left,
         CancellationToken cancellationToken = default
     ) => _screen.Device().MouseDownAsync(button, cancellationToken);
 
     /// <inheritdoc cref="WebPlaywrightClient.MouseUpAsync" />
     public Task MouseUpAsync(
-        MouseButton button = MouseButton.Left,
+        BridaVan.Tools.Computer.MouseButton button = BridaVan.Tools.Computer.MouseButton.Left,
         CancellationToken cancellationToken = default
     ) => _screen.Device().MouseUpAsync(button, cancellationToken);
 
