@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using BridaVan.Devices.Declarations.Drivers;
 using BridaVan.Tools;
-using BridaVan.Devices.Declarations.Errors;
 using BridaVan.Surface;
 using BridaVan.Tools.Computer;
 
