@@ -176,13 +176,13 @@ public class ControllerEndpoint
 
                 // A fresh channel per attempt avoids reusing a channel that may have failed while
                 // the server was still starting.
-                using var channel = GrpcChannel.ForAddress(Address);
+                using var channel = GrpcChannel.ForAddress(Uri.UriSchemeHttp + "://" + Address);
                 var stub = new ControllerAPI.ControllerAPIClient(channel);
 
                 // Always asks for display 1 regardless of the Display property; any successful
                 // reply counts as the server being up.
                 await stub.GetDisplayInformationAsync(
-                    new Request_DisplayInformation { Display = 1 },
+                    new Request_Void(),
                     cancellationToken: rpcCts.Token).ConfigureAwait(false);
 
                 return true;
