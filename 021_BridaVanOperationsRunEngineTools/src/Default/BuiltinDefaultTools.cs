@@ -88,7 +88,7 @@ public static class BuiltinDefaultTools
     /// on any device.
     /// </summary>
     private static ToolCatalogEntry Entry(string id, string name, string icon, string blurb) => new(
-        id, ToolKind.Default, name, icon, blurb, null, [], [ToolDevice.Any], "");
+        id, ToolKind.Default, name, icon, blurb, null, [], [ToolDevice.Universal], "");
 
     public static IReadOnlyList<ToolCatalogEntry> Entries { get; } =
     [

@@ -163,7 +163,7 @@ internal static class RulesArea
         {
             var criteria = args.Type switch
             {
-                ValidationType.Whole => validation.WholeNumber,
+                ValidationType.Whole => (IXLValidationCriteria)validation.WholeNumber,
                 ValidationType.Decimal => validation.Decimal,
                 ValidationType.Date => validation.Date,
                 _ => validation.TextLength,

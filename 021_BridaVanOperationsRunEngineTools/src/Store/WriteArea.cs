@@ -80,7 +80,7 @@ internal static class WriteArea
         {
             ClearScope.Contents => XLClearOptions.Contents,
             ClearScope.Formats => XLClearOptions.AllFormats,
-            _ => XLClearOptions.All & ~XLClearOptions.DataType,
+            _ => XLClearOptions.All, // ClosedXML 0.105 keeps no data type to spare
         });
         call.Changed(sheet.Name, cells.RangeAddress.ToString(), $"cleared {ExcelSchema.Snake(args.Scope)}");
         return null;

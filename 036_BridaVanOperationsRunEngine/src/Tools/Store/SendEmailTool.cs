@@ -25,6 +25,22 @@ namespace BridaVan.Operations.Run.Engine.Tools.Store;
     ConfigType = typeof(EmailToolBase.EmailToolConfig))]
 public sealed class SendEmailTool : EmailToolBase
 {
+    public SendEmailTool() : base("send_email", "Send a plain-text email from a connected e-mail account.", new JsonObject
+    {
+        ["type"] = "object",
+        ["properties"] = new JsonObject
+        {
+            ["to"] = JsonSchema.String("Recipient address; several separated by commas."),
+            ["subject"] = JsonSchema.String("Subject line."),
+            ["body"] = JsonSchema.String("The message, as plain text."),
+            ["cc"] = JsonSchema.String("Optional copy recipients, separated by commas."),
+            ["account"] = JsonSchema.String("The sending account's address, when several are connected."),
+        },
+        ["required"] = new JsonArray("to", "subject", "body"),
+    })
+    {
+    }
+
     public override async ValueTask<ToolResult> InvokeAsync(
         JsonObject input,
         CancellationToken cancellationToken = default)
