@@ -29,7 +29,7 @@ public interface IRunHooks
 
     void OnError(string text) { }
 
-    void OnPhaseEnd(PhaseKind kind, string file, PhaseStatus status, string? reason) { }
+    void OnPhaseEnd(PhaseKind kind, string file, PhaseStatus status, string? reason = null) { }
 
     void OnPhaseVerdict(PhaseVerdict verdict) { }
 

@@ -635,7 +635,7 @@ namespace BridaVan.Operations.Run.Engine {
 
       // Turning GoalNotAchieved into an exception routes it through the same catch as any other
       // break, so the recorded result or BROKEN is settled there.
-      if (result.StopReason == ActStopReason.GoalNotAchieved) {
+      if (result.StopReason == ActStopReason.Failed) {
         throw new InvalidOperationException("The agent failed to complete the goal" +
           (string.IsNullOrEmpty(result.FinalText) ? "." : $": {result.FinalText}"));
       }

@@ -47,7 +47,7 @@ public sealed class RunHooks : IRunHooks
 
     public void OnError(string text) => Raise(sink => sink.OnError(text));
 
-    public void OnPhaseEnd(PhaseKind kind, string file, PhaseStatus status, string? reason) =>
+    public void OnPhaseEnd(PhaseKind kind, string file, PhaseStatus status, string? reason = null) =>
         Raise(sink => sink.OnPhaseEnd(kind, file, status, reason));
 
     public void OnPhaseVerdict(PhaseVerdict verdict) => Raise(sink => sink.OnPhaseVerdict(verdict));

@@ -1,5 +1,4 @@
 using System;
-using BridaVan.Models.Internal;
 
 namespace BridaVan.Operations.Run.Engine;
 

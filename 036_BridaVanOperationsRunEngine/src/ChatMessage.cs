@@ -11,8 +11,16 @@ public sealed record ChatMessage(
     [property: JsonPropertyName("content")] JsonElement Content,
     [property: JsonPropertyName("images")] List<string>? Images = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        [property: JsonPropertyName("at")] DateTimeOffset? At = null)
+        [property: JsonPropertyName("at")] DateTimeOffset? At = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        [property: JsonPropertyName("origin")] string? Origin = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        [property: JsonPropertyName("target")] string? Target = null)
 {
+    /// <summary>Who wrote the row: "agent", "run" or "surface" (the <see cref="Origin"/>).</summary>
+    [JsonIgnore]
+    public string? Source => Origin;
+
     /// Plain-text view of the content: a bare string's value, else (Anthropic/`ConvertedCall` blocks) the `text`
     /// blocks' text, `[calls X]` markers for `tool_use` blocks, and each `tool_result` block's text concatenated.
     public string AsText()

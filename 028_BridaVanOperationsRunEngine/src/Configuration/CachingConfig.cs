@@ -215,7 +215,7 @@ public sealed partial record CachingConfig
 
         var options = new CachingOptions
         {
-            Strategy = CachingStrategy.ReadWrite,
+            Strategy = CachingStrategy.Auto,
             CacheDir = cacheDir ?? Path.Combine(projectRoot, CacheFolderName),
             Execution = new CacheExecutionOptions
             {
@@ -226,13 +226,13 @@ public sealed partial record CachingConfig
             Writing = new CacheWritingOptions
             {
                 ParameterIdentificationStrategy = ParameterStrategy == ParameterStrategyPreset
-                    ? ParameterIdentificationStrategy.PresetDetection
-                    : ParameterIdentificationStrategy.LlmBased,
+                    ? ParameterIdentificationStrategy.Preset
+                    : ParameterIdentificationStrategy.Llm,
                 VisualVerificationMethod = VisualMethod switch
                 {
-                    VisualMethodAhash => VisualValidationMethod.AHash,
+                    VisualMethodAhash => VisualValidationMethod.Ahash,
                     VisualMethodNone => VisualValidationMethod.None,
-                    _ => VisualValidationMethod.PHash,
+                    _ => VisualValidationMethod.Phash,
                 },
                 VisualValidationRegionSize = VisualRegionSize,
             },

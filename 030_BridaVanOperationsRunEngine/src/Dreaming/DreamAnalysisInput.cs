@@ -1,6 +1,5 @@
 using System.IO.Enumeration;
 
-using BridaVan.Run.Session;
 
 namespace BridaVan.Operations.Run.Engine.Dreaming;
 

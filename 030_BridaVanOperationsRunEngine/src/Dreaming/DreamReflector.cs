@@ -3,7 +3,6 @@ using System.Text.Json;
 
 using BridaVan.Messages;
 using BridaVan.Models;
-using BridaVan.Run.Session;
 
 namespace BridaVan.Operations.Run.Engine.Dreaming;
 

@@ -19,7 +19,7 @@ public sealed class ExecutionReportsReporter : IRunReporter
 
     /// <summary>The reporter setting for a policy.</summary>
     public static ReporterSetting SettingFor(ReportPolicy policy) =>
-        new(policy != ReportPolicy.Off,
+        new(policy != ReportPolicy.Never,
             new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 [PolicyKey] = ReportPolicies.NameOf(policy),
@@ -33,7 +33,7 @@ public sealed class ExecutionReportsReporter : IRunReporter
         // A disabled reporter always means Off, whatever policy its config holds.
         if (!spec.IsEnabled(Id))
         {
-            return ReportPolicy.Off;
+            return ReportPolicy.Never;
         }
 
         return PolicyOf(spec.ConfigOf(Id));

@@ -146,17 +146,17 @@ public static class ManagementReportBuilder
             Project: projectName,
             From: request.From,
             To: request.To,
-            OldestRun: included.Count > 0 ? included[0].StartedAt : null,
-            NewestRun: included.Count > 0 ? included[^1].StartedAt : null,
+            FirstRunAt: included.Count > 0 ? included[0].StartedAt : null,
+            LastRunAt: included.Count > 0 ? included[^1].StartedAt : null,
             Plans: plans,
             Devices: devices,
             Details: details,
-            Tally: tally,
-            TestTable: testRows,
-            RunTable: runTable,
+            Totals: tally,
+            Tests: testRows,
+            Runs: runTable,
             Days: days,
             Executions: executionRows,
-            RunName: request.RunName is { Length: > 0 } name ? name : null);
+            RunNameFilter: request.RunName is { Length: > 0 } name ? name : null);
     }
 
     /// <summary>Date, run name and filters are all ANDed (§9.4), so one failure drops the run.</summary>

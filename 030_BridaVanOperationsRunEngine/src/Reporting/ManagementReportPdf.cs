@@ -33,7 +33,7 @@ public static class ManagementReportPdf
         var counts = await pdf.CountPagesAsync(documents, cancellationToken);
 
         return await pdf.RenderAsync(
-            ReportHtmlRenderer.Management(report, appendix, startPages: StartPages(appendix, counts)),
+            ReportHtmlRenderer.Management(report, appendix, pages: StartPages(appendix, counts)),
             cancellationToken);
     }
 

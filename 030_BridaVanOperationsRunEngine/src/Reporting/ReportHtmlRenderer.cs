@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using BridaVan.Agent.Models;
 using BridaVan.Operations.Run.Engine.Results;
 using BridaVan.Operations.Run.Engine.Runs;
 using Markdig;

@@ -26,9 +26,9 @@ public sealed record SliceScreenshot(int Number, ImageMediaType MediaType, strin
     /// </summary>
     private string Extension => MediaType switch
     {
-        ImageMediaType.ImageJpeg => "jpg",
-        ImageMediaType.ImageGif => "gif",
-        ImageMediaType.ImageWebp => "webp",
+        ImageMediaType.Jpeg => "jpg",
+        ImageMediaType.Gif => "gif",
+        ImageMediaType.Webp => "webp",
         _ => "png",
     };
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using BridaVan.Operations.Run.Engine;
-using BridaVan.Operations.Run.Engine.Report;
 
 namespace BridaVan.Operations.Run.Engine.Runs;
 

@@ -200,7 +200,7 @@ public static class RunReportModelBuilder
         IReadOnlyList<ReportBlock> blocks = [];
         RunReportGuidance? guidance = null;
         return new RunReportExecution(
-            id, n, startSec, suite, name, file: null, status, tag,
+            id, n, startSec, suite, name, Path: null, status, tag,
             tokens, input1, output, cacheRead, cacheWrite, guidanceSteps,
             durationSec, cost, note, blocks, guidance);
     }
@@ -331,7 +331,7 @@ public static class RunReportModelBuilder
         {
             // A user message wrapped as act: "..." shows only the quoted text; the prefix is
             // stripped only when the closing quote is last.
-            return ReportBlock.Narr("User", StripActPrefix(AsString(row.Content)), p: true);
+            return ReportBlock.Narr("User", StripActPrefix(AsString(row.Content)), strong: true);
         }
 
         if (IsRole(row, "error"))
@@ -565,11 +565,11 @@ public static class RunReportModelBuilder
             Arg: arg,
             Target: TargetOf(input as JsonObject),
             Tok: tok,
-            Input: input,
-            Output: result.Text,
-            IsError: result.IsError ? true : null,
-            Image: result.Image,
-            ImageAlt: result.Image is not null ? "screenshot" : null);
+            Params: input,
+            Result: result.Text,
+            ResultBad: result.IsError ? true : null,
+            Shot: result.Image,
+            ShotCap: result.Image is not null ? "screenshot" : null);
     }
 
     private static ToolResultInfo ResultFor(JsonElement toolUse, Dictionary<string, ToolResultInfo> results)

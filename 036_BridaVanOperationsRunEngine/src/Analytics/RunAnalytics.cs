@@ -58,7 +58,7 @@ public static class RunAnalytics {
         // Math.Round's default to-even rule; the cast to int overflows for spans longer than
         // int.MaxValue seconds.
         return new RunCompleted(facts.Source, facts.CliMode, facts.DeviceKind, end, Count(TestOutcome.Passed),
-            Count(TestOutcome.Warning), Count(TestOutcome.Failed), Count(TestOutcome.Broken),
+            Count(TestOutcome.Warning), Count(TestOutcome.Failed), Count(TestOutcome.Unclear), Count(TestOutcome.Broken),
             Count(TestOutcome.Blocked), Count(TestOutcome.Skipped), Count(TestOutcome.Stopped),
             (int)Math.Round(duration.TotalSeconds));
     }

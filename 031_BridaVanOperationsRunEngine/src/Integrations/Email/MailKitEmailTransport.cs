@@ -79,7 +79,7 @@ public sealed class MailKitEmailTransport : IEmailTransport
                 To: recipients,
                 Subject: message.Subject,
                 Date: message.Date,
-                Body: message.TextBody,
+                BodyText: message.TextBody,
                 MessageId: message.MessageId));
         }
 
