@@ -47,7 +47,7 @@ internal static class RunCommand
         // just its own error.
         WarnOfEndingSignIn(options.Configuration.Hub, console);
         var job = await JobAsync(options, prepared, console).ConfigureAwait(false);
-        var run = RunnerService.Create(request: job.Request, projectRoot: job.ProjectRoot, consoleWorkspace: job.AgentWorkspace);
+        var run = RunnerService.Create(request: job.Request, projectRoot: job.ProjectRoot, runFolder: job.AgentWorkspace);
         return await DriveAsync(job, run, setupFactory, console, cancellationToken).ConfigureAwait(false);
     }
 

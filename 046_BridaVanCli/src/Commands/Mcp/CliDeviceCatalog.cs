@@ -10,6 +10,7 @@ using BridaVan.Operations.Run.Host;
 using BridaVan.Persistence;
 using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
+using File = System.IO.File;
 
 namespace BridaVan.Cli.Commands.Mcp;
 

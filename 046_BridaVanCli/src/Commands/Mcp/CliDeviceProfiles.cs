@@ -16,6 +16,7 @@ using BridaVan.Persistence;
 using BridaVan.Projects.Devices;
 using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
+using File = System.IO.File;
 
 namespace BridaVan.Cli.Commands.Mcp;
 
