@@ -119,8 +119,8 @@ internal sealed class HeadlessTriggerRuns : ITriggerRunStarter, IDisposable
     /// </summary>
     private bool WouldReplace(Firing firing) => firing.Runs.Count > 0 && this._mode.Strategy switch
     {
-        QueueStrategy.Series => firing.Runs.TrueForAll(static r => r.Status is not RunStatus.Queued),
-        QueueStrategy.Replace => firing.Runs.TrueForAll(static r => r.Status is RunStatus.Queued),
+        QueueStrategy.CancelRunning => firing.Runs.TrueForAll(static r => r.Status is not RunStatus.Queued),
+        QueueStrategy.CancelQueued => firing.Runs.TrueForAll(static r => r.Status is RunStatus.Queued),
         _ => false,
     };
 
@@ -174,12 +174,12 @@ internal sealed class HeadlessTriggerRuns : ITriggerRunStarter, IDisposable
     {
         var queued = new List<(Run? Run, Task<int> Exit)>();
         for (var i = 0; i < runs.Count; i++)
-            queued.Add(await this.QueueAsync(firing, runs[i], i == 0 ? this._mode.Strategy : QueueStrategy.Parallel).ConfigureAwait(false));
+            queued.Add(await this.QueueAsync(firing, runs[i], i == 0 ? this._mode.Strategy : QueueStrategy.Queue).ConfigureAwait(false));
 
         var codes = await Task.WhenAll(queued.Select(static q => q.Exit)).ConfigureAwait(false);
         // Replaced runs are left out, so their code 4 never turns a firing's outcome into
         // "skipped". With no failing code this yields 0, the default of int.
-        return queued.Zip(codes).Where(static q => q.First.Run is not { Replaced: true }).Select(static q => q.Second).FirstOrDefault(static c => c != 0);
+        return queued.Zip(codes).Where(static q => q.First.Run is not { Status: RunStatus.Canceled }).Select(static q => q.Second).FirstOrDefault(static c => c != 0);
     }
 
     /// <summary>
@@ -233,17 +233,18 @@ internal sealed class HeadlessTriggerRuns : ITriggerRunStarter, IDisposable
         // Whichever ends first, the drive or the run's completion in the queue, decides which path
         // follows.
         await Task.WhenAny(exit, run.Completion).ConfigureAwait(false);
-        if (!exit.IsCompleted && run.Status is RunStatus.Replaced or RunStatus.Cancelled)
+        if (!exit.IsCompleted && run.Status is RunStatus.Canceled)
         {
-            // A cancelled run reports 130 and a replaced one reports 4, "no tests ran".
-            var code = run.Status is RunStatus.Cancelled ? 130 : 4;
+            // A cancelled run reports 130 and a replaced one reports 4, "no tests ran". The queue cancels a run it
+            // replaces; a cancel the command did not ask for is such a replacement.
+            var code = this._stop.IsCancellationRequested ? 130 : 4;
 
             // When TryForget fails, the drive has already taken the run, so its real exit code is
             // awaited instead.
             if (!this._dispatch.TryForget(run, code))
                 return await exit.ConfigureAwait(false);
 
-            if (run.Status is RunStatus.Replaced)
+            if (code == 4)
                 this._console.Warning(run.ResultMessage ?? "");
 
             return code;
@@ -354,7 +355,7 @@ internal sealed class HeadlessTriggerRuns : ITriggerRunStarter, IDisposable
         /// <summary>
         /// A firing with no runs is never marked replaced, so it still counts when it ends.
         /// </summary>
-        public void SettleReplaced() => this.Replaced = this.Runs.Count > 0 && this.Runs.TrueForAll(static r => r.Replaced);
+        public void SettleReplaced() => this.Replaced = this.Runs.Count > 0 && this.Runs.TrueForAll(static r => r.Status == RunStatus.Canceled);
     }
 
     /// <summary>Derives the run's settings from the CLI's, with the trigger's target and plan.</summary>
