@@ -11,6 +11,7 @@ using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 
 namespace BridaVan.McpServer.Hosting;
+using McpServer = ModelContextProtocol.Server.McpServer;
 
 /// <summary>
 /// The shape every BridaVan MCP surface shares: which tools it carries, the server's identity, and their switch.

@@ -4,6 +4,7 @@ using BridaVan.Projects.Devices;
 using ModelContextProtocol.Server;
 
 namespace BridaVan.McpServer.Tools;
+using McpServer = ModelContextProtocol.Server.McpServer;
 
 /// <summary>
 /// The developer tools the BridaVan screens offer under the first steps holder, for the computer and the environments: what this computer

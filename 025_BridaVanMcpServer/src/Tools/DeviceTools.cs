@@ -8,6 +8,7 @@ using BridaVan.TestCenter.Domain;
 using ModelContextProtocol.Server;
 
 namespace BridaVan.McpServer.Tools;
+using McpServer = ModelContextProtocol.Server.McpServer;
 
 /// <summary>
 /// The tools BridaVan Desktop's Devices page offers, adding a device to a project's devices.json or changing one: the computer (its own or

@@ -4,6 +4,7 @@ using BridaVan.TestCenter.Domain;
 using ModelContextProtocol.Server;
 
 namespace BridaVan.McpServer.Tools;
+using McpServer = ModelContextProtocol.Server.McpServer;
 
 /// <summary>
 /// The tools the BridaVan Desktop first steps offer for a project, creating one and opening one a folder makes BridaVan treat as a project.

@@ -8,6 +8,7 @@ using BridaVan.TestCenter.Domain;
 using ModelContextProtocol.Server;
 
 namespace BridaVan.McpServer.Tools;
+using McpServer = ModelContextProtocol.Server.McpServer;
 
 /// <summary>The steps of one run's record (<c>steps.jsonl</c>), from one step on.</summary>
 public sealed record RunSteps(IReadOnlyList<JsonElement> Steps, int From, int? Total)

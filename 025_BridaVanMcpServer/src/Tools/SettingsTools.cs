@@ -6,6 +6,7 @@ using BridaVan.TestCenter.Domain;
 using ModelContextProtocol.Server;
 
 namespace BridaVan.McpServer.Tools;
+using McpServer = ModelContextProtocol.Server.McpServer;
 
 /// <summary>
 /// The tools the BridaVan Desktop settings dialogs of a project offer: reading and changing its settings, the MCP servers

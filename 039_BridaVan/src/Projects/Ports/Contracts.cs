@@ -31,7 +31,11 @@ public enum TriggerPlacement
 
     App,
 
-    Nobody
+    Nobody,
+
+    ByRunService = RunService,
+
+    ByDesktop = App
 }
 
 /// <summary>

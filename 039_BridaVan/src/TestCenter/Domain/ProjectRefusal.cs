@@ -19,4 +19,10 @@ public enum ProjectRefusal
     Declined,
     AccessDenied,
     RunInProgress,
+    Unavailable,
+    UserDeclined,
+    InvalidRequest,
+    Invalid,
+    InvalidValue,
+    Conflict,
 }

@@ -7,4 +7,5 @@ public enum ProjectTemplateKind
 {
     Blank,
     Demo,
+    FirstSteps = Demo,
 }
