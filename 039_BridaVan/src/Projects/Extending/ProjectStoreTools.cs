@@ -1,4 +1,5 @@
 using BridaVan.Operations.Run.Engine.Configuration;
+using BridaVan.Persistence;
 using BridaVan.Operations.Run.Engine.Tools;
 using BridaVan.TestCenter.Components.Utils;
 using BridaVan.TestCenter.Domain;

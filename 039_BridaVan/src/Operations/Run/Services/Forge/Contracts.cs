@@ -1,4 +1,4 @@
-using BridaVan.Extending.Tools;
+using BridaVan.Extending;
 using BridaVan.Messages;
 
 namespace BridaVan.Operations.Run.Services.Forge;

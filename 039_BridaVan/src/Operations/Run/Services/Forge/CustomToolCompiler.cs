@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BridaVan.Operations.Forge.CustomTools;
 using BridaVan.Operations.Run.Engine.CustomTools;
 using BridaVan.Shared;
 
