@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 namespace BridaVan.Operations.Run.Host;
 
 using BridaVan.Shared;
+using Boundary = BridaVan.Shared.Boundary;
 
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Operations.Run.Services.Runs;

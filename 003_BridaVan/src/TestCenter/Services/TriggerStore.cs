@@ -160,7 +160,7 @@ public sealed class TriggerStore : IScopedStore
         // Creates the parent of the locks folder; the lock file's own folder is left for FileLock
         // to provide.
         ProjectRuntimeStorage.EnsureFolder(System.IO.Path.Combine(this.projectRoot, ".bridavan"));
-        FileStream? held = await FileLock.AcquireAsync(this.LockPath, LockWait, LockRetryInterval, ct: ct)
+        FileStream? held = await FileLock.AcquireAsync(this.LockPath, LockWait, LockRetryInterval, cancellationToken: ct)
             ?? throw new IOException($"Another BridaVan process is saving the triggers of {this.projectRoot} and still was after {(int)LockWait.TotalSeconds} s. Try again.");
         try
         {

@@ -3,6 +3,7 @@ using BridaVan.Persistence;
 using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
+using File = System.IO.File;
 
 namespace BridaVan.Projects.Plans;
 
