@@ -67,11 +67,11 @@ public sealed class RunQueue : IRunQueue, IDisposable
     {
         options ??= QueueOptions.Default;
         var projectRoot = options.ProjectRoot ?? _projects.CurrentProjectPath ?? "";
-        var run = RunnerService.Create(
+        var run = new Run(
             request,
+            options.RunId ?? Guid.NewGuid().ToString("N"),
             projectRoot,
-            options.AgentWorkspace ?? RunFolder.NewWorkspace(projectRoot, DateTimeOffset.Now),
-            options.RunId);
+            options.AgentWorkspace ?? RunFolder.NewWorkspace(projectRoot, DateTimeOffset.Now));
         try
         {
             run.SetPlannedTests(PlannedTestsResolver.Resolve(run));
@@ -109,7 +109,7 @@ public sealed class RunQueue : IRunQueue, IDisposable
         if (!entry.Dispatched)
         {
             // A run that never started has nothing to stop: it ends where it waits.
-            entry.Run.MarkCanceled(RunnerService.StoppedMessage);
+            entry.Run.MarkCanceled("Stopped by the operator.");
             Pump();
             return;
         }
@@ -182,7 +182,7 @@ public sealed class RunQueue : IRunQueue, IDisposable
         catch (Exception ex) when (Boundary.Tolerates(ex))
         {
             run.Failure ??= ex.Message;
-            run.Complete(false, RunnerService.FailedPrefix + ex.Message, isError: true);
+            run.Complete(false, "Run failed: " + ex.Message, isError: true);
         }
     }
 
