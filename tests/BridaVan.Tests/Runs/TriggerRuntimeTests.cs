@@ -1,0 +1,64 @@
+using BridaVan.Devices.Services;
+using BridaVan.Operations.Run.Engine.Runs;
+using BridaVan.Operations.Run.Host;
+using BridaVan.Operations.Run.Services.Runs;
+using BridaVan.Shared;
+using BridaVan.TestCenter.Services;
+using Xunit;
+
+namespace BridaVan.Tests.Runs;
+
+public sealed class TriggerRuntimeTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("bv-trig-").FullName;
+
+    [Fact]
+    public async Task A_due_clock_trigger_fires_its_test_as_a_scheduled_run_and_records_the_outcome()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "tests"));
+        File.WriteAllText(Path.Combine(_root, "tests", "login.md"), "# Login\n");
+        var devices = new DeviceProfileService();
+        var device = devices.Profiles[0];
+        var scope = new FixedProjectScope(_root);
+        var lease = new TriggerLease(TriggerHolder.RunHost);
+        using var triggers = new ProjectTriggers(scope, lease);
+        triggers.Add(new ClockTrigger { Id = "every-hour", TargetPath = "tests/login.md", ProfileId = device.Id, Mode = "interval" });
+        await triggers.SaveAsync();
+
+        using var queue = new RunQueue(new PassingDispatch(), scope);
+        var firer = new TriggerFirer(triggers, new HostTriggerRunStarter(devices, queue, _root));
+        using var runtime = new TriggerRuntime(scope, [new ClockTriggerPoller(triggers, firer)], lease, TimeSpan.FromMilliseconds(100));
+
+        await Until(() => triggers.Triggers.Single().LastOutcome.Length > 0);
+
+        var run = Assert.Single(queue.GetRuns());
+        Assert.Equal((RunSource.Scheduled, Path.Combine(_root, "tests", "login.md"), device.Id), (run.Source, run.Target, run.ProfileId));
+        Assert.Equal("passed", triggers.Triggers.Single().LastOutcome);
+        Assert.NotNull(triggers.Triggers.Single().LastRunUtc);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The condition did not hold in time.");
+            await Task.Delay(50);
+        }
+    }
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    /// <summary>A dispatch whose runs pass at once.</summary>
+    private sealed class PassingDispatch : IRunDispatch
+    {
+        public Task DispatchAsync(Operations.Run.Services.Runs.Run run)
+        {
+            run.MarkRunning();
+            run.Complete(true, "passed");
+            return Task.CompletedTask;
+        }
+
+        public Task CancelAsync(Operations.Run.Services.Runs.Run run) => Task.CompletedTask;
+    }
+}
