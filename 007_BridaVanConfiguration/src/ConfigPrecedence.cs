@@ -13,32 +13,21 @@ public static class ConfigPrecedence
     // Lowest first: a later layer wins over an earlier one.
     static readonly ConfigSource[] Sources =
     [
-        ConfigSource.None,
         ConfigSource.Default,
-        ConfigSource.Defaults,
         ConfigSource.AppSettings,
         ConfigSource.Stored,
-        ConfigSource.Store,
-        ConfigSource.StoredValue,
         ConfigSource.Remote,
         ConfigSource.Imported,
-        ConfigSource.File,
         ConfigSource.Document,
         ConfigSource.DotEnv,
-        ConfigSource.ManagedEnvironmentFile,
         ConfigSource.Memory,
         ConfigSource.InProcess,
         ConfigSource.Profile,
         ConfigSource.CliProfile,
         ConfigSource.SystemEnvironment,
         ConfigSource.UserEnvironment,
-        ConfigSource.Env,
         ConfigSource.Environment,
-        ConfigSource.ProcessEnvironment,
         ConfigSource.User,
-        ConfigSource.ConfigArgument,
-        ConfigSource.Argument,
-        ConfigSource.Arguments,
         ConfigSource.Flag,
     ];
 
