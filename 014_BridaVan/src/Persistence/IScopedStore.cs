@@ -34,7 +34,13 @@ public enum PersistenceScope
     /// </summary>
     Run,
     Project,
+
+    // Another name of the project's shared scope.
+    SharedConfiguration = Project,
     ProjectLocal,
+
+    // Another name of the project's personal scope.
+    ProjectPersonal = ProjectLocal,
     App,
     Machine,
     User,
@@ -50,5 +56,4 @@ public enum PersistenceScope
 
     // Further scopes the sections and stores name.
     Process, Memory, Host, UserInsecure, Organization, File, BackOffice, Config, Agent, Android, Profile,
-    SharedConfiguration, ProjectPersonal,
 }
