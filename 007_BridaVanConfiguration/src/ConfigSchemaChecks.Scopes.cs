@@ -7,24 +7,24 @@ using BridaVan.Persistence;
 internal static partial class ConfigSchemaChecks
 {
     /// <summary>
-    /// A section's scopes must keep configuration, its default must be one of them, and a section holding a secret
-    /// may not travel with the project or the user.
+    /// A section's default scope must be one it allows and one that keeps configuration, and a section holding a
+    /// secret may not travel with the project or the user.
     /// </summary>
     private static void CheckScopes(ConfigSchema catalog, ConfigSectionType section)
     {
-        if (section.Scopes is not { } scopes)
+        if (section.Scopes is not { HasDefault: true } scopes)
         {
             return;
         }
 
-        if (scopes.Allowed.Where(s => NoConfiguration.Contains(s)).Select(s => (PersistenceScope?)s).FirstOrDefault() is { } keepsNone)
-        {
-            throw new ConfigSchemaInvalidException($"Section '{section.Key}' names the scope {keepsNone}, which keeps no configuration.");
-        }
-
-        if (scopes.HasDefault && !scopes.Allowed.Contains(scopes.Default))
+        if (!scopes.Allowed.Contains(scopes.Default))
         {
             throw new ConfigSchemaInvalidException($"Section '{section.Key}' defaults to {scopes.Default}, which it does not allow.");
+        }
+
+        if (NoConfiguration.Contains(scopes.Default))
+        {
+            throw new ConfigSchemaInvalidException($"Section '{section.Key}' defaults to {scopes.Default}, which keeps no configuration.");
         }
 
         var secret = catalog.Fields.FirstOrDefault(f => f.Secret && f.Section == section.Key);
