@@ -10,27 +10,25 @@ public enum CliPathState
     /// what existing values mean.
     /// </summary>
     NotBundled = 0,
+    NoTarget = NotBundled,
     ManagedByInstaller = 1,
     InstallerPathMissing = 2,
     TemporaryLocation = 3,
+    Temporary = TemporaryLocation,
+    RunsFromDmg = TemporaryLocation,
     NotOnPath = 4,
+    OffPath = NotOnPath,
     OnPath = 5,
+    Shadowed = OnPath,
     Stale = 6,
     Conflict = 7,
+    Foreign = Conflict,
 
     /// <summary>The command's link points at this copy.</summary>
     Installed = 8,
+    Backed = Installed,
 
     /// <summary>No command is in place yet.</summary>
     Absent = 9,
-
-    // The names the installation and its surfaces give these states.
-    Backed = Installed,
     ProfileMissing = Absent,
-    NoTarget = NotBundled,
-    OffPath = NotOnPath,
-    Temporary = TemporaryLocation,
-    RunsFromDmg = TemporaryLocation,
-    Foreign = Conflict,
-    Shadowed = OnPath,
 }
