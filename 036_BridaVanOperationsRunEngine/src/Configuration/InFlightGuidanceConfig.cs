@@ -14,8 +14,7 @@ namespace BridaVan.Operations.Run.Engine.Configuration;
 /// In-Flight Guidance's switch, Cadence and the Reviewer's Model.
 /// </summary>
 [ConfigKey("inFlightGuidance")]
-[Scopes(PersistenceScope.Run,
-    PersistenceScope.Project,
+[Scopes(PersistenceScope.Project,
     PersistenceScope.Profile,
     PersistenceScope.Workspace,
     Default = PersistenceScope.Profile)]

@@ -13,8 +13,7 @@ namespace BridaVan.Operations.Run.Engine.Configuration;
 /// When a run writes an Execution Report, and the Model its reporter is called with.
 /// </summary>
 [ConfigKey("reporting")]
-[Scopes(PersistenceScope.Run,
-    PersistenceScope.Project,
+[Scopes(PersistenceScope.Project,
     PersistenceScope.Profile,
     PersistenceScope.Workspace,
     Default = PersistenceScope.Profile)]
