@@ -14,7 +14,8 @@ namespace BridaVan.Operations.Run.Engine.Configuration;
 /// In-Flight Guidance's switch, Cadence and the Reviewer's Model.
 /// </summary>
 [ConfigKey("inFlightGuidance")]
-[Scopes(PersistenceScope.Project,
+[Scopes(PersistenceScope.Run,
+    PersistenceScope.Project,
     PersistenceScope.Profile,
     PersistenceScope.Workspace,
     Default = PersistenceScope.Profile)]

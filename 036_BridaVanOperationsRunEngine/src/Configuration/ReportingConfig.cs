@@ -13,7 +13,8 @@ namespace BridaVan.Operations.Run.Engine.Configuration;
 /// When a run writes an Execution Report, and the Model its reporter is called with.
 /// </summary>
 [ConfigKey("reporting")]
-[Scopes(PersistenceScope.Project,
+[Scopes(PersistenceScope.Run,
+    PersistenceScope.Project,
     PersistenceScope.Profile,
     PersistenceScope.Workspace,
     Default = PersistenceScope.Profile)]
