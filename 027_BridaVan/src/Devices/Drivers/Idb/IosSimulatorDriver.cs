@@ -1,4 +1,3 @@
-using BridaVan.Configuration.Internal;
 using BridaVan.Devices.Declarations;
 using BridaVan.Devices.Declarations.Drivers;
 using BridaVan.Devices.Declarations.Specs;
