@@ -94,7 +94,7 @@ public static class IdbCompanion
         {
             // Stderr is only awaited on failure, where it feeds the error message.
             string stderr = await stderrTask.ConfigureAwait(false);
-            throw new AgentOsException(
+            throw new AgentOSException(
                 $"idb_companion --list failed (exit {process.ExitCode}): {Tail(stderr)}");
         }
 
@@ -239,7 +239,7 @@ public static class IdbCompanion
             if (process.HasExited)
             {
                 string stderr = await stderrTask.ConfigureAwait(false);
-                throw new AgentOsException(
+                throw new AgentOSException(
                     $"idb_companion exited (code {process.ExitCode}) before serving port {port}: {Tail(stderr)}");
             }
 
@@ -259,7 +259,7 @@ public static class IdbCompanion
             }
         }
 
-        throw new AgentOsException(
+        throw new AgentOSException(
             $"idb_companion did not open port {port} within {deadline.TotalSeconds:0}s.");
     }
 
@@ -281,7 +281,7 @@ public static class IdbCompanion
         return trimmed.Length <= 500 ? trimmed : trimmed[^500..];
     }
 
-    private static AgentOsException MissingBinary() => new(
+    private static AgentOSException MissingBinary() => new(
         "idb_companion not found. Install it on the Mac via "
             + "`brew tap facebook/fb && brew install idb-companion`, "
             + $"or set {PathEnvironmentVariable} to the binary.");

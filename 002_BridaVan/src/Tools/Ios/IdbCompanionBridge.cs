@@ -83,7 +83,7 @@ internal sealed class IdbCompanionBridge : IIdbBridge, IDisposable
             // failure rather than at idb itself. The detail surfaces both the host that
             // refused and the most likely root cause (companion not running for the
             // booted simulator).
-            throw new AgentOsException(
+            throw new AgentOSException(
                 $"Cannot reach the idb_companion at {_host}:{_port}. " +
                 "Make sure a companion is running on the Mac for the simulator you want to drive: " +
                 "`idb_companion --udid <simulator-udid> --grpc-port <port>` (install via " +
@@ -106,8 +106,8 @@ internal sealed class IdbCompanionBridge : IIdbBridge, IDisposable
             Name: td.Name,
             State: td.State,
             OsVersion: td.OsVersion,
-            ScreenWidthPx: (int)(dims?.Width ?? 0),
-            ScreenHeightPx: (int)(dims?.Height ?? 0),
+            ScreenWidth: (int)(dims?.Width ?? 0),
+            ScreenHeight: (int)(dims?.Height ?? 0),
             ScreenWidthPoints: (int)(dims?.WidthPoints ?? 0),
             ScreenHeightPoints: (int)(dims?.HeightPoints ?? 0),
             Density: dims?.Density ?? 1.0);
@@ -118,7 +118,7 @@ internal sealed class IdbCompanionBridge : IIdbBridge, IDisposable
     /// returns the encoded image bytes in <c>image_data</c>; we hand the buffer
     /// straight through without touching the pixel data.
     /// </summary>
-    public async Task<(byte[] Data, string Format)> ScreenshotAsync(CancellationToken cancellationToken = default)
+    public async Task<(byte[] ImageData, string MimeType)> ScreenshotAsync(CancellationToken cancellationToken = default)
     {
         var response = await _client.screenshotAsync(new ScreenshotRequest(), cancellationToken: cancellationToken).ConfigureAwait(false);
         return (response.ImageData.ToByteArray(), response.ImageFormat);
@@ -243,7 +243,7 @@ internal sealed class IdbCompanionBridge : IIdbBridge, IDisposable
             BundleId: app.BundleId,
             Name: app.Name,
             InstallType: app.InstallType,
-            IsRunning: app.ProcessState == InstalledAppInfo.Types.AppProcessState.Running))];
+            Running: app.ProcessState == InstalledAppInfo.Types.AppProcessState.Running))];
     }
 
     /// <summary>
@@ -400,7 +400,7 @@ internal sealed class IdbCompanionBridge : IIdbBridge, IDisposable
         }
 
         // Reached when the archive held no regular file at all, including an empty response.
-        throw new AgentOsException($"Pulling '{remotePath}' returned no file — directory pulls are not supported.");
+        throw new AgentOSException($"Pulling '{remotePath}' returned no file — directory pulls are not supported.");
     }
 
     /// <summary>

@@ -147,7 +147,7 @@ public class IosIdbClient : IAsyncDisposable
     {
         // Only the PNG bytes are used; the other two returned values are discarded.
         EnsureConnected();
-        (byte[] png, _, _) = await _bridge.ScreenshotAsync(cancellationToken).ConfigureAwait(false);
+        (byte[] png, _) = await _bridge.ScreenshotAsync(cancellationToken).ConfigureAwait(false);
         return ImageData.FromBytes(png);
     }
 
