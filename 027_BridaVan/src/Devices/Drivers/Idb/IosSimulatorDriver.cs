@@ -76,9 +76,9 @@ public sealed class IosSimulatorDriver : Driver
         new ScreenTarget<IosIdbClient, IosScreen>(
             TargetClass,
             name: () => NameOr(TargetClass),
-            state: () => ScreenTargets.StateOf(isDestroyed: _destroyed, isConnected: _client is not null),
+            state: () => ScreenTargets.StateOf(destroyed: _destroyed, connected: _client is not null),
             device: () => _client,
-            createScreen: (device, vision) => new IosScreen(device, vision.Coordinates, vision.ImageScaler),
+            screenOf: (device, vision) => new IosScreen(device, vision.Coordinates, vision.ImageScaler),
             projection: static screen => screen.Projection,
             capabilities: IosCapabilities.Default()
         )
