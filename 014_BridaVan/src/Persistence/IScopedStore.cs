@@ -34,18 +34,26 @@ public enum PersistenceScope
     /// </summary>
     Run,
     Project,
+
+    // Another name of the project's shared scope.
+    SharedConfiguration = Project,
     ProjectLocal,
+
+    // Another name of the project's personal scope.
+    ProjectPersonal = ProjectLocal,
     App,
     Machine,
     User,
+
+    // Other names of the per-user scope, as the sections name it; declared right after it so that it still prints as User.
+    Local = User,
+    Global = User,
+    ComputerUser = User,
+    UserHome = User,
     Account,
     Workspace,
     Org,
 
     // Further scopes the sections and stores name.
     Process, Memory, Host, UserInsecure, Organization, File, BackOffice, Config, Agent, Android, Profile,
-    SharedConfiguration, ProjectPersonal,
-
-    // Other names of the per-user scope.
-    Local = User, Global = User, ComputerUser = User, UserHome = User,
 }
