@@ -20,5 +20,4 @@ public class AndroidAdbClientTests
         Assert.Equal("", single.GetDisplayIdFlag());
         Assert.IsType<UnknownAndroidDisplay>(Assert.Single(AndroidAdbClient.ParseDisplays("")));
     }
-
 }
