@@ -46,7 +46,7 @@ public sealed partial class AndroidEmulatorProvisioner
                     sdk,
                     [image],
                     timeout: phases.Limit(AndroidEmulatorPhases.Download),
-                    onProgress: SdkmanagerTool.ProgressOf(percent => phases.Detail(image, percent)),
+                    onOutputLine: SdkmanagerTool.ProgressOf(percent => phases.Detail(image, percent)),
                     cancellationToken: t);
             },
             cancellationToken);

@@ -7,5 +7,10 @@ public enum CreatePolicy
     /// Reuse takes an existing instance, while Fresh always makes a new one.
     /// </summary>
     Reuse,
-    Fresh
+    Fresh,
+
+    // The code names these in other words too; each word below is the one above that it means.
+    Ensure = Reuse,
+    Create = Fresh,
+    CreateFresh = Fresh,
 }

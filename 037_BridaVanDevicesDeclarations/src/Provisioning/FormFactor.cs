@@ -8,5 +8,9 @@ public enum FormFactor
     /// </summary>
     Simulator,
     Emulator,
-    Desktop
+    Desktop,
+
+    // The code names these in other words too; each word below is the one above that it means.
+    Handheld = Emulator,
+    Single = Simulator,
 }

@@ -28,15 +28,15 @@ public sealed class ToolMissingException(string owner, string tool, string remed
 }
 
 /// <summary>Another operation holds what this one needs (an SDK folder, a setup).</summary>
-/// <param name="owner">The provisioner or setup that is busy.</param>
-/// <param name="resource">What is held.</param>
+/// <param name="setupId">The provisioner or setup that is busy.</param>
+/// <param name="sdkRoot">What is held (an SDK folder, a setup).</param>
 /// <param name="message">What the user is told.</param>
 /// <param name="innerException">The cause, if any.</param>
-public sealed class ProvisionerBusyException(string owner, string resource, string message, Exception? innerException = null)
+public sealed class ProvisionerBusyException(string setupId, string sdkRoot, string message, Exception? innerException = null)
     : Exception(message, innerException)
 {
-    public string Owner { get; } = owner;
-    public string Resource { get; } = resource;
+    public string Owner { get; } = setupId;
+    public string Resource { get; } = sdkRoot;
 }
 
 /// <summary>An instance was removed but something of it stayed behind on disk.</summary>

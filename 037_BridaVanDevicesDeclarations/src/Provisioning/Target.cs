@@ -20,5 +20,10 @@ public enum TargetType
     Mobile,
 
     /// <summary>Remote VM.</summary>
-    RemoteVm
+    RemoteVm,
+
+    // The code names these in other words too; each word below is the one above that it means.
+    Local = Mobile,
+    Device = Mobile,
+    VirtualMachine = RemoteVm,
 }

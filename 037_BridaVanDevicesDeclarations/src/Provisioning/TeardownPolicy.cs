@@ -9,5 +9,16 @@ public enum TeardownPolicy
     KeepRunning,
     Stop,
     Terminate,
-    Release
+    Release,
+
+    /// <summary>Suspend the instance (settled like a stop).</summary>
+    Pause,
+
+    /// <summary>Bring a broken instance back (settled like a stop).</summary>
+    Repair,
+
+    // The code names these in other words too; each word below is the one above that it means.
+    Keep = KeepRunning,
+    Destroy = Terminate,
+    Delete = Terminate,
 }

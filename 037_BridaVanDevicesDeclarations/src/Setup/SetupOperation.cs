@@ -19,8 +19,8 @@ public sealed record SetupOperation(
     string Label,
     string Blurb,
     string Icon,
-    bool IsDestructive,
-    bool RequiresConsent,
+    bool IsDestructive = false,
+    bool RequiresConsent = false,
     bool Removes = false
 )
 {

@@ -23,9 +23,9 @@ public sealed class AgentOsSetup : SetupBase
         "Install AgentOS",
         "Downloads AgentOS from BridaVan, checks its signature, and installs it for this computer.",
         "download",
-        AvailableToAi: false,
-        Destructive: false,
-        RequiresTask: false);
+        RequiresConsent: true,
+        IsDestructive: false,
+        Removes: false);
 
     public AgentOsSetup(AgentOsInstaller installer, Func<bool>? isSupported = null)
         : base(Id, "AgentOS", null, "The BridaVan Remote Device Controller, which a desktop test on this computer runs through.")
@@ -55,7 +55,7 @@ public sealed class AgentOsSetup : SetupBase
             ? [
                 new Prerequisite("Install AgentOS", false, PrerequisiteKind.File,
                     "AgentOS runs a desktop test on this computer. Install it here, or set the controller path " +
-                    "in Settings → AgentOS to one you installed.", RecommendedAction: true),
+                    "in Settings → AgentOS to one you installed.", Installable: true),
             ]
             : [Unavailable(AgentOsAvailability.IsIntelMac)];
     }

@@ -201,7 +201,7 @@ public sealed class AndroidSdk
         // A system image id has at least four ';'-separated parts, for example
         // "system-images;android-34;google_apis;x86_64". They map to nested folders under the SDK,
         // and any parts after the fourth are ignored. Fewer than four parts gives null.
-        return parts.Length < 4 ? null : Path.Combine([sdk, "system-images", .. parts[..4]]);
+        return parts.Length < 4 ? null : Path.Combine([sdk, .. parts[..4]]);
     }
 
     private static string? ReadPackageRevision(string packageDir)
@@ -238,7 +238,7 @@ public sealed class AndroidSdk
                 $"Download \"Command line tools only\", then unzip it so the tools land at {CmdlineTool.LatestPath(root)} — i.e. {Path.Combine(binDir, sdkmanagerFile)} exists. If the archive gives you a nested " +
                 $"cmdline-tools\\cmdline-tools folder, flatten it so there's a single \\latest\\ level.",
                 Url: "https://developer.android.com/studio#command-line-tools-only",
-                Label: "download"),
+                LinkLabel: "download"),
             Jdk.Prerequisite(root),
             new("Install the emulator", emulatorInstalled && Avdmanager.IsAvailable, PrerequisiteKind.Manual,
                 $"Open a terminal in {binDir}. First accept the Android SDK licenses " +

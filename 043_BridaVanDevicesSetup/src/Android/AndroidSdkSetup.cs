@@ -22,9 +22,9 @@ public sealed class AndroidSdkSetup : SetupBase
 
     /// <summary>Spoken once here, where the reason and the remedy meet.</summary>
     internal static Prerequisite NoVirtualization { get; } = new(
-        Id: "hardware virtualization (in a virtual machine: nested virtualization)",
-        Met: false,
-        Reason: "This computer can't run the Android emulator: hardware virtualization isn't available"
+        Label: "hardware virtualization (in a virtual machine: nested virtualization)",
+        IsFulfilled: false,
+        Detail: "This computer can't run the Android emulator: hardware virtualization isn't available"
             + " (for example in a virtual machine without nested virtualization). Use a physical Android"
             + " device instead.");
 
@@ -34,15 +34,15 @@ public sealed class AndroidSdkSetup : SetupBase
     /// </summary>
     public static SetupOperation Install { get; } = new(
         Id: "install", Label: "Install the Android SDK",
-        Description: "Downloads the command-line tools and a JDK if missing, accepts the Android SDK"
+        Blurb: "Downloads the command-line tools and a JDK if missing, accepts the Android SDK"
             + " licences, and installs platform-tools and the emulator: about 1 to 1.5 GB from Google.",
         Icon: "download", false, true, false);
 
     /// <summary>Stops running emulators first, then deletes the SDK folder.</summary>
     public static SetupOperation DeleteSdk { get; } = new(
         Id: "delete-sdk", Label: "Delete the Android SDK", Icon: "trash-2",
-        Destructive: true, Launches: true,
-        Description: "Stops running emulators and deletes the Android SDK folder in use, with the JDK"
+        IsDestructive: true, RequiresConsent: true,
+        Blurb: "Stops running emulators and deletes the Android SDK folder in use, with the JDK"
             + " inside it.");
 
     /// <summary>
@@ -50,7 +50,7 @@ public sealed class AndroidSdkSetup : SetupBase
     /// </summary>
     public static SetupOperation UpdateJdk { get; } = new(
         Id: "update-jdk", Label: "Update Java", Icon: "refresh-cw",
-        Description: "Downloads the current Java and replaces BridaVan's older download with it.");
+        Blurb: "Downloads the current Java and replaces BridaVan's older download with it.");
 
     // The emulator checks itself and exits; an accelerator that can't start hangs instead,
     // so the question has a clock of its own.
@@ -63,9 +63,9 @@ public sealed class AndroidSdkSetup : SetupBase
         EmulatorAcceleration? acceleration = null)
         : base(
             setupId: Id,
-            displayName: "Android SDK",
+            label: "Android SDK",
             clock: clock,
-            description: "The command-line tools, a Java and the emulator an Android emulator runs on.")
+            purpose: "The command-line tools, a Java and the emulator an Android emulator runs on.")
     {
         _sdk = sdk;
         _acceleration = acceleration;

@@ -54,7 +54,7 @@ public sealed class AndroidToolchainSourceStore
         // Merged with whatever else the configuration holds, rather than written whole.
         await _section.ChangeAsync(c => c with
         {
-            JdkSource = useDownloaded ? JdkSource.Downloaded : JdkSource.Bundled
+            JdkSource = useDownloaded ? JdkSource.Downloaded : JdkSource.Machine
         });
     }
 }

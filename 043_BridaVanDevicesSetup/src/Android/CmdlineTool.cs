@@ -83,7 +83,7 @@ public sealed class CmdlineTool
         try
         {
             await _sdk.Downloader.DownloadAsync(
-                url: url, destinationPath: zip, message: "Downloading command-line tools…",
+                url: url, destinationFile: zip, phaseLabel: "Downloading command-line tools…",
                 progress: progress, cancellationToken: cancellationToken);
 
             AndroidSdk.Report(progress, "Unpacking command-line tools…");

@@ -109,8 +109,8 @@ public sealed class Jdk
             + $"machine (JAVA_HOME, PATH) is ignored. \"Set up\" downloads Temurin {DownloadedMajor} into "
             + $"{Path.Combine(installRoot, Dir)}; to do it yourself, unzip the Temurin {DownloadedMajor} JDK into that folder."
         : "The SDK's sdkmanager and avdmanager are Java tools, so they need a JDK 17 or newer. Install Temurin 17 or newer, then make sure java is on your PATH or JAVA_HOME points at it. If the machine's Java must stay as it is, set the JDK to \"Downloaded\" in Settings → Machine → Android SDK instead.",
-      InstallUrl: $"https://adoptium.net/temurin/releases/?version={DownloadedMajor}",
-      Action: "download"
+      Url: $"https://adoptium.net/temurin/releases/?version={DownloadedMajor}",
+      LinkLabel: "download"
     );
 
   /// <summary>The JDK as a dependency, with its version, location, source and remedy.</summary>
@@ -133,8 +133,8 @@ public sealed class Jdk
       version,
       javaHome ?? Path.Combine(baseRoot, Dir),
       Source: source,
-      Remedy: javaHome != null ? JdkProblem(javaHome, baseRoot) : null,
-      RequiredMajor: installed ? DownloadedMajor : null
+      Warning: javaHome != null ? JdkProblem(javaHome, baseRoot) : null,
+      UpdateTo: installed ? DownloadedMajor : null
     );
   }
 
@@ -286,7 +286,7 @@ public sealed class Jdk
     // counts as downloaded.
     return java.StartsWith(Path.Combine(baseRoot, Dir), StringComparison.OrdinalIgnoreCase)
       ? ToolchainSource.Downloaded
-      : ToolchainSource.Machine;
+      : ToolchainSource.Installed;
   }
 
   private static string? JdkProblem(string javaHome, string baseRoot)

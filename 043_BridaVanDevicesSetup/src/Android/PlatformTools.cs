@@ -1,5 +1,6 @@
 using BridaVan.Devices.Declarations.Provisioning;
 using BridaVan.Devices.Declarations.Setup;
+using BridaVan.Shared.IO;
 
 namespace BridaVan.Devices.Setup.Android;
 
@@ -43,8 +44,8 @@ public sealed class PlatformTools
         ? $"adb, which BridaVan reaches every Android device through, at {beside}."
         : $"adb, which BridaVan reaches every Android device through. Download Google's platform-tools and"
           + $" unzip it so adb lands in {Path.Combine(sdkRoot, Dir)}.",
-      InstallUrl: "https://developer.android.com/tools/releases/platform-tools",
-      Action: "download"
+      Url: "https://developer.android.com/tools/releases/platform-tools",
+      LinkLabel: "download"
     );
   }
 

@@ -4,7 +4,7 @@ namespace BridaVan.Shared.IO;
 /// Writes a file atomically: into a hidden sibling with a <c>.tmp</c> extension first, then one move into place
 /// (<see cref="File.Move(string,string,bool)"/> overwrites — same folder, same volume), retrying transient move failures.
 /// </summary>
-public static class AtomicFile
+public static partial class AtomicFile
 {
     /// <summary>
     /// Four tries inside the loop plus one final try whose failure propagates.

@@ -15,7 +15,7 @@ namespace BridaVan.Shared.IO;
 /// into place, for every document a preview can read.
 /// </para>
 /// </summary>
-public static class AtomicFile
+public static partial class AtomicFile
 {
     /// <summary>
     /// How many times the move is retried before being treated as something real.
