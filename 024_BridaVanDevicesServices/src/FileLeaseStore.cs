@@ -24,7 +24,7 @@ public sealed class FileLeaseStore : ILeaseStore {
         _store = new VersionedStore<LeaseEnvelope>(
             inner: storage,
             key: Key,
-            currentVersion: CurrentVersion,
+            version: CurrentVersion,
             serialize: e => JsonSerializer.Serialize(e, options),
             deserialize: (json, version) =>
                 version == CurrentVersion ? JsonSerializer.Deserialize<LeaseEnvelope>(json, options) : null

@@ -29,7 +29,7 @@ public sealed class FileInstanceLocks : IInstanceLocks {
     /// </summary>
     private static FileStream? Open((string, string) key, string root) => FileLock.TryAcquire(
         Path.Combine(root, key.Item1, $"{key.Item2}.lock"),
-        FileLockMode.DenyAll
+        FileLockMode.Exclusive
     );
 }
 

@@ -532,6 +532,10 @@ public sealed partial class MaterializationService : IAsyncDisposable
         throw new InvalidOperationException($"{instance.Ref.Value} was not created by BridaVan Desktop, {consequence}");
     }
 
+    /// <summary>How long an instance mid-transition may take to settle: its running operation's limit, none when idle.</summary>
+    private static TimeSpan SettleLimitOf(IInstance instance) =>
+        instance.CurrentOperation is { } running ? instance.LimitOf(running) : TimeSpan.Zero;
+
     /// <summary>Destroys a profile's instance and forgets its lease, used when a profile is deleted while up.</summary>
     public async Task DeleteInstanceAsync(DeviceProfile profile, CancellationToken cancellationToken = default)
     {
