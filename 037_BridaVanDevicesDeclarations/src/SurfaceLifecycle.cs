@@ -7,5 +7,9 @@ public enum SurfaceLifecycle
     /// Reusable surfaces can be leased again, while RunScoped ones end with their run.
     /// </summary>
     Reusable,
-    RunScoped
+    RunScoped,
+
+    // The run engine names the two in its own words; each word below is the one above that it means.
+    Persistent = Reusable,
+    Engaged = RunScoped,
 }
