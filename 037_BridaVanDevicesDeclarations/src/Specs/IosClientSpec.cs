@@ -23,7 +23,7 @@ public sealed record IosClientSpec
     /// Only Udid is required; the rest default to an external controller at localhost:10882.
     /// </summary>
     public IosClientSpec(
-        string Udid,
+        string Udid = "",
         bool Managed = false,
         string Host = DefaultHost,
         int Port = DefaultCompanionPort)
