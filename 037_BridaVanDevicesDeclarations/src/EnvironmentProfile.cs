@@ -13,7 +13,9 @@ public sealed record EnvironmentProfile : Profile
     /// Everything wrong with this environment, against a lookup by name.
     /// Empty when it is sound; every problem otherwise, all at once.
     /// </summary>
-    public IReadOnlyList<string> Validate(Func<string, Profile?> find)
+    /// <param name="find">Looks a member up by id.</param>
+    /// <param name="discardStalePrompt">Validate as if the environment's device prompt were gone; the checks here read no prompt, so the answer is the same.</param>
+    public IReadOnlyList<string> Validate(Func<string, Profile?> find, bool discardStalePrompt = false)
     {
         var fault = new List<string>();
 

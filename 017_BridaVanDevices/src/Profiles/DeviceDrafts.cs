@@ -42,7 +42,7 @@ public static class DeviceDrafts
         AgentOSDriverSpec? storedDriver = identity.StoredDevice?.Driver as AgentOSDriverSpec;
         // System proxy is forced off for local hosts, since loopback traffic never goes through
         // one even when the box is ticked.
-        var client = new AgentOSClientSpec(Host: trimmedHost, ServicePort: port, UseSystemProxy: !local && useSystemProxy,
+        var client = new AgentOSClientSpec(Host: trimmedHost, Port: port, UseProxy: !local && useSystemProxy,
             ControllerPath: Blank(controllerPath)) { ConnectTimeoutMs = identity.ConnectTimeoutMs };
         // Display and user session are carried over from the stored driver so a save never drops
         // settings this form does not show.
@@ -219,7 +219,7 @@ public static class DeviceDrafts
             errors = environment.Validate(find, discardStalePrompt: true);
             // If errors remain even without the prompt, the prompt is kept and the second pass's
             // errors are joined and shown.
-            if (errors.Count == 0) environment.DevicePrompt = null;
+            if (errors.Count == 0) environment = environment with { DevicePrompt = null };
         }
         return errors.Count > 0 ? ProfileBuildResult.Fail(string.Join(" ", errors)) : ProfileBuildResult.Ok(environment);
     }

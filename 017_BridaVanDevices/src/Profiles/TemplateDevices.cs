@@ -22,7 +22,7 @@ public static class TemplateDevices
         // and iOS get one only when a suggestion of that kind exists, and only the first of each.
         var byTarget = new Dictionary<TestTarget, DeviceProfile>
         {
-            [TestTarget.Browser] = WebBrowser(),
+            [TestTarget.Web] = WebBrowser(),
             [TestTarget.Desktop] = DeviceProfileService.DefaultProfiles().OfType<DeviceProfile>().First()
         };
         if (suggested.FirstOrDefault(p => p.Kind == "android") is { } android)
@@ -35,13 +35,13 @@ public static class TemplateDevices
         }
 
         // A run that asked for the desktop leads with it; any other leads with the browser.
-        var first = picked.Contains(TestTarget.Desktop) ? TestTarget.Desktop : TestTarget.Browser;
+        var first = picked.Contains(TestTarget.Desktop) ? TestTarget.Desktop : TestTarget.Web;
         // The fixed targets after the picked ones place desktop, Android and iOS even when not
         // picked. Browser appears twice so that it comes second after a desktop lead.
         IEnumerable<TestTarget> order =
         [
             first,
-            TestTarget.Browser,
+            TestTarget.Web,
             .. picked,
             TestTarget.Desktop,
             TestTarget.Android,
@@ -64,6 +64,6 @@ public static class TemplateDevices
         Name = "Web browser",
         Description = "A Chromium window on this computer.",
         Icon = "globe",
-        Client = new WebClientSpec("chromium", false, DeviceDrafts.DefaultDownloadDirectory, HomeUrl: "https://www.vendor-home.example")
+        Client = new WebClientSpec("chromium", false, DeviceDrafts.DefaultDownloadDirectory, StartUrl: "https://www.vendor-home.example")
     };
 }

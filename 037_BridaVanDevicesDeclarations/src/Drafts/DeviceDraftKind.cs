@@ -3,7 +3,16 @@ namespace BridaVan.Devices.Declarations.Drafts;
 /// <summary>The device kinds the draft editor can author.</summary>
 public enum DeviceDraftKind
 {
-    Computer, WebBrowser, AndroidDevice, AndroidEmulator, IosSimulator, Environment, Companion, RemoteVm
+    Computer, WebBrowser, AndroidDevice, AndroidEmulator, IosSimulator, Environment, Companion, RemoteVm,
+
+    // The drafts name some kinds in other words too; each word below is the kind above that it means.
+    LocalComputer = Computer,
+    Browser = WebBrowser,
+    EmulatedDevice = AndroidEmulator,
+    SimulatedDevice = IosSimulator,
+    CompanionDevice = Companion,
+    RemoteDevice = RemoteVm,
+    RemoteBridaVanVm = RemoteVm,
 }
 
 /// <summary>String name mapping for <see cref="DeviceDraftKind"/>.</summary>

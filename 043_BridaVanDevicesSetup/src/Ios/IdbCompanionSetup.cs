@@ -1,5 +1,4 @@
 using BridaVan.Devices.Declarations.Setup;
-using BridaVan.Tools.Ios;
 
 namespace BridaVan.Devices.Setup.Ios;
 
@@ -18,7 +17,7 @@ public sealed class IdbCompanionSetup : SetupBase
     public IdbCompanionSetup(Func<string?>? resolveCompanion = null, Func<bool>? isMacOS = null)
         : base(Id, "idb companion", purpose: "Facebook's idb_companion, which drives an iOS simulator for a test.")
     {
-        _resolve = resolveCompanion ?? IdbCompanion.ResolvePath;
+        _resolve = resolveCompanion ?? ResolveCompanion;
         _isMacOS = isMacOS ?? OperatingSystem.IsMacOS;
     }
 
@@ -35,4 +34,17 @@ public sealed class IdbCompanionSetup : SetupBase
                 Url: "https://fbidb.io/docs/installation",
                 LinkLabel: "idb"),
         ]);
+
+    /// <summary>idb_companion where the iOS driver looks for it: BRIDAVAN_IDB_COMPANION_PATH, then PATH, then Homebrew's folders.</summary>
+    private static string? ResolveCompanion()
+    {
+        if (Environment.GetEnvironmentVariable("BRIDAVAN_IDB_COMPANION_PATH") is { Length: > 0 } configured && File.Exists(configured))
+            return configured;
+        return (Environment.GetEnvironmentVariable("PATH") ?? "")
+            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
+            .Select(dir => Path.Combine(dir, "idb_companion"))
+            .Append("/opt/homebrew/bin/idb_companion")
+            .Append("/usr/local/bin/idb_companion")
+            .FirstOrDefault(File.Exists);
+    }
 }
