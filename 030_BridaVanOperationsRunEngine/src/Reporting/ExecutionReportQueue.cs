@@ -110,7 +110,7 @@ public sealed class ExecutionReportQueue(ExecutionReportWriter writer, Func<Exec
         {
             // The unavailability is recorded so it stays visible instead of reading
             // like a job that is still in flight.
-            var sidecar = new ExecutionReportSidecar(1, ExecutionReportState.Unavailable,
+            var sidecar = new ExecutionReportSidecar(1, ExecutionReportState.Failed,
                 DateTimeOffset.UtcNow, null, 0, 0, 0, 0, null, "No model to write the report with: " + exception.Message);
             try
             {
