@@ -9,7 +9,7 @@ namespace BridaVan.Shared.Analytics;
 /// Telemetry consent.
 /// </summary>
 [ConfigKey("analytics")]
-[Scopes(PersistenceScope.Global, PersistenceScope.Machine, Default = PersistenceScope.Machine)]
+[Scopes(PersistenceScope.Global, PersistenceScope.Machine, Default = PersistenceScope.Global)]
 public sealed record AnalyticsConfig : IConfigPart<BridaVanConfig>
 {
     /// <summary>Whether BridaVan may receive usage data from this machine: undecided, granted or denied.</summary>
@@ -31,7 +31,7 @@ public sealed record AnalyticsConfig : IConfigPart<BridaVanConfig>
     /// <inheritdoc />
     public IBridaVanConfig AfterChangeFrom(IBridaVanConfig previous, DateTimeOffset now) => Consent switch
     {
-        ConsentDecision.Unspecified => this with { AnsweredAt = null, ConsentTextVersion = null },
+        ConsentDecision.Undecided => this with { AnsweredAt = null, ConsentTextVersion = null },
         var _ when previous is AnalyticsConfig { AnsweredAt: not null } p => Consent != p.Consent
             || (Consent != ConsentDecision.Denied && p.ConsentTextVersion != 2)
             ? this with { AnsweredAt = now, ConsentTextVersion = 2 }
