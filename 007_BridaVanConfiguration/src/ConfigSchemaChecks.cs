@@ -73,7 +73,7 @@ internal static partial class ConfigSchemaChecks
     /// <summary>
     /// Scopes, the default among them, that CheckScopes treats as keeping no configuration.
     /// </summary>
-    private static readonly PersistenceScope[] NoConfiguration = [default, PersistenceScope.Memory, PersistenceScope.Host];
+    private static readonly PersistenceScope[] NoConfiguration = [PersistenceScope.Memory, PersistenceScope.Host];
 
     /// <summary>
     /// Scopes CheckScopes treats as travelling with the project or the user.
