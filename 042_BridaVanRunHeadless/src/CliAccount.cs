@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Security.Claims;
 using BridaVan.App.Http;
+using BridaVan.AppData.Auth;
 using BridaVan.AppData.Settings;
 using BridaVan.AppData.Storage;
 using BridaVan.Desktop.Core.Auth;

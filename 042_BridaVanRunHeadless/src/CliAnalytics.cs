@@ -170,13 +170,13 @@ internal sealed class CliAnalytics : IAsyncDisposable
     public static CliExit ExitOf(int code) => code switch
     {
         0 => CliExit.Ok,
-        1 => CliExit.AgentFailure,
+        1 => CliExit.TestFailures,
         2 => CliExit.Usage,
-        3 => CliExit.NoLicense,
-        4 => CliExit.ConfigInvalid,
-        5 => CliExit.Infrastructure,
-        130 => CliExit.Cancelled,
-        _ => CliExit.Crashed,
+        3 => CliExit.Config,
+        4 => CliExit.NoVerdict,
+        5 => CliExit.NotConclusive,
+        130 => CliExit.Canceled,
+        _ => CliExit.Other,
     };
 
     /// <summary>Learn who this machine belongs to, once.</summary>
@@ -187,8 +187,8 @@ internal sealed class CliAnalytics : IAsyncDisposable
             configuration.Entitlement switch
             {
                 ModelEntitlement.License => EntitlementKind.License,
-                ModelEntitlement.Workspace => EntitlementKind.Workspace,
-                _ => EntitlementKind.Unknown,
+                ModelEntitlement.Workspace => EntitlementKind.Hub,
+                _ => EntitlementKind.None,
             });
 
     /// <summary>

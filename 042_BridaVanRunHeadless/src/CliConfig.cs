@@ -359,7 +359,7 @@ internal sealed class CliConfig(CliConfiguration configuration, CliWorkspace? wo
         var settings = await model.ReadAsync();
         return settings.Provider switch
         {
-            ModelProvider.AnthropicVertex =>
+            ModelProvider.Vertex =>
                 await validator.ValidateVertexAsync(settings.Vertex?.ProjectId, settings.Vertex?.Location,
                     await model.GetVertexCredentialsAsync(), settings.ModelId, cancellationToken),
 

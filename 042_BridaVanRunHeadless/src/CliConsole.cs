@@ -129,8 +129,8 @@ internal sealed class CliConsole(
         (TestOutcomes.FromReportVerdict(status) ?? TestOutcomes.FromPhaseEnd(status)) switch
         {
             TestOutcome.Passed => Green,
-            TestOutcome.Failed or TestOutcome.Errored => Red,
-            TestOutcome.Stopped or TestOutcome.Canceled => Dim,
+            TestOutcome.Failed or TestOutcome.Error => Red,
+            TestOutcome.Stopped => Dim,
             _ => Yellow,
         };
 
