@@ -76,8 +76,11 @@ public sealed class CliAccountTests
                     return Json($$"""{"access_token":"{{Jwt("""{"sub":"auth0|u1"}""")}}","refresh_token":"rt-1","id_token":"{{Jwt("""{"sub":"auth0|u1","email":"dev@customer.example"}""")}}","token_type":"Bearer","expires_in":3600}""");
                 case "/api/v1/workspace-memberships":
                     var names = new Dictionary<Guid, string> { [Team] = "Team", [Other] = "Other" };
-                    var rows = string.Join(",", workspaces.Select(id => $$"""{"workspaceId":"{{id}}","workspace":{"id":"{{id}}","name":"{{names[id]}}"}}"""));
-                    return Json($$"""{"data":[{{rows}}],"count":{{workspaces.Length}}}""");
+                    return Json(System.Text.Json.JsonSerializer.Serialize(new
+                    {
+                        data = workspaces.Select(id => new { workspaceId = id, workspace = new { id, name = names[id] } }),
+                        count = workspaces.Length,
+                    }));
                 default:
                     return new HttpResponseMessage(HttpStatusCode.NotFound);
             }
