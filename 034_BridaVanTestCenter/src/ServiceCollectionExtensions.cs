@@ -34,6 +34,7 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton(TimeProvider.System);
         services.AddScoped<EditorTabState>();
         services.AddScoped<GitCommitDrafts>();
+        services.AddScoped<ScheduleBinder>();
         services.AddScoped<TestForgeIngestion>();
         services.AddScoped<IntegrationConnectService>();
         services.TryAddSingleton<ISystemPermissions, UnsupportedSystemPermissions>();
