@@ -2,8 +2,10 @@ namespace BridaVan.Tools.BridaVanController;
 
 /// <summary>Options for installing the Controller.</summary>
 /// <param name="InstallDirectory">The directory to install the Controller into.</param>
+/// <param name="DownloadUrlFormat">A download source with its archive URL carrying a runtime-identifier (RID) placeholder.</param>
 public sealed record ControllerInstallerOptions(
-    string InstallDirectory
+    string InstallDirectory,
+    string DownloadUrlFormat = ControllerInstallerOptions.DefaultDownloadUrlFormat
 )
 {
     /// <summary>
@@ -11,11 +13,6 @@ public sealed record ControllerInstallerOptions(
     /// The <c>{0}</c> placeholder is replaced with a runtime-identifier (RID) that names the device architecture e.g. win-x64.
     /// </summary>
     public const string DefaultDownloadUrlFormat = "https://downloads.example/releases/UIController/26.7.1/RemoteDeviceController-26.7.1-{0}.zip";
-
-    /// <summary>
-    /// A download source with its archive URL carrying a runtime-identifier (RID) placeholder.
-    /// </summary>
-    public string DownloadUrlFormat { get; init; } = DefaultDownloadUrlFormat;
 
     /// <summary>
     /// Maximum time the download may go without receiving any data before it is aborted.
