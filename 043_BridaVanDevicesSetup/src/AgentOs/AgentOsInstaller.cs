@@ -87,9 +87,9 @@ public sealed class AgentOsInstaller
             return foundNow;
 
         var installer = new ControllerInstaller(_http, new ControllerInstallerOptions(
-            _seams.InstallDirectory,
-            _downloadUrlFormat)
+            _seams.InstallDirectory)
         {
+            DownloadUrlFormat = _downloadUrlFormat,
             VerifyReleaseAsync = _seams.VerifyReleaseAsync,
             MoveDirectory = _seams.MoveDirectory
         });
