@@ -94,7 +94,20 @@ public abstract class ProvisionedInstance : IInstance
 
     public async Task RecheckAsync(CancellationToken cancellationToken = default)
     {
-        var instance = InstanceRefOrThrow();
+        // A ref that names no instance yet (before a create gives it a handle): nothing exists.
+        if (Ref is not InstanceRef instance)
+        {
+            lock (_gate)
+            {
+                if (CurrentOperation is null)
+                    State = InstanceState.Absent;
+                ObservedAt = _clock.GetUtcNow();
+            }
+
+            Changed?.Invoke();
+            return;
+        }
+
         var state = await ReadCoreAsync(instance, cancellationToken).ConfigureAwait(false);
         var detail = await InspectCoreAsync(instance, state, cancellationToken).ConfigureAwait(false);
         lock (_gate)

@@ -3,6 +3,8 @@ using BridaVan.Devices.Materialization.Idp;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
+using BridaVan.DeviceManagement.Provisioning.Idp;
+
 namespace BridaVan.Devices.Materialization;
 
 /// <summary>
@@ -49,7 +51,7 @@ public static class ProvisionerServiceCollectionExtensions
         services.AddSingleton(sp => new IdpProvisioner(
             client: sp.GetRequiredService<IdpApiClient>(),
             credentials: sp.GetRequiredService<IIdpCredentials>(),
-            probe: sp.GetRequiredService<BridaVan.Devices.Declarations.Drivers.AgentOsProbe>()));
+            answers: sp.GetRequiredService<BridaVan.Devices.Declarations.Drivers.AgentOsProbe>()));
         services.AddSingleton<BridaVan.Devices.Declarations.Provisioning.IProvisioner>(
             sp => sp.GetRequiredService<IdpProvisioner>());
         services.AddSingleton<BridaVan.Devices.Declarations.Provisioning.IInstanceDiscovery>(

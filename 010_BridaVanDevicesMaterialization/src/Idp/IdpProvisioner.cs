@@ -6,6 +6,8 @@ using BridaVan.Devices.Declarations.Setup;
 using BridaVan.Devices.Declarations.Specs;
 using static BridaVan.Devices.Declarations.DeviceRef;
 
+using BridaVan.DeviceManagement.Provisioning.Idp;
+
 namespace BridaVan.Devices.Materialization.Idp;
 
 /// <summary>
@@ -54,7 +56,7 @@ public sealed class IdpProvisioner(
     public ProviderCategory Category => ProviderCategory.VirtualMachine;
 
     public bool Supports(TargetSpec target) => target.Type == TargetType.VirtualMachine;
-    public IInstance Resolve(ProvisionSpec spec, ProfileRef profile) => new IdpInstance(this, spec, profile);
+    public IInstance Resolve(ProvisionSpec spec, ProfileRef profile) => new IdpInstance(this, spec, profile, CreatedBy.Operation);
     public IInstance Reconstruct(ProvisionLease lease) => new IdpInstance(this, lease);
 
     static IdpProvisionSpec Own(ProvisionSpec spec)
@@ -106,22 +108,22 @@ public sealed class IdpProvisioner(
         return
         [
             new Prerequisite(
-                Name: "IDP endpoint configured",
-                Met: hasEndpoint,
+                Label: "IDP endpoint configured",
+                IsFulfilled: hasEndpoint,
                 Kind: PrerequisiteKind.Required,
-                Details:
+                Detail:
                     "The IDP API endpoint ships with the app per environment (dev/prod). If it's missing, enter it in "
                     + "Settings → IDP or run 'bridavan config set idp.endpoint <url>', then restart."),
 
             new Prerequisite(
-                Name: "Add your IDP API key",
-                Met: hasKey,
+                Label: "Add your IDP API key",
+                IsFulfilled: hasKey,
                 Kind: PrerequisiteKind.Required,
-                Details:
+                Detail:
                     $"Generate a key in the IDP web console under API Keys, then paste it into Settings → IDP "
                     + $"(or run 'bridavan config set idp.apiKey').",
-                ActionUrl: credentials.ConsoleUrl,
-                ActionLabel: "open IDP"),
+                Url: credentials.ConsoleUrl,
+                LinkLabel: "open IDP"),
         ];
     }
 
@@ -144,7 +146,7 @@ public sealed class IdpProvisioner(
 
         try
         {
-            var cloud = await client.GetCloudOptionsAsync(cancellationToken: cancellationToken);
+            var cloud = await client.GetCloudOptionsAsync(ct: cancellationToken);
             // A null response and null lists both become empty choices. Entries without a name are
             // dropped below, while the first entry is still taken as the selection even when it
             // has no name, in which case the selection is null.
@@ -158,7 +160,7 @@ public sealed class IdpProvisioner(
 
         return new ProvisionOptions([
             new OptionGroup(
-                SpecProperty: "MachineType",
+                Key: "MachineType",
                 Label: "Machine type",
                 Kind: OptionKind.Choice,
                 Choices:
@@ -166,11 +168,11 @@ public sealed class IdpProvisioner(
                     ..machineTypes.Where(m => m.Name is not null).Select(
                         m => new OptionValue(m.Name!, InstanceLabel(m), Offline: true)),
                 ],
-                Selected: machineTypes.FirstOrDefault()?.Name,
-                Writable: true),
+                Default: machineTypes.FirstOrDefault()?.Name,
+                Required: true),
 
             new OptionGroup(
-                SpecProperty: nameof(IdpProvisionSpec.SourceImage),
+                Key: nameof(IdpProvisionSpec.SourceImage),
                 Label: "Image",
                 Kind: OptionKind.Choice,
                 Choices:
@@ -178,24 +180,24 @@ public sealed class IdpProvisioner(
                     ..images.Where(i => i.Name is not null).Select(
                         i => new OptionValue(i.Name!, i.Description ?? i.Name!, Offline: true)),
                 ],
-                Selected: images.FirstOrDefault()?.Name,
-                Writable: true),
+                Default: images.FirstOrDefault()?.Name,
+                Required: true),
 
             new OptionGroup(
-                SpecProperty: nameof(IdpProvisionSpec.DiskSizeGb),
+                Key: nameof(IdpProvisionSpec.DiskSizeGb),
                 Label: "Disk (GB)",
                 Kind: OptionKind.Text,
                 Choices: [],
-                Selected: "60",
-                Writable: false),
+                Default: "60",
+                Required: false),
 
             new OptionGroup(
-                SpecProperty: nameof(IdpProvisionSpec.TerminationMinutes),
+                Key: nameof(IdpProvisionSpec.TerminationMinutes),
                 Label: "Auto-terminate after (min)",
                 Kind: OptionKind.Text,
                 Choices: [],
-                Selected: null,
-                Writable: false),
+                Default: null,
+                Required: false),
         ]);
     }
 
@@ -377,6 +379,33 @@ public sealed class IdpProvisioner(
 
         throw new IdpApiException(
             $"VM '{instanceHandle}' no longer exists (IDP state {vm.State} = terminated). Press Start again to create a new one.");
+    }
+
+    /// <summary>
+    /// Start the VM unless it is already coming up, wait for its address, then for AgentOS on it;
+    /// returns the AgentOS client at that address with the VM's login.
+    /// </summary>
+    internal async Task<InstanceExport> StartAsync(
+        InstanceRef instance,
+        ProvisionSpec spec,
+        OperationPhases? phases = null,
+        CancellationToken cancellationToken = default)
+    {
+        var instanceHandle = IdOf(instance);
+        phases = PhasesOf(phases, IdpInstanceOperations.Start, instanceHandle, spec);
+        await EnsureConfiguredAsync(cancellationToken);
+        var vm = await client.GetVmAsync(instanceHandle, cancellationToken);
+        RequireNotTerminated(instanceHandle, vm);
+        var recognised = vm is not null && KnownState(vm.State) is not null;
+        if (!await AlreadyComingUpAsync(vm, spec, recognised, cancellationToken))
+        {
+            await SubmitStartAsync(instanceHandle, vm, recognised, phases, cancellationToken);
+        }
+
+        var up = await WaitForVmAsync(instanceHandle, phases, cancellationToken);
+        var port = PortFor(spec);
+        await WaitForAgentOsAsync(up.ReachableHost!, port, phases, cancellationToken);
+        return ExportOf(up.ReachableHost!, port, up);
     }
 
     async Task<bool> AlreadyComingUpAsync(
@@ -618,12 +647,10 @@ public sealed class IdpProvisioner(
             Icon = "server",
             Client = new AgentOSClientSpec(
                 Host: "",
-                Port: DefaultAgentOsPort,
-                Ignore: false,
-                ServerLogLevel: null),
+                Port: DefaultAgentOsPort),
             Provision = new IdpProvisionSpec(
                 Lifecycle: Lifecycle.AlwaysOn,
-                Timeouts: null,
+                TimeoutMs: null,
                 CloudProvider: 2),
         };
 
@@ -737,7 +764,7 @@ public sealed class IdpProvisioner(
         }
 
         return new InstanceExport(
-            [new AgentOSClientSpec(host, port, Ignore: false, ServerLogLevel: null)],
+            [new AgentOSClientSpec(host, port)],
             secrets);
     }
 

@@ -1,5 +1,6 @@
 using BridaVan.AppData.UserConfiguration;
 using BridaVan.Configuration;
+using BridaVan.DeviceManagement.Provisioning.Idp;
 using Microsoft.Extensions.Configuration;
 
 namespace BridaVan.Devices.Materialization.Idp;

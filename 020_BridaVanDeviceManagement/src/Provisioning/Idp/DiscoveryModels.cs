@@ -1,3 +1,5 @@
+using BridaVan.Devices.Materialization.Idp;
+
 namespace BridaVan.DeviceManagement.Provisioning.Idp;
 
 /// <summary>

@@ -7,19 +7,23 @@ using System.Text.Json.Serialization;
 // provider logic — the IDP connect provider owns phase wording and the
 // provision-first teardown order.
 
+using BridaVan.Devices.Materialization.Idp;
+
 namespace BridaVan.DeviceManagement.Provisioning.Idp;
 
 /// <summary>Thrown for an IDP non-success response, carrying status and body.</summary>
 public sealed class IdpApiException : Exception
 {
     public IdpApiException(string message) : base(message) { }
+
+    public IdpApiException(string message, Exception? innerException) : base(message, innerException) { }
 }
 
 /// <summary>
 /// Transport client over the IDP API. The handler chain supplies auth (see
 /// <see cref="IdpAuthHandler"/>); this class only composes paths and (de)serializes.
 /// </summary>
-public sealed class IdpApiClient
+public sealed partial class IdpApiClient
 {
     /// <summary>
     /// Case-insensitive reading lets PascalCase response bodies bind as well as camelCase ones.

@@ -2,6 +2,8 @@
 // from vault (server-side only — anyone holding it can create VMs), supplied by an
 // IIdpCredentials implementation.
 
+using BridaVan.Devices.Materialization.Idp;
+
 namespace BridaVan.DeviceManagement.Provisioning.Idp;
 
 /// <summary>Outgoing-request handler adding the IDP API key when the request did not set one.</summary>
