@@ -22,7 +22,7 @@ public sealed class CustomToolsSource : IToolSource
 
     public async Task<LoadedTools> LoadAsync(ToolSourceRequest request, CancellationToken cancellationToken = default)
     {
-        IReadOnlyList<Tool> custom = await RoslynScriptLoader.LoadPerTargetAsync(
+        IReadOnlyList<IReadOnlyList<Tool>> custom = await RoslynScriptLoader.LoadPerTargetAsync(
                 request.Project, request.Notices, request.Targets, request.Capabilities, cancellationToken)
             .ConfigureAwait(false);
         // Only the first list is filled. The second is always empty here.
