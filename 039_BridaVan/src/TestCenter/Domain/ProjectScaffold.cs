@@ -361,7 +361,7 @@ public static class ProjectScaffold
             // The existence check and the write are separate steps, so a file created between them
             // by another process is still overwritten. Within this method, only absent files are
             // written.
-            if (!File.Exists(full)) File.WriteAllText(full, content);
+            if (!System.IO.File.Exists(full)) System.IO.File.WriteAllText(full, content);
         }
     }
 
