@@ -1,0 +1,17 @@
+#!/bin/sh
+# Installs the macOS tool stand-ins at the paths the desktop calls (/usr/bin/security, /usr/bin/osascript,
+# /usr/bin/open) on Linux, only where the real tool is absent (Debian's /usr/bin/open is kbd's openvt: replaced).
+# Run by the desktop's start command (README); needs root, or sudo.
+set -e
+here=$(cd "$(dirname "$0")" && pwd)
+[ "$(uname -s)" = Darwin ] && exit 0
+sudo=""; [ "$(id -u)" = 0 ] || sudo=sudo
+for tool in security osascript open; do
+  target=/usr/bin/$tool
+  if [ -e "$target" ] && ! { [ "$tool" = open ] && readlink -f "$target" | grep -q openvt; } \
+     && ! grep -qs "Stand-in for macOS" "$target"; then
+    continue
+  fi
+  $sudo install -m 0755 "$here/$tool" "$target"
+  echo "installed $target (stand-in)"
+done
