@@ -1,7 +1,7 @@
 // Stand-in for a model server: the Anthropic messages shape (POST /v1/messages, 011 AnthropicVlmProvider) and the OpenAI
 // chat-completions shape (POST /v1/chat/completions, 011 OpenAICompatibleVlmProvider / OpenAIVlmProvider), plus /v1/models.
 // Each reply is worked out from the request, so an agent's act loop calls its tools and ends: with no tool called yet it
-// calls the tool the last user text names, else a screenshot tool, else record_test_result; after a tool result it calls
+// calls the tool the last user text names in backticks, else a screenshot tool, else record_test_result; after a tool result it calls
 // record_test_result with the passing status; after record_test_result (or with no tools) it ends its turn with text.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -79,7 +79,7 @@ public static class Model
         if (called.Count == 0)
         {
             var asked = seen.LastOrDefault(s => s.Role == "user")?.Text ?? "";
-            var first = tools.FirstOrDefault(t => t.Name != EndTool && asked.Contains(t.Name, StringComparison.OrdinalIgnoreCase));
+            var first = tools.FirstOrDefault(t => t.Name != EndTool && asked.Contains($"`{t.Name}`", StringComparison.Ordinal));
             if (first.Name is null) first = tools.FirstOrDefault(t => t.Name.Contains("screenshot", StringComparison.OrdinalIgnoreCase));
             if (first.Name is null) first = end.Name is null ? tools[0] : end;
             return first.Name == EndTool ? Verdict(end, "no tool to look with was offered") : new Turn($"I start with {first.Name}.", first.Name, Arguments(first.Schema));
