@@ -16,6 +16,7 @@ using BridaVan.Devices.Services;
 using BridaVan.Operations.Run;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Shared;
+using Boundary = BridaVan.Shared.Boundary;
 using BridaVan.Shared.Analytics;
 using BridaVan.Shared.Auth;
 using BridaVan.Shared.Cli;
