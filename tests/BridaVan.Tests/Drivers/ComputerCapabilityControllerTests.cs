@@ -40,7 +40,8 @@ public sealed class ComputerCapabilityControllerTests : IAsyncLifetime
 
     private async Task<Tool> ToolAsync(string name)
     {
-        var client = new ControllerAgentOSClient("127.0.0.1", _port);
+        // The controller is known to be listening, so the client attaches to it instead of starting one.
+        var client = new ControllerAgentOSClient("127.0.0.1", _port, portProbe: (_, _, _) => Task.FromResult(true));
         await client.ConnectAsync();
         var target = new ComputerTarget(client, () => "computer", () => TargetState.Ready);
         await target.BindAsync(ModelVision.Default);
@@ -85,7 +86,6 @@ public sealed class ComputerCapabilityControllerTests : IAsyncLifetime
             return Task.FromResult(new Response_StartSession { SessionInfo = Session });
         }
 
-        public override Task<Response_GetDisplayInformation> GetDisplayInformation(Request_Void request, ServerCallContext context) => Task.FromResult(new Response_GetDisplayInformation());
         public override Task<Response_Void> StartExecution(Request_StartExecution request, ServerCallContext context) => Task.FromResult(new Response_Void());
         public override Task<Response_Void> StopExecution(Request_StopExecution request, ServerCallContext context) => Task.FromResult(new Response_Void());
         public override Task<Response_Void> EndSession(Request_EndSession request, ServerCallContext context) => Task.FromResult(new Response_Void());
