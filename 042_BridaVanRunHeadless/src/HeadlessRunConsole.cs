@@ -48,7 +48,7 @@ internal static class HeadlessRunConsole
         public void Report(BridaVan.Devices.Services.ConnectProgress value)
         {
             // Only a step relay with a phase has something to say.
-            if (value is not { Step: BridaVan.Devices.Services.ConnectStep.Step, Phase: not null })
+            if (value is not { Step: BridaVan.Devices.Services.ConnectStep.Provisioning, Phase: not null })
                 return;
             var text = BridaVan.Devices.Services.DeviceDisplay.ConnectText(value);
             using (_gate.EnterScope())
