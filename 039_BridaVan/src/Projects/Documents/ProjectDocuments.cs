@@ -244,7 +244,7 @@ public static class ProjectDocuments
             IoFileExists(file + ".unsaved")
         );
 
-    private static bool IoFileExists(string path) => File.Exists(path);
+    private static bool IoFileExists(string path) => System.IO.File.Exists(path);
 
     /// <summary>
     /// The project-relative form of <paramref name="relativePath"/>, directories collapsed and

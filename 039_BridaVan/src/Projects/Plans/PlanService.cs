@@ -2,6 +2,7 @@ using BridaVan.Operations.Run.Engine;
 using BridaVan.Persistence;
 using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
+using File = System.IO.File;
 using BridaVan.TestCenter.Services;
 
 namespace BridaVan.Projects.Plans;

@@ -6,6 +6,7 @@ using BridaVan.Persistence;
 using BridaVan.Projects.Plans;
 using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
+using File = System.IO.File;
 
 namespace BridaVan.Projects.Runs;
 

@@ -25,4 +25,5 @@ public enum ProjectRefusal
     Invalid,
     InvalidValue,
     Conflict,
+    SetupUnavailable,
 }
