@@ -72,13 +72,15 @@ public static class Model
     /// <summary>The next step from the conversation so far and the tools offered.</summary>
     private static Turn Decide(List<Seen> seen, List<(string Name, JsonObject? Schema)> tools)
     {
-        var called = seen.Where(s => s.Role == "assistant").SelectMany(s => s.ToolCalls).ToList();
+        // Only this task counts: what follows the last turn that ended without a tool call (a conversation may hold earlier tests).
+        var task = seen.FindLastIndex(s => s.Role == "assistant" && s.ToolCalls.Count == 0) + 1;
+        var called = seen.Skip(task).Where(s => s.Role == "assistant").SelectMany(s => s.ToolCalls).ToList();
         var end = tools.FirstOrDefault(t => t.Name == EndTool);
         if (tools.Count == 0 || called.LastOrDefault() == EndTool)
             return new Turn(called.Count == 0 ? "Understood." : $"Done after {called.Count} tool call(s): {string.Join(", ", called)}.");
         if (called.Count == 0)
         {
-            var asked = seen.LastOrDefault(s => s.Role == "user")?.Text ?? "";
+            var asked = string.Join("\n", seen.Skip(task).Where(s => s.Role == "user").Select(s => s.Text));
             var first = tools.FirstOrDefault(t => t.Name != EndTool && asked.Contains($"`{t.Name}`", StringComparison.Ordinal));
             if (first.Name is null) first = tools.FirstOrDefault(t => t.Name.Contains("screenshot", StringComparison.OrdinalIgnoreCase));
             if (first.Name is null) first = end.Name is null ? tools[0] : end;
