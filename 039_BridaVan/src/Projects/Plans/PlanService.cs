@@ -2,8 +2,8 @@ using BridaVan.Operations.Run.Engine;
 using BridaVan.Persistence;
 using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
-using BridaVan.TestCenter.Services;
 using File = System.IO.File;
+using BridaVan.TestCenter.Services;
 
 namespace BridaVan.Projects.Plans;
 
