@@ -6,6 +6,7 @@ using BridaVan.Projects.Ports;
 using BridaVan.Shared.IO;
 using BridaVan.Shared.Storage;
 using BridaVan.TestCenter.Domain;
+using File = System.IO.File;
 
 namespace BridaVan.Operations.Run.Services.Dreaming;
 
