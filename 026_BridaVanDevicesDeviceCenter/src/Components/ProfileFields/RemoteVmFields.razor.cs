@@ -1,4 +1,5 @@
 using System.Globalization;
+using BridaVan.DeviceManagement.Provisioning.Idp;
 using BridaVan.Devices.Materialization.Idp;
 using BridaVan.Shared;
 
