@@ -318,7 +318,7 @@ public static partial class DeviceFactsReader
     /// <see cref="DeviceFacts.SimulatorName"/> instead of the model.
     /// </remarks>
     internal static async Task<DeviceFacts> ReadIosAsync(
-        Func<CancellationToken, Task<Tools.Ios.IosTargetInfo>> info,
+        Func<CancellationToken, Task<global::BridaVan.Tools.Ios.IosTargetInfo>> info,
         CancellationToken cancellationToken)
     {
         var device = await info(cancellationToken).ConfigureAwait(false);

@@ -1,11 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
-using BridaVan.Agent.Messages;
-using BridaVan.CustomTools;
 using BridaVan.Extending;
 using BridaVan.Models;
-using BridaVan.Models.AgentModels;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Operations.Run.Engine.Analytics;
 using BridaVan.Operations.Run.Engine.Reporting;
@@ -110,7 +107,7 @@ public sealed partial class RunnerService
             // A run that ended canceled is reported as stopped even when the walk itself claimed
             // another end, so a stop that raced a completion still reads as a stop.
             return new RunOutcome(
-                run.Status == RunStatus.Canceled ? RunEnd.Stopped : result.End, result, failure);
+                run.Status == RunStatus.Canceled ? RunEnd.Stopped : result.End ?? RunEnd.Failed, result, failure);
         }
         catch (OperationCanceledException ex)
         {
@@ -384,17 +381,19 @@ public sealed partial class RunnerService
             // Stuck is concluded like a success: Conclude decides from the run's own results, not
             // from the end the walk reported.
             case RunEnd.Succeeded:
+            case RunEnd.Completed:
             case RunEnd.Stuck:
                 Conclude(run);
                 return null;
             case RunEnd.Stopped:
+            case RunEnd.Canceled:
                 EndStopped(run);
                 return new OperationCanceledException();
         }
 
         // A walk that ended short with no exception of its own still needs a failure to record and
         // return, so one is made from its end.
-        var failure = result.Failure ?? new RunEndedEarlyException(result.End);
+        var failure = result.Failure ?? new RunEndedEarlyException(result.End ?? RunEnd.Failed);
         // A stop that was asked for wins over the walk's own end, so a run interrupted into a
         // failure is recorded as stopped.
         if (run.CancelRequested)

@@ -16,7 +16,7 @@ public static class DeviceKinds
     {
         EnvironmentProfile => DeviceKind.Environment,
         DeviceProfile device => OfDevice(device),
-        _ => DeviceKind.Unknown,
+        _ => DeviceKind.Other,
     };
 
     // A web browser is always reported as managed; an Android device with a
@@ -24,18 +24,18 @@ public static class DeviceKinds
     private static DeviceKind OfDevice(DeviceProfile device) => device.Kind switch
     {
         "agent-os" => OfComputer(device),
-        "web-browser" => DeviceKind.ManagedWebBrowser,
-        "android" => device.Provision is null ? DeviceKind.Android : DeviceKind.ManagedAndroid,
-        "ios" => DeviceKind.Ios,
+        "web-browser" => DeviceKind.WebBrowser,
+        "android" => device.Provision is null ? DeviceKind.AndroidDevice : DeviceKind.AndroidEmulator,
+        "ios" => DeviceKind.IosSimulator,
         "companion" => DeviceKind.Companion,
-        _ => DeviceKind.Unknown,
+        _ => DeviceKind.Other,
     };
 
     // A provisioned computer is a managed Linux one; a loopback agent, or none
     // configured, is the local machine; anything else is a remote agent.
     private static DeviceKind OfComputer(DeviceProfile device) =>
-        device.Provision is not null ? DeviceKind.ManagedLinux
+        device.Provision is not null ? DeviceKind.RemoteVm
         : device.Client is AgentOSClientSpec { IsLoopback: true }
-        or null ? DeviceKind.LocalMachine
-        : DeviceKind.RemoteAgent;
+        or null ? DeviceKind.ThisComputer
+        : DeviceKind.RemoteComputer;
 }

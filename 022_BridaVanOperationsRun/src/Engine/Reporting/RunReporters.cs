@@ -46,7 +46,7 @@ internal sealed class RunReporters : IRunHooks
     {
         // Only verdicts of the walk phase mark a finished test; verdicts of any other phase reach
         // no report.
-        if (verdict.Kind != PhaseWire.Of(PhaseKind.Walk))
+        if (verdict.Kind != PhaseWire.Of(PhaseKind.Test))
         {
             return;
         }
