@@ -32,6 +32,42 @@ public sealed class ClickAndCaptureTool : Tool
 	private readonly Func<int, int, CancellationToken, Task> _click;
 	private readonly Func<CancellationToken, Task<ImageData>> _screenshot;
 
+	private ClickAndCaptureTool(Func<int, int, CancellationToken, Task> click, Func<CancellationToken, Task<ImageData>> screenshot)
+		: base("click_and_capture", "Click (or tap) at x, y and then take several screenshots in quick succession, the first "
+			+ "right after the click — to catch a message that shows only briefly.", new JsonObject
+		{
+			["type"] = "object",
+			["properties"] = new JsonObject
+			{
+				["x"] = JsonSchema.Integer("X coordinate of the click."),
+				["y"] = JsonSchema.Integer("Y coordinate of the click."),
+				["screenshots"] = JsonSchema.Integer($"How many screenshots to take, {MinScreenshots} to {MaxScreenshots}. Default {DefaultScreenshots}."),
+				["interval_ms"] = JsonSchema.Integer($"Milliseconds between screenshots, {MinIntervalMs} to {MaxIntervalMs}. Default {DefaultIntervalMs}."),
+			},
+			["required"] = new JsonArray("x", "y"),
+		})
+	{
+		_click = click;
+		_screenshot = screenshot;
+	}
+
+	// A computer or a browser moves the mouse there first and then clicks; a phone taps.
+	public ClickAndCaptureTool(ComputerTarget target) : this(async (x, y, ct) =>
+	{
+		await target.MouseMoveAsync(x, y, MouseMoveDurationMs, ct).ConfigureAwait(false);
+		await target.ClickAsync(cancellationToken: ct).ConfigureAwait(false);
+	}, target.ScreenshotAsync) { }
+
+	public ClickAndCaptureTool(WebTarget target) : this(async (x, y, ct) =>
+	{
+		await target.MouseMoveAsync(x, y, MouseMoveDurationMs, ct).ConfigureAwait(false);
+		await target.ClickAsync(cancellationToken: ct).ConfigureAwait(false);
+	}, target.ScreenshotAsync) { }
+
+	public ClickAndCaptureTool(AndroidTarget target) : this(target.TapAsync, target.ScreenshotAsync) { }
+
+	public ClickAndCaptureTool(IosTarget target) : this(target.TapAsync, target.ScreenshotAsync) { }
+
 	public override async ValueTask<ToolResult> InvokeAsync(JsonObject input, CancellationToken cancellationToken = default)
 	{
 		if (input["x"] is null || input["y"] is null)

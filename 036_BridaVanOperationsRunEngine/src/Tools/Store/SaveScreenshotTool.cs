@@ -2,6 +2,10 @@ using System.Text.Json.Nodes;
 
 using BridaVan.Configuration;
 using BridaVan.Imaging;
+using BridaVan.Devices.Drivers.Adb;
+using BridaVan.Devices.Drivers.AgentOS;
+using BridaVan.Devices.Drivers.Idb;
+using BridaVan.Devices.Drivers.Playwright;
 using BridaVan.Tools;
 
 namespace BridaVan.Operations.Run.Engine.Tools.Store;
@@ -36,6 +40,19 @@ public sealed class SaveScreenshotTool : Tool, IRunWorkspaceConsumer
 
     private readonly Func<CancellationToken, Task<ImageData>> _screenshot;
     private string? _workspace;
+
+    private SaveScreenshotTool(Func<CancellationToken, Task<ImageData>> screenshot)
+        : base("save_screenshot", "Save the current screen of the device under test as a PNG file in the run's folder.",
+            SaveScreenshotSchema.Create())
+        => _screenshot = screenshot;
+
+    public SaveScreenshotTool(ComputerTarget target) : this(target.ScreenshotAsync) { }
+
+    public SaveScreenshotTool(WebTarget target) : this(target.ScreenshotAsync) { }
+
+    public SaveScreenshotTool(AndroidTarget target) : this(target.ScreenshotAsync) { }
+
+    public SaveScreenshotTool(IosTarget target) : this(target.ScreenshotAsync) { }
 
     public void UseRunWorkspace(string workspace) => _workspace = workspace;
 
