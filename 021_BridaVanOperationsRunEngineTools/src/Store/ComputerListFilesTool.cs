@@ -39,6 +39,10 @@ public sealed class ComputerListFilesTool : Tool, IConfigurableTool
 		_getFileNames = getFileNames;
 	}
 
+	public ComputerListFilesTool(BridaVan.Devices.Drivers.AgentOS.ComputerTarget target) : this(target.GetFileNamesAsync)
+	{
+	}
+
 	public void Configure(IReadOnlyDictionary<string, string> config)
 	{
 		_config = StoreToolConfigBinder.Bind<Config>(config);

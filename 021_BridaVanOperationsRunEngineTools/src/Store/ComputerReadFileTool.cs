@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Text.Json.Nodes;
-using BridaVan.Surface.Lifecycle;
 using BridaVan.Tools;
 
 namespace BridaVan.Operations.Run.Engine.Tools.Store;
@@ -23,6 +22,24 @@ public sealed class ComputerReadFileTool : Tool, IConfigurableTool
 {
     private Config _config = new();
     private readonly Func<string, CancellationToken, Task<byte[]>> _getFile;
+
+    private ComputerReadFileTool(Func<string, CancellationToken, Task<byte[]>> getFile)
+        : base("computer_read_file", "Read a text file on the machine being controlled via AgentOS. Only files inside the "
+            + "configured base directories can be read.", new JsonObject
+        {
+            ["type"] = "object",
+            ["properties"] = new JsonObject
+            {
+                ["path"] = JsonSchema.String("The file to read — relative (tried against each configured base directory) or an "
+                    + "absolute path inside one of them."),
+            },
+            ["required"] = new JsonArray("path"),
+        })
+        => _getFile = getFile;
+
+    public ComputerReadFileTool(BridaVan.Devices.Drivers.AgentOS.ComputerTarget target) : this(target.GetFileAsync)
+    {
+    }
 
     public void Configure(IReadOnlyDictionary<string, string> config)
     {

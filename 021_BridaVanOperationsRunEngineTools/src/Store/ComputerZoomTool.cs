@@ -8,10 +8,7 @@ using BridaVan.Devices.Drivers.Playwright;
 using BridaVan.Imaging;
 using BridaVan.Operations.Run.Engine.Imaging;
 using BridaVan.Surface;
-using BridaVan.Surface.Capturing;
-using BridaVan.Surface.Lifecycle;
 using BridaVan.Tools;
-using BridaVan.Vision;
 using Microsoft.Extensions.Logging.Abstractions;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
@@ -34,6 +31,29 @@ public sealed class ComputerZoomTool : Tool
 {
     private readonly Func<CancellationToken, Task<ImageData>> _screenshot;
     private readonly Func<ScreenProjection?> _projection;
+
+    private ComputerZoomTool(Func<CancellationToken, Task<ImageData>> screenshot, Func<ScreenProjection?> projection)
+        : base("computer_zoom", "Zoom into a region of the current screen: returns that region magnified. Give the region in "
+            + "the pixel coordinates of your screenshot.", new JsonObject
+        {
+            ["type"] = "object",
+            ["properties"] = new JsonObject
+            {
+                ["x"] = JsonSchema.Integer("Left edge of the region, in screenshot pixels."),
+                ["y"] = JsonSchema.Integer("Top edge of the region, in screenshot pixels."),
+                ["width"] = JsonSchema.Integer("Width of the region, in screenshot pixels."),
+                ["height"] = JsonSchema.Integer("Height of the region, in screenshot pixels."),
+            },
+            ["required"] = new JsonArray("x", "y", "width", "height"),
+        })
+    {
+        _screenshot = screenshot;
+        _projection = projection;
+    }
+
+    public ComputerZoomTool(BridaVan.Devices.Drivers.AgentOS.ComputerTarget target) : this(target.ScreenshotAsync, () => target.Projection)
+    {
+    }
 
     public override async ValueTask<ToolResult> InvokeAsync(JsonObject input, CancellationToken cancellationToken = default)
     {

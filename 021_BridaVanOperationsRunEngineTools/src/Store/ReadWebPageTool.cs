@@ -87,6 +87,10 @@ public sealed class ReadWebPageTool : Tool, IConfigurableTool
         IsCacheable = true;
     }
 
+    public ReadWebPageTool(BridaVan.Devices.Drivers.Playwright.WebTarget target) : this(target.ReadPageAsync)
+    {
+    }
+
     public void Configure(IReadOnlyDictionary<string, string> config)
     {
         // The binder supplies the Config defaults for settings that are not given, so an empty
@@ -254,7 +258,7 @@ public sealed class ReadWebPageTool : Tool, IConfigurableTool
             );
         }
 
-        var sources = await _read(WebPageContent.Source, scope, cancellationToken).ConfigureAwait(false);
+        var sources = await _read(WebPageContent.Html, scope, cancellationToken).ConfigureAwait(false);
         var where = scope is null ? "the page source" : $"the source of {Describe(scope)}";
         var looking = string.Join(", ", terms.Select(term => $"'{term}'"));
 
