@@ -70,6 +70,36 @@ public sealed class RunEndToEndTests : IDisposable
         var html = File.ReadAllText(Path.Combine(workspace, "report.html"));
         Assert.Contains("\"name\":\"cart\"", html.Replace(" ", ""));
         Assert.True(model.Requests >= 4);
+
+        // The failed test's execution report, written by a model from that test's slice of the conversation.
+        var job = ExecutionReportJob.TryCreate(_project, workspace, "cart", session.Hooks.Log.Buffer.Snapshot(), "claude-test")!;
+        var writer = new ReportWriterModel();
+        using var queue = new ExecutionReportQueue(new ExecutionReportWriter((_, usage, _) => Task.FromResult<decimal?>(usage.OutputTokens / 1000m)),
+            (_, _) => Task.FromResult<IVlmProvider>(writer));
+        var sidecar = await queue.EnqueueAsync(job);
+        Assert.Equal(ExecutionReportState.Ready, sidecar!.State);
+        Assert.Equal(0.007m, sidecar.Cost);
+        Assert.Equal("# cart\nFAILED: the total stayed 0.\n", File.ReadAllText(ExecutionReportSidecar.ReportPathFor(workspace, "cart")));
+        Assert.Contains("The total was 0, expected 12.", writer.Prompt);
+    }
+
+    /// <summary>A report-writing model: keeps the prompt it was given and answers with a fixed report.</summary>
+    private sealed class ReportWriterModel : IVlmProvider
+    {
+        public string Prompt { get; private set; } = "";
+
+        public string ModelId => "writer";
+
+        public Task<BridaVan.Messages.Message> CreateMessageAsync(CreateMessageRequest request, CancellationToken cancellationToken = default)
+        {
+            Prompt = string.Concat(request.Messages[0].Content.OfType<BridaVan.Messages.TextBlock>().Select(t => t.Text));
+            return Task.FromResult(new BridaVan.Messages.Message
+            {
+                Role = BridaVan.Messages.MessageRole.Assistant,
+                Content = [new BridaVan.Messages.TextBlock { Text = "# cart\nFAILED: the total stayed 0." }],
+                Usage = new BridaVan.Messages.Usage(100, 7),
+            });
+        }
     }
 
     /// <summary>A device with no tools of its own: the agent only has record_test_result.</summary>
