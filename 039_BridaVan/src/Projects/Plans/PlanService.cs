@@ -4,7 +4,6 @@ using BridaVan.Projects.Ports;
 using BridaVan.TestCenter.Domain;
 using File = System.IO.File;
 using BridaVan.TestCenter.Services;
-using File = System.IO.File;
 
 namespace BridaVan.Projects.Plans;
 
