@@ -8,4 +8,5 @@ public enum ProjectTemplateKind
     Blank,
     Demo,
     FirstSteps = Demo,
+    Empty = Blank,
 }
