@@ -2,7 +2,6 @@ using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
-using BridaVan.TestCenter.Utilities;
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
 using Microsoft.AspNetCore.Components;

@@ -1,7 +1,6 @@
 using BridaVan.Operations.Run.Engine.Configuration;
 using BridaVan.Operations.Run.Engine.Integrations.Email;
 using BridaVan.Operations.Run.Engine.Tools;
-using BridaVan.Operations.Workspaces;
 using BridaVan.Shared;
 using BridaVan.Shared.Secrets;
 

@@ -1,4 +1,5 @@
 using BridaVan.TestCenter.Domain;
+using File = BridaVan.TestCenter.Domain.File;
 using BlazorBlueprint.Icons.Lucide.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -1,7 +1,6 @@
 using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
 using BridaVan.Shared;
-using BridaVan.Shared.Extensions;
 using BridaVan.TestCenter.Components.Git;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;

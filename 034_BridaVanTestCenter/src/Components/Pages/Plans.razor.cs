@@ -11,7 +11,6 @@ using BridaVan.Projects.Plans;
 using BridaVan.Shared;
 using BridaVan.Shared.Onboarding;
 using BridaVan.TestCenter.Components.Plans;
-using BridaVan.TestCenter.Components.Runs;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
 using BridaVan.Devices.Services;

@@ -2,6 +2,7 @@ using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
 using BridaVan.TestCenter.Components.Pages.Utils;
 using BridaVan.TestCenter.Domain;
+using File = BridaVan.TestCenter.Domain.File;
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
 using Microsoft.AspNetCore.Components;

@@ -6,6 +6,7 @@ using BridaVan.Projects.Extending;
 using BridaVan.Shared;
 using BridaVan.TestCenter.Components.Utils;
 using BridaVan.TestCenter.Domain;
+using File = BridaVan.TestCenter.Domain.File;
 using BridaVan.TestCenter.Services;
 using BlazorBlueprint.Components;
 using Microsoft.AspNetCore.Components;
