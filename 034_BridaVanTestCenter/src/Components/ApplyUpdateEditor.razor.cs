@@ -100,20 +100,20 @@ public class ApplyUpdateEditor : ComponentBase
         builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(section =>
         {
             section.OpenComponent<BbField>(0);
-            section.AddComponentParameter(1, "ChildContent", (RenderFragment)(field =>
+            section.AddComponentParameter(1, "ChildContent", (RenderFragment)(@field =>
             {
-                field.OpenComponent<BbFieldLabel>(0);
-                field.AddComponentParameter(1, "For", "apply-update-path");
-                field.AddComponentParameter(2, "ChildContent", (RenderFragment)(label => label.AddContent(0, "Update file")));
-                field.CloseComponent();
-                field.OpenComponent<PathField>(3);
-                field.AddComponentParameter(4, "Id", "apply-update-path");
-                field.AddComponentParameter(5, "Value", _path);
-                field.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<string>(this, ReadAsync));
-                field.AddComponentParameter(7, "Placeholder", "Path to the update's .zip file");
-                field.AddComponentParameter(8, "AriaLabel", "Update file");
-                field.AddComponentParameter(9, "Browse", UpdateBrowse);
-                field.CloseComponent();
+                @field.OpenComponent<BbFieldLabel>(0);
+                @field.AddComponentParameter(1, "For", "apply-update-path");
+                @field.AddComponentParameter(2, "ChildContent", (RenderFragment)(label => label.AddContent(0, "Update file")));
+                @field.CloseComponent();
+                @field.OpenComponent<PathField>(3);
+                @field.AddComponentParameter(4, "Id", "apply-update-path");
+                @field.AddComponentParameter(5, "Value", _path);
+                @field.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<string>(this, ReadAsync));
+                @field.AddComponentParameter(7, "Placeholder", "Path to the update's .zip file");
+                @field.AddComponentParameter(8, "AriaLabel", "Update file");
+                @field.AddComponentParameter(9, "Browse", UpdateBrowse);
+                @field.CloseComponent();
             }));
             section.CloseComponent();
             // Reading, error and found are shown in that order of priority, so only one of them

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using BridaVan.Operations.Run.Engine.Runs;
 
 namespace BridaVan.TestCenter.Services.Transfer;
