@@ -15,14 +15,10 @@ public sealed class DesktopSignInTests
     {
         await using var signIn = await StandIn.StartAsync("signin");
         var storage = new MemoryStorage();
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
         var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Auth0:Authority"] = signIn.Url, ["Auth0:ClientId"] = "desktop", ["Auth0:Audience"] = "https://api.example",
-            ["Auth0:RedirectUri"] = $"http://127.0.0.1:{port}/callback", ["Auth0:PostLogoutRedirectUri"] = $"http://127.0.0.1:{port}/logout",
+            ["Auth0:RedirectUri"] = "http://127.0.0.1:53431/callback", ["Auth0:PostLogoutRedirectUri"] = "http://127.0.0.1:53431/logout",
         }).Build();
 
         var first = new BridaVan.Desktop.Core.Auth.DesktopAuthService(settings, storage, () => new FollowingBrowser());
