@@ -4,18 +4,17 @@ using BridaVan.Models.BridaVan;
 using BridaVan.Models.OpenAI;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Stubs.Hosts;
-using BridaVan.Operations.Run.Engine.Results;
 using BridaVan.Surface;
 using BridaVan.Tools;
 using Xunit;
 
 namespace BridaVan.Tests.Hosts;
 
-/// <summary>An act of a test with a provider pointed at the model stand-in (directly, or as hosted inference through the hub stand-in): it looks at the screen, records a pass and ends.</summary>
+/// <summary>A one-test project run by the engine with a provider pointed at the model stand-in (directly, or as hosted inference through the hub stand-in): the agent looks at the screen, records a pass and the test ends passed.</summary>
 public sealed class ModelServerTests
 {
     [Fact]
-    public async Task A_test_act_records_a_pass_on_hosted_inference_through_the_hub_with_its_access_token()
+    public async Task A_test_runs_to_a_pass_on_hosted_inference_through_the_hub_with_its_access_token()
     {
         await using var model = await StandIn.StartAsync("model");
         await using var hub = await StandIn.StartAsync("hub", model.Url);
@@ -24,34 +23,48 @@ public sealed class ModelServerTests
             InferenceEndpoint = hub.Url, WorkspaceId = Hub.WorkspaceId.ToString(), Token = Hub.Token,
         }));
 
-        Assert.Equal(TestResultStatus.Passed, outcome);
+        Assert.Equal(PhaseStatus.Pass, outcome);
         Assert.Equal(1, screenshots);
     }
 
     [Fact]
-    public async Task A_test_act_records_a_pass_with_the_openai_compatible_provider_on_the_model_server()
+    public async Task A_test_runs_to_a_pass_with_the_openai_compatible_provider_on_the_model_server()
     {
         await using var model = await StandIn.StartAsync("model");
         var (outcome, screenshots) = await RunOneTestAsync(new OpenAICompatibleVlmProvider(new OpenAICompatibleVlmProviderOptions { EndpointUrl = model.Url + "v1/chat/completions", ModelId = "stub" }));
 
-        Assert.Equal(TestResultStatus.Passed, outcome);
+        Assert.Equal(PhaseStatus.Pass, outcome);
         Assert.Equal(1, screenshots);
     }
 
-    /// <summary>One act of a test with the engine's record_test_result tool beside the device's screenshot: the outcome recorded.</summary>
-    private static async Task<(string? Outcome, int Screenshots)> RunOneTestAsync(IVlmProvider provider)
+    /// <summary>A one-test project run by the engine on a device whose one tool looks at the screen: the test's outcome.</summary>
+    private static async Task<(PhaseStatus? Outcome, int Screenshots)> RunOneTestAsync(IVlmProvider provider)
     {
-        var surface = new ScreenSurface();
-        var recorder = new TestResultRecorder();
-        var options = new AgentOptions { VlmProvider = provider };
-        options.Tools.Add(new RecordTestResultTool(recorder));
-        var agent = new BridaVan.Agent(surface, options);
-        await agent.OpenAsync();
-        recorder.Begin("home.md");
+        var root = Directory.CreateTempSubdirectory("bv-hosts-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(root, "tests"));
+            File.WriteAllText(Path.Combine(root, "tests", "home.md"), "# Home page\nOpen the home page and check that it shows its heading.\n");
+            var surface = new ScreenSurface();
+            var agent = new BridaVan.Agent(surface, new AgentOptions { VlmProvider = provider });
+            await agent.OpenAsync();
+            var outcomes = new Outcomes();
+            var engine = new RunEngine(new RunnerContext { ProjectRoot = root, AgentWorkspace = Path.Combine(root, ".workspace") }, new RunHooks(new RunLogger(), [outcomes]));
 
-        await agent.ActAsync("Open the home page and check that it shows its heading.");
+            await engine.RunTargetAsync(agent, "tests/home.md", null);
 
-        return (recorder.Take()?.Status, surface.Screenshots);
+            return (outcomes.Outcome, surface.Screenshots);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    private sealed class Outcomes : IRunHooks
+    {
+        public PhaseStatus? Outcome { get; private set; }
+        public void OnPhaseEnd(PhaseKind kind, string file, PhaseStatus status, string? reason = null) => Outcome = kind == PhaseKind.Test ? status : Outcome;
     }
 
     /// <summary>A device whose one tool looks at the screen.</summary>
