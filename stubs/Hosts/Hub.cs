@@ -1,7 +1,7 @@
 // Stand-in for the BridaVan hub (BridaVan:WorkspaceEndpoint and BridaVan:InferenceEndpoint / BRIDAVAN_INFERENCE_ENDPOINT):
 // one workspace the sign-in stand-in's user belongs to, its access tokens (018 WorkspaceMembershipsClient,
 // AccessTokensClient), and the hosted inference path /api/v1/workspaces/{id}/proxy/{anthropic|openai}/… handed on to the
-// model stand-in (STUB_MODEL_URL). Its own workspace and access token (BRIDAVAN_WORKSPACE_ID / BRIDAVAN_TOKEN) are printed
+// model stand-in (the one started with it, else STUB_MODEL_URL). Its own workspace and access token (BRIDAVAN_WORKSPACE_ID / BRIDAVAN_TOKEN) are printed
 // at start: STUB_WORKSPACE_ID, STUB_WORKSPACE_NAME and STUB_TOKEN set them.
 using System.Collections.Concurrent;
 using System.Text;
@@ -76,7 +76,15 @@ public sealed class Hub(string modelUrl)
                 request.Content.Headers.TryAddWithoutValidation("Content-Type", context.Request.ContentType ?? "application/json");
             }
             log.LogInformation("hub: inference {Kind}/{Rest} handed on to {Model}", kind, rest, modelUrl);
-            using var response = await _forward.SendAsync(request, context.RequestAborted);
+            HttpResponseMessage response;
+            try { response = await _forward.SendAsync(request, context.RequestAborted); }
+            catch (HttpRequestException e)
+            {
+                context.Response.StatusCode = 502;
+                await context.Response.WriteAsJsonAsync(new { error = new { type = "api_error", message = $"the model server {modelUrl} could not be reached: {e.Message}" } });
+                return;
+            }
+            using var _ = response;
             context.Response.StatusCode = (int)response.StatusCode;
             context.Response.ContentType = response.Content.Headers.ContentType?.ToString() ?? "application/json";
             await response.Content.CopyToAsync(context.Response.Body, context.RequestAborted);

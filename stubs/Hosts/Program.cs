@@ -23,7 +23,9 @@ if (hosts.Count == 0) hosts.AddRange(Stands.Names.Select(n => (n, Stands.Default
 var apps = new List<Microsoft.AspNetCore.Builder.WebApplication>();
 foreach (var (name, port) in hosts)
 {
-    var app = Stands.Build(name, port);
+    // A model stand-in started here is the one the hub hands hosted inference on to.
+    var model = hosts.FirstOrDefault(h => h.Name == "model");
+    var app = Stands.Build(name, port, model.Name is null ? null : $"http://127.0.0.1:{model.Port}/");
     await app.StartAsync();
     Console.WriteLine($"{name}: {string.Join(", ", app.Urls)}");
     apps.Add(app);
