@@ -13,4 +13,10 @@ public enum ConnectStep
     Started,
     Connecting,
     Connected,
+
+    /// <summary>A further device of the profile (a member) is being followed up, after the profile's own one.</summary>
+    FollowUp,
+
+    /// <summary>The run's surface over the connected devices is open.</summary>
+    Opened,
 }

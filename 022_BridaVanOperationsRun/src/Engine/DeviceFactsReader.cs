@@ -301,7 +301,7 @@ public static partial class DeviceFactsReader
         // Automotive is checked first: a head unit may report "tablet" as well.
         if (features.Contains(AutomotiveCharacteristic, StringComparer.OrdinalIgnoreCase))
         {
-            return DeviceClass.Automotive;
+            return DeviceClass.Hmi;
         }
 
         return features.Contains(TabletCharacteristic, StringComparer.OrdinalIgnoreCase)

@@ -15,6 +15,6 @@ public static class ModelTruncation
     /// </summary>
     public static ITruncationStrategy? Of(TruncationSpec? spec)
         => spec is not null
-            ? new SummarizingTruncationStrategy(maxRecentThoughts: 10, maxLatestRecentTokens: 100_000, maximumInputTokens: spec.MaxInputTokens, threshold: spec.Threshold)
+            ? new SummarizingTruncationStrategy(nMessagesToKeep: 10, maxMessages: 100_000, maxInputTokens: spec.MaxInputTokens, truncationThreshold: spec.Threshold)
             : null;
 }

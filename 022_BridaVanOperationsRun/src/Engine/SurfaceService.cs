@@ -417,13 +417,14 @@ public sealed class SurfaceService : ISurfaceService
     {
         // Targets keep the order of Drivers and of each driver's Targets; a connection with no
         // drivers gives an empty surface.
-        var surface = new SwitchTargetSurface([.. connection.Drivers.SelectMany(driver => driver.Targets)]);
-
-        surface.Description = DeviceInformationRenderer.Render(
-            connection.Profile,
-            connection.Members,
-            [.. connection.ProvisionSecrets().Select(secret => secret.Name)],
-            facts);
+        var surface = new SwitchTargetSurface([.. connection.Drivers.SelectMany(driver => driver.Targets)])
+        {
+            Description = DeviceInformationRenderer.Render(
+                connection.Profile,
+                connection.Members,
+                [.. connection.ProvisionSecrets().Select(secret => secret.Name)],
+                facts),
+        };
 
         surface.Secrets =
             [.. connection.ProvisionSecrets().Select(secret => new Secret(secret.Name, secret.Value, secret.Description))];
