@@ -8,6 +8,7 @@ using BridaVan.Shared;
 using BridaVan.Shared.IO;
 using BridaVan.TestCenter.Domain;
 using Path = System.IO.Path;
+using File = System.IO.File;
 
 namespace BridaVan.Projects.Reports;
 
@@ -48,7 +49,7 @@ public sealed class ReportService
     public string StartRunExport(
         ProjectRoot root, string runFolder, string? test, ReportExportFormat format)
     {
-        var run = ProjectRuns.Get(root, runFolder).stats;
+        var run = ProjectRuns.Get(root, runFolder).Stats;
         // A null or empty test name exports the whole run's summary; any other name exports that
         // test's report.
         var report = test is null or { Length: 0 }

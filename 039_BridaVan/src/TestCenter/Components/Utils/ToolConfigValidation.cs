@@ -23,7 +23,7 @@ public static class ToolConfigValidation
 
     /// <summary>True when the shell-scripts field (if any) is required and holds no complete script.</summary>
     public static bool HasNoScripts(IReadOnlyList<ToolConfigField> fields, IReadOnlyDictionary<string, string> values)
-        => fields.Any(field => field is { Kind: StoreToolConfigFieldKind.ShellScripts, Required: true }
+        => fields.Any(field => field is { Kind: StoreToolConfigFieldKind.ScriptList, Required: true }
                                && ShellScriptEntries.Parse(values.GetValueOrDefault(field.Key)).Count == 0);
 
     private static string? FieldError(ToolConfigField field, IReadOnlyDictionary<string, string> values)
@@ -59,14 +59,14 @@ public static class ToolConfigValidation
 
     private static string? PathError(ToolConfigField field, string value) => field.Kind switch
     {
-        StoreToolConfigFieldKind.DeviceFile => ToolPathValidation.Validate(field.Label, value, field.DevicePath, false),
-        StoreToolConfigFieldKind.DeviceFileList => ToolPathValidation.ValidateList(field.Label, value, field.DevicePath, false),
+        StoreToolConfigFieldKind.Path => ToolPathValidation.Validate(field.Label, value, field.DevicePath, false),
+        StoreToolConfigFieldKind.PathList => ToolPathValidation.ValidateList(field.Label, value, field.DevicePath, false),
         _ => null,
     };
 
     private static string? ScriptListError(ToolConfigField field, string value)
     {
-        if (field.Kind != StoreToolConfigFieldKind.ShellScripts) return null;
+        if (field.Kind != StoreToolConfigFieldKind.ScriptList) return null;
         if (ShellScriptEntries.Validate(value) is { } bad) return bad;
         // Malformed scripts are reported before the empty-list check, so a required field with
         // only invalid entries gets the validation message.

@@ -86,7 +86,7 @@ public sealed class ExecutionReportService : IExecutionReportQueue, IDisposable
                 .OfType<string>()
                 .Where(test => ExecutionReportJob.CanCreate(runFolder, test)
                                && _queue.ProgressOf(runFolder, test) is null
-                               && ExecutionReportSidecar.TryRead(runFolder, test) is not { State: ExecutionReportState.Completed })
+                               && ExecutionReportSidecar.TryRead(runFolder, test) is not { State: ExecutionReportState.Ready })
                 .Order(StringComparer.Ordinal)
                 .ToList();
 
