@@ -1,6 +1,5 @@
 using BridaVan.Devices.Declarations;
 using BridaVan.Devices.Declarations.Provisioning;
-using BridaVan.Devices.Declarations.Services;
 using BridaVan.Devices.Declarations.Setup;
 using BridaVan.Devices.Declarations.Specs;
 using BridaVan.Devices.DeviceCenter.Components.ProfileEditors;

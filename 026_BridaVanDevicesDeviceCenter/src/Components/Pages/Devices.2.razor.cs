@@ -1,10 +1,7 @@
-using BridaVan.Devices.DeviceCenter.Components.DeviceList;
 using BridaVan.Devices.Declarations.Provisioning;
 using BridaVan.Devices.Declarations.Setup;
 using BridaVan.Devices.Declarations.Specs;
 using BridaVan.Devices.Declarations;
-using BridaVan.Devices.DeviceCenter.Components.DeviceCards;
-using BridaVan.Devices.DeviceCenter.Components.Layout;
 using BridaVan.Devices.DeviceCenter.Components.ProfileEditors;
 using BridaVan.Devices.Drivers.Adb;
 using BridaVan.Devices.Drivers.AgentOS;
@@ -19,7 +16,6 @@ using BridaVan.Devices.Services;
 using BridaVan.DesignSystem;
 using BridaVan.Persistence;
 using BridaVan.Shared;
-using BridaVan.TestCenter.Application;
 using BridaVan.TestCenter.Domain;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -35,7 +31,6 @@ namespace BridaVan.Devices.DeviceCenter.Components.Pages;
 /// <c>agent-os/setup.yml</c> heads the page; each profile's own received requirements sit with its
 /// <c>on_connect</c> on its card.
 /// </summary>
-[Route("/devices")]
 public partial class Devices : ComponentBase, IDisposable
 {
     /// <summary>

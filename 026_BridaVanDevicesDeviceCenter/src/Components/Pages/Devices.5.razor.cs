@@ -19,6 +19,9 @@ namespace BridaVan.Devices.DeviceCenter.Components.Pages;
 
 public partial class Devices : ComponentBase, IDisposable
 {
+    /// <summary>The page renders its body; the route is declared once, in Devices.razor.cs.</summary>
+    protected override void BuildRenderTree(RenderTreeBuilder builder) => RenderPageBody(builder);
+
     /// <summary>
     /// Builds the page by hand with sequence numbers; each number is a fixed position Blazor diffs
     /// against the previous render, so numbers inside one method must stay unique and must not

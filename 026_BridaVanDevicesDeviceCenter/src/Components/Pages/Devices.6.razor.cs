@@ -10,7 +10,6 @@ namespace BridaVan.Devices.DeviceCenter.Components.Pages;
 ///         actions, a small menu for the provisioning operations and the diagnostics.
 ///     </para>
 /// </summary>
-[Route("/devices")]
 public partial class Devices : ComponentBase, IDisposable
 {
 }

@@ -1,4 +1,3 @@
-using BridaVan.Devices.DeviceCenter.Components.Devices;
 using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
 using BridaVan.Devices.Declarations;
