@@ -17,5 +17,5 @@ public static class Boundary
     /// Cancellation and out-of-memory are deliberate exceptions - swallowing one would hide a cancelled or broken
     /// process, so they are never tolerated.
     /// </summary>
-    public static bool Tolerates(Exception ex) => ex is not OperationCanceledException and not OutOfMemoryException;
+    public static bool Tolerates(this Exception ex) => ex is not OperationCanceledException and not OutOfMemoryException;
 }

@@ -340,7 +340,7 @@ public partial class CompanionProfileEditor : ProfileEditorBase
     {
         // The fallback only supplies the platform. Model below still carries the raw _model
         // string, even if it is unknown.
-        var model = CompanionDeviceModels.Find(_model) ?? CompanionDeviceModels.FallbackFor(CompanionPlatform.Iphone);
+        var model = CompanionDeviceModels.Find(_model) ?? CompanionDeviceModels.FallbackFor(CompanionPlatform.Ios);
         return DeviceDrafts.Companion(
             Identity(id, name, description, devicePrompt, _connectTimeoutMs),
             new CompanionClientSpec
