@@ -245,6 +245,6 @@ public class EnvironmentProfileEditor : ProfileEditorBase
     {
         // FindById is passed so the draft can resolve member ids itself. The result reports
         // problems instead of this editor checking them first.
-        return DeviceDrafts.Environment(Identity(id, name, description, devicePrompt), _members, DeviceProfiles.FindById);
+        return DeviceDrafts.Environment(Identity(id, name, description, devicePrompt, null), _members, DeviceProfiles.FindById);
     }
 }
