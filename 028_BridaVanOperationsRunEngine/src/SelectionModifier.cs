@@ -9,5 +9,9 @@ public enum SelectionModifier {
 	/// <summary>Add or remove the clicked row (ctrl).</summary>
 	Toggle,
 	/// <summary>Extend the selection to the clicked row (shift).</summary>
-	Range
+	Range,
+	/// <summary>The words the plan editors use: Plain for None, Ctrl for Toggle, Shift for Range.</summary>
+	Plain = None,
+	Ctrl = Toggle,
+	Shift = Range
 }

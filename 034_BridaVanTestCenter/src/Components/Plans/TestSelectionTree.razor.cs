@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.TestCenter.Domain;
-using BridaVan.TestCenter.Services.Plans.Folders;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 

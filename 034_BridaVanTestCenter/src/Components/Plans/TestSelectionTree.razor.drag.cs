@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using BridaVan.DesignSystem;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.TestCenter.Domain;
-using BridaVan.TestCenter.Services.Plans.Folders;
 using Microsoft.AspNetCore.Components;
 
 namespace BridaVan.TestCenter.Components.Plans;

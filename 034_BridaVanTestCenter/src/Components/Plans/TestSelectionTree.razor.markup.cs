@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using BridaVan.DesignSystem;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.TestCenter.Domain;
-using BridaVan.TestCenter.Services.Plans.Folders;
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
 using Microsoft.AspNetCore.Components;
