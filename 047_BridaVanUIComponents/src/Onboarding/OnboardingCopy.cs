@@ -32,9 +32,9 @@ public static class OnboardingCopy
         new(HeardAboutChannel.WebSearch,        "Web search",                "search"),
         new(HeardAboutChannel.AiAssistant,      "AI assistant (ChatGPT, Claude, …)", "sparkles"),
         new(HeardAboutChannel.LinkedIn,         "LinkedIn",                  "linkedin"),
-        new(HeardAboutChannel.PeerRecommendation, "Recommendation from a colleague", "users"),
-        new(HeardAboutChannel.Webinar,          "BridaVan webinar",             "presentation"),
-        new(HeardAboutChannel.Publication,      "Article or trade publication", "newspaper"),
+        new(HeardAboutChannel.ColleagueRecommendation, "Recommendation from a colleague", "users"),
+        new(HeardAboutChannel.BridaVanWebinar,        "BridaVan webinar",             "presentation"),
+        new(HeardAboutChannel.ArticleOrTradePublication,    "Article or trade publication", "newspaper"),
         new(HeardAboutChannel.Conference,       "Conference",                "ticket"),
         new(HeardAboutChannel.YouTube,          "YouTube",                   "youtube"),
         new(HeardAboutChannel.Other,            "Other",                     "ellipsis"),
@@ -48,10 +48,10 @@ public static class OnboardingCopy
 
     public static readonly System.Collections.Generic.IReadOnlyList<OnboardingChoice<OnboardingRole>> Roles =
     [
-        new(OnboardingRole.QaTester,       "I run QA tests",                   "clipboard-check"),
-        new(OnboardingRole.TechnicalLead,  "I manage a testing team",          "users"),
-        new(OnboardingRole.ManagementQa,   "I manage testers and their budget","wallet"),
-        new(OnboardingRole.Developer,      "I build software",                 "code"),
+        new(OnboardingRole.RunQaTests,     "I run QA tests",                   "clipboard-check"),
+        new(OnboardingRole.ManageTestingTeam,"I manage a testing team",          "users"),
+        new(OnboardingRole.ManageTestersAndBudget,"I manage testers and their budget","wallet"),
+        new(OnboardingRole.BuildSoftware,    "I build software",                 "code"),
         new(OnboardingRole.Other,          "Other",                            "ellipsis"),
     ];
 }

@@ -1,6 +1,7 @@
 using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
 using BridaVan.Shared;
+using BridaVan.Shared.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 

@@ -46,7 +46,7 @@ public static class WorkspaceMemberships
             // without a second request.
             var page = await client.ListAsync(
                 userIds: [callerId],
-                includeResource: ["workspace"]
+                expand: ["workspace"]
             );
 
             // Only reached on success, so a tolerated failure keeps the previous memberships.
