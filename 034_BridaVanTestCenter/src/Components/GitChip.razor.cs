@@ -262,7 +262,7 @@ public class GitChip : ComponentBase, IDisposable
         return CommitSuggestionCall.RunAsync(
             async ct => await CommitMessages.SuggestAsync(await git.ReadChangesAsync(), ct),
             cancellationToken,
-            onFailure: (message, title) => Toast.Error(message, title));
+            showError: (message, title) => Toast.Error(message, title));
     }
 
     private Task SyncAsync() => RunAsync("Syncing", async git =>

@@ -1,3 +1,4 @@
+using BridaVan.Configuration;
 using BridaVan.Operations.Run.Engine.Configuration;
 using BridaVan.Operations.Run.Engine.Integrations.Email;
 using BridaVan.Operations.Run.Engine.Tools;
@@ -87,7 +88,7 @@ public sealed class IntegrationConnectService
         // The probe reads the password straight from the form through the lambda, because the
         // keychain entries do not exist yet.
         EmailProbeResult probe = await EmailConnectionProbe
-            .TestConnectionAsync(connection, includeSmtp: true, cancellationToken)
+            .TestConnectionAsync(connection, checkSend: true, cancellationToken)
             .ConfigureAwait(false);
         if (!probe.Ok)
         {

@@ -227,11 +227,10 @@ public partial class Plans : ComponentBase, IDisposable
     {
         try
         {
-            await PlanSvc.SaveAsync(Root, oldStem, stem, plan, _openedRevision,
-                overwrite: overwrite, token: default);
+            await PlanSvc.SaveAsync(Root, oldStem, stem, plan, overwrite ? null : _openedRevision, default);
             return true;
         }
-        catch (StaleRevisionException ex)
+        catch (ProjectOperationException ex) when (ex.Refusal == ProjectRefusal.ChangedSinceRead)
         {
             // Keeps the submitted plan, so Overwrite can save exactly that snapshot again with
             // overwrite: true, and Reload can discard it.
@@ -390,7 +389,7 @@ public partial class Plans : ComponentBase, IDisposable
         _deleteConfirmStem = null;
         try
         {
-            await PlanSvc.DeleteAsync(Root, stem, revision: null, default);
+            await PlanSvc.DeleteAsync(Root, stem, expected: null, default);
             // A failure in RefreshAsync lands in the same catch, after the file has already been
             // deleted, and shows as "Couldn't delete plan".
             _infoCache.Remove(stem);

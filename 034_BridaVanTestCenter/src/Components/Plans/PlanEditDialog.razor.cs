@@ -30,7 +30,7 @@ public partial class PlanEditDialog : IDisposable
     private static readonly (ReportPolicy Policy, string Label)[] PolicyOptions =
     [
         (ReportPolicy.Always, "Always"),
-        (ReportPolicy.OnFailure, "Only for failed or broken tests"),
+        (ReportPolicy.Failures, "Only for failed or broken tests"),
         (ReportPolicy.Never, "Never")
     ];
 

@@ -25,7 +25,7 @@ public class PlanEditor : ComponentBase, IDisposable
     private static readonly (ReportPolicy Policy, string Label)[] PolicyOptions =
     [
         (ReportPolicy.Always, "Always"),
-        (ReportPolicy.Failed, "Only for failed or broken tests"),
+        (ReportPolicy.Failures, "Only for failed or broken tests"),
         (ReportPolicy.Never, "Never")
     ];
 
