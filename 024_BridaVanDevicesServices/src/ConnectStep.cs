@@ -19,4 +19,7 @@ public enum ConnectStep
 
     /// <summary>The run's surface over the connected devices is open.</summary>
     Opened,
+
+    /// <summary>A provisioning stage runs (ConnectProgress.Phase says which).</summary>
+    Provisioning,
 }

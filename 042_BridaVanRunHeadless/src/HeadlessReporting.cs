@@ -276,7 +276,7 @@ internal sealed class HeadlessExecutionReports(
         await _queue.WhenIdleAsync().ConfigureAwait(false);
         var reports = (await Task.WhenAll(queued).ConfigureAwait(false)).ToList();
         // A null sidecar counts as failed, as does any state other than Completed.
-        var failed = reports.Where(r => r?.State != ExecutionReportState.Completed).ToList();
+        var failed = reports.Where(r => r?.State != ExecutionReportState.Ready).ToList();
         if (failed.Count == 0)
         {
             console.Info(Count(reports.Count) + " written.");

@@ -145,10 +145,10 @@ internal static class HeadlessRun
     private static ModelProvider ProviderOf(string providerId) => providerId switch
     {
         "anthropic" => ModelProvider.Anthropic,
-        "openai" => ModelProvider.OpenAi,
-        "openai-compatible" => ModelProvider.OpenAiCompatible,
+        "openai" => ModelProvider.OpenAI,
+        "openai-compatible" => ModelProvider.OpenAICompatible,
         "vertex" => ModelProvider.Vertex,
-        _ => ModelProvider.BridaVanHub,
+        _ => ModelProvider.BridaVan,
     };
 
     private static IVlmProvider Model(RunArgs options)

@@ -25,7 +25,7 @@ internal sealed class RunArgs
     /// The target is "tests" unless one is given; TargetGiven records whether it was.
     /// </summary>
     public string Target { get; set; } = DefaultTarget;
-    public RunSource Source { get; set; } = RunSource.Run;
+    public RunSource Source { get; set; } = RunSource.Cli;
     public string? Plan { get; set; }
     public TriggerArgs? Trigger { get; set; }
     public string? SourceDetail { get; set; }

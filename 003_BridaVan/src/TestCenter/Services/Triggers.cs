@@ -1,6 +1,6 @@
 namespace BridaVan.TestCenter.Services;
 
-public enum TriggerHolder { App, RunHost }
+public enum TriggerHolder { App, RunHost, Headless }
 
 /// <summary>Which field an email rule's keyword matcher tests.</summary>
 public enum EmailField { From, Subject, Content }
