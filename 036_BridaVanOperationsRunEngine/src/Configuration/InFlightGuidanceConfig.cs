@@ -23,6 +23,9 @@ public sealed record InFlightGuidanceConfig : IConfigPart<BridaVanConfig>
 {
     public const int DefaultCadence = 20;
 
+    /// <summary>The cadences offered on the settings slider and accepted by project settings.</summary>
+    public static readonly IReadOnlyList<int> CadenceStops = [5, 10, 20, 50, 100];
+
     [Description("In-Flight Guidance: a reviewer inspects the run and may correct it once.")]
     public bool Enabled { get; init; }
 

@@ -439,7 +439,7 @@ sealed class ForgeSession
         this._step = verdict.Status switch
         {
             VerdictStatus.Ready => ForgeStep.Verifying,
-            VerdictStatus.NeedsAnswers => ForgeStep.NeedsAnswers,
+            VerdictStatus.NeedsMoreInfo => ForgeStep.NeedsAnswers,
             _ => ForgeStep.Rejected
         };
         if (this._step == ForgeStep.Rejected)

@@ -1,6 +1,7 @@
 #pragma warning disable CA1031 // The pass's failure is data, surfaced in state.
 
 using System.Diagnostics;
+using File = System.IO.File;
 using BridaVan.Models;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Operations.Run.Engine.Dreaming;
@@ -639,7 +640,7 @@ public sealed class DreamingService : IDisposable
     /// created fresh.
     /// </summary>
     private static bool MustAlreadyExist(DreamProposal proposal) =>
-        proposal.Kind == EditKind.Edit || proposal.Target is ProposalTarget.Procedure or ProposalTarget.Test;
+        proposal.Kind == EditKind.Refine || proposal.Target is ProposalTarget.Procedure or ProposalTarget.TestDefinition;
 
     /// <summary>
     /// The file's content with the proposal applied: an edit replaces the first occurrence of its
@@ -649,7 +650,7 @@ public sealed class DreamingService : IDisposable
     {
         // An edit with an empty or missing Before, or whose Before is not found in the content,
         // falls through to the append below, not to a failure.
-        if (proposal.Kind == EditKind.Edit && proposal.Before is { Length: > 0 } before)
+        if (proposal.Kind == EditKind.Refine && proposal.Before is { Length: > 0 } before)
         {
             int index = content.IndexOf(before, StringComparison.Ordinal);
             if (index >= 0)
@@ -819,7 +820,7 @@ public sealed class DreamingService : IDisposable
             return; // its one model call costs real money.
         }
 
-        _progress = new DreamProgress("Consolidating", "Merging overlapping suggestions", Percent: null, Remaining: null);
+        _progress = new DreamProgress("Consolidating", "Merging overlapping suggestions", Percent: null, Eta: null);
         RaiseChanged(); // the closing stretch must not read as a stuck "Analyzing" (decision #14)
 
         // Each distinct target file's CURRENT on-disk content — the merges rewrite against it
@@ -876,7 +877,7 @@ public sealed class DreamingService : IDisposable
             EditOutcome outcome = ComputeOutcome(entry, allRuns);
             prior.Add(new DreamPriorEdit(
                 entry.TargetFile, entry.Target, entry.Kind, entry.Before, entry.After, outcome));
-            if (outcome == EditOutcome.Fails)
+            if (outcome == EditOutcome.Hurt)
             {
                 reverts.Add(BuildRevert(entry, item.Test));
             }
@@ -891,11 +892,11 @@ public sealed class DreamingService : IDisposable
     /// </summary>
     private static DreamProposal BuildRevert(DreamEditHistoryEntry entry, string test)
     {
-        bool creation = entry.Kind == EditKind.Create;
+        bool creation = entry.Kind == EditKind.Append;
         return new DreamProposal(
             entry.Target,
             entry.TargetFile,
-            EditKind.Edit,
+            EditKind.Refine,
             Before: entry.After,
             After: creation ? "" : entry.Before
                 ?? throw new InvalidOperationException("A refine edit records what it replaced."),
@@ -962,7 +963,7 @@ public sealed class DreamingService : IDisposable
             targets.Add(new DreamEditableTarget(role, folder, path, ReadOrEmpty(path), ChangedSince(path, newestRunUtc)));
         }
 
-        targets.Add(new DreamEditableTarget(ProposalTarget.Test, test, testFile, ReadOrEmpty(testFile), ChangedSince(testFile, newestRunUtc)));
+        targets.Add(new DreamEditableTarget(ProposalTarget.TestDefinition, test, testFile, ReadOrEmpty(testFile), ChangedSince(testFile, newestRunUtc)));
         foreach ((string name, string path) in procedures)
         {
             targets.Add(new DreamEditableTarget(ProposalTarget.Procedure, name, path, ReadOrEmpty(path), ChangedSince(path, newestRunUtc)));

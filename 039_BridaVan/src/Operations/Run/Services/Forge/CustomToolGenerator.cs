@@ -573,7 +573,7 @@ public sealed partial class CustomToolGenerator : ICustomToolGenerator
                 // Success is returned from inside the loop, so reaching the final return always
                 // means every attempt failed or one was a refusal. Errors is null here, not an
                 // empty list.
-                return new GeneratedCustomTool(FileNameFor(request, source), source, cost, true, Errors: null);
+                return new GeneratedCustomTool(FileNameFor(request, source), source, cost, true, CompileErrors: null);
             }
 
             // Hand the rejected file and the compiler's own messages straight back; the
@@ -631,13 +631,13 @@ public sealed partial class CustomToolGenerator : ICustomToolGenerator
         // Images are turned into content blocks here. AppendAttachments only names them in the
         // text.
         images.AddRange(request.Attachments.OfType<ImageAttachment>().Select(a => ForgeParsing.ImageBlockOf(a.Image)));
-        images.AddRange(video.Images);
+        images.AddRange(video.Blocks);
 
         // The opening text gets the video notice appended before the conversation is built, so the
         // transcript ends the opening turn.
         return ForgeExchange.Conversation(
             images,
-            ForgeVideoPrompt.Append(OpeningInstruction(request, secrets), video.Notice),
+            ForgeVideoPrompt.Append(OpeningInstruction(request, secrets), video.Text),
             request.Rounds,
             closing);
     }
@@ -664,7 +664,7 @@ public sealed partial class CustomToolGenerator : ICustomToolGenerator
             var all = await _secrets.ListAsync();
             // Only environment-kind secrets are listed. Other kinds never reach the prompt, even
             // when the store holds them.
-            return [.. all.Where(s => s.Kind == SecretKind.Environment)];
+            return [.. all.Where(s => s.Kind == SecretKind.Value)];
         }
         catch (Exception e) when (Boundary.Tolerates(e))
         {

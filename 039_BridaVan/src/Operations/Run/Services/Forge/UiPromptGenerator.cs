@@ -104,7 +104,7 @@ public sealed class UiPromptGenerator : IUiPromptGenerator
     {
         // No output budget is requested here.
         var (reply, cost) = await _exchange.CompleteAsync(
-            Conversation(request, "Now write the UI Information section."), GenerateSystem, cancellationToken: cancellationToken);
+            Conversation(request, "Now write the UI Information section."), GenerateSystem, maxTokens: null, cancellationToken: cancellationToken);
 
         // The reply is not checked for truncation here, unlike a generated test, so whatever text
         // came back is stripped of a fence and returned.

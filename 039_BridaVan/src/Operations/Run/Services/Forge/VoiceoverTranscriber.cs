@@ -88,7 +88,7 @@ public sealed class VoiceoverTranscriber : IVoiceoverTranscriber
                 CacheWriteTokens: usage.CacheCreationInputTokens,
                 CacheReadTokens: usage.CacheReadInputTokens,
                 ModelId: Shared.BridaVanModels.Gemini.Id,
-                ModelName: "BridaVan Hub · Gemini");
+                ModelLabel: "BridaVan Hub · Gemini");
 
             // Hitting the output cap is reported as truncation so the runner can tell a cut-off
             // reply from a complete one.
