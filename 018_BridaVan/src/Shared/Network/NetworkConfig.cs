@@ -18,13 +18,14 @@ public sealed record NetworkConfig : IConfigPart<BridaVanConfig>
 /// The "mode" property picks the variant: system, manual or direct. Proxy environment variables, in
 /// either case, select the system variant.
 /// </summary>
+[ConfigKey("proxy", Default = typeof(SystemProxy))]
 [Description("How this machine reaches the network: system, manual or direct.")]
 [Scopes(PersistenceScope.Global, PersistenceScope.User, Default = PersistenceScope.User)]
 [VariantFromEnv("system", "HTTPS_PROXY", "HTTP_PROXY", "ALL_PROXY", "NO_PROXY",
 	"https_proxy", "http_proxy", "all_proxy", "no_proxy")]
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "mode")]
 [AppliesAfterRestart]
-public abstract record ProxyConfig : IBridaVanConfig
+public abstract record ProxyConfig : IConfigPart<NetworkConfig>
 {
 	/// <summary>
 	/// Only ManualProxy overrides this, so two SystemProxy values never differ by host.
