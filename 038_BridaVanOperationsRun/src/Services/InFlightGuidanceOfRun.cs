@@ -10,5 +10,5 @@ internal static class InFlightGuidanceOfRun
 
     /// <summary>Resolves the run's In-Flight Guidance config from its project.</summary>
     public static Task<InFlightGuidanceConfig> ConfigAsync(System.IServiceProvider services, Runs.Run run) =>
-        RunProjectConfig.GetAsync<InFlightGuidanceConfig>(services, run.ProjectRoot);
+        Runs.RunProjectConfig.GetAsync<InFlightGuidanceConfig>(services, run.ProjectRoot);
 }

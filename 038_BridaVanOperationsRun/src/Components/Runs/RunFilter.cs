@@ -61,6 +61,13 @@ public sealed record RunFilter(
         return next;
     }
 
+    /// <summary>Whether the run falls in the window and in every chosen group (an empty group takes all).</summary>
+    public bool Matches(RunSummary run) =>
+        InWindow(run.StartedAt) &&
+        (Kind.Count == 0 || Kind.Contains(KindOf(run))) &&
+        (Source.Count == 0 || run.Source is { } source && Source.Contains(source)) &&
+        (Outcome.Count == 0 || OutcomesOf(run).Any(Outcome.Contains));
+
     private bool InWindow(DateTimeOffset? timestamp)
     {
         if (From == null && To == null) return true;
@@ -94,7 +101,7 @@ public sealed record RunFilter(
 
     public static IReadOnlyList<RunSource> SourcesIn(IEnumerable<RunSummary> runs)
     {
-        HashSet<RunSource> present = [.. runs.Select(r => r.Source)];
+        HashSet<RunSource> present = [.. runs.Select(r => r.Source).OfType<RunSource>()];
         // Keeps enum declaration order instead of the order the runs arrive in, so the list stays
         // stable.
         return [.. Enum.GetValues<RunSource>().Where(present.Contains)];

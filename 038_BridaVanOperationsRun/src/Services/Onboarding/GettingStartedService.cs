@@ -75,7 +75,7 @@ public sealed class GettingStartedService : IDisposable, IOnboardingMilestones
     public async Task DismissCelebrationAsync()
     {
         await _journey.DismissFirstPassCardAsync();
-        _analytics.Capture(new FirstPassCardClosed(FirstPassCardVia.Dismissed));
+        _analytics.Capture(new FirstPassCardClosed(FirstPassCardVia.Dismiss));
     }
 
     /// <summary>The closing card's other exit: they are writing their own tests.</summary>
@@ -85,7 +85,7 @@ public sealed class GettingStartedService : IDisposable, IOnboardingMilestones
         // records no card-closed event.
         if (!IsCelebrating) return;
         await _journey.DismissFirstPassCardAsync();
-        _analytics.Capture(new FirstPassCardClosed(FirstPassCardVia.TestPlanCreated));
+        _analytics.Capture(new FirstPassCardClosed(FirstPassCardVia.PlanCreated));
     }
 
     /// <summary>

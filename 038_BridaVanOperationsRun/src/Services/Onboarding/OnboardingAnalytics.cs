@@ -27,9 +27,8 @@ public static class OnboardingAnalytics
     /// </summary>
     public static SetupTarget Of(TestTarget target) => target switch
     {
-        TestTarget.ThisComputer => SetupTarget.ThisComputer,
-        TestTarget.UnityEditor => SetupTarget.UnityEditor,
-        TestTarget.WebpageInBrowser => SetupTarget.WebpageInBrowser,
+        TestTarget.Desktop => SetupTarget.Desktop,
+        TestTarget.Web => SetupTarget.Web,
         _ => SetupTarget.Android,
     };
 
@@ -47,7 +46,7 @@ public static class OnboardingAnalytics
     {
         HubEntitlement => EntitlementKind.Hub,
         LicenseEntitlement => EntitlementKind.License,
-        _ => EntitlementKind.Trial,
+        _ => EntitlementKind.None,
     };
 
     /// <summary>
@@ -61,6 +60,6 @@ public static class OnboardingAnalytics
         if (id == BridaVanModels.Opus.Id) return BridaVanModelFamily.Opus;
         if (id == BridaVanModels.Haiku.Id) return BridaVanModelFamily.Haiku;
         // Any id that matches none of the listed models falls through to OpenAi.
-        return id == BridaVanModels.Gemini.Id ? BridaVanModelFamily.Gemini : BridaVanModelFamily.OpenAi;
+        return id == BridaVanModels.Gemini.Id ? BridaVanModelFamily.Gemini : BridaVanModelFamily.Other;
     }
 }

@@ -54,7 +54,7 @@ public sealed class AppRunSources(
     /// every project counts as open.
     /// </summary>
     private bool IsOpen(string projectRoot) =>
-        services.GetService(typeof(ProjectRootTracker)) is ProjectRootTracker tracker && tracker.Root is { } open
+        services.GetService(typeof(ProjectRootTracker)) is ProjectRootTracker tracker && tracker.Current is { } open
             ? ProjectRoot.Of(open).Equals(ProjectRoot.Of(projectRoot))
             : true;
 
@@ -158,7 +158,7 @@ public sealed class AppRunSources(
 
             return new(reviewer.ModelId, rate?.ToTokenRate());
         }
-        catch (Exception ex) when (ex.Tolerates())
+        catch (Exception ex) when (Boundary.Tolerates(ex))
         {
             // Not recorded — the run itself is unaffected.
             return null;
@@ -199,7 +199,7 @@ public sealed class AppRunSources(
                 VersionInfo.App(),
                 rate?.ToTokenRate());
         }
-        catch (Exception ex) when (ex.Tolerates()) { /* not recorded — the run itself is unaffected */ }
+        catch (Exception ex) when (Boundary.Tolerates(ex)) { /* not recorded — the run itself is unaffected */ }
     }
 }
 

@@ -34,7 +34,7 @@ public sealed class ReportExportRunner(
         {
             Announce(await export());
         }
-        catch (Exception ex) when (ex.Tolerates())
+        catch (Exception ex) when (Boundary.Tolerates(ex))
         {
             // A tolerated failure shows as an error toast with the exception message instead of
             // propagating to the caller.

@@ -83,10 +83,10 @@ public sealed class RunDispatch : IRunDispatch {
         // on the run's original request.
         var agent = request.Agent with { };
         var setup = await _sources.SetupAsync(run.ProjectRoot);
-        agent.Model = setup.Runs.Selection;
+        agent = agent with { Model = setup.Runs.Selection };
         var asked = agent;
         var guidance = await InFlightGuidanceOfRun.ConfigAsync(_services, run);
-        asked.Guidance = guidance;
+        agent = asked with { Guidance = guidance };
         request.Agent = agent;
         // The open project's tests folder, else the one its project config names.
         var project = _projects.Current;
@@ -97,7 +97,7 @@ public sealed class RunDispatch : IRunDispatch {
         var reportSpec = run.Request.Report;
         // When no ExecutionReportService is registered, execution reports are disabled.
         var report = reporting == null
-            ? ReportPolicy.Disabled
+            ? ReportPolicy.Never
             : ReportPolicies.For(await reporting.ReportingOfAsync(run.ProjectRoot), run.ProjectRoot, run.Plan);
         request.Report = reportSpec.With("execution-reports", ExecutionReportsReporter.SettingFor(report));
         run.Request = request;
