@@ -1,5 +1,4 @@
 using BridaVan.DesignSystem.Components;
-using BridaVan.DesignSystem.Controls;
 using BlazorBlueprint.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

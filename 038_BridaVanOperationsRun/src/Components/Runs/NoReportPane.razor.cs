@@ -1,5 +1,4 @@
 using BridaVan.DesignSystem;
-using BridaVan.DesignSystem.Bridge;
 using BridaVan.Operations.Run.Engine.Reporting;
 using BridaVan.Operations.Run.Services.Reporting;
 using BlazorBlueprint.Components;
