@@ -25,4 +25,5 @@ public enum RunSource
 
     /// <summary>From the MCP server.</summary>
     Mcp,
+    Unknown,
 }

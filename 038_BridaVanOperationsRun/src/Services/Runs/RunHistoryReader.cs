@@ -181,17 +181,17 @@ public sealed class RunHistoryReader(
             TotalCost = RunFolder.TotalCost(runDir, meta),
             ProfileName = meta.ProfileName,
             Failure = meta.Failure,
-            SummaryReportPath = File.Exists(summaryReport) ? summaryReport : null,
+            SummaryReportPath = System.IO.File.Exists(summaryReport) ? summaryReport : null,
 
             // Every HTML report in the folder and its subfolders, in the order they were written: creation time,
             // with the name to break ties — both stable across repeated reads.
             HtmlReports = Directory
                 .EnumerateFiles(runDir, "*.html", SearchOption.AllDirectories)
-                .OrderBy(File.GetCreationTimeUtc)
+                .OrderBy(System.IO.File.GetCreationTimeUtc)
                 .ThenBy(f => f, StringComparer.Ordinal)
                 .ToList(),
 
-            ConversationPath = File.Exists(conversation) ? conversation : null,
+            ConversationPath = System.IO.File.Exists(conversation) ? conversation : null,
         };
 
         return run;

@@ -1,0 +1,23 @@
+using BridaVan.Operations.Run.Engine.Results;
+
+namespace BridaVan.Operations.Run.Models;
+
+/// <summary>The Blazor-side lookups over <see cref="TestOutcome"/>: the conversation's wire status of each verdict.</summary>
+public static class TestOutcomeDisplay
+{
+    private static readonly Dictionary<TestOutcome, string> ConvoWireOf = new()
+    {
+        [TestOutcome.Pending] = "pending", [TestOutcome.Running] = "running", [TestOutcome.Passed] = "pass",
+        [TestOutcome.Warning] = "warning", [TestOutcome.Failed] = "fail", [TestOutcome.Broken] = "broken",
+        [TestOutcome.Blocked] = "blocked", [TestOutcome.Skipped] = "skipped", [TestOutcome.Stopped] = "stopped",
+    };
+
+    private static readonly Dictionary<string, TestOutcome> ConvoWires = ConvoWireOf.ToDictionary(p => p.Value, p => p.Key, StringComparer.Ordinal);
+
+    /// <summary>The outcome behind a wire status (any case), or null for a status that is no wire name.</summary>
+    public static TestOutcome? FromConvoWire(string? convo) =>
+        convo is not null && ConvoWires.TryGetValue(convo.ToLowerInvariant(), out var outcome) ? outcome : null;
+
+    /// <summary>The wire status of an outcome.</summary>
+    public static string ConvoWire(TestOutcome outcome) => ConvoWireOf.GetValueOrDefault(outcome, "pass");
+}
