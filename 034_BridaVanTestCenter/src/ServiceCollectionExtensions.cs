@@ -19,7 +19,7 @@ public static class ServiceCollectionExtensions
         // Resolves to the same scoped ProjectManager instance, so both registrations share one
         // state per scope. A type mapping here would create a second, separate manager.
         services.AddScoped<IProjectScope>(sp => sp.GetRequiredService<ProjectManager>());
-        services.AddScoped(_ => new TriggerLease(TriggerHolder.UiEdit));
+        services.AddScoped(_ => new TriggerLease(TriggerHolder.App));
         services.AddScoped<ProjectTriggers>();
         services.AddScoped<ITriggerEdits, AppTriggerEdits>();
         // TryAdd keeps an implementation the host registered first. GetService passes null when no

@@ -109,5 +109,5 @@ public sealed class AppTriggerEdits : ITriggerEdits
     /// nothing changed.
     /// </summary>
     TriggerPlacement Placement
-        => binder.Lease.HeldHere ? TriggerPlacement.LiveExecutor : TriggerPlacement.File;
+        => binder.Lease.HeldHere ? TriggerPlacement.App : TriggerPlacement.RunService;
 }

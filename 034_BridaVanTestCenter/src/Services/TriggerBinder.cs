@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using BridaVan.Shared;
 using BridaVan.Shared.IO;
 using BridaVan.TestCenter.Domain;
+using File = System.IO.File;
 
 namespace BridaVan.TestCenter.Services;
 
