@@ -1041,9 +1041,9 @@ public class ModelProviderForm : ComponentBase
 
     static string CoordinateSystemLabel(CoordinateSystemSetting system) => system switch
     {
-        CoordinateSystemSetting.Absolute => "Absolute screenshot pixels",
-        CoordinateSystemSetting.OneThousandGrid => "1000 × 1000 normalised grid",
-        CoordinateSystemSetting.NormalizedFloats => "Normalised 0–1 floats",
+        CoordinateSystemSetting.Pixel => "Absolute screenshot pixels",
+        CoordinateSystemSetting.Grid1000 => "1000 × 1000 normalised grid",
+        CoordinateSystemSetting.Normalized => "Normalised 0–1 floats",
         _ => "Auto — detect from model (recommended)"
     };
 

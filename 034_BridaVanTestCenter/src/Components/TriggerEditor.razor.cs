@@ -264,11 +264,11 @@ public sealed partial class TriggerEditor
     private static string OperatorText(EmailOperator op) => op switch
     {
         EmailOperator.Contains => "contains",
-        EmailOperator.NotContains => "does not contain",
-        EmailOperator.Equals => "is",
+        EmailOperator.DoesNotContain => "does not contain",
+        EmailOperator.Is => "is",
         EmailOperator.StartsWith => "starts with",
         EmailOperator.EndsWith => "ends with",
-        EmailOperator.Wildcard => "matches (wildcard)",
+        EmailOperator.Matches => "matches (wildcard)",
         _ => op.ToString(),
     };
 

@@ -181,7 +181,7 @@ namespace BridaVan.TestCenter.Components
         {
             var active = files.Paths.Count(p => p.Enabled);
             var paused = files.Paths.Count - active;
-            var scope = files.Match == FileWatchMatch.AllWatched
+            var scope = files.Match == FileWatchMatch.All
                 ? $"all {active} changed"
                 : $"any of {active} changes";
             // The paused part is left out when nothing is paused, e.g. "all 4 changed".

@@ -102,7 +102,7 @@ public partial class UtilsTools : IDisposable
         try
         {
             var secrets = await Secrets.ListAsync();
-            _authenticators = secrets.Count(secret => secret.Kind == SecretKind.Authenticator);
+            _authenticators = secrets.Count(secret => secret.Kind == SecretKind.Totp);
         }
         catch (Exception e) when (Boundary.Tolerates(e)) { _authenticators = 0; }
     }
