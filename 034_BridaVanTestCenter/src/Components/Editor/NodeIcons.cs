@@ -22,11 +22,11 @@ public static class NodeIcons
         // Design specs share the file-text icon with plain markdown files.
         return kind switch
         {
-            Kind.TestSpec => "play",
-            Kind.RestoreMachineSpec => "circle-stop",
-            Kind.InvariantSpec => "scale",
-            Kind.TestAppsSpec => "app-window",
-            Kind.DesignSpec => "file-text",
+            Kind.TestCase => "play",
+            Kind.Teardown => "circle-stop",
+            Kind.Rules => "scale",
+            Kind.Setup => "app-window",
+            Kind.UiInformation => "file-text",
             _ => FallbackByExtension(node.Name),
         };
     }

@@ -57,7 +57,7 @@ public static class SlashCatalogResolver
                     "key-round",
                     $"`${{{s.Name}}}`"));
         }
-        catch (Exception e) when (e.Tolerates()) { return []; }
+        catch (Exception e) when (Boundary.Tolerates(e)) { return []; }
     }
 
     /// <summary>Enabled tools from the built-in catalog (per the project's tool configuration) plus a scan of the project's custom-tool sources. Each entry's <see cref="SlashItem.Insert"/> is the name in backticks.</summary>
@@ -91,7 +91,7 @@ public static class SlashCatalogResolver
         {
             return ToolsConfig.Load(project.FullPath);
         }
-        catch (Exception e) when (e.Tolerates()) { return new ToolsConfig(); }
+        catch (Exception e) when (Boundary.Tolerates(e)) { return new ToolsConfig(); }
     }
 
     /// <summary>All tool names declared in the project's custom-tool sources (<c>.cs</c> files in its loaded tree), de-duplicated across files; sources are read from disk per occurrence.</summary>
@@ -128,6 +128,6 @@ public static class SlashCatalogResolver
             NamesByPath[path] = (Source: source, Names: names);
             return names;
         }
-        catch (Exception e) when (e.Tolerates()) { return []; }
+        catch (Exception e) when (Boundary.Tolerates(e)) { return []; }
     }
 }
