@@ -12,6 +12,7 @@ public enum DeviceSetupState
     Failed,
     Unsupported,
     Interrupted,
+    Needed,
 }
 
 /// <summary>How an attempt ended.</summary>
@@ -52,4 +53,5 @@ public enum DeviceSetupOrigin
     Dashboard,
     Settings,
     Devices,
+    PageLoad,
 }

@@ -10,6 +10,7 @@ using BridaVan.Projects.Ports;
 using BridaVan.Shared.Onboarding;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
+using File = System.IO.File;
 
 namespace BridaVan.Devices.DeviceCenter.Services;
 
@@ -55,7 +56,7 @@ public sealed class AppDeviceProfiles(
         // revision, so a non-null expected is refused then.
         if (expected is not null && expected != revision)
         {
-            throw ProjectOperationException.Refused(ProjectRefusal.RevisionChanged,
+            throw ProjectOperationException.Refused(ProjectRefusal.ChangedSinceRead,
                 $"devices.json of {root.Path} changed since it was read. Read the device again, then save it.");
         }
 
@@ -103,7 +104,7 @@ public sealed class AppDeviceProfiles(
     /// <inheritdoc/>
     public Task<ProvisionOptions> OptionsAsync(DeviceDraftKind kind, CancellationToken cancellationToken = default)
         => (options
-                ?? new DeviceOptionsResolver(androidEmulator: null, iosSimulator: null))
+                ?? new DeviceOptionsResolver(android: null, ios: null))
             .ResolveAsync(kind, cancellationToken);
 
     /// <inheritdoc/>

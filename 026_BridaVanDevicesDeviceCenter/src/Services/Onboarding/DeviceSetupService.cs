@@ -19,9 +19,9 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
     /// </summary>
     internal static IReadOnlyList<string> NeedsOf(TestTarget target) => target switch
     {
-        TestTarget.Browser => [BrowserSetup.IdOf(WebBrowserType.Chromium)],
+        TestTarget.Web => [BrowserSetup.IdOf(WebBrowserType.Chromium)],
         TestTarget.Android => ["android-platform-tools", "android-sdk"],
-        TestTarget.iOS => ["xcode", "idb-companion"],
+        TestTarget.Ios => ["xcode", "idb-companion"],
         _ => ["agentos"]
     };
 
@@ -131,7 +131,7 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
 
         if (setups.All(s => s.IsPresent))
         {
-            return new DeviceSetupStatus(DeviceSetupState.Satisfied);
+            return new DeviceSetupStatus(DeviceSetupState.Ready);
         }
 
         using (_gate.EnterScope())
@@ -206,9 +206,9 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
         }
 
         // Launched straight away: the newcomer picked it.
-        if (picked.Contains(TestTarget.Browser))
+        if (picked.Contains(TestTarget.Web))
         {
-            Start([TestTarget.Browser], DeviceSetupOrigin.PageLoad);
+            Start([TestTarget.Web], DeviceSetupOrigin.PageLoad);
         }
 
         // Every other picked target that still needs an install its own installer could run is marked interrupted.
@@ -216,7 +216,7 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
         {
             // StatusOf is called under the gate it takes itself; this relies on the lock being
             // re-entrant for the same thread.
-            foreach (TestTarget target in picked.Where(t => t != TestTarget.Browser && StatusOf(t).State == DeviceSetupState.Needed && !NeedsOperator(t)))
+            foreach (TestTarget target in picked.Where(t => t != TestTarget.Web && StatusOf(t).State == DeviceSetupState.Needed && !NeedsOperator(t)))
             {
                 _interrupted.Add(target);
             }
@@ -274,11 +274,11 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
 
             // A run that ends not ready without an error is Unsupported if the target is, and
             // Cancelled otherwise.
-            outcome = Outcome(installed ? DeviceSetupResult.Installed : NotReadyResult(target));
+            outcome = Outcome(installed ? DeviceSetupResult.Ready : NotReadyResult(target));
         }
         catch (OperationCanceledException)
         {
-            outcome = Outcome(DeviceSetupResult.Cancelled);
+            outcome = Outcome(DeviceSetupResult.Canceled);
         }
         // The outcome carries the error's class rather than its words.
         catch (Exception ex) when (Boundary.Tolerates(ex))
@@ -297,7 +297,7 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
     private DeviceSetupResult NotReadyResult(TestTarget target) => StatusOf(target).State switch
     {
         DeviceSetupState.Unsupported => DeviceSetupResult.Unsupported,
-        _ => DeviceSetupResult.Cancelled
+        _ => DeviceSetupResult.Canceled
     };
 
     /// <summary>
@@ -307,10 +307,10 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
     {
         TimeoutException => DeviceSetupErrorClass.Timeout,
         System.Net.Http.HttpRequestException or System.Net.Sockets.SocketException => DeviceSetupErrorClass.Network,
-        InvalidDataException or System.Security.Cryptography.CryptographicException => DeviceSetupErrorClass.Integrity,
+        InvalidDataException or System.Security.Cryptography.CryptographicException => DeviceSetupErrorClass.Signature,
         NotSupportedException => DeviceSetupErrorClass.Unsupported,
         { InnerException: { } inner } => ErrorClassOf(inner),
-        _ => DeviceSetupErrorClass.Unspecified
+        _ => DeviceSetupErrorClass.Other
     };
 
     /// <summary>
@@ -324,7 +324,7 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
         // tells them apart.
         deadline.CancelAfter(target switch
         {
-            TestTarget.Browser => WebTimeout,
+            TestTarget.Web => WebTimeout,
             TestTarget.Android => AndroidTimeout,
             _ => DesktopTimeout
         });
@@ -370,7 +370,7 @@ public sealed class DeviceSetupService : IDeviceSetup, IDisposable
         }
 
         // False when something remains for the operator or the target is unsupported.
-        return status.State == DeviceSetupState.Satisfied;
+        return status.State == DeviceSetupState.Ready;
     }
 
     private void Fail(TestTarget target, string reason)
