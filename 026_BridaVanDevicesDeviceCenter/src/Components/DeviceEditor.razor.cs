@@ -861,20 +861,20 @@ public class DeviceEditor : ComponentBase
     {
         builder.OpenComponent<BbField>(0);
         builder.AddComponentParameter(1, "Class", "col-span-2");
-        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(field =>
+        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(@field =>
         {
-            field.AddContent(0, FieldLabel("device-name", "Name"));
-            field.OpenComponent<BbInput>(1);
-            field.AddComponentParameter(2, "Id", "device-name");
-            field.AddComponentParameter(3, "AriaLabel", "Name");
-            field.AddComponentParameter(4, "Placeholder", NamePlaceholder());
-            field.AddComponentParameter(5, "UpdateTiming", UpdateTiming.Immediate);
-            field.AddComponentParameter(6, "Value", _name);
-            field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { _name = v ?? ""; }));
-            field.CloseComponent();
-            field.OpenComponent<EditorFieldError>(8);
-            field.AddComponentParameter(9, "Field", NameFieldId);
-            field.CloseComponent();
+            @field.AddContent(0, FieldLabel("device-name", "Name"));
+            @field.OpenComponent<BbInput>(1);
+            @field.AddComponentParameter(2, "Id", "device-name");
+            @field.AddComponentParameter(3, "AriaLabel", "Name");
+            @field.AddComponentParameter(4, "Placeholder", NamePlaceholder());
+            @field.AddComponentParameter(5, "UpdateTiming", UpdateTiming.Immediate);
+            @field.AddComponentParameter(6, "Value", _name);
+            @field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { _name = v ?? ""; }));
+            @field.CloseComponent();
+            @field.OpenComponent<EditorFieldError>(8);
+            @field.AddComponentParameter(9, "Field", NameFieldId);
+            @field.CloseComponent();
         }));
         builder.CloseComponent();
     };
@@ -883,17 +883,17 @@ public class DeviceEditor : ComponentBase
     {
         builder.OpenComponent<BbField>(0);
         builder.AddComponentParameter(1, "Class", "col-span-2");
-        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(field =>
+        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(@field =>
         {
-            field.AddContent(0, FieldLabel("device-description", "Description (optional)"));
-            field.OpenComponent<BbInput>(1);
-            field.AddComponentParameter(2, "Id", "device-description");
-            field.AddComponentParameter(3, "AriaLabel", "Description");
-            field.AddComponentParameter(4, "Placeholder", "Short blurb for pickers");
-            field.AddComponentParameter(5, "UpdateTiming", UpdateTiming.Immediate);
-            field.AddComponentParameter(6, "Value", _description);
-            field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { _description = v ?? ""; }));
-            field.CloseComponent();
+            @field.AddContent(0, FieldLabel("device-description", "Description (optional)"));
+            @field.OpenComponent<BbInput>(1);
+            @field.AddComponentParameter(2, "Id", "device-description");
+            @field.AddComponentParameter(3, "AriaLabel", "Description");
+            @field.AddComponentParameter(4, "Placeholder", "Short blurb for pickers");
+            @field.AddComponentParameter(5, "UpdateTiming", UpdateTiming.Immediate);
+            @field.AddComponentParameter(6, "Value", _description);
+            @field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { _description = v ?? ""; }));
+            @field.CloseComponent();
         }));
         builder.CloseComponent();
     };
@@ -902,22 +902,22 @@ public class DeviceEditor : ComponentBase
     {
         builder.OpenComponent<BbField>(0);
         builder.AddComponentParameter(1, "Class", "col-span-2");
-        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(field =>
+        builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(@field =>
         {
-            field.AddContent(0, FieldLabel("device-prompt", "Prompt (optional)"));
-            field.OpenComponent<BbTextarea>(1);
-            field.AddComponentParameter(2, "Id", "device-prompt");
-            field.AddComponentParameter(3, "AriaLabel", "Prompt");
-            field.AddComponentParameter(4, "UpdateTiming", UpdateTiming.Immediate);
-            field.AddComponentParameter(5, "Class", "min-h-24");
-            field.AddComponentParameter(6, "Placeholder", "Anything extra the agent should know (e.g. always run on display 1, app quirks). Leave blank to use the defaults.");
-            field.AddComponentParameter(7, "Value", _devicePrompt);
-            field.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { _devicePrompt = v ?? ""; }));
-            field.CloseComponent();
-            field.OpenComponent<BbFieldDescription>(9);
-            field.AddComponentParameter(10, "ChildContent", Text(
+            @field.AddContent(0, FieldLabel("device-prompt", "Prompt (optional)"));
+            @field.OpenComponent<BbTextarea>(1);
+            @field.AddComponentParameter(2, "Id", "device-prompt");
+            @field.AddComponentParameter(3, "AriaLabel", "Prompt");
+            @field.AddComponentParameter(4, "UpdateTiming", UpdateTiming.Immediate);
+            @field.AddComponentParameter(5, "Class", "min-h-24");
+            @field.AddComponentParameter(6, "Placeholder", "Anything extra the agent should know (e.g. always run on display 1, app quirks). Leave blank to use the defaults.");
+            @field.AddComponentParameter(7, "Value", _devicePrompt);
+            @field.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { _devicePrompt = v ?? ""; }));
+            @field.CloseComponent();
+            @field.OpenComponent<BbFieldDescription>(9);
+            @field.AddComponentParameter(10, "ChildContent", Text(
                 "The operating system and displays are detected automatically at run time — this is only for extra hints. Stored in devices.json."));
-            field.CloseComponent();
+            @field.CloseComponent();
         }));
         builder.CloseComponent();
     };
