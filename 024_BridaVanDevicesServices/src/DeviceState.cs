@@ -50,4 +50,7 @@ public sealed record DeviceState(
     public bool HoldsConnection => Connection is DeviceConnectionState.Connected or DeviceConnectionState.NotReady;
 
     public bool HasFailed => Connection == DeviceConnectionState.Failed;
+
+    /// <summary>Whether the wire, the instance or an environment is mid-change.</summary>
+    public bool Busy => IsWireInFlight || InstanceTransition is not null || EnvironmentInFlight is not null;
 }

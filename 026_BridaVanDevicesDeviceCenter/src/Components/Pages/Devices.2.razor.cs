@@ -222,8 +222,8 @@ public partial class Devices : ComponentBase, IDisposable
         p is DeviceProfile
         && DeviceDisplay.OffersReconnect(
             state,
-            provisioned: Provisioning.LeaseFor(p.Id) is not null,
-            driverOwned: EnvironmentDrives(p));
+            leased: Provisioning.LeaseFor(p.Id) is not null,
+            environmentDrives: EnvironmentDrives(p));
 
     /// <summary>
     /// Whether the profile's connection belongs to its environment rather than to the page.

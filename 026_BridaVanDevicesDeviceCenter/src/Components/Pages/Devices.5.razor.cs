@@ -237,7 +237,7 @@ public partial class Devices : ComponentBase, IDisposable
             // A controller restart is offered based on the profile and whether the connection is
             // in the ControllerFailed state.
             var restart = ControllerRestartService.ShouldOffer(
-                profile, state.Connection == DeviceConnectionState.ControllerFailed);
+                profile, state.Connection == DeviceConnectionState.Failed);
             var operations = RowOperations(profile, state, busy);
 
             var row = new DeviceRow

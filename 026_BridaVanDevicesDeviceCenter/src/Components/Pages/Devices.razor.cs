@@ -20,7 +20,7 @@ namespace BridaVan.Devices.DeviceCenter.Components.Pages;
 [Route("/devices")]
 public partial class Devices : ComponentBase, IDisposable
 {
-    private DeviceDetail? _detail;
+    private DeviceDetail _detail;
     private Profile? _editTarget;
     private DeviceEditor? _editor;
     private int _editorSession;
