@@ -17,4 +17,7 @@ public enum ModelProvider
 
     /// <summary>Google Vertex.</summary>
     Vertex = 4,
+
+    /// <summary>No provider chosen.</summary>
+    None = -1,
 }

@@ -9,6 +9,9 @@ public enum ConsentSurface {
 	/// App.
 	/// </summary>
 	App,
-	Cli
+	Cli,
+	OnboardingApp,
+	EvaluationConversation,
+	SettingsPage
 }
 #pragma warning restore CA1027

@@ -12,6 +12,10 @@ public enum ConsentTrigger {
 	ExistingUser,
 	Settings,
 	CliFirstRun,
-	CliConfig
+	CliConfig,
+	Toggle,
+	OnboardingFirstRun,
+	OnboardingRestart,
+	AnalyticsConversationContinue
 }
 #pragma warning restore CA1027

@@ -474,7 +474,7 @@ public class Home : ComponentBase, IDisposable
         }
         // Readability is checked before NeedsSetUp, so an unreadable folder shows the access
         // dialog rather than being offered for setup as a non-project.
-        if (FolderAccess.Probe(picked) == FolderAccess.State.Unreadable)
+        if (FolderAccess.Probe(picked) == FolderAccess.State.Denied)
         {
             _accessDenied = picked;
             return;

@@ -106,7 +106,7 @@ public class AndroidCard : ComponentBase, IDisposable
     /// </summary>
     private bool SdkBusy => _deleting
         || _updatingJdk
-        || (Local?.SdkSetup.IsBusy ?? false);
+        || (Local?.SdkSetup.IsBusy() ?? false);
 
     /// <summary>
     /// adb alone is listed in the platform-tools rows, while the summary covers both ids, so it
@@ -548,7 +548,7 @@ public class AndroidCard : ComponentBase, IDisposable
     private void StopSdkOperation()
     {
         // Cancelling rolls back whatever was half-applied (see AndroidSdkSetup.InvokeAsync).
-        _ = Local?.SdkSetup.InvokeAsync(SetupOperation.Stop);
+        _ = Local?.SdkSetup.InvokeOperationAsync(SetupOperation.Stop);
     }
 
     private async Task RefreshAsync()
@@ -677,7 +677,7 @@ public class AndroidCard : ComponentBase, IDisposable
             // Only the AVD names the profiles would create are passed, and ForgetEmulatorsAsync
             // runs as the disconnect step, so saved emulator state is cleared as part of the
             // removal.
-            await Local.RemoveSdkAsync(ProvisionedAvdNames(), disconnect: ForgetEmulatorsAsync);
+            await Local.RemoveSdkAsync(ProvisionedAvdNames(), whileLocked: ForgetEmulatorsAsync);
             ToastService.Success("Android SDK removed — press Set up to install it again.");
         }
         catch (Exception e) when (Boundary.Tolerates(e))

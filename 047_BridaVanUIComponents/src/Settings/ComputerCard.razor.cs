@@ -1,5 +1,4 @@
 using BridaVan.Configuration;
-using BridaVan.Configuration.Shared;
 using BridaVan.Devices.Declarations.Setup;
 using BridaVan.Devices.Services;
 using BridaVan.Devices.Setup.AgentOs;

@@ -1,6 +1,7 @@
 namespace BridaVan.UI.Components.Settings;
 
 using BridaVan.Devices.Declarations.Setup;
+using BridaVan.DeviceManagement.Provisioning.Idp;
 using BridaVan.Devices.Materialization.Idp;
 using BridaVan.Devices.Services;
 using BridaVan.DesignSystem;
