@@ -64,14 +64,14 @@ public class BridaVanMcpCard : ComponentBase, IDisposable
     /// that moved or is gone.
     /// </summary>
     private IEnumerable<(McpClient Client, McpClientState State)> Activated =>
-        _states.Where(s => s.State is McpClientState.Activated or McpClientState.Drifted);
+        _states.Where(s => s.State is McpClientState.Activated or McpClientState.Outdated);
 
     /// <summary>
     /// Inaccessible clients are listed so the user learns their file is invalid, but their Activate
     /// button stays disabled.
     /// </summary>
     private IEnumerable<(McpClient Client, McpClientState State)> Gallery =>
-        _states.Where(s => s.State is McpClientState.Available or McpClientState.Inaccessible);
+        _states.Where(s => s.State is McpClientState.NotActivated or McpClientState.Unreadable);
 
     private bool CannotActivate => CannotActivateReason is not null;
 
@@ -185,8 +185,8 @@ public class BridaVanMcpCard : ComponentBase, IDisposable
         // app's entry are dropped; without one, only available clients are listed as Available, so
         // none shows as Activated or Drifted.
         _states = Clients?.Entry is { } entry
-            ? Clients.Clients.Select(c => (client: c, state: c.StateFor(entry))).Where(s => s.state != McpClientState.NoEntry).ToList()
-            : (Clients?.Clients.Where(c => c.IsAvailable).Select(c => (client: c, state: McpClientState.Available)) ?? []).ToList();
+            ? Clients.Clients.Select(c => (client: c, state: c.StateFor(entry))).Where(s => s.state != McpClientState.Unavailable).ToList()
+            : (Clients?.Clients.Where(c => c.IsAvailable).Select(c => (client: c, state: McpClientState.NotActivated)) ?? []).ToList();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -263,7 +263,7 @@ public class BridaVanMcpCard : ComponentBase, IDisposable
                     }));
                     list.AddAttribute(43, "Actions", (RenderFragment)(actions =>
                     {
-                        if (state == McpClientState.Drifted)
+                        if (state == McpClientState.Outdated)
                         {
                             actions.OpenComponent<BbButton>(44);
                             actions.AddComponentParameter(45, "Size", ButtonSize.Sm);
@@ -317,7 +317,7 @@ public class BridaVanMcpCard : ComponentBase, IDisposable
                         actions.AddComponentParameter(74, "Size", ButtonSize.Sm);
                         // Activate also needs an entry and a permanent location, both covered by
                         // CannotActivate.
-                        actions.AddComponentParameter(75, "Disabled", CannotActivate || state == McpClientState.Inaccessible);
+                        actions.AddComponentParameter(75, "Disabled", CannotActivate || state == McpClientState.Unreadable);
                         actions.AddComponentParameter(76, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RunAsync(client, ActivateAsync)));
                         actions.AddAttribute(77, "ChildContent", (RenderFragment)(text => text.AddContent(78, "Activate")));
                         actions.CloseComponent();
@@ -405,7 +405,7 @@ public class BridaVanMcpCard : ComponentBase, IDisposable
         ? "Starts bridavan mcp of this app."
         : "Starts bridavan mcp of a copy of BridaVan Desktop that moved or is gone.";
 
-    private static string? GalleryText(McpClientState state) => state == McpClientState.Inaccessible
+    private static string? GalleryText(McpClientState state) => state == McpClientState.Unreadable
         ? "Its configuration file is no valid JSON. Fix it in the client first."
         : null;
 
