@@ -24,6 +24,7 @@ public sealed class DeviceProfileService
     }
 
     public IReadOnlyList<Profile> Profiles => _profiles;
+    public string PersistenceHint => "Open a project to add or edit devices: they are saved in its devices.json.";
 
     public Profile? FindById(string id) => _profiles.FirstOrDefault(p => p.Id == id);
 
