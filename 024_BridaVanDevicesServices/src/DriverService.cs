@@ -248,13 +248,16 @@ public sealed class DriverService
     {
         var factory = _drivers.FirstOrDefault(f => f.Supports(device))
                       ?? throw new NotSupportedException($"No driver can drive '{device.Name}' ({device.Kind}).");
-        return factory.Create(device, ClientFor(device));
+        return factory.Create(device, ClientFor(device)!);
     }
 
-    private Client ClientFor(DeviceProfile device)
+    // Only a device reached over a client (AgentOS) has a client factory; the web, Android and iOS
+    // drivers reach their device themselves and get none.
+    private Client? ClientFor(DeviceProfile device)
     {
-        var factory = _clients.FirstOrDefault(f => f.Supports(device))
-                      ?? throw new NotSupportedException($"No client can reach '{device.Name}' ({device.Kind}).");
+        var factory = _clients.FirstOrDefault(f => f.Supports(device));
+        if (factory is null)
+            return null;
         return _poolClients
             ? _pool.GetOrAdd(factory.PoolKey(device), _ => factory.Create(device, pooled: true))
             : factory.Create(device, pooled: false);
