@@ -55,7 +55,7 @@ public partial class ProxySettingsForm : ComponentBase
         // Negotiate-as-default value, which used to launch the Windows sign-in window from
         // any connect — a blank credential then looks like "unauthorized". Map them to the
         // new default, which never prompts unless a proxy actually asks with NTLM/Kerberos.
-        _authMode = current.AuthMode == ProxyAuthMode.Negotiate ? ProxyAuthMode.Domain : current.AuthMode;
+        _authMode = current.AuthMode == ProxyAuthMode.WindowsIntegrated ? ProxyAuthMode.Auto : current.AuthMode;
         // Null fields from storage become empty strings so the inputs bind cleanly; Blank turns
         // them back into null when saving.
         _address = current.Address ?? "";
@@ -79,8 +79,8 @@ public partial class ProxySettingsForm : ComponentBase
     // looked like the proxy refused the credential ("unauthorized").
     private static readonly IReadOnlyList<Choice<ProxyAuthMode>> AuthChoices =
     [
-        new(ProxyAuthMode.Domain, "Automatic (recommended)"),
-        new(ProxyAuthMode.Manual, "Username and password"),
+        new(ProxyAuthMode.Auto, "Automatic (recommended)"),
+        new(ProxyAuthMode.Credentials, "Username and password"),
         new(ProxyAuthMode.None, "Never authenticate"),
     ];
 
@@ -90,7 +90,7 @@ public partial class ProxySettingsForm : ComponentBase
     /// blank: an inherited default must never silently mean "send no credentials".
     /// The enum's 0 stays "Never authenticate" (see ProxyAuthMode).
     /// </summary>
-    private ProxyAuthMode _authMode = ProxyAuthMode.Domain;
+    private ProxyAuthMode _authMode = ProxyAuthMode.Auto;
     private string _address = "";
     private string _bypass = "";
     private string _username = "";
