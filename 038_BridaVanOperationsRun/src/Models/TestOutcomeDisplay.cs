@@ -18,6 +18,14 @@ public static class TestOutcomeDisplay
     public static TestOutcome? FromConvoWire(string? convo) =>
         convo is not null && ConvoWires.TryGetValue(convo.ToLowerInvariant(), out var outcome) ? outcome : null;
 
+    /// <summary>The sentence-case label shown for a verdict ("Pass", "Warning", …).</summary>
+    public static string ConvoLabel(TestOutcome outcome) => outcome switch
+    {
+        TestOutcome.Passed => "Pass",
+        TestOutcome.Failed => "Fail",
+        _ => outcome.ToString(),
+    };
+
     /// <summary>The wire status of an outcome.</summary>
     public static string ConvoWire(TestOutcome outcome) => ConvoWireOf.GetValueOrDefault(outcome, "pass");
 }
