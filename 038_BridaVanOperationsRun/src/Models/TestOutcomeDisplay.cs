@@ -26,6 +26,9 @@ public static class TestOutcomeDisplay
         _ => outcome.ToString(),
     };
 
+    /// <summary>The status tone a verdict is drawn in; every outcome names a tone of the same name.</summary>
+    public static BridaVan.DesignSystem.StatusTone Tone(TestOutcome outcome) => Enum.Parse<BridaVan.DesignSystem.StatusTone>(outcome.ToString());
+
     /// <summary>The wire status of an outcome.</summary>
     public static string ConvoWire(TestOutcome outcome) => ConvoWireOf.GetValueOrDefault(outcome, "pass");
 }

@@ -128,7 +128,7 @@ public class LiveRunRows : ComponentBase
                     builder2.AddAttribute(24, "aria-label", "running");
                     builder2.CloseElement();
                 }
-                else if (testRow.Outcome == TestOutcome.NotRun)
+                else if (testRow.Outcome == TestOutcome.Pending)
                 {
                     builder2.OpenElement(25, "span");
                     builder2.AddAttribute(26, "class", "inline-flex h-2 w-2 shrink-0 " + StatusTones.DotClass(StatusTone.Neutral));
@@ -157,7 +157,7 @@ public class LiveRunRows : ComponentBase
     /// none to open.
     /// </summary>
     private static bool IsOpenable(LiveTestRow row) => row.ReportPath is not null
-                                                       && row.Outcome is not (TestOutcome.NotRun or TestOutcome.Running);
+                                                       && row.Outcome is not (TestOutcome.Pending or TestOutcome.Running);
 
     private Task SelectAsync(LiveTestRow row)
     {
@@ -188,7 +188,7 @@ public class LiveRunRows : ComponentBase
                                                                           : row.Outcome switch
                                                                           {
                                                                               TestOutcome.Running => "Running",
-                                                                              TestOutcome.NotRun => "Not run yet",
+                                                                              TestOutcome.Pending => "Not run yet",
                                                                               _ => "No report written"
                                                                           };
     #endregion
