@@ -47,22 +47,22 @@ public static class ExtendingSections
     [
         new SectionGroup("Tools",
         [
-            new SectionLink("Tool Store", Url(Tools), icon: "wrench"),
-            new SectionLink("Custom Tools", Url(Custom), icon: "file-code-2"),
-            new SectionLink("MCP Servers", Url(Mcp), icon: "server"),
+            new SectionLink("Tool Store", Url(Tools), Icon: "wrench"),
+            new SectionLink("Custom Tools", Url(Custom), Icon: "file-code-2"),
+            new SectionLink("MCP Servers", Url(Mcp), Icon: "server"),
         ]),
         new SectionGroup("Connections",
         [
-            new SectionLink("Integrations", Url(Integrations), icon: "plug"),
-            new SectionLink("Secrets", Url(Secrets), icon: "key-round"),
+            new SectionLink("Integrations", Url(Integrations), Icon: "plug"),
+            new SectionLink("Secrets", Url(Secrets), Icon: "key-round"),
         ]),
         new SectionGroup("Agent behaviour",
         [
-            new SectionLink("Reporting", Url(Reporting), icon: "file-text"),
-            new SectionLink("Caching", Url(Caching), icon: "history"),
-            new SectionLink("Dreaming", Url(Dreaming), icon: "sparkles",
-                filled: dreamingHasAction),
-            new SectionLink("In-Flight Guidance", Url(InFlight), icon: "compass"),
+            new SectionLink("Reporting", Url(Reporting), Icon: "file-text"),
+            new SectionLink("Caching", Url(Caching), Icon: "history"),
+            new SectionLink("Dreaming", Url(Dreaming), Icon: "sparkles",
+                Attention: dreamingHasAction),
+            new SectionLink("In-Flight Guidance", Url(InFlight), Icon: "compass"),
         ]),
     ];
 }

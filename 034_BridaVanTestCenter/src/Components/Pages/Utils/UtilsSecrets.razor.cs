@@ -323,7 +323,7 @@ public partial class UtilsSecrets : ComponentBase, IDisposable
             return;
         _secrets = secrets;
         // Entries of any kind other than Secret or Totp appear in neither tab.
-        _values = [.. _secrets.Where(s => s.Kind == SecretKind.Secret)];
+        _values = [.. _secrets.Where(s => s.Kind == SecretKind.Value)];
         _authenticators = [.. _secrets.Where(s => s.Kind == SecretKind.Totp)];
     }
 
