@@ -29,6 +29,9 @@ public static class TestOutcomeDisplay
     /// <summary>The status tone a verdict is drawn in; every outcome names a tone of the same name.</summary>
     public static BridaVan.DesignSystem.StatusTone Tone(TestOutcome outcome) => Enum.Parse<BridaVan.DesignSystem.StatusTone>(outcome.ToString());
 
+    /// <summary>The lower-case tally word: "passed", "failed", and otherwise the outcome's own name.</summary>
+    public static string TallyLabel(TestOutcome outcome) => outcome.ToString().ToLowerInvariant();
+
     /// <summary>The wire status of an outcome.</summary>
     public static string ConvoWire(TestOutcome outcome) => ConvoWireOf.GetValueOrDefault(outcome, "pass");
 }

@@ -29,7 +29,7 @@ public class SpeakerBlock : ComponentBase
     /// their own: the first two speakers and the guide.
     /// </summary>
     private static bool FlowsInline(Speaker speaker) =>
-        speaker <= Speaker.User || speaker == Speaker.Guide;
+        speaker <= Speaker.Recovery || speaker == Speaker.Guide;
 
     /// <summary>
     /// A turn that starts with a handoff names its speaker, provided a speaker

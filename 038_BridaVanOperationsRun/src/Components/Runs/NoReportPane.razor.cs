@@ -27,8 +27,8 @@ public class NoReportPane : ComponentBase
     /// Pending and Writing are treated alike: both show the spinner and both hide the generate
     /// button.
     /// </summary>
-    private static bool IsBeingWritten(ExecutionReportState state) =>
-        state is ExecutionReportState.Pending or ExecutionReportState.Writing;
+    private static bool IsBeingWritten(ExecutionReportState? state) =>
+        state is ExecutionReportState.Queued or ExecutionReportState.Writing;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

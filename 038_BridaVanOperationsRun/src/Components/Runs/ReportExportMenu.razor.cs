@@ -87,7 +87,7 @@ public class ReportExportMenu : ComponentBase
                 // this tree.
                 AddExportItem(items, 30, ReportExportFormat.Pdf, "file-down", "Export as PDF");
                 AddExportItem(items, 40, ReportExportFormat.Json, "braces", "Export as JSON");
-                AddExportItem(items, 50, ReportExportFormat.JUnitXml, "file-code", "Export as JUnit XML");
+                AddExportItem(items, 50, ReportExportFormat.JUnit, "file-code", "Export as JUnit XML");
             }));
             menu.CloseComponent();
         }));

@@ -77,7 +77,7 @@ internal static class RunDisplay
 
     public static string TriggerLabel(RunSource source) => source switch
     {
-        RunSource.Schedule => "Triggered by schedule",
+        RunSource.Scheduled => "Triggered by schedule",
         RunSource.Email => "Triggered by email",
         RunSource.FileWatch => "Triggered by a file change",
         RunSource.Telegram => "Triggered via Telegram",
@@ -89,7 +89,7 @@ internal static class RunDisplay
     public static (string Icon, string Text) TriggerBadge(RunSource source, string? detail = null) =>
         (source switch
         {
-            RunSource.Schedule => "alarm-clock",
+            RunSource.Scheduled => "alarm-clock",
             RunSource.Email => "mail",
             RunSource.FileWatch => "folder-search",
             RunSource.Telegram => "send",

@@ -55,7 +55,7 @@ public class TestContextMenu : ComponentBase
 
     /// <summary>Whether the test's report is being written right now.</summary>
     private bool IsReportPending =>
-        Test.ReportState is ExecutionReportState.Pending or ExecutionReportState.Generating;
+        Test.ReportState is ExecutionReportState.Queued or ExecutionReportState.Writing;
 
     /// <summary>Why <b>Generate execution report</b> cannot be used, or what it does.</summary>
     private string GenerateHint =>
