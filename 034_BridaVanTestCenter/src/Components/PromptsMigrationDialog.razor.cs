@@ -211,7 +211,7 @@ public class PromptsMigrationDialog : ComponentBase, IDisposable
         {
             var result = PromptsMigration.Migrate(
                 project.FullPath, project.TestsPath,
-                moveCapabilitiesAdditions: _moveAdditions && _capabilitiesAdditions.Length > 0);
+                moveCapabilityAdditions: _moveAdditions && _capabilitiesAdditions.Length > 0);
             // Migration copies into project files and renames the folder, so the in-memory project
             // must be reloaded before anything reads it.
             await project.RefreshAsync(); // project files may have changed — reload
