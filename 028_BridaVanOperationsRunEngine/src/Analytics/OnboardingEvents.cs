@@ -82,6 +82,9 @@ public enum VideoSurface
 
     /// <summary>The dashboard.</summary>
     Dashboard,
+
+    /// <summary>The welcome video dialog, opened from the home page.</summary>
+    QuickStart,
 }
 
 /// <summary>How a teammates step ended.</summary>
