@@ -11,6 +11,7 @@ using BridaVan.Desktop.Core.Mcp;
 using BridaVan.Desktop.Core.Updates;
 using BridaVan.Desktop.Windows.Services;
 using BridaVan.Devices.DeviceCenter;
+using BridaVan.Devices.Profiles;
 using BridaVan.Devices.Services;
 using BridaVan.Operations.Run;
 using BridaVan.Operations.Run.Engine;
