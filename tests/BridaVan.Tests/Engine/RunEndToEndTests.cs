@@ -55,9 +55,9 @@ public sealed class RunEndToEndTests : IDisposable
         Assert.Contains("**Pass rate:** 50% (1/2)", summary);
         Assert.Contains("The total was 0, expected 12.", summary);
 
-        var document = RunSummaryDocument.Read(workspace)!;
-        var junit = ReportJUnit.RunSummary(document, workspace);
-        File.WriteAllText(Path.Combine(workspace, "junit.xml"), junit);
+        // `--reporter junit`: the JUnit reporter writes junit.xml from the run folder.
+        new JUnitReporter().OnRecordWritten(new ReportContext(_project, workspace, new Dictionary<string, string>(), () => [], () => null!));
+        var junit = File.ReadAllText(Path.Combine(workspace, "junit.xml"));
         Assert.Contains("tests=\"2\"", junit);
         Assert.Contains("failures=\"1\"", junit);
         Assert.Contains("<failure message=\"The total was 0, expected 12.\" type=\"FAILED\">", junit);
