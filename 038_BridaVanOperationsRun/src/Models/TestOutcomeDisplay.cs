@@ -29,6 +29,12 @@ public static class TestOutcomeDisplay
     /// <summary>The status tone a verdict is drawn in; every outcome names a tone of the same name.</summary>
     public static BridaVan.DesignSystem.StatusTone Tone(TestOutcome outcome) => Enum.Parse<BridaVan.DesignSystem.StatusTone>(outcome.ToString());
 
+    /// <summary>The tone of a verdict that may be unknown: no verdict is drawn neutral.</summary>
+    public static BridaVan.DesignSystem.StatusTone Tone(TestOutcome? outcome) => outcome is { } o ? Tone(o) : BridaVan.DesignSystem.StatusTone.Neutral;
+
+    /// <summary>The status dot of a run's overall verdict.</summary>
+    public static string RunDot(TestOutcome outcome) => BridaVan.DesignSystem.StatusTones.DotClass(Tone(outcome));
+
     /// <summary>The lower-case tally word: "passed", "failed", and otherwise the outcome's own name.</summary>
     public static string TallyLabel(TestOutcome outcome) => outcome.ToString().ToLowerInvariant();
 

@@ -430,7 +430,7 @@ public class ConversationLog : ComponentBase, IDisposable
             await JS.InvokeVoidAsync("eval",
                 $"document.getElementById('{ActBlock.AnchorId(actId)}')?.scrollIntoView({{ block: 'start' }})");
         }
-        catch (Exception e) when (e.Tolerates())
+        catch (Exception e) when (Boundary.Tolerates(e))
         {
             // Jumps are cosmetic — ignore pre-render or JS unavailability.
         }
@@ -452,7 +452,7 @@ public class ConversationLog : ComponentBase, IDisposable
                 "if (a) { a.scrollIntoView({ block: 'end' }); return; } " +
                 "const el = document.querySelector('.cl-stream-outer'); if (el) el.scrollTop = el.scrollHeight; })()");
         }
-        catch (Exception e) when (e.Tolerates())
+        catch (Exception e) when (Boundary.Tolerates(e))
         {
             // Scrolling is cosmetic — ignore pre-render or JS unavailability.
         }

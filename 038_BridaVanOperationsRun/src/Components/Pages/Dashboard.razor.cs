@@ -876,10 +876,10 @@ public class Dashboard : ComponentBase, IDisposable
     /// <summary>Non-zero composition parts of a run, in status order.</summary>
     static IReadOnlyList<CompositionPart> Composition(RunStats run) => new CompositionPart[]
     {
-        new(TestOutcome.Pass, run.Passed),
-        new(TestOutcome.Fail, run.Failed),
+        new(TestOutcome.Passed, run.Passed),
+        new(TestOutcome.Failed, run.Failed),
         new(TestOutcome.Skipped, run.Skipped),
-        new(TestOutcome.Inconclusive, run.Unclear),
+        new(TestOutcome.Unclear, run.Unclear),
         new(TestOutcome.Broken, run.Broken),
         new(TestOutcome.Blocked, run.Blocked),
     }.Where(p => p.Count > 0).ToList();
@@ -927,8 +927,8 @@ public class Dashboard : ComponentBase, IDisposable
 
     /// <summary>Segments of one folder's health proportion bar: just passed for a clean folder, passed then failed otherwise.</summary>
     static List<BarSegment> FolderSegments(SubfolderStat folder) => folder.Failed <= 0
-        ? [Segment(TestOutcome.Pass, folder.Passed)]
-        : [Segment(TestOutcome.Pass, folder.Passed), Segment(TestOutcome.Fail, folder.Failed)];
+        ? [Segment(TestOutcome.Passed, folder.Passed)]
+        : [Segment(TestOutcome.Passed, folder.Passed), Segment(TestOutcome.Failed, folder.Failed)];
 
     /// <summary>(this week, previous week) of passed plus failed tests over the last two 7-day windows.</summary>
     (int Current, int Previous) WeeklySuccess()

@@ -872,7 +872,7 @@ public class Runs : ComponentBase, IDisposable
             Services.Runs.Run? active = _live.Active;
             // Driver changes matter only to a run still in progress. Otherwise no render is
             // needed.
-            if (active is { Status: RunStatus.InProgress })
+            if (active is { Status: RunStatus.Running })
             {
                 StateHasChanged();
             }

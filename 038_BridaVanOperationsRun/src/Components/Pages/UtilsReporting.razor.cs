@@ -36,7 +36,7 @@ public class UtilsReporting : ComponentBase, IDisposable
     private static readonly (ReportPolicy policy, string label, string hint)[] PolicyOptions =
     [
         (ReportPolicy.Always, "Always", "Every finished test gets a report."),
-        (ReportPolicy.OnFailure, "Only for failed or broken tests", "Passed tests get none — the cheapest way to keep the reports you read."),
+        (ReportPolicy.Failures, "Only for failed or broken tests", "Passed tests get none — the cheapest way to keep the reports you read."),
         (ReportPolicy.Never, "Never", "No report is written during runs; generate one on demand from the Runs page."),
     ];
 
@@ -318,7 +318,7 @@ public class UtilsReporting : ComponentBase, IDisposable
 
     /// <summary>Saves `createReport` — into the project that is open now (see <see cref="SaveAsync"/>).</summary>
     private Task SetPolicyAsync(ReportPolicy policy) =>
-        SaveAsync("createReport", policy.NameOf(), "Couldn't save when reports are written");
+        SaveAsync("createReport", ReportPolicies.NameOf(policy), "Couldn't save when reports are written");
 
     /// <summary>
     /// Saves one setting into the project that is open <b>right now</b> — not the one the page loaded under, which is what

@@ -62,11 +62,11 @@ public class BackgroundRunRows : ComponentBase
                 __builder2.AddMarkupContent(14, "\n                ");
                 __builder2.OpenElement(15, "span");
                 __builder2.AddAttribute(16, "class", "ml-2 shrink-0 text-muted-foreground");
-                __builder2.AddAttribute(17, "title", kind.Explanation);
+                __builder2.AddAttribute(17, "title", kind.Text);
                 __builder2.OpenComponent<LucideIcon>(18);
                 __builder2.AddComponentParameter(19, "Name", kind.Icon);
                 __builder2.AddComponentParameter(20, "Size", 13);
-                __builder2.AddComponentParameter(21, "AriaLabel", kind.Explanation);
+                __builder2.AddComponentParameter(21, "AriaLabel", kind.Text);
                 __builder2.CloseComponent();
                 __builder2.CloseElement();
             }));
@@ -95,7 +95,7 @@ public class BackgroundRunRows : ComponentBase
                 __builder2.AddMarkupContent(36, "\n                ");
                 __builder2.OpenElement(37, "span");
                 __builder2.AddAttribute(38, "class", "shrink-0");
-                __builder2.AddAttribute(39, "title", badge.Explanation);
+                __builder2.AddAttribute(39, "title", badge.Text);
                 __builder2.OpenComponent<LucideIcon>(40);
                 __builder2.AddComponentParameter(41, "Name", badge.Icon);
                 __builder2.AddComponentParameter(42, "Size", 13);

@@ -77,7 +77,7 @@ public sealed class ConversationPaneBuilder
         // kinds get null, so callers show no outcome line for them.
         return run.Status switch
         {
-            RunStatus.FailedSetup=>run.ResultMessage ?? "This run didn't start.",
+            RunStatus.Rejected=>run.ResultMessage ?? "This run didn't start.",
             RunStatus.Failed=>run.ResultMessage ?? "This run failed.",
             RunStatus.Canceled=>run.ResultMessage ?? "This run was canceled.",
             _=>null

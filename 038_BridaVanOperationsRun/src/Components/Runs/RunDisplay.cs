@@ -30,13 +30,13 @@ internal static class RunDisplay
             case RunStatus.Starting:
             case RunStatus.Running:
                 return StatusTone.Info;
-            case RunStatus.Passed:
+            case RunStatus.Completed:
                 return StatusTone.Success;
             case RunStatus.Failed:
                 // A run that finished with failing tests is shown as a warning; only an incomplete
                 // run, which did not finish, gets the danger tone.
                 return StatusTone.Warning;
-            case RunStatus.Incomplete:
+            case RunStatus.Rejected:
                 return StatusTone.Danger;
             default:
                 return StatusTone.Neutral;
@@ -47,7 +47,7 @@ internal static class RunDisplay
     {
         // A passed run only means it completed, so its tone comes from the worst test outcome;
         // other statuses keep their own tone.
-        return status == RunStatus.Passed
+        return status == RunStatus.Completed
             ? WorstTone(outcomes.Select(o => TestOutcomeDisplay.Tone(o)))
             : Tone(status);
     }
@@ -75,7 +75,7 @@ internal static class RunDisplay
         StatusTone.Danger, StatusTone.Warning, StatusTone.Neutral, StatusTone.Info, StatusTone.Success
     ];
 
-    public static string TriggerLabel(RunSource source) => source switch
+    public static string TriggerLabel(RunSource? source) => source switch
     {
         RunSource.Scheduled => "Triggered by schedule",
         RunSource.Email => "Triggered by email",
@@ -86,7 +86,7 @@ internal static class RunDisplay
         _ => "Triggered manually"
     };
 
-    public static (string Icon, string Text) TriggerBadge(RunSource source, string? detail = null) =>
+    public static (string Icon, string Text) TriggerBadge(RunSource? source, string? detail = null) =>
         (source switch
         {
             RunSource.Scheduled => "alarm-clock",

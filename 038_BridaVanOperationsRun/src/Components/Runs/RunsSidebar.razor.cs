@@ -1,6 +1,6 @@
 using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
-using BridaVan.ModelProviders;
+using BridaVan.Operations.Run.Models;
 using BridaVan.TestCenter.Components;
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
@@ -129,7 +129,7 @@ public class RunsSidebar : ComponentBase
         Engine.Results.TestOutcomes.FromReportVerdict(status)));
 
     /// <summary>The lucide icon name for a test's execution report, by state.</summary>
-    private static string ReportStateIcon(Engine.Reporting.ExecutionReportState state) => state switch
+    private static string ReportStateIcon(Engine.Reporting.ExecutionReportState? state) => state switch
     {
         Engine.Reporting.ExecutionReportState.Ready => "file-text",
         Engine.Reporting.ExecutionReportState.Failed => "file-x",
@@ -137,11 +137,11 @@ public class RunsSidebar : ComponentBase
     };
 
     /// <summary>Whether the report is still being written (the temporary state).</summary>
-    private static bool IsReportPending(Engine.Reporting.ExecutionReportState state) =>
+    private static bool IsReportPending(Engine.Reporting.ExecutionReportState? state) =>
         state is Engine.Reporting.ExecutionReportState.Queued or Engine.Reporting.ExecutionReportState.Writing;
 
     /// <summary>The report icon's colour: a failed report is tinted, the rest are muted.</summary>
-    private static string ReportStateIconClass(Engine.Reporting.ExecutionReportState state) => state switch
+    private static string ReportStateIconClass(Engine.Reporting.ExecutionReportState? state) => state switch
     {
         Engine.Reporting.ExecutionReportState.Failed => StatusTones.TextClass(StatusTone.Danger),
         _ => "text-muted-foreground",
@@ -149,7 +149,7 @@ public class RunsSidebar : ComponentBase
 
     /// <summary>The tooltip for the report icon — and the hint that right-click
     /// reaches the report.</summary>
-    private static string ReportStateTitle(Engine.Reporting.ExecutionReportState state) => state switch
+    private static string ReportStateTitle(Engine.Reporting.ExecutionReportState? state) => state switch
     {
         Engine.Reporting.ExecutionReportState.Queued => "Execution report queued",
         Engine.Reporting.ExecutionReportState.Writing => "Writing the execution report…",
