@@ -1161,7 +1161,7 @@ public class Runs : ComponentBase, IDisposable
             var isSummary = ReferenceEquals(test, _summaryEntry);
             try
             {
-                test.Report = await File.ReadAllTextAsync(test.ReportPath);
+                test.Report = await System.IO.File.ReadAllTextAsync(test.ReportPath);
                 if (isSummary && _selectedRun?.TotalCost is { } cost)
                 {
                     // Only the summary report gets the run's cost appended. The note becomes part
@@ -1262,7 +1262,7 @@ public class Runs : ComponentBase, IDisposable
             var state = ExecutionReports.StateOf(runDir, testName);
             // Queued and Generating change only the badge of one test, so the state is patched in
             // place without a rescan.
-            if (state is ExecutionReportState.Queued or ExecutionReportState.Generating)
+            if (state is ExecutionReportState.Queued or ExecutionReportState.Writing)
             {
                 SetReportState(runDir, testName, state);
                 StateHasChanged();
@@ -1282,7 +1282,7 @@ public class Runs : ComponentBase, IDisposable
         });
     }
 
-    private void SetReportState(string runDir, string testName, ExecutionReportState state)
+    private void SetReportState(string runDir, string testName, ExecutionReportState? state)
     {
         var test = _runs.FirstOrDefault(r => RunHistoryReader.SameFolder(r.FullPath, runDir))
             ?.Tests.FirstOrDefault(t => t.Name == testName);
@@ -1482,7 +1482,7 @@ public class Runs : ComponentBase, IDisposable
         try
         {
             // A JSON null body reads as an empty conversation.
-            var messages = JsonSerializer.Deserialize<List<Engine.ChatMessage>>(await File.ReadAllTextAsync(path)) ?? [];
+            var messages = JsonSerializer.Deserialize<List<Engine.ChatMessage>>(await System.IO.File.ReadAllTextAsync(path)) ?? [];
             // Each file a message refers to takes its verdict from this run's folder.
             _historyConvo = ReporterMapper.ToConvoLog(messages, file => RunHistoryReader.ResolveTestVerdict(run, run.FullPath, file));
         }

@@ -60,6 +60,9 @@ public sealed class ExecutionReportService : IExecutionReportQueue, IDisposable
         ?? ExecutionReportSidecar.TryRead(runDir, testName)?.State
         ?? (ExecutionReportJob.CanCreate(runDir, testName) ? ExecutionReportState.None : null);
 
+    /// <summary>Whether the test of the run has what a report is written from.</summary>
+    public static bool CanGenerate(string runDir, string testName) => ExecutionReportJob.CanCreate(runDir, testName);
+
     /// <summary>Queues a test's report from the run's saved conversation; false when the test has nothing to report on.</summary>
     public async Task<bool> QueueAsync(string projectRoot, string runFolder, string testName)
     {
