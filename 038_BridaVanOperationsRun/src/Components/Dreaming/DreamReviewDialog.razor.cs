@@ -571,16 +571,16 @@ public class DreamReviewDialog : ComponentBase
     /// </remarks>
     private static StatusTone CategoryTone(DreamAdvisoryCategory category) => category switch
     {
-        DreamAdvisoryCategory.Tooling or DreamAdvisoryCategory.SdkFromAsk or DreamAdvisoryCategory.Environment => StatusTone.Critical,
+        DreamAdvisoryCategory.Tool or DreamAdvisoryCategory.Sdk or DreamAdvisoryCategory.Infrastructure => StatusTone.Critical,
         _ => StatusTone.Warning
     };
 
     /// <summary>What an advisory category is called.</summary>
     private static string CategoryLabel(DreamAdvisoryCategory category) => category switch
     {
-        DreamAdvisoryCategory.Tooling => "Tool problem",
-        DreamAdvisoryCategory.SdkFromAsk => "SDK problem",
-        DreamAdvisoryCategory.Environment => "Environment problem",
+        DreamAdvisoryCategory.Tool => "Tool problem",
+        DreamAdvisoryCategory.Sdk => "SDK problem",
+        DreamAdvisoryCategory.Infrastructure => "Environment problem",
         _ => "Possible problem"
     };
 

@@ -57,7 +57,7 @@ public class DreamingBanner : ComponentBase
     public DreamSessionSummary? LastSession { get; set; }
 
     /// <summary>
-    /// Error from the last run when <see cref="State"/> is <see cref="DreamingState.LastRunFailed"/>.
+    /// Error from the last run when <see cref="State"/> is <see cref="DreamingState.Failed"/>.
     /// </summary>
     [Parameter]
     public string? LastError { get; set; }
@@ -179,7 +179,7 @@ public class DreamingBanner : ComponentBase
         // The invitation shows only when all three conditions hold. NewData with CanStart false or
         // zero runs falls through the remaining checks and, unless a notice is set, renders
         // nothing.
-        if (State == DreamingState.NewData && CanStart && RunsToAnalyze > 0)
+        if (State == DreamingState.Idle && CanStart && RunsToAnalyze > 0)
         {
             builder.OpenComponent<BbAlert>(11);
             builder.AddComponentParameter(12, "Variant", AlertVariant.Info);
@@ -234,7 +234,7 @@ public class DreamingBanner : ComponentBase
             return;
         }
 
-        if (State == DreamingState.Running)
+        if (State == DreamingState.Analyzing)
         {
             builder.OpenComponent<BbAlert>(41);
             builder.AddComponentParameter(42, "Variant", AlertVariant.Info);
@@ -307,7 +307,7 @@ public class DreamingBanner : ComponentBase
             return;
         }
 
-        if (State == DreamingState.ReviewReady)
+        if (State == DreamingState.ResultsReady)
         {
             builder.OpenComponent<BbAlert>(68);
             builder.AddComponentParameter(69, "Variant", AlertVariant.Info);
@@ -357,7 +357,7 @@ public class DreamingBanner : ComponentBase
 
         // The failed state offers only Dismiss, which reuses OnRemind. There is no retry action in
         // this banner.
-        if (State == DreamingState.LastRunFailed)
+        if (State == DreamingState.Failed)
         {
             builder.OpenComponent<BbAlert>(95);
             builder.AddComponentParameter(96, "Variant", AlertVariant.Destructive);

@@ -49,7 +49,7 @@ public class DeviceSetupTile : ComponentBase, IDisposable
 
     private static readonly TimeSpan BlinkDelay = TimeSpan.FromMilliseconds(1500);
 
-    private static readonly TestTarget[] AllTargets = [TestTarget.Windows, TestTarget.Web, TestTarget.Android];
+    private static readonly TestTarget[] AllTargets = [TestTarget.Desktop, TestTarget.Web, TestTarget.Android];
 
     private IDeviceSetup? Setup => Services.GetService<IDeviceSetup>();
 
@@ -135,7 +135,7 @@ public class DeviceSetupTile : ComponentBase, IDisposable
         builder.CloseElement();
 
         // Retry and Resume share one handler; only the label tells Failed from DeviceLocked apart.
-        if (selected && status.State is DeviceSetupState.Failed or DeviceSetupState.DeviceLocked)
+        if (selected && status.State is DeviceSetupState.Failed or DeviceSetupState.Interrupted)
         {
             builder.OpenComponent<BbButton>(36);
             builder.AddComponentParameter(37, "Variant", ButtonVariant.Outline);
@@ -199,8 +199,8 @@ public class DeviceSetupTile : ComponentBase, IDisposable
 
         return Setup.StatusOf(target).State switch
         {
-            DeviceSetupState.Downloading => _pastBlink.Contains(target),
-            DeviceSetupState.Failed or DeviceSetupState.DeviceLocked => true,
+            DeviceSetupState.Installing => _pastBlink.Contains(target),
+            DeviceSetupState.Failed or DeviceSetupState.Interrupted => true,
             _ => false,
         };
     }
@@ -259,7 +259,7 @@ public class DeviceSetupTile : ComponentBase, IDisposable
     {
         foreach (var target in _picked)
         {
-            if (Setup!.StatusOf(target).State is not DeviceSetupState.Downloading)
+            if (Setup!.StatusOf(target).State is not DeviceSetupState.Installing)
             {
                 _installing.Remove(target);
                 // Clearing the blink mark together with the in-flight mark means a target that
@@ -291,7 +291,7 @@ public class DeviceSetupTile : ComponentBase, IDisposable
     }
 
     private void Restart(TestTarget target) =>
-        Setup?.Start([target], DeviceSetupOrigin.Picked);
+        Setup?.Start([target], DeviceSetupOrigin.Dashboard);
 
     /// <summary>
     /// Removes the target from the saved selection and collapses the row.

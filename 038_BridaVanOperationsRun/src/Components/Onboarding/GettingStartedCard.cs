@@ -39,11 +39,11 @@ public class GettingStartedCard : ComponentBase
             __builder2.AddComponentParameter(11, "Id", "getting-started-title");
             // The total is taken from Steps.Count, the same list the ring is sized from, so the
             // eyebrow and the ring always agree on the number of steps.
-            __builder2.AddComponentParameter(12, "Eyebrow", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)($"Getting started · step {this.StepNumber} of {BridaVan.Operations.Run.Services.GettingStartedProgress.Steps.Count}")));
+            __builder2.AddComponentParameter(12, "Eyebrow", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)($"Getting started · step {this.StepNumber} of {BridaVan.Operations.Run.Components.Onboarding.GettingStartedProgress.Steps.Count}")));
             // Title and hint both depend on the running flag as well as the step, so changing
             // IsRunning alone re-renders the text.
-            __builder2.AddComponentParameter(13, "Text", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)(BridaVan.Operations.Run.Services.GettingStartedCopy.Title(this.Progress.Next, this.IsRunning))));
-            __builder2.AddComponentParameter(14, "Sentence", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)(BridaVan.Operations.Run.Services.GettingStartedCopy.Hint(this.Progress.Next, this.IsRunning))));
+            __builder2.AddComponentParameter(13, "Text", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)(BridaVan.Operations.Run.Components.Onboarding.GettingStartedCopy.Title(this.Progress.Next, this.IsRunning))));
+            __builder2.AddComponentParameter(14, "Sentence", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)(BridaVan.Operations.Run.Components.Onboarding.GettingStartedCopy.Hint(this.Progress.Next, this.IsRunning))));
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(15, "\n        ");
             __builder2.OpenElement(16, "div");
@@ -62,7 +62,7 @@ public class GettingStartedCard : ComponentBase
             // Dismiss.
             switch (this.Progress.Next)
             {
-                case BridaVan.Operations.Run.Services.GettingStartedStep.OpenTest:
+                case BridaVan.Operations.Run.Components.Onboarding.GettingStartedStep.OpenTest:
                     // The video button appears only on the first step and only when WelcomeVideo
                     // offers it. It is placed before the primary button so the primary action
                     // stays rightmost.
@@ -99,7 +99,7 @@ public class GettingStartedCard : ComponentBase
                     }));
                     __builder2.CloseComponent();
                     break;
-                case BridaVan.Operations.Run.Services.GettingStartedStep.RunTest:
+                case BridaVan.Operations.Run.Components.Onboarding.GettingStartedStep.RunTest:
                     // While a run is in progress the card offers to watch it rather than reopen
                     // the test. This branch ignores CanOpenTest, since watching needs no open
                     // test.
@@ -139,7 +139,7 @@ public class GettingStartedCard : ComponentBase
                         __builder2.CloseComponent();
                     }
                     break;
-                case BridaVan.Operations.Run.Services.GettingStartedStep.PassTest:
+                case BridaVan.Operations.Run.Components.Onboarding.GettingStartedStep.PassTest:
                     // On the pass step the test link is a secondary outline button, and the report
                     // is the primary action placed rightmost.
                     __builder2.OpenComponent<BbButton>(66);
@@ -168,7 +168,7 @@ public class GettingStartedCard : ComponentBase
                     }));
                     __builder2.CloseComponent();
                     break;
-                case BridaVan.Operations.Run.Services.GettingStartedStep.ViewResults:
+                case BridaVan.Operations.Run.Components.Onboarding.GettingStartedStep.ViewResults:
                     __builder2.OpenComponent<BbButton>(84);
                     __builder2.AddComponentParameter(85, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Default));
                     __builder2.AddComponentParameter(86, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));

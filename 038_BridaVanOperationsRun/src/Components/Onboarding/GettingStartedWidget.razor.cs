@@ -386,7 +386,7 @@ public class GettingStartedWidget : ComponentBase, IDisposable
                     content.AddComponentParameter(26, "Variant", ButtonVariant.Default);
                     content.AddComponentParameter(27, "Size", ButtonSize.Default);
                     content.AddComponentParameter(28, "OnClick",
-                        EventCallback.Factory.Create<MouseEventArgs>(this, () => AcknowledgeTourAsync(TourOutcome.Completed)));
+                        EventCallback.Factory.Create<MouseEventArgs>(this, () => AcknowledgeTourAsync(TourOutcome.Done)));
                     content.AddComponentParameter(29, "ChildContent", NextContent());
                     content.CloseComponent();
                 }
@@ -396,7 +396,7 @@ public class GettingStartedWidget : ComponentBase, IDisposable
                     content.AddComponentParameter(31, "Variant", ButtonVariant.Default);
                     content.AddComponentParameter(32, "Size", ButtonSize.Default);
                     content.AddComponentParameter(33, "OnClick",
-                        EventCallback.Factory.Create<MouseEventArgs>(this, () => AcknowledgeTourAsync(TourOutcome.Completed)));
+                        EventCallback.Factory.Create<MouseEventArgs>(this, () => AcknowledgeTourAsync(TourOutcome.Done)));
                     content.AddComponentParameter(34, "ChildContent", TextContent("Got it"));
                     content.CloseComponent();
                 }
@@ -871,7 +871,7 @@ public class GettingStartedWidget : ComponentBase, IDisposable
             // GetService returns null when no analytics is registered, and nothing is then
             // captured. Skipping at the second of four stops records position 2 of 4.
             Sp.GetService<IDesktopAnalytics>()?.Capture(new TourFinished(
-                OnTestsTour ? TourKind.Tests : TourKind.Report, result, _pos + 1, _stops.Count));
+                OnTestsTour ? TourKind.Project : TourKind.Report, result, _pos + 1, _stops.Count));
             // Every card of the tour is marked, including stops that were dropped or never on the
             // page. A later visit therefore does not show the tour again.
             foreach (var spot in tour)

@@ -47,7 +47,7 @@ public class DreamReview : ComponentBase, IDisposable
 
         builder.OpenComponent<DreamReviewDialog>(5);
         // The dialog is open only under the same condition that keeps the page from redirecting.
-        builder.AddComponentParameter(6, "Open", Dreaming.State == DreamingState.PENDING_REVIEW && Dreaming.HasPendingReview);
+        builder.AddComponentParameter(6, "Open", Dreaming.State == DreamingState.ResultsReady && Dreaming.HasPendingReview);
         builder.AddComponentParameter(7, "Proposals", Dreaming.Pending);
         builder.AddComponentParameter(8, "Session", Dreaming.LastSession);
         builder.AddComponentParameter(9, "Advisories", Dreaming.PendingAdvisories);
@@ -94,7 +94,7 @@ public class DreamReview : ComponentBase, IDisposable
     /// </summary>
     private void RedirectIfNothingToReview()
     {
-        if (Dreaming.State != DreamingState.PENDING_REVIEW || !Dreaming.HasPendingReview)
+        if (Dreaming.State != DreamingState.ResultsReady || !Dreaming.HasPendingReview)
         {
             Nav.NavigateTo("/dashboard");
         }

@@ -143,7 +143,7 @@ public class UtilsDreaming : ComponentBase, IDisposable
             }));
             builder.CloseComponent();
         }
-        else if (Dreaming.State == DreamingState.ReviewReady)
+        else if (Dreaming.State == DreamingState.ResultsReady)
         {
             builder.OpenComponent<BbAlert>(40);
             builder.AddComponentParameter(41, "Variant", AlertVariant.Info);
@@ -312,7 +312,7 @@ public class UtilsDreaming : ComponentBase, IDisposable
 
     RenderFragment PrimaryAction => builder =>
     {
-        if (Dreaming.State == DreamingState.ReviewReady)
+        if (Dreaming.State == DreamingState.ResultsReady)
         {
             builder.OpenComponent<BbButton>(120);
             builder.AddComponentParameter(121, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenReview));
@@ -457,7 +457,7 @@ public class UtilsDreaming : ComponentBase, IDisposable
             // section, key "enabled", for this project's root. The trailing callback does nothing.
             await Settings.SetAsync(ProjectRoot.Of(current.FullPath), "dreaming", "enabled", value ? "true" : "false", (_, _) => Task.CompletedTask);
         }
-        catch (Exception ex) when (ex.Tolerates())
+        catch (Exception ex) when (Boundary.Tolerates(ex))
         {
             // The toggle reverts to the saved value on the reload below.
             Toast.Error(ex.Message, "Couldn't save the Dreaming setting");
