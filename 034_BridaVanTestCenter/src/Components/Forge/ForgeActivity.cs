@@ -11,6 +11,8 @@ public sealed class ForgeActivity<TStep> where TStep : struct, Enum
 
     public TStep? Running { get; private set; }
 
+    public bool Busy => Running is not null;
+
     /// <summary>
     /// Only one step is tracked, so a second RunAsync started before the first ends overwrites
     /// Running.

@@ -144,11 +144,11 @@ public class ToolConfigFieldsForm : ComponentBase
         builder.AddComponentParameter(5, "BodyClass", "grid grid-cols-2 gap-3");
         builder.AddAttribute(6, "ChildContent", (RenderFragment)(body =>
         {
-            foreach (var field in advanced)
+            foreach (var @field in advanced)
             {
                 body.OpenElement(7, "div");
-                body.AddAttribute(8, "class", field.Half ? "" : "col-span-2");
-                body.AddContent(9, Field(field));
+                body.AddAttribute(8, "class", @field.Half ? "" : "col-span-2");
+                body.AddContent(9, Field(@field));
                 body.CloseElement();
             }
         }));
@@ -178,7 +178,7 @@ public class ToolConfigFieldsForm : ComponentBase
 
     // Kind → editor.
     private RenderFragment<ToolConfigField> Field => f => (RenderFragment)(
-        f.Kind is StoreToolConfigFieldKind.Toggle or StoreToolConfigFieldKind.DangerousToggle
+        f.Kind is StoreToolConfigFieldKind.Toggle or StoreToolConfigFieldKind.DangerToggle
             ? ToggleField(f)
             : f.Kind == StoreToolConfigFieldKind.StatementList
                 ? StatementListField(f)
@@ -462,7 +462,7 @@ public class ToolConfigFieldsForm : ComponentBase
     /// <summary>
     /// Drives both the red label and hint text and the switch's Destructive style.
     /// </summary>
-    private static bool IsDanger(ToolConfigField f) => f.Kind == StoreToolConfigFieldKind.DangerousToggle;
+    private static bool IsDanger(ToolConfigField f) => f.Kind == StoreToolConfigFieldKind.DangerToggle;
 
     private static string? DangerText(ToolConfigField f) => IsDanger(f) ? "text-destructive" : null;
 

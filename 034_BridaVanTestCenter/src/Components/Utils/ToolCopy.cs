@@ -17,7 +17,7 @@ public static class ToolCopy
     public static string RequirementChip(IReadOnlyList<ToolDevice> devices)
     {
         // "Any" shadows everything else in the list, so it's the whole story when it's there.
-        return devices.Count > 0 && !devices.Contains(ToolDevice.Any) ? string.Join(" or ", devices.Select(ShortDeviceName)) : "any device";
+        return devices.Count > 0 && !devices.Contains(ToolDevice.Universal) ? string.Join(" or ", devices.Select(ShortDeviceName)) : "any device";
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ public static class ToolCopy
     /// </summary>
     public static string RequirementSentence(IReadOnlyList<ToolDevice> devices)
     {
-        if (devices.Count == 0 || devices.Contains(ToolDevice.Any))
+        if (devices.Count == 0 || devices.Contains(ToolDevice.Universal))
         {
             return "Works on any device — nothing needs to be connected for this tool to be available.";
         }
@@ -42,10 +42,10 @@ public static class ToolCopy
     {
         return device switch
         {
-            ToolDevice.Desktop => "computer",
+            ToolDevice.Computer => "computer",
             ToolDevice.Android => "Android",
             ToolDevice.Ios => "iOS",
-            ToolDevice.Browser => "browser",
+            ToolDevice.Web => "browser",
             _ => "any device"
         };
     }
@@ -54,10 +54,10 @@ public static class ToolCopy
     {
         return device switch
         {
-            ToolDevice.Desktop => "a computer (desktop via AgentOS)",
+            ToolDevice.Computer => "a computer (desktop via AgentOS)",
             ToolDevice.Android => "an Android device",
             ToolDevice.Ios => "an iOS device",
-            ToolDevice.Browser => "a web browser",
+            ToolDevice.Web => "a web browser",
             _ => "any device"
         };
     }
@@ -67,7 +67,7 @@ public static class ToolCopy
     /// </summary>
     public static string TierSentence(ToolKind kind)
     {
-        return kind == ToolKind.System
+        return kind == ToolKind.Default
             ? "This one is on by default. The agent relies on it for ordinary work — writing its report, for instance — so leaving it on is almost always right."
             : "This one is off by default. Turn it on if your tests need what it does.";
     }

@@ -10,7 +10,7 @@ namespace BridaVan.TestCenter.Components.Utils;
 
 /// <summary>
 /// Renders a tool's supported target systems as one badge per device, plus a "default" badge for
-/// <see cref="ToolKind.Operation"/> tools (they run against the run's default target). For parity
+/// <see cref="ToolKind.Default"/> tools (they run against the run's default target). For parity
 /// with the agent-side catalog this is drawn from a <see cref="ToolCatalogEntry"/>'s own
 /// <see cref="ToolCatalogEntry.Devices"/> / <see cref="ToolCatalogEntry.Kind"/>, not re-derived from the client.
 /// </summary>
@@ -20,7 +20,7 @@ public class ToolDeviceBadges : ComponentBase
     public IReadOnlyList<ToolDevice> Devices { get; set; } = Array.Empty<ToolDevice>();
 
     [Parameter]
-    public ToolKind Kind { get; set; } = ToolKind.Runtime;
+    public ToolKind Kind { get; set; } = ToolKind.Optional;
 
     [Parameter]
     public string Class { get; set; } = "";
@@ -43,9 +43,9 @@ public class ToolDeviceBadges : ComponentBase
             builder.CloseComponent();
         }
 
-        // Kind defaults to Runtime, so this badge appears only when a caller passes Operation
+        // Kind defaults to Optional, so this badge appears only when a caller passes Default
         // explicitly.
-        if (Kind == ToolKind.Operation)
+        if (Kind == ToolKind.Default)
         {
             builder.OpenComponent<BbBadge>(6);
             builder.AddComponentParameter(7, "Variant", BadgeVariant.Outline);

@@ -70,7 +70,7 @@ public class ToolRow : ComponentBase {
     // A tool is "universal" when it has no devices declared or includes Unknown among its
     // devices. Such tools aren't platform-bound, so their row shows no device chip.
     private bool IsUniversal =>
-        Entry.Devices.Count == 0 || Entry.Devices.Contains(ToolDevice.Unknown);
+        Entry.Devices.Count == 0 || Entry.Devices.Contains(ToolDevice.Universal);
 
     // The right-aligned status words — Default (only when on by default) and the
     // device chip (only when not universal).

@@ -45,7 +45,7 @@ public class UtilsInFlight : ComponentBase, IDisposable
     /// reviewer model.
     /// </summary>
     private static readonly ModelSlot InFlightGuidanceModel = ModelSlot.Of<InFlightGuidanceConfig>(
-        name: "inFlightGuidance.model",
+        key: "inFlightGuidance.model",
         get: c => c.Model,
         set: (c, s) => c with { Model = s },
         PersistenceScope.Project);
@@ -278,7 +278,7 @@ public class UtilsInFlight : ComponentBase, IDisposable
             // Values are written as invariant text, e.g. "true" or "10", into the
             // in_flight_guidance section of the project's settings.
             await Settings.SetAsync(ProjectRoot.Of(project.FullPath), "in_flight_guidance", name, value,
-                researchRerun: (_, _) => Task.CompletedTask);
+                confirmTurningOn: (_, _) => Task.CompletedTask);
         }
         catch (Exception ex) when (Tolerates(ex))
         {

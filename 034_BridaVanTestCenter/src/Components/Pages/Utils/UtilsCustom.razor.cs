@@ -1,4 +1,5 @@
 using BridaVan.DesignSystem;
+using BridaVan.Devices.Declarations;
 using BridaVan.DesignSystem.Components;
 using BridaVan.Operations.Run.Engine.CustomTools.Migration;
 using BridaVan.Persistence;
@@ -91,7 +92,7 @@ public partial class UtilsCustom : ComponentBase, IDisposable
                     // The folder is opened without waiting on it, and Block: false keeps the
                     // action from showing as busy.
                     return Task.CompletedTask;
-                }, "folder-open", Block: false),
+                }, "folder-open"),
             } : [],
         ];
 

@@ -118,40 +118,40 @@ public class UtilsMcp : ComponentBase, IDisposable
             form.AddAttribute(12, "ChildContent", (RenderFragment)(section =>
             {
                 section.OpenComponent<BbField>(13);
-                section.AddAttribute(14, "ChildContent", (RenderFragment)(field =>
+                section.AddAttribute(14, "ChildContent", (RenderFragment)(@field =>
                 {
-                    field.OpenComponent<BbFieldLabel>(15);
-                    field.AddComponentParameter(16, "For", "mcp-name");
-                    field.AddAttribute(17, "ChildContent", (RenderFragment)(label => label.AddContent(18, "Name")));
-                    field.CloseComponent();
+                    @field.OpenComponent<BbFieldLabel>(15);
+                    @field.AddComponentParameter(16, "For", "mcp-name");
+                    @field.AddAttribute(17, "ChildContent", (RenderFragment)(label => label.AddContent(18, "Name")));
+                    @field.CloseComponent();
 
-                    field.OpenComponent<BbInput>(19);
-                    field.AddComponentParameter(20, "Id", "mcp-name");
-                    field.AddComponentParameter(21, "data-field", "name");
-                    field.AddComponentParameter(22, "Placeholder", "my-mcp");
-                    field.AddComponentParameter(23, "Value", _newName);
-                    field.AddComponentParameter(24, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newName = value));
-                    field.AddComponentParameter(25, "ValueExpression", (Expression<Func<string>>)(() => _newName));
-                    field.CloseComponent();
+                    @field.OpenComponent<BbInput>(19);
+                    @field.AddComponentParameter(20, "Id", "mcp-name");
+                    @field.AddComponentParameter(21, "data-field", "name");
+                    @field.AddComponentParameter(22, "Placeholder", "my-mcp");
+                    @field.AddComponentParameter(23, "Value", _newName);
+                    @field.AddComponentParameter(24, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newName = value));
+                    @field.AddComponentParameter(25, "ValueExpression", (Expression<Func<string>>)(() => _newName));
+                    @field.CloseComponent();
                 }));
                 section.CloseComponent();
 
                 section.OpenComponent<BbField>(26);
-                section.AddAttribute(27, "ChildContent", (RenderFragment)(field =>
+                section.AddAttribute(27, "ChildContent", (RenderFragment)(@field =>
                 {
-                    field.OpenComponent<BbFieldLabel>(28);
-                    field.AddComponentParameter(29, "For", "mcp-url");
-                    field.AddAttribute(30, "ChildContent", (RenderFragment)(label => label.AddContent(31, "URL")));
-                    field.CloseComponent();
+                    @field.OpenComponent<BbFieldLabel>(28);
+                    @field.AddComponentParameter(29, "For", "mcp-url");
+                    @field.AddAttribute(30, "ChildContent", (RenderFragment)(label => label.AddContent(31, "URL")));
+                    @field.CloseComponent();
 
-                    field.OpenComponent<CodeInput>(32);
-                    field.AddComponentParameter(33, "Id", "mcp-url");
-                    field.AddComponentParameter(34, "data-field", "url");
-                    field.AddComponentParameter(35, "Placeholder", "https://mcp.example.com/sse");
-                    field.AddComponentParameter(36, "Value", _newUrl);
-                    field.AddComponentParameter(37, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUrl = value));
-                    field.AddComponentParameter(38, "ValueExpression", (Expression<Func<string>>)(() => _newUrl));
-                    field.CloseComponent();
+                    @field.OpenComponent<CodeInput>(32);
+                    @field.AddComponentParameter(33, "Id", "mcp-url");
+                    @field.AddComponentParameter(34, "data-field", "url");
+                    @field.AddComponentParameter(35, "Placeholder", "https://mcp.example.com/sse");
+                    @field.AddComponentParameter(36, "Value", _newUrl);
+                    @field.AddComponentParameter(37, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUrl = value));
+                    @field.AddComponentParameter(38, "ValueExpression", (Expression<Func<string>>)(() => _newUrl));
+                    @field.CloseComponent();
                 }));
                 section.CloseComponent();
             }));
@@ -164,25 +164,25 @@ public class UtilsMcp : ComponentBase, IDisposable
             {
                 section.OpenComponent<BbField>(43);
                 section.AddComponentParameter(44, "Class", "w-full");
-                section.AddAttribute(45, "ChildContent", (RenderFragment)(field =>
+                section.AddAttribute(45, "ChildContent", (RenderFragment)(@field =>
                 {
-                    field.OpenComponent<CodeTextarea>(46);
-                    field.AddComponentParameter(47, "Id", "mcp-headers");
-                    field.AddComponentParameter(48, "AriaLabel", "Headers");
-                    field.AddComponentParameter(49, "Placeholder", "Authorization: Bearer ${MCP_TOKEN}");
-                    field.AddComponentParameter(50, "Value", _newHeaders);
-                    field.AddComponentParameter(51, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newHeaders = value));
-                    field.AddComponentParameter(52, "ValueExpression", (Expression<Func<string>>)(() => _newHeaders));
-                    field.CloseComponent();
+                    @field.OpenComponent<CodeTextarea>(46);
+                    @field.AddComponentParameter(47, "Id", "mcp-headers");
+                    @field.AddComponentParameter(48, "AriaLabel", "Headers");
+                    @field.AddComponentParameter(49, "Placeholder", "Authorization: Bearer ${MCP_TOKEN}");
+                    @field.AddComponentParameter(50, "Value", _newHeaders);
+                    @field.AddComponentParameter(51, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newHeaders = value));
+                    @field.AddComponentParameter(52, "ValueExpression", (Expression<Func<string>>)(() => _newHeaders));
+                    @field.CloseComponent();
 
-                    field.OpenComponent<BbFieldDescription>(53);
-                    field.AddComponentParameter(54, "Class", "max-w-none");
-                    field.AddAttribute(55, "ChildContent", (RenderFragment)(description =>
+                    @field.OpenComponent<BbFieldDescription>(53);
+                    @field.AddComponentParameter(54, "Class", "max-w-none");
+                    @field.AddAttribute(55, "ChildContent", (RenderFragment)(description =>
                     {
                         description.AddMarkupContent(56, "Use ");
                         description.AddMarkupContent(57, "<span class=\"font-mono\">${NAME}</span> to reference a secret from Extending → Secrets\n                    (environment variables work too) — literal credentials in this file trigger a warning.");
                     }));
-                    field.CloseComponent();
+                    @field.CloseComponent();
                 }));
                 section.CloseComponent();
 
@@ -199,19 +199,19 @@ public class UtilsMcp : ComponentBase, IDisposable
             {
                 section.OpenComponent<BbField>(64);
                 section.AddComponentParameter(65, "Orientation", FieldOrientation.Horizontal);
-                section.AddAttribute(66, "ChildContent", (RenderFragment)(field =>
+                section.AddAttribute(66, "ChildContent", (RenderFragment)(@field =>
                 {
-                    field.OpenComponent<BbCheckbox>(67);
-                    field.AddComponentParameter(68, "Id", "mcp-ignore-failure");
-                    field.AddComponentParameter(69, "data-field", "ignore-failure");
-                    field.AddComponentParameter(70, "Checked", _newIgnoreFailure);
-                    field.AddComponentParameter(71, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => _newIgnoreFailure = value));
-                    field.CloseComponent();
+                    @field.OpenComponent<BbCheckbox>(67);
+                    @field.AddComponentParameter(68, "Id", "mcp-ignore-failure");
+                    @field.AddComponentParameter(69, "data-field", "ignore-failure");
+                    @field.AddComponentParameter(70, "Checked", _newIgnoreFailure);
+                    @field.AddComponentParameter(71, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => _newIgnoreFailure = value));
+                    @field.CloseComponent();
 
-                    field.OpenComponent<BbFieldLabel>(72);
-                    field.AddComponentParameter(73, "For", "mcp-ignore-failure");
-                    field.AddAttribute(74, "ChildContent", (RenderFragment)(label => label.AddContent(75, "Runs go on without this server when it cannot be connected")));
-                    field.CloseComponent();
+                    @field.OpenComponent<BbFieldLabel>(72);
+                    @field.AddComponentParameter(73, "For", "mcp-ignore-failure");
+                    @field.AddAttribute(74, "ChildContent", (RenderFragment)(label => label.AddContent(75, "Runs go on without this server when it cannot be connected")));
+                    @field.CloseComponent();
                 }));
                 section.CloseComponent();
             }));
