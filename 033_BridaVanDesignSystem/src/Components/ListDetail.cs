@@ -7,7 +7,7 @@ namespace BridaVan.DesignSystem.Components;
 /// The caller owns the rows and what a row click does; switching to another item while the shown
 /// one has unsaved changes (<see cref="IsDirty"/>) waits for the user to discard or keep editing.
 /// </summary>
-public class ListDetail : ComponentBase
+public partial class ListDetail : ComponentBase
 {
     /// <summary>
     /// Holds the open action waiting on the unsaved-changes decision; null means no decision is
