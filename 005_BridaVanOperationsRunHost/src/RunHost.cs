@@ -22,6 +22,7 @@ public sealed class RunHost : IRunHost, IDisposable
     private readonly SemaphoreSlim _projectsGate = new(1, 1);
     private Watched? _watched;
     private DateTimeOffset _busyAt = DateTimeOffset.UtcNow;
+    private readonly DateTimeOffset _startedAt = DateTimeOffset.UtcNow;
 
     public RunHost(RunHostParts parts)
     {
@@ -42,9 +43,9 @@ public sealed class RunHost : IRunHost, IDisposable
     public async Task<RunHostStatus> GetStatusAsync(CancellationToken cancellationToken)
     {
         var watched = _watched;
-        IReadOnlyList<WatchedProjectStatus> projects = watched is null ? [] : [new(watched.Root, watched.Revision)];
+        IReadOnlyList<WatchedProjectStatus> projects = watched is null ? [] : [new(watched.Root, watched.Revision, watched.Triggers.ReadOnlyReason)];
         return new RunHostStatus(_parts.Version, projects, await _parts.SignInOf().ConfigureAwait(false),
-            Queue.GetRuns().Count(r => !r.IsEnded));
+            Queue.GetRuns().Count(r => !r.IsEnded), _startedAt);
     }
 
     public Task<IReadOnlyList<HostedRun>> ListRunsAsync(CancellationToken cancellationToken) =>

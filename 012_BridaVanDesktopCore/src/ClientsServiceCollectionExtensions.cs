@@ -25,6 +25,7 @@ public static class ClientsServiceCollectionExtensions
         services.AddSingleton<WorkspaceState>();
         services.AddHttpClient<WorkspaceMembershipsClient>(http => http.BaseAddress = endpoint);
         services.AddHttpClient<AccessTokensClient>(http => http.BaseAddress = endpoint);
+        services.AddHttpClient<WorkspacesClient>(http => http.BaseAddress = endpoint);
         return services;
     }
 }

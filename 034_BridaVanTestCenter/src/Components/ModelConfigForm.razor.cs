@@ -208,7 +208,7 @@ public partial class ModelConfigForm : ComponentBase, IDisposable
         builder.AddComponentParameter(22, "Value", _hostedId);
         builder.AddComponentParameter(23, "ValueChanged", EventCallback.Factory.Create<string>(this, OnHostedChangedAsync));
         builder.AddComponentParameter(24, "data-field", "hosted-model");
-        builder.AddComponentParameter(25, "DisplayTextSelector", new Func<string, string>(id => BridaVanModels.ResolveOrDefault(id).Label));
+        builder.AddComponentParameter(25, "DisplayTextSelector", new Func<string, string>(id => BridaVanModels.ResolveOrDefault(id).DisplayName));
         builder.AddAttribute(26, "ChildContent", (RenderFragment)(select =>
         {
             select.OpenComponent<BbSelectTrigger<string>>(0);
@@ -230,7 +230,7 @@ public partial class ModelConfigForm : ComponentBase, IDisposable
                 {
                     content.OpenComponent<BbSelectItem<string>>(0);
                     content.AddComponentParameter(1, "Value", model.Id);
-                    content.AddComponentParameter(2, "Text", model.Label);
+                    content.AddComponentParameter(2, "Text", model.DisplayName);
                     content.CloseComponent();
                 }
             }));

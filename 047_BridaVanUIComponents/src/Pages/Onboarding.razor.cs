@@ -175,7 +175,7 @@ public partial class Onboarding : ComponentBase, IDisposable
     /// </summary>
     private TeammatesOutcome TeammatesOutcomeNow =>
         !_invites.AnyInvited ? TeammatesOutcome.Skipped
-        : !_invites.HasUnsent && _invites.FailedCount <= 0 ? TeammatesOutcome.AllSent
+        : !_invites.HasUnsent && _invites.FailedCount <= 0 ? TeammatesOutcome.Invited
         : TeammatesOutcome.Partial;
 
     private Task SendInvitesAsync() =>
@@ -338,7 +338,7 @@ public partial class Onboarding : ComponentBase, IDisposable
         // back into it".
         if (await Journey.GetRestartedAtAsync() is not null)
         {
-            _trigger = OnboardingTrigger.Restart;
+            _trigger = OnboardingTrigger.SettingsRerun;
         }
 
         // Restored before permissions are probed: an earlier selection is a better starting point
@@ -420,7 +420,7 @@ public partial class Onboarding : ComponentBase, IDisposable
             return;
         }
 
-        await FinishAsync(OnboardingExit.Done, demoProjectPath: null);
+        await FinishAsync(OnboardingExit.SkipDemo, demoProjectPath: null);
     }
 
     /// <summary>
@@ -482,7 +482,7 @@ public partial class Onboarding : ComponentBase, IDisposable
         }
 
         // Runs only after a successful create, since both catch blocks return.
-        await FinishAsync(folder is null ? OnboardingExit.Template : OnboardingExit.ChosenFolder, path);
+        await FinishAsync(folder is null ? OnboardingExit.DemoProject : OnboardingExit.DemoOtherFolder, path);
     }
 
     /// <summary>
@@ -494,7 +494,7 @@ public partial class Onboarding : ComponentBase, IDisposable
         // An Android target already set up needs no licence confirmation; otherwise the user must
         // accept the licences or untick Android before anything is saved.
         if (_targets.Contains(TestTarget.Android) && !_androidLicenses &&
-            DeviceSetup.StatusOf(TestTarget.Android).State != DeviceSetupState.AlreadyReady)
+            DeviceSetup.StatusOf(TestTarget.Android).State != DeviceSetupState.Ready)
         {
             Toast.Warning("Accept the Android SDK licenses to set up Android, or untick Android.");
             return;
@@ -502,11 +502,11 @@ public partial class Onboarding : ComponentBase, IDisposable
 
         await Journey.SaveTestTargetsAsync(_targets);
         Analytics.Capture(new OnboardingTargetsChosen(
-            _targets.Contains(TestTarget.Web),
-            _targets.Contains(TestTarget.Ios),
-            _targets.Contains(TestTarget.Android),
-            _targets.Count(t => DeviceSetup.StatusOf(t).State == DeviceSetupState.AlreadyReady),
-            _targets.Contains(TestTarget.MacOs)));
+            Web: _targets.Contains(TestTarget.Web),
+            Ios: _targets.Contains(TestTarget.Ios),
+            Android: _targets.Contains(TestTarget.Android),
+            AlreadyReady: _targets.Count(t => DeviceSetup.StatusOf(t).State == DeviceSetupState.Ready),
+            Desktop: _targets.Contains(TestTarget.Desktop)));
         // Starts here rather than on the Devices screen itself: Back off that screen must not
         // leave a provisioning pass running that nobody asked for. On the way out rather than in
         // NextAsync: Back re-enters the Devices screen, and a restart there would spend the
@@ -561,7 +561,7 @@ public partial class Onboarding : ComponentBase, IDisposable
         var kind = OnboardingAnalytics.KindOf(Entitlements?.Current);
         Analytics.Capture(kind == EntitlementKind.Hub
             ? new OnboardingModelChosen(kind, OnboardingAnalytics.FamilyOf(_modelId), _modelId == BridaVanModels.Haiku.Id)
-            : new OnboardingModelChosen(kind));
+            : new OnboardingModelChosen(kind, null, false));
         await NextAsync();
     }
 
@@ -601,7 +601,7 @@ public partial class Onboarding : ComponentBase, IDisposable
         {
             Analytics.Capture(new AnalyticsConsentGranted(
                 ConsentSurface.OnboardingApp,
-                _trigger == OnboardingTrigger.Restart ? ConsentTrigger.OnboardingRestart : ConsentTrigger.OnboardingFirstRun));
+                _trigger == OnboardingTrigger.SettingsRerun ? ConsentTrigger.OnboardingRestart : ConsentTrigger.OnboardingFirstRun));
         }
 
         // Clearing both fields as well keeps OnboardingCompleted from reporting answers that were

@@ -5,7 +5,7 @@ using BridaVan.Operations.Run.Services;
 using BridaVan.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using RunHostState = BridaVan.Operations.Run.Services.RunService.RunHostState;
+using RunHostState = BridaVan.Operations.Run.Host.RunHostState;
 
 namespace BridaVan.UI.Components.Settings;
 
@@ -20,7 +20,7 @@ public partial class RunServiceCard : ComponentBase, IDisposable
     private IProjectScope Project { get; set; } = null!;
 
     [Inject]
-    private RunService.RunHostService RunService { get; set; } = null!;
+    private BridaVan.Operations.Run.Services.RunService.RunHostService RunService { get; set; } = null!;
 
     protected override async Task OnInitializedAsync()
     {
@@ -32,22 +32,22 @@ public partial class RunServiceCard : ComponentBase, IDisposable
 
     private string StateLabel => RunService.State switch
     {
-        RunHostState.Available => "Running",
-        RunHostState.Stale => "Other version",
+        RunHostState.Running => "Running",
+        RunHostState.OtherVersion => "Other version",
         _ => "Not running",
     };
 
     private StatusTone StateTone => RunService.State switch
     {
-        RunHostState.Available => StatusTone.Positive,
-        RunHostState.Stale => StatusTone.Warning,
+        RunHostState.Running => StatusTone.Positive,
+        RunHostState.OtherVersion => StatusTone.Warning,
         _ => StatusTone.Neutral,
     };
 
     private string ServiceText => RunService.State switch
     {
-        RunHostState.Available => $"Running since {RunService.Status?.StartedAt.ToLocalTime():g}, version {RunService.Status?.Version}.",
-        RunHostState.Stale => $"A run service of version {RunService.Status?.Version} runs. Restart it to use this version of BridaVan Desktop.",
+        RunHostState.Running => $"Running since {RunService.Status?.StartedAt.ToLocalTime():g}, version {RunService.Status?.Version}.",
+        RunHostState.OtherVersion => $"A run service of version {RunService.Status?.Version} runs. Restart it to use this version of BridaVan Desktop.",
         _ => RunService.CanStart
             ? "Not running. Triggers fire only while BridaVan Desktop is open."
             : "This build carries no run service, so it cannot start. Installed versions of BridaVan Desktop do.",
@@ -94,7 +94,7 @@ public partial class RunServiceCard : ComponentBase, IDisposable
                 return "Runs you start by hand run in the run service and use its sign-in.";
             }
 
-            return RunService.State == RunHostState.Available
+            return RunService.State == RunHostState.Running
                 ? "The run service has no sign-in, so runs you start by hand run in BridaVan Desktop."
                 : "Runs you start by hand run in BridaVan Desktop.";
         }
@@ -162,7 +162,7 @@ public partial class RunServiceCard : ComponentBase, IDisposable
 
     private async Task ReadWatchedAsync()
     {
-        _watched = await RunService.IsWatchedAsync();
+        _watched = await RunService.WatchesOpenProjectAsync();
         _watchedRoot = await RunService.WatchedProjectAsync();
     }
 

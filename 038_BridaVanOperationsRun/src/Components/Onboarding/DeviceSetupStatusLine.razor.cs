@@ -41,7 +41,7 @@ public class DeviceSetupStatusLine : ComponentBase, IDisposable
         // Any state not listed here renders nothing.
         switch (status.State)
         {
-            case DeviceSetupState.InProgress:
+            case DeviceSetupState.Installing:
                 builder.OpenElement(0, "div");
                 builder.AddAttribute(1, "class", "flex flex-col gap-1.5");
                 builder.OpenComponent<ProgressLine>(2);
@@ -83,7 +83,7 @@ public class DeviceSetupStatusLine : ComponentBase, IDisposable
                 builder.CloseElement();
                 break;
 
-            case DeviceSetupState.Skipped:
+            case DeviceSetupState.Interrupted:
                 // Skipped and Unsupported share the muted style, unlike Failed's destructive one.
                 builder.OpenElement(17, "div");
                 builder.AddAttribute(18, "class", "text-xs text-muted-foreground");

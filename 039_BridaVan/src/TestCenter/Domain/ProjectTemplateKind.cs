@@ -7,6 +7,8 @@ public enum ProjectTemplateKind
 {
     Blank,
     Demo,
+    /// <summary>The demo project the onboarding builds, with its own device profile; onboarding restarts on it.</summary>
+    AskAi,
     FirstSteps = Demo,
     Empty = Blank,
 }
