@@ -14,7 +14,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace BridaVan.TestCenter.Components.Pages.Utils;
 
 [global::Microsoft.AspNetCore.Components.RouteAttribute("/utils/integrations")]
-public class UtilsIntegrations : ComponentBase, IDisposable
+public partial class UtilsIntegrations : ComponentBase, IDisposable
 {
     private readonly LoopHandlers _loop = new();
 
