@@ -35,6 +35,32 @@ public static class TestOutcomeDisplay
     /// <summary>The status dot of a run's overall verdict.</summary>
     public static string RunDot(TestOutcome outcome) => BridaVan.DesignSystem.StatusTones.DotClass(Tone(outcome));
 
+    /// <summary>The outcomes a test report can record, in the order they are explained.</summary>
+    public static IReadOnlyList<TestOutcome> RecordedOutcomes { get; } =
+        [TestOutcome.Passed, TestOutcome.Warning, TestOutcome.Failed, TestOutcome.Skipped, TestOutcome.Broken, TestOutcome.Blocked, TestOutcome.Unclear];
+
+    /// <summary>What a recorded outcome means (the words of <see cref="TestOutcome"/>).</summary>
+    public static string Description(TestOutcome outcome) => outcome switch
+    {
+        TestOutcome.Passed => "Completed successfully.",
+        TestOutcome.Warning => "Passed, but with reservations worth a look.",
+        TestOutcome.Failed => "An assertion was not satisfied.",
+        TestOutcome.Skipped => "Excluded by tags or selection.",
+        TestOutcome.Broken => "Infrastructure, setup or configuration failure. A broken test is not a product defect.",
+        TestOutcome.Blocked => "Waiting on a dependency, or on a human decision.",
+        TestOutcome.Unclear => "Execution ended ambiguously; needs human review.",
+        _ => outcome.ToString(),
+    };
+
+    /// <summary>Who acts on an outcome that is not conclusive; empty for the conclusive ones.</summary>
+    public static string WhoActs(TestOutcome outcome) => outcome switch
+    {
+        TestOutcome.Broken => "Whoever maintains the test setup: the environment, not the product, needs fixing.",
+        TestOutcome.Blocked => "Whoever owns the dependency or the decision the test waits on.",
+        TestOutcome.Unclear => "A person reads the report and decides.",
+        _ => "",
+    };
+
     /// <summary>The lower-case tally word: "passed", "failed", and otherwise the outcome's own name.</summary>
     public static string TallyLabel(TestOutcome outcome) => outcome.ToString().ToLowerInvariant();
 
