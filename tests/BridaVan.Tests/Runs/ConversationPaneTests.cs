@@ -1,0 +1,55 @@
+using System.Text.Json.Nodes;
+using BlazorBlueprint.Components;
+using BridaVan.Messages;
+using BridaVan.Operations.Run.Components.Runs;
+using BridaVan.Operations.Run.Engine;
+using BridaVan.Operations.Run.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.JSInterop;
+using Xunit;
+
+namespace BridaVan.Tests.Runs;
+
+/// <summary>A finished run's saved conversation, read back and laid out by the Runs page's conversation pane.</summary>
+public class ConversationPaneTests
+{
+    private sealed class NoJs : IJSRuntime
+    {
+        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => throw new JSException("no JS in a static render");
+        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<T>(identifier, args);
+    }
+
+    [Fact]
+    public async Task A_history_run_shows_its_act_with_the_test_verdict_and_the_tool_call()
+    {
+        // The rows as the run wrote them: an act, the agent's narration and tool call, the tool's
+        // answer, then the end of the test's phase.
+        var log = new RunLogBuffer();
+        log.AddUserAct("Log in with the demo account");
+        log.AddAgentMessage(Message.Assistant(new TextBlock { Text = "Opening the login page" },
+            new ToolUseBlock { Id = "t1", Name = "web_navigate", Input = new JsonObject { ["url"] = "https://example.test/login" } }));
+        log.AddAgentMessage(Message.User(new ToolResultBlock { ToolUseId = "t1", Content = [new TextBlock { Text = "navigated" }] }));
+        log.AddPhaseEnd("test", "tests/login.md", "pass");
+
+        var convo = ReporterMapper.ToConvoLog(log.Snapshot(), file => file == "tests/login.md" ? "fail" : null);
+        var run = new RunSummary { Folder = "2026-05-01_10-20-30", FullPath = "/p/runs/2026-05-01_10-20-30", DisplayName = "run", Tests = [], Label = "Login suite" };
+        var pane = ConversationPaneBuilder.History(run, convo);
+
+        await using var services = new ServiceCollection().AddBlazorBlueprintComponents().AddSingleton<IJSRuntime, NoJs>().BuildServiceProvider();
+        await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
+        var html = System.Net.WebUtility.HtmlDecode(await renderer.Dispatcher.InvokeAsync(async () =>
+            (await renderer.RenderComponentAsync<ConversationPane>(ParameterView.FromDictionary(new Dictionary<string, object?> { ["Pane"] = pane }))).ToHtmlString()));
+
+        Assert.Contains("Login suite", html);
+        Assert.Contains("Log in with the demo account", html);
+        // The verdict the run recorded for the act's test file, not the phase's own word; the act
+        // failed, so it opens and shows its turns.
+        Assert.Contains(">Fail</span>", html);
+        Assert.Contains("1 call", html);
+        Assert.Contains("aria-expanded=\"true\"", html);
+        Assert.Contains("Opening the login page", html);
+    }
+}
