@@ -1,11 +1,6 @@
-using BlazorBlueprint.Components;
-using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Gallery;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.JSInterop;
 using Xunit;
 
 namespace BridaVan.Tests.DesignSystem;
@@ -13,31 +8,10 @@ namespace BridaVan.Tests.DesignSystem;
 /// <summary>Renders the /design-system gallery to HTML through the BlazorBlueprint stand-in.</summary>
 public class DesignSystemGalleryTests
 {
-    private sealed class Navigation : NavigationManager
+    private static async Task<(string Html, NavigationManager Nav)> RenderAsync(bool showGallery)
     {
-        public Navigation() => Initialize("http://localhost/", "http://localhost/design-system");
-        protected override void NavigateToCore(string uri, NavigationOptions options) => Uri = ToAbsoluteUri(uri).ToString();
-    }
-
-    private sealed class NoJs : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => throw new JSException("no JS in a static render");
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
-    private static async Task<(string Html, Navigation Nav)> RenderAsync(bool showGallery)
-    {
-        var nav = new Navigation();
-        await using var services = new ServiceCollection()
-            .AddDesignSystem(showGallery)
-            .AddBlazorBlueprintComponents()
-            .AddSingleton<NavigationManager>(nav)
-            .AddSingleton<IJSRuntime, NoJs>()
-            .BuildServiceProvider();
-        await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
-        var html = await renderer.Dispatcher.InvokeAsync(async () =>
-            (await renderer.RenderComponentAsync<DesignSystemGallery>()).ToHtmlString());
-        return (System.Net.WebUtility.HtmlDecode(html), nav);
+        await using var services = StaticRender.Services("/design-system", showGallery).BuildServiceProvider();
+        return (await StaticRender.HtmlAsync<DesignSystemGallery>(services), services.GetRequiredService<NavigationManager>());
     }
 
     [Fact]

@@ -1,7 +1,4 @@
-using System.Security.Claims;
-using BlazorBlueprint.Components;
 using BridaVan.AppData.Storage;
-using BridaVan.DesignSystem;
 using BridaVan.Devices.DeviceCenter;
 using DevicesPage = BridaVan.Devices.DeviceCenter.Components.Pages.Devices;
 using BridaVan.Devices.Declarations;
@@ -10,12 +7,7 @@ using BridaVan.Devices.Profiles;
 using BridaVan.Shared.Onboarding;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.JSInterop;
 using Xunit;
 using File = System.IO.File;
 
@@ -28,24 +20,6 @@ public sealed class DevicesPageTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
-    private sealed class Navigation : NavigationManager
-    {
-        public Navigation() => Initialize("http://localhost/", "http://localhost/devices");
-        protected override void NavigateToCore(string uri, NavigationOptions options) => Uri = ToAbsoluteUri(uri).ToString();
-    }
-
-    private sealed class NoJs : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => throw new JSException("no JS in a static render");
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
-    private sealed class SignedIn : AuthenticationStateProvider
-    {
-        public override Task<AuthenticationState> GetAuthenticationStateAsync() =>
-            Task.FromResult(new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, "tester")], "test"))));
-    }
-
     [Fact]
     public async Task Lists_the_device_the_projects_devices_json_holds()
     {
@@ -55,23 +29,17 @@ public sealed class DevicesPageTests : IDisposable
         var devicesJson = DevicesFile.PathIn(folder);
         new DevicesFile().Write(devicesJson,
             [new DeviceProfile { Kind = "web-browser", Id = "checkout-web", Name = "Checkout Firefox", Client = new WebClientSpec(Browser: "firefox", Headless: true) }]);
-        var projects = new ProjectManager(new SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
+        var projects = new ProjectManager(new StaticRender.SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
         await projects.InitializeAsync();
         await projects.OpenAsync(folder);
-        await using var services = new ServiceCollection()
-            .AddDesignSystem(false)
-            .AddBlazorBlueprintComponents()
-            .AddSingleton<NavigationManager>(new Navigation())
-            .AddSingleton<IJSRuntime, NoJs>()
+        await using var services = StaticRender.Services("/devices")
             .AddSingleton(projects)
             .AddSingleton(_ => new OnboardingJourney(null))
             .AddDevices()
             .AddDeviceCenterServices()
             .BuildServiceProvider();
-        await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
 
-        var html = System.Net.WebUtility.HtmlDecode(await renderer.Dispatcher.InvokeAsync(async () =>
-            (await renderer.RenderComponentAsync<DevicesPage>()).ToHtmlString()));
+        var html = await StaticRender.HtmlAsync<DevicesPage>(services);
 
         Assert.Contains("Everything the agent can control.", html);
         // The device's row: its name and, beneath it, its browser as the row's subtitle.

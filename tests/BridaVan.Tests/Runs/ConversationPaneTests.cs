@@ -4,10 +4,7 @@ using BridaVan.Messages;
 using BridaVan.Operations.Run.Components.Runs;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Operations.Run.Services;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.JSInterop;
 using Xunit;
 
@@ -16,12 +13,6 @@ namespace BridaVan.Tests.Runs;
 /// <summary>A finished run's saved conversation, read back and laid out by the Runs page's conversation pane.</summary>
 public class ConversationPaneTests
 {
-    private sealed class NoJs : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => throw new JSException("no JS in a static render");
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
     [Fact]
     public async Task A_history_run_shows_its_act_with_the_test_verdict_and_the_tool_call()
     {
@@ -38,10 +29,8 @@ public class ConversationPaneTests
         var run = new RunSummary { Folder = "2026-05-01_10-20-30", FullPath = "/p/runs/2026-05-01_10-20-30", DisplayName = "run", Tests = [], Label = "Login suite" };
         var pane = ConversationPaneBuilder.History(run, convo);
 
-        await using var services = new ServiceCollection().AddBlazorBlueprintComponents().AddSingleton<IJSRuntime, NoJs>().BuildServiceProvider();
-        await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
-        var html = System.Net.WebUtility.HtmlDecode(await renderer.Dispatcher.InvokeAsync(async () =>
-            (await renderer.RenderComponentAsync<ConversationPane>(ParameterView.FromDictionary(new Dictionary<string, object?> { ["Pane"] = pane }))).ToHtmlString()));
+        await using var services = new ServiceCollection().AddBlazorBlueprintComponents().AddSingleton<IJSRuntime, StaticRender.NoJs>().BuildServiceProvider();
+        var html = await StaticRender.HtmlAsync<ConversationPane>(services, new Dictionary<string, object?> { ["Pane"] = pane });
 
         Assert.Contains("Login suite", html);
         Assert.Contains("Log in with the demo account", html);

@@ -1,7 +1,4 @@
-using System.Security.Claims;
-using BlazorBlueprint.Components;
 using BridaVan.AppData.Storage;
-using BridaVan.DesignSystem;
 using BridaVan.Devices.Services;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Persistence;
@@ -11,12 +8,8 @@ using BridaVan.TestCenter;
 using BridaVan.TestCenter.Components.Pages;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
-using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.JSInterop;
 using Xunit;
 using File = System.IO.File;
 
@@ -29,24 +22,6 @@ public sealed class PlansPageTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
-    private sealed class Navigation : NavigationManager
-    {
-        public Navigation() => Initialize("http://localhost/", "http://localhost/plans");
-        protected override void NavigateToCore(string uri, NavigationOptions options) => Uri = ToAbsoluteUri(uri).ToString();
-    }
-
-    private sealed class NoJs : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => throw new JSException("no JS in a static render");
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
-    private sealed class SignedIn : AuthenticationStateProvider
-    {
-        public override Task<AuthenticationState> GetAuthenticationStateAsync() =>
-            Task.FromResult(new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, "tester")], "test"))));
-    }
-
     [Fact]
     public async Task Lists_the_saved_plans_with_their_tests_and_device()
     {
@@ -55,12 +30,8 @@ public sealed class PlansPageTests : IDisposable
         ProjectCreation.Apply(folder, ProjectTemplateKind.Blank);
         File.WriteAllText(Path.Combine(folder, "tests", "checkout.md"), "# Checkout\n");
 
-        await using var services = new ServiceCollection()
-            .AddDesignSystem(false)
-            .AddBlazorBlueprintComponents()
-            .AddSingleton<NavigationManager, Navigation>()
-            .AddSingleton<IJSRuntime, NoJs>()
-            .AddSingleton<AuthenticationStateProvider, SignedIn>()
+        await using var services = StaticRender.Services("/plans")
+            .AddSingleton<AuthenticationStateProvider, StaticRender.SignedIn>()
             .AddSingleton<ILocalStorage>(new FileLocalStorage(Path.Combine(_temp, "data")))
             .AddSingleton<DeviceProfileService>()
             .AddTestCenterServices()
@@ -72,9 +43,7 @@ public sealed class PlansPageTests : IDisposable
         await plans.SaveAsync(ProjectRoot.Of(folder), null, "smoke", new TestPlan { Tests = ["tests/checkout.md"], Devices = ["local"] });
         await plans.SaveAsync(ProjectRoot.Of(folder), null, "phones", new TestPlan { Tests = ["tests/checkout.md"], Devices = ["pixel-8"] });
 
-        await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
-        var html = System.Net.WebUtility.HtmlDecode(await renderer.Dispatcher.InvokeAsync(async () =>
-            (await renderer.RenderComponentAsync<Plans>()).ToHtmlString()));
+        var html = await StaticRender.HtmlAsync<Plans>(services);
 
         Assert.Contains("Test Plans", html);
         Assert.Contains("1 test · This computer", html);

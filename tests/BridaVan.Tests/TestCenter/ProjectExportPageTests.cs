@@ -1,16 +1,9 @@
-using System.Security.Claims;
-using BlazorBlueprint.Components;
 using BridaVan.AppData.Storage;
-using BridaVan.DesignSystem;
 using BridaVan.TestCenter.Components.Pages;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.JSInterop;
 using Xunit;
 using File = System.IO.File;
 
@@ -23,42 +16,17 @@ public sealed class ProjectExportPageTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
-    private sealed class Navigation : NavigationManager
+    private async Task<(string Html, NavigationManager Nav)> RenderAsync(string? open)
     {
-        public Navigation() => Initialize("http://localhost/", "http://localhost/project/export");
-        protected override void NavigateToCore(string uri, NavigationOptions options) => Uri = ToAbsoluteUri(uri).ToString();
-    }
-
-    private sealed class NoJs : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => throw new JSException("no JS in a static render");
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
-    private sealed class SignedIn : AuthenticationStateProvider
-    {
-        public override Task<AuthenticationState> GetAuthenticationStateAsync() =>
-            Task.FromResult(new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, "tester")], "test"))));
-    }
-
-    private async Task<(string Html, Navigation Nav)> RenderAsync(string? open)
-    {
-        var nav = new Navigation();
-        var projects = new ProjectManager(new SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
+        var projects = new ProjectManager(new StaticRender.SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
         await projects.InitializeAsync();
         if (open is not null)
             await projects.OpenAsync(open);
-        await using var services = new ServiceCollection()
-            .AddDesignSystem(false)
-            .AddBlazorBlueprintComponents()
-            .AddSingleton<NavigationManager>(nav)
-            .AddSingleton<IJSRuntime, NoJs>()
+        await using var services = StaticRender.Services("/project/export")
             .AddSingleton(projects)
             .AddSingleton<ISaveFilePicker, NullSaveFilePicker>()
             .BuildServiceProvider();
-        await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
-        var html = await renderer.Dispatcher.InvokeAsync(async () => (await renderer.RenderComponentAsync<ProjectExport>()).ToHtmlString());
-        return (System.Net.WebUtility.HtmlDecode(html), nav);
+        return (await StaticRender.HtmlAsync<ProjectExport>(services), services.GetRequiredService<NavigationManager>());
     }
 
     [Fact]

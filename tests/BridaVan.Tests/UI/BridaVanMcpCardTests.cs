@@ -3,9 +3,7 @@ using BridaVan.Desktop.Core.Mcp;
 using BridaVan.Shared.Mcp;
 using BridaVan.Tests.Settings;
 using BridaVan.UI.Components.Settings;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.JSInterop;
 using Xunit;
 
@@ -13,12 +11,6 @@ namespace BridaVan.Tests.UI;
 
 public class BridaVanMcpCardTests
 {
-    private sealed class NoJs : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => throw new JSException("no JS in a static render");
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
     [Fact]
     public async Task A_client_on_an_older_command_shows_as_moved_and_one_with_broken_json_as_unreadable()
     {
@@ -33,11 +25,9 @@ public class BridaVanMcpCardTests
         await using var services = new ServiceCollection()
             .AddBlazorBlueprintComponents()
             .AddSingleton<IBridaVanMcpClients>(clients)
-            .AddSingleton<IJSRuntime, NoJs>()
+            .AddSingleton<IJSRuntime, StaticRender.NoJs>()
             .BuildServiceProvider();
-        await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
-        var html = System.Net.WebUtility.HtmlDecode(await renderer.Dispatcher.InvokeAsync(async () =>
-            (await renderer.RenderComponentAsync<BridaVanMcpCard>()).ToHtmlString()));
+        var html = await StaticRender.HtmlAsync<BridaVanMcpCard>(services);
 
         Assert.Contains("Starts bridavan mcp of a copy of BridaVan Desktop that moved or is gone.", html);
         Assert.Contains("Its configuration file is no valid JSON. Fix it in the client first.", html);
