@@ -8,7 +8,7 @@ using BridaVan.Operations.Run.Services.Runs;
 
 /// <summary>Starts a trigger's runs on the run host's queue, resolving each run's device profile on this host and reporting
 /// what it could not.</summary>
-public sealed class HostTriggerRunStarter(DeviceProfileService profiles, RunQueue queue, string projectRoot) : ITriggerRunStarter
+public sealed class HostTriggerRunStarter(DeviceProfileService profiles, IRunQueue queue, string projectRoot) : ITriggerRunStarter
 {
     public bool Queues => false;
 
