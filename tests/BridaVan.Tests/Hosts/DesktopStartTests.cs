@@ -63,6 +63,7 @@ public sealed class DesktopStartTests
         {
             if (!desktop.HasExited) desktop.Kill(entireProcessTree: true);
             Run(null, "kill", xvfb.Id.ToString());
+            Directory.Delete(home, recursive: true);
         }
     }
 
