@@ -71,6 +71,7 @@ public static class ServiceCollectionExtensions
             .AddScoped<ReportExportService>()
             // Runs queue
             .AddScoped<RunSearchState>()
+            .AddSingleton<RunEvents>()
             .AddScoped<RunQueue>(sp => AppRunQueue.Create(
                 sp.GetRequiredService<IRunDispatch>(),
                 sp.GetRequiredService<RunEvents>(),

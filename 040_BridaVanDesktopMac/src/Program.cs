@@ -205,7 +205,6 @@ public static class Program
         builder.Services.AddSingleton<ISystemPermissions, BridaVan.Desktop.Mac.Services.MacSystemPermissions>();
         var runActivity = new RunActivityBridge();
         builder.Services.AddSingleton(runActivity);
-        builder.Services.AddSingleton<BridaVan.Operations.Run.Services.Runs.RunEvents>();
         var appLifecycle = new BridaVan.Desktop.Mac.Services.MacAppLifecycle(runActivity);
         builder.Services.AddSingleton<IAppLifecycle>(appLifecycle);
         // The update service closes the process itself with exit code 0. A refusal in the dialog
