@@ -1,6 +1,7 @@
 #!/bin/sh
 # Installs the macOS tool stand-ins at the paths the desktop calls (/usr/bin/security, /usr/bin/osascript,
-# /usr/bin/open) on Linux, only where the real tool is absent (Debian's /usr/bin/open is kbd's openvt: replaced).
+# /usr/bin/open) on Linux, only where the real tool is absent (Debian's /usr/bin/open is kbd's openvt: replaced),
+# and the frameworks the permission probe loads by path (frameworks.c, built with gcc).
 # Run by the desktop's start command (README); needs root, or sudo.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -15,3 +16,12 @@ for tool in security osascript open; do
   $sudo install -m 0755 "$here/$tool" "$target"
   echo "installed $target (stand-in)"
 done
+lib=$(mktemp)
+gcc -shared -fPIC -o "$lib" "$here/frameworks.c"
+for framework in CoreGraphics ApplicationServices CoreFoundation; do
+  target=/System/Library/Frameworks/$framework.framework/$framework
+  cmp -s "$lib" "$target" && continue
+  $sudo install -D -m 0755 "$lib" "$target"
+  echo "installed $target (stand-in)"
+done
+rm -f "$lib"
