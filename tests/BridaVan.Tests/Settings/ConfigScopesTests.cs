@@ -3,6 +3,7 @@ using BridaVan.AppData.Projects;
 using BridaVan.AppData.Storage;
 using BridaVan.AppData.UserConfiguration;
 using BridaVan.Configuration;
+using BridaVan.Operations.Run.Services.Runs;
 using BridaVan.Persistence;
 using BridaVan.Shared;
 using Xunit;
@@ -84,5 +85,28 @@ public sealed class ConfigScopesTests
         var (service, _) = Open(temp, temp.Sub("project"));
 
         await Assert.ThrowsAsync<ConfigScopeRefusedException>(() => Set(service, "inference.token", "s3cret", PersistenceScope.Project));
+    }
+
+    [Fact]
+    public async Task A_typed_setting_refuses_text_outside_its_type_and_range_and_reads_a_reference_through_its_variable()
+    {
+        using var temp = new TempFolder();
+        var (service, _) = Open(temp, temp.Sub("project"));
+
+        var notWhole = await Assert.ThrowsAsync<ConfigValueInvalidException>(() => Set(service, "runs.queue.parallelLimit", "1.5", PersistenceScope.Project));
+        Assert.Contains("must be a whole number", notWhole.Message);
+        var belowRange = await Assert.ThrowsAnyAsync<ConfigException>(() => Set(service, "runs.queue.parallelLimit", "0", PersistenceScope.Project));
+        Assert.Contains("at least 1", belowRange.Message);
+        await Assert.ThrowsAsync<UnknownSettingException>(() => Set(service, "runs.queue.parallelLimits", "3", PersistenceScope.Project));
+        Assert.Equal(RunQueueConfig.DefaultParallelLimit, service.Get<RunQueueConfig>().ParallelLimit);
+
+        await Set(service, "runs.queue.parallelLimit", "1e1", PersistenceScope.Project);
+        Assert.Equal(10, service.Get<RunQueueConfig>().ParallelLimit);
+        // A reference is stored as written and read through the variable, which must be set.
+        await Assert.ThrowsAsync<ConfigInvalidException>(() => Set(service, "runs.queue.parallelLimit", "${BV_TEST_PARALLEL}", PersistenceScope.Project));
+        Environment.SetEnvironmentVariable("BV_TEST_PARALLEL", "4");
+        await Set(service, "runs.queue.parallelLimit", "${BV_TEST_PARALLEL}", PersistenceScope.Project);
+        Assert.Equal(4, service.Get<RunQueueConfig>().ParallelLimit);
+        Assert.Contains("\"${BV_TEST_PARALLEL}\"", File.ReadAllText(Path.Combine(temp.Path, "project", "bridavan.json")));
     }
 }
