@@ -22,8 +22,10 @@ public sealed partial class IdpApiClient
             if (string.IsNullOrWhiteSpace(endpoint))
                 throw new IdpApiException("No IDP endpoint is configured. Set idp.endpoint in Settings → IDP.");
             var relative = Placeholder.MakeRelativeUri(request.RequestUri!).ToString();
-            request.RequestUri = new Uri(new Uri(endpoint.TrimEnd('/') + "/"), relative);
-            return await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+            // A request sent once cannot be sent again through another client: forward a copy.
+            var forward = new HttpRequestMessage(request.Method, new Uri(new Uri(endpoint.TrimEnd('/') + "/"), relative)) { Content = request.Content, Version = request.Version };
+            foreach (var header in request.Headers) forward.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            return await http.SendAsync(forward, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
         }
     }
 }
