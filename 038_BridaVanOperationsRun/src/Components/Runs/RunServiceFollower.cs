@@ -68,9 +68,6 @@ public sealed class RunServiceFollower(RunHostService service)
         return ReporterMapper.ToConvoLog(_rows, file => RunHistoryReader.ResolveTestVerdict(followed, followed.FullPath, file));
     }
 
-    /// <summary>The name a background run goes by: its plan, or the last part of its target.</summary>
-    public static string DisplayName(HostedRun run) =>
-        !string.IsNullOrEmpty(run.Plan)
-            ? run.Plan
-            : Path.GetFileName(run.Target.TrimEnd('/', '\\')) is { Length: > 0 } file ? file : run.Target;
+    /// <summary>The name a background run goes by: the one its row in the background list shows.</summary>
+    public static string DisplayName(HostedRun run) => BackgroundRunRows.Name(run);
 }
