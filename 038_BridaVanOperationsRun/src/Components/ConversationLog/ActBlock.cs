@@ -1,4 +1,5 @@
 using BridaVan.DesignSystem;
+using BridaVan.Operations.Run.Engine.Results;
 using BridaVan.Operations.Run.Models;
 using BlazorBlueprint.Icons.Lucide.Components;
 using Microsoft.AspNetCore.Components;
@@ -55,9 +56,8 @@ public class ActBlock : ComponentBase
 
     private void Toggle() => _chosen = !IsOpen;
 
-    private string? Verdict => TestOutcomeDisplay.FromConvoWire(Act.Source?.Status) is { } outcome
-        ? TestOutcomeDisplay.ConvoLabel(outcome)
-        : null;
+    /// <summary>The test's verdict on this act; null when none is recorded.</summary>
+    private TestOutcome? Verdict => TestOutcomeDisplay.FromConvoWire(Act.Source?.Status);
 
     private string Counts => (Act.Stats.Calls == 1 ? "1 call" : $"{Act.Stats.Calls} calls")
                              + (Act.Stats.Errors > 0 ? Act.Stats.Errors == 1 ? " · 1 error" : $" · {Act.Stats.Errors} errors" : "");
@@ -96,8 +96,8 @@ public class ActBlock : ComponentBase
         if (Verdict is { } verdict)
         {
             builder.OpenElement(22, "span");
-            builder.AddAttribute(23, "class", "cl-act__verdict " + StatusTones.TextClass(TestOutcomeDisplay.Tone(TestOutcomeDisplay.FromConvoWire(Act.Source?.Status))));
-            builder.AddContent(24, verdict);
+            builder.AddAttribute(23, "class", "cl-act__verdict " + StatusTones.TextClass(TestOutcomeDisplay.Tone(verdict)));
+            builder.AddContent(24, TestOutcomeDisplay.ConvoLabel(verdict));
             builder.CloseElement();
         }
 
