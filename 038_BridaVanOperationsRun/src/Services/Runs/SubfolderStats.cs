@@ -55,7 +55,7 @@ public static class SubfolderStats
             .GroupBy(p => nameToFolder[p.Key], StringComparer.Ordinal)
             .Select(g => new SubfolderStat(
                 g.Key,
-                g.Count(p => TestOutcomes.FromReportVerdict(p.Value) is TestOutcome.Passed or TestOutcome.Warning),
+                g.Count(p => TestResultStatus.IsPassing(p.Value)),
                 g.Count(p => TestResultStatus.IsFailure(p.Value))))
             .Where(s => s.Passed + s.Failed > 0)
             .OrderBy(s => s.Folder, StringComparer.OrdinalIgnoreCase)
