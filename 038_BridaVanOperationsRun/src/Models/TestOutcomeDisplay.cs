@@ -35,9 +35,9 @@ public static class TestOutcomeDisplay
     /// <summary>The status dot of a run's overall verdict.</summary>
     public static string RunDot(TestOutcome outcome) => BridaVan.DesignSystem.StatusTones.DotClass(Tone(outcome));
 
-    /// <summary>The outcomes a test report can record, in the order they are explained.</summary>
+    /// <summary>The outcomes a test report can record: those of the report's status words, in their order.</summary>
     public static IReadOnlyList<TestOutcome> RecordedOutcomes { get; } =
-        [TestOutcome.Passed, TestOutcome.Warning, TestOutcome.Failed, TestOutcome.Skipped, TestOutcome.Broken, TestOutcome.Blocked, TestOutcome.Unclear];
+        [.. TestResultStatus.All.Select(TestOutcomes.FromReportVerdict).OfType<TestOutcome>()];
 
     /// <summary>What a recorded outcome means (the words of <see cref="TestOutcome"/>).</summary>
     public static string Description(TestOutcome outcome) => outcome switch
