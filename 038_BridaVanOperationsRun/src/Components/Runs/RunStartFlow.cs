@@ -163,17 +163,13 @@ public sealed class RunStartFlow(
     private async Task AfterReconnectCheckAsync(Func<Task> start)
     {
         if (project.Current is { } open
-            && await integrations.IntegrationsNeedingReconnectAsync(open.FullPath) is { Count: > 0 } need)
+            && await integrations.IntegrationsNeedingReconnectAsync(open.FullPath) is { Count: > 0 } need
+            && IntegrationConnectService.List(open.FullPath).Where(i => need.Contains(i.Id)).ToList() is { Count: > 0 } affected)
         {
-            ReconnectAffected = [.. IntegrationConnectService.List(open.FullPath).Where(i => need.Contains(i.Id))];
-            if (ReconnectAffected.Count > 0)
-            {
-                _afterReconnect = start;
-                await Render();
-                return;
-            }
-
-            ReconnectAffected = null;
+            ReconnectAffected = affected;
+            _afterReconnect = start;
+            await Render();
+            return;
         }
 
         await start();
