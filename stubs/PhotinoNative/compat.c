@@ -1,6 +1,6 @@
 /* Stands in for the three functions that Photino.Native 4.0.22's linux-x64 library takes from a
    newer C and C++ runtime than Debian 12's (glibc 2.38, libstdc++ GLIBCXX_3.4.31 of GCC 13).
-   patch.sh makes the library ask for them without those versions and load this one beside it. */
+   patch.py makes the library ask for them without those versions and load this one beside it. */
 #include <stdlib.h>
 #include <string.h>
 
