@@ -47,7 +47,7 @@ public static partial class RunFolder
         // Milliseconds keep two runs started in the same second apart; the leading
         // "yyyy-MM-dd_HH-mm-ss" part is what FolderTimestamp parses back.
         var unique = now.ToLocalTime().ToString("yyyy-MM-dd_HH-mm-ss-fff", CultureInfo.InvariantCulture);
-        return PersistenceLocations.Of(PersistenceScope.Project, projectRoot, unique);
+        return PersistenceLocations.Of(PersistenceScope.Run, projectRoot, unique);
     }
 
     public static TestCost CostOf(string runDir, string testName)

@@ -46,6 +46,7 @@ public sealed class RunWorkerTests : IDisposable
         Assert.Equal("Opening the login page.", run.GetMessages()[0].AsText());
         var order = RunOrder.FromLine(File.ReadAllLines(orderFile)[0]);
         Assert.Equal((target, "pc", run.AgentWorkspace, "smoke"), (order.Target, order.DeviceId, order.Output, order.Label));
+        Assert.Equal(Path.Combine(_root, "agent_workspace"), Path.GetDirectoryName(run.AgentWorkspace)); // its own run folder
 
         queue.Cancel(run.RunId);
         await run.Completion.WaitAsync(TimeSpan.FromSeconds(20));
