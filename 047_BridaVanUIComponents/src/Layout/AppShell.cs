@@ -1,6 +1,7 @@
 using BridaVan.UI.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Sections;
 
 namespace BridaVan.UI.Components.Layout;
 
@@ -39,13 +40,21 @@ public class AppShell : ComponentBase, IDisposable
                 footer.CloseComponent();
             }));
             frame.CloseComponent();
-            frame.OpenElement(9, "div");
-            frame.AddAttribute(10, "class", "flex-1 min-w-0 flex flex-col");
-            frame.OpenComponent<AgentTopbar>(11);
+            // The side panel: a page fills it through a SectionContent named "shell-sidebar-pane"
+            // (the test tree, the run list); the frame's is-pane-left/right class orders it.
+            frame.OpenElement(9, "aside");
+            frame.AddAttribute(10, "class", "bridavan-shell-pane");
+            frame.OpenComponent<SectionOutlet>(11);
+            frame.AddComponentParameter(12, "SectionName", "shell-sidebar-pane");
             frame.CloseComponent();
-            frame.OpenElement(12, "main");
-            frame.AddAttribute(13, "class", "flex-1 min-h-0 flex overflow-auto");
-            frame.AddContent(14, ChildContent);
+            frame.CloseElement();
+            frame.OpenElement(13, "div");
+            frame.AddAttribute(14, "class", "flex-1 min-w-0 flex flex-col");
+            frame.OpenComponent<AgentTopbar>(15);
+            frame.CloseComponent();
+            frame.OpenElement(16, "main");
+            frame.AddAttribute(17, "class", "flex-1 min-h-0 flex overflow-auto");
+            frame.AddContent(18, ChildContent);
             frame.CloseElement();
             frame.CloseElement();
             frame.CloseElement();
