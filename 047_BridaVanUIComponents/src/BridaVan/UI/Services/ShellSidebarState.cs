@@ -19,7 +19,8 @@ public sealed class ShellSidebarState
     /// <summary>Whether the side panel is open over a window too narrow to keep it beside the page.</summary>
     public bool NarrowPaneOpen { get; private set; }
 
-    public PaneSide PaneSide { get; private set; } = PaneSide.Right;
+    // Left by default: the pages point at "the tree on the left", the panel toggle shows panel-left.
+    public PaneSide PaneSide { get; private set; } = PaneSide.Left;
 
     public event Action? Changed;
 
