@@ -20,7 +20,57 @@ namespace BridaVan.Devices.DeviceCenter.Components.Pages;
 public partial class Devices : ComponentBase, IDisposable
 {
     /// <summary>The page renders its body; the route is declared once, in Devices.razor.cs.</summary>
-    protected override void BuildRenderTree(RenderTreeBuilder builder) => RenderPageBody(builder);
+    /// The body is the list side of a ListDetail whose detail pane holds the editor or a setup dialog
+    /// (RequestDetailAsync asks the captured list before it opens one).
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenComponent<ListDetail>(0);
+        builder.AddComponentParameter(1, "Open", _detail is not DeviceDetail.None);
+        builder.AddComponentParameter(2, "IsDirty", (Func<bool>)HasUnsavedEdits);
+        builder.AddComponentParameter(3, "DetailName", _editTarget?.Name);
+        builder.AddComponentParameter(4, "OpenKey", OpenKey);
+        builder.AddAttribute(5, "ChildContent", (RenderFragment)RenderPageBody);
+        builder.AddAttribute(6, "Detail", (RenderFragment)RenderDetail);
+        builder.AddComponentReferenceCapture(7, CaptureListDetail);
+        builder.CloseComponent();
+    }
+
+    /// <summary>The detail pane: the device editor, a device's setup, or AgentOS's setup.</summary>
+    private void RenderDetail(RenderTreeBuilder builder)
+    {
+        var openChanged = EventCallback.Factory.Create<bool>(this, OnDetailOpenChanged);
+        if (_detail is DeviceDetail.Editor)
+        {
+            builder.OpenComponent<DeviceEditor>(0);
+            builder.SetKey(_editorSession);
+            builder.AddComponentParameter(1, "Open", true);
+            builder.AddComponentParameter(2, "OpenChanged", openChanged);
+            builder.AddComponentParameter(3, "Initial", _editTarget);
+            builder.AddComponentParameter(4, "Notice", EditNotice());
+            builder.AddComponentParameter(5, "ExistingIds", GetExistingIds());
+            builder.AddComponentParameter(6, "OnSubmit", EventCallback.Factory.Create<Profile>(this, HandleDialogSubmitAsync));
+            builder.AddComponentReferenceCapture(7, editor => _editor = (DeviceEditor)editor);
+            builder.CloseComponent();
+        }
+        else if (_detail is DeviceDetail.Setup or DeviceDetail.AgentOsSetup)
+        {
+            var agentOs = _detail is DeviceDetail.AgentOsSetup;
+            builder.OpenComponent<SetupDialog>(8);
+            builder.SetKey(agentOs ? "agentos" : _setupProfile?.Id);
+            builder.AddComponentParameter(9, "Open", true);
+            builder.AddComponentParameter(10, "OpenChanged", openChanged);
+            builder.AddComponentParameter(11, "InPlace", true);
+            builder.AddComponentParameter(12, "ProfileName", agentOs ? "AgentOS" : _setupProfile?.Name ?? "");
+            builder.AddComponentParameter(13, "Title", agentOs ? "AgentOS on this computer" : SetupTitle());
+            builder.AddComponentParameter(14, "Setups", agentOs ? AgentOsSetups : _setupList);
+            if (agentOs)
+            {
+                builder.AddComponentParameter(15, "ReadyText", "AgentOS is installed on this computer. To control another computer, install AgentOS there.");
+                builder.AddComponentParameter(16, "ManualUrl", "https://docs.bridavan.example/docs/agentos");
+            }
+            builder.CloseComponent();
+        }
+    }
 
     /// <summary>
     /// Builds the page by hand with sequence numbers; each number is a fixed position Blazor diffs
