@@ -104,7 +104,7 @@ public static class UserLocation
     /// <summary>
     /// <see cref="FolderName"/> under the base folder.
     /// </summary>
-    public static string Path => System.IO.Path.Combine(Environment.GetFolderPath(Base), FolderName);
+    public static string Path => System.IO.Path.Combine(Environment.GetFolderPath(Base, Environment.SpecialFolderOption.DoNotVerify), FolderName);
 
     /// <summary>
     /// The folder to use, with the <see cref="OverrideVariable"/> override applied: the variable wins when set, otherwise
@@ -126,7 +126,7 @@ public static class UserLocation
     /// The folder under another platform folder: the current one where it exists, the old one when only that exists,
     /// the current one otherwise.
     /// </summary>
-    public static string In(Environment.SpecialFolder system) => In(Environment.GetFolderPath(system));
+    public static string In(Environment.SpecialFolder system) => In(Environment.GetFolderPath(system, Environment.SpecialFolderOption.DoNotVerify));
 
     public static string In(string parent)
     {
