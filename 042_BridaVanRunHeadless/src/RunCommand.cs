@@ -11,7 +11,8 @@ namespace BridaVan.Run.Headless;
 
 internal static class RunCommand
 {
-    private static readonly HashSet<RunEnd> ConfigurationProblems = [RunEnd.Aborted, RunEnd.Misconfigured, RunEnd.MissingCredential, RunEnd.NotLoggedIn];
+    private static readonly HashSet<RunEnd> ConfigurationProblems = [RunEnd.Aborted, RunEnd.Misconfigured, RunEnd.MissingCredential, RunEnd.NotLoggedIn,
+        RunEnd.NotConnected, RunEnd.ExtensionProblem, RunEnd.PlanProblem, RunEnd.ModelProblem];
 
     internal static async Task<(HeadlessRunJob? Job, int Code)> PrepareAsync(
         RunArgs options, CliConsole console, TextReader? input, CancellationToken cancellationToken)
@@ -181,8 +182,8 @@ internal static class RunCommand
     // failure even though no result came back.
     private static int NeverWalked(RunOutcome outcome, CliConsole console)
     {
-        // Aborted, misconfigured, missing-credential and not-logged-in ends all exit with 3, with
-        // the failure's message when there is one.
+        // Aborted, misconfigured, missing-credential and not-logged-in ends, and a device, extension,
+        // plan or model that could not be set up, all exit with 3, with the failure's message when there is one.
         if (ConfigurationProblems.Contains(outcome.End))
         {
             console.Error(outcome.Failure?.Message ?? $"The run ended early: {outcome.End}.");
@@ -220,6 +221,9 @@ internal static class RunCommand
             case RunEnd.Canceled:
                 console.Error("Run canceled.");
                 return 130;
+            case RunEnd.CredentialsRejected:
+                console.Error($"The credentials were rejected: {detail}");
+                return 3;
             // An incomplete run prints its stats but exits with 3 whatever they would give.
             case RunEnd.Incomplete:
                 HeadlessRunConsole.ReportStats(result.Collector, console);
