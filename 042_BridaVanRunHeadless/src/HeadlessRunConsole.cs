@@ -118,9 +118,9 @@ internal static class HeadlessRunConsole
 
     /// <summary>
     /// The closing line: the <see cref="BridaVan.Operations.Run.Engine.Results.TestOutcomes.Describe"/> phrasing as the headline,
-    /// with the rates as the detail. Returns 1 on a hard failure, 5 on a run that needs attention,
-    /// and 0 otherwise. Zero tests is its own kind of non-success, 4 — the selection matched
-    /// nothing, which is never a pass.
+    /// with the rates as the detail. Returns 1 on a failed test, 5 on a result that is not conclusive
+    /// (unclear, broken, blocked), and 0 otherwise, warnings included. Zero tests is its own kind of
+    /// non-success, 4 — the selection matched nothing, which is never a pass.
     /// </summary>
     internal static int ReportStats(BridaVan.Operations.Run.Engine.SummaryCollector collector, CliConsole console)
     {
@@ -135,9 +135,9 @@ internal static class HeadlessRunConsole
 
         console.Summary($"{BridaVan.Operations.Run.Engine.Results.TestOutcomes.Describe(stats)} · pass rate {BridaVan.Operations.Run.Engine.Results.TestOutcomes.PassRateText(stats)} · conclusive {BridaVan.Operations.Run.Engine.Results.TestOutcomes.ConclusiveText(stats)}",
             BridaVan.Operations.Run.Engine.Results.TestOutcomes.OfRun(stats));
-        // A defect outranks needing attention: a run with both exits 1, not 5.
-        if (stats.HasDefect) return 1;
-        return stats.NeedsAttention ? 5 : 0;
+        // A failure outranks a result that is not conclusive: a run with both exits 1, not 5.
+        if (stats.Failed > 0) return 1;
+        return stats.NotConclusive > 0 ? 5 : 0;
     }
 
     /// <summary>Where the model a run used came from, named by the source that made the effective value — shown in parentheses after the model.</summary>
