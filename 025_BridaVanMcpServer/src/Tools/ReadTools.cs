@@ -76,9 +76,10 @@ public sealed class ReadTools(RecentProjectsStore recents, ProjectDevices device
         CancellationToken cancellationToken)
     {
         ProjectRoot root = ProjectFolders.Existing(project);
-        RunLive live = await runs.LiveAsync(run_id, cancellationToken);
+        RunLive live = await runs.LiveAsync(run_id, cancellationToken)
+            ?? throw ProjectOperationException.Refused(ProjectRefusal.NotFound, $"The run service has no run '{run_id}'.");
         // A queued run has no folder yet, and so no results to count.
-        RunEntry? result = live.RunFolder is { Length: > 0 } folder ? RunEntry.Of(ProjectRuns.Get(root, folder).Stats) : null;
+        RunEntry? result = live.RunFolder is { Length: > 0 } folder && Directory.Exists(root.Under(Path.Combine("agent_workspace", folder))) ? RunEntry.Of(ProjectRuns.Get(root, folder).Stats) : null;
         return new RunState(live.RunId ?? run_id, live.Status, live.RunFolder ?? "", live.Message ?? "", live.NextStep, result!);
     }
 }

@@ -101,4 +101,41 @@ public sealed class McpProjectFlowTests : IDisposable
         stop.Cancel();
         await server.ContinueWith(_ => { });
     }
+
+    /// <summary>Serves the composed server with the switch on, and makes the calls on a new project.</summary>
+    private async Task ServeAsync(Func<McpClient, string, Task> calls)
+    {
+        var configuration = await CliConfiguration.OpenAsync(false, _ => null);
+        await configuration.Config.ChangeAsync<BridaVanMcpConfig>(c => c with { Enabled = true });
+        await using var services = McpCommand.Compose(configuration).BuildServiceProvider();
+        Pipe toServer = new(), toClient = new();
+        using var stop = new CancellationTokenSource();
+        var server = BridaVanMcpServer.RunAsync(
+            new StreamServerTransport(toServer.Reader.AsStream(), toClient.Writer.AsStream(), "bridavan"),
+            BridaVanMcpServer.Options(BridaVanMcpServer.ToolTypes, services, new CliMcpSwitch(configuration), TextWriter.Null), services, stop.Token);
+        await using (var client = await McpClient.CreateAsync(new StreamClientTransport(toServer.Writer.AsStream(), toClient.Reader.AsStream())))
+        {
+            var folder = Path.Combine(_temp, "shop");
+            Json(await client.CallToolAsync("create_project", new Dictionary<string, object?> { ["path"] = folder, ["template"] = "blank" }));
+            await calls(client, folder);
+        }
+        stop.Cancel();
+        await server.ContinueWith(_ => { });
+    }
+
+    [Fact]
+    public Task Set_project_setting_saves_reporting_in_the_project() => ServeAsync(async (client, folder) =>
+    {
+        var set = Json(await client.CallToolAsync("set_project_setting", new Dictionary<string, object?> { ["project"] = folder, ["area"] = "reporting", ["name"] = "createReport", ["value"] = "never" }));
+        Assert.Equal("never", Text(set, "value"));
+        Assert.Contains("\"never\"", File.ReadAllText(Path.Combine(folder, "bridavan.json")));
+    });
+
+    [Fact]
+    public Task Get_run_of_an_unknown_id_is_refused_as_not_found() => ServeAsync(async (client, folder) =>
+    {
+        var unknown = await client.CallToolAsync("get_run", new Dictionary<string, object?> { ["project"] = folder, ["run_id"] = "no-such-run" });
+        Assert.True(unknown.IsError);
+        Assert.StartsWith("NotFound:", Assert.IsType<TextContentBlock>(Assert.Single(unknown.Content)).Text);
+    });
 }

@@ -300,7 +300,7 @@ public sealed class ProjectSettings(IProjectConfigurations configurations)
         {
             // Model changes pass PersistenceScope.User, so they are saved per user. A null scope
             // is used for every other setting, which saves it with the project.
-            var result = await config.ChangeAsync<T>(_ => updated, scope, cancellationToken).ConfigureAwait(false);
+            var result = await config.ChangeAsync<T>(_ => updated, scope ?? PersistenceScope.Project, cancellationToken).ConfigureAwait(false);
             return Find(settings(result.Value), name);
         }
         catch (ConfigException exc)
