@@ -29,8 +29,9 @@ internal sealed class RunHostStarter(string program)
         if (!System.IO.File.Exists(program))
             throw new ProjectOperationException($"The run service is not installed beside the CLI ({program}), so no run can start.");
 
-        // Not waited for: the run service outlives this process, and ends itself once idle.
-        using (Process.Start(new ProcessStartInfo(program, "--idle-end") { UseShellExecute = false }))
+        // Not waited for: the run service outlives this process, and ends itself once idle. Its output is not this
+        // process's: under `bridavan mcp` standard output carries the protocol alone.
+        using (Process.Start(new ProcessStartInfo(program, "--idle-end") { UseShellExecute = false, RedirectStandardOutput = true }))
         {
         }
 
