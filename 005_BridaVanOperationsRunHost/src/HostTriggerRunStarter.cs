@@ -2,13 +2,13 @@ using BridaVan.TestCenter.Services;
 
 namespace BridaVan.Operations.Run.Host;
 
-using BridaVan.Devices.Services;
+using BridaVan.Devices.Declarations;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Operations.Run.Services.Runs;
 
 /// <summary>Starts a trigger's runs on the run host's queue, resolving each run's device profile on this host and reporting
 /// what it could not.</summary>
-public sealed class HostTriggerRunStarter(DeviceProfileService profiles, IRunQueue queue, string projectRoot) : ITriggerRunStarter
+public sealed class HostTriggerRunStarter(Func<string, Profile?> profileOf, IRunQueue queue, string projectRoot) : ITriggerRunStarter
 {
     public bool Queues => false;
 
@@ -25,7 +25,7 @@ public sealed class HostTriggerRunStarter(DeviceProfileService profiles, IRunQue
             var targetPath = run.Plan is null
                 ? Path.Combine(projectRoot, run.TargetPath.Replace('/', Path.DirectorySeparatorChar))
                 : RunnerContext.TestsDirOf(projectRoot);
-            var profile = run.ProfileId is { } id ? profiles.FindById(id) : null;
+            var profile = run.ProfileId is { } id ? profileOf(id) : null;
             if (profile is null)
             {
                 // A run without a plan aborts the whole call on a missing profile, even if earlier
@@ -38,7 +38,8 @@ public sealed class HostTriggerRunStarter(DeviceProfileService profiles, IRunQue
                 continue;
             }
 
-            started.Add(queue.Run(targetPath, profile, run.Plan, run.Origin.Source, run.Origin.Detail));
+            started.Add(queue.Enqueue(new RunRequest(new TestSpec(targetPath, run.Plan, null), new SurfaceSpec(profile),
+                new RunOrigin(run.Origin.Source, run.Origin.Detail)), new QueueOptions(ProjectRoot: projectRoot)));
         }
 
         // Reached only for plan runs where every device was missing; an empty runs list would fail

@@ -53,7 +53,7 @@ public sealed class RunHost : IRunHost, IDisposable
 
     public Task<string> EnqueueAsync(RunOrder order, CancellationToken cancellationToken)
     {
-        var profile = ProfileOf(order)
+        var profile = ProfileOf(order.ProjectRoot, order.DeviceId)
             ?? throw new InvalidOperationException(order.DeviceId is null
                 ? "The run names no device, and the project has none."
                 : $"The device '{order.DeviceId}' does not exist.");
@@ -169,11 +169,11 @@ public sealed class RunHost : IRunHost, IDisposable
         Queue.Dispose();
     }
 
-    private Profile? ProfileOf(RunOrder order)
+    private Profile? ProfileOf(string projectRoot, string? deviceId)
     {
-        var own = _parts.ProfilesOf(order.ProjectRoot);
-        if (order.DeviceId is null) return own.FirstOrDefault() ?? _parts.Devices.Profiles.FirstOrDefault();
-        return own.FirstOrDefault(p => p.Id == order.DeviceId) ?? _parts.Devices.FindById(order.DeviceId);
+        var own = _parts.ProfilesOf(projectRoot);
+        if (deviceId is null) return own.FirstOrDefault() ?? _parts.Devices.Profiles.FirstOrDefault();
+        return own.FirstOrDefault(p => p.Id == deviceId) ?? _parts.Devices.FindById(deviceId);
     }
 
     private HostedRun HostedRunOf(Run run) => new(
@@ -211,7 +211,7 @@ public sealed class RunHost : IRunHost, IDisposable
                 Revision++;
                 host._events.StatusChanged();
             };
-            var firer = new TriggerFirer(Triggers, new HostTriggerRunStarter(host._parts.Devices, host.Queue, root));
+            var firer = new TriggerFirer(Triggers, new HostTriggerRunStarter(id => host.ProfileOf(root, id), host.Queue, root));
             var secrets = host._parts.SecretsOf(scope);
             ITriggerPoller[] pollers =
             [

@@ -54,7 +54,7 @@ public sealed class RunHostPipeTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private sealed class MemoryStorage : ILocalStorage
+    internal sealed class MemoryStorage : ILocalStorage
     {
         private readonly Dictionary<string, string> _values = [];
         public Task<string?> GetAsync(string key) => Task.FromResult(_values.GetValueOrDefault(key));

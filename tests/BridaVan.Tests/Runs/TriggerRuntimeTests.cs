@@ -26,7 +26,7 @@ public sealed class TriggerRuntimeTests : IDisposable
         await triggers.SaveAsync();
 
         using var queue = new RunQueue(new PassingDispatch(), scope);
-        var firer = new TriggerFirer(triggers, new HostTriggerRunStarter(devices, queue, _root));
+        var firer = new TriggerFirer(triggers, new HostTriggerRunStarter(devices.FindById, queue, _root));
         using var runtime = new TriggerRuntime(scope, [new ClockTriggerPoller(triggers, firer)], lease, TimeSpan.FromMilliseconds(100));
 
         await Until(() => triggers.Triggers.Single().LastOutcome.Length > 0);
@@ -35,6 +35,32 @@ public sealed class TriggerRuntimeTests : IDisposable
         Assert.Equal((RunSource.Scheduled, Path.Combine(_root, "tests", "login.md"), device.Id), (run.Source, run.Target, run.ProfileId));
         Assert.Equal("passed", triggers.Triggers.Single().LastOutcome);
         Assert.NotNull(triggers.Triggers.Single().LastRunUtc);
+    }
+
+    [Fact]
+    public async Task The_run_host_fires_its_watched_projects_trigger_on_the_projects_device_in_that_project()
+    {
+        var orderFile = Path.Combine(_root, "order.json");
+        Directory.CreateDirectory(Path.Combine(_root, "tests"));
+        File.WriteAllText(Path.Combine(_root, "tests", "login.md"), "# Login\n");
+        var projects = new WatchedProjectStore(new RunHostPipeTests.MemoryStorage());
+        await projects.SetAsync(_root, watched: true);
+        using (var triggers = new ProjectTriggers(new FixedProjectScope(_root), new TriggerLease(TriggerHolder.RunHost)))
+        {
+            triggers.Add(new ClockTrigger { Id = "every-minute", TargetPath = "tests/login.md", ProfileId = "web", Mode = "interval", EveryMinutes = 1 });
+            await triggers.SaveAsync();
+        }
+
+        using var host = new RunHost(new RunHostParts("9.9.9", RunWorkerTests.Worker(orderFile, "{}"), projects, new DeviceProfileService(),
+            root => root == _root ? [RunWorkerTests.Device("web")] : [], _ => null, null, TimeSpan.FromMilliseconds(100),
+            () => Task.FromResult<RunHostSignIn?>(null)));
+        await host.ReloadProjectsAsync(CancellationToken.None);
+        await RunWorkerTests.Until(() => File.Exists(orderFile) && File.ReadAllText(orderFile).Length > 0);
+
+        var order = RunOrder.FromLine(File.ReadAllLines(orderFile)[0]);
+        Assert.Equal((_root, "web", RunSource.Scheduled), (order.ProjectRoot, order.DeviceId, order.Origin));
+        await host.ShutdownAsync(CancellationToken.None);
+        await Assert.Single(host.Queue.GetRuns()).Completion.WaitAsync(TimeSpan.FromSeconds(20));
     }
 
     private static async Task Until(Func<bool> condition)

@@ -16,6 +16,6 @@ public sealed class AppTriggerRunStarter(DeviceProfileService profiles, IRunQueu
     public bool CanRun(Trigger trigger) => project.CurrentProjectPath is not null;
 
     public Task<string> RunAsync(Trigger trigger, IReadOnlyList<TriggeredRun> runs) =>
-        new HostTriggerRunStarter(profiles, queue, project.CurrentProjectPath ?? throw new InvalidOperationException("No project is open."))
+        new HostTriggerRunStarter(profiles.FindById, queue, project.CurrentProjectPath ?? throw new InvalidOperationException("No project is open."))
             .RunAsync(trigger, runs);
 }
