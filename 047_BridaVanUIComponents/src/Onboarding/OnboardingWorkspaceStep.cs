@@ -1,8 +1,11 @@
 using BridaVan.DesignSystem;
 using BridaVan.DesignSystem.Components;
 using BridaVan.Shared;
+using BridaVan.Shared.Clients;
 using BridaVan.Shared.Models;
+using BridaVan.UI.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 
 namespace BridaVan.UI.Components.Onboarding;
@@ -15,12 +18,19 @@ namespace BridaVan.UI.Components.Onboarding;
 public class OnboardingWorkspaceStep : ComponentBase, IDisposable
 {
     [Inject] private WorkspaceState Workspaces { get; set; } = null!;
+    [Inject] private WorkspaceMembershipsClient MembershipsClient { get; set; } = null!;
+    [Inject] private TokenProvider TokenProvider { get; set; } = null!;
+    [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = null!;
 
     [Parameter, EditorRequired] public WorkspaceChoice Choice { get; set; } = null!;
 
-    protected override void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
         Workspaces.OnChange += OnWorkspacesChanged;
+        // Loaded here: the profile menu that loads them sits in the main layout, which a user not
+        // yet onboarded never reaches.
+        await WorkspaceMemberships.LoadAsync(MembershipsClient, Workspaces, TokenProvider,
+            (await AuthStateProvider.GetAuthenticationStateAsync()).User);
         Choice.Opened(Workspaces.SelectedWorkspace?.Id);
     }
 
