@@ -38,9 +38,9 @@ public sealed class AppRunSources(
             return ModelSetup.Defaults;
         }
 
-        // A project other than the one the UI is showing reads its own model setup; for the open project (or none)
-        // the app's current choice stands.
-        var projects = projectRoot is not null && !IsOpen(projectRoot) ? services.GetService(typeof(IProjectConfigs)) as IProjectConfigs : null;
+        // A project other than the one the UI is showing reads its own model setup; for the open project (or none,
+        // which the model provider service hands over as an empty root) the app's current choice stands.
+        var projects = !string.IsNullOrEmpty(projectRoot) && !IsOpen(projectRoot) ? services.GetService(typeof(IProjectConfigs)) as IProjectConfigs : null;
 
         // A null projects lookup covers both the open project and a missing IProjectConfigs
         // service; either way the app's current choice is used.
