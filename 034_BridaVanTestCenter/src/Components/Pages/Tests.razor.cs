@@ -1514,9 +1514,12 @@ public partial class Tests : ComponentBase, IAsyncDisposable
             _activeId = newPath + _activeId[oldPath.Length..];
         }
 
-        // Dirty marks, disk revisions and pending saves are not remapped here. Only the content
-        // cache, source mode and scroll position follow the new path.
+        // The content cache, dirty marks, disk revisions, source mode and scroll position follow the
+        // new path, so a save there checks the revision the file was read at. Pending saves are not
+        // remapped here.
         RemapDict(_contentCache, oldPath, newPath);
+        RemapSet(_dirty, oldPath, newPath);
+        RemapDict(_diskRevisions, oldPath, newPath);
         RemapSet(_mdSource, oldPath, newPath);
         _scroll.Move(oldPath, newPath);
     }
