@@ -15,7 +15,7 @@ public static class HelperToolLoader
     /// </summary>
     public static IReadOnlyList<Tool> Load(RunnerContext context, ConversationBuffer buffer)
     {
-        var helpersDir = context.HelpersDir;
+        var helpersDir = Path.Combine(context.ProjectRoot, "helpers");
         if (!Directory.Exists(helpersDir))
         {
             return [];

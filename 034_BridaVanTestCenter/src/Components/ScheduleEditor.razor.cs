@@ -1,4 +1,4 @@
-using BridaVan.DeviceManagement;
+using BridaVan.Devices.Services;
 using BridaVan.Drivers;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.TestCenter.Domain;

@@ -1,5 +1,6 @@
 using BridaVan.Devices.Declarations;
 using BridaVan.Devices.Declarations.Drivers;
+using BridaVan.Tools.Computer;
 using System.Text.Json.Nodes;
 
 namespace BridaVan.Devices.Drivers.AgentOS;
@@ -18,7 +19,7 @@ public sealed record KeyboardPressCapability(AgentOSClient Client, AgentOSSessio
         var (key, modifiers) = SchemaUtil.ReadKey(args);
         // The result carries no data; awaiting lets a client failure surface to the caller instead
         // of an empty success.
-        await Client.KeyboardPressAsync(Session, key, modifiers);
+        await Client.KeyDownAsync(new Key(key), ComputerToolSchemas.ParseModifiers(args["modifiers"]));
         return new CapabilityResult();
     }
 }

@@ -1,5 +1,6 @@
 using BridaVan.Devices.Declarations;
 using BridaVan.Devices.Declarations.Drivers;
+using BridaVan.Tools.Computer;
 using System.Text.Json.Nodes;
 
 namespace BridaVan.Devices.Drivers.AgentOS;
@@ -16,7 +17,7 @@ public sealed record KeyboardReleaseCapability(AgentOSClient Client, AgentOSSess
     {
         // Must parse exactly like the press action, or a release may not match its press.
         var (key, modifiers) = SchemaUtil.ReadKey(args);
-        await Client.KeyboardReleaseAsync(Session, key, modifiers);
+        await Client.KeyUpAsync(new Key(key), ComputerToolSchemas.ParseModifiers(args["modifiers"]));
         return new CapabilityResult();
     }
 }
