@@ -3,6 +3,15 @@ using System.Text.Json.Serialization;
 
 namespace BridaVan.Operations.Run.Engine.Results;
 
+/// <summary>
+/// One completed unit's verdict.
+/// </summary>
+/// <param name="SchemaVersion">The file's schema version. A verdict whose version differs from
+/// <see cref="CurrentSchemaVersion"/> is new enough that this build must not trust it.</param>
+/// <param name="Test">The test's name.</param>
+/// <param name="File">Absolute path of the file the unit ran.</param>
+/// <param name="Status">One of the <see cref="TestResultStatus"/> words.</param>
+/// <param name="Reason">The failure text, or null.</param>
 public sealed record TestVerdict(
     int SchemaVersion,
     string Test,
