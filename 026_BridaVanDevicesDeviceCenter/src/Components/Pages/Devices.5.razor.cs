@@ -203,6 +203,21 @@ public partial class Devices : ComponentBase, IDisposable
 
         builder.OpenComponent<DiscoveredSection>(54);
         builder.CloseComponent();
+
+        // RequestDelete asks here before a profile with a provisioned machine goes; the option
+        // beneath the question says whether the machine goes with it.
+        var doomed = DeleteTarget;
+        builder.OpenComponent<ConfirmDialog>(55);
+        builder.AddComponentParameter(56, "Open", doomed is not null);
+        builder.AddComponentParameter(57, "Title", "Delete " + doomed?.Name + "?");
+        builder.AddComponentParameter(58, "Description", "The device is removed from this project.");
+        builder.AddComponentParameter(59, "ConfirmText", "Delete");
+        builder.AddComponentParameter(60, "Destructive", true);
+        builder.AddComponentParameter(61, "OnConfirm", EventCallback.Factory.Create(this, () => ConfirmDeleteAsync(doomed!)));
+        builder.AddComponentParameter(62, "OnCancel", EventCallback.Factory.Create(this, CancelDeleteConfirm));
+        if (doomed is not null)
+            builder.AddComponentParameter(63, "ChildContent", DeleteInstanceOption(doomed));
+        builder.CloseComponent();
     }
 
     private void RenderHeaderButtons(RenderTreeBuilder builder)
