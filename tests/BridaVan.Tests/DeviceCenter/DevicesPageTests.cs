@@ -7,7 +7,11 @@ using BridaVan.Devices.Profiles;
 using BridaVan.Shared.Onboarding;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.RenderTree;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using File = System.IO.File;
 
@@ -50,5 +54,77 @@ public sealed class DevicesPageTests : IDisposable
         while (new DevicesFile().Read(devicesJson).Count < 2 && DateTime.UtcNow < until)
             await Task.Delay(50);
         Assert.Equal(["checkout-web", "android-emulator"], new DevicesFile().Read(devicesJson).Select(p => p.Id));
+    }
+
+    [Fact]
+    public async Task Delete_on_an_emulator_profile_asks_first_and_then_removes_it()
+    {
+        var folder = Path.Combine(_temp, "shop");
+        ProjectCreation.CreateFolder(folder);
+        ProjectCreation.Apply(folder, ProjectTemplateKind.Blank);
+        var devicesJson = DevicesFile.PathIn(folder);
+        File.WriteAllText(devicesJson, """
+            {"schemaVersion":3,"profiles":[{"type":"android","id":"android-emulator","name":"Android Emulator",
+              "client":{"kind":"android","serial":""},"provision":{"provisioner":"android","avdName":"bridavan-android"}}]}
+            """);
+        var projects = new ProjectManager(new StaticRender.SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
+        await projects.InitializeAsync();
+        await projects.OpenAsync(folder);
+        await using var services = StaticRender.Services("/devices")
+            .AddSingleton(projects)
+            .AddSingleton(_ => new OnboardingJourney(null))
+            .AddDevices()
+            .AddDeviceCenterServices()
+            .BuildServiceProvider();
+        var page = new ClickRenderer(services);
+        await page.RenderAsync<DevicesPage>();
+
+        await page.ClickAsync("button", "Delete");
+        Assert.Contains("Delete Android Emulator?", page.Texts);
+        Assert.Single(new DevicesFile().Read(devicesJson));
+
+        // Only the profile: the emulator was never created.
+        await page.ClickAsync("input", null, "onchange", new ChangeEventArgs { Value = false });
+        await page.ClickAsync("button", "Delete", last: true);
+        Assert.Empty(new DevicesFile().Read(devicesJson));
+    }
+
+    /// <summary>Renders the page and dispatches its events, as the window does: the frames of every component, found by element and text.</summary>
+    private sealed class ClickRenderer(IServiceProvider services) : Renderer(services, NullLoggerFactory.Instance)
+    {
+        private readonly Dictionary<int, RenderTreeFrame[]> _frames = [];
+        public override Dispatcher Dispatcher { get; } = Dispatcher.CreateDefault();
+        public Task RenderAsync<T>() where T : IComponent =>
+            Dispatcher.InvokeAsync(() => RenderRootComponentAsync(AssignRootComponentId(InstantiateComponent(typeof(T)))));
+        public IEnumerable<string> Texts => _frames.Values.SelectMany(f => f).Where(f => f.FrameType == RenderTreeFrameType.Text).Select(f => f.TextContent);
+        protected override void HandleException(Exception exception) => throw exception;
+
+        protected override Task UpdateDisplayAsync(in RenderBatch batch)
+        {
+            var disposed = batch.DisposedComponentIDs.Array[..batch.DisposedComponentIDs.Count];
+            foreach (var id in disposed)
+                _frames.Remove(id);
+            for (var i = 0; i < batch.UpdatedComponents.Count; i++)
+            {
+                var id = batch.UpdatedComponents.Array[i].ComponentId;
+                if (disposed.Contains(id)) continue;
+                var frames = GetCurrentRenderTreeFrames(id);
+                _frames[id] = frames.Array[..frames.Count];
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Fires <paramref name="eventName"/> of the (first or last) <paramref name="element"/> whose text is <paramref name="text"/>.</summary>
+        public Task ClickAsync(string element, string? text, string eventName = "onclick", EventArgs? args = null, bool last = false)
+        {
+            var handlers = from frames in _frames.Values
+                           from i in Enumerable.Range(0, frames.Length)
+                           where frames[i].FrameType == RenderTreeFrameType.Element && frames[i].ElementName == element
+                           let subtree = frames.Skip(i).Take(frames[i].ElementSubtreeLength).ToList()
+                           where text is null || subtree.Any(f => f.FrameType == RenderTreeFrameType.Text && f.TextContent.Trim() == text)
+                           select subtree.First(f => f.FrameType == RenderTreeFrameType.Attribute && f.AttributeName == eventName).AttributeEventHandlerId;
+            var handler = last ? handlers.Last() : handlers.First();
+            return Dispatcher.InvokeAsync(() => DispatchEventAsync(handler, new EventFieldInfo(), args ?? new MouseEventArgs()));
+        }
     }
 }
