@@ -2,8 +2,12 @@
 // chat-completions shape (POST /v1/chat/completions, 011 OpenAICompatibleVlmProvider / OpenAIVlmProvider), plus /v1/models.
 // Each reply is worked out from the request, so an agent's act loop calls its tools and ends: with no tool called yet it
 // calls the tool the last user text names in backticks, else a screenshot tool, else record_test_result; after a tool result it calls
-// record_test_result with the passing status; after record_test_result (or with no tools) it ends its turn with text.
+// record_test_result with the passing status; after record_test_result it ends its turn with text. With no tools it answers
+// with the JSON object the system or user text asks for ("Reply with ONLY a JSON object" and the keys it spells: each the
+// first of its listed options, else the user's own words), with the Markdown it lays out after "this structure:" (each <…>
+// in the user's own words), or else with text.
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -27,7 +31,8 @@ public static class Model
         app.MapPost("/v1/messages", async (HttpRequest r) =>
         {
             var body = (await JsonNode.ParseAsync(r.Body))!.AsObject();
-            var seen = body["messages"]!.AsArray().Select(m => Read(m!, "tool_use", "tool_result")).ToList();
+            var seen = body["messages"]!.AsArray().Prepend(new JsonObject { ["role"] = "system", ["content"] = body["system"]?.DeepClone() })
+                .Select(m => Read(m!, "tool_use", "tool_result")).ToList();
             var tools = body["tools"]?.AsArray().Select(t => (t!["name"]!.GetValue<string>(), t["input_schema"] as JsonObject)).ToList() ?? [];
             var turn = Decide(seen, tools);
             log.LogInformation("model: anthropic {Choice}", turn.Tool ?? "end_turn");
@@ -77,7 +82,7 @@ public static class Model
         var called = seen.Skip(task).Where(s => s.Role == "assistant").SelectMany(s => s.ToolCalls).ToList();
         var end = tools.FirstOrDefault(t => t.Name == EndTool);
         if (tools.Count == 0 || called.LastOrDefault() == EndTool)
-            return new Turn(called.Count == 0 ? "Understood." : $"Done after {called.Count} tool call(s): {string.Join(", ", called)}.");
+            return new Turn(called.Count == 0 ? Reply(seen) : $"Done after {called.Count} tool call(s): {string.Join(", ", called)}.");
         if (called.Count == 0)
         {
             var asked = string.Join("\n", seen.Skip(task).Where(s => s.Role == "user").Select(s => s.Text));
@@ -89,6 +94,26 @@ public static class Model
         return end.Name is not null
             ? Verdict(end, $"{called[^1]} answered as expected")
             : new Turn($"Done after {called.Count} tool call(s): {string.Join(", ", called)}.");
+    }
+
+    /// <summary>
+    /// The JSON object the request spells after "ONLY a JSON object", else the Markdown it lays out after "this structure:"
+    /// (its &lt;…&gt; filled in), else "Understood.".
+    /// </summary>
+    private static string Reply(List<Seen> seen)
+    {
+        var asked = string.Join("\n", seen.Where(s => s.Role != "assistant").Select(s => s.Text));
+        // The user's own words: what follows the first line ending in a colon (as "…description:"), else the first line.
+        var user = seen.FirstOrDefault(s => s.Role == "user")?.Text ?? "";
+        var words = Regex.Match(user, @":\r?\n(.+(?:\r?\n.+)*)") is { Success: true } told ? told.Groups[1].Value.Trim() : user.Split('\n')[0];
+        var template = Regex.Match(asked, @"ONLY a JSON object[^{]*(\{[^{}]*\})");
+        if (!template.Success)
+            return Regex.Match(asked, @"this structure:\s*\n((?:(?:#|-|\d+\.).*\n|\s*\n)+)") is { Success: true } layout
+                ? Regex.Replace(layout.Groups[1].Value, "<[^>]*>", words.ReplaceLineEndings(" ")).Trim() : "Understood.";
+        var reply = new JsonObject();
+        foreach (Match key in Regex.Matches(template.Groups[1].Value, "\"(\\w+)\"\\s*:\\s*\"([^\"]*)\""))
+            reply[key.Groups[1].Value] = key.Groups[2].Value.StartsWith('<') ? words : key.Groups[2].Value;
+        return reply.ToJsonString();
     }
 
     private static Turn Verdict((string Name, JsonObject? Schema) end, string reason)
