@@ -24,6 +24,20 @@ public sealed class DevicesPageTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
+    /// <summary>The device services the programs register, with the project at <paramref name="folder"/> open.</summary>
+    private async Task<ServiceProvider> ServicesOverAsync(string folder)
+    {
+        var projects = new ProjectManager(new StaticRender.SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
+        await projects.InitializeAsync();
+        await projects.OpenAsync(folder);
+        return StaticRender.Services("/devices")
+            .AddSingleton(projects)
+            .AddSingleton(_ => new OnboardingJourney(null))
+            .AddDevices()
+            .AddDeviceCenterServices()
+            .BuildServiceProvider();
+    }
+
     [Fact]
     public async Task Lists_the_device_the_projects_devices_json_holds()
     {
@@ -33,15 +47,7 @@ public sealed class DevicesPageTests : IDisposable
         var devicesJson = DevicesFile.PathIn(folder);
         new DevicesFile().Write(devicesJson,
             [new DeviceProfile { Kind = "web-browser", Id = "checkout-web", Name = "Checkout Firefox", Client = new WebClientSpec(Browser: "firefox", Headless: true) }]);
-        var projects = new ProjectManager(new StaticRender.SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
-        await projects.InitializeAsync();
-        await projects.OpenAsync(folder);
-        await using var services = StaticRender.Services("/devices")
-            .AddSingleton(projects)
-            .AddSingleton(_ => new OnboardingJourney(null))
-            .AddDevices()
-            .AddDeviceCenterServices()
-            .BuildServiceProvider();
+        await using var services = await ServicesOverAsync(folder);
 
         var html = await StaticRender.HtmlAsync<DevicesPage>(services);
 
@@ -67,15 +73,7 @@ public sealed class DevicesPageTests : IDisposable
             {"schemaVersion":3,"profiles":[{"type":"android","id":"android-emulator","name":"Android Emulator",
               "client":{"kind":"android","serial":""},"provision":{"provisioner":"android","avdName":"bridavan-android"}}]}
             """);
-        var projects = new ProjectManager(new StaticRender.SignedIn(), new FileLocalStorage(Path.Combine(_temp, "data")));
-        await projects.InitializeAsync();
-        await projects.OpenAsync(folder);
-        await using var services = StaticRender.Services("/devices")
-            .AddSingleton(projects)
-            .AddSingleton(_ => new OnboardingJourney(null))
-            .AddDevices()
-            .AddDeviceCenterServices()
-            .BuildServiceProvider();
+        await using var services = await ServicesOverAsync(folder);
         var page = new ClickRenderer(services);
         await page.RenderAsync<DevicesPage>();
 
