@@ -16,7 +16,7 @@ public sealed record KeyboardPressCapability(AgentOSClient Client, AgentOSSessio
 
     public override async Task<CapabilityResult> InvokeAsync(JsonNode args)
     {
-        var (key, modifiers) = SchemaUtil.ReadKey(args);
+        var (key, _) = SchemaUtil.ReadKey(args);
         // The result carries no data; awaiting lets a client failure surface to the caller instead
         // of an empty success.
         await Client.KeyDownAsync(new Key(key), ComputerToolSchemas.ParseModifiers(args["modifiers"]));

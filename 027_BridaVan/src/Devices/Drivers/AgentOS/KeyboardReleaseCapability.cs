@@ -16,7 +16,7 @@ public sealed record KeyboardReleaseCapability(AgentOSClient Client, AgentOSSess
     public override async Task<CapabilityResult> InvokeAsync(JsonNode args)
     {
         // Must parse exactly like the press action, or a release may not match its press.
-        var (key, modifiers) = SchemaUtil.ReadKey(args);
+        var (key, _) = SchemaUtil.ReadKey(args);
         await Client.KeyUpAsync(new Key(key), ComputerToolSchemas.ParseModifiers(args["modifiers"]));
         return new CapabilityResult();
     }
