@@ -1137,8 +1137,8 @@ public class FileTree : ComponentBase
             // Path-keyed state is remapped before OnPathChanged is raised.
             RemapPaths(oldId, newPath);
             await OnPathChanged.InvokeAsync((oldId, newPath));
-            // Runs after the path change has been reported, using the new path.
-            await SwapConventionTemplateAsync(node, newName, newPath);
+            // Runs after the path change has been reported, on the refreshed tree's node at the new path.
+            await SwapConventionTemplateAsync(Live.Find(newPath) ?? node, newName, newPath);
             StateHasChanged();
         }
         catch (ProjectOperationException e)

@@ -294,7 +294,12 @@ namespace BridaVan.TestCenter.Domain
 				// A folder is checked before a file because a path can only be one of them; if
 				// neither exists the node is stale.
 				if (System.IO.Directory.Exists(oldFull)) System.IO.Directory.Move(oldFull, newFull);
-				else if (System.IO.File.Exists(oldFull)) System.IO.File.Move(oldFull, newFull);
+				else if (System.IO.File.Exists(oldFull))
+				{
+					System.IO.File.Move(oldFull, newFull);
+					// The draft beside the file goes with it, so its unsaved edits stay the file's.
+					if (System.IO.File.Exists(oldFull + File.DraftSuffix)) System.IO.File.Move(oldFull + File.DraftSuffix, newFull + File.DraftSuffix, true);
+				}
 				else throw new ProjectOperationException("Path not found: " + node.RelativePath);
 			});
 			await RefreshAsync(cancellationToken);
@@ -321,7 +326,12 @@ namespace BridaVan.TestCenter.Domain
 			WrapIO("Couldn't move '" + name + "'.", () =>
 			{
 				if (System.IO.Directory.Exists(oldFull)) System.IO.Directory.Move(oldFull, newFull);
-				else if (System.IO.File.Exists(oldFull)) System.IO.File.Move(oldFull, newFull);
+				else if (System.IO.File.Exists(oldFull))
+				{
+					System.IO.File.Move(oldFull, newFull);
+					// The draft beside the file goes with it, so its unsaved edits stay the file's.
+					if (System.IO.File.Exists(oldFull + File.DraftSuffix)) System.IO.File.Move(oldFull + File.DraftSuffix, newFull + File.DraftSuffix, true);
+				}
 				else throw new ProjectOperationException("Path not found: " + node.RelativePath);
 			});
 			await RefreshAsync(cancellationToken);
