@@ -66,13 +66,16 @@ public static class ConfigurationServiceCollectionExtensions
         // roots.
         services.AddSingleton(roots);
 
-        // The process layers come from a callback, so each call reads the environment as it is at
-        // that time.
+        // The environment is taken once, before this process sets any variable for its children
+        // (the proxy's HTTPS_PROXY, NO_PROXY and the like), so each call builds the process layers
+        // from the environment the application was started with, never from what it set itself.
+        var started = EnvironmentVariableNames().ToDictionary(name => name, Environment.GetEnvironmentVariable,
+            OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
         OpenProjectConfigService config = new(
             catalog,
             UserConfigs.StoreOver(catalog, local, secure),
             roots,
-            () => ProcessLayers(catalog, key => appSettings[key], Environment.GetEnvironmentVariable, EnvironmentVariableNames()),
+            () => ProcessLayers(catalog, key => appSettings[key], name => started.GetValueOrDefault(name), started.Keys),
             userValues: new LocalUserValues(local));
 
         // Loaded before registration, so consumers get a loaded service unless a ConfigException

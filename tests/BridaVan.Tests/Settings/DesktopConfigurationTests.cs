@@ -3,6 +3,7 @@ using BridaVan.AppData.Storage;
 using BridaVan.Configuration;
 using BridaVan.Desktop.Core;
 using BridaVan.Desktop.Core.Updates;
+using BridaVan.Shared.Network;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -30,5 +31,44 @@ public sealed class DesktopConfigurationTests
         var reread = services.BuildServiceProvider().GetRequiredService<IConfigService>();
         Assert.Equal("https://stored.example/", reread.Get<InferenceConfig>().Endpoint);
         Assert.Contains("\"automatic\": false", File.ReadAllText(Path.Combine(temp.Path, "data", "bridavan.json")));
+    }
+
+    [Fact]
+    public async Task A_manual_proxy_saved_again_with_a_bypass_stays_manual_with_the_bypass()
+    {
+        using var temp = new TempFolder();
+        // The service applies its proxy process-wide: the default proxy and the proxy variables, unset for a start
+        // without a proxy, are put back afterwards.
+        var names = new[] { "HTTPS_PROXY", "HTTP_PROXY", "NO_PROXY", "https_proxy", "http_proxy", "no_proxy" };
+        var variables = names.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        var defaultProxy = HttpClient.DefaultProxy;
+        try
+        {
+            foreach (var name in names)
+            {
+                Environment.SetEnvironmentVariable(name, null);
+            }
+
+            var config = new ServiceCollection().AddBridaVanConfiguration(new FileLocalStorage(temp.Sub("data", "local")), new MemoryStorage(), typeof(DesktopConfigurationTests).Assembly, new ConfigurationBuilder().Build());
+            var proxy = new NetworkProxyService(config);
+            await proxy.InitializeAsync();
+            await proxy.SaveAsync(proxy.Current with { Mode = ProxyMode.Manual, Address = "http://127.0.0.1:9" });
+            await proxy.SaveAsync(proxy.Current with { BypassList = "*.internal.example" });
+
+            Assert.Equal(new ProxySettings { Mode = ProxyMode.Manual, Address = "http://127.0.0.1:9", BypassList = "*.internal.example" }, proxy.Current);
+            Assert.Equal(new Uri("http://127.0.0.1:9"), NetworkProxyService.ResolveProxyFor(new Uri("https://auth.bridavan.com")));
+            Assert.Null(NetworkProxyService.ResolveProxyFor(new Uri("https://git.internal.example")));
+            var stored = File.ReadAllText(Path.Combine(temp.Path, "data", "bridavan.json"));
+            Assert.Contains("\"mode\": \"manual\"", stored);
+            Assert.Contains("*.internal.example", stored);
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = defaultProxy;
+            foreach (var (name, value) in variables)
+            {
+                Environment.SetEnvironmentVariable(name, value);
+            }
+        }
     }
 }
