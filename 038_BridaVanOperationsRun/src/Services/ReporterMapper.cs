@@ -31,6 +31,9 @@ public static class ReporterMapper
                 case "system_prompt" when openAct is { } i && rows[i].Content is ActContent act:
                     rows[i] = rows[i] with { Content = act with { SystemPrompt = Text(m.Content) } };
                     break;
+                case "phase":
+                    rows.Add(new ConversationMessage(Role.TestFramework, new TextContent(m.AsText())));
+                    break;
                 case "phase_end":
                     if (openAct is { } a && rows[a].Content is ActContent opened && opened.Source is null
                         && Field(m.Content, "file") is { Length: > 0 } file)

@@ -41,4 +41,24 @@ public class ConversationPaneTests
         Assert.Contains("aria-expanded=\"true\"", html);
         Assert.Contains("Opening the login page", html);
     }
+
+    [Fact]
+    public async Task A_history_run_shows_no_row_for_the_start_of_a_test_phase()
+    {
+        // A test's phase opens before its act; the row carries its kind and file as a JSON object.
+        var log = new RunLogBuffer();
+        log.AddPhase("test", "tests/new_test.md");
+        log.AddUserAct("Open the start page");
+        log.AddAgentMessage(Message.Assistant(new TextBlock { Text = "The start page is open" }));
+        log.AddPhaseEnd("test", "tests/new_test.md", "pass");
+
+        var convo = ReporterMapper.ToConvoLog(log.Snapshot(), _ => "pass");
+        var run = new RunSummary { Folder = "2026-05-01_10-20-30", FullPath = "/p/runs/2026-05-01_10-20-30", DisplayName = "run", Tests = [], Label = "Start suite" };
+        await using var services = new ServiceCollection().AddBlazorBlueprintComponents().AddSingleton<IJSRuntime, StaticRender.NoJs>().BuildServiceProvider();
+        var html = await StaticRender.HtmlAsync<ConversationPane>(services,
+            new Dictionary<string, object?> { ["Pane"] = ConversationPaneBuilder.History(run, convo) });
+
+        Assert.Contains("Open the start page", html);
+        Assert.DoesNotContain("new_test.md", html);
+    }
 }
