@@ -1,7 +1,8 @@
 #!/bin/sh
 # Installs the macOS tool stand-ins at the paths the desktop calls (/usr/bin/security, /usr/bin/osascript,
-# /usr/bin/open) on Linux, only where the real tool is absent (Debian's /usr/bin/open is kbd's openvt: replaced),
-# and the frameworks the permission probe loads by path (frameworks.c, built with gcc).
+# /usr/bin/open) on Linux, only where the real tool is absent (Debian's /usr/bin/open is kbd's openvt or
+# xdg-utils' xdg-open: replaced), and the frameworks the permission probe loads by path (frameworks.c, built
+# with gcc).
 # Run by the desktop's start command (README); needs root, or sudo.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -9,7 +10,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 sudo=""; [ "$(id -u)" = 0 ] || sudo=sudo
 for tool in security osascript open; do
   target=/usr/bin/$tool
-  if [ -e "$target" ] && ! { [ "$tool" = open ] && readlink -f "$target" | grep -q openvt; } \
+  if [ -e "$target" ] && ! { [ "$tool" = open ] && readlink -f "$target" | grep -Eq 'openvt|xdg-open'; } \
      && ! grep -qs "Stand-in for macOS" "$target"; then
     continue
   fi

@@ -21,6 +21,16 @@
              viewportWidth: window.innerWidth, viewportHeight: window.innerHeight };
   };
 
+  // External http(s) links go to the system browser: the web view drops a target=_blank navigation, so the page asks
+  // the desktop with Photino's web message "open-external:<url>" (040 Program opens it with /usr/bin/open).
+  document.addEventListener('click', (e) => {
+    const a = e.target instanceof Element ? e.target.closest('a[href]') : null;
+    if (!a || !/^https?:$/.test(a.protocol) || a.origin === location.origin) return;
+    if (!window.external || typeof window.external.sendMessage !== 'function') return;
+    e.preventDefault();
+    window.external.sendMessage('open-external:' + a.href);
+  }, true);
+
   // ---- taskSearch: small behaviours of the test editor and the app's search ----
   let dragInstalled = false;
   let saveHandler = null;
