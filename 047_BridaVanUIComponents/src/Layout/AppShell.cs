@@ -53,7 +53,7 @@ public class AppShell : ComponentBase, IDisposable
             frame.OpenComponent<AgentTopbar>(15);
             frame.CloseComponent();
             frame.OpenElement(16, "main");
-            frame.AddAttribute(17, "class", "flex-1 min-h-0 flex overflow-auto");
+            frame.AddAttribute(17, "class", "flex-1 min-h-0 flex flex-col overflow-auto");
             frame.AddContent(18, ChildContent);
             frame.CloseElement();
             frame.CloseElement();
