@@ -20,7 +20,7 @@ public sealed class SettingsPageTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
-    private async Task<string> RenderAsync(bool withInstallation)
+    private async Task<string> RenderAsync(bool withInstallation, string section = "general")
     {
         var storage = new FileLocalStorage(Path.Combine(_temp, "data"));
         var projects = new ProjectManager(new StaticRender.SignedIn(), storage);
@@ -29,7 +29,7 @@ public sealed class SettingsPageTests : IDisposable
         // A build that carries no run service program: the installation exists but is not available.
         using var runService = new RunHostService(projects, triggers, new WatchedProjectStore(storage),
             withInstallation ? new RunHostInstallation(null) : null, polls: false);
-        await using var services = StaticRender.Services("/settings/general")
+        await using var services = StaticRender.Services("/settings/" + section)
             .AddSingleton<AuthenticationStateProvider>(new StaticRender.SignedIn())
             .AddSingleton(projects)
             .AddSingleton(runService)
@@ -37,7 +37,7 @@ public sealed class SettingsPageTests : IDisposable
             .AddSingleton(new OnboardingJourney(storage))
             .AddSingleton(new OnboardingState(storage))
             .BuildServiceProvider();
-        return await StaticRender.HtmlAsync<BridaVan.UI.Components.Pages.Settings>(services, new Dictionary<string, object?> { ["Section"] = "general" });
+        return await StaticRender.HtmlAsync<BridaVan.UI.Components.Pages.Settings>(services, new Dictionary<string, object?> { ["Section"] = section });
     }
 
     [Fact]
@@ -60,5 +60,16 @@ public sealed class SettingsPageTests : IDisposable
 
         Assert.DoesNotContain("Run service", html);
         Assert.Contains("General", html);
+    }
+
+    [Fact]
+    public async Task The_about_pane_lists_its_links_and_legal_pages()
+    {
+        var html = await RenderAsync(withInstallation: true, section: "about");
+
+        // Its sections set no Variant: the nav is the link list, not a switcher that leaves out the external links.
+        foreach (var url in new[] { "https://docs.vendor.example", "https://hub.vendor.example", "https://www.vendor.example/privacy-policy",
+                     "https://www.vendor.example/terms-of-service/general", "https://www.vendor.example/terms-of-service/agent-os" })
+            Assert.Contains($"href=\"{url}\" target=\"_blank\"", html);
     }
 }
