@@ -29,7 +29,7 @@ public class AppShell : ComponentBase, IDisposable
         builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(frame =>
         {
             frame.OpenElement(4, "div");
-            frame.AddAttribute(5, "class", "bridavan-page-frame"
+            frame.AddAttribute(5, "class", "bridavan-page-frame h-screen"
                 + (_shell.RailExpanded ? " is-rail-expanded" : "")
                 + (_shell.NarrowPaneOpen ? " is-pane-open" : "")
                 + " is-pane-" + _shell.PaneSide.ToString().ToLowerInvariant());
