@@ -294,12 +294,7 @@ namespace BridaVan.TestCenter.Domain
 				// A folder is checked before a file because a path can only be one of them; if
 				// neither exists the node is stale.
 				if (System.IO.Directory.Exists(oldFull)) System.IO.Directory.Move(oldFull, newFull);
-				else if (System.IO.File.Exists(oldFull))
-				{
-					System.IO.File.Move(oldFull, newFull);
-					// The draft beside the file goes with it, so its unsaved edits stay the file's.
-					if (System.IO.File.Exists(oldFull + File.DraftSuffix)) System.IO.File.Move(oldFull + File.DraftSuffix, newFull + File.DraftSuffix, true);
-				}
+				else if (System.IO.File.Exists(oldFull)) MoveFileWithDraft(oldFull, newFull);
 				else throw new ProjectOperationException("Path not found: " + node.RelativePath);
 			});
 			await RefreshAsync(cancellationToken);
@@ -326,15 +321,17 @@ namespace BridaVan.TestCenter.Domain
 			WrapIO("Couldn't move '" + name + "'.", () =>
 			{
 				if (System.IO.Directory.Exists(oldFull)) System.IO.Directory.Move(oldFull, newFull);
-				else if (System.IO.File.Exists(oldFull))
-				{
-					System.IO.File.Move(oldFull, newFull);
-					// The draft beside the file goes with it, so its unsaved edits stay the file's.
-					if (System.IO.File.Exists(oldFull + File.DraftSuffix)) System.IO.File.Move(oldFull + File.DraftSuffix, newFull + File.DraftSuffix, true);
-				}
+				else if (System.IO.File.Exists(oldFull)) MoveFileWithDraft(oldFull, newFull);
 				else throw new ProjectOperationException("Path not found: " + node.RelativePath);
 			});
 			await RefreshAsync(cancellationToken);
+		}
+
+		// The draft beside a file goes with it, so its unsaved edits stay the file's.
+		private static void MoveFileWithDraft(string oldFull, string newFull)
+		{
+			System.IO.File.Move(oldFull, newFull);
+			if (System.IO.File.Exists(oldFull + File.DraftSuffix)) System.IO.File.Move(oldFull + File.DraftSuffix, newFull + File.DraftSuffix, true);
 		}
 
 		// Duplicate a node inside its own parent folder. Delegates to CopyNodeAsync with the parent.
