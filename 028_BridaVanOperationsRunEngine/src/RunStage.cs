@@ -12,10 +12,6 @@ public enum RunStage {
 	Tools,
 	/// <summary>The device-release stage — the TEARDOWN node's boundary.</summary>
 	DeviceRelease,
-	/// <summary>Connecting to a device.</summary>
-	Connecting,
-	/// <summary>Giving a device back.</summary>
-	Disconnect,
 	/// <summary>Attaching a tool source.</summary>
 	Attach
 }

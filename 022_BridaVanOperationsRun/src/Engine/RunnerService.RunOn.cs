@@ -13,11 +13,20 @@ public sealed partial class RunnerService
     {
         using var session = await RunSession.BeginAsync(request, observers.Run).ConfigureAwait(false);
         var agent = AgentService.Build(request, surface, session.Guide, observers.Agent);
-        // The tools are said once the walk has opened (bound) the surface: a screen target builds none before.
-        return await session.WalkAsync(agent, async token =>
+        // As for the agent: the run-log mapper first, then the observers' surface hooks, for the walk.
+        IDisposable[] hooks = [surface.AddHooks(new SurfaceToRunLogMapper(request.Log)), .. observers.Surface.Select(surface.AddHooks)];
+        try
         {
-            session.Hooks.OnSurfaceEquipped(ToolsOf(surface));
-            if (observers.TestsStarting is { } starting) await starting(token).ConfigureAwait(false);
-        }, cancellationToken).ConfigureAwait(false);
+            // The tools are said once the walk has opened (bound) the surface: a screen target builds none before.
+            return await session.WalkAsync(agent, async token =>
+            {
+                session.Hooks.OnSurfaceEquipped(ToolsOf(surface));
+                if (observers.TestsStarting is { } starting) await starting(token).ConfigureAwait(false);
+            }, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            foreach (var hook in hooks) hook.Dispose();
+        }
     }
 }

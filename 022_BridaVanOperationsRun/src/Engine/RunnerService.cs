@@ -247,7 +247,7 @@ public sealed partial class RunnerService
     {
         // The stage end is recorded in finally with succeeded left false when CloseAsync throws,
         // so a failed disconnect still closes its stage.
-        hooks.OnStageStart(RunStage.Disconnect, device);
+        hooks.OnStageStart(RunStage.DeviceRelease, device);
         var since = Stopwatch.GetTimestamp();
         var succeeded = false;
         try
@@ -257,7 +257,7 @@ public sealed partial class RunnerService
         }
         finally
         {
-            hooks.OnStageEnd(RunStage.Disconnect, device, Stopwatch.GetElapsedTime(since), succeeded);
+            hooks.OnStageEnd(RunStage.DeviceRelease, device, Stopwatch.GetElapsedTime(since), succeeded);
         }
     }
 

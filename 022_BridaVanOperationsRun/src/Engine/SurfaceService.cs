@@ -524,11 +524,11 @@ public sealed class SurfaceService : ISurfaceService
                     // end has a matching start, with close to zero elapsed time.
                     if (!_started.Remove(device, out var began))
                     {
-                        hooks.OnStageStart(RunStage.Connecting, device);
+                        hooks.OnStageStart(RunStage.Device, device);
                         began = Stopwatch.GetTimestamp();
                     }
 
-                    hooks.OnStageEnd(RunStage.Connecting, device,
+                    hooks.OnStageEnd(RunStage.Device, device,
                         Stopwatch.GetElapsedTime(began), true);
                 }
                 else
@@ -537,7 +537,7 @@ public sealed class SurfaceService : ISurfaceService
                     // device do not reopen or re-time the stage.
                     if (_started.TryAdd(device, Stopwatch.GetTimestamp()))
                     {
-                        hooks.OnStageStart(RunStage.Connecting, device);
+                        hooks.OnStageStart(RunStage.Device, device);
                     }
                 }
             }
@@ -552,7 +552,7 @@ public sealed class SurfaceService : ISurfaceService
                 // open a second stage.
                 if (_started.TryAdd(profileName, Stopwatch.GetTimestamp()))
                 {
-                    hooks.OnStageStart(RunStage.Connecting, profileName);
+                    hooks.OnStageStart(RunStage.Device, profileName);
                 }
             }
         }
@@ -566,7 +566,7 @@ public sealed class SurfaceService : ISurfaceService
             {
                 foreach (var (device, began) in _started)
                 {
-                    hooks.OnStageEnd(RunStage.Connecting, device,
+                    hooks.OnStageEnd(RunStage.Device, device,
                         Stopwatch.GetElapsedTime(began), false);
                 }
 

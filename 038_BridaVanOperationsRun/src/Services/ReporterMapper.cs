@@ -65,10 +65,11 @@ public static class ReporterMapper
                         Field(m.Content, "error"))));
                     break;
                 case "system_prompt":
+                case "screenshot" when SurfaceRows.IsSurface(m):
                     break;
                 default:
-                    // Notices, truncation summaries and the surface's own rows.
-                    rows.Add(new ConversationMessage(Role.System, new NoticeContent(m.AsText(), false)));
+                    // Notices, truncation summaries and the surface's own rows (as their finding, where one is stated).
+                    rows.Add(new ConversationMessage(Role.System, new NoticeContent(SurfaceRows.Finding(m) ?? m.AsText(), false)));
                     break;
             }
         }
