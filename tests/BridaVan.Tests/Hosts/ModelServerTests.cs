@@ -1,10 +1,14 @@
 using System.Text.Json.Nodes;
+using BridaVan.Devices.Declarations;
+using BridaVan.Devices.Declarations.Specs;
+using BridaVan.Devices.Profiles;
 using BridaVan.Models;
 using BridaVan.Models.BridaVan;
 using BridaVan.Models.OpenAI;
 using BridaVan.Operations.Run.Engine;
 using BridaVan.Stubs.Hosts;
 using BridaVan.Surface;
+using BridaVan.Tests.Drivers;
 using BridaVan.Tools;
 using Xunit;
 
@@ -35,6 +39,41 @@ public sealed class ModelServerTests
 
         Assert.Equal(PhaseStatus.Pass, outcome);
         Assert.Equal(1, screenshots);
+    }
+
+    /// <summary>`bridavan run` on a web device (RunnerService as the CLI joins it): its saved rows name the device's stages as the device's, and hold the surface's own rows.</summary>
+    [Fact]
+    public async Task A_web_run_from_the_command_line_keeps_the_device_stages_and_the_surface_rows()
+    {
+        DebianChromium.UseForPlaywright();
+        await using var model = await StandIn.StartAsync("model");
+        var root = Directory.CreateTempSubdirectory("bv-hosts-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(root, "tests"));
+            File.WriteAllText(Path.Combine(root, "tests", "home.md"), "# Home page\nOpen the home page and check that it shows its heading.\n");
+            File.WriteAllText(Path.Combine(root, "home.html"), "<html><body><h1>Home</h1></body></html>");
+            new DevicesFile().Write(DevicesFile.PathIn(root), [new DeviceProfile { Kind = "web-browser", Id = "web", Name = "Web",
+                Client = new WebClientSpec(Headless: true, StartUrl: new Uri(Path.Combine(root, "home.html")).AbsoluteUri) }]);
+
+            var exit = await BridaVan.Cli.Program.MainCoreAsync(["run", "--project", root, "--ci", "--device", "web", "--model-provider", "openai-compatible",
+                "--model-endpoint", model.Url + "v1/chat/completions", "--model-id", "stub"], null, readConfiguration: false);
+
+            var rows = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(root, "conversation.json", SearchOption.AllDirectories).Single()))!.AsArray()
+                .Select(r => $"{r!["origin"]} {r["role"]} {r["content"]}").ToList();
+            Assert.Equal(0, exit);
+            Assert.Contains("run stage Starting 'Web'…", rows);
+            Assert.Contains(rows, r => r.StartsWith("run stage_end 'Web' is ready, after"));
+            Assert.Contains("run stage Releasing 'Web'…", rows);
+            Assert.Contains(rows, r => r.StartsWith("run stage_end 'Web' is released, after"));
+            Assert.Contains("surface target_added Web (browser) was added", rows);
+            Assert.Contains("surface target_ready Web is ready", rows);
+            Assert.Contains(rows, r => r.StartsWith("surface screenshot"));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
     }
 
     /// <summary>A one-test project run by the engine on a device whose one tool looks at the screen: the test's outcome.</summary>

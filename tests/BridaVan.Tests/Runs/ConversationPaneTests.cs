@@ -61,4 +61,22 @@ public class ConversationPaneTests
         Assert.Contains("Open the start page", html);
         Assert.DoesNotContain("new_test.md", html);
     }
+
+    [Fact]
+    public async Task A_history_run_shows_the_surface_rows_as_sentences_and_no_screenshot_row()
+    {
+        // The surface's rows as the run wrote them: a switch and a screenshot carry JSON objects.
+        var log = new RunLogBuffer();
+        log.AddSurfaceRow("target_switched", "b", new Dictionary<string, string> { ["from"] = "a", ["to"] = "b" });
+        log.AddSurfaceRow("screenshot", "b", new Dictionary<string, int> { ["width"] = 1280, ["height"] = 800 });
+
+        var convo = ReporterMapper.ToConvoLog(log.Snapshot(), _ => "pass");
+        var run = new RunSummary { Folder = "2026-05-01_10-20-30", FullPath = "/p/runs/2026-05-01_10-20-30", DisplayName = "run", Tests = [], Label = "Start suite" };
+        await using var services = new ServiceCollection().AddBlazorBlueprintComponents().AddSingleton<IJSRuntime, StaticRender.NoJs>().BuildServiceProvider();
+        var html = await StaticRender.HtmlAsync<ConversationPane>(services,
+            new Dictionary<string, object?> { ["Pane"] = ConversationPaneBuilder.History(run, convo) });
+
+        Assert.Contains("The agent switched from 'a' to 'b'.", html);
+        Assert.DoesNotContain("1280", html);
+    }
 }
