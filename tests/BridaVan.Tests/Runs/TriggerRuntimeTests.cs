@@ -73,7 +73,15 @@ public sealed class TriggerRuntimeTests : IDisposable
         }
     }
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        // The firer saves a trigger's outcome after its run has ended, so a save may still be landing in the folder.
+        for (var attempt = 0; ; attempt++)
+        {
+            try { Directory.Delete(_root, recursive: true); return; }
+            catch (IOException) when (attempt < 20) { Thread.Sleep(100); }
+        }
+    }
 
     /// <summary>A dispatch whose runs pass at once.</summary>
     private sealed class PassingDispatch : IRunDispatch
