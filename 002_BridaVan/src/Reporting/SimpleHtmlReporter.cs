@@ -75,50 +75,73 @@ public sealed partial class SimpleHtmlReporter : IReporter
             usageSummary = _usageSummary;
         }
 
-        var endTime = DateTimeOffset.UtcNow;
-        Directory.CreateDirectory(_reportDir);
-
-        // The name is stamped to the microsecond plus a random 000-999 suffix, so two reports
-        // generated in the same instant rarely share a path; FileMode.Create would silently
-        // overwrite one if they did.
-        var reportFileName = $"report_{endTime:yyyyMMddHHmmssffffff}{Random.Shared.Next(0, 1000):000}.html";
-        var reportPath = Path.Combine(_reportDir, reportFileName);
-
-        var header = RenderHeader(endTime, startTime is null ? null : FormatDuration(endTime - startTime.Value), usageSummary);
-        var footer = Render(FooterTemplate, new ScriptObject());
-
-        var reportFile = new FileStream(
-            reportPath,
-            FileMode.Create,
-            FileAccess.Write,
-            FileShare.None,
-            bufferSize: 4096,
-            useAsync: true);
-        await using var reportFileScope = reportFile.ConfigureAwait(false);
-
-        await reportFile.WriteAsync(Encoding.UTF8.GetBytes(header), cancellationToken).ConfigureAwait(false);
-
-        // Stream the temp file through without loading the whole run into memory.
-        if (tempMessagesFile is not null && File.Exists(tempMessagesFile))
+        try
         {
-            var tempFile = new FileStream(
-                tempMessagesFile,
-                FileMode.Open,
-                FileAccess.Read,
-                FileShare.Read,
+            var endTime = DateTimeOffset.UtcNow;
+            Directory.CreateDirectory(_reportDir);
+
+            // The name is stamped to the microsecond plus a random 000-999 suffix, so two reports
+            // generated in the same instant rarely share a path; FileMode.Create would silently
+            // overwrite one if they did.
+            var reportFileName = $"report_{endTime:yyyyMMddHHmmssffffff}{Random.Shared.Next(0, 1000):000}.html";
+            var reportPath = Path.Combine(_reportDir, reportFileName);
+
+            var header = RenderHeader(endTime, startTime is null ? null : FormatDuration(endTime - startTime.Value), usageSummary);
+            var footer = Render(FooterTemplate, new ScriptObject());
+
+            var reportFile = new FileStream(
+                reportPath,
+                FileMode.Create,
+                FileAccess.Write,
+                FileShare.None,
                 bufferSize: 4096,
                 useAsync: true);
+            await using var reportFileScope = reportFile.ConfigureAwait(false);
 
-            await using (tempFile.ConfigureAwait(false))
+            await reportFile.WriteAsync(Encoding.UTF8.GetBytes(header), cancellationToken).ConfigureAwait(false);
+
+            // Stream the temp file through without loading the whole run into memory.
+            if (tempMessagesFile is not null && File.Exists(tempMessagesFile))
             {
-                await tempFile.CopyToAsync(reportFile, cancellationToken).ConfigureAwait(false);
+                var tempFile = new FileStream(
+                    tempMessagesFile,
+                    FileMode.Open,
+                    FileAccess.Read,
+                    FileShare.Read,
+                    bufferSize: 4096,
+                    useAsync: true);
+
+                await using (tempFile.ConfigureAwait(false))
+                {
+                    await tempFile.CopyToAsync(reportFile, cancellationToken).ConfigureAwait(false);
+                }
+
+                // Cleanup temp file
+                File.Delete(tempMessagesFile);
             }
 
-            // Cleanup temp file
-            File.Delete(tempMessagesFile);
+            await reportFile.WriteAsync(Encoding.UTF8.GetBytes(footer), cancellationToken).ConfigureAwait(false);
         }
+        catch
+        {
+            lock (_gate)
+            {
+                // Hand an unconsumed temp file back so a later call still includes its rows; rows
+                // added meanwhile to a fresh file are appended after them.
+                if (tempMessagesFile is not null && File.Exists(tempMessagesFile))
+                {
+                    if (_tempMessagesFile is not null && File.Exists(_tempMessagesFile))
+                    {
+                        File.AppendAllText(tempMessagesFile, File.ReadAllText(_tempMessagesFile));
+                        File.Delete(_tempMessagesFile);
+                    }
 
-        await reportFile.WriteAsync(Encoding.UTF8.GetBytes(footer), cancellationToken).ConfigureAwait(false);
+                    _tempMessagesFile = tempMessagesFile;
+                }
+            }
+
+            throw;
+        }
     }
 
     internal static (string Content, bool WasTruncated) TruncateBase64Media(string content)

@@ -30,4 +30,25 @@ public class HtmlReportTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task A_report_generated_again_after_a_cancelled_one_keeps_the_messages()
+    {
+        var dir = Directory.CreateTempSubdirectory("bridavan-report-").FullName;
+        try
+        {
+            var reporter = new SimpleHtmlReporter(dir);
+            reporter.AddMessage(Role.User, "open the settings page");
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => reporter.GenerateAsync(new CancellationToken(true)));
+            await reporter.GenerateAsync();
+
+            Assert.Contains(Directory.GetFiles(dir, "report_*.html"), path => File.ReadAllText(path).Contains("open the settings page"));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
 }
