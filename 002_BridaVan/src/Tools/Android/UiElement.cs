@@ -14,6 +14,22 @@ public sealed partial record UiElement
     private (int X, int Y)? _center;
     private bool _centerComputed;
 
+    /// <summary>Compares the parsed fields only; the cached center is not part of equality.</summary>
+    public bool Equals(UiElement? other) =>
+        other is not null
+        && Text == other.Text
+        && ResourceId == other.ResourceId
+        && ContentDesc == other.ContentDesc
+        && ClassName == other.ClassName
+        && Bounds == other.Bounds
+        && Clickable == other.Clickable
+        && Enabled == other.Enabled
+        && Package == other.Package;
+
+    /// <summary>Hashes the same fields that <see cref="Equals(UiElement?)"/> compares.</summary>
+    public override int GetHashCode() =>
+        HashCode.Combine(Text, ResourceId, ContentDesc, ClassName, Bounds, Clickable, Enabled, Package);
+
     /// <summary>Visible text content of the element, used for display and matching.</summary>
     public string Text { get; init; } = "";
 
