@@ -267,7 +267,11 @@ internal sealed class IdbCompanionBridge : IIdbBridge, IDisposable
 
         // File.OpenRead throws before any payload is sent if the path is missing, leaving the
         // started call to be cancelled by disposal.
-        var file = File.OpenRead(localPath);
+        // A directory (an ordinary .app bundle) is sent as a gzipped tar that keeps the bundle
+        // directory as its top-level entry.
+        Stream file = Directory.Exists(localPath)
+            ? new MemoryStream(CreateGzippedDirectoryTar(localPath))
+            : File.OpenRead(localPath);
         await using (file.ConfigureAwait(false))
         {
             var buffer = new byte[ChunkSize];
@@ -438,6 +442,17 @@ internal sealed class IdbCompanionBridge : IIdbBridge, IDisposable
 
         // ToArray runs only after both using blocks have ended; reading the buffer inside them
         // would miss the tar end-of-archive blocks and the gzip footer.
+        return tarBuffer.ToArray();
+    }
+
+    private static byte[] CreateGzippedDirectoryTar(string localPath)
+    {
+        using var tarBuffer = new MemoryStream();
+        using (var gzip = new GZipStream(tarBuffer, CompressionLevel.Fastest, leaveOpen: true))
+        {
+            TarFile.CreateFromDirectory(localPath, gzip, includeBaseDirectory: true);
+        }
+
         return tarBuffer.ToArray();
     }
 }
