@@ -63,4 +63,17 @@ public sealed class McpToolTests : IAsyncDisposable
         Assert.Empty(connections.Tools);
         Assert.Contains(notices.Items, n => n.Text.Contains("MCP server 'gone' couldn't be connected"));
     }
+
+    [Fact]
+    public async Task A_server_that_times_out_is_a_notice_not_a_cancelled_run()
+    {
+        new McpConfig { Servers = [new McpServerConfig { Name = "slow", Url = "http://127.0.0.1:9/mcp" }] }.Save(_project);
+        var notices = new ExtendingNotices();
+
+        await using var connections = await McpToolConnector.ConnectAsync(_project, notices,
+            (_, _, _) => throw new TaskCanceledException("timed out", new TimeoutException()), CancellationToken.None);
+
+        Assert.Empty(connections.Tools);
+        Assert.Contains(notices.Items, n => n.Text.Contains("MCP server 'slow' couldn't be connected"));
+    }
 }
