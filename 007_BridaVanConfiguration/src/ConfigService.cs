@@ -144,10 +144,10 @@ public sealed class ConfigService : IConfigService
             {
                 // A changed field takes its value from the edited part. A sibling only appears
                 // because of its replace unit, so it is written back with its last stored value;
-                // if no store holds it, null is written.
+                // if no store holds it, its standing value is written.
                 var value = direct.Contains(field)
                     ? JsonPath.Get(after, field.Segments)
-                    : stored[field.Path].LastOrDefault()?.Value;
+                    : stored[field.Path].LastOrDefault()?.Value ?? JsonPath.Get(before, field.Segments);
                 JsonPath.Set(values, field.Segments, value?.DeepClone());
             }
 
@@ -234,13 +234,14 @@ public sealed class ConfigService : IConfigService
             // Single is safe because SectionsOf returns one section per key, or throws
             // UnknownSettingException for a key in no section.
             var section = SectionsOf([key]).Single();
+            var path = _catalog.Find(key)?.Path ?? key.Trim();
             // The fields are taken from the configuration before the edit, so the target follows
             // where the removed values were stored.
-            var removed = _catalog.FieldsOf(section.Key, [beforeRaw]).Where(f => Under(f.Path, key)).ToList();
+            var removed = _catalog.FieldsOf(section.Key, [beforeRaw]).Where(f => Under(f.Path, path)).ToList();
             var target = scope ?? TargetOf(section, removed);
             // No fields are passed, so a removal is never refused for being a secret, only for its
             // scope.
-            await StoreFor(section, target, []).UpdateAsync(c => ConfigEditor.Unset(c, [key], now), cancellationToken).ConfigureAwait(false);
+            await StoreFor(section, target, []).UpdateAsync(c => ConfigEditor.Unset(c, [path], now), cancellationToken).ConfigureAwait(false);
             // When a key is both assigned and removed, the removal's target is the one recorded.
             targets[key] = target;
         }

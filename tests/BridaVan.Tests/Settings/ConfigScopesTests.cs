@@ -54,6 +54,18 @@ public sealed class ConfigScopesTests
     }
 
     [Fact]
+    public async Task A_removal_named_in_other_case_removes_the_value_where_it_is_stored()
+    {
+        using var temp = new TempFolder();
+        var (service, _) = Open(temp, temp.Sub("project"));
+        await Set(service, "precedenceProbe.value", "project", PersistenceScope.Project);
+
+        await service.SetAsync([], ["precedenceProbe.Value"]);
+
+        Assert.Null(service.Get<PrecedenceProbeConfig>().Value);
+    }
+
+    [Fact]
     public async Task A_scope_the_section_does_not_allow_is_refused()
     {
         using var temp = new TempFolder();
