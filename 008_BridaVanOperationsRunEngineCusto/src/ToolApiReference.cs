@@ -181,13 +181,13 @@ public static class ToolApiReference
     private static IEnumerable<MemberLine> Methods(Type type) =>
         type.GetTypeInfo().DeclaredMethods
             .Where(m => IsVisibleToSubclass(m) && !m.IsSpecialName && !Plumbing.Contains(m.Name))
-            .Where(m => m.IsPublic || m.IsAbstract)
+            .Where(m => m.IsPublic || m.IsAbstract || m.IsVirtual)
             .OrderBy(m => m.Name)
             .ThenBy(m => m.GetParameters().Length)
             .Select(m =>
             {
                 // Example: "abstract Task<ToolResult> Run<T>(T input, int retries = 3)".
-                var line = $"{Modifier(m, type)}{Name(m.ReturnType)} {m.Name}{GenericParameters(m)}({Parameters(m)})";
+                var line = $"{(m.IsPublic ? "" : "protected ")}{Modifier(m, type)}{Name(m.ReturnType)} {m.Name}{GenericParameters(m)}({Parameters(m)})";
                 var referenced = new List<Type> {m.ReturnType};
                 referenced.AddRange(m.GetParameters().Select(p => p.ParameterType));
                 return new MemberLine(line, referenced);
