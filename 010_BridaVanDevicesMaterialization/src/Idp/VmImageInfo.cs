@@ -22,10 +22,9 @@ public sealed record VmImageInfo
     /// Baked image family, when the image is published as a family.
     /// </summary>
     [JsonPropertyName("family")]
-    public required string Family
+    public string? Family
     {
-        // Required, so a response that omits family fails to deserialize instead of leaving it
-        // null.
+        // Optional, so a response that omits family deserializes and leaves it null.
         get;
         init;
     }
