@@ -162,8 +162,13 @@ public static class ToolConstructor
     public static string? DescribeSkippedReason(Type type, ScriptDeviceContext deviceContext)
     {
         var required = new List<string>();
-        // Only target constructors the context cannot satisfy are listed; an ISurface or
-        // parameterless constructor does not stop a skip line from being produced.
+        // A constructor the context can satisfy, or a parameterless one, lets TryConstruct build
+        // the tool, so no skip line is produced.
+        if (Candidates(deviceContext).Any(candidate =>
+                candidate.Value is not null && type.GetConstructor([candidate.ParameterType]) is not null)
+            || type.GetConstructor(Type.EmptyTypes) is not null)
+            return null;
+        // Only target constructors the context cannot satisfy are listed.
         if (type.GetConstructor([typeof(ComputerTarget)]) is not null && deviceContext.Computer is null)
             required.Add("computer (ComputerTarget)");
         if (type.GetConstructor([typeof(AndroidTarget)]) is not null && deviceContext.Android is null)
