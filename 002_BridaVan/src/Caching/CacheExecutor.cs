@@ -403,8 +403,8 @@ public sealed class CacheExecutor : IStepHandler
         // file from disk.
         if (_cacheFilePath != trajectoryFile || _cacheFile == null)
         {
-            _cacheFilePath = trajectoryFile;
             _cacheFile = await CacheManager.ReadCacheFileAsync(trajectoryFile, cancellationToken).ConfigureAwait(false);
+            _cacheFilePath = trajectoryFile;
         }
 
         // The upper bound is inclusive. For a 5-step trajectory, indices 0 to 5 are accepted, and

@@ -432,9 +432,10 @@ public sealed class CacheExecutor : IStepHandler
         // retries do not re-read the file.
         if (_cacheFilePath != trajectoryFile || _cacheFile == null)
         {
-            // The path is recorded before the read, and the read result replaces the cached file.
+            // The path is recorded together with the read result, which replaces the cached file.
+            CacheFile loadedFile = await CacheManager.ReadCacheFileAsync(trajectoryFile, cancellationToken).ConfigureAwait(false);
+            _cacheFile = loadedFile;
             _cacheFilePath = trajectoryFile;
-            _cacheFile = await CacheManager.ReadCacheFileAsync(trajectoryFile, cancellationToken).ConfigureAwait(false);
         }
 
         return _cacheFile;
