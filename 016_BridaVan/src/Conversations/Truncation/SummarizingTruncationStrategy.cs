@@ -184,8 +184,11 @@ public class SummarizingTruncationStrategy : ITruncationStrategy
         // The hook runs before counting, so tokens are measured after any media stripping.
         AfterAppend();
 
-        // Only messages are counted here; the static system and tool tokens are not passed in.
-        var totalTokens = _tokenCounter.CountTokens(messages: TruncatedHistory);
+        // The static system and tool tokens are counted together with the messages.
+        var totalTokens = _tokenCounter.CountTokens(
+            system: _context?.Options.System,
+            tools: _context?.Tools.ToDefinitions(),
+            messages: TruncatedHistory);
         if (TruncatedHistory.Count > _maxMessages ||
             totalTokens.Total > _absoluteTruncationThreshold)
         {
