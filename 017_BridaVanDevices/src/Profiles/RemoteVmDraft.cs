@@ -153,7 +153,8 @@ internal static class RemoteVmDraft
     // The lifecycle preset the draft names, or the current one's. An unknown name is refused with the names that
     // are known.
     private static string LifecyclePreset(DraftSettings settings, IdpProvisionSpec start) =>
-        settings.Text(Lifecycle, null) is { } named
+        settings.Text(Lifecycle, null) is { } named &&
+        !string.Equals(named, CustomLifecycle, StringComparison.OrdinalIgnoreCase)
             ? Lifecycles.FirstOrDefault(l => string.Equals(l.Name, named, StringComparison.OrdinalIgnoreCase)).Preset
                 ?? throw new FormatException($"{Lifecycle} is {string.Join(", ", Lifecycles.Select(l => l.Name))}, not '{named}'.")
             : ProfileEditorLifecycle.PresetName(start.Lifecycle);
@@ -185,7 +186,7 @@ internal static class RemoteVmDraft
     {
         var preset = ProfileEditorLifecycle.PresetName(lifecycle);
         // The default tuple's Name is null for a preset outside Lifecycles, which selects custom.
-        // Custom is not itself accepted by LifecyclePreset.
+        // Custom keeps the current lifecycle in LifecyclePreset.
         return Lifecycles.FirstOrDefault(l => l.Preset == preset).Name ?? CustomLifecycle;
     }
 
