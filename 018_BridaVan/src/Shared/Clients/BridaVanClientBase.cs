@@ -15,23 +15,23 @@ public abstract class BridaVanClientBase
         _tokenProvider = tokenProvider;
     }
 
-    /// <summary>
-    /// The header is set on the shared HttpClient's defaults before every request, so a token
-    /// change on the provider is picked up by the next call. Every request sent through this
-    /// HttpClient also carries it.
-    /// </summary>
-    private void ApplyAuth() =>
-        _http.DefaultRequestHeaders.Authorization = string.IsNullOrEmpty(_tokenProvider.AuthorizationHeader)
-            ? null
-            : new AuthenticationHeaderValue("Bearer", _tokenProvider.AuthorizationHeader);
+    private Task<HttpResponseMessage> SendAsync(HttpMethod method, string url, HttpContent? content, CancellationToken cancellationToken)
+    {
+        var token = _tokenProvider.AuthorizationHeader;
+        var request = new HttpRequestMessage(method, url) { Content = content };
+        if (!string.IsNullOrEmpty(token))
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return _http.SendAsync(request, cancellationToken);
+    }
 
     /// <summary>
-    /// No status check of its own: GetFromJsonAsync itself throws on a non-success status.
+    /// A non-success status throws before the body is read.
     /// </summary>
     protected async Task<T?> GetAsync<T>(string url, CancellationToken cancellationToken = default)
     {
-        ApplyAuth();
-        return await _http.GetFromJsonAsync<T>(url, cancellationToken);
+        using var response = await SendAsync(HttpMethod.Get, url, null, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<T>(cancellationToken);
     }
 
     /// <summary>
@@ -39,8 +39,7 @@ public abstract class BridaVanClientBase
     /// </summary>
     protected async Task<HttpResponseMessage> GetRawAsync(string url, CancellationToken cancellationToken = default)
     {
-        ApplyAuth();
-        return await _http.GetAsync(url, cancellationToken);
+        return await SendAsync(HttpMethod.Get, url, null, cancellationToken);
     }
 
     /// <summary>
@@ -49,8 +48,7 @@ public abstract class BridaVanClientBase
     /// </summary>
     protected async Task<T?> PostAsync<T>(string url, object? content, CancellationToken cancellationToken = default)
     {
-        ApplyAuth();
-        var response = await _http.PostAsJsonAsync(url, content, cancellationToken);
+        var response = await SendAsync(HttpMethod.Post, url, JsonContent.Create(content), cancellationToken);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<T>(cancellationToken);
     }
@@ -60,22 +58,19 @@ public abstract class BridaVanClientBase
     /// </summary>
     protected async Task<HttpResponseMessage> PostRawAsync(string url, object? content, CancellationToken cancellationToken = default)
     {
-        ApplyAuth();
-        return await _http.PostAsJsonAsync(url, content, cancellationToken);
+        return await SendAsync(HttpMethod.Post, url, JsonContent.Create(content), cancellationToken);
     }
 
     protected async Task<T?> PatchAsync<T>(string url, object? content, CancellationToken cancellationToken = default)
     {
-        ApplyAuth();
-        var response = await _http.PatchAsJsonAsync(url, content, cancellationToken);
+        var response = await SendAsync(HttpMethod.Patch, url, JsonContent.Create(content), cancellationToken);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<T>(cancellationToken);
     }
 
     protected async Task DeleteAsync(string url, CancellationToken cancellationToken = default)
     {
-        ApplyAuth();
-        var response = await _http.DeleteAsync(url, cancellationToken);
+        var response = await SendAsync(HttpMethod.Delete, url, null, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 }
