@@ -292,14 +292,13 @@ public class CollapsibleProjectFileEditor : ComponentBase, IDisposable
         ((IProjectScope)Project).Changed -= OnProjectSwitched;
         try
         {
-            // A save still waiting out its delay is dropped on teardown, so an edit made under 300
-            // ms before disposal is not written.
-            _pendingSave?.Cancel();
-            _pendingSave?.Dispose();
+            // A save still waiting out its delay is left to run on teardown, so an edit made under
+            // 300 ms before disposal is still written.
+            _pendingSave = null;
         }
         catch (ObjectDisposedException)
         {
-            // Cancelling the pending save on teardown is best-effort.
+            // Releasing the pending save on teardown is best-effort.
         }
     }
 }
