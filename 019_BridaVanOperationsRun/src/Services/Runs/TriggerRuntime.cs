@@ -29,6 +29,7 @@ public sealed class TriggerRuntime : IDisposable
     private readonly ISecretStore? _secrets;
     private readonly System.Threading.Timer _timer;
     private bool _ticking;
+    private (EmailTrigger Before, EmailTrigger After)? _lastEmailClaim;
 
     public TriggerRuntime(
         TriggerBinder binder,
@@ -197,6 +198,11 @@ public sealed class TriggerRuntime : IDisposable
         // messages unfired, and the next poll retries them.
         if (!await SaveQuietAsync())
         {
+            // Roll back the in-memory claim so that memory matches the unsaved file.
+            if (_lastEmailClaim is { } claim)
+            {
+                _binder.TryReplace(claim.After, claim.Before);
+            }
             _binder.RecordOutcome(trigger.Id,
                 "skipped — trigger state could not be saved, so no mail was consumed; retrying next tick");
             return; // Mail isn't consumed until the cursor is saved.
@@ -232,6 +238,7 @@ public sealed class TriggerRuntime : IDisposable
         // and must not block unrelated trigger UI. Claim the whole pending batch
         // with one CAS. A concurrent save wins, then the next tick recomputes
         // from the store's new cursor.
+        _lastEmailClaim = null;
         for (;;)
         {
             // The trigger was re-read for this attempt. If it was deleted meanwhile, nothing is
@@ -311,6 +318,7 @@ public sealed class TriggerRuntime : IDisposable
             // The durable cursor update is the single firing claim.
             if (_binder.TryReplace(current, claimed))
             {
+                _lastEmailClaim = (current, claimed);
                 return new EmailPollDecision(matching, null);
             }
         }
