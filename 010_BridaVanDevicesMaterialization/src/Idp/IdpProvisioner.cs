@@ -578,7 +578,7 @@ public sealed class IdpProvisioner(
         VmState.Starting => InstanceState.Starting,
         VmState.Stopping => InstanceState.Stopping,
         VmState.Terminating => InstanceState.Destroying,
-        VmState.Terminated => InstanceState.Unknown,
+        VmState.Terminated => InstanceState.Terminated,
         VmState.Error => InstanceState.Failed,
         _ => null,
     };

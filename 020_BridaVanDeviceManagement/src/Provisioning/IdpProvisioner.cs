@@ -55,8 +55,8 @@ public sealed class IdpProvisioner(
         var vm = await client.GetVmAsync(machine.Handle, ct);
         if (vm == null) return MachineState.Unknown; // never answered — defer
 
-        // KnownState sends TERMINATED to Unknown, so a terminated VM is also reported as "defer"
-        // rather than as an explicit end state.
+        // KnownState sends TERMINATED to Terminated, so a terminated VM is reported as an
+        // explicit end state rather than as "defer".
         var known = KnownState(vm.State);
         if (known.HasValue) return known.Value;
 
@@ -128,7 +128,7 @@ public sealed class IdpProvisioner(
         VmState.Starting    => MachineState.Starting,
         VmState.Stopping    => MachineState.Stopping,
         VmState.Terminating => MachineState.Terminating,
-        VmState.Terminated  => MachineState.Unknown,
+        VmState.Terminated  => MachineState.Terminated,
         VmState.Error       => MachineState.Error,
         _ => null,
     };

@@ -45,6 +45,14 @@ public sealed class IdpProvisionerTests
         Assert.Equal("https://idp.example/api/Vms/vm-creating", api.Asked[0]);
     }
 
+    [Fact]
+    public async Task A_terminated_vm_reads_as_gone_so_its_lease_is_let_go()
+    {
+        var idp = Provisioner("https://idp.example/api", "key", new IdpApi { ["vm-ended"] = 6 });
+
+        Assert.Equal(InstanceState.Terminated, await idp.ReadAsync(Vm("vm-ended"), false));
+    }
+
     /// <summary>GET Vms/{id}: the VM in the state given for its id, 404 for any other.</summary>
     private sealed class IdpApi : HttpMessageHandler
     {
