@@ -579,6 +579,14 @@ public sealed class ProvisioningService : System.IAsyncDisposable
         }
 
         await provider.RenameAsync(new ProvisionMachine(provider.ProviderId, handle), newHandle, ct);
+
+        // An adopted lease on the renamed machine follows it to the new handle.
+        ProvisionLease? adopted = LeaseFor(profile.Id);
+        if (adopted is not null && adopted.Machine.ProviderId == provider.ProviderId && adopted.Machine.Handle == handle)
+        {
+            await SetLeaseAsync(profile.Id,
+                adopted with { Machine = new ProvisionMachine(provider.ProviderId, newHandle) }, ct);
+        }
     }
 
     /// <summary>
