@@ -574,7 +574,7 @@ public sealed class SurfaceService(
 
     /// <summary>Maps the app's display locator to the AgentOS API model.</summary>
     private static DisplayLocator MapDisplay(DisplayConfig? c) =>
-        new(c.Id, c.Resolution is null ? null : new Resolution(c.Resolution.Width, c.Resolution.Height));
+        new(c?.Id, c?.Resolution is null ? null : new Resolution(c.Resolution.Width, c.Resolution.Height));
 
     /// <summary>Maps the app's user-session intent to the AgentOS API model, or null to leave it unset.</summary>
     private static UserSession? MapUserSession(UserSessionConfig? c) =>
