@@ -6,6 +6,7 @@ using BridaVan.Drivers.Ios;
 using BridaVan.Drivers.Multi;
 using BridaVan.Drivers.Provisioning;
 using BridaVan.Drivers.Web;
+using System.Runtime.ExceptionServices;
 
 namespace BridaVan.DeviceManagement;
 
@@ -119,13 +120,21 @@ public sealed class SurfaceSession
         // A second call returns at once.
         if (_disconnected) return;
         _disconnected = true;
+        Exception? firstError = null;
 
         foreach (var driver in Surface.Drivers)
         {
             // Unsubscribing before destroy keeps teardown's own driver events from re-raising
             // Changed; the session raises it once at the end.
             driver.Changed -= OnDriverChanged;
-            await driver.DestroyAsync(ct);
+            try
+            {
+                await driver.DestroyAsync(ct);
+            }
+            catch (Exception ex)
+            {
+                firstError ??= ex;
+            }
         }
 
         foreach (var driver in Surface.Drivers)
@@ -134,7 +143,14 @@ public sealed class SurfaceSession
             // sees its final session count and is closed once.
             if (driver is AgentOSDriver agent && agent.Client.Sessions.Count == 0 && ((Client)agent.Client).IsConnected)
             {
-                await ((Client)agent.Client).DisconnectAsync(ct);
+                try
+                {
+                    await ((Client)agent.Client).DisconnectAsync(ct);
+                }
+                catch (Exception ex)
+                {
+                    firstError ??= ex;
+                }
             }
         }
 
@@ -153,6 +169,8 @@ public sealed class SurfaceSession
 
         // Listeners now see IsActive false.
         Changed?.Invoke();
+
+        if (firstError is not null) ExceptionDispatchInfo.Capture(firstError).Throw();
     }
 
     private void OnDriverChanged() => Changed?.Invoke();
