@@ -158,7 +158,7 @@ public sealed class ToolsConfig
                 // the file.
                 config.Save(projectRoot);
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // Unwritable this run; the migrated entries are still used.
             }
