@@ -305,7 +305,7 @@ public sealed class SortRangeArgs
 
     [Description("Whether the first row of the range is a header (kept in place).")]
     [DefaultValue(true)]
-    public bool Header { get; init; }
+    public bool Header { get; init; } = true;
 
     [Description("If true, describe the mutation without applying it.")]
     public bool DryRun { get; init; }
