@@ -102,7 +102,17 @@ internal static class WriteArea
         }
         else
         {
-            foreach (var cell in source.Cells())
+            // When the target starts after the source, cells are copied from the last one back so an
+            // overlapping target never overwrites a source cell before it has been read.
+            IEnumerable<IXLCell> order = source.Cells();
+            var from = source.RangeAddress.FirstAddress;
+            if (first.Address.RowNumber > from.RowNumber
+                || (first.Address.RowNumber == from.RowNumber && first.Address.ColumnNumber > from.ColumnNumber))
+            {
+                order = order.Reverse();
+            }
+
+            foreach (var cell in order)
             {
                 // Offset of the cell inside the source, applied from the target's top-left cell.
                 var copy = first.CellRight(cell.Address.ColumnNumber - source.RangeAddress.FirstAddress.ColumnNumber)

@@ -57,6 +57,29 @@ public sealed class ExcelToolTests : IDisposable
     }
 
     [Fact]
+    public async Task Values_copied_onto_an_overlapping_range_keep_the_source_values()
+    {
+        var actions = Actions(_folder, allowChanges: true);
+        var path = Path.Combine(_folder, "shift.xlsx");
+
+        Assert.False((await CallAsync(actions, "create_workbook", new JsonObject { ["path"] = path, ["sheets"] = new JsonArray("Data") })).IsError);
+        Assert.False((await CallAsync(actions, "write_range", new JsonObject
+        {
+            ["path"] = path, ["sheet"] = "Data", ["start_cell"] = "A1",
+            ["values"] = new JsonArray(new JsonArray(1), new JsonArray(2), new JsonArray(3)),
+        })).IsError);
+        var copied = await CallAsync(actions, "copy_range", new JsonObject
+        {
+            ["path"] = path, ["sheet"] = "Data", ["source_range"] = "A1:A3", ["target_cell"] = "A2", ["paste"] = "values",
+        });
+        Assert.False(copied.IsError, copied.Text);
+
+        using var workbook = new XLWorkbook(path);
+        var sheet = workbook.Worksheet("Data");
+        Assert.Equal(new double[] { 1, 1, 2, 3 }, Enumerable.Range(1, 4).Select(row => sheet.Cell(row, 1).GetDouble()).ToArray());
+    }
+
+    [Fact]
     public async Task Read_only_tool_hands_out_no_write_action_and_stays_in_its_folders()
     {
         var actions = Actions(_folder, allowChanges: false);
