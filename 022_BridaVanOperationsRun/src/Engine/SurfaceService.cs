@@ -350,10 +350,10 @@ public sealed class SurfaceService : ISurfaceService
 
             return reading.Facts;
         }
-        catch (OperationCanceledException)
+        catch
         {
-            // ReadFactsAsync gives the lease back only on cancellation; on other failures the
-            // lease is held until the caller's stage failure path.
+            // ReadFactsAsync gives the lease back on any failure, cancellation included, before
+            // the caller's stage failure path runs.
             await ReleaseAsync(profile, lease).ConfigureAwait(false);
             throw;
         }
