@@ -3,6 +3,7 @@ using static BridaVan.Devices.Declarations.DeviceRef;
 using BridaVan.Devices.Declarations.Drivers;
 using BridaVan.Devices.Declarations.Provisioning;
 using BridaVan.Devices.Declarations.Specs;
+using System.Runtime.ExceptionServices;
 
 namespace BridaVan.Devices.Services;
 
@@ -56,9 +57,9 @@ public sealed class DeviceConnection
     {
         // A profile's own client bound wins over its members, even when it has members.
         if (Profile is DeviceProfile device && device.Client is { } own) return own.ConnectLimit();
-        if (Members.Count == 0) return null;
-        // Members without a client add zero. With a single client-less member the result is
-        // TimeSpan.Zero, not null, so the deadline fires at once.
+        if (Members.All(member => member.Client is null)) return null;
+        // Members without a client add zero. When no member has a client, null is returned above
+        // instead, so there is no deadline.
         return Members.Aggregate(TimeSpan.Zero, (sum, member) => sum + (member.Client?.ConnectLimit() ?? TimeSpan.Zero));
     }
 
@@ -237,13 +238,15 @@ public sealed class DeviceConnection
         // late-connect checks also see it immediately.
         if (_disconnected) return;
         _disconnected = true;
+        Exception? firstError = null;
 
         foreach (var driver in Drivers)
         {
             // Unsubscribing before destroy means the driver's own change events during teardown do
             // not reach Changed. The single event comes at the end.
             driver.Changed -= OnDriverChanged;
-            await driver.DestroyAsync(cancellationToken);
+            try { await driver.DestroyAsync(cancellationToken); }
+            catch (Exception ex) { firstError ??= ex; }
         }
 
         // Close any client that is idle but still connected.
@@ -253,7 +256,8 @@ public sealed class DeviceConnection
             // it.
             if (driver.Client is { IsIdle: true, IsConnected: true } c)
             {
-                await c.DisconnectAsync(cancellationToken);
+                try { await c.DisconnectAsync(cancellationToken); }
+                catch (Exception ex) { firstError ??= ex; }
             }
         }
 
@@ -271,6 +275,8 @@ public sealed class DeviceConnection
 
         // Raised even when teardowns failed, so the owner always sees the disconnect.
         Changed?.Invoke();
+
+        if (firstError is not null) ExceptionDispatchInfo.Capture(firstError).Throw();
     }
 
     /// <summary>All secrets provisioned for this session, aggregated across every device in it.</summary>

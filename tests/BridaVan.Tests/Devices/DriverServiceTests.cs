@@ -47,6 +47,39 @@ public sealed class DriverServiceTests
         Assert.Same(error, service.LastConnectError("web"));
     }
 
+    [Fact]
+    public async Task An_environment_whose_members_have_no_client_connects_without_a_deadline()
+    {
+        var profiles = new DeviceProfileService();
+        profiles.ReplaceAll([
+            new DeviceProfile { Kind = "web-browser", Id = "web", Name = "Web" },
+            new EnvironmentProfile { Kind = "environment", Id = "env", Name = "Env", Members = ["web"] }]);
+        var service = new DriverService([new Drivers { Init = _ => Task.Delay(50) }], [], profiles: profiles);
+
+        var connection = await service.ConnectAsync(profiles.FindById("env")!);
+
+        Assert.True(connection.IsReady);
+    }
+
+    [Fact]
+    public async Task A_driver_whose_destroy_fails_does_not_keep_the_others_from_being_destroyed()
+    {
+        var profiles = new DeviceProfileService();
+        profiles.ReplaceAll([
+            Web() with { Id = "a" },
+            Web() with { Id = "b" },
+            new EnvironmentProfile { Kind = "environment", Id = "env", Name = "Env", Members = ["a", "b"] }]);
+        var factory = new Drivers();
+        var service = new DriverService([factory], [], profiles: profiles);
+        var connection = await service.ConnectAsync(profiles.FindById("env")!);
+        factory.Made[0].DestroyError = new IOException("browser already gone");
+
+        await Assert.ThrowsAsync<IOException>(() => connection.DisconnectAsync());
+
+        Assert.True(factory.Made[1].Destroyed);
+        Assert.False(connection.IsActive);
+    }
+
     private sealed class Drivers : IDriverFactory
     {
         public Func<CancellationToken, Task> Init { get; set; } = _ => Task.CompletedTask;
@@ -73,8 +106,11 @@ public sealed class DriverServiceTests
             IsReady = true;
         }
 
+        public Exception? DestroyError { get; set; }
+
         public override Task DestroyAsync(CancellationToken cancellationToken = default)
         {
+            if (DestroyError is not null) return Task.FromException(DestroyError);
             Destroyed = true;
             return Task.CompletedTask;
         }
