@@ -60,8 +60,7 @@ public sealed class DeviceProfileService
         // Snapshot once so the duplicate check and the copy work on the same list. Two concurrent
         // writers can still both read this and one swap loses the other's change.
         List<Profile> current = _profiles;
-        // Ids must stay unique: FindById returns only the first match and ApplyOrder's
-        // ToDictionary would throw on a duplicate.
+        // Ids must stay unique: FindById returns only the first match.
         if (current.Any(p => p.Id == profile.Id))
         {
             throw new ArgumentException($"A profile with id '{profile.Id}' already exists.");
@@ -128,8 +127,13 @@ public sealed class DeviceProfileService
         IReadOnlyList<Profile> profiles,
         IReadOnlyList<string> orderedIds)
     {
-        // Throws on duplicate ids in the input.
-        var byId = profiles.ToDictionary(p => p.Id);
+        // On duplicate ids in the input, the first profile with that id is the one a named id places.
+        var byId = new Dictionary<string, Profile>();
+        foreach (Profile profile in profiles)
+        {
+            byId.TryAdd(profile.Id, profile);
+        }
+
         var ordered = new List<Profile>(profiles.Count);
         foreach (string id in orderedIds)
         {
@@ -141,9 +145,9 @@ public sealed class DeviceProfileService
             }
         }
 
-        // Whatever is still in byId was not named; walking the original list keeps those in their
-        // original relative order.
-        foreach (Profile profile in profiles.Where(p => byId.ContainsKey(p.Id)))
+        // Whatever has not been placed yet was not named; walking the original list keeps those in
+        // their original relative order.
+        foreach (Profile profile in profiles.Where(p => !ordered.Any(o => ReferenceEquals(o, p))))
         {
             ordered.Add(profile);
         }
