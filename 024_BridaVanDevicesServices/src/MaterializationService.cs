@@ -415,11 +415,17 @@ public sealed partial class MaterializationService : IAsyncDisposable
         }
         finally
         {
-            // Whether it came up or not, the view learns what the instance is now.
-            await RefreshInstanceAsync(profile.Id, cancellationToken);
-            // The phase is cleared last, so the view never shows no phase while the instance's
-            // state is still being read.
-            ClearPhase(profile.Id);
+            try
+            {
+                // Whether it came up or not, the view learns what the instance is now.
+                await RefreshInstanceAsync(profile.Id, cancellationToken);
+            }
+            finally
+            {
+                // The phase is cleared last, so the view never shows no phase while the instance's
+                // state is still being read.
+                ClearPhase(profile.Id);
+            }
         }
     }
 
@@ -664,7 +670,11 @@ public sealed partial class MaterializationService : IAsyncDisposable
             return;
         // Only a machine this app created is one it renames.
         RequireCreatedHere(instance, "so the app does not rename it. Rename it with its own tool.");
+        var renamed = instance.Ref;
         await instance.RenameAsync(newName, cancellationToken);
+        // A lease on the renamed machine follows it to its new name.
+        if (LeaseFor(profile.Id) is { } lease && lease.Instance == renamed && instance.Ref is DeviceRef.InstanceRef now)
+            await SetLeaseAsync(profile.Id, lease with {Instance = now}, cancellationToken);
     }
 
     /// <summary>
@@ -736,6 +746,9 @@ public sealed partial class MaterializationService : IAsyncDisposable
     /// </summary>
     public async Task ReconcileLeasesAsync(CancellationToken cancellationToken = default)
     {
+        Dictionary<string, HeldLease> before;
+        lock (_leases)
+            before = new Dictionary<string, HeldLease>(_leases);
         var leases = await _store.LoadAsync(cancellationToken);
         var kept = new List<HeldLease>();
         foreach (var lease in leases)
@@ -773,12 +786,31 @@ public sealed partial class MaterializationService : IAsyncDisposable
         }
         // Leases held elsewhere and ones with no provisioner here are saved back as well, so this
         // process never drops another's record.
-        await _store.SaveAsync(kept.Select(h => h.Lease).ToList(), cancellationToken);
-        lock (_leases)
+        await _gate.WaitAsync(cancellationToken);
+        try
         {
-            _leases.Clear();
-            foreach (var held in kept)
-                _leases[held.Lease.ProfileId] = held;
+            lock (_leases)
+            {
+                // A lease written while this reconcile ran is newer than the one loaded for it.
+                foreach (var (profileId, current) in _leases)
+                {
+                    if (before.TryGetValue(profileId, out var earlier) && ReferenceEquals(earlier, current))
+                        continue;
+                    kept.RemoveAll(h => h.Lease.ProfileId == profileId);
+                    kept.Add(current);
+                }
+            }
+            await _store.SaveAsync(kept.Select(h => h.Lease).ToList(), cancellationToken);
+            lock (_leases)
+            {
+                _leases.Clear();
+                foreach (var held in kept)
+                    _leases[held.Lease.ProfileId] = held;
+            }
+        }
+        finally
+        {
+            _gate.Release();
         }
         // Every entity of the previous run describes a session this process no longer holds.
         UntrackAll();
