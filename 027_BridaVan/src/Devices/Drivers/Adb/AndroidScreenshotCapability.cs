@@ -15,6 +15,6 @@ public sealed record AndroidScreenshotCapability(AndroidDeviceDriver Driver) : C
     {
         var bytes = await Driver.ScreenshotAsync();
         // Raw image bytes become base64 so the result can travel as JSON text.
-        return new CapabilityResult(ImageBase64: Convert.ToBase64String(bytes));
+        return new CapabilityResult(Base64Image: Convert.ToBase64String(bytes));
     }
 }

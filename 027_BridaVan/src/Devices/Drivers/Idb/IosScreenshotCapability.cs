@@ -20,6 +20,6 @@ public sealed record IosScreenshotCapability(IosSimulatorDriver Driver)
     {
         // The driver returns raw PNG bytes; base64 is how an image travels in a CapabilityResult.
         var png = await Driver.ScreenshotAsync();
-        return new CapabilityResult(Image: Convert.ToBase64String(png));
+        return new CapabilityResult(Base64Image: Convert.ToBase64String(png));
     }
 }
