@@ -183,7 +183,7 @@ public sealed class AndroidDeviceDriver : Driver
             // on a device that cannot be reached.
             alive = false;
         }
-        if (alive)
+        if (alive || !ReferenceEquals(_client, client))
         {
             return;
         }

@@ -224,6 +224,11 @@ public sealed class WebBrowserDriver : Driver
         {
             // The session is cleared but _destroyed stays false, so this reads as a lost
             // connection, not a deliberate close, and InitAsync may open it again.
+            if (!ReferenceEquals(_client, client))
+            {
+                return;
+            }
+
             _aliveTimer?.Dispose();
             _aliveTimer = null;
             _client = null;
