@@ -30,8 +30,19 @@ public sealed partial record UiElement
     /// <summary>The element's (view) class name (may be null).</summary>
     public string? ClassName { get; init; }
 
+    private string _bounds = "";
+
     /// <summary>Bounds in the format <c>[x1,y1][x2,y2]</c>.</summary>
-    public string Bounds { get; init; } = "";
+    public string Bounds
+    {
+        get => _bounds;
+        init
+        {
+            _bounds = value;
+            _centerComputed = false;
+            _center = null;
+        }
+    }
 
     /// <summary>Indicates whether the element can be clicked.</summary>
     public bool Clickable { get; init; }
@@ -81,6 +92,23 @@ public sealed partial record UiElement
         _centerComputed = true;
         _center = center;
     }
+
+    /// <inheritdoc/>
+    public bool Equals(UiElement? other) =>
+        other is not null
+        && Text == other.Text
+        && ResourceId == other.ResourceId
+        && ContentDesc == other.ContentDesc
+        && ClassName == other.ClassName
+        && Bounds == other.Bounds
+        && Clickable == other.Clickable
+        && Enabled == other.Enabled
+        && Package == other.Package
+        && Center == other.Center;
+
+    /// <inheritdoc/>
+    public override int GetHashCode() =>
+        HashCode.Combine(Text, ResourceId, ContentDesc, ClassName, Bounds, Clickable, Enabled, Package);
 
     /// <inheritdoc/>
     public override string ToString()
