@@ -515,19 +515,23 @@ namespace BridaVan.Operations.Run.Engine {
 
       // A setup that recorded SKIPPED holds its level's tests back, the same as a failed setup: the test would otherwise
       // run against a system that does not have what it needs. The teardowns still run in the reverse order below.
-      if (blocker is { } held) {
-        HoldBack(testFile, held);
-      } else {
-        await RunSingleTestAsync(agent, testFile, cumulative, cancellationToken).ConfigureAwait(false);
-      }
-
-      // This walks every level in the chain, innermost first, including levels deeper than the one
-      // whose setup blocked.
-      foreach (var (folder, context) in levels.AsEnumerable().Reverse()) {
-        try {
-          await RunTeardownAsync(agent, folder, context, cancellationToken, runningAsTest: testFile).ConfigureAwait(false);
-        } catch (Exception ex) when (Boundary.Tolerates(ex)) {
-          // A failed teardown must not mask the test's own outcome.
+      try {
+        if (blocker is { } held) {
+          HoldBack(testFile, held);
+        } else {
+          await RunSingleTestAsync(agent, testFile, cumulative, cancellationToken).ConfigureAwait(false);
+        }
+      } finally {
+        // This walks every level in the chain, innermost first, including levels deeper than the one
+        // whose setup blocked.
+        if (!cancellationToken.IsCancellationRequested) {
+          foreach (var (folder, context) in levels.AsEnumerable().Reverse()) {
+            try {
+              await RunTeardownAsync(agent, folder, context, cancellationToken, runningAsTest: testFile).ConfigureAwait(false);
+            } catch (Exception ex) when (Boundary.Tolerates(ex)) {
+              // A failed teardown must not mask the test's own outcome.
+            }
+          }
         }
       }
     }
@@ -543,22 +547,26 @@ namespace BridaVan.Operations.Run.Engine {
       PhaseContext context = parentContext.Extend(folder);
       Blocker? blocker = await SetupAsync(RunSetupAsync(agent, folder, context, cancellationToken)).ConfigureAwait(false);
 
-      if (blocker is null) {
-        foreach (string testFile in TestTree.CollectTestFiles(folder)) {
-          await RunSingleTestAsync(agent, testFile, context, cancellationToken).ConfigureAwait(false);
-        }
+      try {
+        if (blocker is null) {
+          foreach (string testFile in TestTree.CollectTestFiles(folder)) {
+            await RunSingleTestAsync(agent, testFile, context, cancellationToken).ConfigureAwait(false);
+          }
 
-        foreach (string sub in TestTree.CollectSubgroups(folder)) {
-          await RunFolderAsync(agent, sub, context, cancellationToken).ConfigureAwait(false);
+          foreach (string sub in TestTree.CollectSubgroups(folder)) {
+            await RunFolderAsync(agent, sub, context, cancellationToken).ConfigureAwait(false);
+          }
+        } else {
+          // The held-back tests are still reported one by one, nested folders included, and this
+          // folder's teardown still runs below.
+          HoldBackTestsUnder(folder, blocker.Value);
         }
-      } else {
-        // The held-back tests are still reported one by one, nested folders included, and this
-        // folder's teardown still runs below.
-        HoldBackTestsUnder(folder, blocker.Value);
+      } finally {
+        // A failed teardown here is swallowed, so sibling folders continue to run.
+        if (!cancellationToken.IsCancellationRequested) {
+          await SucceedsAsync(RunTeardownAsync(agent, folder, context, cancellationToken)).ConfigureAwait(false);
+        }
       }
-
-      // A failed teardown here is swallowed, so sibling folders continue to run.
-      await SucceedsAsync(RunTeardownAsync(agent, folder, context, cancellationToken)).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -587,7 +595,8 @@ namespace BridaVan.Operations.Run.Engine {
     private async Task RunFolderWithLifecycleAsync(Agent agent, string folder, string testRoot, CancellationToken cancellationToken) {
       // The chain stops at the folder's parent, because RunFolderAsync opens the folder itself,
       // with its own setup and teardown. Walking the folder here too would run them twice.
-      IReadOnlyList<string> chain = TestTree.CollectFolderChain(Path.GetDirectoryName(folder)!, testRoot);
+      IReadOnlyList<string> chain = TestTree.CollectFolderChain(
+        Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(folder))!, testRoot);
       var levels = new List<(string Folder, PhaseContext Context)>();
       PhaseContext cumulative = PhaseContext.Empty;
       foreach (string chainFolder in chain) {
@@ -604,16 +613,20 @@ namespace BridaVan.Operations.Run.Engine {
         }
       }
 
-      if (blocker is { } held) {
-        HoldBackTestsUnder(folder, held);
-      } else {
-        await RunFolderAsync(agent, folder, cumulative, cancellationToken).ConfigureAwait(false);
-      }
-
-      // This folder's teardown ran inside RunFolderAsync; run the ancestors' teardowns now,
-      // innermost first, ignoring failures so a cleanup problem can't mask the run result.
-      foreach (var (chainFolder, context) in levels.AsEnumerable().Reverse()) {
-        await SucceedsAsync(RunTeardownAsync(agent, chainFolder, context, cancellationToken)).ConfigureAwait(false);
+      try {
+        if (blocker is { } held) {
+          HoldBackTestsUnder(folder, held);
+        } else {
+          await RunFolderAsync(agent, folder, cumulative, cancellationToken).ConfigureAwait(false);
+        }
+      } finally {
+        // This folder's teardown ran inside RunFolderAsync; run the ancestors' teardowns now,
+        // innermost first, ignoring failures so a cleanup problem can't mask the run result.
+        if (!cancellationToken.IsCancellationRequested) {
+          foreach (var (chainFolder, context) in levels.AsEnumerable().Reverse()) {
+            await SucceedsAsync(RunTeardownAsync(agent, chainFolder, context, cancellationToken)).ConfigureAwait(false);
+          }
+        }
       }
     }
 
