@@ -148,6 +148,12 @@ public class ContextMenu : ComponentBase
         _focusPending = false;
         // Clamps before focusing, so focus lands on the panel at its final on-screen position.
         await ClampAsync();
+        // The consumer may have closed the menu while the clamp call was pending.
+        if (!Open)
+        {
+            return;
+        }
+
         await _menu.FocusAsync();
     }
 
