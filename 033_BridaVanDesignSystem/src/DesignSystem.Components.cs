@@ -142,9 +142,8 @@ public static class ReorderHover
     {
         try
         {
-            IJSObjectReference module = await js.InvokeAsync<IJSObjectReference>("import", ModulePath);
             // The module reference is disposed once the call finishes, even when the call throws.
-            await using (module);
+            await using IJSObjectReference module = await js.InvokeAsync<IJSObjectReference>("import", ModulePath);
 
             await module.InvokeVoidAsync("pauseHoverUntilMove", list);
         }
