@@ -1361,7 +1361,7 @@ public partial class CsvEditor : ComponentBase, IAsyncDisposable
                       1;
         for (var r = 0; r < _rows.Count; r++)
         {
-            var grown = new string[columns];
+            var grown = new string[Math.Max(columns, _rows[r].Length)];
             Array.Fill(
                 grown,
                 string.Empty
