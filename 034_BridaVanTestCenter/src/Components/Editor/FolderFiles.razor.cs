@@ -394,6 +394,10 @@ public class FolderFiles : ComponentBase, IDisposable
             // The token also reaches the write, so an edit arriving mid-write can cancel it. The
             // swallowed cancellation is expected because a newer save is already queued.
             await file.WriteTextAsync(content, cancellationToken);
+            // Written, so no longer pending: Dispose must not write this cached text over later
+            // changes made to the file elsewhere.
+            if (_pendingSaves.TryGetValue(file.RelativePath, out var own) && own.Token == cancellationToken)
+                _pendingSaves.Remove(file.RelativePath);
         }
         catch (TaskCanceledException)
         {
@@ -405,11 +409,12 @@ public class FolderFiles : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Saves still waiting out their delay are cancelled here, so their content is not written.
+    /// Saves still waiting out their delay are cancelled here, and the latest cached text of each
+    /// such file is written at once instead.
     /// </summary>
     public void Dispose()
     {
-        foreach (var cts in _pendingSaves.Values)
+        foreach (var (path, cts) in _pendingSaves)
         {
             try
             {
@@ -419,8 +424,22 @@ public class FolderFiles : ComponentBase, IDisposable
             catch (ObjectDisposedException)
             {
             }
+            if (_contentCache.TryGetValue(path, out var content) && Folder?.Find(path) is File file)
+                _ = FlushAsync(file, content);
         }
         _pendingSaves.Clear();
+    }
+
+    private async Task FlushAsync(File file, string content)
+    {
+        try
+        {
+            await file.WriteTextAsync(content, CancellationToken.None);
+        }
+        catch (ProjectOperationException e)
+        {
+            ToastService.Error(e.Message, $"Couldn't save {file.RelativePath}");
+        }
     }
 
     private void SetSource(string relativePath, bool source)
