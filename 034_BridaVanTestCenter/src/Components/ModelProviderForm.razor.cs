@@ -504,7 +504,7 @@ public class ModelProviderForm : ComponentBase
         builder.OpenComponent<Disclosure>(218);
         builder.AddComponentParameter(219, "Label", "Model rates");
         builder.AddComponentParameter(220, "Open", _ratesOpen);
-        builder.AddComponentParameter(221, "OpenChanged", EventCallback.Factory.Create<bool>(this, v => _ratesOpen = v));
+        builder.AddComponentParameter(221, "OpenChanged", EventCallback.Factory.Create<bool>(this, v => { _ratesOpen = v; _ratesFor = _modelId.Trim(); }));
         builder.AddComponentParameter(222, "ChildContent", (RenderFragment)(rates =>
         {
             // Rates are stored per model id, so with none entered there is nothing to key them on.
@@ -789,6 +789,7 @@ public class ModelProviderForm : ComponentBase
     async Task PrefillRatesAsync()
     {
         if (Pricing is null || string.IsNullOrWhiteSpace(_modelId)) return;
+        _ratesFor = _modelId.Trim();
         // A model with no record on file leaves the rate boxes at zero.
         if (!(await Pricing.ReadAsync()).TryGetValue(_modelId, out var rate)) return;
         _rateInput = rate.InputPerMTok;
@@ -856,6 +857,7 @@ public class ModelProviderForm : ComponentBase
     bool _nativeScreenshot;
     bool _ratesOpen;
     decimal _rateInput, _rateOutput, _rateCacheWrite, _rateCacheRead;
+    string _ratesFor = "";
     bool _inferenceNativeScreenshot;
 
     void RestoreProtocol(ModelProvider stored)
@@ -1236,6 +1238,19 @@ public class ModelProviderForm : ComponentBase
     async Task SaveRatesAsync(string modelId)
     {
         if (Pricing is null || string.IsNullOrWhiteSpace(modelId)) return;
+        // Rates never shown for this model are taken from its own record, not the previous model's.
+        if (!_ratesOpen && modelId != _ratesFor)
+        {
+            _rateInput = _rateOutput = _rateCacheWrite = _rateCacheRead = 0;
+            if ((await Pricing.ReadAsync()).TryGetValue(modelId, out var rate))
+            {
+                _rateInput = rate.InputPerMTok;
+                _rateOutput = rate.OutputPerMTok;
+                _rateCacheWrite = rate.CacheWritePerMTok;
+                _rateCacheRead = rate.CacheReadPerMTok;
+            }
+        }
+        _ratesFor = modelId;
         await Pricing.SetAsync(modelId, new ModelRate(_rateInput, _rateOutput, _rateCacheWrite, _rateCacheRead));
     }
 
