@@ -53,4 +53,20 @@ public sealed class PlansPageTests : IDisposable
         Assert.Contains("device missing", html);
         Assert.DoesNotContain("No test plans yet", html);
     }
+
+    [Fact]
+    public async Task A_plan_link_with_no_project_open_renders_the_page()
+    {
+        await using var services = StaticRender.Services("/plans?open=plans/smoke.yaml")
+            .AddSingleton<AuthenticationStateProvider, StaticRender.SignedIn>()
+            .AddSingleton<ILocalStorage>(new FileLocalStorage(Path.Combine(_temp, "data")))
+            .AddSingleton<DeviceProfileService>()
+            .AddTestCenterServices()
+            .BuildServiceProvider();
+        await services.GetRequiredService<ProjectManager>().InitializeAsync();
+
+        var html = await StaticRender.HtmlAsync<Plans>(services, new Dictionary<string, object?> { ["OpenPath"] = "plans/smoke.yaml" });
+
+        Assert.Contains("Test Plans", html);
+    }
 }

@@ -104,7 +104,7 @@ public partial class Plans : ComponentBase, IDisposable
     {
         // The extension check is ordinal and case-sensitive, so only ".yaml" opens anything; any
         // other value is ignored. Clearing it marks the query value as consumed by this pass.
-        if (OpenPath is { } path && Path.GetExtension(path) == ".yaml")
+        if (OpenPath is { } path && Path.GetExtension(path) == ".yaml" && Project.Current is not null)
         {
             OpenPath = null;
             await OpenEditDialogAsync(Path.GetFileNameWithoutExtension(path));
