@@ -394,14 +394,14 @@ public partial class UtilsCustom : ComponentBase, IDisposable
         AnalyzePackages();
     }
 
-    /// The pending overwrite is confirmed: remove the existing tool, then write the dropped
-    /// one in its place.
+    /// The pending overwrite is confirmed: write the dropped tool over the existing one in
+    /// place.
     private async Task ConfirmOverwriteAsync()
     {
         if (_pendingOverwrite is not (var name, var content))
             return;
         // The pending entry is cleared before any await, so a second confirm click returns early
-        // instead of deleting and writing twice.
+        // instead of writing twice.
         _pendingOverwrite = null;
 
         var existing = GetCsFiles()
@@ -410,15 +410,19 @@ public partial class UtilsCustom : ComponentBase, IDisposable
         {
             try
             {
-                // The existing tool is deleted before the new one is written. If the delete fails,
-                // nothing is written, so create never hits a name that is already taken.
-                await existing.DeleteAsync();
+                // The existing tool is overwritten in place rather than deleted first, so a failed
+                // write never leaves the folder without it.
+                await existing.WriteTextAsync(content);
+                Toast.Success("Added utils/custom_tools/" + existing.Name);
             }
             catch (Exception ex) when (ex.Tolerates())
             {
                 Toast.Error(ex.Message, "Couldn't overwrite the tool");
                 return;
             }
+
+            AnalyzePackages();
+            return;
         }
 
         await WriteToolAsync(name, content);
