@@ -169,6 +169,7 @@ public partial class UtilsSecrets : ComponentBase, IDisposable
 
     private Timer? _tick;
     private string? _copied;
+    private bool _disposed;
 
     // ── Lifecycle ──────────────────────────────────────────────────
 
@@ -176,6 +177,8 @@ public partial class UtilsSecrets : ComponentBase, IDisposable
     {
         ((IProjectScope)Project).Changed += OnProjectSwitched;
         await ReloadAsync();
+        if (_disposed)
+            return;
         // Timer callbacks run on a pool thread, so each tick is marshalled through InvokeAsync. A
         // zero due time fills the codes immediately instead of showing placeholders for a second.
         _tick = new Timer(
@@ -199,6 +202,7 @@ public partial class UtilsSecrets : ComponentBase, IDisposable
             _authenticators = [];
             _codes = new(StringComparer.OrdinalIgnoreCase);
             _copied = null;
+            _confirmRemove = null;
             CloseEditDialog();
             _showAddTotp = false;
             // Reload first: the refresh reads _authenticators, which must already hold the new
@@ -212,6 +216,7 @@ public partial class UtilsSecrets : ComponentBase, IDisposable
     public void Dispose()
     {
         ((IProjectScope)Project).Changed -= OnProjectSwitched;
+        _disposed = true;
         _tick?.Dispose();
     }
 
