@@ -190,11 +190,12 @@ public partial class ScheduleEditor : ComponentBase
         // Read once so Kind and ProfileId agree; resetting _targetPath below would change
         // EffectiveIsPlan for a picked target.
         var isPlan = EffectiveIsPlan;
+        RunSchedule? added = null;
         try
         {
-            // The schedule joins Binder.Schedules before saving; a failed save leaves it there and
+            // The schedule joins Binder.Schedules before saving; a failed save takes it out again and
             // keeps the add form open.
-            Binder.Schedules.Add(new RunSchedule
+            Binder.Schedules.Add(added = new RunSchedule
             {
                 TargetPath = targetPath,
                 // A plan brings its own device config, so it is never stamped with a
@@ -214,6 +215,11 @@ public partial class ScheduleEditor : ComponentBase
         }
         catch (Exception ex)
         {
+            if (added is not null)
+            {
+                Binder.Schedules.Remove(added);
+            }
+
             Toast.Error(ex.Message, "Couldn't save schedule");
         }
     }

@@ -291,6 +291,8 @@ public sealed partial class TriggerEditor
         }
         catch (Exception ex) when (Boundary.Tolerates(ex))
         {
+            // Taken out again, so a retry of the still-open form does not add a second copy.
+            Binder.RemoveAll(t => ReferenceEquals(t, trigger));
             Toast.Error(ex.Message, "Couldn't save trigger");
         }
     }
