@@ -289,6 +289,7 @@ public class TemplateChoiceDialog : ComponentBase
             // inputs and the location check work on strings.
             _location = SuggestedLocation ?? "";
             _chosen = null;
+            _name = "";
             // A template passed in skips the first step; Choose also fills in a suggested name.
             if (Template is { } template) Choose(template);
         }
@@ -315,7 +316,8 @@ public class TemplateChoiceDialog : ComponentBase
         _chosen = template;
         // The suggestion is the first free name for the template's default folder in the current
         // location; recording it here is what lets a later template pick or Browse replace it.
-        _name = _suggestedName = ProjectLocation.FreeName(_location, template.DefaultFolderName);
+        if (_suggestedName is not null || _name.Length == 0)
+            _name = _suggestedName = ProjectLocation.FreeName(_location, template.DefaultFolderName);
     }
 
     private void Back() => _chosen = null;    // location + name survive the round trip
