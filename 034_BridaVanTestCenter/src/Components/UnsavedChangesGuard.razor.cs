@@ -61,10 +61,11 @@ public class UnsavedChangesGuard : ComponentBase
     void OnBeforeInternalNavigation(LocationChangingContext context)
     {
         // With no unsaved changes, or after a navigation was allowed, the change goes through
-        // untouched. _allowNext is never reset here, so once set it lets every later navigation
-        // through for the life of this component.
+        // untouched. _allowNext is cleared as it is used, so it lets through only the one
+        // navigation it was set for.
         if (_allowNext || !When)
         {
+            _allowNext = false;
             return;
         }
 
