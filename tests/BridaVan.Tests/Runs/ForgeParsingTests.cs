@@ -25,4 +25,28 @@ public sealed class ForgeParsingTests
         Assert.Equal("tool_3d_view.cs", ForgeParsing.SanitizeToolFileName("3d view"));
         Assert.Equal("generated_tool.cs", ForgeParsing.SanitizeToolFileName("***"));
     }
+
+    [Fact]
+    public async Task Two_inputs_of_the_same_name_each_keep_their_own_copy()
+    {
+        var temp = Directory.CreateTempSubdirectory("bridavan-forge-").FullName;
+        try
+        {
+            foreach (var (folder, text) in new[] { ("first", "a,b\n1,2\n"), ("second", "c,d\n3,4\n") })
+            {
+                Directory.CreateDirectory(Path.Combine(temp, folder));
+                System.IO.File.WriteAllText(Path.Combine(temp, folder, "steps.csv"), text);
+            }
+
+            using var ingestion = new TestForgeIngestion();
+            await ingestion.AddFolderAsync(Path.Combine(temp, "first"));
+            await ingestion.AddFolderAsync(Path.Combine(temp, "second"));
+
+            Assert.Equal(["a,b\n1,2\n", "c,d\n3,4\n"], ingestion.Items.Select(i => System.IO.File.ReadAllText(i.SourcePath)));
+        }
+        finally
+        {
+            Directory.Delete(temp, true);
+        }
+    }
 }

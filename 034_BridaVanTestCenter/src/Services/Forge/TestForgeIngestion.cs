@@ -201,6 +201,10 @@ public sealed class TestForgeIngestion : IDisposable
             _skipped.Add($"{relative} (invalid path)");
             return;
         }
+        // An earlier input with the same relative name keeps its copy; this one goes into its own
+        // subfolder of the work dir.
+        if (File.Exists(destination))
+            destination = Path.Combine(WorkDir, Guid.NewGuid().ToString("N"), relative.Replace('/', Path.DirectorySeparatorChar));
 
         try
         {
