@@ -24,14 +24,26 @@ public sealed class GitCommitDraft
         // The rule applies only while the text is still a suggestion. For a 40-character
         // suggestion the cut-off is 10, so an edit that keeps 9 shared characters makes the
         // message Typed. Nothing here ever sets Origin back to AiSuggestion.
+        if (Origin is CommitDraftOrigin.AiSuggestion && Message != _lastEdit)
+        {
+            _suggestion = Message;
+        }
+
         if (Origin is CommitDraftOrigin.AiSuggestion && (string.IsNullOrWhiteSpace(text)
-            || Kept(Message, text) < Message.Length * ReplacedBelowKeptShare))
+            || Kept(_suggestion, text) < _suggestion.Length * ReplacedBelowKeptShare))
         {
             Origin = CommitDraftOrigin.Typed;
         }
 
         Message = text;
+        _lastEdit = Origin is CommitDraftOrigin.AiSuggestion ? text : null;
     }
+
+    /// <summary>
+    /// The suggestion as it stood before the first edit, and the text the last edit left in the field.
+    /// </summary>
+    private string _suggestion = string.Empty;
+    private string? _lastEdit;
 
     /// <summary>
     /// Below this fraction of the suggestion surviving, an edit is a new message rather than a touch-up.
@@ -66,6 +78,7 @@ public sealed class GitCommitDraft
     public void Clear()
     {
         Message = string.Empty;
+        _lastEdit = null;
         // A cleared draft counts as the user's own, so the next edit is never judged against an
         // old suggestion.
         Origin = CommitDraftOrigin.Typed;
