@@ -125,6 +125,9 @@ public sealed class ScheduleBinder : IDisposable
 
     private readonly ProjectManager _projects;
 
+    /// <summary>True when the bound schedules.json was written by a newer app version.</summary>
+    private bool _newerFile;
+
     public ScheduleBinder(ProjectManager projects)
     {
         _projects = projects;
@@ -138,7 +141,7 @@ public sealed class ScheduleBinder : IDisposable
     public List<RunSchedule> Schedules { get; private set; } = [];
 
     /// <summary>Save needs an open project; Discard doesn't.</summary>
-    public bool CanPersist => _projects.Current is not null;
+    public bool CanPersist => _projects.Current is not null && !_newerFile;
 
     /// <summary>
     /// True when an enabled schedule of this kind already targets this file (by project-relative
@@ -159,6 +162,8 @@ public sealed class ScheduleBinder : IDisposable
     {
         var proj = _projects.Current
             ?? throw new InvalidOperationException("No project is open — can't persist schedules.");
+        if (_newerFile)
+            throw new InvalidOperationException("schedules.json is from a newer app version — not overwriting it.");
         var path = Path.Combine(proj.FullPath, FileName);
         // The whole list is written each time, replacing the file.
         var envelope = new Envelope { Version = CurrentVersion, Schedules = Schedules };
@@ -175,6 +180,7 @@ public sealed class ScheduleBinder : IDisposable
         // Cleared first so a missing, malformed or too-new file never leaves the previous
         // project's schedules showing.
         Schedules = [];
+        _newerFile = false;
         var proj = _projects.Current;
         if (proj is not null)
         {
@@ -188,6 +194,7 @@ public sealed class ScheduleBinder : IDisposable
                         File.ReadAllText(path), JsonOptions);
                     // A newer app's file we don't understand → leave empty rather than guess
                     // (and never rewrite it).
+                    _newerFile = envelope?.Version > CurrentVersion;
                     if (envelope?.Schedules is { } loaded && envelope.Version <= CurrentVersion)
                         Schedules = loaded;
                 }
