@@ -53,6 +53,7 @@ public sealed class TriggerBinder : IDisposable
 
     private readonly object _gate = new();
     private List<Trigger> _triggers = new();
+    private string? _loadedRoot;
     private readonly SemaphoreSlim _saveGate = new(1, 1);
 
     public TriggerBinder(ProjectManager projects)
@@ -194,6 +195,8 @@ public sealed class TriggerBinder : IDisposable
                     throw new InvalidOperationException(ReadOnlyReason);
                 }
 
+                // The target folder is the project the live list was loaded from.
+                root = _loadedRoot ?? throw new InvalidOperationException("No project is open — can't persist triggers.");
                 envelope = new Envelope(CurrentVersion, _triggers.Select(ToDto).ToList());
             }
 
@@ -232,6 +235,7 @@ public sealed class TriggerBinder : IDisposable
         lock (_gate)
         {
             _triggers = result.Triggers;
+            _loadedRoot = root;
             State = result.State;
             ReadOnlyReason = result.ReadOnlyReason;
         }
@@ -266,11 +270,20 @@ public sealed class TriggerBinder : IDisposable
             // type, fails the whole file, not just one trigger.
             envelope = JsonSerializer.Deserialize<Envelope>(File.ReadAllText(path), JsonOptions);
         }
-        catch (JsonException)
+        catch (JsonException ex)
         {
             // A malformed triggers.json whose legacy schedules.json
             // survived (a past partial save) heals through migration.
-            return new LoadResult(Migrate(projectRoot), TriggerStoreState.Writable, null);
+            if (File.Exists(Path.Combine(projectRoot, LegacyFileName)))
+            {
+                return new LoadResult(Migrate(projectRoot), TriggerStoreState.Writable, null);
+            }
+
+            return new LoadResult(
+                [],
+                TriggerStoreState.ReadOnly,
+                $"{FileName} could not be parsed ({ex.Message}). Its triggers are not loaded and will not be " +
+                "overwritten — fix the file and reopen the project.");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -13,6 +13,7 @@ public sealed class ProjectTriggers : IDisposable
     private readonly SemaphoreSlim _saveGate = new(1, 1);
 
     private List<Trigger> _triggers = [];
+    private string? _readRoot;
 
     // The stamp read at the last load or save, and each trigger's memory as it was then, keyed by id.
     private string? _readStamp;
@@ -188,7 +189,9 @@ public sealed class ProjectTriggers : IDisposable
         await _saveGate.WaitAsync(ct);
         try
         {
-            var triggers = Snapshot(configuration);
+            List<Trigger> triggers;
+            // The folder is the one the held triggers were read from, not the one open now.
+            lock (_gate) (triggers, projectRoot) = (Snapshot(configuration), _readRoot ?? OpenProject());
 
             // The memories are written whatever else happens.
             await new TriggerStateStore(projectRoot).SaveAsync(triggers, ct);
@@ -267,14 +270,16 @@ public sealed class ProjectTriggers : IDisposable
         // The configuration stamp BEFORE the read: a concurrent triggers.json write lands after this
         // observation, so the next ConfigurationChanged sees a changed stamp.
         var stamp = Stamp();
+        var root = _projects.CurrentProjectPath;
         var (triggers, state, reason, migrated) =
-            _projects.CurrentProjectPath is { } projectRoot ? new TriggerStore(projectRoot).Load() : TriggerConfiguration.None;
+            root is { } projectRoot ? new TriggerStore(projectRoot).Load() : TriggerConfiguration.None;
 
         // Without a project there are no memories to layer on.
         var read = _projects.CurrentProjectPath is { } memoryRoot ? new TriggerStateStore(memoryRoot).Apply(triggers, observed) : [];
         lock (_gate)
         {
             _triggers = [.. read];
+            _readRoot = root;
             State = state;
             ReadOnlyReason = reason;
             _readStamp = stamp;
