@@ -115,7 +115,7 @@ public sealed class ToolsConfig {
                 // Saving rewrites the whole file in canonical form: ids and config keys get
                 // sorted, and any entry that loaded as null is lost.
                 config.Save(projectRoot);
-            } catch (IOException) {
+            } catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
                 // A read-only project keeps the in-memory migration for this run.
             }
         return config;
