@@ -35,7 +35,7 @@ public static partial class RoslynScriptLoader
     // - _nativeLibraries:   native library name → physical binary path (for the
     //                       AssemblyLoadContext.ResolvingUnmanagedDll subscription, installed once below) —
     //                       the same two-mechanism approach as managed resolution, one level down
-    private static readonly Dictionary<string, Assembly> _cache = new();
+    private static readonly ConcurrentDictionary<string, Assembly> _cache = new();
     private static readonly ConcurrentDictionary<string, string> _packageAssemblies = new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConcurrentDictionary<string, string> _nativeLibraries = new(StringComparer.OrdinalIgnoreCase);
 

@@ -38,7 +38,7 @@ public static partial class RoslynScriptLoader
     /// Keyed by a hash of source and package set, so identical source is loaded only once per
     /// process instead of loading a fresh copy on every run.
     /// </summary>
-    private static readonly Dictionary<string, Assembly> _cache = [];
+    private static readonly ConcurrentDictionary<string, Assembly> _cache = new();
     private static readonly ConcurrentDictionary<string, string> _packageAssemblies =
         new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConcurrentDictionary<string, string> _nativeLibraries =
