@@ -1081,39 +1081,47 @@ public sealed class RunEngine
             }
         }
 
-        if (setupFailed)
+        try
         {
-            _buffer.AddPhase("test", testFile);
-            _buffer.AddPhaseEnd("test", testFile, "blocked", null);
-        }
-        else
-        {
-            await RunSingleTestAsync(
-                    agent,
-                    testFile,
-                    cumulative,
-                    cancellationToken
-                )
-                .ConfigureAwait(false);
-        }
-
-        // Teardown runs for every level in the chain, innermost first, whether its setup ran,
-        // failed or was never reached after the break.
-        foreach (var (folder, context) in Enumerable.Reverse(levels))
-        {
-            try
+            if (setupFailed)
             {
-                await RunTeardownAsync(
+                _buffer.AddPhase("test", testFile);
+                _buffer.AddPhaseEnd("test", testFile, "blocked", null);
+            }
+            else
+            {
+                await RunSingleTestAsync(
                         agent,
-                        folder,
-                        context,
-                        cancellationToken,
-                        runningAsTest: testFile
+                        testFile,
+                        cumulative,
+                        cancellationToken
                     )
                     .ConfigureAwait(false);
             }
-            catch (Exception ex) when (Boundary.Tolerates(ex))
+        }
+        finally
+        {
+            // Unless the run was cancelled, teardown runs for every level in the chain, innermost
+            // first, whether its setup ran, failed or was never reached after the break.
+            if (!cancellationToken.IsCancellationRequested)
             {
+                foreach (var (folder, context) in Enumerable.Reverse(levels))
+                {
+                    try
+                    {
+                        await RunTeardownAsync(
+                                agent,
+                                folder,
+                                context,
+                                cancellationToken,
+                                runningAsTest: testFile
+                            )
+                            .ConfigureAwait(false);
+                    }
+                    catch (Exception ex) when (Boundary.Tolerates(ex))
+                    {
+                    }
+                }
             }
         }
     }
@@ -1141,40 +1149,48 @@ public sealed class RunEngine
         // The setup task starts when this argument is evaluated, and SucceedsAsync only observes
         // it. A failure blocks every test under the folder, subfolders included, but the teardown
         // below still runs.
-        if (await SucceedsAsync(RunSetupAsync(agent, folder, context, cancellationToken))
-            .ConfigureAwait(false))
+        try
         {
-            // The folder's own tests run before its subgroups, and each subgroup's setup and
-            // teardown nest inside this folder's.
-            foreach (var testFile in TestTree.CollectTestFiles(folder))
+            if (await SucceedsAsync(RunSetupAsync(agent, folder, context, cancellationToken))
+                .ConfigureAwait(false))
             {
-                await RunSingleTestAsync(
-                        agent,
-                        testFile,
-                        context,
-                        cancellationToken
-                    )
-                    .ConfigureAwait(false);
-            }
+                // The folder's own tests run before its subgroups, and each subgroup's setup and
+                // teardown nest inside this folder's.
+                foreach (var testFile in TestTree.CollectTestFiles(folder))
+                {
+                    await RunSingleTestAsync(
+                            agent,
+                            testFile,
+                            context,
+                            cancellationToken
+                        )
+                        .ConfigureAwait(false);
+                }
 
-            foreach (var subgroup in TestTree.CollectSubgroups(folder))
+                foreach (var subgroup in TestTree.CollectSubgroups(folder))
+                {
+                    await RunFolderAsync(
+                            agent,
+                            subgroup,
+                            context,
+                            cancellationToken
+                        )
+                        .ConfigureAwait(false);
+                }
+            }
+            else
             {
-                await RunFolderAsync(
-                        agent,
-                        subgroup,
-                        context,
-                        cancellationToken
-                    )
+                BlockTestsUnder(folder);
+            }
+        }
+        finally
+        {
+            if (!cancellationToken.IsCancellationRequested)
+            {
+                await SucceedsAsync(RunTeardownAsync(agent, folder, context, cancellationToken))
                     .ConfigureAwait(false);
             }
         }
-        else
-        {
-            BlockTestsUnder(folder);
-        }
-
-        await SucceedsAsync(RunTeardownAsync(agent, folder, context, cancellationToken))
-            .ConfigureAwait(false);
     }
 
     /// <summary>
@@ -1218,7 +1234,7 @@ public sealed class RunEngine
         // The chain stops at the folder's parent. The folder's own setup, context and teardown
         // come from RunFolderAsync, so they do not run twice.
         var chain = TestTree.CollectFolderChain(
-            Path.GetDirectoryName(folder)!,
+            Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(folder))!,
             testRoot
         );
 
@@ -1241,25 +1257,33 @@ public sealed class RunEngine
             }
         }
 
-        if (setupFailed)
+        try
         {
-            BlockTestsUnder(folder);
+            if (setupFailed)
+            {
+                BlockTestsUnder(folder);
+            }
+            else
+            {
+                await RunFolderAsync(
+                        agent,
+                        folder,
+                        cumulative,
+                        cancellationToken
+                    )
+                    .ConfigureAwait(false);
+            }
         }
-        else
+        finally
         {
-            await RunFolderAsync(
-                    agent,
-                    folder,
-                    cumulative,
-                    cancellationToken
-                )
-                .ConfigureAwait(false);
-        }
-
-        foreach (var (c, ctx) in Enumerable.Reverse(levels))
-        {
-            await SucceedsAsync(RunTeardownAsync(agent, c, ctx, cancellationToken))
-                .ConfigureAwait(false);
+            if (!cancellationToken.IsCancellationRequested)
+            {
+                foreach (var (c, ctx) in Enumerable.Reverse(levels))
+                {
+                    await SucceedsAsync(RunTeardownAsync(agent, c, ctx, cancellationToken))
+                        .ConfigureAwait(false);
+                }
+            }
         }
     }
 
