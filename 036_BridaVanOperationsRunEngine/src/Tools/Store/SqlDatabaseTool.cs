@@ -3,6 +3,7 @@ using System.Data.Odbc;
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using BridaVan.Operations.Run.Engine.Configuration;
 using BridaVan.Tools;
 
@@ -129,8 +130,9 @@ public sealed class SqlDatabaseTool : Tool, IConfigurableTool, IConfigTestable, 
         foreach (var (name, sql) in statements.OrderBy(s => s.Key, StringComparer.OrdinalIgnoreCase))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // The read-only test only looks at the leading keyword, so anything starting with
-            // SELECT or WITH is executed during validation and everything else is only prepared.
+            // The read-only test looks at the leading keyword (and rejects a WITH that carries a
+            // data-modifying keyword), so only SELECT or such a WITH is executed during validation
+            // and everything else is only prepared.
             if (!IsReadOnly(sql))
             {
                 writeCount++; // Write statements are syntax-checked only — never run with side effects.
@@ -192,7 +194,8 @@ public sealed class SqlDatabaseTool : Tool, IConfigurableTool, IConfigTestable, 
     {
         var trimmed = sql.TrimStart();
         return trimmed.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase)
-            || trimmed.StartsWith("WITH", StringComparison.OrdinalIgnoreCase);
+            || (trimmed.StartsWith("WITH", StringComparison.OrdinalIgnoreCase)
+                && !Regex.IsMatch(trimmed, @"\b(INSERT|UPDATE|DELETE|MERGE)\b", RegexOptions.IgnoreCase));
     }
 
     /// <summary>Shows the agent exactly which statements it may run and how to fill their ? placeholders.</summary>
