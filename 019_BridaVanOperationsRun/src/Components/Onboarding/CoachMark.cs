@@ -154,7 +154,7 @@ public static class CoachMark
     public static string? ArrowStyle(CoachMarkTarget t) => PlaceOf(t) switch
     {
         Placement.Right =>
-            Css((Left, -7), (Top, CenterY(t) - BubbleTopBeside(t) - ArrowHalf)) +
+            Css((Left, -7), (Top, CenterY(t) - OnScreen(t, BubbleTopBeside(t)) - ArrowHalf)) +
             $"border-right: 0; border-top: 0;",
         Placement.Below =>
             Css((Left,

@@ -163,7 +163,7 @@ public static class CoachMark
             case Placement.Right:
             {
                 // Pointing left: rooted on the card's left edge, level with the target's middle.
-                var top = CenterY(t) - BubbleTopBeside(t) - ArrowHalf;
+                var top = CenterY(t) - OnScreen(t, BubbleTopBeside(t)) - ArrowHalf;
                 // The arrow is positioned relative to the card, so its top is the target's middle
                 // minus the card's top. Example: target y 100 height 40 gives middle 120 and card
                 // top 98, so the arrow top is 120-98-6 = 16. When OnScreen clamps the card's top,
