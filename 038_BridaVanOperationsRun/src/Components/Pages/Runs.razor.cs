@@ -1197,9 +1197,15 @@ public class Runs : ComponentBase, IDisposable
 
     private bool CanGenerateReport(TestSummary test)
     {
-        // Generation is judged against the selected run's folder, so nothing can be generated
-        // without one.
-        return _selectedRun is { } run && ExecutionReportService.CanGenerate(run.FullPath, test.Name);
+        // Generation is judged against the folder of the run that owns the test, so nothing can be
+        // generated without one.
+        return OwningRun(test) is { } run && ExecutionReportService.CanGenerate(run.FullPath, test.Name);
+    }
+
+    /// <summary>The loaded run holding the test, else the selected run.</summary>
+    private RunSummary? OwningRun(TestSummary test)
+    {
+        return _runs.FirstOrDefault(r => r.Tests.Contains(test)) ?? _selectedRun;
     }
 
     /// <summary>A failed generation's reason, if one is recorded.</summary>
@@ -1212,7 +1218,7 @@ public class Runs : ComponentBase, IDisposable
 
     private async Task GenerateReportAsync(TestSummary test)
     {
-        if (_selectedRun is not { } run || Project.Current is not { } project)
+        if (OwningRun(test) is not { } run || Project.Current is not { } project)
         {
             return;
         }
@@ -1320,7 +1326,7 @@ public class Runs : ComponentBase, IDisposable
     /// </summary>
     private async Task ExportTestAsync(TestSummary test, ReportExportFormat format)
     {
-        if (_selectedRun is not { } run)
+        if (OwningRun(test) is not { } run)
         {
             return;
         }
