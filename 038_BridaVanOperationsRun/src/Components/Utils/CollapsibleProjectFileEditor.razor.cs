@@ -44,6 +44,11 @@ public class CollapsibleProjectFileEditor : ComponentBase, IDisposable {
     private CancellationTokenSource? _pendingSave;
 
     /// <summary>
+    /// The latest edit not yet written, kept so it can still be written when the component is removed.
+    /// </summary>
+    private (File File, string Content)? _unsaved;
+
+    /// <summary>
     /// With 300 ms, typing "abc" within a few hundred milliseconds writes only "abc", 300 ms after
     /// the last key.
     /// </summary>
@@ -237,6 +242,7 @@ public class CollapsibleProjectFileEditor : ComponentBase, IDisposable {
 
     private void HandleChanged(File file, string content) {
         _content = content;
+        _unsaved = (file, content);
         // Cancel before Dispose: the previous delay has to see its cancellation and skip its
         // write, so only the latest snapshot is saved.
         _pendingSave?.Cancel();
@@ -257,6 +263,9 @@ public class CollapsibleProjectFileEditor : ComponentBase, IDisposable {
         }
         try {
             await file.WriteTextAsync(content, cancellationToken);
+            if (!cancellationToken.IsCancellationRequested) {
+                _unsaved = null;
+            }
         }
         catch (TaskCanceledException) {
             // Caught rather than filtered on cancellationToken so the timing never
@@ -277,6 +286,9 @@ public class CollapsibleProjectFileEditor : ComponentBase, IDisposable {
         }
         catch (ObjectDisposedException) {
             // Already disposed: nothing to cancel.
+        }
+        if (_unsaved is { } unsaved) {
+            _ = unsaved.File.WriteTextAsync(unsaved.Content, CancellationToken.None);
         }
     }
 }
