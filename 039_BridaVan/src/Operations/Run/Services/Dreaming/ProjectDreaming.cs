@@ -38,11 +38,20 @@ public sealed class ProjectDreaming
 
     /// <summary>
     /// One service per project path; the Lazy ensures concurrent callers for the same path share a
-    /// single CreateAsync run. A faulted task stays cached, so a failed load is returned again on
-    /// later calls for that path.
+    /// single CreateAsync run. A faulted task is dropped from the cache, so a later call for that
+    /// path loads again.
     /// </summary>
     public Task<DreamingService> ForAsync(ProjectRoot root)
-        => _services.GetOrAdd(root.Path, _ => new Lazy<Task<DreamingService>>(() => CreateAsync(root))).Value;
+    {
+        var lazy = _services.GetOrAdd(root.Path, _ => new Lazy<Task<DreamingService>>(() => CreateAsync(root)));
+        var task = lazy.Value;
+        task.ContinueWith(
+            _ => _services.TryRemove(new KeyValuePair<string, Lazy<Task<DreamingService>>>(root.Path, lazy)),
+            CancellationToken.None,
+            TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.ExecuteSynchronously,
+            TaskScheduler.Default);
+        return task;
+    }
 
     private async Task<DreamingService> CreateAsync(ProjectRoot root)
     {
