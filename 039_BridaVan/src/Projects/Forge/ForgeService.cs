@@ -177,23 +177,24 @@ public sealed class ForgeService
 
     private async Task VerifyAsync(ForgeSession session)
     {
+        var pass = session.Pass;
         try
         {
             // The verdict and the generation share this one load of the project.
             using var project = await Project.LoadAsync(session.Root.Path);
 
             var verdict = await VerdictAsync(session, project);
-            if (!session.Verified(verdict))
+            if (!session.Verified(verdict, pass))
             {
                 return;
             }
 
-            session.Generating();
-            session.Done(await GenerateAsync(session, project));
+            session.Generating(pass);
+            session.Done(await GenerateAsync(session, project), pass);
         }
         catch (Exception e) when (Boundary.Tolerates(e))
         {
-            session.Fail(e.Message);
+            session.Fail(e.Message, pass);
         }
     }
 
@@ -352,6 +353,7 @@ sealed class ForgeSession
     private Task<IReadOnlyList<ForgeAttachment>>? _attachments;
 
     private int _index;
+    private int _pass;
     private ForgeStep _step;
     private ForgeVerdict? _verdict;
     private object? _generated;
@@ -413,6 +415,49 @@ sealed class ForgeSession
             this._problem,
             this._index + 1,
             this._items.Count);
+    }
+
+    /// <summary>Counts the items the session has moved to.</summary>
+    public int Pass
+    {
+        get
+        {
+            using var scope = this._gate.EnterScope();
+            return this._pass;
+        }
+    }
+
+    public bool Verified(ForgeVerdict verdict, int pass)
+    {
+        using var scope = this._gate.EnterScope();
+        return pass == this._pass && this.Verified(verdict);
+    }
+
+    public void Generating(int pass)
+    {
+        using var scope = this._gate.EnterScope();
+        if (pass == this._pass)
+        {
+            this.Generating();
+        }
+    }
+
+    public void Done(object generated, int pass)
+    {
+        using var scope = this._gate.EnterScope();
+        if (pass == this._pass)
+        {
+            this.Done(generated);
+        }
+    }
+
+    public void Fail(string problem, int pass)
+    {
+        using var scope = this._gate.EnterScope();
+        if (pass == this._pass)
+        {
+            this.Fail(problem);
+        }
     }
 
     public IReadOnlyList<ForgeRound> Rounds()
@@ -567,6 +612,7 @@ sealed class ForgeSession
         }
 
         this._index++;
+        this._pass++;
         // The rounds, the verdict and the result belong to the previous file. They are cleared so
         // the next file's verdict does not answer questions about another file.
         this._rounds.Clear();
