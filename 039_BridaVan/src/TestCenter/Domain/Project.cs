@@ -480,6 +480,7 @@ namespace BridaVan.TestCenter.Domain
 						RefreshSync();
 					}
 					catch (System.IO.IOException) { /* file system race — next event will retry */ }
+					catch (System.Exception ex) when (BridaVan.Shared.Boundary.Tolerates(ex)) { /* swallow — tree keeps last good state */ }
 					finally { _debounceThreadId = 0; }
 				}
 				// Created disarmed; only a file-system event arms it.
