@@ -268,7 +268,7 @@ public static class ProjectFileStore
         // the root itself from passing as a file.
         bool under = full.StartsWith(root.Path + Path.DirectorySeparatorChar, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
         // Compared case-insensitively, so ".GIT/config" is refused as well.
-        string firstComponent = path.Split('/')[0];
+        string firstComponent = Path.GetRelativePath(root.Path, full).Replace('\\', '/').Split('/')[0];
         // Draft files themselves may never be addressed, so they can change only through the app.
         if (!under || OwnFolders.Contains(firstComponent, StringComparer.OrdinalIgnoreCase) || File.IsDraftName(path))
         {
