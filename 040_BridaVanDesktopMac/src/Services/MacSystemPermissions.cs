@@ -119,15 +119,19 @@ public sealed class MacSystemPermissions : ISystemPermissions
     }
 
     [DllImport(CoreGraphics, EntryPoint = "CGPreflightScreenCaptureAccess")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool CGPreflightScreenCaptureAccess();
 
     [DllImport(CoreGraphics, EntryPoint = "CGRequestScreenCaptureAccess")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool CGRequestScreenCaptureAccess();
 
     [DllImport(ApplicationServices, EntryPoint = "AXIsProcessTrusted")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool AXIsProcessTrusted();
 
     [DllImport(ApplicationServices, EntryPoint = "AXIsProcessTrustedWithOptions")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool AXIsProcessTrustedWithOptions(nint options);
 
     [DllImport(CoreFoundation, EntryPoint = "CFDictionaryCreate")]
