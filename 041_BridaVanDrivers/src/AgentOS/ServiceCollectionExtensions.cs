@@ -35,7 +35,7 @@ public static class ServiceCollectionExtensions
                 // Each factory call creates a new ControllerAgentOSClient. Any sharing per (host,
                 // port, protocol) is left to the code consuming these options.
                 return new ControllerAgentOSClient(host, port, useProxy: useProxy, getControllerPath: getControllerPath);
-            }, PoolClients: false);
+            }, PoolClients: true);
         });
         // Factories are registered as ready instances, and each builds a new driver for every
         // profile it is given.
