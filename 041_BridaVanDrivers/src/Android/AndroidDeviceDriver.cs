@@ -83,6 +83,11 @@ public sealed class AndroidDeviceDriver : Driver
             await TryDisposeAsync(agentOs);
             throw;
         }
+        if (_destroyed)
+        {
+            await TryDisposeAsync(agentOs);
+            return;
+        }
         // The connection is stored only after ConnectAsync succeeds, so Status never reports a
         // connection that failed to open.
         _agentOs = agentOs;
@@ -148,7 +153,7 @@ public sealed class AndroidDeviceDriver : Driver
         {
             alive = false;
         }
-        if (alive)
+        if (alive || !ReferenceEquals(_agentOs, agentOs))
         {
             return;
         }

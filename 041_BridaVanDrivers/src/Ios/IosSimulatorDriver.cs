@@ -68,6 +68,11 @@ public sealed class IosSimulatorDriver : Driver
             await TryDisposeAsync(agentOs);   // don't leak a connection we hold
             throw;
         }
+        if (_destroyed)
+        {
+            await TryDisposeAsync(agentOs);
+            return;
+        }
         // Assigned only after ConnectAsync succeeds, so Status and Targets never report a
         // half-connected device.
         _agentOs = agentOs;

@@ -105,6 +105,12 @@ public sealed class AndroidDeviceDriver : Driver
             throw;
         }
 
+        if (_destroyed)
+        {
+            await TryDisposeAsync(client);
+            return;
+        }
+
         // Stored before the timer starts, so the first check never finds the client missing.
         _client = client;
 

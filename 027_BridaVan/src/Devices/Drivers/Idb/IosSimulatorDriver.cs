@@ -120,6 +120,12 @@ public sealed class IosSimulatorDriver : Driver
             throw;
         }
 
+        if (_destroyed)
+        {
+            await TryDisposeAsync(client);
+            return;
+        }
+
         // Stored only after a successful connect: Targets and Status treat any non-null client as
         // connected.
         _client = client;
