@@ -82,6 +82,16 @@ public sealed class WebBrowserDriver : Driver
             await TryDisposeAsync(agentOs);
             throw new WebBrowserException(FriendlyBrowserError(ex), ex);
         }
+        catch (OperationCanceledException)
+        {
+            await TryDisposeAsync(agentOs);
+            throw;
+        }
+        if (_destroyed)
+        {
+            await TryDisposeAsync(agentOs);
+            return;
+        }
 
         // Fields are set only after connect and the start page both succeed, so a failed init
         // leaves the driver disconnected.
@@ -136,6 +146,7 @@ public sealed class WebBrowserDriver : Driver
         }
 
         if (alive) return;
+        if (!ReferenceEquals(_agentOs, agentOs)) return;
         _aliveTimer?.Dispose();
         _aliveTimer = null;
         _agentOs = null;
