@@ -127,8 +127,11 @@ internal sealed record CliAppSettings
         string section, string key)
     {
         string? fromVariable = variable?.Invoke($"{section}__{key}");
-        return fromVariable is { Length: > 0 } ? fromVariable
-            : settings[section]?[key]?.GetValue<string>();
+        if (fromVariable is { Length: > 0 })
+            return fromVariable;
+        // A number or boolean in the file is read as its JSON text, e.g. 90 or true.
+        JsonNode? node = settings[section]?[key];
+        return node is JsonValue value && value.TryGetValue(out string? text) ? text : node?.ToString();
     }
 
     /// <summary>A missing layer is absent; a malformed one is treated as absent.

@@ -40,6 +40,15 @@ public sealed class CliAccountTests
         Assert.Null(await store.LoadAsync());
     }
 
+    [Fact]
+    public void A_sign_in_lifetime_written_as_a_number_in_the_settings_file_is_read()
+    {
+        using var temp = new BridaVan.Tests.Settings.TempFolder();
+        File.WriteAllText(Path.Combine(temp.Path, CliAppSettings.FileName), """{ "Auth0": { "SignInLifetimeDays": 30 } }""");
+
+        Assert.Equal(TimeSpan.FromDays(30), CliAppSettings.Load(temp.Path, "Production").SignInLifetime);
+    }
+
     private static (CliAccount, CliLoginStore, Hosts, StringWriter) Account(params Guid[] workspaces)
     {
         var output = new StringWriter();
