@@ -167,9 +167,9 @@ internal static class HeadlessDeviceResolver {
             return [only];
         }
 
-        // Several top-level profiles return the whole list, members included, so the picker offers
-        // each of them.
-        return profiles;
+        // Several top-level profiles return only those, never environment members, so the picker
+        // offers each of them.
+        return TopLevel(profiles)!;
     }
 
     private static bool DuplicateIdOf(Profile picked, List<Profile> profiles, string projectRoot,

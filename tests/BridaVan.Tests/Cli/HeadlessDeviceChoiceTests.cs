@@ -49,5 +49,17 @@ public sealed class HeadlessDeviceChoiceTests : IDisposable
         Assert.Contains("2 devices fit this run", _error.ToString());
     }
 
+    [Fact]
+    public async Task With_several_environments_only_they_are_offered_not_their_members()
+    {
+        new DevicesFile().Write(DevicesFile.PathIn(_root), [Web("w", "Web"), Web("p", "Other"),
+            new EnvironmentProfile { Kind = "environment", Id = "env", Name = "Both", Members = ["w", "p"] },
+            new EnvironmentProfile { Kind = "environment", Id = "env2", Name = "Web only", Members = ["w"] }]);
+
+        var several = await Choose(null);
+        Assert.Equal((null, 3), (several.Device, several.ExitCode));
+        Assert.Contains("2 devices fit this run", _error.ToString());
+    }
+
     public void Dispose() => Directory.Delete(_root, recursive: true);
 }
