@@ -134,9 +134,9 @@ public class AndroidConnectPanel : ComponentBase, IDisposable
             builder.AddContent(32, device.Serial);
             builder.CloseElement();
 
-            // Any state other than Online gets a hint span. States without a Hint text render an
-            // empty span.
-            if (device.State != AdbDeviceState.Online)
+            // Any state other than Device (ready) gets a hint span. States without a Hint text
+            // render an empty span.
+            if (device.State != AdbDeviceState.Device)
             {
                 builder.OpenElement(33, "span");
                 builder.AddAttribute(34, "class", "ml-auto text-amber-600 shrink-0");
@@ -266,12 +266,12 @@ public class AndroidConnectPanel : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Online is green and Unauthorized amber. Offline and every other state share the muted dot.
+    /// Device (ready) is green and Unauthorized amber. Offline and every other state share the muted dot.
     /// </summary>
     private static string DotClass(AdbDeviceState state)
         => state switch
         {
-            AdbDeviceState.Online => "bg-emerald-500",
+            AdbDeviceState.Device => "bg-emerald-500",
             AdbDeviceState.Unauthorized => "bg-amber-500",
             _ => "bg-muted-foreground/40",
         };
