@@ -50,6 +50,13 @@ public class MultiProfileEditor : ProfileEditorBase
             // included.
             _android = m.AndroidSerial.Length > 0;
             _web = m.IncludeWeb;
+            // Point each reference at the existing profile whose settings this profile holds.
+            _desktopRef = DeviceProfiles.Profiles.OfType<AgentOSStandaloneProfile>().FirstOrDefault(p =>
+                p.Host == m.DesktopHost && p.Port == m.DesktopPort && (p.Display.Id ?? 1) == m.DesktopDisplay)?.Id ?? "";
+            _androidRef = DeviceProfiles.Profiles.OfType<Drivers.Android.AndroidDeviceProfile>()
+                .FirstOrDefault(p => p.Serial == m.AndroidSerial)?.Id ?? "";
+            _webRef = DeviceProfiles.Profiles.OfType<Drivers.Web.WebBrowserProfile>().FirstOrDefault(p =>
+                p.Browser == m.Browser && p.Headless == m.Headless && p.StartUrl == m.StartUrl)?.Id ?? "";
         }
     }
 
