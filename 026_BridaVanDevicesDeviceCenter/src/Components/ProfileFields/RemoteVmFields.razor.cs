@@ -144,6 +144,8 @@ public partial class RemoteVmFields : ComponentBase
         // This is set again on every reload, which hides the Refresh link while a load is in
         // flight.
         _loading = true;
+        _machineTypes = [];
+        _images = [];
         StateHasChanged();
         try
         {

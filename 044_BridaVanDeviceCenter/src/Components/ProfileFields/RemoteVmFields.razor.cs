@@ -374,6 +374,8 @@ public class RemoteVmFields : ComponentBase
         // The flag is set and a render is forced before the first await, so the spinner replaces
         // the refresh button while the service calls run.
         _loading = true;
+        _machineTypes = Array.Empty<InstanceTypeInfo>();
+        _images = Array.Empty<VmImageInfo>();
         StateHasChanged();
         try
         {
