@@ -25,9 +25,11 @@ public sealed partial class ProjectProfileBinder
             catch (Exception exception) when (Boundary.Tolerates(exception))
             {
                 Console.WriteLine($"[ProjectProfileBinder] reading {path} failed: {exception.Message}");
+                _readFailed = true;
                 return;
             }
         }
+        _readFailed = false;
 
         lock (_mirrorGate)
         {

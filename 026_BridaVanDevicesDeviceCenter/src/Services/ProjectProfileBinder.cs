@@ -25,6 +25,9 @@ public sealed partial class ProjectProfileBinder : IDisposable
     private string? _boundProjectPath;
     private readonly Lock _mirrorGate = new();
     private long _saveGeneration;
+    // Set while the open project's devices.json exists but could not be read; saves are refused
+    // then, so the file on disk is not replaced by the list that is shown instead.
+    private bool _readFailed;
 
     public ProjectProfileBinder(DeviceProfileService profiles, ProjectManager projects,
             DriverService surface, MaterializationService? provisioning = null,
@@ -187,6 +190,8 @@ public sealed partial class ProjectProfileBinder : IDisposable
         // in-memory list.
         if (_projects.Current is not { } project)
             throw new InvalidOperationException("No project is open — can't persist profiles.");
+        if (_readFailed)
+            throw new InvalidOperationException("devices.json could not be read — fix the file and reopen the project before editing profiles.");
 
         await _file.WriteAsync(DevicesFile.PathIn(project.FullPath), profiles, cancellationToken);
     }

@@ -69,6 +69,11 @@ public sealed class ProjectProfileBinder : IDisposable
     /// apart from other Changed events.
     /// </summary>
     private string? _boundProjectPath;
+    /// <summary>
+    /// Set when the bound project's devices.json exists but could not be read. Saves are
+    /// refused while set so the file on disk is not replaced by the fallback defaults.
+    /// </summary>
+    private bool _readFailed;
 
     public ProjectProfileBinder(
         DeviceProfileService profiles,
@@ -166,6 +171,7 @@ public sealed class ProjectProfileBinder : IDisposable
     /// </summary>
     private void Reload()
     {
+        _readFailed = false;
         if (_projects.Current is not { } project)
         {
             _profiles.ReplaceAll(DeviceProfileService.DefaultProfiles());
@@ -196,6 +202,7 @@ public sealed class ProjectProfileBinder : IDisposable
             // Corrupt or unreadable — better to show something usable than a blank list.
             // The user can open the file in an editor to fix the broken JSON.
             _profiles.ReplaceAll(DeviceProfileService.DefaultProfiles());
+            _readFailed = true;
         }
     }
 
@@ -241,6 +248,8 @@ public sealed class ProjectProfileBinder : IDisposable
         // in-memory defaults can't be edited in that state.
         if (_projects.Current is null)
             throw new InvalidOperationException("No project is open — can't persist profiles.");
+        if (_readFailed)
+            throw new InvalidOperationException("devices.json could not be read — fix the file and reopen the project before editing profiles.");
         var path = Path.Combine(_projects.Current.FullPath, FileName);
         var envelope = ToEnvelope(profiles);
         var json = JsonSerializer.Serialize(envelope, JsonOptions);
@@ -266,7 +275,7 @@ public sealed class ProjectProfileBinder : IDisposable
         var envelope = JsonSerializer.Deserialize<Envelope>(json, JsonOptions)
                        ?? throw new InvalidDataException("devices.json is empty or null.");
         // A file written by a newer build is refused rather than read lossily. Reload then shows
-        // the defaults, and the newer file stays on disk until the next save overwrites it.
+        // the defaults, and the newer file stays on disk; saves are refused until it is read.
         if (envelope.Version > CurrentVersion)
             throw new InvalidDataException($"devices.json version {envelope.Version} is newer than supported ({CurrentVersion}). Upgrade the app.");
         return envelope.Profiles.Select(p => p.ToDomain()).ToList();

@@ -87,6 +87,24 @@ public sealed class DevicesPageTests : IDisposable
         Assert.Empty(new DevicesFile().Read(devicesJson));
     }
 
+    [Fact]
+    public async Task A_devices_json_that_cannot_be_read_is_not_overwritten_by_an_edit()
+    {
+        var folder = Path.Combine(_temp, "shop");
+        ProjectCreation.CreateFolder(folder);
+        ProjectCreation.Apply(folder, ProjectTemplateKind.Blank);
+        var devicesJson = DevicesFile.PathIn(folder);
+        // Written by a newer build: this one refuses to read it.
+        const string newer = """{"schemaVersion":99,"profiles":[]}""";
+        File.WriteAllText(devicesJson, newer);
+        await using var services = await ServicesOverAsync(folder);
+        var binder = services.GetRequiredService<BridaVan.Devices.DeviceCenter.Services.ProjectProfileBinder>();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            binder.AddAsync(new DeviceProfile { Kind = "web-browser", Id = "checkout-web", Name = "Checkout Firefox", Client = new WebClientSpec(Browser: "firefox", Headless: true) }));
+        Assert.Equal(newer, File.ReadAllText(devicesJson));
+    }
+
     /// <summary>Renders the page and dispatches its events, as the window does: the frames of every component, found by element and text.</summary>
     private sealed class ClickRenderer(IServiceProvider services) : Renderer(services, NullLoggerFactory.Instance)
     {
