@@ -85,7 +85,7 @@ public class ProjectNew : ComponentBase {
 			// written.
 			await Journey.RestartForDemoAsync(choice.Location); // off the old journey, onto the new one's chat
 		} else {
-			await Project.CreateFromTemplateAsync(choice.Location);
+			await (choice.Template.Kind == ProjectTemplateKind.Demo ? TemplateProjects.CreateAsync(choice.Location) : Project.CreateFromTemplateAsync(choice.Location));
 		}
 		// Reads the name after creation, so it names the newly opened project; it shows blank if
 		// none is open.
