@@ -105,6 +105,12 @@ public sealed class AndroidDeviceDriver : Driver
             throw;
         }
 
+        if (_destroyed)
+        {
+            await TryDisposeAsync(client);
+            return;
+        }
+
         // Stored before the timer starts, so the first check never finds the client missing.
         _client = client;
 
@@ -183,7 +189,7 @@ public sealed class AndroidDeviceDriver : Driver
             // on a device that cannot be reached.
             alive = false;
         }
-        if (alive)
+        if (alive || !ReferenceEquals(_client, client))
         {
             return;
         }
