@@ -1613,12 +1613,15 @@ public partial class Tests : ComponentBase, IAsyncDisposable
         await FlushAllDraftsAsync();
         // Unsubscribing stops a project change from re-rendering a disposed page.
         Project.Changed -= OnProjectChanged;
-        foreach (var cts in _pendingSaves.Values)
+        foreach (var (path, cts) in _pendingSaves)
         {
             try
             {
                 await cts.CancelAsync();
                 cts.Dispose();
+                // An autosaved edit still waiting out its delay is written now, so leaving the page keeps it.
+                if (_autosave && _contentCache.TryGetValue(path, out var content) && Project.Current?.Find(path) is File file)
+                    await WriteFileAsync(file, content);
             }
             catch (Exception ex) when (Boundary.Tolerates(ex))
             {
