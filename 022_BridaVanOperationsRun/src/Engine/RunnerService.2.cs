@@ -1,15 +1,16 @@
 using System.Collections.Generic;
-using AfRun = BridaVan.Operations.Run.Services.Runs.Run;
 
 namespace BridaVan.Operations.Run.Engine;
+
+using Run = BridaVan.Operations.Run.Services.Runs.Run;
 
 public sealed partial class RunnerService
 {
     private sealed class PlannedTestsSink : IRunHooks
     {
-        private readonly AfRun _run;
+        private readonly Run _run;
 
-        public PlannedTestsSink(AfRun run) => _run = run;
+        public PlannedTestsSink(Run run) => _run = run;
 
         /// <summary>
         /// Hands the planned test list straight to the run, which keeps it as its own record of

@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AfRun = BridaVan.Operations.Run.Services.Runs.Run;
 
 namespace BridaVan.Operations.Run.Engine.Reporting;
+
+using Run = BridaVan.Operations.Run.Services.Runs.Run;
 
 /// <summary>
 /// Fans the selected run reports out over a run. Each report is one
@@ -27,7 +28,7 @@ internal sealed class RunReporters : IRunHooks
     ///
     /// Every report shares the one <see cref="IExecutionReportQueue"/> passed in.
     /// </summary>
-    public RunReporters(AfRun run, RunLogger? log, IExecutionReportQueue executionReports)
+    public RunReporters(Run run, RunLogger? log, IExecutionReportQueue executionReports)
     {
         _log = log;
         _reporters = [.. ReporterCatalog.EnabledFor(run.Request.Report).Select(enabled => (
