@@ -3,7 +3,7 @@ using BridaVan.Messages;
 using BridaVan.Retry;
 using BridaVan.Tools;
 using Polly;
-using AuMessage = BridaVan.Messages.Message;
+using Message = BridaVan.Messages.Message;
 
 namespace BridaVan.Models.Google;
 
@@ -37,7 +37,7 @@ internal sealed class GoogleGenerateContentClient
     /// pipeline returns; a non-success status is mapped to a provider error only after retries are
     /// exhausted.
     /// </summary>
-    public async Task<AuMessage> CreateMessageAsync(
+    public async Task<Message> CreateMessageAsync(
         CreateMessageRequest request,
         CancellationToken cancellationToken = default
     )
@@ -136,7 +136,7 @@ internal sealed class GoogleGenerateContentClient
     /// Every non-assistant role maps to "user", so tool results travel in user turns as Gemini
     /// expects.
     /// </summary>
-    internal static JsonArray ToGeminiContents(IReadOnlyList<AuMessage> messages)
+    internal static JsonArray ToGeminiContents(IReadOnlyList<Message> messages)
     {
         var contents = new JsonArray();
 
@@ -340,7 +340,7 @@ internal sealed class GoogleGenerateContentClient
 
     // ------------------------------------------------------------ response -----
 
-    internal static AuMessage ParseResponse(string responseBody)
+    internal static Message ParseResponse(string responseBody)
     {
         var root =
             JsonNode.Parse(responseBody)
@@ -362,7 +362,7 @@ internal sealed class GoogleGenerateContentClient
         var content = ParseContentBlocks(candidate);
         var stopReason = ParseStopReason(candidate, content.Any(block => block is ToolUseBlock));
 
-        return new AuMessage
+        return new Message
         {
             Role = MessageRole.Assistant,
             Content = content,
