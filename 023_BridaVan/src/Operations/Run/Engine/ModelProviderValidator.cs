@@ -5,7 +5,6 @@ using BridaVan.Messages;
 using BridaVan.Models;
 
 using Message = BridaVan.Messages.Message;
-using TextContent = BridaVan.Messages.TextBlock;
 
 namespace BridaVan.Operations.Run.Engine;
 
@@ -368,7 +367,7 @@ public sealed partial class ModelProviderValidator
     private static CreateMessageRequest ProbeRequest() => new()
     {
         Messages = [Message.User([
-            (ContentBlock)new TextContent { Text = "Reply with ok." },
+            new TextBlock { Text = "Reply with ok." },
             new Messages.ImageBlock
             {
                 Source = new Base64ImageSource
