@@ -4,8 +4,6 @@ using BridaVan.Devices.Declarations;
 using BridaVan.Devices.Declarations.Drivers;
 using BridaVan.Devices.Declarations.Specs;
 using BridaVan.Devices.Declarations.Setup;
-using SpecSessionMode = BridaVan.Devices.Declarations.ISessionModeConfig;
-using AcquisitionKind = BridaVan.Devices.Drivers.AgentOS.IUserSessionAcquisition;
 
 namespace BridaVan.Devices.Drivers.AgentOS;
 
@@ -127,7 +125,7 @@ public sealed class AgentOSDriverFactory(AgentOsSetup? agentOs = null) : IDriver
         };
     }
 
-    private static AcquisitionKind MapAcquire(IAcquisitionConfig c)
+    private static IUserSessionAcquisition MapAcquire(IAcquisitionConfig c)
     {
         return c switch
         {
@@ -140,7 +138,7 @@ public sealed class AgentOSDriverFactory(AgentOsSetup? agentOs = null) : IDriver
         };
     }
 
-    private static ISessionMode MapMode(SpecSessionMode c)
+    private static ISessionMode MapMode(ISessionModeConfig c)
     {
         return c switch
         {
