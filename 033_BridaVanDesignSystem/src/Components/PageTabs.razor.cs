@@ -1,7 +1,6 @@
 using BlazorBlueprint.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using RF = Microsoft.AspNetCore.Components.RenderFragment;
 
 namespace BridaVan.DesignSystem.Components;
 
@@ -38,7 +37,7 @@ public class PageTabs : ComponentBase, IDisposable
     private bool _disposed;
 
     /// <summary>The <see cref="PageTab"/> children, in document order.</summary>
-    [Parameter] public RF? ChildContent { get; set; }
+    [Parameter] public RenderFragment? ChildContent { get; set; }
 
     /// <summary>
     /// The selected tab's <see cref="PageTab.Id"/>. Two-way bindable (<c>Value</c> +
@@ -100,7 +99,7 @@ public class PageTabs : ComponentBase, IDisposable
         builder.OpenComponent<CascadingValue<PageTabs>>(0);
         builder.AddComponentParameter(1, "Value", this);
         builder.AddComponentParameter(2, "IsFixed", true);
-        builder.AddComponentParameter(3, "ChildContent", (RF)(tabs =>
+        builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(tabs =>
         {
             tabs.OpenComponent<BbTabs>(4);
             // Active can be null before any tab registers; BbTabs then has no selection until the
@@ -108,7 +107,7 @@ public class PageTabs : ComponentBase, IDisposable
             tabs.AddComponentParameter(5, "Value", Active);
             tabs.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<string>(this, SelectAsync));
             tabs.AddComponentParameter(7, "Class", "bridavan-page-tabs");
-            tabs.AddComponentParameter(8, "ChildContent", (RF)(content =>
+            tabs.AddComponentParameter(8, "ChildContent", (RenderFragment)(content =>
             {
                 // With no registered tabs yet, an empty list is not drawn; the body still renders
                 // so the PageTab children can mount and register.
@@ -117,7 +116,7 @@ public class PageTabs : ComponentBase, IDisposable
                     content.OpenComponent<BbTabsList>(9);
                     content.AddComponentParameter(10, "Class", "bridavan-tablist");
                     content.AddComponentParameter(11, "Responsive", true);
-                    content.AddComponentParameter(12, "ChildContent", (RF)(list =>
+                    content.AddComponentParameter(12, "ChildContent", (RenderFragment)(list =>
                     {
                         foreach (var tab in _tabs)
                         {
@@ -126,7 +125,7 @@ public class PageTabs : ComponentBase, IDisposable
                             // ones.
                             list.OpenComponent<BbTabsTrigger>(13);
                             list.AddComponentParameter(14, "Value", tab.Id);
-                            list.AddComponentParameter(15, "ChildContent", (RF)(trigger => BuildTrigger(trigger, tab)));
+                            list.AddComponentParameter(15, "ChildContent", (RenderFragment)(trigger => BuildTrigger(trigger, tab)));
                             list.CloseComponent();
                         }
                     }));

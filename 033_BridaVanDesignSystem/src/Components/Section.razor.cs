@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using RF = Microsoft.AspNetCore.Components.RenderFragment;
 
 namespace BridaVan.DesignSystem.Components;
 
@@ -27,10 +26,10 @@ public class Section : ComponentBase
     [Parameter] public string? Description { get; set; }
 
     /// <summary>The body content below the header row.</summary>
-    [Parameter] public RF? ChildContent { get; set; }
+    [Parameter] public RenderFragment? ChildContent { get; set; }
 
     /// <summary>Right-aligned header actions (buttons, dropdown etc.).</summary>
-    [Parameter] public RF? Actions { get; set; }
+    [Parameter] public RenderFragment? Actions { get; set; }
 
     /// <summary>Extra classes on the `<section>` for positioning/composition.</summary>
     [Parameter] public string? Class { get; set; }
