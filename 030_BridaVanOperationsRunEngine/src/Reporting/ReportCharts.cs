@@ -23,7 +23,7 @@ public static class ReportCharts
     /// <summary>How many tests get a bar.</summary>
     public const int MaxTestsPerChart = 25;
 
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     private const int Width = 720;
     private const int PercentScale = 100;
@@ -115,8 +115,8 @@ public static class ReportCharts
         {
             // Worked example: the 50% tick sits at 200 + 428 × 50 / 100 = 414.
             var x = LabelColumn + barWidth * p / 100.0;
-            sb.Append(Inv, $"<line class=\"c-grid\" x1=\"{x:0.#}\" y1=\"{RowsTop - GridOverhang}\" x2=\"{x:0.#}\" y2=\"{height}\"/>");
-            sb.Append(Inv, $"<text class=\"c-tick\" x=\"{x:0.#}\" y=\"{RowsTop - PercentTickLift}\" text-anchor=\"middle\">{p}%</text>");
+            sb.Append(Invariant, $"<line class=\"c-grid\" x1=\"{x:0.#}\" y1=\"{RowsTop - GridOverhang}\" x2=\"{x:0.#}\" y2=\"{height}\"/>");
+            sb.Append(Invariant, $"<text class=\"c-tick\" x=\"{x:0.#}\" y=\"{RowsTop - PercentTickLift}\" text-anchor=\"middle\">{p}%</text>");
         }
 
         for (var i = 0; i < rows.Count; i++)
@@ -139,15 +139,15 @@ public static class ReportCharts
         var broken = barWidth * row.Counts.NotConclusive / total;
         var barY = y + RowBarTop;
 
-        sb.Append(Inv, $"<g><title>{WebUtility.HtmlEncode(row.Name)}: {row.Counts.Passed} passed, {row.Counts.Failed} failed, {row.Counts.NotConclusive} not conclusive</title>");
+        sb.Append(Invariant, $"<g><title>{WebUtility.HtmlEncode(row.Name)}: {row.Counts.Passed} passed, {row.Counts.Failed} failed, {row.Counts.NotConclusive} not conclusive</title>");
         // The name is clipped before encoding, so an entity such as &amp; is never cut in half.
-        sb.Append(Inv, $"<text class=\"c-label\" x=\"0\" y=\"{y + RowTextBaseline}\">{WebUtility.HtmlEncode(Clip(row.Name))}</text>");
-        sb.Append(Inv, $"<rect class=\"c-track\" x=\"{LabelColumn}\" y=\"{barY}\" width=\"{barWidth}\" height=\"{RowBarHeight}\"/>");
-        sb.Append(Inv, $"<rect class=\"c-pass\" x=\"{LabelColumn}\" y=\"{barY}\" width=\"{pass:0.##}\" height=\"{RowBarHeight}\"/>");
-        sb.Append(Inv, $"<rect class=\"c-fail\" x=\"{LabelColumn + pass:0.##}\" y=\"{barY}\" width=\"{fail:0.##}\" height=\"{RowBarHeight}\"/>");
-        sb.Append(Inv, $"<rect class=\"c-broken\" x=\"{LabelColumn + pass + fail:0.##}\" y=\"{barY}\" width=\"{broken:0.##}\" height=\"{RowBarHeight}\"/>");
-        sb.Append(Inv, $"<text class=\"c-rate\" x=\"{Width - RateCountGap}\" y=\"{y + RowTextBaseline}\" text-anchor=\"end\">{row.Counts.PassRate}%</text>");
-        sb.Append(Inv, $"<text class=\"c-count\" x=\"{Width}\" y=\"{y + RowTextBaseline}\" text-anchor=\"end\">{row.Counts.Passed}/{row.Counts.Decided}</text></g>");
+        sb.Append(Invariant, $"<text class=\"c-label\" x=\"0\" y=\"{y + RowTextBaseline}\">{WebUtility.HtmlEncode(Clip(row.Name))}</text>");
+        sb.Append(Invariant, $"<rect class=\"c-track\" x=\"{LabelColumn}\" y=\"{barY}\" width=\"{barWidth}\" height=\"{RowBarHeight}\"/>");
+        sb.Append(Invariant, $"<rect class=\"c-pass\" x=\"{LabelColumn}\" y=\"{barY}\" width=\"{pass:0.##}\" height=\"{RowBarHeight}\"/>");
+        sb.Append(Invariant, $"<rect class=\"c-fail\" x=\"{LabelColumn + pass:0.##}\" y=\"{barY}\" width=\"{fail:0.##}\" height=\"{RowBarHeight}\"/>");
+        sb.Append(Invariant, $"<rect class=\"c-broken\" x=\"{LabelColumn + pass + fail:0.##}\" y=\"{barY}\" width=\"{broken:0.##}\" height=\"{RowBarHeight}\"/>");
+        sb.Append(Invariant, $"<text class=\"c-rate\" x=\"{Width - RateCountGap}\" y=\"{y + RowTextBaseline}\" text-anchor=\"end\">{row.Counts.PassRate}%</text>");
+        sb.Append(Invariant, $"<text class=\"c-count\" x=\"{Width}\" y=\"{y + RowTextBaseline}\" text-anchor=\"end\">{row.Counts.Passed}/{row.Counts.Decided}</text></g>");
     }
 
     /// <summary>
@@ -177,14 +177,14 @@ public static class ReportCharts
             var executed = days.Select((d, i) => plot.Point(i, d.Tests)).ToList();
 
             // The fills first, so the lines paint over them.
-            sb.Append(Inv, $"<path class=\"a-pass\" d=\"{Area(passed, plot.Bottom)}\"/>");
+            sb.Append(Invariant, $"<path class=\"a-pass\" d=\"{Area(passed, plot.Bottom)}\"/>");
             // Executed points run forward, then passed points run back, closing one polygon. Both
             // lists come from the same days in the same order, so they have equal lengths.
-            sb.Append(Inv, $"<path class=\"a-fail\" d=\"{Band(executed, passed)}\"/>");
+            sb.Append(Invariant, $"<path class=\"a-fail\" d=\"{Band(executed, passed)}\"/>");
             // The executions line goes under the passes line. Where every test passed, the two
             // coincide and the pass colour shows.
-            sb.Append(Inv, $"<path class=\"l-fail\" d=\"{Line(executed)}\"/>");
-            sb.Append(Inv, $"<path class=\"l-pass\" d=\"{Line(passed)}\"/>");
+            sb.Append(Invariant, $"<path class=\"l-fail\" d=\"{Line(executed)}\"/>");
+            sb.Append(Invariant, $"<path class=\"l-pass\" d=\"{Line(passed)}\"/>");
 
             AppendDots(sb, days, executed, passed);
         }
@@ -202,8 +202,8 @@ public static class ReportCharts
             var value = plot.Max * step / GridLines;
             var y = plot.Bottom - plot.Height * step / (double)GridLines;
             // Whole numbers on the axis: the nice maximum keeps every step whole.
-            sb.Append(Inv, $"<line class=\"{(step == 0 ? "c-axis" : "c-grid")}\" x1=\"{plot.Left}\" y1=\"{y:0.#}\" x2=\"{plot.Left + plot.Span}\" y2=\"{y:0.#}\"/>");
-            sb.Append(Inv, $"<text class=\"c-tick\" x=\"{plot.Left - AxisTextPadding}\" y=\"{y + TickBaselineShift:0.#}\" text-anchor=\"end\">{value}</text>");
+            sb.Append(Invariant, $"<line class=\"{(step == 0 ? "c-axis" : "c-grid")}\" x1=\"{plot.Left}\" y1=\"{y:0.#}\" x2=\"{plot.Left + plot.Span}\" y2=\"{y:0.#}\"/>");
+            sb.Append(Invariant, $"<text class=\"c-tick\" x=\"{plot.Left - AxisTextPadding}\" y=\"{y + TickBaselineShift:0.#}\" text-anchor=\"end\">{value}</text>");
         }
     }
 
@@ -223,9 +223,9 @@ public static class ReportCharts
             {
                 continue;
             }
-            sb.Append(Inv, $"<g><title>{days[i].Date:yyyy-MM-dd}: {days[i].Passed} of {days[i].Tests} passed</title>");
-            sb.Append(Inv, $"<circle class=\"dot-fail\" cx=\"{executed[i].X:0.##}\" cy=\"{executed[i].Y:0.##}\" r=\"{DotRadius}\"/>");
-            sb.Append(Inv, $"<circle class=\"dot-pass\" cx=\"{passed[i].X:0.##}\" cy=\"{passed[i].Y:0.##}\" r=\"{DotRadius}\"/></g>");
+            sb.Append(Invariant, $"<g><title>{days[i].Date:yyyy-MM-dd}: {days[i].Passed} of {days[i].Tests} passed</title>");
+            sb.Append(Invariant, $"<circle class=\"dot-fail\" cx=\"{executed[i].X:0.##}\" cy=\"{executed[i].Y:0.##}\" r=\"{DotRadius}\"/>");
+            sb.Append(Invariant, $"<circle class=\"dot-pass\" cx=\"{passed[i].X:0.##}\" cy=\"{passed[i].Y:0.##}\" r=\"{DotRadius}\"/></g>");
         }
     }
 
@@ -237,7 +237,7 @@ public static class ReportCharts
         for (var i = 0; i < days.Count; i += step)
         {
             var x = plot.XAt(i);
-            sb.Append(Inv, $"<text class=\"c-tick\" x=\"{x:0.#}\" y=\"{DayHeight - AxisTextPadding}\" text-anchor=\"middle\">{days[i].Date:MMM d}</text>");
+            sb.Append(Invariant, $"<text class=\"c-tick\" x=\"{x:0.#}\" y=\"{DayHeight - AxisTextPadding}\" text-anchor=\"middle\">{days[i].Date:MMM d}</text>");
         }
     }
 
@@ -245,7 +245,7 @@ public static class ReportCharts
     private static string Line(List<(double X, double Y)> points)
     {
         return string.Join(" ", points.Select((p, i) => string.Create(
-            Inv, $"{(i == 0 ? "M" : "L")}{p.X:0.##},{p.Y:0.##}")));
+            Invariant, $"{(i == 0 ? "M" : "L")}{p.X:0.##},{p.Y:0.##}")));
     }
 
     /// <summary>The same line closed down to the baseline, for the fill behind it.</summary>
@@ -253,7 +253,7 @@ public static class ReportCharts
     {
         // Closing from the last point down to the baseline and back to the first point's x keeps
         // the fill under the line only.
-        return string.Create(Inv, $"{Line(points)} L{points[^1].X:0.##},{bottom:0.##} L{points[0].X:0.##},{bottom:0.##} Z");
+        return string.Create(Invariant, $"{Line(points)} L{points[^1].X:0.##},{bottom:0.##} L{points[0].X:0.##},{bottom:0.##} Z");
     }
 
     /// <summary>The upper line with the lower one's points appended reversed, so the fill sits between them.</summary>
@@ -262,7 +262,7 @@ public static class ReportCharts
         // The lower line is reversed so the path walks back along it. Appending it in order would
         // cross the band over itself.
         return Line(upper) + " " + string.Join(" ", lower.AsEnumerable().Reverse()
-            .Select(p => string.Create(Inv, $"L{p.X:0.##},{p.Y:0.##}"))) + " Z";
+            .Select(p => string.Create(Invariant, $"L{p.X:0.##},{p.Y:0.##}"))) + " Z";
     }
 
     private static StringBuilder Open(int height, string label)
@@ -271,7 +271,7 @@ public static class ReportCharts
         // The viewBox is fixed (width 720) and the height is this chart's; with
         // width="100%" and no fixed height the whole image scales together, so
         // the text keeps its proportions.
-        sb.Append(Inv, $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 {Width} {height}\" width=\"100%\" role=\"img\" aria-label=\"{label}\">");
+        sb.Append(Invariant, $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 {Width} {height}\" width=\"100%\" role=\"img\" aria-label=\"{label}\">");
         sb.Append(Style);
         return sb;
     }
@@ -288,8 +288,8 @@ public static class ReportCharts
         var x = 0.0;
         foreach (var (swatch, meaning) in entries)
         {
-            sb.Append(Inv, $"<rect class=\"{swatch}\" x=\"{x:0.#}\" y=\"3\" width=\"{LegendMarkSize}\" height=\"{LegendMarkSize}\" rx=\"2\"/>");
-            sb.Append(Inv, $"<text class=\"c-legend\" x=\"{x + LegendMarkSize + LegendTextGap:0.#}\" y=\"{LegendBaseline}\">{meaning}</text>");
+            sb.Append(Invariant, $"<rect class=\"{swatch}\" x=\"{x:0.#}\" y=\"3\" width=\"{LegendMarkSize}\" height=\"{LegendMarkSize}\" rx=\"2\"/>");
+            sb.Append(Invariant, $"<text class=\"c-legend\" x=\"{x + LegendMarkSize + LegendTextGap:0.#}\" y=\"{LegendBaseline}\">{meaning}</text>");
             // Each entry's advance is the swatch, the gap, about 6 units per character and an
             // 18-unit spacing. "Passed" advances 10 + 6 + 36 + 18 = 70.
             x += LegendMarkSize + LegendTextGap + meaning.Length * 6 + 18;

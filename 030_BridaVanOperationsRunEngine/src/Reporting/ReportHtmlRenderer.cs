@@ -66,7 +66,7 @@ public static partial class ReportHtmlRenderer
     /// Invariant formatting keeps numbers and dates the same whatever culture the process runs
     /// under.
     /// </summary>
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     // Built once: the advanced extensions (tables among them), with raw HTML disabled so that
     // markup in a report is shown as text.
@@ -463,8 +463,8 @@ public static partial class ReportHtmlRenderer
         var builder = new StringBuilder(BlockOpen).Append(Section(ManagementSection.Overview, "Overview"));
         var table = builder.Append("<table class=\"kv\"><tbody>")
             .Append(KvRow("Test period", TestPeriod(r), "Software version", r.Details.SoftwareVersion))
-            .Append(KvRow("Runs", r.CountedRuns().Count().ToString(Inv), "Devices", Join(r.Devices)))
-            .Append(KvRow("Plans", Join(r.Plans), "Excluded runs", r.Runs.Count(x => x.Excluded).ToString(Inv)))
+            .Append(KvRow("Runs", r.CountedRuns().Count().ToString(Invariant), "Devices", Join(r.Devices)))
+            .Append(KvRow("Plans", Join(r.Plans), "Excluded runs", r.Runs.Count(x => x.Excluded).ToString(Invariant)))
             .Append(DetailRows(r.Details));
         // The name filter row only appears when the report was filtered by run name; its right
         // half stays blank.
@@ -531,7 +531,7 @@ public static partial class ReportHtmlRenderer
     }
 
     /// <summary>"{n} run" / "{n} runs" / "{n} tests" — whatever noun the caller is counting in.</summary>
-    private static string Count(int n, string noun) => n.ToString(Inv) + " " + noun + (n == 1 ? "" : "s");
+    private static string Count(int n, string noun) => n.ToString(Invariant) + " " + noun + (n == 1 ? "" : "s");
 
     /// <summary>
     /// The report's own facts as pairs of rows for the two-column overview table. Only the fields
@@ -579,7 +579,7 @@ public static partial class ReportHtmlRenderer
 
         foreach (ManagementTestRow test in r.Tests)
         {
-            builder.Append(Inv,
+            builder.Append(Invariant,
                 $"<tr><td class=\"key\">{Encode(test.Name)}</td><td class=\"num\">{test.Runs}</td><td class=\"num\">{test.Counts.Passed}</td>" +
                 $"<td class=\"num\">{test.Counts.Failed}</td><td class=\"num\">{test.Counts.Skipped}</td><td class=\"num\">{test.Counts.Unclear}</td>" +
                 $"<td class=\"num\">{test.Counts.Broken}</td><td class=\"num\">{test.Counts.Blocked}</td>" +
@@ -614,13 +614,13 @@ public static partial class ReportHtmlRenderer
             string rowClass = string.Join(' ', classes.OfType<string>());
 
             builder.Append(rowClass.Length > 0 ? $"<tr class=\"{rowClass}\">" : "<tr>")
-                .Append(Inv, $"<td class=\"key\">{Local(run.StartedAt)}</td>")
+                .Append(Invariant, $"<td class=\"key\">{Local(run.StartedAt)}</td>")
                 .Append($"<td>{Encode(run.Title)}{(run.Excluded ? " (excluded)" : "")}")
                 .Append(PhaseFailureNotes(failures.Where(f => f.Run == run)))
                 .Append("</td>")
-                .Append(Inv, $"<td>{Encode(run.Device ?? Dash)}</td>")
-                .Append(Inv, $"<td class=\"num\">{run.Counts.Passed}</td><td class=\"num\">{run.Counts.Failed}</td>")
-                .Append(Inv, $"<td class=\"num\">{run.Counts.NotConclusive}</td><td class=\"num\">{run.Counts.Total}</td></tr>");
+                .Append(Invariant, $"<td>{Encode(run.Device ?? Dash)}</td>")
+                .Append(Invariant, $"<td class=\"num\">{run.Counts.Passed}</td><td class=\"num\">{run.Counts.Failed}</td>")
+                .Append(Invariant, $"<td class=\"num\">{run.Counts.NotConclusive}</td><td class=\"num\">{run.Counts.Total}</td></tr>");
         }
 
         builder.Append(TableEnd).Append(PhaseFailureDetails(failures)).Append(Notes(r));
@@ -634,7 +634,7 @@ public static partial class ReportHtmlRenderer
     /// </summary>
     private static List<PhaseFailureRef> PhaseFailureRefs(ManagementReport r) =>
         r.Runs.SelectMany(run => run.PhaseFailures.Select(failure => (Run: run, Failure: failure)))
-            .Select((x, i) => new PhaseFailureRef("F" + (i + 1).ToString(Inv), x.Run, x.Failure)).ToList();
+            .Select((x, i) => new PhaseFailureRef("F" + (i + 1).ToString(Invariant), x.Run, x.Failure)).ToList();
 
     /// <summary>The notes under a run's title, each pointing at its failure's row.</summary>
     private static string PhaseFailureNotes(IEnumerable<PhaseFailureRef> failures)
@@ -645,8 +645,8 @@ public static partial class ReportHtmlRenderer
         {
             builder
                 .Append("<div class=\"phase-note\">")
-                .Append(Inv, $"{failure.Noun} <span class=\"mono\">{Encode(failure.Failure.Name)}</span> {Encode(failure.Failure.Status.ToLowerInvariant())} ")
-                .Append(Inv, $"<a class=\"pf-ref\" href=\"#{failure.Target}\">{failure.Ref}</a>")
+                .Append(Invariant, $"{failure.Noun} <span class=\"mono\">{Encode(failure.Failure.Name)}</span> {Encode(failure.Failure.Status.ToLowerInvariant())} ")
+                .Append(Invariant, $"<a class=\"pf-ref\" href=\"#{failure.Target}\">{failure.Ref}</a>")
                 .Append(Close);
         }
 
@@ -675,9 +675,9 @@ public static partial class ReportHtmlRenderer
                 ? $" {Count(failure.Run.NotRun, "test")} of this run did not run." : "";
 
             builder
-                .Append(Inv, $"<div class=\"phase-failure\" id=\"{failure.Target}\"><span class=\"pf-ref\">{failure.Ref}</span><div>")
-                .Append(Inv, $"<div class=\"pf-head\">{failure.Noun} <span class=\"mono\">{Encode(failure.Failure.Name)}</span> {StatusPill(failure.Failure.Status)}")
-                .Append(Inv, $"<span class=\"muted\"> · {Encode(failure.Run.Title)} · {Local(failure.Run.StartedAt)}</span></div>")
+                .Append(Invariant, $"<div class=\"phase-failure\" id=\"{failure.Target}\"><span class=\"pf-ref\">{failure.Ref}</span><div>")
+                .Append(Invariant, $"<div class=\"pf-head\">{failure.Noun} <span class=\"mono\">{Encode(failure.Failure.Name)}</span> {StatusPill(failure.Failure.Status)}")
+                .Append(Invariant, $"<span class=\"muted\"> · {Encode(failure.Run.Title)} · {Local(failure.Run.StartedAt)}</span></div>")
                 .Append("<div>").Append(Encode((failure.Failure.Reason ?? "No reason was recorded.") + note)).Append(Close)
                 .Append(Close).Append(Close);
         }
@@ -734,12 +734,12 @@ public static partial class ReportHtmlRenderer
             .Append("<div class=\"facts\">")
             .Append(CoverFact("Test period", TestPeriod(r)))
             .Append(CoverFact("Software version", r.Details.SoftwareVersion))
-            .Append(CoverFact("Runs", r.CountedRuns().Count().ToString(Inv)))
+            .Append(CoverFact("Runs", r.CountedRuns().Count().ToString(Invariant)))
             .Append(CoverFact("Pass rate", Rate(r.Totals)))
             .Append(CoverFact("Conclusive", Conclusive(r.Totals)))
             .Append(CoverFact("Devices", Join(r.Devices)))
             .Append(CoverFact("Plans", Join(r.Plans)))
-            .Append(CoverFact("Tests", r.Totals.Total.ToString(Inv)))
+            .Append(CoverFact("Tests", r.Totals.Total.ToString(Invariant)))
             .Append(CoverFact("Appendix", appendixEntries == 0 ? null : $"{appendixEntries} documents"));
 
         foreach ((string key, string? value) in OptionalDetails(r.Details))
@@ -854,7 +854,7 @@ public static partial class ReportHtmlRenderer
         // The page is only linked when the entry has a bundled report and a page was measured for
         // it; otherwise a dash is shown.
         string page = entry is not null && pages is not null && pages.TryGetValue(entry.Id, out int number)
-            ? Link(entry, number.ToString(Inv))
+            ? Link(entry, number.ToString(Invariant))
             : Dash;
 
         // Without a bundled entry, the number prints a dash and the test name is plain text
@@ -895,8 +895,8 @@ public static partial class ReportHtmlRenderer
         int tests = r.Tests.Count(t => t.Counts.PassRateBase > 0);
 
         return tests > 25
-            ? $"Showing the {25.ToString(Inv)} tests with the lowest pass rate of " +
-                $"{tests.ToString(Inv)}. Section {(int)ManagementSection.Tests}, Tests, lists every test."
+            ? $"Showing the {25.ToString(Invariant)} tests with the lowest pass rate of " +
+                $"{tests.ToString(Invariant)}. Section {(int)ManagementSection.Tests}, Tests, lists every test."
             : null!;
     }
 
@@ -906,16 +906,16 @@ public static partial class ReportHtmlRenderer
 
     private static string Cards(TestTally c) =>
         "<div class=\"cards five\">" +
-        Card("Tests", c.Total.ToString(Inv)) +
+        Card("Tests", c.Total.ToString(Invariant)) +
         Card("Pass rate", Rate(c)) +
         Card("Conclusive", Conclusive(c)) +
-        Card("Passed", c.Passed.ToString(Inv)) +
-        Card("Warnings", c.Warnings.ToString(Inv)) +
-        Card("Failed", c.Failed.ToString(Inv)) +
-        Card("Skipped", c.Skipped.ToString(Inv)) +
-        Card("Unclear", c.Unclear.ToString(Inv)) +
-        Card("Broken", c.Broken.ToString(Inv)) +
-        Card("Blocked", c.Blocked.ToString(Inv)) +
+        Card("Passed", c.Passed.ToString(Invariant)) +
+        Card("Warnings", c.Warnings.ToString(Invariant)) +
+        Card("Failed", c.Failed.ToString(Invariant)) +
+        Card("Skipped", c.Skipped.ToString(Invariant)) +
+        Card("Unclear", c.Unclear.ToString(Invariant)) +
+        Card("Broken", c.Broken.ToString(Invariant)) +
+        Card("Blocked", c.Blocked.ToString(Invariant)) +
         Close;
 
     private static string Card(string key, string value) =>
@@ -953,14 +953,14 @@ public static partial class ReportHtmlRenderer
     /// <summary>The text every footer carries: the product and when the file was made.</summary>
     private static string FooterText() => $"Generated with BridaVan Desktop · {Now()}";
 
-    private static string Now() => DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm", Inv);
+    private static string Now() => DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm", Invariant);
 
-    private static string Local(DateTimeOffset at) => at.ToLocalTime().ToString("yyyy-MM-dd HH:mm", Inv);
+    private static string Local(DateTimeOffset at) => at.ToLocalTime().ToString("yyyy-MM-dd HH:mm", Invariant);
 
     /// <summary>Start → end as hh:mm:ss, or null when either end is missing or out of order.</summary>
     private static string Duration(DateTimeOffset? start, DateTimeOffset? end) =>
         start is { } from && end is { } to && to >= from
-            ? (to - from).ToString(@"hh\:mm\:ss", Inv)
+            ? (to - from).ToString(@"hh\:mm\:ss", Invariant)
             : null!;
 
     /// <summary>Encodes text for HTML — the reports carry test names, reasons and paths.</summary>

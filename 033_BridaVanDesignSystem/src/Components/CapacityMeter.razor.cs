@@ -23,7 +23,7 @@ public class CapacityMeter : ComponentBase
     /// <summary>
     /// Invariant culture keeps the numbers free of locale digit grouping or other digit forms.
     /// </summary>
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     // Cap the drawn waiting lanes: a surge of 40 waiting devices must not grow the stack without
     // bound. The aria-label still states the true count; the lanes just stop adding information past
@@ -59,8 +59,8 @@ public class CapacityMeter : ComponentBase
         builder.OpenComponent<Stat>(3);
         // Stat shows the in-use count; the Unit text reads "of 8 agents" for Limit 8 and Noun
         // "agents".
-        builder.AddComponentParameter(4, "Value", InUse.ToString(Inv));
-        builder.AddComponentParameter(5, "Unit", "of " + Limit.ToString(Inv) + " " + Noun);
+        builder.AddComponentParameter(4, "Value", InUse.ToString(Invariant));
+        builder.AddComponentParameter(5, "Unit", "of " + Limit.ToString(Invariant) + " " + Noun);
         builder.CloseComponent();
 
         builder.AddMarkupContent(6, "\n    ");

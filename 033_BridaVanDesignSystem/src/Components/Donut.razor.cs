@@ -17,7 +17,7 @@ public class Donut : ComponentBase
     /// <summary>
     /// Invariant culture keeps the dasharray a plain integer that SVG can parse in any locale.
     /// </summary>
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     /// <summary>The 0–100 share the arc fills and the center numeral reads; null when there is no value.</summary>
     [Parameter, EditorRequired] public int? Percent { get; set; }
@@ -59,7 +59,7 @@ public class Donut : ComponentBase
             builder.AddAttribute(16, "stroke-width", "3.4");
             // Percent 72 gives "72 100": a 72-unit dash and a 100-unit gap, so the arc covers 72%
             // of the ring. The value is not clamped, so one over 100 draws a full ring.
-            builder.AddAttribute(17, "stroke-dasharray", arc.ToString(Inv) + " 100");
+            builder.AddAttribute(17, "stroke-dasharray", arc.ToString(Invariant) + " 100");
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -71,7 +71,7 @@ public class Donut : ComponentBase
         if (Percent is int percent)
         {
             // The numeral uses the same Percent as the arc, so readout and ring always match.
-            builder.AddContent(21, percent.ToString(Inv));
+            builder.AddContent(21, percent.ToString(Invariant));
             builder.AddMarkupContent(22, "<span class=\"bridavan-donut__unit\">%</span>");
         }
         else

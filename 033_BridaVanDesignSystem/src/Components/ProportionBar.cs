@@ -10,7 +10,7 @@ namespace BridaVan.DesignSystem.Components;
 /// </summary>
 public class ProportionBar : ComponentBase
 {
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     [Parameter, EditorRequired] public IReadOnlyList<BarSegment> Segments { get; set; } = [];
     /// <summary>A thinner bar, for rows.</summary>
@@ -34,7 +34,7 @@ public class ProportionBar : ComponentBase
         {
             builder.OpenElement(7, "span");
             builder.AddAttribute(8, "class", "bridavan-proportion__segment " + StatusTones.CssClass(segment.Tone));
-            builder.AddAttribute(9, "style", "width:" + (segment.Count * 100.0 / total).ToString("0.##", Inv) + "%");
+            builder.AddAttribute(9, "style", "width:" + (segment.Count * 100.0 / total).ToString("0.##", Invariant) + "%");
             builder.AddAttribute(10, "title", segment.Label);
             builder.CloseElement();
         }

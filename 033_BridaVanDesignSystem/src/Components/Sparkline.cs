@@ -10,7 +10,7 @@ namespace BridaVan.DesignSystem.Components;
 /// </summary>
 public class Sparkline : ComponentBase
 {
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     private const double Width = 100;
     private const double Height = 24;
 
@@ -27,7 +27,7 @@ public class Sparkline : ComponentBase
         return string.Join(" ", Values.Select((v, i) =>
         {
             var y = top <= 0 ? Height : Height - Math.Clamp(v / top, 0, 1) * Height;
-            return (i * step).ToString("0.##", Inv) + "," + y.ToString("0.##", Inv);
+            return (i * step).ToString("0.##", Invariant) + "," + y.ToString("0.##", Invariant);
         }));
     }
 
@@ -35,7 +35,7 @@ public class Sparkline : ComponentBase
     {
         builder.OpenElement(0, "svg");
         builder.AddAttribute(1, "class", "bridavan-sparkline");
-        builder.AddAttribute(2, "viewBox", $"0 0 {Width.ToString(Inv)} {Height.ToString(Inv)}");
+        builder.AddAttribute(2, "viewBox", $"0 0 {Width.ToString(Invariant)} {Height.ToString(Invariant)}");
         builder.AddAttribute(3, "preserveAspectRatio", "none");
         builder.AddAttribute(4, "role", "img");
         builder.AddAttribute(5, "aria-label", AriaLabel);

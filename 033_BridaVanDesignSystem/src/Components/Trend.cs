@@ -10,7 +10,7 @@ namespace BridaVan.DesignSystem.Components;
 /// </summary>
 public class Trend : ComponentBase
 {
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     [Parameter, EditorRequired] public int Value { get; set; }
     [Parameter, EditorRequired] public int Previous { get; set; }
@@ -25,7 +25,7 @@ public class Trend : ComponentBase
         builder.AddAttribute(1, "class", $"bridavan-trend {Class}");
         builder.OpenElement(2, "span");
         builder.AddAttribute(3, "class", "bridavan-trend__value");
-        builder.AddContent(4, Value.ToString(Inv));
+        builder.AddContent(4, Value.ToString(Invariant));
         builder.CloseElement();
         builder.OpenElement(5, "span");
         // A rise reads in the pass tone, a fall in the fail tone, no change stays neutral.
@@ -33,8 +33,8 @@ public class Trend : ComponentBase
             change > 0 ? StatusTone.Pass : change < 0 ? StatusTone.Fail : StatusTone.Neutral));
         var arrow = change > 0 ? "↑" : change < 0 ? "↓" : "→";
         // No share of a previous count of zero: the change is shown alone.
-        var share = Previous == 0 ? "" : $" ({Math.Round(Math.Abs(change) * 100.0 / Previous).ToString(Inv)}%)";
-        builder.AddContent(7, $"{arrow} {Math.Abs(change).ToString(Inv)}{share}");
+        var share = Previous == 0 ? "" : $" ({Math.Round(Math.Abs(change) * 100.0 / Previous).ToString(Invariant)}%)";
+        builder.AddContent(7, $"{arrow} {Math.Abs(change).ToString(Invariant)}{share}");
         builder.CloseElement();
         if (!string.IsNullOrEmpty(PreviousPeriod))
         {

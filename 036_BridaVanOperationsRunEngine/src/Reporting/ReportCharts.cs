@@ -14,7 +14,7 @@ namespace BridaVan.Operations.Run.Engine.Reporting;
 /// </summary>
 public static class ReportCharts
 {
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     private static readonly int[] PercentGrid = [0, 25, 50, 75, 100];
 
@@ -110,8 +110,8 @@ public static class ReportCharts
         {
             // For example, 50% gives 200 + 428×50/100 = 414.
             var x = LabelColumn + (barWidth * percent / (double)PercentScale);
-            chart.Append(Inv, $"""<line class="c-grid" x1="{x:0.#}" y1="{RowsTop - GridOverhang}" x2="{x:0.#}" y2="{height}"/>""");
-            chart.Append(Inv, $"""<text class="c-tick" x="{x:0.#}" y="{RowsTop - PercentTickLift}" text-anchor="middle">{percent}%</text>""");
+            chart.Append(Invariant, $"""<line class="c-grid" x1="{x:0.#}" y1="{RowsTop - GridOverhang}" x2="{x:0.#}" y2="{height}"/>""");
+            chart.Append(Invariant, $"""<text class="c-tick" x="{x:0.#}" y="{RowsTop - PercentTickLift}" text-anchor="middle">{percent}%</text>""");
         }
 
         for (var i = 0; i < drawn.Count; i++)
@@ -142,17 +142,17 @@ public static class ReportCharts
         var broken = barWidth * row.Counts.Broken / denominator;
         var barTop = y + RowBarTop;
 
-        sb.Append(Inv, $"""<g><title>{WebUtility.HtmlEncode(row.Name)}: {row.Counts.Passed} passed, {row.Counts.Failed} failed, {row.Counts.Broken} broken</title>""");
+        sb.Append(Invariant, $"""<g><title>{WebUtility.HtmlEncode(row.Name)}: {row.Counts.Passed} passed, {row.Counts.Failed} failed, {row.Counts.Broken} broken</title>""");
         // The name is clipped before encoding, so the cut counts characters of the name rather
         // than entity text.
-        sb.Append(Inv, $"""<text class="c-label" x="0" y="{y + RowTextBaseline}">{WebUtility.HtmlEncode(Clip(row.Name))}</text>""");
-        sb.Append(Inv, $"""<rect class="c-track" x="{LabelColumn}" y="{barTop}" width="{barWidth}" height="{RowBarHeight}"/>""");
-        sb.Append(Inv, $"""<rect class="c-pass" x="{LabelColumn}" y="{barTop}" width="{passed:0.##}" height="{RowBarHeight}"/>""");
-        sb.Append(Inv, $"""<rect class="c-fail" x="{LabelColumn + passed:0.##}" y="{barTop}" width="{failed:0.##}" height="{RowBarHeight}"/>""");
-        sb.Append(Inv, $"""<rect class="c-broken" x="{LabelColumn + passed + failed:0.##}" y="{barTop}" width="{broken:0.##}" height="{RowBarHeight}"/>""");
+        sb.Append(Invariant, $"""<text class="c-label" x="0" y="{y + RowTextBaseline}">{WebUtility.HtmlEncode(Clip(row.Name))}</text>""");
+        sb.Append(Invariant, $"""<rect class="c-track" x="{LabelColumn}" y="{barTop}" width="{barWidth}" height="{RowBarHeight}"/>""");
+        sb.Append(Invariant, $"""<rect class="c-pass" x="{LabelColumn}" y="{barTop}" width="{passed:0.##}" height="{RowBarHeight}"/>""");
+        sb.Append(Invariant, $"""<rect class="c-fail" x="{LabelColumn + passed:0.##}" y="{barTop}" width="{failed:0.##}" height="{RowBarHeight}"/>""");
+        sb.Append(Invariant, $"""<rect class="c-broken" x="{LabelColumn + passed + failed:0.##}" y="{barTop}" width="{broken:0.##}" height="{RowBarHeight}"/>""");
         // The rate ends at 680 and the count ends at the right edge, 720.
-        sb.Append(Inv, $"""<text class="c-rate" x="{Width - RateCountGap}" y="{y + RowTextBaseline}" text-anchor="end">{row.Counts.PassRate}%</text>""");
-        sb.Append(Inv, $"""<text class="c-count" x="{Width}" y="{y + RowTextBaseline}" text-anchor="end">{row.Counts.Passed}/{row.Counts.Executed}</text></g>""");
+        sb.Append(Invariant, $"""<text class="c-rate" x="{Width - RateCountGap}" y="{y + RowTextBaseline}" text-anchor="end">{row.Counts.PassRate}%</text>""");
+        sb.Append(Invariant, $"""<text class="c-count" x="{Width}" y="{y + RowTextBaseline}" text-anchor="end">{row.Counts.Passed}/{row.Counts.Executed}</text></g>""");
     }
 
     /// <summary>Executions and passes per day over the report's period.</summary>
@@ -181,10 +181,10 @@ public static class ReportCharts
 
             // SVG paints in document order. Fills go first so that the lines stay visible, and the
             // passed line is drawn last, on top.
-            chart.Append(Inv, $"""<path class="a-pass" d="{Area(passed, plot.Bottom)}"/>""");
-            chart.Append(Inv, $"""<path class="a-fail" d="{Band(executed, passed)}"/>""");
-            chart.Append(Inv, $"""<path class="l-fail" d="{Line(executed)}"/>""");
-            chart.Append(Inv, $"""<path class="l-pass" d="{Line(passed)}"/>""");
+            chart.Append(Invariant, $"""<path class="a-pass" d="{Area(passed, plot.Bottom)}"/>""");
+            chart.Append(Invariant, $"""<path class="a-fail" d="{Band(executed, passed)}"/>""");
+            chart.Append(Invariant, $"""<path class="l-fail" d="{Line(executed)}"/>""");
+            chart.Append(Invariant, $"""<path class="l-pass" d="{Line(passed)}"/>""");
 
             // Dots come after the lines so that they sit on top of them.
             AppendDots(chart, days, executed, passed);
@@ -205,8 +205,8 @@ public static class ReportCharts
             var value = plot.Max * i / GridLines;
             // SVG y grows downward, so values rise from `Bottom`.
             var y = plot.Bottom - (plot.Height * i / (double)GridLines);
-            sb.Append(Inv, $"""<line class="{(i == 0 ? "c-axis" : "c-grid")}" x1="{plot.Left}" y1="{y:0.#}" x2="{plot.Left + plot.Span}" y2="{y:0.#}"/>""");
-            sb.Append(Inv, $"""<text class="c-tick" x="{plot.Left - AxisTextPadding:0.#}" y="{y + TickBaselineShift:0.#}" text-anchor="end">{value}</text>""");
+            sb.Append(Invariant, $"""<line class="{(i == 0 ? "c-axis" : "c-grid")}" x1="{plot.Left}" y1="{y:0.#}" x2="{plot.Left + plot.Span}" y2="{y:0.#}"/>""");
+            sb.Append(Invariant, $"""<text class="c-tick" x="{plot.Left - AxisTextPadding:0.#}" y="{y + TickBaselineShift:0.#}" text-anchor="end">{value}</text>""");
         }
     }
 
@@ -221,9 +221,9 @@ public static class ReportCharts
                 continue;
             }
 
-            sb.Append(Inv, $"""<g><title>{days[i].Date:yyyy-MM-dd}: {days[i].Passed} of {days[i].Executed} passed</title>""");
-            sb.Append(Inv, $"""<circle class="dot-fail" cx="{executed[i].X:0.##}" cy="{executed[i].Y:0.##}" r="{DotRadius}"/>""");
-            sb.Append(Inv, $"""<circle class="dot-pass" cx="{passed[i].X:0.##}" cy="{passed[i].Y:0.##}" r="{DotRadius}"/></g>""");
+            sb.Append(Invariant, $"""<g><title>{days[i].Date:yyyy-MM-dd}: {days[i].Passed} of {days[i].Executed} passed</title>""");
+            sb.Append(Invariant, $"""<circle class="dot-fail" cx="{executed[i].X:0.##}" cy="{executed[i].Y:0.##}" r="{DotRadius}"/>""");
+            sb.Append(Invariant, $"""<circle class="dot-pass" cx="{passed[i].X:0.##}" cy="{passed[i].Y:0.##}" r="{DotRadius}"/></g>""");
         }
     }
 
@@ -235,29 +235,29 @@ public static class ReportCharts
         var step = Math.Max(1, (int)Math.Ceiling(days.Count / (double)MaxDayLabels));
         for (var i = 0; i < days.Count; i += step)
         {
-            sb.Append(Inv, $"""<text class="c-tick" x="{plot.X(i):0.#}" y="224" text-anchor="middle">{days[i].Date:MMM d}</text>""");
+            sb.Append(Invariant, $"""<text class="c-tick" x="{plot.X(i):0.#}" y="224" text-anchor="middle">{days[i].Date:MMM d}</text>""");
         }
     }
 
     private static string Line(List<(double X, double Y)> points)
-        => string.Join(" ", points.Select((p, i) => string.Create(Inv, $"{(i == 0 ? "M" : "L")}{p.X:0.##},{p.Y:0.##}")));
+        => string.Join(" ", points.Select((p, i) => string.Create(Invariant, $"{(i == 0 ? "M" : "L")}{p.X:0.##},{p.Y:0.##}")));
 
     /// <summary>
     /// Needs at least one point. It is called only when there are days.
     /// </summary>
     private static string Area(List<(double X, double Y)> points, double bottom)
-        => string.Create(Inv, $"{Line(points)} L{points[^1].X:0.##},{bottom:0.##} L{points[0].X:0.##},{bottom:0.##} Z");
+        => string.Create(Invariant, $"{Line(points)} L{points[^1].X:0.##},{bottom:0.##} L{points[0].X:0.##},{bottom:0.##} Z");
 
     /// <summary>The space between two point series, as one closed path for fill.</summary>
     private static string Band(List<(double X, double Y)> upper, List<(double X, double Y)> lower)
-        => $"{Line(upper)} {string.Join(" ", lower.Reverse<(double X, double Y)>().Select(p => string.Create(Inv, $"L{p.X:0.##},{p.Y:0.##}")))} Z";
+        => $"{Line(upper)} {string.Join(" ", lower.Reverse<(double X, double Y)>().Select(p => string.Create(Invariant, $"L{p.X:0.##},{p.Y:0.##}")))} Z";
 
     private static StringBuilder Open(int height, string label)
     {
         var sb = new StringBuilder();
         // Coordinates live in the fixed 720-wide viewBox, and `width="100%"` scales that to the
         // container.
-        sb.Append(Inv, $"""<svg xmlns="http://www.w3.org/2000/svg" viewBox="0 0 {Width} {height}" width="100%" role="img" aria-label="{label}">""");
+        sb.Append(Invariant, $"""<svg xmlns="http://www.w3.org/2000/svg" viewBox="0 0 {Width} {height}" width="100%" role="img" aria-label="{label}">""");
         sb.Append(Style);
         return sb;
     }
@@ -276,8 +276,8 @@ public static class ReportCharts
         var x = 0.0;
         foreach (var (cssClass, label) in entries)
         {
-            sb.Append(Inv, $"""<rect class="{cssClass}" x="{x:0.#}" y="3" width="{LegendMarkSize}" height="{LegendMarkSize}" rx="2"/>""");
-            sb.Append(Inv, $"""<text class="c-legend" x="{x + LegendMarkSize + LegendTextGap:0.#}" y="{LegendBaseline}">{label}</text>""");
+            sb.Append(Invariant, $"""<rect class="{cssClass}" x="{x:0.#}" y="3" width="{LegendMarkSize}" height="{LegendMarkSize}" rx="2"/>""");
+            sb.Append(Invariant, $"""<text class="c-legend" x="{x + LegendMarkSize + LegendTextGap:0.#}" y="{LegendBaseline}">{label}</text>""");
             // Text width is estimated at six units per character. For example, "Passed" advances x
             // by 10 + 6 + 36 + 18 = 70.
             x += LegendMarkSize + LegendTextGap + (label.Length * TextAdvance) + GapWidth;

@@ -230,7 +230,7 @@ public class LiveMarkdownEditor : ComponentBase, IAsyncDisposable
     private bool _revealSelected;
 
 
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     /// <remarks>
     /// Reloads the slash catalog and pushes the reference labels to the editor.
@@ -333,10 +333,10 @@ public class LiveMarkdownEditor : ComponentBase, IAsyncDisposable
     {
         // Invariant culture keeps the decimal point a dot, e.g. 12.5 stays "12.5px" rather than
         // "12,5px" under a comma culture.
-        var atLeft = $"left:{_slashX.ToString(Inv)}px";
+        var atLeft = $"left:{_slashX.ToString(Invariant)}px";
         return _slashAbove
-            ? $"{atLeft}; bottom:{_slashY.ToString(Inv)}px"
-            : $"{atLeft}; top:{_slashY.ToString(Inv)}px";
+            ? $"{atLeft}; bottom:{_slashY.ToString(Invariant)}px"
+            : $"{atLeft}; top:{_slashY.ToString(Invariant)}px";
     }
 
     /// <remarks>

@@ -483,7 +483,7 @@ public class Dashboard : ComponentBase, IDisposable
                 __builder.AddComponentParameter(217, "Title", "Test suite");
                 __builder.AddAttribute(218, "ChildContent", (RenderFragment)((__builder2) => {
                     __builder2.OpenComponent<BridaVan.DesignSystem.Components.Stat>(219);
-                    __builder2.AddComponentParameter(220, "Value", TotalTests.ToString(Inv));
+                    __builder2.AddComponentParameter(220, "Value", TotalTests.ToString(Invariant));
                     __builder2.AddComponentParameter(221, "Unit", TotalTests == 1 ? "test" : "tests");
                     __builder2.CloseComponent();
                     __builder2.OpenComponent<BridaVan.DesignSystem.Components.ProportionBar>(223);
@@ -503,7 +503,7 @@ public class Dashboard : ComponentBase, IDisposable
                         __builder2.OpenElement(228, "div");
                         __builder2.AddAttribute(229, "class", "flex items-baseline gap-2");
                         __builder2.OpenComponent<BridaVan.DesignSystem.Components.Stat>(230);
-                        __builder2.AddComponentParameter(231, "Value", AvgPassRate.ToString("0", Inv));
+                        __builder2.AddComponentParameter(231, "Value", AvgPassRate.ToString("0", Invariant));
                         __builder2.AddComponentParameter(232, "Unit", "% avg");
                         __builder2.CloseComponent();
                         __builder2.OpenElement(234, "span");
@@ -600,7 +600,7 @@ public class Dashboard : ComponentBase, IDisposable
                     __builder2.AddComponentParameter(284, "Text", "Activity");
                     __builder2.CloseComponent();
                     __builder2.OpenComponent<BridaVan.DesignSystem.Components.Stat>(286);
-                    __builder2.AddComponentParameter(287, "Value", _runs.Count.ToString(Inv));
+                    __builder2.AddComponentParameter(287, "Value", _runs.Count.ToString(Invariant));
                     __builder2.AddComponentParameter(288, "Unit", _runs.Count == 1 ? "run" : "runs");
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(290, "<div class=\"text-xs text-muted-foreground mt-auto\">No runs in flight, none scheduled.</div>");
@@ -812,7 +812,7 @@ public class Dashboard : ComponentBase, IDisposable
         __builder.CloseElement();
     }
 
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     /// <summary>
     /// Composition parts from a RunStats summary; each part is rendered as the count in
@@ -1226,7 +1226,7 @@ public class Dashboard : ComponentBase, IDisposable
     static string RowLabel(string status) => TestOutcomes.FromReportVerdict(status) is { } o ? TestOutcomeDisplay.ConvoLabel(o) : status;
 
     /// <summary>Run date as "May 20, 03:13".</summary>
-    static string TimeLabel(RunStats run) => RunTime(run) is { } t ? t.ToString("MMM d, HH:mm", Inv) : run.Folder;
+    static string TimeLabel(RunStats run) => RunTime(run) is { } t ? t.ToString("MMM d, HH:mm", Invariant) : run.Folder;
 
     /// <summary>A run's start: its own timestamp, else the folder's creation time.</summary>
     static DateTimeOffset? RunTime(RunStats run)
