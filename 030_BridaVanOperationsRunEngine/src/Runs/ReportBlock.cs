@@ -35,10 +35,10 @@ public sealed record ReportBlock(
 {
     public static ReportBlock System(string text) => new("system", Text: text);
     /// <summary>
-    /// Narr maps false flags to null rather than false, so Think and Strong are set only when true;
+    /// Narration maps false flags to null rather than false, so Think and Strong are set only when true;
     /// a consumer that omits nulls sees the flag only on strong or thinking narration.
     /// </summary>
-    public static ReportBlock Narr(string who, string text, bool strong = false, bool think = false, string? tok = null) =>
+    public static ReportBlock Narration(string who, string text, bool strong = false, bool think = false, string? tok = null) =>
         new("narr", who, text, think ? true : null, strong ? true : null, Tok: tok);
     public static ReportBlock Truncation(string text, string? tok = null) => new("truncation", Text: text, Tok: tok);
     public static ReportBlock Notice(string text) => new("notice", Text: text);

@@ -331,7 +331,7 @@ public static class RunReportModelBuilder
         {
             // A user message wrapped as act: "..." shows only the quoted text; the prefix is
             // stripped only when the closing quote is last.
-            return ReportBlock.Narr("User", StripActPrefix(AsString(row.Content)), strong: true);
+            return ReportBlock.Narration("User", StripActPrefix(AsString(row.Content)), strong: true);
         }
 
         if (IsRole(row, "error"))
@@ -453,10 +453,10 @@ public static class RunReportModelBuilder
         switch (type)
         {
             case "thinking":
-                AppendNarr(blocks, StringProperty(block, "thinking"), think: true, tok);
+                AppendNarration(blocks, StringProperty(block, "thinking"), think: true, tok);
                 break;
             case "text":
-                AppendNarr(blocks, StringProperty(block, "text"), false, tok);
+                AppendNarration(blocks, StringProperty(block, "text"), false, tok);
                 break;
             case "tool_use":
                 // Every tool_use counts as a guidance step, whether or not a result was found for
@@ -468,11 +468,11 @@ public static class RunReportModelBuilder
         }
     }
 
-    private static void AppendNarr(List<ReportBlock> blocks, string text, bool think, Func<string?> tok)
+    private static void AppendNarration(List<ReportBlock> blocks, string text, bool think, Func<string?> tok)
     {
         if (text.Length > 0)
         {
-            blocks.Add(ReportBlock.Narr("Agent", text, think: think, tok: tok()));
+            blocks.Add(ReportBlock.Narration("Agent", text, think: think, tok: tok()));
         }
     }
 

@@ -274,7 +274,7 @@ public static class RunReportModelBuilder
 
         if (IsRole(row, "User"))
         {
-            return ReportBlock.Narr("User", StripActPrefix(AsString(row.Content)), user: true);
+            return ReportBlock.Narration("User", StripActPrefix(AsString(row.Content)), user: true);
         }
 
         if (IsRole(row, "error"))
@@ -358,7 +358,7 @@ public static class RunReportModelBuilder
         foreach (var block in content.EnumerateArray())
         {
             // The callback hands out the turn's token label once, to the first block actually
-            // emitted. Empty text blocks skip AppendNarr's tok() call, so they do not use up the
+            // emitted. Empty text blocks skip AppendNarration's tok() call, so they do not use up the
             // label.
             AppendContentBlock(block, results, blocks, ref steps, () =>
             {
@@ -385,11 +385,11 @@ public static class RunReportModelBuilder
         switch (block.TryGetProperty("type", out var type) ? type.GetString() : null)
         {
             case "thinking":
-                AppendNarr(blocks, StringProperty(block, "thinking"), think: true, tok);
+                AppendNarration(blocks, StringProperty(block, "thinking"), think: true, tok);
                 break;
 
             case "text":
-                AppendNarr(blocks, StringProperty(block, "text"), think: false, tok);
+                AppendNarration(blocks, StringProperty(block, "text"), think: false, tok);
                 break;
 
             case "tool_use":
@@ -400,11 +400,11 @@ public static class RunReportModelBuilder
         }
     }
 
-    private static void AppendNarr(List<ReportBlock> blocks, string text, bool think, Func<string?> tok)
+    private static void AppendNarration(List<ReportBlock> blocks, string text, bool think, Func<string?> tok)
     {
         if (text.Length != 0)
         {
-            blocks.Add(ReportBlock.Narr("Agent", text, think: think, tok: tok()));
+            blocks.Add(ReportBlock.Narration("Agent", text, think: think, tok: tok()));
         }
     }
 
