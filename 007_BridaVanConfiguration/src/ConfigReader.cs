@@ -114,8 +114,8 @@ internal static class ConfigReader
     /// An invalid-configuration error can carry several reasons; they are joined so the warning
     /// shows them all.
     /// </summary>
-    private static string Reason(Exception ex) => ex is ConfigInvalidException cie
-        ? string.Join("; ", cie.Errors.Select(e => e.Reason))
+    private static string Reason(Exception ex) => ex is ConfigInvalidException invalid
+        ? string.Join("; ", invalid.Errors.Select(e => e.Reason))
         : ex.Message;
 
     private static JsonNode? ResolveValue(ConfigField field, IReadOnlyList<ConfigReference.Part> parts,

@@ -20,10 +20,10 @@ public static partial class ReportJUnit
     /// One test as it stood in this run — single case, with the evidence attached.
     public static string ExecutionReport(ExecutionReportDocument doc, string runDir)
     {
-        var jcase = new JUnitCase(doc.Test, doc.File ?? doc.Run.Folder, doc.Status, doc.Reason,
+        var junitCase = new JUnitCase(doc.Test, doc.File ?? doc.Run.Folder, doc.Status, doc.Reason,
             doc.StartedAt is { } from && doc.EndedAt is { } to && to >= from ? to - from : null,
             doc.Markdown ?? null, doc.Markdown is { } m ? Screenshots(m, Path.Combine(runDir, doc.Test)) : null);
-        return JUnitXml.Write(doc.Run.Folder, [new JUnitSuite(SuiteName(doc.Run), doc.Run.StartedAt, [jcase], Properties(doc.Run))]);
+        return JUnitXml.Write(doc.Run.Folder, [new JUnitSuite(SuiteName(doc.Run), doc.Run.StartedAt, [junitCase], Properties(doc.Run))]);
     }
 
     /// Management spans many runs: one suite each, so every run keeps its own counts,

@@ -91,13 +91,13 @@ public sealed class TeammateInvites
         AddPending();
         // The addresses are copied up front because SendOneAsync replaces entries in _invites
         // while the loop runs.
-        var tosend = _invites.Where(ToSend).Select(i => i.Address).ToList();
+        var recipients = _invites.Where(ToSend).Select(i => i.Address).ToList();
         // With nothing to send no round is reported, so Sent never fires with zero requested.
-        if (tosend.Count == 0) return;
+        if (recipients.Count == 0) return;
         var ends = new List<CallEnd>();
         // Invites go out strictly one after another, each updating its own entry before the next
         // starts.
-        foreach (var address in tosend)
+        foreach (var address in recipients)
             ends.Add(await SendOneAsync(address, invite, changed));
         Sent?.Invoke(BatchOf(ends, false));
     }
