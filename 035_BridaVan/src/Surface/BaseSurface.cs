@@ -8,9 +8,7 @@ namespace BridaVan.Surface;
 /// Base of a surface: a set of targets and the tools that act on them, whose changes
 /// are announced to the registered hooks.
 /// </summary>
-#pragma warning disable MAAIW001, MA0048
 public abstract class BaseSurface : ISurface, IAsyncDisposable
-#pragma warning restore MAAIW001, MA0048
 {
 	/// <inheritdoc/>
 	public string Description { get; init; } = "";
