@@ -48,7 +48,7 @@ public sealed record RunSessionRequest
 		init;
 	}
 
-	/// <summary>Only truncation (AIZ-261); <see langword="null"/> keeps the SDK default.</summary>
+	/// <summary>Only truncation; <see langword="null"/> keeps the SDK default.</summary>
 	public ITruncationStrategy? Truncation
 	{
 		get;
@@ -113,7 +113,7 @@ public sealed record RunSessionRequest
 		init;
 	} = true;
 
-	/// <summary>Desktop usage-analytics sink (<see cref="BridaVan.Operations.Run.Engine.Analytics"/>, AIZ-71).</summary>
+	/// <summary>Desktop usage-analytics sink (<see cref="BridaVan.Operations.Run.Engine.Analytics"/>).</summary>
 	public IDesktopAnalytics Analytics
 	{
 		get;

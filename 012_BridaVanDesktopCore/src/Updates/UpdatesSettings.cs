@@ -7,7 +7,7 @@ using BridaVan.Shared.Storage;
 
 namespace BridaVan.Desktop.Core.Updates;
 
-/// <summary>Update preferences (FR-NOT-005), global.</summary>
+/// <summary>Update preferences, global.</summary>
 [ConfigKey("updates")]
 [Scopes(PersistenceScope.User, PersistenceScope.Local, Default = PersistenceScope.Local)]
 public sealed record UpdatesConfig :

@@ -55,7 +55,7 @@ public sealed class InFlightGuide
 
     /// <summary>
     /// How many of the most recent trace screenshots ride along with the judge — the "staring at the
-    /// screen" half (plan-as-guidance.md § "live UI trace"). The judgment is relative
+    /// screen" half of the live UI trace. The judgment is relative
     /// (is this still changing?), so the tail suffices and vlm cost stays bounded: the final screen
     /// plus a few before it.
     /// </summary>

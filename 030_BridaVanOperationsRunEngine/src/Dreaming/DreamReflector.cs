@@ -7,7 +7,7 @@ using BridaVan.Models;
 namespace BridaVan.Operations.Run.Engine.Dreaming;
 
 /// <summary>
-/// The reflection stage (DESIGN §5): reads one recorded run — its transcript, outcome,
+/// The reflection stage: reads one recorded run — its transcript, outcome,
 /// and issues — and labels its worth-remembering moments. The observations it returns
 /// are what the dream proposal step mines.
 /// </summary>

@@ -74,7 +74,7 @@ public static class ManagementReportBuilder
 
     /// <summary>
     /// When the run happened. The run's own clock, not the folder's — that is recreated from
-    /// the apply/control date when the results are moved into it (§4.4), so a week-old control
+    /// the apply/control date when the results are moved into it, so a week-old control
     /// batch would be dated the day it was moved. Falls back to the folder start for a run
     /// meta.json has since vanished from.
     /// </summary>
@@ -159,7 +159,7 @@ public static class ManagementReportBuilder
             RunNameFilter: request.RunName is { Length: > 0 } name ? name : null);
     }
 
-    /// <summary>Date, run name and filters are all ANDed (§9.4), so one failure drops the run.</summary>
+    /// <summary>Date, run name and filters are all ANDed, so one failure drops the run.</summary>
     static bool InRange(ManagementRunRecord run, ManagementReportRequest request)
     {
         // Dates compare in local time, so a run started just after midnight UTC may fall on the
@@ -184,7 +184,7 @@ public static class ManagementReportBuilder
     static List<string> Distinct(IEnumerable<string?> values) =>
         values.OfType<string>().Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
 
-    /// <summary>One row per test name, over every included run containing it (§9.2).</summary>
+    /// <summary>One row per test name, over every included run containing it.</summary>
     static List<ManagementTestRow> TestRows(List<ManagementRunRecord> runs) =>
         runs.SelectMany(run => run.Tests.Select(test => (Run: run, Test: test)))
             .GroupBy(x => x.Test.Name, StringComparer.Ordinal)
@@ -216,7 +216,7 @@ public static class ManagementReportBuilder
 
     /// <summary>
     /// One point per calendar day between the report's From and To. Long ranges are
-    /// capped at 365 days, measured back from To (§11).
+    /// capped at 365 days, measured back from To.
     /// </summary>
     static List<ManagementDay> Days(List<ManagementRunRecord> runs, ManagementReportRequest request)
     {

@@ -6,9 +6,9 @@ namespace BridaVan.Operations.Run.Engine.Reporting;
 /// Turns a <see cref="ManagementReport"/> into PDF bytes.
 /// </summary>
 /// <remarks>
-/// The run appendix (§10.5) is rendered twice: once on its own to learn how many pages each
+/// The run appendix is rendered twice: once on its own to learn how many pages each
 /// run takes, then for real with every detail protocol's first page known — the document
-/// outline points at those pages, and they cannot move later (§10.6).
+/// outline points at those pages, and they cannot move later.
 /// </remarks>
 public static class ManagementReportPdf
 {

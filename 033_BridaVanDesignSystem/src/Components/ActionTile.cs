@@ -7,8 +7,8 @@ using Microsoft.AspNetCore.Components.Web;
 namespace BridaVan.DesignSystem.Components;
 
 /// <summary>
-/// A tappable card-like action — <c>askit-work__tile</c> / the Onboarding menu row
-/// (CLI5 §03.1, §08.2). The <i>command tile</i> is the <c>Primary</c> one; the rest are
+/// A tappable card-like action — <c>askit-work__tile</c> / the Onboarding menu row.
+/// The <i>command tile</i> is the <c>Primary</c> one; the rest are
 /// secondary. Renders a <c>button</c>, or an anchor when <see cref="Href"/> is set (e.g.
 /// "open a docs site" — the row IS the affordance).
 /// </summary>
@@ -48,7 +48,7 @@ public class ActionTile : ComponentBase
     /// <summary>Render as a link. The tile is then an anchor, not a button.</summary>
     [Parameter] public string? Href { get; set; }
 
-    /// <summary>Open the link in a new tab. Always pairs with a leading "open" cue (§08.2).</summary>
+    /// <summary>Open the link in a new tab. Always pairs with a leading "open" cue.</summary>
     [Parameter] public bool External { get; set; }
 
     /// <summary>Stacked layout with a larger icon — used in the Onboarding menu's two-column row.</summary>

@@ -9,7 +9,7 @@ namespace BridaVan.DesignSystem.Components;
 
 /// <summary>
 /// The app's main window rail — the collapsed-by-default navigation column for an
-/// ASC-style desktop shell (CLI5 §18.5 re-aimed at the desktop window).
+/// ASC-style desktop shell.
 /// </summary>
 /// <example>
 /// <code>

@@ -7,12 +7,11 @@ namespace BridaVan.DesignSystem.Components;
 
 /// <summary>
 /// A collapsible region with a caret trigger — <c>askit-disclosure__trigger</c> and the
-/// Code-gate region (CLI5 §06.1, §11.2, §14.1).
+/// Code-gate region.
 /// </summary>
 /// <remarks>
 /// Not a <c>BbCollapsible</c>: that primitive gives no caret, label cycling, or flush
-/// variant, and the Code-gate region is the only disclosure this port needs — CLI5 does not
-/// specify caret behaviour generically.
+/// variant, and the Code-gate region is the only disclosure this port needs.
 /// </remarks>
 /// <example>
 /// <code>
@@ -31,7 +30,7 @@ public class Disclosure : ComponentBase
 
     /// <summary>
     /// Text shown while <see cref="Open"/> is true, in place of <see cref="Label"/>
-    /// (CLI5 §06.1: "Code details  /  Hide details"). <c>null</c> keeps the label fixed.
+    /// (e.g. "Code details  /  Hide details"). <c>null</c> keeps the label fixed.
     /// </summary>
     [Parameter] public string? OpenLabel { get; set; }
 

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 namespace BridaVan.DesignSystem.Components;
 
-// ListDetail's markup, which the first commit lacks: the list, always mounted; the detail beside
+// ListDetail's markup: the list, always mounted; the detail beside
 // it while Open; and the "Discard your changes to …?" question while an open waits (_pending).
 public partial class ListDetail
 {

@@ -7,7 +7,7 @@ namespace BridaVan.DesignSystem.Components;
 
 /// <summary>
 /// One row in a <see cref="SuggestionList"/>. Unified visual source for every command
-/// and option surface — <c>askit-suggestions__item</c> at CLI5 §12.3.
+/// and option surface — <c>askit-suggestions__item</c>.
 /// </summary>
 /// <remarks>
 /// The control owns its own <c>tabindex</c> and arrow-key handling (the APG <c>combobox</c>

@@ -6,10 +6,10 @@ namespace BridaVan.DesignSystem.Components;
 /// <summary>
 /// The chrome of an in-terminal sheet of selectable rows — a command list, a slash
 /// completion list, a ranked-candidates list. Replaces three separately-painted ad-hoc
-/// stacks with one <c>askit-suggestions</c> element (CLI5 §12.3, issue #30).
+/// stacks with one <c>askit-suggestions</c> element.
 /// </summary>
 /// <remarks>
-/// Rows keep CLI5 §12.3's compact density. This component names the <em>surface</em> (the
+/// Rows keep a compact density. This component names the <em>surface</em> (the
 /// accent-ringed sheet holding raw rows), not a new control — rows stay
 /// <see cref="SuggestionItem"/>s.
 /// </remarks>
@@ -20,7 +20,7 @@ public class SuggestionList : ComponentBase
     /// <summary>Render "no match" instead of the rows — active whenever the filter matches nothing.</summary>
     [Parameter] public bool Empty { get; set; }
 
-    /// <summary>The miss row's text (CLI5 §12.3's feedback register).</summary>
+    /// <summary>The miss row's text.</summary>
     [Parameter] public string EmptyText { get; set; } = "No match";
 
     /// <summary>Accessible name for the <c>listbox</c>.</summary>

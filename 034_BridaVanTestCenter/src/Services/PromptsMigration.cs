@@ -3,7 +3,7 @@ using BridaVan.Prompts;
 namespace BridaVan.TestCenter.Services;
 
 /// <summary>
-/// #641: pre-v7 projects keep `prompts/` as the agent's instruction set. Content files are copied into the
+/// Pre-v7 projects keep `prompts/` as the agent's instruction set. Content files are copied into the
 /// folder the project already has; runtime prompts are NOT auto-fixed (they are overwritten anyway, and a
 /// wrong restructure is worse than a loud one). Idempotent: never overwrites an existing target.
 /// </summary>

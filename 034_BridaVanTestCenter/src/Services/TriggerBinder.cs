@@ -32,7 +32,7 @@ public sealed class TriggerBinder : IDisposable
 
     private readonly ProjectManager _projects;
 
-    /// <summary>The fresh-trigger interval — a little often, not hair-trigger (#110/#113).</summary>
+    /// <summary>The fresh-trigger interval — a little often, not hair-trigger.</summary>
     private const int DefaultEveryMinutes = 60;
     private static readonly IReadOnlyList<DayOfWeek> DefaultWeekdays =
         [
@@ -419,7 +419,7 @@ public sealed class TriggerBinder : IDisposable
         {
             EmailType => ToEmailTrigger(dto),
             ClockType or "" or null => ToClockTrigger(dto),
-            _ => null, // unknown kind — skipped, never a crash (#179).
+            _ => null, // unknown kind — skipped, never a crash.
         };
     }
 

@@ -9,7 +9,7 @@ namespace BridaVan.Drivers.AgentOS;
 
 /// <summary>
 /// Renders a <see cref="BridaVan.Drivers.DeviceProfile"/> as markdown for the model's session
-/// context (concept/transport-layer.md §3.2). Pure and deterministic: consumers hand the
+/// context. Pure and deterministic: consumers hand the
 /// renderer a profile.
 /// </summary>
 public static class DeviceInformationRenderer

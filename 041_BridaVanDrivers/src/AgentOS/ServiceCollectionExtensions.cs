@@ -7,8 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BridaVan.Drivers.AgentOS;
 
 /// <summary>
-/// Dependency-injection wiring for the AgentOS driver — concept/wiring.md §2.2 +
-/// concept/transport-layer.md §2.8.
+/// Dependency-injection wiring for the AgentOS driver.
 /// </summary>
 public static class ServiceCollectionExtensions
 {
@@ -50,8 +49,7 @@ public static class ServiceCollectionExtensions
 /// Transport construction settings. Plain record: <c>Factory</c> is the host↔client seam —
 /// the default builds controller-backed clients over TCP or the bridavan-proxy protocol
 /// (<c>metadata["host"]</c> = <c>"bridavan-proxy"</c>); a host can supply its own factory and
-/// clear <see cref="PoolClients"/> for the <c>driverLifetime: perExecution</c> mode
-/// (concept/transport-layer.md §2.8, §2.9).
+/// clear <see cref="PoolClients"/> for the <c>driverLifetime: perExecution</c> mode.
 ///
 /// <para>
 /// Transports are shared per <c>(host, port, protocol)</c>: two profiles naming the same

@@ -6,25 +6,25 @@ namespace BridaVan.Drivers.AgentOS;
 /// </summary>
 public sealed class UserSession
 {
-    /// <summary>How the driver claims a user's session before driving this profile's account (concept §2.3).</summary>
+    /// <summary>How the driver claims a user's session before driving this profile's account.</summary>
     public required UserSessionAcquisition Acquire { get; init; }
 
-    /// <summary>What happens at session release (concept §5); the driver implements <see cref="SessionMode.Exclusive"/>.</summary>
+    /// <summary>What happens at session release; the driver implements <see cref="SessionMode.Exclusive"/>.</summary>
     public required SessionMode Mode { get; init; }
 }
 
 /// <summary>
-/// How <see cref="UserSession.Acquire"/> claims a session (concept §2.3).
+/// How <see cref="UserSession.Acquire"/> claims a session.
 /// </summary>
 public abstract record UserSessionAcquisition;
 
 /// <summary>
-/// Interactive acquisition: the driver drives the foreground session's login UI by mouse/keyboard
-/// (concept §2.3) — the only acquisition the pinned v0.5 controller cannot do elsewhere.
+/// Interactive acquisition: the driver drives the foreground session's login UI by mouse/keyboard —
+/// the only acquisition the pinned v0.5 controller cannot do elsewhere.
 /// </summary>
 /// <param name="Username">Login name typed on the login card.</param>
 /// <param name="PasswordSecret">
-/// Package §2.8 secret name for the password, present only in the call context while the
+/// The secret name for the password, present only in the call context while the
 /// interactive acquisition runs; <c>null</c> resolves to the constructing package's own
 /// <c>AgentOSStandaloneProfile.PasswordSecret</c>. Must be <c>null</c> when
 /// <see cref="LogInIfMissing"/> is <c>false</c>.
@@ -32,8 +32,7 @@ public abstract record UserSessionAcquisition;
 /// <param name="LogInIfMissing">
 /// What to do when no session belongs to <see cref="Username"/>: <c>true</c> (the default) drives
 /// the login UI ("user missing → log in"); <c>false</c> fails with <see cref="UserSessionMissingException"/>
-/// instead — a runner driving one profile per user, each expecting its user logged in
-/// (concept §2.3).
+/// instead — a runner driving one profile per user, each expecting its user logged in.
 /// </param>
 public sealed record InteractiveAcquisition(
     string Username,

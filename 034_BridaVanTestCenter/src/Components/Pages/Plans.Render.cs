@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace BridaVan.TestCenter.Components.Pages;
 
-// The page's root, which the first commit lacks: its title, the list beside the editor or
+// The page's root: its title, the list beside the editor or
 // triggers (RenderList, RenderDetail), and the run, delete and changed-on-disk confirmations.
 public partial class Plans
 {

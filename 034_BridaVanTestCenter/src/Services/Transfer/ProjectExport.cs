@@ -15,7 +15,7 @@ public sealed record RunSelection(int? FromLastDays)
 public sealed record ExportEstimate(int ProjectFiles, int Runs, long Bytes);
 
 /// <summary>
-/// #643: package a project as a zip that sits loose next to the project — outside it, so the export can't
+/// Package a project as a zip that sits loose next to the project — outside it, so the export can't
 /// contaminate the workspace it was made from. Entries are rooted at the project folder name, so an unzip
 /// in the transfer target simply creates that folder.
 ///

@@ -37,7 +37,7 @@ public sealed record RunSecret(string Name, string Value, string Description);
 /// lifecycle, exposed explicitly so the runner can hand the engine the capability
 /// Skills need without rediscovering it behind a facet. <c>IUserNotifications</c>
 /// is deliberately absent and the engine rejects notification commands in this
-/// mode: merge readiness is a phase 3 concern and must not be emulated locally.
+/// mode: merge readiness must not be emulated locally.
 /// </summary>
 public sealed record DesktopRunnerSurface(IAgentOs DeviceLayer, AgentOSDriver Driver) : RunnerSurface;
 
@@ -53,8 +53,8 @@ public sealed record WebRunnerSurface(IWebAgentOs DeviceLayer) : RunnerSurface;
 
 /// <summary>
 /// Surface for an owned Android device. <c>IUserNotifications</c> is deliberately
-/// absent and the engine rejects notification commands: merge readiness is a
-/// phase 3 concern and must not be emulated by the runner's local computer —
+/// absent and the engine rejects notification commands: merge readiness must
+/// not be emulated by the runner's local computer —
 /// the same exclusion the desktop and web surfaces carry.
 /// </summary>
 public sealed record AndroidRunnerSurface(IAndroidAgentOs DeviceLayer, string Serial) : RunnerSurface;
@@ -63,7 +63,7 @@ public sealed record AndroidRunnerSurface(IAndroidAgentOs DeviceLayer, string Se
 /// Surface for an owned iOS device. <c>IBridaVanScreenshotProvider</c> is deliberately
 /// absent: Skill artifacts stay on previews and pixel judgments stay with inline
 /// coordinate tools, matching the CLI's owned-device boundary. <c>IUserNotifications</c>
-/// is absent like every owned surface — merge readiness is a phase 3 concern.
+/// is absent like every owned surface.
 /// </summary>
 public sealed record IosRunnerSurface(IIosAgentOs DeviceLayer, string Endpoint) : RunnerSurface;
 

@@ -2,11 +2,11 @@ namespace BridaVan.Devices.Drivers.AgentOS;
 
 /// <summary>
 /// The outcome of acquiring a Windows user session — the live session id, which the Control track
-/// scopes its input to (design §9).
+/// scopes its input to.
 /// </summary>
 /// <remarks>
 /// <para>
-/// Mode is observed truth (ADR 0002 §2.1), NEVER a credential: a linked-token host's
+/// Mode is observed truth, NEVER a credential: a linked-token host's
 /// interactive session differs from its administrative one, so the console-session APIs are
 /// unusable for it and answer wrong. Acquisition reads the lifecycle notification's
 /// <c>for_linked_user</c> — the same fact AgentOS uses to refuse a second acquisition

@@ -7,17 +7,17 @@ using BridaVan.Tools.Ios;
 namespace BridaVan.Devices.Drivers.Idb;
 
 /// <summary>
-/// The iOS simulator driver (design §8): manages an <c>idb</c> companion and exposes the one
+/// The iOS simulator driver: manages an <c>idb</c> companion and exposes the one
 /// surface <see cref="IosTarget"/>.
 /// </summary>
 /// <remarks>
 /// <para>
-/// Per §2 deviation 4, idb lives inside the driver — no driver-facing Commands layer. Per §4.3 the
+/// idb lives inside the driver — no driver-facing Commands layer. The
 /// driver frees its ONE real resource (the companion connection) in
 /// <see cref="DestroyAsync"/>; a target can never release it because a target can outlive any call.
 /// </para>
 /// <para>
-/// Connection is driver-owned (§3.1): <see cref="InitAsync"/> establishes it, the target only ever
+/// Connection is driver-owned: <see cref="InitAsync"/> establishes it, the target only ever
 /// reads the connected client. An <c>idb_companion</c> dying is the driver's failure to handle,
 /// not the target's tolerance problem.
 /// </para>
@@ -42,7 +42,7 @@ public sealed class IosSimulatorDriver : Driver
         _spec = spec;
         Name = name;
 
-        // A client's lifecycle belongs to the device (design §3.1): its screen's identity flips
+        // A client's lifecycle belongs to the device: its screen's identity flips
         // through the same event a setup or a retry uses — one path, not a second bookkeeping
         // site. The connection coming up is observable: Status reports it.
         Changed += () => _target?.NotifyChanged();
@@ -88,7 +88,7 @@ public sealed class IosSimulatorDriver : Driver
         }
     );
 
-    // --- Lifecycle (design §4.3) -------------------------------------------
+    // --- Lifecycle -------------------------------------------
 
     /// <inheritdoc />
     /// <remarks>Re-entrant: the run's setup step can retry after a transient timeout.</remarks>
@@ -137,13 +137,12 @@ public sealed class IosSimulatorDriver : Driver
 
     /// <inheritdoc />
     /// <remarks>
-    /// <para>Destroys the ONE real resource the driver owns (§4.3) — the companion connection
+    /// <para>Destroys the ONE real resource the driver owns — the companion connection
     /// (killing a managed companion included). Idempotent.</para>
     /// <para>No <c>StaleConnectionException</c> handling here, by design: on the Idb track the
     /// driver owns the connection, and an open run is its exclusive entitlement — the other
     /// Durability track. The boundary this driver needs is the concrete <c>IosGrpcException</c>,
-    /// handled per method inside <see cref="IosIdbClient"/>, caught where it IS the boundary
-    /// (§5 rule 4).</para>
+    /// handled per method inside <see cref="IosIdbClient"/>, caught where it IS the boundary.</para>
     /// </remarks>
     public override async Task DestroyAsync(CancellationToken cancellationToken = default)
     {

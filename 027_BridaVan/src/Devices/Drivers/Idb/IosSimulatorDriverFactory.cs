@@ -6,7 +6,7 @@ using BridaVan.Devices.Setup.Ios;
 
 namespace BridaVan.Devices.Drivers.Idb;
 
-/// <summary>Constructs <see cref="IosSimulatorDriver"/> for iOS-simulator profiles (design §3.6).</summary>
+/// <summary>Constructs <see cref="IosSimulatorDriver"/> for iOS-simulator profiles.</summary>
 public sealed class IosSimulatorDriverFactory : IDriverFactory
 {
     /// <summary>

@@ -3,7 +3,7 @@ using BridaVan.Devices.Declarations.Drivers;
 namespace BridaVan.Devices.Drivers.Idb;
 
 /// <summary>
-/// The driver's typed status, readable by line authors from the next session (design §4.7 — the
+/// The driver's typed status, readable by line authors from the next session (the
 /// run that settles this status is this status's producer).
 /// </summary>
 /// <param name="IsConnected">The companion connection is up.</param>

@@ -8,15 +8,14 @@ using BridaVan.Tools.Ios;
 namespace BridaVan.Devices.Drivers.Idb;
 
 /// <summary>
-/// The iOS-simulator surface target: a window on the simulator the driver's companion drives
-/// (design §8).
+/// The iOS-simulator surface target: a window on the simulator the driver's companion drives.
 /// </summary>
 /// <remarks>
 /// <para>
 /// Every action is forwarded to the connected <see cref="IosIdbClient"/> — which already does the
 /// real work (tap, swipe, type, key, accessibility probe). The target's added job is the surface
 /// contract: its <see cref="State"/> trails the driver's connection, its screen is bound from the
-/// run's model at setup (§3.3), and a missing connection is a verdict naming what to do about it
+/// run's model at setup, and a missing connection is a verdict naming what to do about it
 /// rather than a failed socket write deep below.
 /// </para>
 /// <para>No <c>StaleConnectionException</c> handling, by design: on the Idb track the driver owns
@@ -60,7 +59,7 @@ public sealed class IosTarget : ITarget, IScreenTarget<IosScreen>
 
     /// <inheritdoc />
     /// <remarks>The driver reports the connection coming up and going down here — the driver
-    /// is the lifecycle owner, and a target can never release that resource (§4.3).</remarks>
+    /// is the lifecycle owner, and a target can never release that resource.</remarks>
     public event Action<ITarget>? Changed;
 
     /// <summary>
@@ -79,11 +78,11 @@ public sealed class IosTarget : ITarget, IScreenTarget<IosScreen>
 
     /// <inheritdoc />
     /// <remarks>The model is derived from THIS device's size — the vision of another device would
-    /// answer wrong coordinates (§3.3).</remarks>
+    /// answer wrong coordinates.</remarks>
     public Task BindAsync(ModelVision vision, CancellationToken cancellationToken = default) =>
         _screen.BindAsync(vision, cancellationToken);
 
-    /// <summary>The captured screen's sense; the run's specialist surface (§6.1).</summary>
+    /// <summary>The captured screen's sense; the run's specialist surface.</summary>
     IosScreen? IScreenTarget<IosScreen>.Screen => _screen.Screen;
 
     // --- Actions (the AgentOSControl pattern: the device does the work) -

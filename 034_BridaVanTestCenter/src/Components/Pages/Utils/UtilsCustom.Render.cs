@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 namespace BridaVan.TestCenter.Components.Pages.Utils;
 
-// The page's root, which the first commit lacks: the Custom Tools section (forge action, folder
+// The page's root: the Custom Tools section (forge action, folder
 // actions, RenderToolsSection), and the remove and overwrite confirmations.
 public partial class UtilsCustom
 {

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace BridaVan.TestCenter.Components.Pages.Utils;
 
-// The page's root, which the first commit lacks: its title, the account list beside the connect
+// The page's root: its title, the account list beside the connect
 // editor (RenderIntegrationList, RenderConnectEditor), and the disable and remove confirmations.
 public partial class UtilsIntegrations
 {

@@ -17,7 +17,7 @@ using BridaVan.TestCenter.Domain;
 namespace BridaVan.Operations.Run.Services.Dreaming;
 
 /// <summary>
-/// The Dreaming runtime of the open project (decision #14): the pass orchestration, its switch and its
+/// The Dreaming runtime of the open project: the pass orchestration, its switch and its
 /// value, the pending queue, the baseline accounting, and the apply/revert bookkeeping — single
 /// ownership, same reasoning as <see cref="UsageMeter"/>: one place that activates it and schedules runs.
 ///
@@ -47,7 +47,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// The project the running pass analyses — the root its bookkeeping is committed to, even after a
-    /// switch away (decision 14). Null when idle.
+    /// switch away. Null when idle.
     /// </summary>
     private string? _sessionProjectPath;
 
@@ -63,12 +63,12 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// This process holds the project's pass lock — taken in <see cref="AnalyzeAsync"/>'s
-    /// take-or-refuse, released when the pass ends (decision 14, #32).
+    /// take-or-refuse, released when the pass ends.
     /// </summary>
     private bool _holdsPass;
 
     /// <summary>
-    /// The role inventory every project has, as folders under the tests root (decision 13b).
+    /// The role inventory every project has, as folders under the tests root.
     /// </summary>
     private static readonly (ProposalTarget Role, string Folder)[] FolderSpecials = [
         (ProposalTarget.Rules, "rules"),
@@ -107,9 +107,9 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// The panel's view of the Dreaming state (decision #14). A pass's Analyzing/Failed phase shows only
-    /// while the open project is the one the pass started in (decision 40).
-    /// Another process's pass (lock held — decision 14 F, #32) reports
+    /// The panel's view of the Dreaming state. A pass's Analyzing/Failed phase shows only
+    /// while the open project is the one the pass started in.
+    /// Another process's pass (lock held) reports
     /// <see cref="DreamingState.Analyzing"/>: this process takes no stale-results claim from a pass that
     /// did not start its own — it picks the results up at the next recompute instead.
     /// </summary>
@@ -124,7 +124,7 @@ public sealed class DreamingService : IDisposable
                 return _passPhase;
             }
 
-            // Another process's pass (decision 14 F, #32): announce just that — its results reach the
+            // Another process's pass: announce just that — its results reach the
             // queue when they land, recounted then; only Idle claims "up to date".
             if (PassRunsElsewhere)
             {
@@ -137,7 +137,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// Whether the pass state still belongs to the open project. A pass analyses the project it started
-    /// in (decision 14) — after a switch away, progress and error describe a project the
+    /// in — after a switch away, progress and error describe a project the
     /// panel no longer shows. Results still commit to the session project once the pass completes;
     /// this guard only scopes the <em>UI projection</em>.
     /// </summary>
@@ -159,23 +159,23 @@ public sealed class DreamingService : IDisposable
     /// <summary>
     /// Runs eligible for the next pass — qualifying runs carrying at least one test after the
     /// activation floor and its newest analysis. Panel subtext, recounted on <em>run completion</em>
-    /// (decision 15 deadline policy — never per line).
+    /// (never per line).
     /// </summary>
     public int RunsToAnalyze { get; private set; }
 
     /// <summary>
-    /// The §18 threshold over <see cref="RunsToAnalyze"/> — recounted with it.
+    /// The threshold over <see cref="RunsToAnalyze"/> — recounted with it.
     /// </summary>
     public DreamingReadiness Readiness { get; private set; } = new DreamingReadiness(0);
 
     /// <summary>
-    /// The project's switch: off means reflection and analysis make no calls at all (§18).
+    /// The project's switch: off means reflection and analysis make no calls at all.
     /// </summary>
     public bool Enabled => _config.Enabled;
 
     /// <summary>
     /// What is happening right now — present while analyzing, so the panel can say what and show that
-    /// things are happening (decision #14), null idle or on a project other than the session's.
+    /// things are happening, null idle or on a project other than the session's.
     /// </summary>
     public DreamProgress? Progress => SessionBelongsToCurrentProject ? _progress : null;
 
@@ -185,7 +185,7 @@ public sealed class DreamingService : IDisposable
     public IReadOnlyList<DreamProposal> Pending => _store.Pending;
 
     /// <summary>
-    /// The queued advisories — read-only judgment calls (§18).
+    /// The queued advisories — read-only judgment calls.
     /// </summary>
     public IReadOnlyList<DreamAdvisory> PendingAdvisories => _store.PendingAdvisories;
 
@@ -203,14 +203,14 @@ public sealed class DreamingService : IDisposable
     public int SessionCount => _store.SessionCount;
 
     /// <summary>
-    /// A failed pass's reason — data, never an exception (decision #14). Scoped like progress:
-    /// switching away hides it (decision 40).
+    /// A failed pass's reason — data, never an exception. Scoped like progress:
+    /// switching away hides it.
     /// </summary>
     public string? LastError => SessionBelongsToCurrentProject ? _lastError : null;
 
     /// <summary>
     /// A notice for the panel: another process's pass, a skipped apply, or a project file
-    /// changed externally (decision 39).
+    /// changed externally.
     /// </summary>
     public string? LastNotice => _lastNotice;
 
@@ -221,9 +221,9 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// Runs one Dreaming pass over the open project: gathers the evidence, reflects and analyzes per
-    /// test, persists the proposals (decision #14). A no-op while one is
-    /// already running, or while pending proposals await review — a pending set gets reviewed first
-    /// (§18); the trigger calls this when the app settles too.
+    /// test, persists the proposals. A no-op while one is
+    /// already running, or while pending proposals await review — a pending set gets reviewed first;
+    /// the trigger calls this when the app settles too.
     /// </summary>
     public async Task AnalyzeAsync(CancellationToken cancellationToken = default)
     {
@@ -234,7 +234,7 @@ public sealed class DreamingService : IDisposable
             return;                 // one at a time
         }
 
-        // A pending set gets reviewed before a new pass (§18).
+        // A pending set gets reviewed before a new pass.
         if (HasPendingReview)
         {
             return;
@@ -247,14 +247,14 @@ public sealed class DreamingService : IDisposable
 
         // Recount also syncs the activation floor, so a pass right after a switch-on sees only
         // runs newer than the floor that was just set.
-        Recount(); // the panel's "N new runs" must reflect the inputs this pass works on (decision 13/15)
+        Recount(); // the panel's "N new runs" must reflect the inputs this pass works on
         if (!Readiness.IsReady)
         {
-            return;             // §18 threshold — re-fires at the next trigger (decision 32)
+            return;             // threshold — re-fires at the next trigger
         }
 
-        // take-or-refuse: one pass per project — another process owns the project's dreaming right now
-        // (decision 14, #32); a refusal is a notice, not a wait, so a pass triggered as a side effect
+        // take-or-refuse: one pass per project — another process owns the project's dreaming right now;
+        // a refusal is a notice, not a wait, so a pass triggered as a side effect
         // of a run's completion never stalls the app on another process's pass.
         IDisposable? pass = TryTakePass(project.FullPath);
         try
@@ -297,7 +297,7 @@ public sealed class DreamingService : IDisposable
         {
             string testsRoot = Path.Combine(project.FullPath, project.TestsPath.Replace('/', Path.DirectorySeparatorChar));
 
-            // Runs collect over the project ROOT, not the active root (decision 38 — «collection names
+            // Runs collect over the project ROOT, not the active root («collection names
             // its scope»): analysis looks at what the suite did, in any root.
             List<RunStats> allRuns = RunHistory.Collect(project.FullPath);
             List<WorkItem> work = GatherWork(allRuns, testsRoot, project.FullPath);
@@ -312,7 +312,7 @@ public sealed class DreamingService : IDisposable
             }
 
             // Each target's edit history, read before the pass on purpose: every analysis of the pass
-            // is staged against the same state. A prior edit's effect is a LATER check (decision #14),
+            // is staged against the same state. A prior edit's effect is a LATER check,
             // never the next run seconds later.
             List<DreamEditHistoryEntry> history = [.. _store.History];
             DreamSessionSummary session;
@@ -330,11 +330,11 @@ public sealed class DreamingService : IDisposable
                         item.Test,
                         (int)(PercentScale * i / work.Count),
                         EstimateRemaining(stopwatch.Elapsed, i, work.Count));
-                    RaiseChanged();             // tests don't finish in seconds — show the hands (§18)
+                    RaiseChanged();             // tests don't finish in seconds — show the hands
                     await AnalyzeItemAsync(item, allRuns, history, provider, results, cancellationToken).ConfigureAwait(false);
                 }
 
-                // Consolidation (§18, decision 13): the assembled proposals go whole to one call that
+                // Consolidation: the assembled proposals go whole to one call that
                 // merges overlapping suggestions across tests and discards ones a sibling already covers.
                 await ConsolidateAsync(work, provider, results, cancellationToken).ConfigureAwait(false);
 
@@ -381,7 +381,7 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// The panel's per-card choices (decision 15): item id → true accept / false decline; an
+    /// The panel's per-card choices: item id → true accept / false decline; an
     /// absent id is undecided. Persisted with the store.
     /// </summary>
     public IReadOnlyDictionary<string, bool> StagedDecisions => _store.StagedDecisions;
@@ -392,7 +392,7 @@ public sealed class DreamingService : IDisposable
     /// </summary>
     public async Task StageAsync(string itemId, bool? decision)
     {
-        // An advisory carries the same accept/decline choice (§18 — dismiss means don't show it again).
+        // An advisory carries the same accept/decline choice (dismiss means don't show it again).
         if (!IsPending(itemId))
         {
             return;
@@ -426,7 +426,7 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// Clears every pending proposal's staged choice — the panel's "Reset selection" (decision 15).
+    /// Clears every pending proposal's staged choice — the panel's "Reset selection".
     /// Persisted when anything was cleared, same as the stage actions it resets.
     /// </summary>
     public async Task ResetStagedProposalsAsync()
@@ -446,7 +446,7 @@ public sealed class DreamingService : IDisposable
     /// </summary>
     public async Task ApplyStagedAsync()
     {
-        // Lock → reload → resolve (decision 14 F): a concurrent pass committing its results
+        // Lock → reload → resolve: a concurrent pass committing its results
         // while the user acts must neither revert the decisions nor be silently stolen by them.
         using IDisposable held = await _store.HoldAsync().ConfigureAwait(false);
         _store.RefreshIfChanged();
@@ -466,9 +466,9 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// The single judgment path — a test run's judgment and the panel's decision decide an item by the
-    /// same flow (§18): lock → reload (mtime check) → resolve-or-skip → write → release, with the
+    /// same flow: lock → reload (mtime check) → resolve-or-skip → write → release, with the
     /// lookup INSIDE the lock — deciding an item another process already decided is a no-op returning
-    /// false, never a second resolution (decision 14 F, #32).
+    /// false, never a second resolution.
     /// </summary>
     public async Task<bool> DecideAsync(string id, bool accept)
     {
@@ -479,7 +479,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// The panel's listing, read under the lock (mtime-checked): a card decided by another process
-    /// vanishes at the next refresh instead of lingering as a stale judgement surface (§18 — the
+    /// vanishes at the next refresh instead of lingering as a stale judgement surface (the
     /// pending queue is a shared set).
     /// </summary>
     public async Task<(IReadOnlyList<DreamProposal> Proposals, IReadOnlyList<DreamAdvisory> Advisories)> SnapshotAsync()
@@ -532,9 +532,9 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// Applies or dismisses one pending proposal — called within <see cref="DecideAsync"/>'s
-    /// lock-reload-resolve flow (decision 14 F, #32). Apply patches the target file on disk;
+    /// lock-reload-resolve flow. Apply patches the target file on disk;
     /// dismissing just drops it. The applied edit joins the target's history — the accumulating
-    /// record later analysis learns from (§18). A pending revert (§18's self-correction) retires its
+    /// record later analysis learns from. A pending revert (a self-correction) retires its
     /// history entry too.
     /// </summary>
     private async Task ResolveAsync(string proposalId, bool apply)
@@ -558,7 +558,7 @@ public sealed class DreamingService : IDisposable
                 if (!proposal.IsRevert)
                 {
                     // The test's pass rate over the exact runs the proposal was drawn from — the
-                    // baseline the later retrospective (§18) measures the effect against. Reverts
+                    // baseline the later retrospective measures the effect against. Reverts
                     // record none.
                     (int baselinePassed, int baselineTotal) = Baseline(proposal);
                     _store.History.Add(new DreamEditHistoryEntry(
@@ -668,8 +668,7 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// Acknowledges a pending advisory (<c>accept</c>) — the same resolution as dismissing it
-    /// (decision 13).
+    /// Acknowledges a pending advisory (<c>accept</c>) — the same resolution as dismissing it.
     /// </summary>
     public Task AcknowledgeAdvisoryAsync(string advisoryId) => DecideAsync(advisoryId, accept: true);
 
@@ -681,7 +680,7 @@ public sealed class DreamingService : IDisposable
     private async Task ResolveAdvisoryAsync(string advisoryId)
     {
         // Removes the decided card; the watermark advance checks for still-pending siblings on the
-        // same test itself (decision 16 F2025-38).
+        // same test itself.
         if (_store.PendingAdvisories.All(a => a.Id != advisoryId))
         {
             return;
@@ -694,7 +693,7 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// §18's single-owner rule for watermarks: a test is analyzed only when NO pending item of any
+    /// The single-owner rule for watermarks: a test is analyzed only when NO pending item of any
     /// kind still represents it — the destination of the analysis results held for a later decision.
     /// </summary>
     private void AdvanceResolvedWatermarks()
@@ -717,7 +716,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// A test's pass count over the exact runs a proposal was drawn from — the baseline the
-    /// later retrospective compares outcomes against (decision #14): read from the reports on disk,
+    /// later retrospective compares outcomes against: read from the reports on disk,
     /// so it records what the agent actually saw.
     /// </summary>
     private (int Passed, int Total) Baseline(DreamProposal proposal)
@@ -745,7 +744,7 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// Linear extrapolation from the tests done so far (decision #14) — none until there is a sample.
+    /// Linear extrapolation from the tests done so far — none until there is a sample.
     /// </summary>
     private static TimeSpan? EstimateRemaining(TimeSpan elapsed, int done, int total)
     {
@@ -763,7 +762,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// Reflects then analyzes one test, staging results into <paramref name="results"/> — consolidation
-    /// runs once over the pass's whole accumulation (§18).
+    /// runs once over the pass's whole accumulation.
     /// </summary>
     private async Task AnalyzeItemAsync(
         WorkItem item,
@@ -794,7 +793,7 @@ public sealed class DreamingService : IDisposable
         if (produced.Count == 0 && result.Advisories.Count == 0)
         {
             // No judgment to surface — the watermark advances when the pass persists: no call
-            // reprocesses these runs (§18's activation rule).
+            // reprocesses these runs (the activation rule).
             results.AnalyzedWatermarks[item.Test] = item.NewestFolder;
             return;
         }
@@ -808,7 +807,7 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// Consolidation (§18, decision 13): the assembled proposals go whole to one model call that
+    /// Consolidation: the assembled proposals go whole to one model call that
     /// merges overlapping suggestions across tests and discards ones a sibling already covers.
     /// A test left with no proposal and no advisory is analyzed.
     /// </summary>
@@ -821,14 +820,13 @@ public sealed class DreamingService : IDisposable
         }
 
         _progress = new DreamProgress("Consolidating", "Merging overlapping suggestions", Percent: null, Eta: null);
-        RaiseChanged(); // the closing stretch must not read as a stuck "Analyzing" (decision #14)
+        RaiseChanged(); // the closing stretch must not read as a stuck "Analyzing"
 
-        // Each distinct target file's CURRENT on-disk content — the merges rewrite against it
-        // (decision 11).
+        // Each distinct target file's CURRENT on-disk content — the merges rewrite against it.
         Dictionary<string, string> originals = results.Produced.Select(p => p.TargetFile).Distinct(StringComparer.Ordinal)
             .ToDictionary(f => f, ReadOrEmpty, StringComparer.Ordinal);
 
-        // Each test's run folders — the grounding of its proposals (decision 16b F2025-33).
+        // Each test's run folders — the grounding of its proposals.
         Dictionary<string, IReadOnlyList<string>> groundings = work.ToDictionary(
             w => w.Test,
             w => (IReadOnlyList<string>)w.Evidence.Select(e => e.RunFolder).ToList(),
@@ -860,7 +858,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// Evaluates one test's edit history against the runs since each edit and builds any
-    /// self-corrections (§18) — every non-dismissed entry is measured each pass.
+    /// self-corrections — every non-dismissed entry is measured each pass.
     /// </summary>
     private static (List<DreamPriorEdit> Prior, List<DreamProposal> Reverts) Retrospective(
         WorkItem item, IReadOnlyList<RunStats> allRuns, List<DreamEditHistoryEntry> history)
@@ -871,7 +869,7 @@ public sealed class DreamingService : IDisposable
         {
             if (entry.Dismissed)
             {
-                continue;                           // removed from consideration (§18)
+                continue;                           // removed from consideration
             }
 
             EditOutcome outcome = ComputeOutcome(entry, allRuns);
@@ -887,7 +885,7 @@ public sealed class DreamingService : IDisposable
     }
 
     /// <summary>
-    /// A pending revert patching the earlier edit back out (§18): the edit's result is replaced by
+    /// A pending revert patching the earlier edit back out: the edit's result is replaced by
     /// what it replaced — or removed, for a creation.
     /// </summary>
     private static DreamProposal BuildRevert(DreamEditHistoryEntry entry, string test)
@@ -926,7 +924,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// An edit's outcome — the source test's statuses over the runs after the edit, weighed against
-    /// its baseline (§18), with a change of the target since the edit flagged. The judgment is
+    /// its baseline, with a change of the target since the edit flagged. The judgment is
     /// <see cref="DreamOutcome.Decide"/>'s.
     /// </summary>
     private static EditOutcome ComputeOutcome(DreamEditHistoryEntry entry, IReadOnlyList<RunStats> allRuns)
@@ -948,7 +946,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// Builds every editable target of one test from the open project's files (tool vocabulary:
-    /// rules / ui / setup / teardown / the test itself / procedures, decision 13), with any target
+    /// rules / ui / setup / teardown / the test itself / procedures), with any target
     /// changed since <paramref name="newestRunUtc"/> flagged.
     /// </summary>
     private static List<DreamEditableTarget> BuildTargets(
@@ -958,7 +956,7 @@ public sealed class DreamingService : IDisposable
         List<DreamEditableTarget> targets = [];
         foreach ((ProposalTarget role, string folder) in FolderSpecials)
         {
-            // Resolved exactly as the tests folder requires (decision 13b).
+            // Resolved exactly as the tests folder requires.
             string path = DreamEditTargets.ResolveSpecial(testFile, testsRoot, folder);
             targets.Add(new DreamEditableTarget(role, folder, path, ReadOrEmpty(path), ChangedSince(path, newestRunUtc)));
         }
@@ -1119,7 +1117,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// A run's parsed conversation file (a flat array of messages): one
-    /// <c>[role] text</c> line per message (decision 13). Empty when absent or unreadable.
+    /// <c>[role] text</c> line per message. Empty when absent or unreadable.
     /// </summary>
     private static string LoadTranscript(string runFolder)
     {
@@ -1168,19 +1166,19 @@ public sealed class DreamingService : IDisposable
         run.Rows.Any(row => IsUnanalyzed(row.Name, run.Folder));
 
     /// <summary>
-    /// A run feeds analysis only after its end wrote the summary report (decision 38) and while it
+    /// A run feeds analysis only after its end wrote the summary report and while it
     /// still carries an unanalyzed test.
     /// </summary>
     private bool IsReadyForAnalysis(RunStats run) =>
         run.FromSummaryReport && HasUnanalyzedTest(run);
 
     /// <summary>
-    /// Keeps the activation floor in step with the switch (decision 22) — the floor lives in the
+    /// Keeps the activation floor in step with the switch — the floor lives in the
     /// per-user descriptor.
     /// </summary>
     private void SyncActivationFloor()
     {
-        // Without a loaded descriptor there's nothing to sync or save against (decision 40).
+        // Without a loaded descriptor there's nothing to sync or save against.
         if (!IsLoadedForOpenProject())
         {
             return;
@@ -1192,7 +1190,7 @@ public sealed class DreamingService : IDisposable
             // floor, which admits every later run.
             if (_store.ActivationFloor is null)
             {
-                // First enabled recount (decision 14): existing runs predate consent — the floor
+                // First enabled recount: existing runs predate consent — the floor
                 // lands on the newest one, and the first pass sees only runs after it.
                 _store.ActivationFloor = NewestRunFolder();
                 // This is fire-and-forget: the recount goes on without waiting for the save.
@@ -1223,7 +1221,7 @@ public sealed class DreamingService : IDisposable
     private void OnRunCompleted() => Recount();
 
     /// <summary>
-    /// The store's durable set changed — e.g. a decision by another process (decision 14 F, #32):
+    /// The store's durable set changed — e.g. a decision by another process:
     /// the panel must follow, else the badge stays while its card is gone.
     /// </summary>
     private void OnStoreChanged() => Recount();
@@ -1266,7 +1264,7 @@ public sealed class DreamingService : IDisposable
     private bool CanDream() => _config.Enabled && IsLoadedForOpenProject();
 
     /// <summary>
-    /// The per-user settings and the store are both loaded for the open project (decision 40).
+    /// The per-user settings and the store are both loaded for the open project.
     /// </summary>
     private bool IsLoadedForOpenProject() => _config.EnabledIsCurrent && _store.IsLoadedForOpenProject;
 
@@ -1320,7 +1318,7 @@ public sealed class DreamingService : IDisposable
 
     /// <summary>
     /// Take-or-refuse over the project's pass lock: acquire without blocking and keep it for the pass —
-    /// or nothing, when another process currently holds it (decision 14). A filesystem that cannot
+    /// or nothing, when another process currently holds it. A filesystem that cannot
     /// create the lock (e.g. a read-only project) behaves as uncontended.
     /// </summary>
     private static IDisposable? TryTakePass(string projectFullPath)
@@ -1351,7 +1349,7 @@ public sealed class DreamingService : IDisposable
 
     private void RaiseChanged()
     {
-        // The activity signal follows the panel's must-do badge (decision 41): true exactly when
+        // The activity signal follows the panel's must-do badge: true exactly when
         // State is ResultsReady (pending review) or Idle/Failed with the threshold reached.
         _activity.HasAction = State is DreamingState.ResultsReady ||
             ((State == DreamingState.Idle || State == DreamingState.Failed) && Readiness.IsReady);
