@@ -74,8 +74,8 @@ public sealed class ControllerRestartService
             // AgentOS one must also be loopback.
             Provision: null,
             Client:
-                AgentOSClientSpec { IsLoopback: true, Port: 23000 }
-                or CompanionClientSpec { ControllerPort: 23000 },
+                AgentOSClientSpec { IsLoopback: true, Port: AgentOSClientSpec.DefaultControllerPort }
+                or CompanionClientSpec { ControllerPort: AgentOSClientSpec.DefaultControllerPort },
         };
 
     /// <summary>
@@ -100,7 +100,7 @@ public sealed class ControllerRestartService
         {
             throw new ArgumentException(
                 $"'{profile.Name}' is not the AgentOS controller BridaVan Desktop starts on this computer " +
-                $"(localhost:{23000}) — only that one can be restarted from here.",
+                $"(localhost:{AgentOSClientSpec.DefaultControllerPort}) — only that one can be restarted from here.",
                 nameof(profile));
         }
 

@@ -156,7 +156,7 @@ public static class DeviceDrafts
             provision = provision with { SimName = simName, DeviceType = Blank(deviceType) ?? "iPhone 15", Runtime = Blank(runtime) };
         return ProfileBuildResult.Ok(Device(identity, "ios", PhoneIcon) with
         {
-            Client = new IosClientSpec("", Managed: true, Host: "localhost", Port: 10882) { ConnectTimeoutMs = identity.ConnectTimeoutMs },
+            Client = new IosClientSpec("", Managed: true, Host: "localhost", Port: IosClientSpec.DefaultCompanionPort) { ConnectTimeoutMs = identity.ConnectTimeoutMs },
             Provision = provision,
         });
     }

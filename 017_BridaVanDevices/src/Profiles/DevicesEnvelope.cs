@@ -100,7 +100,7 @@ internal sealed class ProfileDto
                     new LegacyMulti(
                         Or(IncludeDesktop, true),
                         Or(Host, "localhost"),
-                        Or(Port, 23000),
+                        Or(Port, AgentOSClientSpec.DefaultControllerPort),
                         Or(DisplayId, 1),
                         Or(Serial, string.Empty),
                         Or(IncludeWeb, false),
@@ -168,7 +168,7 @@ internal sealed class ComputerDto
     /// </summary>
     public string Host { get; set; } = "localhost";
 
-    public int Port { get; set; } = 26000;
+    public int Port { get; set; } = DeviceDrafts.ServicePort;
 
     public int Display { get; set; } = 1;
 

@@ -219,13 +219,13 @@ public static class DraftProfiles
     private static ProfileBuildResult Computer(DeviceIdentity identity, DeviceDraft draft)
     {
         var storedClient = identity.StoredDevice?.Client as AgentOSClientSpec;
-        var existing = storedClient ?? new AgentOSClientSpec("localhost", 23000, false, null);
+        var existing = storedClient ?? new AgentOSClientSpec("localhost", AgentOSClientSpec.DefaultControllerPort, false, null);
         var host = (draft.Host ?? existing.Host).Trim();
         // A blank host is treated as local, the same as a loopback name.
         var local = host.Length == 0 || AgentOSClientSpec.IsLoopbackHost(host);
         // A new non-loopback host defaults to port 26000, while a loopback or blank host keeps
         // 23000; a stored client keeps its own port whatever host is picked.
-        var port = draft.Port ?? (storedClient is null && !local ? 26000 : existing.Port);
+        var port = draft.Port ?? (storedClient is null && !local ? DeviceDrafts.ServicePort : existing.Port);
         return DeviceDrafts.Computer(identity, local, host, port, DisplayIdOf(identity.StoredDevice),
             existing.UseProxy, existing.ControllerPath);
     }
@@ -331,7 +331,7 @@ public static class DraftProfiles
     private static ProfileBuildResult IosConnection(DeviceIdentity identity, DeviceDraft draft)
     {
         var stored = identity.StoredDevice?.Client as IosClientSpec
-            ?? new IosClientSpec("", false, "localhost", 10882);
+            ?? new IosClientSpec("", false, "localhost", IosClientSpec.DefaultCompanionPort);
         return DeviceDrafts.IosConnection(identity,
             draft.Host ?? stored.Host,
             draft.Port ?? stored.Port,

@@ -71,7 +71,7 @@ public sealed record CompanionClientSpec : ClientSpec
     /// <summary>
     /// The port of the BridaVan controller (23000 by default).
     /// </summary>
-    public int ControllerPort { get; init; } = 23000;
+    public int ControllerPort { get; init; } = AgentOSClientSpec.DefaultControllerPort;
 
     /// <summary>
     /// The default capture resolution: a capture card's 1920 × 1080 full-HD frame.

@@ -30,7 +30,7 @@ public class AgentOsProfileEditor : ProfileEditorBase
 
     /// <summary>What the default time is to establish a connection.</summary>
     private static readonly TimeSpan ConnectDefault =
-        new AgentOSClientSpec("localhost", 23000).ConnectLimit();
+        new AgentOSClientSpec("localhost", AgentOSClientSpec.DefaultControllerPort).ConnectLimit();
 
     /// <summary>
     /// How the local AgentOS controller is started.

@@ -27,14 +27,14 @@ public partial class CompanionProfileEditor : ProfileEditorBase
 
     private string _model = "iphone-16";
     private int? _connectTimeoutMs;
-    private int _companionPort = 27000;
+    private int _companionPort = CompanionClientSpec.DefaultCompanionPort;
     private string _captureLabel = "USB Video: USB Video";
 
     private int _captureWidth = 1920;
     private int _captureHeight = 1080;
     private int _screenWidth = 393;
     private int _screenHeight = 852;
-    private int _controllerPort = 23000;
+    private int _controllerPort = AgentOSClientSpec.DefaultControllerPort;
     private bool _regionSeeded;
 
     /// <summary>

@@ -22,10 +22,10 @@ public class IosManualProfileEditor : ProfileEditorBase
         "",
         false,
         "localhost",
-        10882).ConnectLimit();
+        IosClientSpec.DefaultCompanionPort).ConnectLimit();
 
     private string _host = "";
-    private int _port = 10882;
+    private int _port = IosClientSpec.DefaultCompanionPort;
     private string _udid = "";
     /// <summary>
     /// Null means no override, so the default above applies.

@@ -33,7 +33,7 @@ public class IosSimulatorProfileEditor : ProfileEditorBase
 
     /// <summary>With nothing recorded, Connect counts from this.</summary>
     private static readonly TimeSpan ConnectDefault =
-        new Declarations.Specs.IosClientSpec("", false, "localhost", 10882).ConnectLimit();
+        new Declarations.Specs.IosClientSpec("", false, "localhost", Declarations.Specs.IosClientSpec.DefaultCompanionPort).ConnectLimit();
 
     /// <summary>
     /// Simulator name derived from the initial profile and the current name, so it follows renames

@@ -35,7 +35,7 @@ public class RemoteVmProfileEditor : ProfileEditorBase
 
     /// <summary>With nothing recorded, Connect counts from this.</summary>
     private static readonly TimeSpan ConnectDefault =
-        new Declarations.Specs.AgentOSClientSpec("localhost", 23000, false, null).ConnectLimit();
+        new Declarations.Specs.AgentOSClientSpec("localhost", Declarations.Specs.AgentOSClientSpec.DefaultControllerPort, false, null).ConnectLimit();
 
     /// <summary>
     /// Blank or whitespace-only input becomes null; other input is trimmed, e.g. " n2 " gives "n2".

@@ -15,7 +15,7 @@ public class IosFields : ComponentBase
     /// The default port applies only when the parent doesn't bind Port.
     /// </summary>
     [Parameter]
-    public int Port { get; set; } = 10882;
+    public int Port { get; set; } = Declarations.Specs.IosClientSpec.DefaultCompanionPort;
 
     [Parameter]
     public EventCallback<int> PortChanged { get; set; }

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components;
 public partial class IosFields : ComponentBase
 {
     [Parameter] public string Host { get; set; } = "";
-    [Parameter] public int Port { get; set; } = 10882;
+    [Parameter] public int Port { get; set; } = BridaVan.Devices.Declarations.Specs.IosClientSpec.DefaultCompanionPort;
     [Parameter] public EventCallback<string> HostChanged { get; set; }
     [Parameter] public EventCallback<int> PortChanged { get; set; }
     [Parameter] public string Udid { get; set; } = "";
