@@ -8,6 +8,7 @@ using BridaVan.Internal;
 using BridaVan.Messages;
 using BridaVan.Models;
 using BridaVan.Prompts;
+using BridaVan.Shared;
 using BridaVan.Statistics;
 using BridaVan.Surface;
 using BridaVan.Telemetry;
@@ -126,8 +127,8 @@ public sealed class Agent : IAsyncDisposable
         _truncationStrategy = options.TruncationStrategy ?? new SummarizingTruncationStrategy(
             nMessagesToKeep: 10,
             maxMessages: 100_000,
-            maxInputTokens: 200_000,
-            truncationThreshold: 0.56,
+            maxInputTokens: TruncationDefaults.MaxInputTokens,
+            truncationThreshold: TruncationDefaults.Threshold,
             summarizationProvider: null,
             logger: options.LoggerFactory?.CreateLogger<SummarizingTruncationStrategy>());
         _actDefaults = core.ActDefaults;

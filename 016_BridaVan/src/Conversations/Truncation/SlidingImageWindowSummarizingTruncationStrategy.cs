@@ -1,5 +1,6 @@
 using BridaVan.Messages;
 using BridaVan.Models;
+using BridaVan.Shared;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -67,8 +68,8 @@ public sealed class SlidingImageWindowSummarizingTruncationStrategy : Summarizin
         int nImagesToKeep = 3,
         int nMessagesToKeep = 10,
         int maxMessages = 100_000,
-        int maxInputTokens = 200_000,
-        double truncationThreshold = 0.56,
+        int maxInputTokens = TruncationDefaults.MaxInputTokens,
+        double truncationThreshold = TruncationDefaults.Threshold,
         IVlmProvider? summarizationProvider = null,
         ILogger? logger = null
     ) : base(

@@ -113,6 +113,6 @@ public static class RunModelRules
         => context.MaxInputTokens is null && context.TruncationThreshold is null
             ? null
             : new TruncationSpec(
-                context.MaxInputTokens ?? 200000,
-                context.TruncationThreshold ?? 0.56);
+                context.MaxInputTokens ?? TruncationDefaults.MaxInputTokens,
+                context.TruncationThreshold ?? TruncationDefaults.Threshold);
 }
