@@ -1,4 +1,5 @@
 using BridaVan.Devices.Declarations.Setup;
+using BridaVan.Shared;
 
 namespace BridaVan.Devices.Setup;
 
@@ -27,7 +28,7 @@ public sealed class HttpFileDownloader(HttpClient? http = null) : IFileDownloade
             if (percent != lastPercent)
             {
                 lastPercent = percent;
-                progress?.Report(new SetupProgress(phaseLabel, $"{done / (1024 * 1024)} MB", percent >= 0 ? percent : null));
+                progress?.Report(new SetupProgress(phaseLabel, $"{done / ByteUnits.BytesPerMegabyte} MB", percent >= 0 ? percent : null));
             }
         }
     }

@@ -1,3 +1,5 @@
+using BridaVan.Shared;
+
 namespace BridaVan.Documents;
 
 /// <summary>
@@ -12,7 +14,7 @@ public sealed class PdfTooLargeException : BridaVanException
     public PdfTooLargeException(long sizeBytes, long maxSizeBytes)
         : base(
             $"PDF is {sizeBytes} bytes, which exceeds the maximum supported size of " +
-            $"{maxSizeBytes} bytes (~{maxSizeBytes / (1024 * 1024)} MB). " +
+            $"{maxSizeBytes} bytes (~{maxSizeBytes / ByteUnits.BytesPerMegabyte} MB). " +
             "Reduce the file size or split the document.")
     {
         SizeBytes = sizeBytes;
@@ -33,7 +35,7 @@ public sealed class PdfSource
     /// <summary>
     /// 32 MiB = 33,554,432 bytes.
     /// </summary>
-    public const long MaxPdfSizeBytes = 32L * 1024 * 1024;
+    public const long MaxPdfSizeBytes = 32 * ByteUnits.BytesPerMegabyte;
 
     public const string DefaultPdfFileName = "document.pdf";
 

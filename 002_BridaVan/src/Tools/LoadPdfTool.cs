@@ -1,5 +1,6 @@
 using BridaVan.Documents;
 using BridaVan.Messages;
+using BridaVan.Shared;
 using System.Text.Json.Nodes;
 
 namespace BridaVan.Tools;
@@ -18,7 +19,7 @@ public sealed class LoadPdfTool : Tool
     /// <summary>
     /// Upper bound handed to ValidateSize: 32 × 1024 × 1024 = 33,554,432 bytes.
     /// </summary>
-    private const long MaxPdfBytes = 32L * 1024 * 1024;
+    private const long MaxPdfBytes = 32 * ByteUnits.BytesPerMegabyte;
 
     private readonly string _baseDir;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using BridaVan.Messages;
+using BridaVan.Shared;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Protocol;
 
@@ -15,7 +16,7 @@ namespace BridaVan.Tools.Mcp
         /// <summary>
         /// Limit on the decoded PDF size: 32 * 1024 * 1024 = 33,554,432 bytes.
         /// </summary>
-        private const long MaxPdfSizeBytes = 32L * 1024 * 1024;
+        private const long MaxPdfSizeBytes = 32 * ByteUnits.BytesPerMegabyte;
 
         /// <summary>
         /// Null content yields an empty list. Output keeps the input order. Unsupported blocks are

@@ -1,4 +1,5 @@
 using BridaVan.DesignSystem.Components;
+using BridaVan.Shared;
 
 using BlazorBlueprint.Components;
 
@@ -988,9 +989,8 @@ public class DesignSystemGallery : ComponentBase
         builder.OpenComponent<UploadArea>(540);
         builder.AddComponentParameter(541, "Accept", ".pdf,.csv,.zip");
         builder.AddComponentParameter(542, "MaxFileCount", 10);
-        // The L makes the product a long: 50 × 1024 × 1024 = 52,428,800 bytes. Written as int it
-        // would still fit, but the parameter is given a long value here.
-        builder.AddComponentParameter(543, "MaxFileSize", 50L * 1024 * 1024);
+        // 50 MB = 52,428,800 bytes, given as a long, the parameter's type.
+        builder.AddComponentParameter(543, "MaxFileSize", 50 * ByteUnits.BytesPerMegabyte);
         builder.AddComponentParameter(544, "Hint", "Specifications, test case exports or a zipped folder of either.");
         builder.AddComponentParameter(545, "OnFilesAdded", EventCallback.Factory.Create<IReadOnlyList<IBrowserFile>>(this, Took));
         builder.CloseComponent();

@@ -25,7 +25,7 @@ public class TotpAddDialog : ComponentBase
     /// 12 * 1024 * 1024 = 12,582,912 bytes, the 12 MB named in the size error; the same cap also
     /// bounds the read itself.
     /// </summary>
-    private const long MaxImageBytes = 12 * 1024 * 1024;
+    private const long MaxImageBytes = 12 * ByteUnits.BytesPerMegabyte;
 
     private string _name = "";
     private string _setupKey = "";

@@ -51,7 +51,7 @@ public class TotpAddEditor : ComponentBase
     /// Checked before reading so an oversized file is refused with a message, and passed again as
     /// the read cap so no more than this is ever pulled into memory.
     /// </summary>
-    private const long MaxImageBytes = 12 * 1024 * 1024;
+    private const long MaxImageBytes = 12 * ByteUnits.BytesPerMegabyte;
     private const string NameField = "name";
     private const string KeyField = "key";
 

@@ -1,3 +1,4 @@
+using BridaVan.Shared;
 using Microsoft.AspNetCore.Components.Forms;
 
 namespace BridaVan.TestCenter.Services.Forge;
@@ -19,9 +20,9 @@ public sealed record RejectedUpload(string FileName, string Reason) : ForgeUploa
 /// </summary>
 public static class ForgeUploads
 {
-    public const long MaxImageBytes = 15L * 1024 * 1024;
-    public const long MaxTotalImageBytes = 20L * 1024 * 1024;
-    public const long MaxVideoBytes = 200L * 1024 * 1024;
+    public const long MaxImageBytes = 15 * ByteUnits.BytesPerMegabyte;
+    public const long MaxTotalImageBytes = 20 * ByteUnits.BytesPerMegabyte;
+    public const long MaxVideoBytes = 200 * ByteUnits.BytesPerMegabyte;
     public const int MaxVideos = 1;
 
     /// <summary>
@@ -80,7 +81,7 @@ public static class ForgeUploads
 
         if (sizeBytes > MaxVideoBytes)
         {
-            return $"{name}: videos must be {MaxVideoBytes / (1024 * 1024)} MB or smaller.";
+            return $"{name}: videos must be {MaxVideoBytes / ByteUnits.BytesPerMegabyte} MB or smaller.";
         }
 
         return null;
@@ -143,13 +144,13 @@ public static class ForgeUploads
     {
         if (sizeBytes > MaxImageBytes)
         {
-            return $"{name}: images must be {MaxImageBytes / (1024 * 1024)} MB or smaller.";
+            return $"{name}: images must be {MaxImageBytes / ByteUnits.BytesPerMegabyte} MB or smaller.";
         }
 
         // Only images count toward this total; text and video attachments never add to it.
         if (others.OfType<ImageAttachment>().Sum(a => a.SizeBytes) + sizeBytes > MaxTotalImageBytes)
         {
-            return $"{name}: attached images may total at most {MaxTotalImageBytes / (1024 * 1024)} MB.";
+            return $"{name}: attached images may total at most {MaxTotalImageBytes / ByteUnits.BytesPerMegabyte} MB.";
         }
 
         return null;

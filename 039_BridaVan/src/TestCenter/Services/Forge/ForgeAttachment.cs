@@ -1,4 +1,5 @@
 using System.Globalization;
+using BridaVan.Shared;
 
 namespace BridaVan.TestCenter.Services.Forge;
 
@@ -13,8 +14,8 @@ public abstract record ForgeAttachment(string Name, long SizeBytes)
     /// </summary>
     public string SizeLabel => SizeBytes switch
     {
-        >= 1024 * 1024 => Scaled(1024 * 1024, "MB"),
-        >= 1024 => Scaled(1024, "KB"),
+        >= ByteUnits.BytesPerMegabyte => Scaled(ByteUnits.BytesPerMegabyte, "MB"),
+        >= ByteUnits.BytesPerKilobyte => Scaled(ByteUnits.BytesPerKilobyte, "KB"),
         _ => string.Create(CultureInfo.InvariantCulture, $"{SizeBytes} B"),
     };
 
