@@ -58,8 +58,7 @@ public FileWatchTrigger Retargeted(IReadOnlyList<WatchedPath> paths, FileWatchMa
     // its first reading seeds it without counting as a change.
     var fingerprints = Fingerprints.Where(f => keep.Contains(f.Key)).ToDictionary(static f => f.Key, static f => f.Value, StringComparer.Ordinal);
     IReadOnlyList<string> pending = match != Match || reconfigured ? [] : [.. PendingPaths.Where(keep.Contains)];
-    var next = this with { Paths = paths, Match = match, ProfileId = profileId, Fingerprints = fingerprints, PendingPaths = pending };
-    return next;
+    return this with { Paths = paths, Match = match, ProfileId = profileId, Fingerprints = fingerprints, PendingPaths = pending };
 }
 /// <summary>
 /// Compare a reading of each enabled path against the last poll and decide whether to start a run.

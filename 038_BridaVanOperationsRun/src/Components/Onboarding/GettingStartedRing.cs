@@ -97,8 +97,7 @@ public class GettingStartedRing : ComponentBase
         {
             // Invariant formatting keeps a decimal point in SVG attributes under cultures that use
             // a decimal comma. The "0.##" pattern limits output to two decimals.
-            var filled = FormattableString.Invariant($"{SegmentLength - GapLength:0.##} {Circumference - SegmentLength + GapLength:0.##}");
-            return filled;
+            return FormattableString.Invariant($"{SegmentLength - GapLength:0.##} {Circumference - SegmentLength + GapLength:0.##}");
         }
     }
 
