@@ -40,7 +40,7 @@ public class CodeTextarea : ComponentBase
         __builder.AddAttribute<ChangeEventArgs>(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>((object)this, OnInputAsync));
         // Merged attributes come last, so any key they carry that matches an earlier attribute
         // takes precedence over it.
-        __builder.AddMultipleAttributes(8, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<global::System.String, global::System.Object>>>(Attributes));
+        __builder.AddMultipleAttributes(8, Attributes);
         __builder.CloseElement();
     }
 

@@ -35,7 +35,7 @@ public class PathField : ComponentBase
         __builder.AddComponentParameter(10, "Class", "bridavan-path-field__input");
         // Unmatched attributes go to the inner input, not the wrapper div, so ids and aria
         // attributes land on the focusable element.
-        __builder.AddMultipleAttributes(11, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<global::System.String, global::System.Object>>>(AdditionalAttributes));
+        __builder.AddMultipleAttributes(11, AdditionalAttributes);
         __builder.CloseComponent();
         // With no Browse callback the button is omitted entirely and the field is a plain input.
         if (Browse is not null)

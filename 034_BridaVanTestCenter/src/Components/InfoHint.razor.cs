@@ -1,7 +1,6 @@
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Rendering;
 
 namespace BridaVan.TestCenter.Components;
@@ -26,13 +25,13 @@ public class InfoHint : ComponentBase
             __builder2.OpenComponent<BbTooltipTrigger>(2);
             // With AsChild false the trigger renders its own wrapper, which takes this inline-flex
             // class to keep the icon aligned with surrounding text.
-            __builder2.AddComponentParameter(3, "AsChild", RuntimeHelpers.TypeCheck<bool>(false));
+            __builder2.AddComponentParameter(3, "AsChild", false);
             __builder2.AddComponentParameter(4, "Class", "inline-flex items-center align-middle cursor-default");
             __builder2.AddAttribute(5, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) =>
             {
                 __builder3.OpenComponent<LucideIcon>(6);
                 __builder3.AddComponentParameter(7, "Name", "info");
-                __builder3.AddComponentParameter(8, "Size", RuntimeHelpers.TypeCheck<int>(12));
+                __builder3.AddComponentParameter(8, "Size", 12);
                 __builder3.AddComponentParameter(9, "Class", "text-muted-foreground");
                 __builder3.CloseComponent();
             }));

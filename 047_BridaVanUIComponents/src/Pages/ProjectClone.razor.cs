@@ -30,8 +30,8 @@ public class ProjectClone : ComponentBase {
 		// Closing without a clone returns to the start page; a finished clone goes to the
 		// Dashboard. The editor decides which callback fires.
 		__builder.OpenComponent<global::BridaVan.TestCenter.Components.GitCloneEditor>(4);
-		__builder.AddComponentParameter(5, "OnClose", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => Nav.NavigateTo("/"))));
-		__builder.AddComponentParameter(6, "OnCloned", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => Nav.NavigateTo("/dashboard"))));
+		__builder.AddComponentParameter(5, "OnClose", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => Nav.NavigateTo("/")));
+		__builder.AddComponentParameter(6, "OnCloned", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => Nav.NavigateTo("/dashboard")));
 		__builder.CloseComponent();
 	}
 }

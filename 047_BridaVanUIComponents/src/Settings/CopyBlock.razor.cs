@@ -23,18 +23,18 @@ public class CopyBlock : ComponentBase
         __builder.CloseElement();
         __builder.AddMarkupContent(7, "\n        ");
         __builder.OpenComponent<BbButton>(8);
-        __builder.AddComponentParameter(9, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonVariant>(ButtonVariant.Ghost));
-        __builder.AddComponentParameter(10, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonSize>(ButtonSize.Small));
+        __builder.AddComponentParameter(9, "Variant", ButtonVariant.Ghost);
+        __builder.AddComponentParameter(10, "Size", ButtonSize.Small);
         // With an empty Label the accessible name is just "Copy the ".
-        __builder.AddComponentParameter(11, "AriaLabel", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("Copy the " + Label));
+        __builder.AddComponentParameter(11, "AriaLabel", "Copy the " + Label);
         // The lambda reads Text when the button is clicked, not when the tree is built, so a click
         // after a re-render sends the current value. With no OnCopy bound, the click does nothing.
-        __builder.AddComponentParameter(12, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, () => OnCopy.InvokeAsync(Text))));
+        __builder.AddComponentParameter(12, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnCopy.InvokeAsync(Text)));
         __builder.AddAttribute(13, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
         {
             __builder2.OpenComponent<LucideIcon>(14);
             __builder2.AddComponentParameter(15, "Name", "copy");
-            __builder2.AddComponentParameter(16, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(13));
+            __builder2.AddComponentParameter(16, "Size", 13);
             __builder2.CloseComponent();
         }
         ));

@@ -21,16 +21,16 @@ public class ModelSettingCard : ComponentBase, IDisposable
         if (state is HubEntitlement || state is LicenseEntitlement)
         {
             __builder.OpenComponent<Section>(0);
-            __builder.AddComponentParameter(1, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Title));
-            __builder.AddComponentParameter(2, "Description", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Description));
+            __builder.AddComponentParameter(1, "Title", Title);
+            __builder.AddComponentParameter(2, "Description", Description);
             __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
             {
                 __builder2.OpenComponent<ModelConfigForm>(4);
-                __builder2.AddComponentParameter(5, "Slot", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ModelSlot>(Slot));
-                __builder2.AddComponentParameter(6, "ShowTruncation", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(ShowTruncation));
+                __builder2.AddComponentParameter(5, "Slot", Slot);
+                __builder2.AddComponentParameter(6, "ShowTruncation", ShowTruncation);
                 // Title is also passed as the form's Name, so two cards with the same title give
                 // their forms the same name.
-                __builder2.AddComponentParameter(7, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Title));
+                __builder2.AddComponentParameter(7, "Name", Title);
                 __builder2.CloseComponent();
             }
             ));

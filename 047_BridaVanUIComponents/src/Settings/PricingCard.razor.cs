@@ -24,8 +24,8 @@ public class PricingCard : ComponentBase, IDisposable
             __builder.AddAttribute(3, "Actions", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
             {
                 __builder2.OpenComponent<BbButton>(4);
-                __builder2.AddComponentParameter(5, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonVariant>(ButtonVariant.Outline));
-                __builder2.AddComponentParameter(6, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonSize>(ButtonSize.Small));
+                __builder2.AddComponentParameter(5, "Variant", ButtonVariant.Outline);
+                __builder2.AddComponentParameter(6, "Size", ButtonSize.Small);
                 __builder2.AddComponentParameter(7, "Href", "https://hub.example");
                 // Opens the pricing page in a new browser tab or window, so the settings page
                 // stays open.

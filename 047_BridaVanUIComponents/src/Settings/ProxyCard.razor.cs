@@ -24,10 +24,10 @@ public class ProxyCard : ComponentBase
             __builder.AddAttribute(3, "Actions", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
             {
                 __builder2.OpenComponent<BusyButton>(4);
-                __builder2.AddComponentParameter(5, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonVariant>(ButtonVariant.Outline));
-                __builder2.AddComponentParameter(6, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonSize>(ButtonSize.Small));
+                __builder2.AddComponentParameter(5, "Variant", ButtonVariant.Outline);
+                __builder2.AddComponentParameter(6, "Size", ButtonSize.Small);
                 __builder2.AddComponentParameter(7, "BusyText", "Testing…");
-                __builder2.AddComponentParameter(8, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback>(EventCallback.Factory.Create(this, TestAsync)));
+                __builder2.AddComponentParameter(8, "OnClick", EventCallback.Factory.Create(this, TestAsync));
                 __builder2.AddAttribute(9, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) =>
                 {
                     __builder3.AddContent(10, "Save and test");
@@ -36,9 +36,9 @@ public class ProxyCard : ComponentBase
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(11, "\n            ");
                 __builder2.OpenComponent<BusyButton>(12);
-                __builder2.AddComponentParameter(13, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonSize>(ButtonSize.Small));
+                __builder2.AddComponentParameter(13, "Size", ButtonSize.Small);
                 __builder2.AddComponentParameter(14, "BusyText", "Saving…");
-                __builder2.AddComponentParameter(15, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback>(EventCallback.Factory.Create(this, SaveAsync)));
+                __builder2.AddComponentParameter(15, "OnClick", EventCallback.Factory.Create(this, SaveAsync));
                 __builder2.AddAttribute(16, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) =>
                 {
                     __builder3.AddContent(17, "Save");
@@ -52,7 +52,7 @@ public class ProxyCard : ComponentBase
                 __builder2.OpenComponent<ProxySettingsForm>(19);
                 // The form's own buttons are turned off, because Save and Save-and-test sit in the
                 // section header and reach the form through the captured reference.
-                __builder2.AddComponentParameter(20, "InlineActions", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(false));
+                __builder2.AddComponentParameter(20, "InlineActions", false);
                 // The reference is only set once the form has rendered. A click before that, or
                 // while the service is absent, hits the null checks in SaveAsync and TestAsync.
                 __builder2.AddComponentReferenceCapture(21, __value => { _form = (ProxySettingsForm)__value; });

@@ -99,7 +99,7 @@ public partial class CompanionProfileEditor : ProfileEditorBase
         __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Sections.SectionContent>(0);
         // Content renders wherever the SectionOutlet with this exact name sits. A renamed section
         // shows nothing.
-        __builder.AddComponentParameter(1, "SectionName", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("bridavan-device-editor-connection"));
+        __builder.AddComponentParameter(1, "SectionName", "bridavan-device-editor-connection");
         __builder.AddAttribute(2, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
             __builder2.OpenComponent<global::BlazorBlueprint.Components.BbField>(3);
             __builder2.AddComponentParameter(4, "Class", (object)"col-span-2");
@@ -112,8 +112,8 @@ public partial class CompanionProfileEditor : ProfileEditorBase
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(10, "\n        ");
                 __builder3.OpenComponent<global::BlazorBlueprint.Components.BbSelect<string>>(11);
-                __builder3.AddComponentParameter(12, "Value", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_model));
-                __builder3.AddComponentParameter(13, "ValueChanged", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<string>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>(SelectModel))));
+                __builder3.AddComponentParameter(12, "Value", _model);
+                __builder3.AddComponentParameter(13, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>(SelectModel)));
                 // ModelLabel maps the selected id back to a display name for the trigger.
                 __builder3.AddComponentParameter(14, "DisplayTextSelector", (object)(global::System.Func<string, string>)(ModelLabel));
                 __builder3.AddAttribute(15, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
@@ -134,8 +134,8 @@ public partial class CompanionProfileEditor : ProfileEditorBase
                         foreach (var model in CompanionDeviceModels.All)
                         {
                             __builder5.OpenComponent<global::BlazorBlueprint.Components.BbSelectItem<string>>(25);
-                            __builder5.AddComponentParameter(26, "Value", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(model.Id));
-                            __builder5.AddComponentParameter(27, "Text", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(model.Name));
+                            __builder5.AddComponentParameter(26, "Value", model.Id);
+                            __builder5.AddComponentParameter(27, "Text", model.Name);
                             __builder5.CloseComponent();
                         }
                     }));
@@ -164,9 +164,9 @@ public partial class CompanionProfileEditor : ProfileEditorBase
                 __builder3.OpenComponent<global::BridaVan.DesignSystem.Components.CodeInput>(40);
                 __builder3.AddComponentParameter(41, "Id", (object)"companion-host");
                 __builder3.AddComponentParameter(42, "Placeholder", (object)"e.g. 192.168.178.40");
-                __builder3.AddComponentParameter(43, "UpdateTiming", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BlazorBlueprint.Components.UpdateTiming>(UpdateTiming.Immediate));
-                __builder3.AddComponentParameter(44, "Value", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_companionHost));
-                __builder3.AddComponentParameter(45, "ValueChanged", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<string>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>((v) => _companionHost = v))));
+                __builder3.AddComponentParameter(43, "UpdateTiming", UpdateTiming.Immediate);
+                __builder3.AddComponentParameter(44, "Value", _companionHost);
+                __builder3.AddComponentParameter(45, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>((v) => _companionHost = v)));
                 __builder3.CloseComponent();
             }));
             __builder2.CloseComponent();
@@ -179,9 +179,9 @@ public partial class CompanionProfileEditor : ProfileEditorBase
             __builder2.AddComponentParameter(50, "Label", (object)"Capture settings");
             __builder2.AddComponentParameter(51, "Class", (object)"col-span-2");
             __builder2.AddComponentParameter(52, "BodyClass", (object)"grid grid-cols-2 gap-3");
-            __builder2.AddComponentParameter(53, "Open", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_showCaptureSettings));
+            __builder2.AddComponentParameter(53, "Open", _showCaptureSettings);
             // Two-way bound so the disclosure keeps its open state across re-renders.
-            __builder2.AddComponentParameter(54, "OpenChanged", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<bool>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _showCaptureSettings = __value, _showCaptureSettings))));
+            __builder2.AddComponentParameter(54, "OpenChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _showCaptureSettings = __value, _showCaptureSettings)));
             __builder2.AddAttribute(55, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.OpenComponent<global::BlazorBlueprint.Components.BbField>(56);
                 __builder3.AddComponentParameter(57, "Class", (object)"col-span-2");
@@ -196,9 +196,9 @@ public partial class CompanionProfileEditor : ProfileEditorBase
                     __builder4.OpenComponent<global::BridaVan.DesignSystem.Components.CodeInput>(64);
                     __builder4.AddComponentParameter(65, "Id", (object)"companion-capture");
                     __builder4.AddComponentParameter(66, "Placeholder", (object)"e.g. USB Video: USB Video");
-                    __builder4.AddComponentParameter(67, "UpdateTiming", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BlazorBlueprint.Components.UpdateTiming>(UpdateTiming.Immediate));
-                    __builder4.AddComponentParameter(68, "Value", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_captureLabel));
-                    __builder4.AddComponentParameter(69, "ValueChanged", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<string>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>((v) => _captureLabel = v))));
+                    __builder4.AddComponentParameter(67, "UpdateTiming", UpdateTiming.Immediate);
+                    __builder4.AddComponentParameter(68, "Value", _captureLabel);
+                    __builder4.AddComponentParameter(69, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>((v) => _captureLabel = v)));
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(70, "\n            ");
                     __builder4.OpenComponent<global::BlazorBlueprint.Components.BbFieldDescription>(71);
@@ -238,12 +238,12 @@ public partial class CompanionProfileEditor : ProfileEditorBase
         __builder.CloseComponent();
         __builder.AddMarkupContent(94, "\n\n");
         __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Sections.SectionContent>(95);
-        __builder.AddComponentParameter(96, "SectionName", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("bridavan-device-editor-timeouts"));
+        __builder.AddComponentParameter(96, "SectionName", "bridavan-device-editor-timeouts");
         __builder.AddAttribute(97, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
             __builder2.OpenComponent<global::BridaVan.Devices.DeviceCenter.Components.ProfileFields.TimeoutFields>(98);
-            __builder2.AddComponentParameter(99, "ConnectDefault", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.TimeSpan>(ConnectDefault));
-            __builder2.AddComponentParameter(100, "ConnectTimeoutMs", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int?>(_connectTimeoutMs));
-            __builder2.AddComponentParameter(101, "ConnectTimeoutMsChanged", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<int?>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int?>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _connectTimeoutMs = __value, _connectTimeoutMs))));
+            __builder2.AddComponentParameter(99, "ConnectDefault", ConnectDefault);
+            __builder2.AddComponentParameter(100, "ConnectTimeoutMs", _connectTimeoutMs);
+            __builder2.AddComponentParameter(101, "ConnectTimeoutMsChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int?>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _connectTimeoutMs = __value, _connectTimeoutMs)));
             __builder2.CloseComponent();
         }));
         __builder.CloseComponent();

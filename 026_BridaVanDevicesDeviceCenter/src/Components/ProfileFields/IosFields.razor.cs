@@ -44,11 +44,11 @@ public class IosFields : ComponentBase
             __builder2.AddComponentParameter(9, "Placeholder", "e.g. mac-mini.local");
             // With Immediate timing, HostChanged is raised on each edit rather than only when the
             // field is committed.
-            __builder2.AddComponentParameter(10, "UpdateTiming", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.UpdateTiming>(UpdateTiming.Immediate));
-            __builder2.AddComponentParameter(11, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Host));
+            __builder2.AddComponentParameter(10, "UpdateTiming", UpdateTiming.Immediate);
+            __builder2.AddComponentParameter(11, "Value", Host);
             // A null from the input is normalised to "", so the parent never receives null for
             // Host.
-            __builder2.AddComponentParameter(12, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, (string v) => HostChanged.InvokeAsync(v ?? ""))));
+            __builder2.AddComponentParameter(12, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, (string v) => HostChanged.InvokeAsync(v ?? "")));
             __builder2.CloseComponent();
         }));
         __builder.CloseComponent();
@@ -64,17 +64,17 @@ public class IosFields : ComponentBase
             __builder2.AddMarkupContent(20, "\n    ");
             __builder2.OpenComponent<global::BridaVan.DesignSystem.Components.CodeInput>(21);
             __builder2.AddComponentParameter(22, "Id", "ios-port");
-            __builder2.AddComponentParameter(23, "Type", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.InputType>(InputType.Number));
+            __builder2.AddComponentParameter(23, "Type", InputType.Number);
             // The min and max limits are the valid TCP port range (1–65535). They are passed to
             // CodeInput as plain attributes alongside its parameters.
             __builder2.AddComponentParameter(24, "min", "1");
             __builder2.AddComponentParameter(25, "max", "65535");
             // The int Port is shown through a string input. Formatting and parsing the value back
             // are left to NumberField.
-            __builder2.AddComponentParameter(26, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(NumberField.Format(Port)));
+            __builder2.AddComponentParameter(26, "Value", NumberField.Format(Port));
             // Parsing and deciding whether to raise PortChanged happen inside
             // NumberField.ChangedAsync.
-            __builder2.AddComponentParameter(27, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, (string v) => NumberField.ChangedAsync(v, PortChanged))));
+            __builder2.AddComponentParameter(27, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, (string v) => NumberField.ChangedAsync(v, PortChanged)));
             __builder2.CloseComponent();
         }));
         __builder.CloseComponent();
@@ -93,11 +93,11 @@ public class IosFields : ComponentBase
             __builder2.OpenComponent<global::BridaVan.DesignSystem.Components.CodeInput>(37);
             __builder2.AddComponentParameter(38, "Id", "ios-udid");
             __builder2.AddComponentParameter(39, "Placeholder", "from `xcrun simctl list devices`");
-            __builder2.AddComponentParameter(40, "UpdateTiming", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.UpdateTiming>(UpdateTiming.Immediate));
-            __builder2.AddComponentParameter(41, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Udid));
+            __builder2.AddComponentParameter(40, "UpdateTiming", UpdateTiming.Immediate);
+            __builder2.AddComponentParameter(41, "Value", Udid);
             // As with Host, the UDID is normalised to "" and never passed on as null. An empty
             // value stands for "not set", because the field is optional.
-            __builder2.AddComponentParameter(42, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, (string v) => UdidChanged.InvokeAsync(v ?? ""))));
+            __builder2.AddComponentParameter(42, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, (string v) => UdidChanged.InvokeAsync(v ?? "")));
             __builder2.CloseComponent();
         }));
         __builder.CloseComponent();

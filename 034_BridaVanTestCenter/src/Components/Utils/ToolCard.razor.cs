@@ -25,8 +25,8 @@ public class ToolCard : ComponentBase
             __builder2.OpenElement(6, "div");
             __builder2.AddAttribute(7, "class", "inline-flex h-9 w-9 shrink-0 items-center justify-center rounded-md bg-muted/40 border");
             __builder2.OpenComponent<LucideIcon>(8);
-            __builder2.AddComponentParameter(9, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>((Entry.Icon)));
-            __builder2.AddComponentParameter(10, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>((17)));
+            __builder2.AddComponentParameter(9, "Name", Entry.Icon);
+            __builder2.AddComponentParameter(10, "Size", 17);
             __builder2.AddComponentParameter(11, "Class", "text-muted-foreground");
             __builder2.CloseComponent();
             __builder2.CloseElement();
@@ -44,8 +44,8 @@ public class ToolCard : ComponentBase
             __builder2.CloseElement();
             __builder2.AddMarkupContent(22, "\n            ");
             __builder2.OpenComponent<ToolDeviceBadges>(23);
-            __builder2.AddComponentParameter(24, "Devices", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<global::BridaVan.Operations.Run.Engine.Tools.ToolDevice>>((Entry.Devices)));
-            __builder2.AddComponentParameter(25, "Kind", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BridaVan.Operations.Run.Engine.Tools.ToolKind>((Entry.Kind)));
+            __builder2.AddComponentParameter(24, "Devices", Entry.Devices);
+            __builder2.AddComponentParameter(25, "Kind", Entry.Kind);
             __builder2.AddComponentParameter(26, "Class", "mt-2");
             __builder2.CloseComponent();
             __builder2.CloseElement();
@@ -62,7 +62,7 @@ public class ToolCard : ComponentBase
                 __builder2.AddAttribute(32, "class", "text-xs text-muted-foreground hover:text-foreground transition-colors inline-flex items-center gap-1");
                 __builder2.OpenComponent<LucideIcon>(33);
                 __builder2.AddComponentParameter(34, "Name", "settings-2");
-                __builder2.AddComponentParameter(35, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>((12)));
+                __builder2.AddComponentParameter(35, "Size", 12);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(36, "\n                Configure\n            ");
                 __builder2.CloseElement();
@@ -74,14 +74,14 @@ public class ToolCard : ComponentBase
                 __builder2.AddMarkupContent(37, "<span></span>");
             }
             __builder2.OpenComponent<BbSwitch>(38);
-            __builder2.AddComponentParameter(39, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.SwitchSize>((BlazorBlueprint.Components.SwitchSize)(0)));
+            __builder2.AddComponentParameter(39, "Size", (BlazorBlueprint.Components.SwitchSize)(0));
             // The label names the action the switch will take, so it reads "Disable X" while the
             // tool is on and "Enable X" while it is off.
-            __builder2.AddComponentParameter(40, "AriaLabel", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>((Enabled ? "Disable " + Entry.Name : "Enable " + Entry.Name)));
-            __builder2.AddComponentParameter(41, "Checked", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>((Enabled)));
+            __builder2.AddComponentParameter(40, "AriaLabel", Enabled ? "Disable " + Entry.Name : "Enable " + Entry.Name);
+            __builder2.AddComponentParameter(41, "Checked", Enabled);
             // The card holds no enabled state of its own; the parent must update Enabled after the
             // callback, or the switch shows the old value on the next render.
-            __builder2.AddComponentParameter(42, "CheckedChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<bool>>((Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, EnabledChanged))));
+            __builder2.AddComponentParameter(42, "CheckedChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, EnabledChanged));
             __builder2.CloseComponent();
             __builder2.CloseElement();
         }

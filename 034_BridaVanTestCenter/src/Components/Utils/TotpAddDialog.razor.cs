@@ -75,7 +75,7 @@ public class TotpAddDialog : ComponentBase
         __builder.AddAttribute(12, "class", "px-5 py-3 border-b flex items-center gap-2 shrink-0");
         __builder.OpenComponent<LucideIcon>(13);
         __builder.AddComponentParameter(14, "Name", "shield-check");
-        __builder.AddComponentParameter(15, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>((16)));
+        __builder.AddComponentParameter(15, "Size", 16);
         __builder.AddComponentParameter(16, "Class", "text-muted-foreground");
         __builder.CloseComponent();
         __builder.AddMarkupContent(17, "\n                ");
@@ -89,9 +89,9 @@ public class TotpAddDialog : ComponentBase
             __builder.OpenElement(20, "footer");
             __builder.AddAttribute(21, "class", "flex items-center justify-end gap-2 px-5 py-3 border-t shrink-0");
             __builder.OpenComponent<BbButton>(22);
-            __builder.AddComponentParameter(23, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>((BlazorBlueprint.Components.ButtonVariant)(2)));
-            __builder.AddComponentParameter(24, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>((BlazorBlueprint.Components.ButtonSize)(0)));
-            __builder.AddComponentParameter(25, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>((EventCallback.Factory.Create<MouseEventArgs>(this, OnCancel))));
+            __builder.AddComponentParameter(23, "Variant", (BlazorBlueprint.Components.ButtonVariant)(2));
+            __builder.AddComponentParameter(24, "Size", (BlazorBlueprint.Components.ButtonSize)(0));
+            __builder.AddComponentParameter(25, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnCancel));
             __builder.AddAttribute(26, "ChildContent", (RenderFragment)((__builder2) =>
             {
                 __builder2.AddMarkupContent(27, "\n                        Close\n                    ");
@@ -148,7 +148,7 @@ public class TotpAddDialog : ComponentBase
             __builder.AddAttribute(60, "class", "flex items-center gap-2 px-3 py-2.5 rounded-md border border-dashed border-input hover:bg-muted/30 transition-colors cursor-pointer");
             __builder.OpenComponent<LucideIcon>(61);
             __builder.AddComponentParameter(62, "Name", "image-up");
-            __builder.AddComponentParameter(63, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>((15)));
+            __builder.AddComponentParameter(63, "Size", 15);
             __builder.AddComponentParameter(64, "Class", "text-muted-foreground shrink-0");
             __builder.CloseComponent();
             __builder.AddMarkupContent(65, "\n                        ");
@@ -160,7 +160,7 @@ public class TotpAddDialog : ComponentBase
             __builder.CloseElement();
             __builder.AddMarkupContent(69, "\n                        ");
             __builder.OpenComponent<InputFile>(70);
-            __builder.AddComponentParameter(71, "OnChange", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<InputFileChangeEventArgs>>((EventCallback.Factory.Create<InputFileChangeEventArgs>(this, ReadQrAsync))));
+            __builder.AddComponentParameter(71, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, ReadQrAsync));
             __builder.AddComponentParameter(72, "accept", "image/png,image/jpeg");
             __builder.AddComponentParameter(73, "class", "hidden");
             __builder.CloseComponent();
@@ -195,10 +195,10 @@ public class TotpAddDialog : ComponentBase
             __builder.OpenElement(89, "footer");
             __builder.AddAttribute(90, "class", "flex items-center justify-end gap-2 pt-1");
             __builder.OpenComponent<BbButton>(91);
-            __builder.AddComponentParameter(92, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>((BlazorBlueprint.Components.ButtonVariant)(2)));
-            __builder.AddComponentParameter(93, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>((BlazorBlueprint.Components.ButtonSize)(0)));
-            __builder.AddComponentParameter(94, "Type", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonType>((BlazorBlueprint.Components.ButtonType)(2)));
-            __builder.AddComponentParameter(95, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>((EventCallback.Factory.Create<MouseEventArgs>(this, OnCancel))));
+            __builder.AddComponentParameter(92, "Variant", (BlazorBlueprint.Components.ButtonVariant)(2));
+            __builder.AddComponentParameter(93, "Size", (BlazorBlueprint.Components.ButtonSize)(0));
+            __builder.AddComponentParameter(94, "Type", (BlazorBlueprint.Components.ButtonType)(2));
+            __builder.AddComponentParameter(95, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnCancel));
             __builder.AddAttribute(96, "ChildContent", (RenderFragment)((__builder2) =>
             {
                 __builder2.AddContent(97, "Cancel");
@@ -207,14 +207,14 @@ public class TotpAddDialog : ComponentBase
             __builder.CloseComponent();
             __builder.AddMarkupContent(98, "\n                        ");
             __builder.OpenComponent<BbButton>(99);
-            __builder.AddComponentParameter(100, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>((BlazorBlueprint.Components.ButtonVariant)(0)));
-            __builder.AddComponentParameter(101, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>((BlazorBlueprint.Components.ButtonSize)(0)));
-            __builder.AddComponentParameter(102, "Type", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonType>((BlazorBlueprint.Components.ButtonType)(0)));
+            __builder.AddComponentParameter(100, "Variant", (BlazorBlueprint.Components.ButtonVariant)(0));
+            __builder.AddComponentParameter(101, "Size", (BlazorBlueprint.Components.ButtonSize)(0));
+            __builder.AddComponentParameter(102, "Type", (BlazorBlueprint.Components.ButtonType)(0));
             __builder.AddAttribute(103, "ChildContent", (RenderFragment)((__builder2) =>
             {
                 __builder2.OpenComponent<LucideIcon>(104);
                 __builder2.AddComponentParameter(105, "Name", "check");
-                __builder2.AddComponentParameter(106, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>((13)));
+                __builder2.AddComponentParameter(106, "Size", 13);
                 __builder2.AddComponentParameter(107, "Class", "mr-1.5");
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(108, "\n                            Add authenticator\n                        ");

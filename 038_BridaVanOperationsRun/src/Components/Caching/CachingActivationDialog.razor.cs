@@ -25,16 +25,16 @@ public class CachingActivationDialog : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<ConfirmDialog>(0);
-        __builder.AddComponentParameter(1, "Open", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(Open));
+        __builder.AddComponentParameter(1, "Open", Open);
         __builder.AddComponentParameter(2, "Title", "Turn on caching — experimental");
         __builder.AddComponentParameter(3, "ConfirmText", "Turn on caching");
         // The confirm button follows the acknowledgement checkbox and stays disabled until the
         // user ticks it.
-        __builder.AddComponentParameter(4, "CanConfirm", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_ack));
+        __builder.AddComponentParameter(4, "CanConfirm", _ack);
         // Confirming only raises OnActivate. Whether caching is actually switched on, and whether
         // the dialog closes, is up to the parent through Open.
-        __builder.AddComponentParameter(5, "OnConfirm", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(EventCallback.Factory.Create(this, OnActivate)));
-        __builder.AddComponentParameter(6, "OnCancel", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(EventCallback.Factory.Create(this, OnCancel)));
+        __builder.AddComponentParameter(5, "OnConfirm", EventCallback.Factory.Create(this, OnActivate));
+        __builder.AddComponentParameter(6, "OnCancel", EventCallback.Factory.Create(this, OnCancel));
         __builder.AddAttribute(7, "ChildContent", (RenderFragment)((__builder2) =>
         {
             __builder2.OpenElement(8, "div");
@@ -48,14 +48,14 @@ public class CachingActivationDialog : ComponentBase
             __builder2.OpenComponent<BbCheckbox>(16);
             __builder2.AddComponentParameter(17, "Id", "caching-ack");
             __builder2.AddComponentParameter(18, "Class", "mt-0.5");
-            __builder2.AddComponentParameter(19, "Checked", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_ack));
+            __builder2.AddComponentParameter(19, "Checked", _ack);
             // The tick is stored only in this component. A new Open value from the parent never
             // changes it, except through the reset in OnParametersSet.
-            __builder2.AddComponentParameter(20, "CheckedChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<bool>>(EventCallback.Factory.Create<bool>(this, (v) =>
+            __builder2.AddComponentParameter(20, "CheckedChanged", EventCallback.Factory.Create<bool>(this, (v) =>
             {
                 _ack = v;
                 return;
-            })));
+            }));
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(21, "\n                ");
             __builder2.OpenComponent<BbLabel>(22);

@@ -161,9 +161,9 @@ public class ConversationLog : ComponentBase, IDisposable
             __builder.AddAttribute(10, "class", "cl-toolbar__kind");
             __builder.AddAttribute(11, "title", Headline.Identity.KindTooltip);
             __builder.OpenComponent<BlazorBlueprint.Icons.Lucide.Components.LucideIcon>(12);
-            __builder.AddComponentParameter(13, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(kindIcon));
-            __builder.AddComponentParameter(14, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(14));
-            __builder.AddComponentParameter(15, "AriaLabel", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Headline.Identity.KindTooltip));
+            __builder.AddComponentParameter(13, "Name", kindIcon);
+            __builder.AddComponentParameter(14, "Size", 14);
+            __builder.AddComponentParameter(15, "AriaLabel", Headline.Identity.KindTooltip);
             __builder.CloseComponent();
             __builder.CloseElement();
         }
@@ -213,8 +213,8 @@ public class ConversationLog : ComponentBase, IDisposable
             __builder.AddAttribute(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
                 ToggleAutoFollowAsync));
             __builder.OpenComponent<BlazorBlueprint.Icons.Lucide.Components.LucideIcon>(35);
-            __builder.AddComponentParameter(36, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(_autoFollow ? "chevrons-down" : "pause"));
-            __builder.AddComponentParameter(37, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(13));
+            __builder.AddComponentParameter(36, "Name", _autoFollow ? "chevrons-down" : "pause");
+            __builder.AddComponentParameter(37, "Size", 13);
             __builder.CloseComponent();
             __builder.AddMarkupContent(38, "\n                    ");
             __builder.AddMarkupContent(39, "<span>Autofollow</span>");
@@ -228,13 +228,13 @@ public class ConversationLog : ComponentBase, IDisposable
             {
                 // Disabled while pending, so a double-click cannot queue a second stop.
                 __builder.OpenComponent<BlazorBlueprint.Components.BbButton>(40);
-                __builder.AddComponentParameter(41, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(BlazorBlueprint.Components.ButtonVariant.Outline));
-                __builder.AddComponentParameter(42, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(BlazorBlueprint.Components.ButtonSize.Sm));
-                __builder.AddComponentParameter(43, "Disabled", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(true));
+                __builder.AddComponentParameter(41, "Variant", BlazorBlueprint.Components.ButtonVariant.Outline);
+                __builder.AddComponentParameter(42, "Size", BlazorBlueprint.Components.ButtonSize.Sm);
+                __builder.AddComponentParameter(43, "Disabled", true);
                 __builder.AddComponentParameter(44, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
                 {
                     __builder2.OpenComponent<BlazorBlueprint.Components.BbSpinner>(45);
-                    __builder2.AddComponentParameter(46, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(BlazorBlueprint.Components.SpinnerSize.Sm));
+                    __builder2.AddComponentParameter(46, "Size", BlazorBlueprint.Components.SpinnerSize.Sm);
                     __builder2.AddComponentParameter(47, "Class", "mr-1");
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(48, " Canceling…\n                    ");
@@ -244,14 +244,14 @@ public class ConversationLog : ComponentBase, IDisposable
             else
             {
                 __builder.OpenComponent<BlazorBlueprint.Components.BbButton>(49);
-                __builder.AddComponentParameter(50, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(BlazorBlueprint.Components.ButtonVariant.Outline));
-                __builder.AddComponentParameter(51, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(BlazorBlueprint.Components.ButtonSize.Sm));
-                __builder.AddComponentParameter(52, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(EventCallback.Factory.Create<MouseEventArgs>(this, OnStop)));
+                __builder.AddComponentParameter(50, "Variant", BlazorBlueprint.Components.ButtonVariant.Outline);
+                __builder.AddComponentParameter(51, "Size", BlazorBlueprint.Components.ButtonSize.Sm);
+                __builder.AddComponentParameter(52, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnStop));
                 __builder.AddComponentParameter(53, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
                 {
                     __builder2.OpenComponent<BlazorBlueprint.Icons.Lucide.Components.LucideIcon>(54);
                     __builder2.AddComponentParameter(55, "Name", "square");
-                    __builder2.AddComponentParameter(56, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(12));
+                    __builder2.AddComponentParameter(56, "Size", 12);
                     __builder2.AddComponentParameter(57, "Class", "mr-1");
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(58, " Stop\n                    ");
@@ -267,9 +267,9 @@ public class ConversationLog : ComponentBase, IDisposable
         if (_tiles.Count > 0)
         {
             __builder.OpenComponent<TestTileStrip>(59);
-            __builder.AddComponentParameter(60, "Tiles", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(_tiles));
-            __builder.AddComponentParameter(61, "Summary", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Headline.TileSummaryAt(DateTimeOffset.Now, _tiles.Select(t => t.Outcome).ToArray())));
-            __builder.AddComponentParameter(62, "OnJump", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(EventCallback.Factory.Create<TestTile>(this, JumpTo)));
+            __builder.AddComponentParameter(60, "Tiles", _tiles);
+            __builder.AddComponentParameter(61, "Summary", Headline.TileSummaryAt(DateTimeOffset.Now, _tiles.Select(t => t.Outcome).ToArray()));
+            __builder.AddComponentParameter(62, "OnJump", EventCallback.Factory.Create<TestTile>(this, JumpTo));
             __builder.CloseComponent();
         }
 
@@ -295,8 +295,8 @@ public class ConversationLog : ComponentBase, IDisposable
             __builder.AddAttribute(68, "class", "cl-stream-outer");
 
             __builder.OpenComponent<SurfaceStageBlock>(69);
-            __builder.AddComponentParameter(70, "Title", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(SetupTitle));
-            __builder.AddComponentParameter(71, "Stage", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(_beforeTheTests));
+            __builder.AddComponentParameter(70, "Title", SetupTitle);
+            __builder.AddComponentParameter(71, "Stage", _beforeTheTests);
             __builder.CloseComponent();
 
             var actOrdinal = 0;
@@ -304,20 +304,20 @@ public class ConversationLog : ComponentBase, IDisposable
             {
                 actOrdinal++;
                 __builder.OpenComponent<ActBlock>(72);
-                __builder.AddComponentParameter(73, "Act", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(act));
-                __builder.AddComponentParameter(74, "IsLive", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(EffectiveActiveActId is { } liveId && act.Id == liveId));
-                __builder.AddComponentParameter(75, "Index", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(actOrdinal));
+                __builder.AddComponentParameter(73, "Act", act);
+                __builder.AddComponentParameter(74, "IsLive", EffectiveActiveActId is { } liveId && act.Id == liveId);
+                __builder.AddComponentParameter(75, "Index", actOrdinal);
                 // Only the jumped-to act gets the nonce; every other act gets 0, so only that one
                 // sees a change.
-                __builder.AddComponentParameter(76, "RevealNonce", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(act.Id == _revealActId ? _revealNonce : 0));
-                __builder.AddComponentParameter(77, "ProjectRoot", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(ProjectRoot));
+                __builder.AddComponentParameter(76, "RevealNonce", act.Id == _revealActId ? _revealNonce : 0);
+                __builder.AddComponentParameter(77, "ProjectRoot", ProjectRoot);
                 __builder.CloseComponent();
             }
 
             __builder.OpenComponent<SurfaceStageBlock>(78);
-            __builder.AddComponentParameter(79, "Title", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(TeardownTitle));
-            __builder.AddComponentParameter(80, "Stage", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(_afterTheTests));
-            __builder.AddComponentParameter(81, "IsLive", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(IsRunning));
+            __builder.AddComponentParameter(79, "Title", TeardownTitle);
+            __builder.AddComponentParameter(80, "Stage", _afterTheTests);
+            __builder.AddComponentParameter(81, "IsLive", IsRunning);
             __builder.CloseComponent();
 
             // Target for ScrollToBottomAsync; the outer-stream fallback there covers its absence.

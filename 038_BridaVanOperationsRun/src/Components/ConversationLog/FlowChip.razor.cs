@@ -32,8 +32,8 @@ public class FlowChip : ComponentBase
         // does not also act on its container.
         __builder.AddEventStopPropagationAttribute(9, "onclick", true);
         __builder.OpenComponent<LucideIcon>(10);
-        __builder.AddComponentParameter(11, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(_open ? "chevron-down" : "chevron-right"));
-        __builder.AddComponentParameter(12, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(11));
+        __builder.AddComponentParameter(11, "Name", _open ? "chevron-down" : "chevron-right");
+        __builder.AddComponentParameter(12, "Size", 11);
         __builder.CloseComponent();
         __builder.CloseElement();
 
@@ -58,9 +58,9 @@ public class FlowChip : ComponentBase
                 __builder.AddAttribute(20, "class", "cl-flow__step mono");
                 __builder.AddAttribute(21, "title", step.ToolName);
                 __builder.OpenComponent<LucideIcon>(22);
-                __builder.AddComponentParameter(23, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(step.Icon));
-                __builder.AddComponentParameter(24, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(11));
-                __builder.AddComponentParameter(25, "Class", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck("cl-flow__icon"));
+                __builder.AddComponentParameter(23, "Name", step.Icon);
+                __builder.AddComponentParameter(24, "Size", 11);
+                __builder.AddComponentParameter(25, "Class", "cl-flow__icon");
                 __builder.CloseComponent();
                 if (!string.IsNullOrEmpty(step.Target))
                 {
@@ -96,7 +96,7 @@ public class FlowChip : ComponentBase
                 // ran after it. The last step keeps its null, so it can still read as in progress.
                 var item = step with { Ok = step.Ok is null && !last ? true : step.Ok };
                 __builder.OpenComponent<ToolChip>(32);
-                __builder.AddComponentParameter(33, "Item", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(item));
+                __builder.AddComponentParameter(33, "Item", item);
                 __builder.CloseComponent();
                 n++;
             }

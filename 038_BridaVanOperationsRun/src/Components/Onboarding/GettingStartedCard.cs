@@ -31,7 +31,7 @@ public class GettingStartedCard : ComponentBase
             __builder2.OpenComponent<BridaVan.Operations.Run.Components.Onboarding.GettingStartedRing>(6);
             // The list is built in the order of GettingStartedProgress.Steps, so segment i of the
             // ring is step i.
-            __builder2.AddComponentParameter(7, "Done", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Collections.Generic.IReadOnlyList<System.Boolean>>(this.SegmentsDone));
+            __builder2.AddComponentParameter(7, "Done", this.SegmentsDone);
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(8, "\n        ");
             __builder2.OpenComponent<CardTitle>(9);
@@ -39,11 +39,11 @@ public class GettingStartedCard : ComponentBase
             __builder2.AddComponentParameter(11, "Id", "getting-started-title");
             // The total is taken from Steps.Count, the same list the ring is sized from, so the
             // eyebrow and the ring always agree on the number of steps.
-            __builder2.AddComponentParameter(12, "Eyebrow", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)($"Getting started · step {this.StepNumber} of {BridaVan.Operations.Run.Components.Onboarding.GettingStartedProgress.Steps.Count}")));
+            __builder2.AddComponentParameter(12, "Eyebrow", $"Getting started · step {this.StepNumber} of {BridaVan.Operations.Run.Components.Onboarding.GettingStartedProgress.Steps.Count}");
             // Title and hint both depend on the running flag as well as the step, so changing
             // IsRunning alone re-renders the text.
-            __builder2.AddComponentParameter(13, "Text", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)(BridaVan.Operations.Run.Components.Onboarding.GettingStartedCopy.Title(this.Progress.Next, this.IsRunning))));
-            __builder2.AddComponentParameter(14, "Sentence", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>((System.String)(BridaVan.Operations.Run.Components.Onboarding.GettingStartedCopy.Hint(this.Progress.Next, this.IsRunning))));
+            __builder2.AddComponentParameter(13, "Text", BridaVan.Operations.Run.Components.Onboarding.GettingStartedCopy.Title(this.Progress.Next, this.IsRunning));
+            __builder2.AddComponentParameter(14, "Sentence", BridaVan.Operations.Run.Components.Onboarding.GettingStartedCopy.Hint(this.Progress.Next, this.IsRunning));
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(15, "\n        ");
             __builder2.OpenElement(16, "div");
@@ -51,9 +51,9 @@ public class GettingStartedCard : ComponentBase
             // Dismiss is rendered before the switch and outside it, so it stays available even
             // when Next matches no case (for example when all steps are done).
             __builder2.OpenComponent<BbButton>(18);
-            __builder2.AddComponentParameter(19, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Ghost));
-            __builder2.AddComponentParameter(20, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
-            __builder2.AddComponentParameter(21, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnDismiss)));
+            __builder2.AddComponentParameter(19, "Variant", BlazorBlueprint.Components.ButtonVariant.Ghost);
+            __builder2.AddComponentParameter(20, "Size", BlazorBlueprint.Components.ButtonSize.Small);
+            __builder2.AddComponentParameter(21, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnDismiss));
             __builder2.AddAttribute(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddContent(23, "Dismiss");
             }));
@@ -69,13 +69,13 @@ public class GettingStartedCard : ComponentBase
                     if (this.WelcomeVideo.IsOffered)
                     {
                         __builder2.OpenComponent<BbButton>(24);
-                        __builder2.AddComponentParameter(25, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Outline));
-                        __builder2.AddComponentParameter(26, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
-                        __builder2.AddComponentParameter(27, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnWatchVideo)));
+                        __builder2.AddComponentParameter(25, "Variant", BlazorBlueprint.Components.ButtonVariant.Outline);
+                        __builder2.AddComponentParameter(26, "Size", BlazorBlueprint.Components.ButtonSize.Small);
+                        __builder2.AddComponentParameter(27, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnWatchVideo));
                         __builder2.AddAttribute(28, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                             __builder3.OpenComponent<LucideIcon>(29);
                             __builder3.AddComponentParameter(30, "Name", "monitor-play");
-                            __builder3.AddComponentParameter(31, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(13));
+                            __builder3.AddComponentParameter(31, "Size", 13);
                             __builder3.AddComponentParameter(32, "Class", "mr-1.5");
                             __builder3.CloseComponent();
                             __builder3.AddMarkupContent(33, "\n                            Watch the video\n                        ");
@@ -83,17 +83,17 @@ public class GettingStartedCard : ComponentBase
                         __builder2.CloseComponent();
                     }
                     __builder2.OpenComponent<BbButton>(34);
-                    __builder2.AddComponentParameter(35, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Default));
-                    __builder2.AddComponentParameter(36, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
+                    __builder2.AddComponentParameter(35, "Variant", BlazorBlueprint.Components.ButtonVariant.Default);
+                    __builder2.AddComponentParameter(36, "Size", BlazorBlueprint.Components.ButtonSize.Small);
                     // The button stays visible but disabled when the test cannot be opened, so the
                     // next step is still shown.
-                    __builder2.AddComponentParameter(37, "Disabled", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(!this.CanOpenTest));
-                    __builder2.AddComponentParameter(38, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenTest)));
+                    __builder2.AddComponentParameter(37, "Disabled", !this.CanOpenTest);
+                    __builder2.AddComponentParameter(38, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenTest));
                     __builder2.AddAttribute(39, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddMarkupContent(40, "\n                        Open the test\n                        ");
                         __builder3.OpenComponent<LucideIcon>(41);
                         __builder3.AddComponentParameter(42, "Name", "arrow-right");
-                        __builder3.AddComponentParameter(43, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(13));
+                        __builder3.AddComponentParameter(43, "Size", 13);
                         __builder3.AddComponentParameter(44, "Class", "ml-1.5");
                         __builder3.CloseComponent();
                     }));
@@ -106,14 +106,14 @@ public class GettingStartedCard : ComponentBase
                     if (this.IsRunning)
                     {
                         __builder2.OpenComponent<BbButton>(45);
-                        __builder2.AddComponentParameter(46, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Default));
-                        __builder2.AddComponentParameter(47, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
-                        __builder2.AddComponentParameter(48, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnWatchRun)));
+                        __builder2.AddComponentParameter(46, "Variant", BlazorBlueprint.Components.ButtonVariant.Default);
+                        __builder2.AddComponentParameter(47, "Size", BlazorBlueprint.Components.ButtonSize.Small);
+                        __builder2.AddComponentParameter(48, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnWatchRun));
                         __builder2.AddAttribute(49, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                             __builder3.AddMarkupContent(50, "\n                        Watch the run\n                        ");
                             __builder3.OpenComponent<LucideIcon>(51);
                             __builder3.AddComponentParameter(52, "Name", "arrow-right");
-                            __builder3.AddComponentParameter(53, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(13));
+                            __builder3.AddComponentParameter(53, "Size", 13);
                             __builder3.AddComponentParameter(54, "Class", "ml-1.5");
                             __builder3.CloseComponent();
                         }));
@@ -122,17 +122,17 @@ public class GettingStartedCard : ComponentBase
                     else
                     {
                         __builder2.OpenComponent<BbButton>(55);
-                        __builder2.AddComponentParameter(56, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Default));
-                        __builder2.AddComponentParameter(57, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
+                        __builder2.AddComponentParameter(56, "Variant", BlazorBlueprint.Components.ButtonVariant.Default);
+                        __builder2.AddComponentParameter(57, "Size", BlazorBlueprint.Components.ButtonSize.Small);
                         // Same guard as on the first step: navigating to the test requires
                         // CanOpenTest.
-                        __builder2.AddComponentParameter(58, "Disabled", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(!this.CanOpenTest));
-                        __builder2.AddComponentParameter(59, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenTest)));
+                        __builder2.AddComponentParameter(58, "Disabled", !this.CanOpenTest);
+                        __builder2.AddComponentParameter(59, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenTest));
                         __builder2.AddAttribute(60, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                             __builder3.AddMarkupContent(61, "\n                        Go to the test\n                        ");
                             __builder3.OpenComponent<LucideIcon>(62);
                             __builder3.AddComponentParameter(63, "Name", "arrow-right");
-                            __builder3.AddComponentParameter(64, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(13));
+                            __builder3.AddComponentParameter(64, "Size", 13);
                             __builder3.AddComponentParameter(65, "Class", "ml-1.5");
                             __builder3.CloseComponent();
                         }));
@@ -143,26 +143,26 @@ public class GettingStartedCard : ComponentBase
                     // On the pass step the test link is a secondary outline button, and the report
                     // is the primary action placed rightmost.
                     __builder2.OpenComponent<BbButton>(66);
-                    __builder2.AddComponentParameter(67, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Outline));
-                    __builder2.AddComponentParameter(68, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
-                    __builder2.AddComponentParameter(69, "Disabled", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(!this.CanOpenTest));
-                    __builder2.AddComponentParameter(70, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenTest)));
+                    __builder2.AddComponentParameter(67, "Variant", BlazorBlueprint.Components.ButtonVariant.Outline);
+                    __builder2.AddComponentParameter(68, "Size", BlazorBlueprint.Components.ButtonSize.Small);
+                    __builder2.AddComponentParameter(69, "Disabled", !this.CanOpenTest);
+                    __builder2.AddComponentParameter(70, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenTest));
                     __builder2.AddAttribute(71, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddMarkupContent(72, "\n                        Back to the test\n                    ");
                     }));
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(73, "\n                    ");
                     __builder2.OpenComponent<BbButton>(74);
-                    __builder2.AddComponentParameter(75, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Default));
-                    __builder2.AddComponentParameter(76, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
+                    __builder2.AddComponentParameter(75, "Variant", BlazorBlueprint.Components.ButtonVariant.Default);
+                    __builder2.AddComponentParameter(76, "Size", BlazorBlueprint.Components.ButtonSize.Small);
                     // Opening the report is never disabled here. Whether a latest report exists is
                     // left to the handler.
-                    __builder2.AddComponentParameter(77, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenLatestReport)));
+                    __builder2.AddComponentParameter(77, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnOpenLatestReport));
                     __builder2.AddAttribute(78, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddMarkupContent(79, "\n                        Open the report\n                        ");
                         __builder3.OpenComponent<LucideIcon>(80);
                         __builder3.AddComponentParameter(81, "Name", "arrow-right");
-                        __builder3.AddComponentParameter(82, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(13));
+                        __builder3.AddComponentParameter(82, "Size", 13);
                         __builder3.AddComponentParameter(83, "Class", "ml-1.5");
                         __builder3.CloseComponent();
                     }));
@@ -170,14 +170,14 @@ public class GettingStartedCard : ComponentBase
                     break;
                 case BridaVan.Operations.Run.Components.Onboarding.GettingStartedStep.ViewResults:
                     __builder2.OpenComponent<BbButton>(84);
-                    __builder2.AddComponentParameter(85, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Default));
-                    __builder2.AddComponentParameter(86, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Small));
-                    __builder2.AddComponentParameter(87, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, this.OnViewResults)));
+                    __builder2.AddComponentParameter(85, "Variant", BlazorBlueprint.Components.ButtonVariant.Default);
+                    __builder2.AddComponentParameter(86, "Size", BlazorBlueprint.Components.ButtonSize.Small);
+                    __builder2.AddComponentParameter(87, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.OnViewResults));
                     __builder2.AddAttribute(88, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddMarkupContent(89, "\n                        View results\n                        ");
                         __builder3.OpenComponent<LucideIcon>(90);
                         __builder3.AddComponentParameter(91, "Name", "arrow-right");
-                        __builder3.AddComponentParameter(92, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(13));
+                        __builder3.AddComponentParameter(92, "Size", 13);
                         __builder3.AddComponentParameter(93, "Class", "ml-1.5");
                         __builder3.CloseComponent();
                     }));

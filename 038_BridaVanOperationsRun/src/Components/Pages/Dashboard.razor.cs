@@ -88,27 +88,27 @@ public class Dashboard : ComponentBase, IDisposable
             .Take(4)
             .ToList();
         __builder.OpenComponent<BridaVan.DesignSystem.Components.PageHeader>(7);
-        __builder.AddComponentParameter(8, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>((Project.Current!).Name));
+        __builder.AddComponentParameter(8, "Title", (Project.Current!).Name);
         __builder.AddComponentParameter(9, "Description", "How this project's tests are doing.");
         __builder.AddAttribute(10, "Actions", (RenderFragment)((__builder2) => {
             __builder2.OpenComponent<BB.BbButton>(11);
-            __builder2.AddComponentParameter(12, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonVariant>(BlazorBlueprint.Components.ButtonVariant.Ghost));
-            __builder2.AddComponentParameter(13, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.ButtonSize>(BlazorBlueprint.Components.ButtonSize.Icon));
+            __builder2.AddComponentParameter(12, "Variant", BlazorBlueprint.Components.ButtonVariant.Ghost);
+            __builder2.AddComponentParameter(13, "Size", BlazorBlueprint.Components.ButtonSize.Icon);
             __builder2.AddComponentParameter(14, "AriaLabel", "Refresh");
             __builder2.AddComponentParameter(15, "title", "Refresh");
-            __builder2.AddComponentParameter(16, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ReloadAndRenderAsync)));
+            __builder2.AddComponentParameter(16, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ReloadAndRenderAsync));
             __builder2.AddAttribute(17, "ChildContent", (RenderFragment)((__builder3) => {
                 if (_refreshing)
                 {
                     __builder3.OpenComponent<BB.BbSpinner>(18);
-                    __builder3.AddComponentParameter(19, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBlueprint.Components.SpinnerSize>(BlazorBlueprint.Components.SpinnerSize.Small));
+                    __builder3.AddComponentParameter(19, "Size", BlazorBlueprint.Components.SpinnerSize.Small);
                     __builder3.CloseComponent();
                 }
                 else
                 {
                     __builder3.OpenComponent<LucideIcon>(20);
                     __builder3.AddComponentParameter(21, "Name", "refresh-cw");
-                    __builder3.AddComponentParameter(22, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+                    __builder3.AddComponentParameter(22, "Size", 15);
                     __builder3.CloseComponent();
                 }
             }));
