@@ -37,7 +37,7 @@ public class CodeTextarea : ComponentBase
         // The value is written on every render, so a parent that rewrites Value overwrites what
         // the user has typed in the element.
         __builder.AddAttribute(6, "value", Value);
-        __builder.AddAttribute<ChangeEventArgs>(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>((object)this, OnInputAsync));
+        __builder.AddAttribute<ChangeEventArgs>(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInputAsync));
         // Merged attributes come last, so any key they carry that matches an earlier attribute
         // takes precedence over it.
         __builder.AddMultipleAttributes(8, Attributes);

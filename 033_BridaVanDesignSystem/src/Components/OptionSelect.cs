@@ -75,7 +75,7 @@ public class OptionSelect<TValue> : ComponentBase
         __builder.AddComponentParameter(1, "Value", Value);
         // The callback is re-created on each render from the parent's ValueChanged, so BbSelect
         // notifies the parent directly and this component keeps no copy of the selection.
-        __builder.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<TValue>((object)this, ValueChanged));
+        __builder.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<TValue>(this, ValueChanged));
         __builder.AddComponentParameter(3, "Disabled", Disabled);
         __builder.AddComponentParameter(4, "DisplayTextSelector", (Func<TValue, string>)LabelOf);
         __builder.AddComponentParameter(5, "Class", Class);
@@ -87,7 +87,7 @@ public class OptionSelect<TValue> : ComponentBase
             // The tooltip carries the full label, which keeps it readable when the trigger
             // truncates it; with no matching option the title is null.
             __builder1.AddComponentParameter(10, "title", Selected?.Label);
-            __builder1.AddComponentParameter(11, "Class", (object)"bridavan-option-select " + TriggerClass);
+            __builder1.AddComponentParameter(11, "Class", "bridavan-option-select " + TriggerClass);
             __builder1.AddAttribute(12, "ChildContent", (RenderFragment)(__builder2 =>
             {
                 // Only a toned selection renders its own icon and label in the trigger; otherwise
@@ -100,7 +100,7 @@ public class OptionSelect<TValue> : ComponentBase
                     __builder2.AddComponentParameter(16, "Name", StatusTones.Icon(tone));
                     __builder2.AddComponentParameter(17, "Size", 14);
                     __builder2.AddComponentParameter(18, "aria-hidden", "true");
-                    __builder2.AddComponentParameter(19, "Class", (object)("bridavan-option__icon " + StatusTones.TextClass(tone)));
+                    __builder2.AddComponentParameter(19, "Class", "bridavan-option__icon " + StatusTones.TextClass(tone));
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(20, "\n                ");
                     __builder2.OpenElement(21, "span");
@@ -154,7 +154,7 @@ public class OptionSelect<TValue> : ComponentBase
                             __builder3.AddComponentParameter(41, "Name", StatusTones.Icon(tone));
                             __builder3.AddComponentParameter(42, "Size", 14);
                             __builder3.AddComponentParameter(43, "aria-hidden", "true");
-                            __builder3.AddComponentParameter(44, "Class", (object)("bridavan-option__icon " + StatusTones.TextClass(tone)));
+                            __builder3.AddComponentParameter(44, "Class", "bridavan-option__icon " + StatusTones.TextClass(tone));
                             __builder3.CloseComponent();
                         }
                         __builder3.OpenElement(45, "span");

@@ -27,7 +27,7 @@ public class PathField : ComponentBase
         __builder.OpenComponent<CodeInput>(2);
         __builder.AddComponentParameter(3, "Id", Id);
         __builder.AddComponentParameter(4, "Value", Value);
-        __builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string?>((object)this, ValueChanged));
+        __builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string?>(this, ValueChanged));
         __builder.AddComponentParameter(6, "UpdateTiming", UpdateTiming);
         __builder.AddComponentParameter(7, "Placeholder", Placeholder);
         __builder.AddComponentParameter(8, "AriaLabel", AriaLabel);
@@ -43,12 +43,12 @@ public class PathField : ComponentBase
             __builder.OpenComponent<BbButton>(12);
             __builder.AddComponentParameter(13, "Variant", ButtonVariant.Outline);
             __builder.AddComponentParameter(14, "Size", ButtonSize.Default);
-            __builder.AddComponentParameter(15, "Class", (object)"bridavan-path-field__browse");
+            __builder.AddComponentParameter(15, "Class", "bridavan-path-field__browse");
             // The flag takes effect only because the event callback re-renders this component when
             // BrowseAsync starts awaiting and again when it completes.
             __builder.AddComponentParameter(16, "Disabled", Disabled || _browsing);
-            __builder.AddComponentParameter(17, "OnClick", EventCallback.Factory.Create<MouseEventArgs>((object)this, BrowseAsync));
-            __builder.AddComponentParameter(18, "title", (object)(Kind == PathKind.Folder ? "Choose a folder" : "Choose a file"));
+            __builder.AddComponentParameter(17, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, BrowseAsync));
+            __builder.AddComponentParameter(18, "title", Kind == PathKind.Folder ? "Choose a folder" : "Choose a file");
             __builder.AddAttribute(19, "ChildContent", (RenderFragment)(__builder2 =>
             {
                 __builder2.OpenComponent<LucideIcon>(20);

@@ -20,9 +20,9 @@ public class Switch : ComponentBase
         __builder.AddComponentParameter(5, "Checked", Checked);
         // The parent's handler is passed straight through; Checked is not updated locally, so the
         // switch reflects a toggle only after the parent rebinds it.
-        __builder.AddComponentParameter(6, "CheckedChanged", EventCallback.Factory.Create<bool>((object)this, CheckedChanged));
+        __builder.AddComponentParameter(6, "CheckedChanged", EventCallback.Factory.Create<bool>(this, CheckedChanged));
         // A non-destructive switch passes a null class rather than an empty string.
-        __builder.AddComponentParameter(7, "Class", (object)(Destructive ? "bridavan-switch--destructive" : null));
+        __builder.AddComponentParameter(7, "Class", Destructive ? "bridavan-switch--destructive" : null);
         __builder.CloseComponent();
     }
 

@@ -198,7 +198,7 @@ public class ApplyUpdateDialog : ComponentBase
 		__builder.OpenComponent<BbButton>(79);
 		__builder.AddComponentParameter(80, "Variant", ButtonVariant.Default);
 		__builder.AddComponentParameter(81, "Size", ButtonSize.Sm);
-		__builder.AddComponentParameter(82, "Disabled", (object)(_plan == null || _reading));
+		__builder.AddComponentParameter(82, "Disabled", _plan == null || _reading);
 		__builder.AddComponentParameter(83, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
 		{
 			_step = UpdateStep.Review;
@@ -345,7 +345,7 @@ public class ApplyUpdateDialog : ComponentBase
 		__builder.OpenComponent<BbButton>(153);
 		__builder.AddComponentParameter(154, "Variant", ButtonVariant.Ghost);
 		__builder.AddComponentParameter(155, "Size", ButtonSize.Sm);
-		__builder.AddComponentParameter(156, "Disabled", (object)busy);
+		__builder.AddComponentParameter(156, "Disabled", busy);
 		__builder.AddComponentParameter(157, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
 		{
 			_step = UpdateStep.Choose;
@@ -366,7 +366,7 @@ public class ApplyUpdateDialog : ComponentBase
 		__builder.OpenComponent<BbButton>(167);
 		__builder.AddComponentParameter(168, "Variant", ButtonVariant.Ghost);
 		__builder.AddComponentParameter(169, "Size", ButtonSize.Sm);
-		__builder.AddComponentParameter(170, "Disabled", (object)busy);
+		__builder.AddComponentParameter(170, "Disabled", busy);
 		__builder.AddComponentParameter(171, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CloseAsync)));
 		__builder.AddAttribute(172, "ChildContent", (RenderFragment)delegate(RenderTreeBuilder __builder2)
 		{
@@ -377,7 +377,7 @@ public class ApplyUpdateDialog : ComponentBase
 		__builder.OpenComponent<BbButton>(175);
 		__builder.AddComponentParameter(176, "Variant", ButtonVariant.Default);
 		__builder.AddComponentParameter(177, "Size", ButtonSize.Sm);
-		__builder.AddComponentParameter(178, "Disabled", (object)(busy || plan.Changes.Count == 0));
+		__builder.AddComponentParameter(178, "Disabled", busy || plan.Changes.Count == 0);
 		__builder.AddComponentParameter(179, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ApplyAsync)));
 		__builder.AddAttribute(180, "ChildContent", (RenderFragment)delegate(RenderTreeBuilder __builder2)
 		{

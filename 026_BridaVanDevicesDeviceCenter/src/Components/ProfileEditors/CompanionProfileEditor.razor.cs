@@ -102,10 +102,10 @@ public partial class CompanionProfileEditor : ProfileEditorBase
         __builder.AddComponentParameter(1, "SectionName", "bridavan-device-editor-connection");
         __builder.AddAttribute(2, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
             __builder2.OpenComponent<global::BlazorBlueprint.Components.BbField>(3);
-            __builder2.AddComponentParameter(4, "Class", (object)"col-span-2");
+            __builder2.AddComponentParameter(4, "Class", "col-span-2");
             __builder2.AddAttribute(5, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.OpenComponent<global::BlazorBlueprint.Components.BbFieldLabel>(6);
-                __builder3.AddComponentParameter(7, "For", (object)"companion-device");
+                __builder3.AddComponentParameter(7, "For", "companion-device");
                 __builder3.AddAttribute(8, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
                     __builder4.AddContent(9, "Device");
                 }));
@@ -115,12 +115,12 @@ public partial class CompanionProfileEditor : ProfileEditorBase
                 __builder3.AddComponentParameter(12, "Value", _model);
                 __builder3.AddComponentParameter(13, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>(SelectModel)));
                 // ModelLabel maps the selected id back to a display name for the trigger.
-                __builder3.AddComponentParameter(14, "DisplayTextSelector", (object)(global::System.Func<string, string>)(ModelLabel));
+                __builder3.AddComponentParameter(14, "DisplayTextSelector", (global::System.Func<string, string>)(ModelLabel));
                 __builder3.AddAttribute(15, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
                     __builder4.OpenComponent<global::BlazorBlueprint.Components.BbSelectTrigger<string>>(16);
-                    __builder4.AddComponentParameter(17, "id", (object)"companion-device");
-                    __builder4.AddComponentParameter(18, "aria-label", (object)"Device");
-                    __builder4.AddComponentParameter(19, "Class", (object)"w-full");
+                    __builder4.AddComponentParameter(17, "id", "companion-device");
+                    __builder4.AddComponentParameter(18, "aria-label", "Device");
+                    __builder4.AddComponentParameter(19, "Class", "w-full");
                     __builder4.AddAttribute(20, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder5) => {
                         __builder5.OpenComponent<global::BlazorBlueprint.Components.BbSelectValue>(21);
                         __builder5.CloseComponent();
@@ -155,15 +155,15 @@ public partial class CompanionProfileEditor : ProfileEditorBase
             __builder2.OpenComponent<global::BlazorBlueprint.Components.BbField>(33);
             __builder2.AddAttribute(34, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.OpenComponent<global::BlazorBlueprint.Components.BbFieldLabel>(35);
-                __builder3.AddComponentParameter(36, "For", (object)"companion-host");
+                __builder3.AddComponentParameter(36, "For", "companion-host");
                 __builder3.AddAttribute(37, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
                     __builder4.AddContent(38, "BridaVan Companion address");
                 }));
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(39, "\n        ");
                 __builder3.OpenComponent<global::BridaVan.DesignSystem.Components.CodeInput>(40);
-                __builder3.AddComponentParameter(41, "Id", (object)"companion-host");
-                __builder3.AddComponentParameter(42, "Placeholder", (object)"e.g. 192.168.178.40");
+                __builder3.AddComponentParameter(41, "Id", "companion-host");
+                __builder3.AddComponentParameter(42, "Placeholder", "e.g. 192.168.178.40");
                 __builder3.AddComponentParameter(43, "UpdateTiming", UpdateTiming.Immediate);
                 __builder3.AddComponentParameter(44, "Value", _companionHost);
                 __builder3.AddComponentParameter(45, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>((v) => _companionHost = v)));
@@ -176,26 +176,26 @@ public partial class CompanionProfileEditor : ProfileEditorBase
             __builder2.AddContent(47, IntField("companion-port", "BridaVan Companion port", _companionPort, v => _companionPort = v, "1", "65535"));
             __builder2.AddMarkupContent(48, "\n\n    ");
             __builder2.OpenComponent<global::BridaVan.DesignSystem.Components.Disclosure>(49);
-            __builder2.AddComponentParameter(50, "Label", (object)"Capture settings");
-            __builder2.AddComponentParameter(51, "Class", (object)"col-span-2");
-            __builder2.AddComponentParameter(52, "BodyClass", (object)"grid grid-cols-2 gap-3");
+            __builder2.AddComponentParameter(50, "Label", "Capture settings");
+            __builder2.AddComponentParameter(51, "Class", "col-span-2");
+            __builder2.AddComponentParameter(52, "BodyClass", "grid grid-cols-2 gap-3");
             __builder2.AddComponentParameter(53, "Open", _showCaptureSettings);
             // Two-way bound so the disclosure keeps its open state across re-renders.
             __builder2.AddComponentParameter(54, "OpenChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _showCaptureSettings = __value, _showCaptureSettings)));
             __builder2.AddAttribute(55, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.OpenComponent<global::BlazorBlueprint.Components.BbField>(56);
-                __builder3.AddComponentParameter(57, "Class", (object)"col-span-2");
+                __builder3.AddComponentParameter(57, "Class", "col-span-2");
                 __builder3.AddAttribute(58, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
                     __builder4.OpenComponent<global::BlazorBlueprint.Components.BbFieldLabel>(59);
-                    __builder4.AddComponentParameter(60, "For", (object)"companion-capture");
+                    __builder4.AddComponentParameter(60, "For", "companion-capture");
                     __builder4.AddAttribute(61, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder5) => {
                         __builder5.AddContent(62, "Capture device");
                     }));
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(63, "\n            ");
                     __builder4.OpenComponent<global::BridaVan.DesignSystem.Components.CodeInput>(64);
-                    __builder4.AddComponentParameter(65, "Id", (object)"companion-capture");
-                    __builder4.AddComponentParameter(66, "Placeholder", (object)"e.g. USB Video: USB Video");
+                    __builder4.AddComponentParameter(65, "Id", "companion-capture");
+                    __builder4.AddComponentParameter(66, "Placeholder", "e.g. USB Video: USB Video");
                     __builder4.AddComponentParameter(67, "UpdateTiming", UpdateTiming.Immediate);
                     __builder4.AddComponentParameter(68, "Value", _captureLabel);
                     __builder4.AddComponentParameter(69, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, new global::System.Action<string>((v) => _captureLabel = v)));

@@ -79,10 +79,10 @@ public class MarkdownEditor : ComponentBase
         if (ShowSource)
         {
             __builder.OpenComponent<global::BridaVan.TestCenter.Components.Editor.TextWithGutter>(2);
-            __builder.AddComponentParameter(3, "Content", (object)Content);
-            __builder.AddComponentParameter(4, "ContentChanged", (object)EventCallback.Factory.Create<string>(this, ContentChanged));
+            __builder.AddComponentParameter(3, "Content", Content);
+            __builder.AddComponentParameter(4, "ContentChanged", EventCallback.Factory.Create<string>(this, ContentChanged));
             __builder.AddComponentParameter(5, "ScrollTop", (object?)ScrollTop);
-            __builder.AddComponentParameter(6, "ScrollTopChanged", (object)EventCallback.Factory.Create<double>(this, ScrollTopChanged));
+            __builder.AddComponentParameter(6, "ScrollTopChanged", EventCallback.Factory.Create<double>(this, ScrollTopChanged));
             __builder.AddComponentParameter(7, "ScrollKey", (object?)ScrollKey);
             // The reference is captured only after this child renders, so until then the field is
             // null and the public methods fall back to a no-op or false.
@@ -95,14 +95,14 @@ public class MarkdownEditor : ComponentBase
         else
         {
             __builder.OpenComponent<global::BridaVan.TestCenter.Components.Editor.LiveMarkdownEditor>(9);
-            __builder.AddComponentParameter(10, "Content", (object)Content);
-            __builder.AddComponentParameter(11, "ContentChanged", (object)EventCallback.Factory.Create<string>(this, ContentChanged));
-            __builder.AddComponentParameter(12, "Wide", (object)Wide);
+            __builder.AddComponentParameter(10, "Content", Content);
+            __builder.AddComponentParameter(11, "ContentChanged", EventCallback.Factory.Create<string>(this, ContentChanged));
+            __builder.AddComponentParameter(12, "Wide", Wide);
             // Only the live editor reports history; in source mode HistoryChanged never fires and
             // undo and redo do nothing.
-            __builder.AddComponentParameter(13, "HistoryChanged", (object)EventCallback.Factory.Create<(bool, bool)>(this, HistoryChanged));
+            __builder.AddComponentParameter(13, "HistoryChanged", EventCallback.Factory.Create<(bool, bool)>(this, HistoryChanged));
             __builder.AddComponentParameter(14, "ScrollTop", (object?)ScrollTop);
-            __builder.AddComponentParameter(15, "ScrollTopChanged", (object)EventCallback.Factory.Create<double>(this, ScrollTopChanged));
+            __builder.AddComponentParameter(15, "ScrollTopChanged", EventCallback.Factory.Create<double>(this, ScrollTopChanged));
             __builder.AddComponentParameter(16, "ScrollKey", (object?)ScrollKey);
             __builder.AddComponentReferenceCapture(17, (__value) => {
                 _live = (LiveMarkdownEditor)__value;
