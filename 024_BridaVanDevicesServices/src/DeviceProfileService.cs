@@ -168,7 +168,7 @@ public sealed class DeviceProfileService
             Name = "This computer",
             Description = "The machine you're using right now.",
             Icon = "laptop",
-            Client = new AgentOSClientSpec("localhost", 23000),
+            Client = new AgentOSClientSpec("localhost", AgentOSClientSpec.DefaultControllerPort),
         },
     ];
 

@@ -99,9 +99,9 @@ internal static class HeadlessDeviceResolver {
             new WebClientSpec("chromium", false, "${run.agent-workspace}/downloads")),
         "android" => AdHocProfile("android", "Android device", new AndroidClientSpec(string.Empty)),
         "ios" => AdHocProfile("ios", "iOS simulator",
-            new IosClientSpec(string.Empty, false, "localhost", 10882)),
+            new IosClientSpec(string.Empty, false, "localhost", IosClientSpec.DefaultCompanionPort)),
         _ => AdHocProfile("agent-os", "This computer",
-            new AgentOSClientSpec("localhost", 23000, false)),
+            new AgentOSClientSpec("localhost", AgentOSClientSpec.DefaultControllerPort, false)),
     };
 
     public static bool IsAdHoc(Profile device) => device.Id == AdHocId;

@@ -1,6 +1,7 @@
 using BridaVan.Conversations.Tokens;
 using BridaVan.Messages;
 using BridaVan.Models;
+using BridaVan.Shared;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -134,8 +135,8 @@ public class SummarizingTruncationStrategy : ITruncationStrategy
     public SummarizingTruncationStrategy(
         int nMessagesToKeep = 10,
         int maxMessages = 100_000,
-        int maxInputTokens = 200_000,
-        double truncationThreshold = 0.56,
+        int maxInputTokens = TruncationDefaults.MaxInputTokens,
+        double truncationThreshold = TruncationDefaults.Threshold,
         IVlmProvider? summarizationProvider = null,
         ILogger? logger = null
     )

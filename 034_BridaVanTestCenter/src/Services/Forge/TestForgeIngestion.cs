@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using BridaVan.Shared;
 using Microsoft.AspNetCore.Components.Forms;
 
 namespace BridaVan.TestCenter.Services.Forge;
@@ -13,9 +14,9 @@ public sealed class TestForgeIngestion : IDisposable
     /// Non-zip uploads are opened with this cap whatever their kind; documents are held to the
     /// smaller limit by the size check in IngestAsync.
     /// </summary>
-    public const long MaxVideoBytes = 200L * 1024 * 1024;
-    public const long MaxDocumentBytes = 25L * 1024 * 1024;
-    public const long MaxZipBytes = 1024L * 1024 * 1024;
+    public const long MaxVideoBytes = 200 * ByteUnits.BytesPerMegabyte;
+    public const long MaxDocumentBytes = 25 * ByteUnits.BytesPerMegabyte;
+    public const long MaxZipBytes = 1024 * ByteUnits.BytesPerMegabyte;
     public const int MaxItems = 50;
 
     public const string VideoNeedsAccountReason =
@@ -296,7 +297,7 @@ public sealed class TestForgeIngestion : IDisposable
     }
 
     private static string FormatBytes(long bytes) =>
-        bytes >= 1024 * 1024 ? $"{bytes / (1024 * 1024)} MB" : $"{bytes / 1024} KB";
+        bytes >= ByteUnits.BytesPerMegabyte ? $"{bytes / ByteUnits.BytesPerMegabyte} MB" : $"{bytes / ByteUnits.BytesPerKilobyte} KB";
 
     public void Dispose() => CleanupWorkDir();
 }

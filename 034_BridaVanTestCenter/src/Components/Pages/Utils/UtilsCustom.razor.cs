@@ -25,7 +25,7 @@ public partial class UtilsCustom : ComponentBase, IDisposable
     private const int MaxFilesPerDrop = 20;
 
     /// Per-file cap when reading a tool someone dropped onto the page.
-    private const long MaxToolBytes = 4 * 1024 * 1024;
+    private const long MaxToolBytes = 4 * ByteUnits.BytesPerMegabyte;
     /// Native confirmation for removing a tool file (null = no confirmation open).
     private File? _confirmRemove;
     /// A dropped tool whose name collides with an existing one awaiting overwrite confirmation:
