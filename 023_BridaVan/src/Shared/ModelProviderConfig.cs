@@ -310,8 +310,7 @@ public sealed class ModelProviderConfig
     {
         // Copied so the map passed in is never mutated; an existing entry under the name is
         // replaced.
-        var result = new Dictionary<string, ProviderDefinition>(definitions) { [name] = definition };
-        return result;
+        return new Dictionary<string, ProviderDefinition>(definitions) { [name] = definition };
     }
 
     /// <summary>

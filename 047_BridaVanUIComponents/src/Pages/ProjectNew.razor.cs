@@ -53,18 +53,18 @@ public class ProjectNew : ComponentBase {
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(3, "\n\n");
 		__builder.OpenComponent<global::BridaVan.TestCenter.Components.TemplateChoiceEditor>(4);
-		__builder.AddComponentParameter(5, "Template", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BridaVan.TestCenter.Domain.ProjectTemplate?>(Chosen));
+		__builder.AddComponentParameter(5, "Template", Chosen);
 		// Asked for again on each render rather than cached.
-		__builder.AddComponentParameter(6, "SuggestedLocation", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Project.SuggestedInitialDirectory()));
-		__builder.AddComponentParameter(7, "OnCreate", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<(global::BridaVan.TestCenter.Domain.ProjectTemplate, string)>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<(global::BridaVan.TestCenter.Domain.ProjectTemplate, string)>(this, CreateAsync)));
-		__builder.AddComponentParameter(8, "OnCancel", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => Nav.NavigateTo("/"))));
+		__builder.AddComponentParameter(6, "SuggestedLocation", Project.SuggestedInitialDirectory());
+		__builder.AddComponentParameter(7, "OnCreate", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<(global::BridaVan.TestCenter.Domain.ProjectTemplate, string)>(this, CreateAsync));
+		__builder.AddComponentParameter(8, "OnCancel", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => Nav.NavigateTo("/")));
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(9, "\n");
 		__builder.OpenComponent<global::BridaVan.TestCenter.Components.FolderAccessDeniedDialog>(10);
 		// Null keeps the dialog shut; any folder path opens it, and closing clears it back to
 		// null.
-		__builder.AddComponentParameter(11, "Folder", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(_accessDenied));
-		__builder.AddComponentParameter(12, "OnClose", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => { _accessDenied = null; })));
+		__builder.AddComponentParameter(11, "Folder", _accessDenied);
+		__builder.AddComponentParameter(12, "OnClose", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => { _accessDenied = null; }));
 		__builder.CloseComponent();
 	}
 
