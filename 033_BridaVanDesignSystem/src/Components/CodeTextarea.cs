@@ -37,10 +37,10 @@ public class CodeTextarea : ComponentBase
         // The value is written on every render, so a parent that rewrites Value overwrites what
         // the user has typed in the element.
         __builder.AddAttribute(6, "value", Value);
-        __builder.AddAttribute<ChangeEventArgs>(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>((object)this, OnInputAsync));
+        __builder.AddAttribute<ChangeEventArgs>(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInputAsync));
         // Merged attributes come last, so any key they carry that matches an earlier attribute
         // takes precedence over it.
-        __builder.AddMultipleAttributes(8, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<global::System.String, global::System.Object>>>(Attributes));
+        __builder.AddMultipleAttributes(8, Attributes);
         __builder.CloseElement();
     }
 
