@@ -15,7 +15,7 @@ public sealed class DesktopStartTests
     {
         var repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var program = Path.Combine(repo, "040_BridaVanDesktopMac/bin", configuration, "net10.0/BridaVan.Desktop.dll");
+        var program = Path.Combine(repo, "BridaVan.Desktop.Mac/bin", configuration, "net10.0/BridaVan.Desktop.dll");
         await using var signIn = await StandIn.StartAsync("signin");
         await using var hub = await StandIn.StartAsync("hub");
         await using var licence = await StandIn.StartAsync("licence");
