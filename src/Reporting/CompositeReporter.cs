@@ -38,6 +38,20 @@ public sealed class CompositeReporter : IReporter
         }
     }
 
+    public void AddUsageSummary(UsageSummary summary)
+    {
+        // Walks backwards and disables a failing reporter, as AddMessage does.
+        for (var i = _active.Count - 1; i >= 0; i--) {
+            try {
+                _active[i].AddUsageSummary(summary);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException) {
+                _logger.LogError(ex, "Reporter {Reporter} failed and was disabled", _active[i].GetType().Name);
+                _active.RemoveAt(i);
+            }
+        }
+    }
+
     public async Task GenerateAsync(CancellationToken cancellationToken = default)
     {
         // A failure here is only logged. The reporter stays in the list and the remaining ones

@@ -51,4 +51,25 @@ public class HtmlReportTests
         }
     }
 
+    [Fact]
+    public async Task A_usage_summary_given_to_a_composite_reporter_reaches_the_report_it_wraps()
+    {
+        var dir = Directory.CreateTempSubdirectory("bridavan-report-").FullName;
+        try
+        {
+            IReporter reporter = new CompositeReporter([new SimpleHtmlReporter(dir)]);
+            reporter.AddMessage(Role.User, "open the settings page");
+            reporter.AddUsageSummary(new UsageSummary { InputTokens = 1234, OutputTokens = 56, TotalCost = 0.01, Currency = "USD" });
+
+            await reporter.GenerateAsync();
+
+            var html = File.ReadAllText(Assert.Single(Directory.GetFiles(dir, "report_*.html")));
+            Assert.Contains("Input Tokens", html);
+            Assert.Contains("1,234", html);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }
