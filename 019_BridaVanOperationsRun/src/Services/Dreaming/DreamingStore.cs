@@ -315,6 +315,13 @@ public sealed class DreamingStore : IDisposable
     private static async Task WriteAsync(
         string path, DreamModel model, CancellationToken cancellationToken)
     {
+        // A model read from a newer build's file holds none of its data; writing it would discard it.
+        if (model.Version > CurrentVersion)
+        {
+            throw new ProjectOperationException(
+                "Dreaming's proposals of this project were saved by a newer BridaVan. Update BridaVan to save them.");
+        }
+
         // Stamped on every write, so a file loaded with a lower version is saved back at the
         // current one.
         model.Version = CurrentVersion;
@@ -410,12 +417,17 @@ public sealed class DreamingStore : IDisposable
         try
         {
             var loaded = JsonSerializer.Deserialize<DreamModel>(json, JsonOptions);
-            // A file written by a newer schema version is not parsed into this model; it loads as
-            // empty, and the next save overwrites it with the current version.
             if (loaded is not null && loaded.Version <= CurrentVersion)
             {
                 loaded.Normalize();
                 return loaded;
+            }
+
+            // A file written by a newer schema version is not parsed into this model; it loads as
+            // empty but keeps that version, so WriteAsync refuses to write it back over the file.
+            if (loaded is not null)
+            {
+                return new DreamModel { Version = loaded.Version };
             }
         }
         catch (JsonException)

@@ -399,6 +399,13 @@ public sealed class DreamingStore : IDisposable
 
     private async Task WriteAsync(string path, DreamModel model, CancellationToken cancellationToken)
     {
+        // A model read from a newer build's file holds none of its data; writing it would discard it.
+        if (model.Version > CurrentVersion)
+        {
+            throw new ProjectOperationException(
+                "Dreaming's proposals of this project were saved by a newer BridaVan. Update BridaVan to save them.");
+        }
+
         // Stamped with the current version on every write, so a file read with an older version is
         // upgraded on its next save.
         model.Version = CurrentVersion;
@@ -517,14 +524,20 @@ public sealed class DreamingStore : IDisposable
         try
         {
             DreamModel? model = JsonSerializer.Deserialize<DreamModel>(json, JsonOptions);
-            // A file with a newer version than this build knows is treated like a corrupt one and
-            // yields an empty model, not a partial read of unknown fields.
             if (model is not null && model.Version <= CurrentVersion)
             {
                 // Needed because JSON can set a collection to null, overriding the property
                 // initializers.
                 model.Normalize();
                 return model;
+            }
+
+            // A file with a newer version than this build knows yields an empty model, not a
+            // partial read of unknown fields. It keeps that version, so WriteAsync refuses to
+            // write it back over the newer file.
+            if (model is not null)
+            {
+                return new DreamModel { Version = model.Version };
             }
         }
         catch (JsonException)
