@@ -65,8 +65,8 @@ public sealed class PlaywrightAgentOsFacade : IWebAgentOs
     /// <inheritdoc />
     public async Task MouseMoveAsync(int x, int y, int durationMs = 500, CancellationToken cancellationToken = default)
     {
-        // Only the move is rescaled; clicks, button presses and scrolls pass through unchanged and
-        // act at wherever this move left the pointer.
+        // Only the move and SetMousePositionAsync are rescaled; clicks, button presses and scrolls
+        // pass through unchanged and act at wherever the pointer was left.
         var (realX, realY) = await _scaler.ScaleCoordinatesAsync(x, y, isAbsoluteCoordinate: true, shouldScreenshot: true, cancellationToken).ConfigureAwait(false);
         await _agentOs.MouseMoveAsync(realX, realY, durationMs, cancellationToken).ConfigureAwait(false);
     }
@@ -92,8 +92,11 @@ public sealed class PlaywrightAgentOsFacade : IWebAgentOs
         => _agentOs.GetMousePositionAsync(cancellationToken);
 
     /// <inheritdoc />
-    public Task SetMousePositionAsync(int x, int y, CancellationToken cancellationToken = default)
-        => _agentOs.SetMousePositionAsync(x, y, cancellationToken);
+    public async Task SetMousePositionAsync(int x, int y, CancellationToken cancellationToken = default)
+    {
+        var (realX, realY) = await _scaler.ScaleCoordinatesAsync(x, y, isAbsoluteCoordinate: true, shouldScreenshot: true, cancellationToken).ConfigureAwait(false);
+        await _agentOs.SetMousePositionAsync(realX, realY, cancellationToken).ConfigureAwait(false);
+    }
 
     /// <inheritdoc />
     public Task TypeAsync(string text, int typingSpeed = 50, CancellationToken cancellationToken = default)
