@@ -44,10 +44,12 @@ public sealed class NetworkProxyService
         Apply(Current);
     }
 
-    public async Task SaveAsync(ProxySettings settings)
+    /// <param name="original">The settings the editor started from; null when
+    /// <paramref name="settings"/> was built from <see cref="Current"/> just now.</param>
+    public async Task SaveAsync(ProxySettings settings, ProxySettings? original = null)
     {
         // Merge against the persisted record; see Merge for why.
-        var original = Current;
+        original ??= Current;
         var saved = await _section.ChangeAsync(
             (fresh) => ProxyConfig.From(Merge(
                 fresh.ToSettings(),

@@ -71,4 +71,39 @@ public sealed class DesktopConfigurationTests
             }
         }
     }
+
+    [Fact]
+    public async Task An_editor_opened_before_another_save_keeps_the_fields_it_did_not_touch()
+    {
+        using var temp = new TempFolder();
+        // As above: the proxy variables and the default proxy are put back afterwards.
+        var names = new[] { "HTTPS_PROXY", "HTTP_PROXY", "NO_PROXY", "https_proxy", "http_proxy", "no_proxy" };
+        var variables = names.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        var defaultProxy = HttpClient.DefaultProxy;
+        try
+        {
+            foreach (var name in names)
+            {
+                Environment.SetEnvironmentVariable(name, null);
+            }
+
+            var config = new ServiceCollection().AddBridaVanConfiguration(new FileLocalStorage(temp.Sub("data", "local")), new MemoryStorage(), typeof(DesktopConfigurationTests).Assembly, new ConfigurationBuilder().Build());
+            var proxy = new NetworkProxyService(config);
+            await proxy.InitializeAsync();
+            var first = proxy.Current;
+            var second = proxy.Current;
+            await proxy.SaveAsync(first with { Mode = ProxyMode.Manual, Address = "http://127.0.0.1:9" }, first);
+            await proxy.SaveAsync(second with { BypassList = "*.internal.example" }, second);
+
+            Assert.Equal(new ProxySettings { Mode = ProxyMode.Manual, Address = "http://127.0.0.1:9", BypassList = "*.internal.example" }, proxy.Current);
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = defaultProxy;
+            foreach (var (name, value) in variables)
+            {
+                Environment.SetEnvironmentVariable(name, value);
+            }
+        }
+    }
 }

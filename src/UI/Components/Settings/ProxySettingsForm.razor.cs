@@ -36,6 +36,11 @@ public partial class ProxySettingsForm : ComponentBase
     /// </summary>
     private NetworkProxyService? Service => Sp.GetService<NetworkProxyService>();
 
+    /// <summary>
+    /// The settings the fields were last loaded from or saved as, so a save applies only the
+    /// fields edited here and keeps what another save changed meanwhile.
+    /// </summary>
+    private ProxySettings? _original;
     private ProxyMode _mode;
     private bool _testing;
     private string? _status;
@@ -50,6 +55,7 @@ public partial class ProxySettingsForm : ComponentBase
         }
 
         var current = Service.Current;
+        _original = current;
         _mode = current.Mode;
         // Migration: rows from before the field existed (never re-saved) may hold the old
         // Negotiate-as-default value, which used to launch the Windows sign-in window from
@@ -126,7 +132,7 @@ public partial class ProxySettingsForm : ComponentBase
 
         try
         {
-            await Service.SaveAsync(new ProxySettings
+            var settings = new ProxySettings
             {
                 Mode = _mode,
                 Address = Blank(_address),
@@ -134,7 +140,10 @@ public partial class ProxySettingsForm : ComponentBase
                 AuthMode = _mode == ProxyMode.Direct ? ProxyAuthMode.None : _authMode,
                 Username = Blank(_username),
                 Password = _password.Length == 0 ? null : _password,
-            });
+            };
+            await Service.SaveAsync(settings, _original);
+            // The form now shows what it saved, so its next save is measured against that.
+            _original = settings;
             _status = "Saved — applies to new connections immediately.";
             _statusIsError = false;
             // The route line is refreshed only after a successful save, so it always describes
