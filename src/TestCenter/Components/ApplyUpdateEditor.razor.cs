@@ -38,6 +38,8 @@ public class ApplyUpdateEditor : ComponentBase
     private ProjectUpdatePlan? _plan;
     private string? _error;
     private bool _reading;
+    /// Counts the reads started, so a read that a newer path replaced while it ran leaves the screen to the newer one.
+    private int _reads;
 
     private const StatusTone AddedTone = StatusTone.Positive;
     private const StatusTone ChangedTone = StatusTone.Warning;
@@ -425,6 +427,7 @@ public class ApplyUpdateEditor : ComponentBase
         _path = ExpandHome((path ?? "").Trim().Trim('"'));
         _plan = null;
         _error = null;
+        var read = ++_reads;
         // An empty path or no open project just resets the screen. There is no error, and Review
         // stays unavailable because there is no plan.
         if (_path.Length == 0 || Project.Current is not { } project)
@@ -441,21 +444,36 @@ public class ApplyUpdateEditor : ComponentBase
             // _path is reassigned while it runs.
             var archive = _path;
             // Reading runs off the render thread so a large archive does not freeze the UI.
-            _plan = await Task.Run(() => ProjectUpdate.Read(archive, project.FullPath));
+            var plan = await Task.Run(() => ProjectUpdate.Read(archive, project.FullPath));
+            // A read that a newer path replaced while it ran drops its plan, error and reading
+            // flag alike, so neither its plan nor an enabled Save lands under the newer path.
+            if (read == _reads)
+            {
+                _plan = plan;
+            }
         }
         catch (ProjectUpdateException exception)
         {
-            _error = exception.Message;
+            if (read == _reads)
+            {
+                _error = exception.Message;
+            }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            _error = "The update could not be read: " + exception.Message;
+            if (read == _reads)
+            {
+                _error = "The update could not be read: " + exception.Message;
+            }
         }
         finally
         {
             // _reading is cleared on success and on the caught failures alike. Otherwise CanSave
-            // would stay false for good.
-            _reading = false;
+            // would stay false for good. Only the newest read clears it.
+            if (read == _reads)
+            {
+                _reading = false;
+            }
         }
     }
 
