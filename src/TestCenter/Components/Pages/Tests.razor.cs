@@ -995,9 +995,11 @@ public partial class Tests : ComponentBase, IAsyncDisposable
             _confirmCloseId = id;
             return;
         }
-        // A clean tab still flushes, which cancels any pending debounced write for it before its
-        // cache entry is dropped.
+        // A clean tab still flushes, which writes any pending debounced autosave write for it
+        // before its cache entry is dropped.
         await FlushDraftAsync(id);
+        // An autosaved edit that met a change on disk keeps its tab, so Overwrite still finds it.
+        if (_diskConflict?.RelativePath == id) return;
         CloseTabNow(id);
     }
 
@@ -1012,7 +1014,9 @@ public partial class Tests : ComponentBase, IAsyncDisposable
             await SaveFileAsync(file);
         }
         _confirmCloseId = null;
-        CloseTabNow(id);
+        // A save that did not land (the file changed on disk, or the write failed) leaves the edit
+        // dirty. Its tab stays open then, so the conflict dialog's Overwrite still finds the edit.
+        if (Project.Current?.Find(id) is not File || !_dirty.Contains(id)) CloseTabNow(id);
     }
 
     private void ConfirmCloseDiscard()
@@ -1229,24 +1233,29 @@ public partial class Tests : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Persists the unsaved edit of a tab as a draft (best-effort) — called when a tab
-    /// closes or the component disposes, so the edit survives a restart.
+    /// Persists the unsaved edit of a tab as a draft (best-effort), or with autosave on writes
+    /// its pending edit to the file — called when a tab closes or the component disposes, so the
+    /// edit survives a restart.
     /// </summary>
     private Task FlushDraftAsync(string relativePath)
     {
         // The pending debounced write is cancelled first, so it cannot land after this flush and
         // overwrite the draft with older content.
-        if (_pendingSaves.TryGetValue(relativePath, out var cts))
+        var pending = _pendingSaves.TryGetValue(relativePath, out var cts);
+        if (pending)
         {
-            cts.Cancel();
+            cts!.Cancel();
             cts.Dispose();
             _pendingSaves.Remove(relativePath);
         }
 
-        // Autosave leaves nothing to flush: edits are never marked dirty while it is on, and the
-        // pending write was just cancelled, so writing a draft here would only leave a stale draft
-        // beside the saved file.
-        if (_autosave) return Task.CompletedTask;                 // autosave already wrote it
+        // Autosave leaves no draft to flush: edits are never marked dirty while it is on. An
+        // autosaved edit still waiting out its delay is written to the file now, so closing its tab
+        // keeps it; any other autosaved edit is already on disk.
+        if (_autosave)
+            return pending && _contentCache.TryGetValue(relativePath, out var typed) && Project.Current?.Find(relativePath) is File edited
+                ? WriteFileSafeAsync(edited, typed)
+                : Task.CompletedTask;
         if (!_dirty.Contains(relativePath)) return Task.CompletedTask;
         if (Project.Current?.Find(relativePath) is not File file) return Task.CompletedTask;
         if (!_contentCache.TryGetValue(relativePath, out var content)) return Task.CompletedTask;
@@ -1263,6 +1272,19 @@ public partial class Tests : ComponentBase, IAsyncDisposable
         catch (ProjectOperationException)
         {
             // Best-effort: a failed draft write shouldn't block closing or navigating away.
+        }
+    }
+
+    private async Task WriteFileSafeAsync(File file, string content)
+    {
+        try
+        {
+            await WriteFileAsync(file, content);
+        }
+        catch (ProjectOperationException ex)
+        {
+            // As for a debounced write, a failed save is told, and closing the tab goes on.
+            ToastService.Error(ex.Message, $"Couldn't save {file.RelativePath}");
         }
     }
 
