@@ -23,6 +23,8 @@ public class ApplyUpdateDialog : ComponentBase
 	private ProjectUpdatePlan? _plan;
 	private string? _error;
 	private bool _reading;
+	/// Counts the reads started, so a read that a newer path replaced while it ran leaves the dialog to the newer one.
+	private int _reads;
 
 	private const int ShownPerGroup = 200;
 
@@ -508,6 +510,7 @@ public class ApplyUpdateDialog : ComponentBase
 		_path = ExpandHome((path ?? "").Trim().Trim('"'));
 		_plan = null;
 		_error = null;
+		var read = ++_reads;
 		if (_path.Length == 0 || Project.Current is not { } project)
 		{
 			return;
@@ -517,19 +520,34 @@ public class ApplyUpdateDialog : ComponentBase
 		try
 		{
 			var archive = _path;
-			_plan = await Task.Run(() => ProjectUpdate.Read(archive, project.FullPath));
+			var plan = await Task.Run(() => ProjectUpdate.Read(archive, project.FullPath));
+			// A read that a newer path replaced while it ran drops its plan, error and reading
+			// flag alike, so neither its plan nor an enabled Review lands under the newer path.
+			if (read == _reads)
+			{
+				_plan = plan;
+			}
 		}
 		catch (ProjectUpdateException e)
 		{
-			_error = e.Message;
+			if (read == _reads)
+			{
+				_error = e.Message;
+			}
 		}
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException)
 		{
-			_error = "The update could not be read: " + e.Message;
+			if (read == _reads)
+			{
+				_error = "The update could not be read: " + e.Message;
+			}
 		}
 		finally
 		{
-			_reading = false;
+			if (read == _reads)
+			{
+				_reading = false;
+			}
 		}
 	}
 

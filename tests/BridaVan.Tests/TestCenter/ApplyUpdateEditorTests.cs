@@ -23,16 +23,22 @@ public sealed class ApplyUpdateEditorTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
-    /// <summary>Renders the editor and hands it to the test.</summary>
-    private sealed class Host : ComponentBase
+    /// <summary>Renders the editor or the dialog and hands it to the test.</summary>
+    private sealed class Host<T> : ComponentBase where T : IComponent
     {
         [Parameter]
-        public Action<ApplyUpdateEditor> Captured { get; set; } = _ => { };
+        public Action<T> Captured { get; set; } = _ => { };
+
+        [Parameter]
+        public bool Dialog { get; set; }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            builder.OpenComponent<ApplyUpdateEditor>(0);
-            builder.AddComponentReferenceCapture(1, editor => Captured((ApplyUpdateEditor)editor));
+            builder.OpenComponent<T>(0);
+            // The dialog renders its screens only while open.
+            if (Dialog)
+                builder.AddComponentParameter(1, "Open", true);
+            builder.AddComponentReferenceCapture(2, component => Captured((T)component));
             builder.CloseComponent();
         }
     }
@@ -66,10 +72,10 @@ public sealed class ApplyUpdateEditorTests : IDisposable
         await writer.WriteAsync(archive);
     }
 
-    /// <summary>The editor over an open project; Enter answers its path field as the field's ValueChanged does, an EventCallback on the editor's ReadAsync, so the editor re-renders after each read.</summary>
-    private sealed class OpenEditor(ServiceProvider services, HtmlRenderer renderer, HtmlRootComponent page, ApplyUpdateEditor editor) : IAsyncDisposable
+    /// <summary>The editor or the dialog over an open project; Enter answers its path field as the field does, an EventCallback on its ReadAsync, so it re-renders after each read.</summary>
+    private sealed class OpenEditor(ServiceProvider services, HtmlRenderer renderer, HtmlRootComponent page, IComponent editor) : IAsyncDisposable
     {
-        private readonly Func<string, Task> _read = typeof(ApplyUpdateEditor).GetMethod("ReadAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.CreateDelegate<Func<string, Task>>(editor);
+        private readonly Func<string, Task> _read = editor.GetType().GetMethod("ReadAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.CreateDelegate<Func<string, Task>>(editor);
 
         /// <summary>Starts the read and returns it still running.</summary>
         public async Task<Task> Enter(string path)
@@ -88,7 +94,7 @@ public sealed class ApplyUpdateEditorTests : IDisposable
         }
     }
 
-    private async Task<OpenEditor> OpenAsync()
+    private async Task<OpenEditor> OpenAsync<T>() where T : IComponent
     {
         var folder = Path.Combine(_temp, "shop");
         ProjectCreation.CreateFolder(folder);
@@ -101,16 +107,19 @@ public sealed class ApplyUpdateEditorTests : IDisposable
             .AddSingleton<IOpenFilePicker, NullOpenFilePicker>()
             .BuildServiceProvider();
         var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
-        ApplyUpdateEditor editor = null!;
-        var page = await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<Host>(
-            ParameterView.FromDictionary(new Dictionary<string, object?> { ["Captured"] = (Action<ApplyUpdateEditor>)(e => editor = e) })));
+        IComponent editor = null!;
+        var page = await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<Host<T>>(ParameterView.FromDictionary(new Dictionary<string, object?>
+        {
+            ["Captured"] = (Action<T>)(e => editor = e),
+            ["Dialog"] = typeof(T) == typeof(ApplyUpdateDialog),
+        })));
         return new OpenEditor(services, renderer, page, editor);
     }
 
     [Fact]
     public async Task A_path_entered_while_the_first_is_still_read_keeps_its_own_plan()
     {
-        await using var editor = await OpenAsync();
+        await using var editor = await OpenAsync<ApplyUpdateEditor>();
         var slow = await PipeAsync("slow.zip");
         var quick = Path.Combine(_temp, "quick.zip");
         File.WriteAllBytes(quick, Zip("one.md", "tests/two.md"));
@@ -129,7 +138,7 @@ public sealed class ApplyUpdateEditorTests : IDisposable
     [Fact]
     public async Task A_read_replaced_by_a_newer_path_does_not_end_the_newer_read()
     {
-        await using var editor = await OpenAsync();
+        await using var editor = await OpenAsync<ApplyUpdateEditor>();
         var older = await PipeAsync("older.zip");
         var newer = await PipeAsync("newer.zip");
 
@@ -146,5 +155,23 @@ public sealed class ApplyUpdateEditorTests : IDisposable
         await ReleaseAsync(newer, Zip("one.md", "tests/two.md"));
         await second;
         Assert.Contains("2 project files, 0 deletions listed", await editor.Html());
+    }
+
+    [Fact]
+    public async Task In_the_dialog_too_a_path_entered_while_the_first_is_still_read_keeps_its_own_plan()
+    {
+        await using var dialog = await OpenAsync<ApplyUpdateDialog>();
+        var slow = await PipeAsync("slow.zip");
+        var quick = Path.Combine(_temp, "quick.zip");
+        File.WriteAllBytes(quick, Zip("one.md", "tests/two.md"));
+
+        var first = await dialog.Enter(slow);
+        await await dialog.Enter(quick);
+        await ReleaseAsync(slow, Zip("one.md"));
+        await first;
+
+        var html = await dialog.Html();
+        Assert.Contains("2 project files, 0 deletions listed", html);
+        Assert.DoesNotContain("1 project file,", html);
     }
 }
