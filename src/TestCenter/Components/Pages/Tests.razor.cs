@@ -1635,15 +1635,12 @@ public partial class Tests : ComponentBase, IAsyncDisposable
         await FlushAllDraftsAsync();
         // Unsubscribing stops a project change from re-rendering a disposed page.
         Project.Changed -= OnProjectChanged;
-        foreach (var (path, cts) in _pendingSaves)
+        foreach (var path in _pendingSaves.Keys.ToList())
         {
             try
             {
-                await cts.CancelAsync();
-                cts.Dispose();
                 // An autosaved edit still waiting out its delay is written now, so leaving the page keeps it.
-                if (_autosave && _contentCache.TryGetValue(path, out var content) && Project.Current?.Find(path) is File file)
-                    await WriteFileAsync(file, content);
+                await FlushDraftAsync(path);
             }
             catch (Exception ex) when (Boundary.Tolerates(ex))
             {
