@@ -1,8 +1,10 @@
 using System.Security.Claims;
 using BlazorBlueprint.Components;
 using BridaVan.DesignSystem;
+using BridaVan.TestCenter.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -29,6 +31,27 @@ internal static class StaticRender
     {
         public override Task<AuthenticationState> GetAuthenticationStateAsync() =>
             Task.FromResult(new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, "tester")], "test"))));
+    }
+
+    internal sealed class NoShell : IShellLauncher { public void OpenWithDefaultApp(string fullPath) { } }
+
+    /// <summary>Renders <typeparamref name="T"/> (opened, when <see cref="Open"/>) and hands it to the test.</summary>
+    internal sealed class Capture<T> : ComponentBase where T : IComponent
+    {
+        [Parameter]
+        public Action<T> Captured { get; set; } = _ => { };
+
+        [Parameter]
+        public bool Open { get; set; }
+
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.OpenComponent<T>(0);
+            if (Open)
+                builder.AddComponentParameter(1, "Open", true);
+            builder.AddComponentReferenceCapture(2, component => Captured((T)component));
+            builder.CloseComponent();
+        }
     }
 
     /// <summary>The design system and the BlazorBlueprint stand-in, a navigation at <paramref name="path"/> and no JS.</summary>

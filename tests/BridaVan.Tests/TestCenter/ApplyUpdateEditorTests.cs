@@ -6,7 +6,6 @@ using BridaVan.TestCenter.Components;
 using BridaVan.TestCenter.Domain;
 using BridaVan.TestCenter.Services;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.HtmlRendering;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,26 +21,6 @@ public sealed class ApplyUpdateEditorTests : IDisposable
     private readonly string _temp = Directory.CreateTempSubdirectory("bridavan-update-").FullName;
 
     public void Dispose() => Directory.Delete(_temp, true);
-
-    /// <summary>Renders the editor or the dialog and hands it to the test.</summary>
-    private sealed class Host<T> : ComponentBase where T : IComponent
-    {
-        [Parameter]
-        public Action<T> Captured { get; set; } = _ => { };
-
-        [Parameter]
-        public bool Dialog { get; set; }
-
-        protected override void BuildRenderTree(RenderTreeBuilder builder)
-        {
-            builder.OpenComponent<T>(0);
-            // The dialog renders its screens only while open.
-            if (Dialog)
-                builder.AddComponentParameter(1, "Open", true);
-            builder.AddComponentReferenceCapture(2, component => Captured((T)component));
-            builder.CloseComponent();
-        }
-    }
 
     private static byte[] Zip(params string[] names)
     {
@@ -108,10 +87,11 @@ public sealed class ApplyUpdateEditorTests : IDisposable
             .BuildServiceProvider();
         var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
         IComponent editor = null!;
-        var page = await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<Host<T>>(ParameterView.FromDictionary(new Dictionary<string, object?>
+        var page = await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<StaticRender.Capture<T>>(ParameterView.FromDictionary(new Dictionary<string, object?>
         {
             ["Captured"] = (Action<T>)(e => editor = e),
-            ["Dialog"] = typeof(T) == typeof(ApplyUpdateDialog),
+            // The dialog renders its screens only while open.
+            ["Open"] = typeof(T) == typeof(ApplyUpdateDialog),
         })));
         return new OpenEditor(services, renderer, page, editor);
     }

@@ -12,7 +12,6 @@ using BridaVan.TestCenter.Services;
 using BridaVan.TestCenter.Services.Forge;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -28,22 +27,6 @@ public sealed class TestsPageTests : IDisposable
     private readonly string _temp = Directory.CreateTempSubdirectory("bridavan-tests-page-").FullName;
 
     public void Dispose() => Directory.Delete(_temp, true);
-
-    private sealed class NoShell : IShellLauncher { public void OpenWithDefaultApp(string fullPath) { } }
-
-    /// <summary>Renders the page and hands it to the test.</summary>
-    private sealed class Host : ComponentBase
-    {
-        [Parameter]
-        public Action<TestsPage> Captured { get; set; } = _ => { };
-
-        protected override void BuildRenderTree(RenderTreeBuilder builder)
-        {
-            builder.OpenComponent<TestsPage>(0);
-            builder.AddComponentReferenceCapture(1, page => Captured((TestsPage)page));
-            builder.CloseComponent();
-        }
-    }
 
     /// <summary>The page with checkout.md open in a tab, and a call to its handlers on the renderer's dispatcher.</summary>
     private sealed class OpenPage(HtmlRenderer renderer, ServiceProvider services, TestsPage page, string path) : IAsyncDisposable
@@ -72,7 +55,7 @@ public sealed class TestsPageTests : IDisposable
             .AddSingleton<AuthenticationStateProvider, StaticRender.SignedIn>()
             .AddSingleton<ILocalStorage>(new FileLocalStorage(Path.Combine(_temp, "data")))
             .AddSingleton<DeviceProfileService>()
-            .AddSingleton<IShellLauncher, NoShell>()
+            .AddSingleton<IShellLauncher, StaticRender.NoShell>()
             .AddSingleton<ISecretStore, NullSecretStore>()
             .AddSingleton<ICommitMessageGenerator>(new CommitMessageGenerator(null!))
             .AddTestCenterServices()
@@ -82,7 +65,7 @@ public sealed class TestsPageTests : IDisposable
         await projects.OpenAsync(folder);
         var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
         TestsPage page = null!;
-        await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<Host>(
+        await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<StaticRender.Capture<TestsPage>>(
             ParameterView.FromDictionary(new Dictionary<string, object?> { ["Captured"] = (Action<TestsPage>)(p => page = p) })));
         var open = new OpenPage(renderer, services, page, Path.Combine(folder, "tests", "checkout.md"));
         // The tree opens the test in a tab, which loads it into the editor.

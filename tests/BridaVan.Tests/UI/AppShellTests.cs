@@ -23,8 +23,6 @@ public sealed class AppShellTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
-    private sealed class NoShell : IShellLauncher { public void OpenWithDefaultApp(string fullPath) { } }
-
     [Fact]
     public async Task The_tests_page_puts_the_project_test_tree_into_the_shell_side_panel()
     {
@@ -36,7 +34,7 @@ public sealed class AppShellTests : IDisposable
             .AddSingleton<AuthenticationStateProvider, StaticRender.SignedIn>()
             .AddSingleton<ILocalStorage>(new FileLocalStorage(Path.Combine(_temp, "data")))
             .AddSingleton<DeviceProfileService>()
-            .AddSingleton<IShellLauncher, NoShell>()
+            .AddSingleton<IShellLauncher, StaticRender.NoShell>()
             .AddSingleton<ICommitMessageGenerator>(new CommitMessageGenerator(null!))
             .AddTestCenterServices()
             .BuildServiceProvider();
