@@ -9,6 +9,7 @@ public interface IAuthenticatorCodes
 
     /// <summary>
     /// A TOTP code is valid only for its time window, so ask for it at each use.
+    /// <c>null</c> when no authenticator has that name.
     /// </summary>
-    AuthenticatorCode Current(string name);
+    AuthenticatorCode? Current(string name);
 }
